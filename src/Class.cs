@@ -1,0 +1,9 @@
+/// <summary>
+/// Holds no data or behaviour.
+/// </summary>
+public class Class
+{
+	public Class()
+	{
+	}
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Raid points and the rank earned.
+/// </summary>
+public class RaidPoint
+{
+	public int point;
+
+	public int rank;
+}

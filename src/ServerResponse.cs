@@ -1,0 +1,7 @@
+/// <summary>
+/// Server reply carrying a newly assigned id.
+/// </summary>
+public class ServerResponse
+{
+    public string newID;
+}
