@@ -4,6 +4,7 @@ using System;
 
 public class BattleLogic
 {
+	public enum AtkType { PhysicalDamage = (int)Skill.Type.PhysicalDamage, MagicDamage = (int)Skill.Type.MagicDamage }
 	public class BattleInfo
 	{
 		public enum BattleResult
@@ -2369,7 +2370,7 @@ public class BattleLogic
 			}
 
 			// Damage-type buffs return a negative hpEffect; heal-type buffs keep it positive.
-			hp *= (Buff.GetEffType (buffId) == Buff.EffectType.Dmg ? -1 : 1);
+			hp *= (Buff.GetEffType (buffId) == Buff.EffectType.debuff ? -1 : 1);
 			break;
 			
 		case Buff.Type.ModifyProperty:

@@ -127,7 +127,7 @@ public class QuestCondition
         {
             case QuestConditionType.ReachGoalPoint:
                 //敵がいた場合は制限ターンまで進行中、超えたら失敗。いなくなったら達成
-                if (SceneController.GetInstance().CountUnitsOfTeam(Unit.Team.Enemy) > 0)
+                if (SceneController.GetInstance().CountUnitsOfTeam((int)GameState.Turn.Enemy) > 0)
                 {
                     int turn = SceneController.GetInstance().gameState.TurnCount;
                     // cond[0] is the last turn allowed while enemies remain, so with cond[0] = 5
@@ -256,7 +256,7 @@ public class QuestCondition
             
         }
         // Losing every player unit overrides any result from the conditions.
-        if (sc.CountUnitsOfTeam(Unit.Team.Player) <= 0)
+        if (sc.CountUnitsOfTeam((int)GameState.Turn.Player) <= 0)
         {
             q = QuestStatusType.Failed;
         }

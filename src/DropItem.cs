@@ -3,6 +3,7 @@
 /// </summary>
 public class DropItem
 {
+		public enum DropType { Unit, Skill, Item, Gold, Gem }
 		public string type { get; set; }
 
 		public int value { get; set; }

@@ -1,6 +1,4 @@
 using UnityEngine;
-using GameDataEditor;
-using SkillLogic;
 using Holoville.HOTween;
 using Holoville.HOTween.Plugins;
 

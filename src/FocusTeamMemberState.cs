@@ -1,7 +1,6 @@
 using JsonFx.Json;
 using UnityEngine;
 using System.Collections.Generic;
-using MappyData;
 using Prime31.StateKit;
 
 /// <summary>

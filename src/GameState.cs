@@ -12,6 +12,7 @@ public class GameState
 	/// </summary>
 	public enum Turn
 	{
+		InProgress = -1,
 		Player,
 		Guest,
 		Neutral,
@@ -30,6 +31,7 @@ public class GameState
 	/// </summary>
 	public enum State
 	{
+		NONE = -1,
 		SelectUnit,
 		SelectAction,
 		SelectActionTarget,

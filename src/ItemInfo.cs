@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 using System;
 
-using Engine.Utility;
 
 /// <summary>
 /// One card in an item, skill or shop list; the flags set by the list builder decide which branch

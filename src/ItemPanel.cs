@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using System;
 
-using Engine.Utility;
 
 using Holoville.HOTween;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using TinyJSON;
 using LitJson;
-using Common;
 using Newtonsoft.Json;
 using ExitGames.Client.Photon;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using HUD;
 using UnityEngine;
 
 public class KnightsInfoCard : MonoBehaviour

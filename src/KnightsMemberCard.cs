@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using HUD;
 using UnityEngine;
 
 public class KnightsMemberCard : MonoBehaviour

@@ -63,7 +63,7 @@ public class LiveTactics
 		// With no quest BGM, the track follows whose turn it is when the song ends.
 		if(string.IsNullOrEmpty(QuestPassData.BGM)){
 			int turn = SceneController.GetInstance().gameState.CurrentTurn;
-			if(Unit.ConvertToFaction(turn) == Unit.FACTION.ALLY){
+			if(Unit.ConvertToFaction(turn) == Unit.Faction.Player){
 				MusicManager.play("BGM/SystemStage/ally");
 			}else{
 				MusicManager.play("BGM/SystemStage/enemy");

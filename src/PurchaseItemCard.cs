@@ -1,5 +1,4 @@
 using System;
-using HUD;
 using UnityEngine;
 
 public class PurchaseItemCard : MonoBehaviour

@@ -38,7 +38,7 @@ public class PurchaseThingsPage : UIFramePage
 	public UIGrid ActivityGrid;
 	public UIScrollView ActivityScrollView;
 
-	private Unit.Element skillElem = Unit.Element.none;
+	private Unit.Element skillElem = Unit.Element.None;
 	private List<GameObject> shopList = null;
 	private List<GameObject> GiftBoxContentObj = new List<GameObject>();
 	public GameObject GiftBoxContentPage;

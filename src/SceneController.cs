@@ -3936,11 +3936,11 @@ public class SceneController : MonoBehaviour
         {
             ao = new AvatarObject();
             CharactorGen cg = new CharactorGen();
-            ao.gender = (int)CharactorGen.charGender.BOY;
+            ao.gender = (int)SexType.Male;
             if (AC.Gender == "g")
-                ao.gender = (int)CharactorGen.charGender.GIRL;
+                ao.gender = (int)SexType.Female;
             else
-                ao.gender = (int)CharactorGen.charGender.BOY;
+                ao.gender = (int)SexType.Male;
 
             ao.faceID = AC.HeadID;
             ao.hairID = AC.HairID;
@@ -4625,7 +4625,7 @@ public class SceneController : MonoBehaviour
                     {
                         switch (u.buffs[buffIndex].affectedProperty)
                         {
-                            case Unit.Property.hp:
+                            case Unit.Property.HP:
                                 int affectHP = BattleLogic.BuffDamageCalculator(currentBuff.hpEffectValue, currentBuff.hPEffectElement, u.UnitElement);
 
                                 IEnumerator eDamageNum = HandleBuffPSDamage(u, affectHP, currentBuff.id, true , 0);

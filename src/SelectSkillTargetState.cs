@@ -1,6 +1,5 @@
 using JsonFx.Json;
 using UnityEngine;
-using MappyData;
 using Prime31.StateKit;
 
 public class SelectSkillTargetState : SKState<StageInputHandler>

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using MappyData;
 using Prime31.StateKit;
 
 /// <summary>

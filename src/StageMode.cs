@@ -1,4 +1,3 @@
-using BattleAlgorithm;
 using Holoville.HOTween;
 using System;
 using System.Collections;

@@ -69,7 +69,7 @@ public class TeammateCard : MonoBehaviour
 
         if (unitID >= 0)
         {
-            ClientData.UserDataObject userData = ClientData.instance.UserData;
+            UserDataObject userData = ClientData.instance.UserData;
             UnitObject unitObj = userData.GetUnitObjByID(unitID);
             HP.text = unitObj.GetHp().ToString();
             Attack.text = unitObj.GetAttack().ToString();

@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
-using Logic;
 
 /// <summary>
 /// Screen listing what a character needs for promotion, comparing the current form with the

@@ -590,7 +590,7 @@ public class Unit : MonoBehaviour {
         float propertyAdder = 0f;
         float propertyMultiplier = 1f;
         for (int i = 0; i < buffs.Count; i++) {
-            if (buffs[i].type == Buff.Type.Property && buffs[i].affectedProperty == property) {
+            if (buffs[i].type == Buff.Type.ModifyProperty && buffs[i].affectedProperty == property) {
                 propertyMultiplier +=buffs[i].propertyMultiplier - 1.0f;
                 propertyAdder+= buffs[i].propertyAdder;
             }
@@ -1130,7 +1130,7 @@ public class Unit : MonoBehaviour {
                 // With a stack limit of 1 a repeat application only refreshes the existing stack;
                 // for AffectHPOverTime the value of larger magnitude is kept.
                 if (Buff.GetMaxStackCount(buffID) == 1) {
-                    if (buffType == Buff.Type.Property)
+                    if (buffType == Buff.Type.ModifyProperty)
                         continue;
                 
                     if (buffType == Buff.Type.AffectHPOverTime)
@@ -1255,7 +1255,7 @@ public class Unit : MonoBehaviour {
         for (int i = 0; i < TempBuffIDList.Count; ++i) {
             int TempID = TempBuffIDList[i];
 
-            if (Buff.GetBuff(TempID).type == Buff.Type.Property && Buff.GetBuff(TempID).affectedProperty == Application) {
+            if (Buff.GetBuff(TempID).type == Buff.Type.ModifyProperty && Buff.GetBuff(TempID).affectedProperty == Application) {
                 TempResult = (int)(TempResult * Buff.GetBuff(TempID).propertyMultiplier / 100f);
                 TempResult += Buff.GetBuff(TempID).propertyAdder;
             }

@@ -51,7 +51,7 @@ public class UnitPanel : MonoBehaviour {
 				Bar.color = new Color(0.7f,0.13f,0.13f);
 			
 			//orb element
-			if(Owner.unitElement == Unit.Element.none)
+			if(Owner.unitElement == Unit.Element.None)
 				Orb.spriteName = "orb_0";
 			if(Owner.unitElement == Unit.Element.Wind)
 				Orb.spriteName = "orb_1";

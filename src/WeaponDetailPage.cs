@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using System;
-using com.galtaria.foundation;
 using Holoville.HOTween;
 
 public class WeaponDetailPage : UIFramePage

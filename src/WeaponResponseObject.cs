@@ -119,4 +119,20 @@ public class WeaponResponseObject
         Args = args;
         IsDone = true;
     }
+
+    public enum WeaponResponseObjectCode
+    {
+        RESPONSE_CODE_OK = WeaponErrorCode.Success,
+        RESPONSE_CODE_WEAPON_LEVEL_NOT_ENOUGH_ERROR = WeaponErrorCode.CantReformWeapon,
+        RESPONSE_CODE_DESIGN_DATA_ERROR = WeaponErrorCode.WeaponDesignIsNull,
+        RESPONSE_CODE_DATA_IDX_ERROR = WeaponErrorCode.CantEnchantWeapon,
+        RESPONSE_CODE_WEAPON_DATA_ERROR = WeaponErrorCode.UuidDontHaveWeapon,
+        RESPONSE_CODE_WEAPON_COST_NOT_ENOUGH_ERROR = WeaponErrorCode.CostNotEnough,
+        RESPONSE_CODE_EQUIP_WEAPON_TYPE_ERROR = WeaponErrorCode.UnitCantEquip,
+        RESPONSE_CODE_EQUIPMENT_NOT_FOUND_ERROR = WeaponErrorCode.UnitDontHaveEquipment,
+        RESPONSE_CODE_WEAPON_DATA_IDX_ERROR = WeaponErrorCode.BasicAttrIdxWrong,
+        RESPONSE_CODE_RESET_REFORM_ZERO_ERROR = WeaponErrorCode.NotNeedResetReform,
+        RESPONSE_CODE_SELL_WEAPON_ERROR = WeaponErrorCode.WeaponIsLock,
+        RESPONSE_CODE_WEAPON_LOCKSTATUS_ERROR = WeaponErrorCode.WeaponLockStateSamewithDoLock
+    }
 }

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.UI;
 public class msgBtn : MonoBehaviour {
 	public string data = string.Empty;
 	public delegate void ClickAction(string data);

@@ -1,0 +1,8 @@
+/// <summary>
+/// Avatar gender as stored in AvatarObject.gender.
+/// </summary>
+public enum SexType
+{
+    Male = 0,
+    Female = 1,
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// How much a skill or item card shows.
+/// </summary>
+public enum StuffCardType
+{
+	OnlyIcon,
+	ShortData
+}

@@ -1,0 +1,41 @@
+// Stand-in for HOTween (Holoville.HOTween): the ease curves, in HOTween's order (inspector fields save them as numbers).
+namespace Holoville.HOTween
+{
+	public enum EaseType
+	{
+		Linear,
+		EaseInSine,
+		EaseOutSine,
+		EaseInOutSine,
+		EaseInQuad,
+		EaseOutQuad,
+		EaseInOutQuad,
+		EaseInCubic,
+		EaseOutCubic,
+		EaseInOutCubic,
+		EaseInQuart,
+		EaseOutQuart,
+		EaseInOutQuart,
+		EaseInQuint,
+		EaseOutQuint,
+		EaseInOutQuint,
+		EaseInExpo,
+		EaseOutExpo,
+		EaseInOutExpo,
+		EaseInCirc,
+		EaseOutCirc,
+		EaseInOutCirc,
+		EaseInElastic,
+		EaseOutElastic,
+		EaseInOutElastic,
+		EaseInBack,
+		EaseOutBack,
+		EaseInOutBack,
+		EaseInBounce,
+		EaseOutBounce,
+		EaseInOutBounce,
+		EaseInStrong,
+		EaseOutStrong,
+		EaseInOutStrong,
+	}
+}

@@ -1,0 +1,28 @@
+// Stand-in for the Unity engine (UnityEngine): Random, deterministic and seedable (System.Random underneath).
+namespace UnityEngine
+{
+	public static class Random
+	{
+		static System.Random s_random = new System.Random(0);
+
+		public static int seed { set { s_random = new System.Random(value); } }
+
+		public static int Range(int min, int max) { return max <= min ? min : s_random.Next(min, max); }
+
+		public static float Range(float min, float max) { return min + (float)s_random.NextDouble() * (max - min); }
+
+		public static float value { get { return (float)s_random.NextDouble(); } }
+
+		public static Vector3 insideUnitSphere
+		{
+			get
+			{
+				while (true)
+				{
+					Vector3 v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
+					if (v.sqrMagnitude <= 1f) return v;
+				}
+			}
+		}
+	}
+}
