@@ -1715,7 +1715,7 @@ public class BaseLobbyMode : MonoBehaviour
 		});
 	}
 
-	public void OpenMsg(string title, string msg, MessagePage.Callback ok)
+	public void OpenMsg(string title, string msg, MessagePage.Callback ok = null)
 	{
 		Debug.Log("OpenMsg" + title + ":" + msg);
 		msgBox.Setup(title, msg, ok);
@@ -1736,7 +1736,7 @@ public class BaseLobbyMode : MonoBehaviour
 		fixedMsgBox.Setup(title, msg, yes, no);	
 	}
 
-	public void OpenFixedMsg(string title, string msg, MessagePage.Callback ok)
+	public void OpenFixedMsg(string title, string msg, MessagePage.Callback ok = null)
 	{
 		fixedMsgBox.Setup(title, msg, ok);
 	}
@@ -1865,7 +1865,7 @@ public class BaseLobbyMode : MonoBehaviour
 		MusicManager.play(NowBGMPath);
 	}
 	
-	public static void InitialEventMode(GameObject go, Transform sTrans)
+	public static void InitialEventMode(GameObject go, Transform sTrans = null)
 	{
 		// default
 		go.transform.parent = (sTrans == null ? instance.UICamera.transform.parent : sTrans.parent);

@@ -210,7 +210,7 @@ public class BasePositionMark : MonoBehaviour
 		}
 	}
 
-	private static List<BasePositionMark> Markers;
+	internal static List<BasePositionMark> Markers;
 
 	private static List<BasePositionMark> GuildMarkers;
 

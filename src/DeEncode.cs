@@ -29,6 +29,14 @@ namespace CodeStage.AntiCheat.ObscuredTypes
 		}
 
 		/// <summary>
+		/// A flag (the win flag) is encoded as 1 or 0.
+		/// </summary>
+		public static string BattleEncryptFast(bool value, string key = null)
+		{
+			return BattleEncryptFast(value ? 1 : 0, key);
+		}
+
+		/// <summary>
 		/// Reads back a number written by BattleEncryptFast. An empty or malformed string (a
 		/// battle result that was never given a value) reads as 0.
 		/// </summary>

@@ -5,7 +5,7 @@ using UnityEngine;
 /// </summary>
 public class FXMarker : MonoBehaviour
 {
-    public Color[] teamColors = new Color[] { Color.blue, Color.green, Color.yellow, Color.red };
+    public Color[] teamColors = new Color[] { new Color(0f, 0f, 1f, 1f), new Color(0f, 1f, 0f, 1f), new Color(1f, 1f, 0f, 1f), new Color(1f, 0f, 0f, 1f) };
 
     private int team;
     public int Team

@@ -34,7 +34,7 @@ public class MessageBox : MonoBehaviour {
 	/// <summary>
 	/// This single-button form keeps any Yes or No callbacks from earlier shows.
 	/// </summary>
-	public void Show(string title, string msg, Callback ok, bool isCancel = false)
+	public void Show(string title, string msg, Callback ok = null, bool isCancel = false)
 	{
 		showing = true;
 		UIPanel p = Panel;

@@ -208,7 +208,7 @@ public class MultiplayController : MonoBehaviour {
     }
 
     public bool IsPlayerTurn() {
-        return sc.gameState.CurrentTurn == GameState.Turn.Player;
+        return sc.gameState.CurrentTurn == (int)GameState.Turn.Player;
     }
 
     public bool IsHosting() {
@@ -647,7 +647,7 @@ public class MultiplayController : MonoBehaviour {
                 continue;
             }
             if(cmdIdx >= cmdQueue.Count) {
-                if(IsMyTurn() && sc.gameState.CurrentTurn == GameState.Turn.Player) {
+                if(IsMyTurn() && sc.gameState.CurrentTurn == (int)GameState.Turn.Player) {
                     bool anyOneNotActed = false;
                     foreach(var uid in playerUIDs) {
                         var u = sc.Units.Find(p => p.ownerUID == uid);
@@ -709,7 +709,7 @@ public class MultiplayController : MonoBehaviour {
                 }
                 cmdIsExecuting = false;
             }
-            if(cmdQueue[cmdIdx].to != cmdQueue[cmdIdx].from && sc.gameState.CurrentTurn == GameState.Turn.Player) {
+            if(cmdQueue[cmdIdx].to != cmdQueue[cmdIdx].from && sc.gameState.CurrentTurn == (int)GameState.Turn.Player) {
                 if(IsMyTurn()) {
                     StartCountDown(false);
                     StageMode.instance.TimeBoard.Show(ClientData.instance.AvatarData.name, thinkTimeThres, ClientData.instance.UserData.UID);
@@ -822,7 +822,7 @@ public class MultiplayController : MonoBehaviour {
                             }
                         }
                         units.ForEach(delegate(Unit z) {
-                            z.DeathNoAnim();
+                            z.DeathNoAnim(z);
                         });
                     }
                 }

@@ -6,6 +6,5 @@ public static class MyBuff
     public static class EffectType
     {
         public const Buff.EffectType POSITIVE = Buff.EffectType.buff;
-        public const Buff.EffectType NEGATIVE = Buff.EffectType.debuff;
     }
 }

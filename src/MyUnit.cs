@@ -41,7 +41,7 @@ public class MyUnit : MonoBehaviour
     {
         done = false;
         gameObject.SetActive(true);
-        IEnumerator e = Walk(spot + Vector3.left * walkDistance, spot);
+        IEnumerator e = Walk(spot - Vector3.right * walkDistance, spot);
         while (e.MoveNext())
             yield return e.Current;
         Play("Idle");
@@ -51,7 +51,7 @@ public class MyUnit : MonoBehaviour
     public IEnumerator Back()
     {
         done = false;
-        IEnumerator e = Walk(spot, spot + Vector3.left * walkDistance);
+        IEnumerator e = Walk(spot, spot - Vector3.right * walkDistance);
         while (e.MoveNext())
             yield return e.Current;
         gameObject.SetActive(false);

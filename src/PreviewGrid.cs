@@ -25,7 +25,7 @@ public class PreviewGrid : MonoBehaviour , IPathNode<PreviewGrid>
 		{
 			// The setter writes rawHeight but the getter reads the map container, so a set is not
 			// seen through Height.
-			return MapPreviewContainer.GetInstance().GetGridHeight(pos);
+			return MapContainer.GetInstance().GetGridHeight(pos);
 		}
 		set
 		{
@@ -68,7 +68,7 @@ public class PreviewGrid : MonoBehaviour , IPathNode<PreviewGrid>
     {
         positionCache = transform.position;
 		// Raised 0.05 above the cell height so the effect is drawn above the surface.
-		var newFXObj = Instantiate(ScenePreviewController.GetInstance().GetVFXPrefab("FX/FX_Grid"), new Vector3(positionCache.x, Height+0.05f, positionCache.z), transform.rotation) as GameObject;
+		var newFXObj = Instantiate(SceneController.GetInstance().GetVFXPrefab("FX/FX_Grid"), new Vector3(positionCache.x, Height+0.05f, positionCache.z), transform.rotation) as GameObject;
 		newFXObj.transform.parent = transform;
         fxGrid = newFXObj.GetComponent<FXPreviewGrid>();
         newFXObj.SetActive(false);
@@ -113,11 +113,11 @@ public class PreviewGrid : MonoBehaviour , IPathNode<PreviewGrid>
 		Point checkUnitAtXY = new Point(-1, -1);
 		if(selected && !ActionButton.actionButtonClicked)
 		{
-			GameState gameState = ScenePreviewController.GetInstance().gameState;
+			GameState gameState = SceneController.GetInstance().gameState;
 			//#0000008: 為了方便玩家推測，同格子有不同人物時，要指定誰為使用誰
 			if (gameState.CurrentAction == GameState.Actions.Move)
 			{
-				if (ScenePreviewController.GetInstance().GetUnit(pos.X, pos.Y) != null)
+				if (SceneController.GetInstance().GetUnit(pos.X, pos.Y) != null)
 				{
 					return;
 				}
@@ -125,9 +125,9 @@ public class PreviewGrid : MonoBehaviour , IPathNode<PreviewGrid>
 			else if (gameState.CurrentAction == GameState.Actions.Skill)
 			{
                 bool hasUnit = false;
-                Unit aimUnit = ScenePreviewController.GetInstance().GetUnit(pos);
+                Unit aimUnit = SceneController.GetInstance().GetUnit(pos);
                 if (aimUnit == null)
-                    aimUnit = ScenePreviewController.GetInstance().GetProp(pos);
+                    aimUnit = SceneController.GetInstance().GetProp(pos);
                 if (aimUnit != null)
                 {
                     hasUnit = true;
@@ -140,9 +140,9 @@ public class PreviewGrid : MonoBehaviour , IPathNode<PreviewGrid>
                     {
                         for (int y = -1; y <= 1; ++y)
                         {
-                            if (MapPreviewContainer.GetInstance().IsValidGridPos(pos.X + x, pos.Y + y))
+                            if (MapContainer.GetInstance().IsValidGridPos(pos.X + x, pos.Y + y))
                             {
-                                var unit = ScenePreviewController.GetInstance().GetUnit(pos.X + x, pos.Y + y);
+                                var unit = SceneController.GetInstance().GetUnit(pos.X + x, pos.Y + y);
                                 if (unit != null && unit.size == 3) 
                                 {
                                     hasUnit = true;
@@ -183,7 +183,7 @@ public class PreviewGrid : MonoBehaviour , IPathNode<PreviewGrid>
 			else
 			{
                 if (isActive)
-                    ScenePreviewController.GetInstance().CallGridCallback(pos.X , pos.Y);
+                    SceneController.GetInstance().CallGridCallback(pos.X , pos.Y);
             }
         }
 		

@@ -4,5 +4,4 @@
 public enum PreviewQuestCondition
 {
     Normal = 0,
-    Hidden = 1,
 }

@@ -4,7 +4,7 @@ public class RewardInfoTips : MonoBehaviour {
 	public QuestStagePage questTypeA;
 	public DeployPage questTypeB;
 	
-	bool canWatchInfo = false;
+	public bool canWatchInfo = false;
 
 	// Use this for initialization
 	void Start () {

@@ -328,7 +328,7 @@ public class SceneController : MonoBehaviour
         // ending is under way.
         if (gameState.CurrentTurn == 0 && !panelInfo.turnChanging && !gameIsEnding)
         {
-            Unit.CheckEveryThing();
+            Unit.CheckEveryThing(null);
         }
 
         isInAutoPlay = false;
@@ -4728,7 +4728,7 @@ public class SceneController : MonoBehaviour
     /// </summary>
     public IEnumerator HandleBuffPSDamage(Unit u, int affectHP, int buffPSID = -1, bool isbuff = true, int minHp = 1)
     {
-        if (u.passiveSkills.isHealGiveDamage() && affectHP > 0)
+        if (u.passiveSkills.isHealGiveDamage(null) && affectHP > 0)
         {
             affectHP = -affectHP;
         }

@@ -138,7 +138,10 @@ public static class ServerUtil
 		}
 
 		string url = (host ?? GetServerHost()) + name;
-		string body = "{\"uid\":" + JsonMapper.ToJson(loginUID) + ",\"param\":" + paramJson + "}";
+		Dictionary<string, object> envelope = new Dictionary<string, object>();
+		envelope.Add("uid", loginUID);
+		envelope.Add("param", param ?? new Dictionary<string, object>());
+		string body = JsonMapper.ToJson(envelope);
 		WWW request = new WWW(url, Encoding.UTF8.GetBytes(body));
 		yield return request;
 

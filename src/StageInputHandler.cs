@@ -447,7 +447,7 @@ public class StageInputHandler : MonoBehaviour
 
             // Only your own player unit, on the player's turn, and on this client's co-op turn,
             // gets command state; any other unit is only inspected.
-            if (unit.Team == (int)GameState.Turn.Player && sceneCtrl.gameState.CurrentTurn == GameState.Turn.Player && unit.IsOwnUnitInCoOp() && sceneCtrl.IsMyTurn())
+            if (unit.Team == (int)GameState.Turn.Player && sceneCtrl.gameState.CurrentTurn == (int)GameState.Turn.Player && unit.IsOwnUnitInCoOp() && sceneCtrl.IsMyTurn())
             {
                 ChangeState<FocusTeamMemberState>();
 

@@ -15,7 +15,7 @@ public class StagePreviewDisabledState : SKState<StagePreviewInputHandler> {
     public override void begin()
     {
         Unit.ClearActionButtons();
-        ScenePreviewController.GetInstance().TurnOffCells();
+        SceneController.GetInstance().TurnOffCells();
     }
 
     public override void reason()

@@ -39,7 +39,7 @@ public class StagePreviewInputHandler : MonoBehaviour {
     }
 
     private static StagePreviewInputHandler instance = null;
-    private ScenePreviewController sceneCtrl;
+    private SceneController sceneCtrl;
 
     
     private SKStateMachine<StagePreviewInputHandler> stateMachine;
@@ -137,7 +137,7 @@ public class StagePreviewInputHandler : MonoBehaviour {
     private void Start()
     {
        
-        sceneCtrl = ScenePreviewController.GetInstance();
+        sceneCtrl = SceneController.GetInstance();
 
         TKPanRecognizer pan = new TKPanRecognizer();
         pan.gestureRecognizedEvent += (r) =>
@@ -172,7 +172,7 @@ public class StagePreviewInputHandler : MonoBehaviour {
         // frame until found.
         if (sceneCtrl == null)
         {
-            sceneCtrl = ScenePreviewController.GetInstance();
+            sceneCtrl = SceneController.GetInstance();
         }
 
         // Accumulated pan decays by 1% per frame, so once drag input stops the pan flag clears by
@@ -324,7 +324,7 @@ public class StagePreviewInputHandler : MonoBehaviour {
 
         // Screen delta is inverted and scaled so the view follows the finger; a delta of (100, 0)
         // pans by (-1, 0).
-        AutoCamaraPreview.instance.ConfinedPanning(delta * -0.01f);
+        AutoCamara.instance.ConfinedPanning(delta * -0.01f);
     }
 
     public void EndPanning()
@@ -363,7 +363,7 @@ public class StagePreviewInputHandler : MonoBehaviour {
             return;
         }
 
-        AutoCamaraPreview.instance.Tumble(degree*-1);
+        AutoCamara.instance.Tumble(degree*-1);
         // Decays the accumulated angle slightly each rotate event so it slowly falls back toward
         // the threshold.
         rotateDegree *= 0.99f;

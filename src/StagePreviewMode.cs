@@ -63,7 +63,7 @@ public class StagePreviewMode : MonoBehaviour
 	private Callback ret;
 	private Callback yes;
 	private Callback no;
-	private ScenePreviewController sc;
+	private SceneController sc;
 	Vector3 closePosition = new Vector3(0, 0, 0);
 	Vector3 openPosition = new Vector3(0, 210, 0);
 	public GameObject NewPanelPrefab;
@@ -227,10 +227,10 @@ public class StagePreviewMode : MonoBehaviour
 	
 	public void BackToBase(GameObject go)
 	{
-		ScenePreviewController sc = ScenePreviewController.GetInstance();
+		SceneController sc = SceneController.GetInstance();
 
 		CloseMenu();
-		StartCoroutine(sc.RandomUnitSpeak(ScenePreviewController.SpeakEvent.defeat, -1, -1));	
+		StartCoroutine(sc.RandomUnitSpeak(SceneController.SpeakEvent.defeat, -1, -1));	
 		
 		StartCoroutine(backToBase());
 		
@@ -371,7 +371,7 @@ public class StagePreviewMode : MonoBehaviour
 	IEnumerator Enter()
 	{			
 		yield return new WaitForSeconds (0.1f);
-        sc = ScenePreviewController.GetInstance();
+        sc = SceneController.GetInstance();
 
 		sc.IsCoOp = QuestPassData.IsCoOp;
 
@@ -1067,7 +1067,7 @@ public class StagePreviewMode : MonoBehaviour
 	Decors addDecor(string buildId ,int x,int z, bool isRepTile = false)
 	{
 		
-		GameObject newDecor__ = newDecor(buildId,targetX,targetZ);
+		GameObject newDecor__ = this.newDecor(buildId,targetX,targetZ);
 		if(newDecor__==null)
 		{
 			return null;

@@ -179,7 +179,7 @@ public class StuffsCard : MonoBehaviour
 	/// Fields are cleared before lookup so an unknown or unowned id leaves a blank card rather than
 	/// the previous skill's data.
 	/// </summary>
-	public void Setup(int id, StuffCardType type, bool typeSmall) {
+	public void Setup(int id, StuffCardType type, bool typeSmall = false) {
 		skillID = id;
 		sType = type;
 		mIsSmall = typeSmall;
@@ -411,7 +411,7 @@ public class StuffsCard : MonoBehaviour
 	/// Preview for a hypothetical exp total: the card is refilled with current data, then exp,
 	/// level, power and chance are overwritten for finalExp.
 	/// </summary>
-	public void SetPreData(int finalExp, bool OutofRange, bool typeSmall) {
+	public void SetPreData(int finalExp, bool OutofRange, bool typeSmall = false) {
 		SkillObject skObj = ClientData.instance.GetSkill(skillID);
 		Skill sk = Skill.GetSkill(skillID);
 		if (skObj == null || sk == null) {

@@ -87,7 +87,7 @@ public class TeamPanel : LobbyPanel
         // The three commits run on LobbyMode so they outlive this panel being closed.
         if (this.needRefresh)
         {
-            LobbyMode.instance.RefreshTeammate(false);
+            LobbyMode.instance.RefreshTeammate();
             this.Commit();
             this.needRefresh = false;
         }

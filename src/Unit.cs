@@ -50,6 +50,7 @@ public class Unit : MonoBehaviour {
     }
 
     public class EquipSkill {
+        public enum Level { NOLIMIT = -2 }
         public Skill skill;
         public ObscuredInt Num;
         public ObscuredInt Lv;
@@ -808,6 +809,7 @@ public class Unit : MonoBehaviour {
     }
     
     public int Team = 0;
+    public const float DEFAULT_BLENDING = 0.3f;
 
     /// <summary>
     /// The multiplier is applied and truncated before the adder; e.g. 15 * 1.5 = 22 (from 22.5),

@@ -162,7 +162,7 @@ public class UnitDataObject
     /// <param name="lv">經驗等級</param>
     /// <param name="limit">突破等級</param>
     /// <returns></returns>
-    public int GetKP(int lv, int limit)
+    public int GetKP(int lv, int limit = 0)
     {
         LevelInfoObject levelObj = ClientData.GetLevelInfo(lv);
         // Base KP is the level-table value for this rarity plus one level-1 value per limit break,

@@ -134,7 +134,7 @@ public class UnitDetailInfo : MonoBehaviour
 						if(n >= 0) LobbyMode.instance.SkillSelector.AddFilterID(n);
 					}
 					
-					LobbyMode.instance.SkillSelector.Show();
+					LobbyMode.instance.SkillSelector.Show(null);
 				}
 				else
 				{

@@ -222,7 +222,7 @@ namespace UnityEngine
 			ProcessLoads();
 			Time.s_frameCount++;
 			Time.s_deltaTime = FrameStep;
-			Time.s_time += FrameStep;
+			Time.s_time += FrameStep * Time.timeScale;
 			WaitForRequests();
 			RunStarts();
 			ForEachActive("FixedUpdate");
@@ -400,6 +400,7 @@ namespace UnityEngine
 			Random.seed = 0;
 			Time.s_time = 0f;
 			Time.s_deltaTime = 0f;
+			Time.timeScale = 1f;
 			Time.s_frameCount = 0;
 			LoadedLevel = -1;
 			LoadedLevelName = "";

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): WWW; http(s) GET through HttpClient, file:// from disk. The player loop waits for each
+// Stand-in for the Unity engine (UnityEngine): WWW; http(s) GET (or POST with post data) through HttpClient, file:// from disk. The player loop waits for each
 // request before the next frame, so a request is always done one frame after it starts.
 using System;
 using System.IO;
@@ -13,15 +13,19 @@ namespace UnityEngine
 		static readonly HttpClient s_client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
 		readonly string m_url;
+		readonly byte[] m_postData;
 		readonly Task m_task;
 		byte[] m_bytes;
 		string m_error;
 		Texture2D m_texture;
 		AssetBundle m_assetBundle;
 
-		public WWW(string url)
+		public WWW(string url) : this(url, null) { }
+
+		public WWW(string url, byte[] postData)
 		{
 			m_url = url;
+			m_postData = postData;
 			m_task = Task.Run(() => Fetch());
 			EngineHost.TrackRequest(this);
 		}
@@ -37,7 +41,8 @@ namespace UnityEngine
 					else m_error = "Couldn't open file " + path;
 					return;
 				}
-				using (HttpResponseMessage response = await s_client.GetAsync(m_url).ConfigureAwait(false))
+				using (HttpResponseMessage response = await (m_postData != null
+					? s_client.PostAsync(m_url, new ByteArrayContent(m_postData)) : s_client.GetAsync(m_url)).ConfigureAwait(false))
 				{
 					m_bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 					if (!response.IsSuccessStatusCode)

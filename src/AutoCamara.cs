@@ -7,7 +7,7 @@ using Holoville.HOTween;
 /// (craneOrigin) placed at the look-at position, so turning the pivot about Y orbits the camera
 /// around the target.
 /// </summary>
-public class AutoCamaraPreview : MonoBehaviour {
+public class AutoCamara : MonoBehaviour {
 
     public TeamController[] Controllers;
 
@@ -24,7 +24,7 @@ public class AutoCamaraPreview : MonoBehaviour {
     private Vector3 lookAtPos;
     private Vector3 initOffset;
 
-    public static AutoCamaraPreview instance;
+    public static AutoCamara instance;
     public GameObject BlockingMask;
     private bool IsFreeze = false;
     private float fov = 35.0f;
@@ -186,8 +186,8 @@ public class AutoCamaraPreview : MonoBehaviour {
 
         SDown = SDown + Right;
 
-        int width = ScenePreviewController.GetInstance().quest.width;
-        int height = ScenePreviewController.GetInstance().quest.height;
+        int width = SceneController.GetInstance().quest.width;
+        int height = SceneController.GetInstance().quest.height;
 
         // Upper bound of the look-at point is the quest grid size (y up to 3) widened by
         // panFringeSize on every axis; the lower bound is minus the fringe.

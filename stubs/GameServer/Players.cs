@@ -1,0 +1,76 @@
+// Stand-in for the game's server: the players, kept in memory for one run. Seeded from
+// Data/Players.json ({UID, publicID, avatar, userData} each); a new account's user data starts as
+// Data/NewUser.json. Shapes are those the client parses: avatar = AvatarObject, userData =
+// UserDataObject (LitJson reads them by field name).
+using System;
+using System.Collections.Generic;
+using System.Text.Json.Nodes;
+
+namespace GameServer
+{
+	public sealed class Player
+	{
+		public string UID;
+		public string publicID;
+		/// <summary>AvatarObject; null until CreateAvatar.</summary>
+		public JsonObject avatar;
+		/// <summary>UserDataObject.</summary>
+		public JsonObject userData;
+		public JsonArray notices = new JsonArray();
+	}
+
+	public sealed class Players
+	{
+		readonly Dictionary<string, Player> byUID = new Dictionary<string, Player>();
+		int nextID = 30001;
+
+		public static Players Load()
+		{
+			Players players = new Players();
+			foreach (JsonNode seed in Files.ReadArray("Players.json"))
+			{
+				Player p = players.Create((string)seed["UID"]);
+				if (seed["publicID"] != null) p.publicID = (string)seed["publicID"];
+				if (seed["avatar"] is JsonObject avatar) p.avatar = (JsonObject)avatar.DeepClone();
+				if (seed["userData"] is JsonObject data)
+					foreach (KeyValuePair<string, JsonNode> kv in data) p.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+				p.userData["publicID"] = p.publicID;
+			}
+			return players;
+		}
+
+		public Player Get(string uid)
+		{
+			Player p;
+			return uid != null && byUID.TryGetValue(uid, out p) ? p : null;
+		}
+
+		public IEnumerable<Player> All { get { return byUID.Values; } }
+
+		/// <summary>A new account without an avatar; a fresh id when uid is null.</summary>
+		public Player Create(string uid)
+		{
+			if (uid == null)
+			{
+				while (byUID.ContainsKey(nextID.ToString())) nextID++;
+				uid = (nextID++).ToString();
+			}
+			Player p = new Player();
+			p.UID = uid;
+			p.publicID = "P" + uid;
+			p.userData = Files.ReadObject("NewUser.json");
+			p.userData["UID"] = uid;
+			p.userData["publicID"] = p.publicID;
+			p.notices = (JsonArray)Files.ReadObject("Lists.json")["notices"].DeepClone();
+			byUID[uid] = p;
+			return p;
+		}
+
+		public Player FindByAvatarName(string name)
+		{
+			foreach (Player p in byUID.Values)
+				if (p.avatar != null && string.Equals((string)p.avatar["name"], name, StringComparison.Ordinal)) return p;
+			return null;
+		}
+	}
+}
