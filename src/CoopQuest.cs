@@ -223,8 +223,8 @@ public class QuestCondition
     public QuestStatusType CheckConditions()
     {
         SceneController sc = SceneController.GetInstance();
-        // Starts at Failed, the lowest status the loop can lower toward, so a stage whose
-        // conditions all come back InProgress stays Failed unless every non-player unit is gone.
+        // Starts at Failed, the highest status, so any goal still in progress holds the stage back
+        // and goals that are all met win it.
         QuestStatusType q = QuestStatusType.Failed;
 
         //敵がいなければ勝利から判定を始める
@@ -248,7 +248,7 @@ public class QuestCondition
                 continue;
             }
             // Keeps the lowest status across the non-defend conditions; this relies on
-            // QuestStatusType ordering Failed below InProgress below Succeeded, so one unmet
+            // QuestStatusType ordering InProgress below Succeeded below Failed, so one unmet
             // condition holds the whole stage back.
             if(s < q){
                 q = s;

@@ -3936,11 +3936,11 @@ public class SceneController : MonoBehaviour
         {
             ao = new AvatarObject();
             CharactorGen cg = new CharactorGen();
-            ao.gender = (int)SexType.Male;
+            ao.gender = (int)CharactorGen.charGender.BOY;
             if (AC.Gender == "g")
-                ao.gender = (int)SexType.Female;
+                ao.gender = (int)CharactorGen.charGender.GIRL;
             else
-                ao.gender = (int)SexType.Male;
+                ao.gender = (int)CharactorGen.charGender.BOY;
 
             ao.faceID = AC.HeadID;
             ao.hairID = AC.HairID;

@@ -1,8 +1,8 @@
 /// <summary>
-/// Avatar gender as stored in AvatarObject.gender.
+/// Avatar gender as stored in AvatarObject.gender (0 is female, as the lobby and the avatar sprite read it).
 /// </summary>
 public enum SexType
 {
-    Male = 0,
-    Female = 1,
+    Female = 0,
+    Male = 1,
 }

@@ -99,6 +99,9 @@ public class CharactorGen
 
     public int Gender;
 
+    // AvatarObject.gender: 0 is a girl, 1 a boy.
+    public enum charGender { GIRL, BOY }
+
     private static CharactorGen cg;
     private float ep = 0.0001f;
 
