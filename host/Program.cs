@@ -131,6 +131,13 @@ public static class GameHost
 		Component mode = Of(root, "TitleMode");
 		if (mode == null) return;
 		Prepare(root);
+		// Set at run time from the unit models (CreateMaleAvatar/CreateFemaleAvatar); empty in the scene.
+		foreach (string runtime in new[] { "myUnit", "MyUnitMale", "MyUnitFemale" })
+		{
+			Component placeholder = Get(mode, runtime) as Component;
+			Set(mode, runtime, null);
+			if (placeholder != null) UnityEngine.Object.DestroyImmediate(placeholder.gameObject);
+		}
 		Button(Child(root, "LoginButton"), mode, "OnClickLoginBeta");
 		Button(Field(mode, "tutorialButton"), mode, "GoToTutorial");
 		Button(Field(mode, "clearButton"), mode, "OnClickClearCache");
@@ -251,6 +258,8 @@ public static class GameHost
 		GameObject root = Root("____GameObject", "BaseLobbyMode");
 		if (Of(root, "BaseLobbyMode") == null) return;
 		GameObject frame = Child(root, "UIFrame");
+		// The lobby's UI is one NGUI panel: the fixed sprite and the input mask sit on it.
+		frame.AddComponent<UIPanel>();
 		Component manager = Add(frame, "UIFrameManager");
 		Component register = Add(frame, "UIPageRegister");
 		Type pageType = Find("UIFramePage");
@@ -265,11 +274,15 @@ public static class GameHost
 				continue;
 			}
 			Set(c, "URL", page[0]);
+			// Each page is a panel of its own (pages fade in through it).
+			if (go.GetComponent<UIPanel>() == null) go.AddComponent<UIPanel>();
 			pages.Add(c);
 		}
 		Set(manager, "Pages", pages);
 		Set(register, "Pages", Activator.CreateInstance(pages.GetType()));
 		Prepare(root);
+		UISprite fixSprite = Get(Of(root, "BaseLobbyMode"), "fixSprite") as UISprite;
+		if (fixSprite != null) fixSprite.transform.SetParent(frame.transform, false);
 		foreach (object page in pages)
 		{
 			Component c = (Component)page;
@@ -428,9 +441,9 @@ public static class GameHost
 				string text = split < 0 ? string.Empty : rest.Substring(split + 1);
 				GameObject go = GameObject.Find(path);
 				if (go == null) return "no active object: " + path;
-				UIInput input = go.GetComponent<UIInput>();
-				if (input == null) input = go.GetComponentInChildren<UIInput>();
-				if (input == null) return "no text field at " + path;
+				UIInput[] inputs = go.GetComponentsInChildren<UIInput>(false);
+				if (inputs.Length == 0) return "no text field at " + path;
+				UIInput input = inputs[0];
 				input.value = text;
 				return null;
 			}
@@ -455,14 +468,17 @@ public static class GameHost
 	{
 		StringBuilder labels = new StringBuilder();
 		StringBuilder buttons = new StringBuilder();
-		foreach (GameObject go in Objects())
+		// Through GetComponentsInChildren, which never adds a component (GetComponent on a prefab's
+		// placeholder would).
+		foreach (GameObject root in Objects())
 		{
-			if (!go.activeInHierarchy) continue;
-			foreach (UILabel label in go.GetComponents<UILabel>())
+			if (root.transform.parent != null || !root.activeInHierarchy) continue;
+			foreach (UILabel label in root.GetComponentsInChildren<UILabel>(false))
 				if (label.enabled && !string.IsNullOrEmpty(label.text))
-					labels.Append("  ").Append(PathOf(go)).Append(": ").Append(label.text.Replace("\n", "\\n")).Append('\n');
-			if (go.GetComponent<UIButton>() != null || go.GetComponent<UIEventListener>() != null)
-				buttons.Append("  ").Append(PathOf(go)).Append('\n');
+					labels.Append("  ").Append(PathOf(label.gameObject)).Append(": ").Append(label.text.Replace("\n", "\\n")).Append('\n');
+			foreach (MonoBehaviour mb in root.GetComponentsInChildren<MonoBehaviour>(false))
+				if (mb is UIButton || mb is UIEventListener)
+					buttons.Append("  ").Append(PathOf(mb.gameObject)).Append('\n');
 		}
 		return "scene " + Application.loadedLevelName + "\nlabels:\n" + labels + "buttons:\n" + buttons.ToString().TrimEnd('\n');
 	}

@@ -9,7 +9,7 @@ using System.Text.Json.Nodes;
 
 namespace GameServer
 {
-	public sealed class Commands
+	public sealed partial class Commands
 	{
 		readonly Server server;
 		readonly JsonObject lists;
@@ -17,10 +17,17 @@ namespace GameServer
 		/// <summary>Longest avatar name (TitleMode.NameLimit).</summary>
 		const int NameLimit = 6;
 
+		/// <summary>The calls of each part of the game, one file each (Commands.<Part>.cs): every
+		/// method named Answer<Part>(string name, Call call) answers its calls, and null for others.</summary>
+		readonly List<Func<string, Call, string>> parts = new List<Func<string, Call, string>>();
+
 		public Commands(Server server)
 		{
 			this.server = server;
 			lists = Files.ReadObject("Lists.json");
+			foreach (System.Reflection.MethodInfo m in typeof(Commands).GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic))
+				if (m.Name.StartsWith("Answer") && m.ReturnType == typeof(string) && m.GetParameters().Length == 2 && m.GetParameters()[1].ParameterType == typeof(Call))
+					parts.Add((Func<string, Call, string>)m.CreateDelegate(typeof(Func<string, Call, string>), this));
 		}
 
 		Players players { get { return server.Players; } }
@@ -101,6 +108,11 @@ namespace GameServer
 				case "ListRooms": return ListRooms(call);
 				case "VerifyIAP":
 				case "SendPrePurchase": return Error("error_NotPaid");
+			}
+			foreach (Func<string, Call, string> part in parts)
+			{
+				string answer = part(name, call);
+				if (answer != null) return answer;
 			}
 			Console.WriteLine("GameServer: no such call: " + name);
 			return Error("error_UnknownCall");

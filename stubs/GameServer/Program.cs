@@ -104,6 +104,7 @@ namespace GameServer
 			try
 			{
 				string path = ctx.Request.Url.AbsolutePath;
+				if (ctx.Request.HttpMethod == "GET") Console.WriteLine("GameServer: GET " + path);
 				if (path == "/SystemConfig")
 					Send(ctx, "application/json", Encoding.UTF8.GetBytes(Configuration().ToJsonString()));
 				else if (path == "/files/table/clientData.zip")
