@@ -11,9 +11,10 @@
 //   quit              ends
 // Only "frames" steps the game: click and type act at once and the game reacts on the next frames.
 //
-// Arguments: [--data FOLDER] [--fresh]. FOLDER is the persistent-data folder (the device's files:
-// userDataCache, settings, downloaded tables); default ./playerdata, or $GAME_DATA_DIR.
-// --fresh empties it first (a new device).
+// Arguments: [--data FOLDER] [--fresh] [--server PORT]. FOLDER is the persistent-data folder (the
+// device's files: userDataCache, settings, downloaded tables); default ./playerdata, or $GAME_DATA_DIR.
+// --fresh empties it first (a new device). --server points the game at a server stand-in on
+// 127.0.0.1:PORT instead of the port in Resources/SystemConfig.txt.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,15 +29,18 @@ public static class Program
 	{
 		string data = Environment.GetEnvironmentVariable("GAME_DATA_DIR");
 		bool fresh = false;
+		int server = 0;
 		for (int i = 0; i < args.Length; i++)
 		{
 			if (args[i] == "--data" && i + 1 < args.Length) data = args[++i];
 			else if (args[i] == "--fresh") fresh = true;
+			else if (args[i] == "--server" && i + 1 < args.Length) server = int.Parse(args[++i]);
 		}
 		if (string.IsNullOrEmpty(data)) data = Path.Combine(Directory.GetCurrentDirectory(), "playerdata");
 		if (fresh && Directory.Exists(data)) Directory.Delete(data, true);
 
 		GameHost.Setup(data);
+		if (server > 0) GameHost.UseServer(server);
 		GameHost.RegisterScenes();
 		foreach (string missing in GameHost.Missing) Console.WriteLine("host: not in the build: " + missing);
 		GameHost.Start();
@@ -78,6 +82,24 @@ public static class GameHost
 		Directory.CreateDirectory(persistentDataPath);
 		EngineHost.PersistentDataPath = persistentDataPath;
 		Quit = false;
+	}
+
+	/// <summary>
+	/// Points the game at the server stand-in on 127.0.0.1:port: a copy of Resources whose
+	/// SystemConfig.txt names that port.
+	/// </summary>
+	public static void UseServer(int port)
+	{
+		string source = EngineHost.ResourcesRoot;
+		string copy = Path.Combine(Path.GetTempPath(), "game-resources-" + port);
+		foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+		{
+			string target = Path.Combine(copy, Path.GetRelativePath(source, file));
+			Directory.CreateDirectory(Path.GetDirectoryName(target));
+			File.Copy(file, target, true);
+		}
+		File.WriteAllText(Path.Combine(copy, "SystemConfig.txt"), "{\"config_url\": \"http://127.0.0.1:" + port + "/SystemConfig\"}");
+		EngineHost.ResourcesRoot = copy;
 	}
 
 	/// <summary>Loads scene 0 and runs its first frame.</summary>
