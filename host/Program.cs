@@ -4,7 +4,8 @@
 //
 // Commands, one a line on standard input:
 //   click PATH        SendMessage("OnClick") to the active object at PATH (GameObject.Find path,
-//                     e.g. InitMode/TouchObject): its UIButton / UIEventListener / OnClick run
+//                     e.g. InitMode/TouchObject): its UIButton / UIEventListener / OnClick run;
+//                     PATH#N clicks the Nth active object at PATH (list cards sharing a name)
 //   type PATH TEXT    sets the UIInput at PATH (or under it) to TEXT
 //   frames N          steps N frames (1/30 s of game time each; a server call ends within its frame)
 //   screen            prints the texts of the active labels, then the active buttons' paths
@@ -120,7 +121,7 @@ public static class GameHost
 		EngineHost.RegisterScene(2, "UISystem", UISystem);
 		EngineHost.RegisterScene(3, "UISystemGen", UISystemGen);
 		EngineHost.RegisterScene(4, "Gacha", Gacha);
-		EngineHost.RegisterScene(5, "Stage", () => Roots("StageMode", "SceneController", "StageInputHandler", "MultiplayController", "StageCmdExecutor", "StageClearPanel", "QuestMenu", "BattlePanel", "ActionList"));
+		EngineHost.RegisterScene(5, "Stage", Stage);
 		EngineHost.RegisterScene(6, "BattleResult", () => Prepare(Root("UIBattleResultScene", "UIBattleResult")));
 		EngineHost.RegisterScene(7, "GuildArena", () => Roots("KightsGuildArenaMode", "GVGbasicPage"));
 		EngineHost.RegisterScene(8, "Base", () => Roots("LobbyMode", "LobbyPanel", "TeamPanel", "QuestPanel", "SNSPanel", "RaidPanel", "PVPSelectorPanel", "ItemPanel", "GiftPanel", "BuyGemsPanel", "SystemPanel", "LotteryPanel"));
@@ -154,12 +155,9 @@ public static class GameHost
 		if (mode == null) return;
 		Prepare(root);
 		// Set at run time from the unit models (CreateMaleAvatar/CreateFemaleAvatar); empty in the scene.
-		foreach (string runtime in new[] { "myUnit", "MyUnitMale", "MyUnitFemale" })
-		{
-			Component placeholder = Get(mode, runtime) as Component;
-			Set(mode, runtime, null);
-			if (placeholder != null) UnityEngine.Object.DestroyImmediate(placeholder.gameObject);
-		}
+		EmptyFields empty = root.AddComponent<EmptyFields>();
+		empty.target = mode;
+		empty.fields = new[] { "myUnit", "MyUnitMale", "MyUnitFemale" };
 		Button(Child(root, "LoginButton"), mode, "OnClickLoginBeta");
 		Button(Field(mode, "tutorialButton"), mode, "GoToTutorial");
 		Button(Field(mode, "clearButton"), mode, "OnClickClearCache");
@@ -253,7 +251,13 @@ public static class GameHost
 		new[] { "/gachacontentpage/", "GachaContentPage" },
 		new[] { "/aprecoverpage/", "APRecoverPage" },
 		new[] { "/systempage/", "SystemSettingPage" },
-		new[] { "/shoppage/", "PurchaseThingsPage" },
+		new[] { "/shoppage/", "TabPage" },
+		new[] { "/purchaseitempage/", "PurchaseThingsPage" },
+		new[] { "/purchaseskillpage/", "PurchaseThingsPage" },
+		new[] { "/karmapurchasepage/", "PurchaseThingsPage" },
+		new[] { "/purchasegempage/", "PurchaseThingsPage" },
+		new[] { "/purchasetradeitempage/", "PurchaseThingsPage" },
+		new[] { "/clubpage/", "ClubPage" },
 		new[] { "/unitdetailpage/", "UnitDetailPage" },
 		new[] { "/equipskillpage/", "EquipSkillPage" },
 		new[] { "/equipweaponpage/", "EquipWeaponPage" },
@@ -267,10 +271,46 @@ public static class GameHost
 		new[] { "/knightsinfo/", "KnightsInfoPage" },
 		new[] { "/knightsselecticon/", "KnightsSelectIconPage" },
 		new[] { "/knightssetting/", "KnightsSettingPage" },
+		new[] { "/knightspage/", "KnightsTabPage" },
+		new[] { "/knightslistview/", "KnightsListViewPage" },
+		new[] { "/knightsinviteview/", "KnightsInviteViewPage" },
+		new[] { "/knightsgroup/", "KnightsGroupPage" },
+		new[] { "/knightsbuild/", "KnightsBuildPage" },
+		new[] { "/knightsgvg/", "KnightsGVGPage" },
 		new[] { "/questInfo/", "QuestInfoPage" },
+		new[] { "/questpage/", "TabPage" },
+		new[] { "/mainsection/", "QuestSectionPage" },
+		new[] { "/mainstage/", "QuestStagePage" },
+		new[] { "/maindeploy/", "DeployPage" },
 		new[] { "/questKnightInfo/", "QuestKnightInfoPage" },
 		new[] { "/rewardinfopage/", "RewardInfoPage" },
 		new[] { "/raidwaitingpage/", "RaidWaitingPage" },
+		new[] { "/raidpage/", "TabPage" },
+		new[] { "/raidinfopage/", "RaidInfoPage" },
+		new[] { "/raidsearchpage/", "RaidSearchPage" },
+		new[] { "/raidcreatepage/", "RaidCreatePage" },
+		new[] { "/themespage/", "ThemesPage" },
+		new[] { "/backpackweaponpage/", "BackpackPage" },
+		new[] { "/dismissweapontpage/", "SelectWeaponListPage" },
+		new[] { "/lockweaponpage/", "SelectWeaponListPage" },
+		new[] { "/snspage/", "TabPage" },
+		new[] { "/chatroompage/", "ChatRoomPage" },
+		new[] { "/managefriendspage/", "ManageFriendsPage" },
+		new[] { "/friendrequestspage/", "ManageFriendsPage" },
+		new[] { "/searchfriendspage/", "SearchFriendsPage" },
+		new[] { "/spellpage/", "SpellPage" },
+		new[] { "/giftcontentpage/", "GiftContentPage" },
+		new[] { "/dismissunitpage/", "SelectListPage" },
+		new[] { "/lockedunitspage/", "SelectListPage" },
+		new[] { "/changeteammatepage/", "SelectListPage" },
+		new[] { "/useexpbookpage/", "SelectListPage" },
+		new[] { "/usekeypage/", "SelectListPageVer2" },
+		new[] { "/expbookupgradepage/", "UpgradePage" },
+		new[] { "/unitupgradepage/", "UpgradePage" },
+		new[] { "/skillupgradepage/", "UpgradePage" },
+		new[] { "/unitlibrarypage/", "UnitLibraryPage" },
+		new[] { "/achievementtitlepage/", "AchievementTitlePage" },
+		new[] { "/achievementtitlefilterpage/", "AchievementTitleFilterPage" },
 	};
 
 	// The lobby: BaseLobbyMode on ____GameObject (InitPrefab keeps it), the frame manager with the
@@ -310,13 +350,1661 @@ public static class GameHost
 			Component c = (Component)page;
 			if ((string)Get(c, "URL") != "/topstate/") c.gameObject.SetActive(false);
 		}
+		LobbyHousekeeping(root, frame);
+		QuestPages(frame);
+		WeaponPages(root, frame);
+		ShopPages(frame);
+		UnitPages(root, frame);
+		SocialPages(root, frame);
+		ItemPages(frame);
+		TitlePages(frame);
+		GmConsolePanel(root);
+		GuildPages(root, frame);
+		GuildGroupPages(frame);
+		RaidPages(root, frame);
+	}
+
+	static Component Page(GameObject frame, string url)
+	{
+		Transform t = frame.transform.Find(url.Trim('/'));
+		if (t == null) return null;
+		return t.gameObject.GetComponent(Find("UIFramePage"));
+	}
+
+	/// <summary>A page's back button: a ButtonController that closes the page and opens the home page.</summary>
+	static void Back(Component page, GameObject go)
+	{
+		Component bc = Of(go, "ButtonController") ?? Add(go, "ButtonController");
+		Component placeholder = Get(bc, "location") as Component;
+		if (placeholder != null && placeholder.transform.parent == go.transform) UnityEngine.Object.DestroyImmediate(placeholder.gameObject);
+		Set(bc, "goURL", "/homepage/");
+		Set(bc, "location", page);
+		Button(go, bc, "OnIconClick");
+	}
+
+	static void Spots(Component sceneRoot)
+	{
+		if (sceneRoot == null) return;
+		Transform[] spots = new Transform[4];
+		for (int i = 0; i < 4; i++)
+		{
+			spots[i] = Child(sceneRoot.gameObject, "Spot" + i).transform;
+			if (Of(spots[i].gameObject, "BasePositionMark") == null) Add(spots[i].gameObject, "BasePositionMark");
+		}
+		Set(sceneRoot, "unitSpots", spots);
+		EngineHost.FillReferences(sceneRoot.gameObject);
+	}
+
+	/// <summary>A button that calls method; a collider too, since the page turns it on and off through it.</summary>
+	static GameObject Switch(GameObject go)
+	{
+		if (go.GetComponent<Collider>() == null) go.AddComponent<BoxCollider>();
+		if (go.GetComponent<UIButton>() == null) go.AddComponent<UIButton>();
+		return go;
+	}
+
+	/// <summary>The object a list page instantiates per entry: the card class on it, its references, and a click on the card.</summary>
+	static Component Template(Component page, string field, string card)
+	{
+		GameObject go = Field(page, field);
+		Component c = Of(go, card) ?? Add(go, card);
+		EngineHost.FillReferences(go);
+		// The page a card points back at: its own page (the page sets it again when it makes the card).
+		foreach (MonoBehaviour mb in go.GetComponentsInChildren<MonoBehaviour>(true))
+			foreach (FieldInfo f in mb.GetType().GetFields(Fields))
+			{
+				Component back = Find("UIFramePage").IsAssignableFrom(f.FieldType) ? f.GetValue(mb) as Component : null;
+				if (back != null && back.gameObject.name == f.Name && back.transform.parent == mb.transform)
+				{
+					UnityEngine.Object.DestroyImmediate(back.gameObject);
+					if (f.FieldType.IsAssignableFrom(page.GetType())) f.SetValue(mb, page);
+				}
+			}
+		return c;
+	}
+
+	// The lobby's housekeeping: home page (banners, marquee, web pages), AP recovery, themes,
+	// settings, the login calendar, the story player and push registration; a bottom-bar button
+	// (ButtonController) for each page the bar opens.
+	static void LobbyHousekeeping(GameObject root, GameObject frame)
+	{
+		Add(root, "PushHelper");
+
+		Component home = Page(frame, "/homepage/");
+		if (home != null)
+		{
+			UILabel[] marquee = new UILabel[2];
+			for (int i = 0; i < 2; i++) marquee[i] = Child(home.gameObject, "Marquee" + i).AddComponent<UILabel>();
+			Set(home, "marqueeLabels", marquee);
+			foreach (string f in new[] { "raidButton", "songButton", "knightsGuildButton" }) Switch(Field(home, f));
+			foreach (string f in new[] { "songTip", "knightsGuildTip" })
+				if (Field(home, f).GetComponent<UILabel>() == null) Field(home, f).AddComponent<UILabel>();
+			Button(Field(home, "GamerButton"), home, "OpenGamer");
+			Button(Field(home, "guildButton"), home, "OpenGuild");
+			Button(Field(home, "InvisibleButton"), home, "ClickVisibleBtn");
+			Component card = Template(home, "actBannerPrefab", "ActivityCard");
+			Button(Field(card, "banner"), card, "GoDirectly");
+			Button(Child(card.gameObject, "MoreButton"), card, "OpenWebViewForMore");
+			GameObject dot = Field(home, "bannerIdxPrefab");
+			if (dot.GetComponent<UISprite>() == null) dot.AddComponent<UISprite>();
+		}
+
+		// Where the team stands: four spots on the lobby's scene and on each theme's scene prefab (Themes.txt paths).
+		Component lobby = Of(root, "BaseLobbyMode");
+		Component scene = Get(lobby, "lobbySceneGO") as Component;
+		if (scene != null)
+		{
+			Spots(scene);
+			Set(lobby, "unitSpots", Get(scene, "unitSpots"));
+		}
+		TextAsset themeTable = Resources.Load<TextAsset>("StaticData/Themes");
+		if (themeTable != null)
+			foreach (LitJson.JsonData theme in LitJson.JsonMapper.ToObject(themeTable.text))
+			{
+				GameObject prefab = Resources.Load((string)theme["path"]) as GameObject;
+				if (prefab != null) Spots(Of(prefab, "LobbySceneRoot") ?? Add(prefab, "LobbySceneRoot"));
+				// The theme a later lobby entry with no theme chosen goes back to (changeLobbyThemes).
+				if (prefab != null && (int)theme["id"] == 0) Set(lobby, "defaultThemesPrefab", prefab);
+			}
+
+		// The home page's backgrounds (BGPage picks one at random).
+		Component bg = Page(frame, "/bgpage/");
+		if (bg != null) Set(bg, "allbg", new Texture[] { Resources.Load<Texture2D>("UI/BG/home") });
+
+		Component top = Page(frame, "/topstate/");
+		if (top != null) Button(Child(top.gameObject, "APButton"), top, "APPotionAction");
+
+		Component ap = Page(frame, "/aprecoverpage/");
+		if (ap != null)
+		{
+			Component card = Template(ap, "itemObject", "APRecoverCard");
+			if (card != null) card.gameObject.AddComponent<CardClick>().Set(ap, "OnSelectItem", card);
+			Button(Field(ap, "confirmButton"), ap, "UseItem");
+			Button(Field(ap, "goShopButton"), ap, "GoShop");
+			Button(Child(ap.gameObject, "CloseButton"), ap, "ClosePage");
+		}
+
+		Component themes = Page(frame, "/themespage/");
+		if (themes != null)
+		{
+			Template(themes, "basicObjPrefab", "ThemesObjButton");
+			Button(Field(themes, "changeBtn"), themes, "ClickChangeThemes");
+			Button(Field(themes, "openInfoBtn"), themes, "ClickInfoBtn");
+			Back(themes, Child(themes.gameObject, "CloseButton"));
+		}
+
+		Component daily = Page(frame, "/dailyrewardpage/");
+		if (daily != null)
+		{
+			// One info card shows a tapped day's reward (each day card's InfoTarget).
+			Component info = Add(Child(daily.gameObject, "RewardInfo"), "RewardCard");
+			Set(info, "InfoTarget", info);
+			Set(info, "parent", daily);
+			EngineHost.FillReferences(info.gameObject);
+			info.gameObject.SetActive(false);
+			foreach (string f in new[] { "RewardPrefab", "BonusReward" })
+			{
+				Set(Add(Field(daily, f), "RewardCard"), "InfoTarget", info);
+				Template(daily, f, "RewardCard");
+			}
+			Back(daily, Child(daily.gameObject, "CloseButton"));
+		}
+
+		Component system = Page(frame, "/systempage/");
+		if (system != null)
+		{
+			Button(Child(system.gameObject, "TransferButton"), system, "TransformAccount");
+			Button(Child(system.gameObject, "DownloadButton"), system, "DownloadAllAssetBundles");
+			Button(Child(system.gameObject, "LibraryButton"), system, "OpenLibrary");
+			Button(Child(system.gameObject, "RandomAllyButton"), system, "SwitchRandomAlly");
+			Button(Child(system.gameObject, "PushButton"), system, "SwitchPush");
+			Button(Child(system.gameObject, "ChangeNameButton"), system, "ChangeAvatarName");
+			Button(Field(system, "SpecialGiftGO"), system, "EnterSpecialGift");
+			Button(Child(system.gameObject, "BackToOpButton"), system, "GoBackOp");
+			Button(Child(system.gameObject, "SaveButton"), system, "SaveSystemSetting");
+			Back(system, Field(system, "goBackButton"));
+			UISlider[] sliders = { Get(system, "BGVolumn") as UISlider, Get(system, "SVolumn") as UISlider, Get(system, "CVVolumn") as UISlider };
+			string[] changes = { "ChangeBackgroundVolumn", "ChangeSystemVolumn", "ChangeCVVolumn" };
+			for (int i = 0; i < 3; i++)
+				if (sliders[i] != null) sliders[i].onChange.Add(new EventDelegate((MonoBehaviour)system, changes[i]));
+		}
+
+		Component bottom = Page(frame, "/bottomicon/");
+		if (bottom != null)
+			foreach (string[] nav in new[] { new[] { "SystemButton", "/systempage/" }, new[] { "ThemesButton", "/themespage/" }, new[] { "DailyRewardButton", "/dailyrewardpage/" } })
+			{
+				Component bc = Add(Child(bottom.gameObject, nav[0]), "ButtonController");
+				Set(bc, "goURL", nav[1]);
+				Set(bc, "location", bottom);
+				Button(bc.gameObject, bc, "OnIconClick");
+			}
+
+		// The story player the lobby instantiates (UI/Prefab/EventMode): a tap anywhere reads on.
+		GameObject story = Resources.Load("UI/Prefab/EventMode") as GameObject;
+		Component em = story == null ? null : Of(story, "EventMode") ?? Add(story, "EventMode");
+		if (em != null)
+		{
+			EngineHost.FillReferences(story);
+			// The speaker's name sits in a name box, which the player hides and shows.
+			UILabel speaker = Get(em, "NameLabel") as UILabel;
+			if (speaker != null && speaker.transform.parent == story.transform) speaker.transform.SetParent(Child(story, "NameBox").transform, false);
+			Button(Child(story, "NextButton"), em, "Next");
+			Button(Child(story, "SkipButton"), em, "Skip");
+		}
+	}
+
+	/// <summary>count objects under parent, each holding a T (its references filled), as an inspector array.</summary>
+	static T[] Row<T>(GameObject parent, string name, int count) where T : Component
+	{
+		T[] row = new T[count];
+		for (int i = 0; i < count; i++)
+		{
+			GameObject go = Child(parent, name + i);
+			row[i] = go.GetComponent<T>() ?? go.AddComponent<T>();
+			EngineHost.FillReferences(go);
+		}
+		return row;
+	}
+
+	/// <summary>A weapon card template: its stars' objects too (UIStarCount, one level below the card).</summary>
+	static Component WeaponCard(Component page, string field)
+	{
+		Component card = Template(page, field, "WeaponsCard");
+		Stars(card);
+		// The stars of the objects the scene load adds to the card afterwards.
+		AfterFill.Add(page.transform.parent.gameObject, () => Stars(card));
+		return card;
+	}
+
+	/// <summary>What the scene load's placeholders leave on the weapon detail page: its tab page holds no tabs, the viewers' models load at run time, its cards' stars.</summary>
+	static void WeaponDetailAfterFill(Component detail)
+	{
+		Clear(Get(detail, "teamTabpage") as Component, new[] { "ActiveTab" });
+		foreach (string f in new[] { "unitModelViewerPrefab", "weaponModelViewerPrefab" })
+			Clear(Of(Field(detail, f), "ModelViewer"), new[] { "charModel" });
+		foreach (MonoBehaviour mb in detail.GetComponentsInChildren<MonoBehaviour>(true))
+			if (mb.GetType().Name == "UIStarCount") EngineHost.FillReferences(mb.gameObject);
+	}
+
+	/// <summary>A model viewer prefab the page instantiates (its camera and model holder; the model is loaded at run time).</summary>
+	static void WeaponModelViewer(Component page, string field)
+	{
+		GameObject prefab = Field(page, field);
+		Component viewer = Of(prefab, "ModelViewer") ?? Add(prefab, "ModelViewer");
+		Set(viewer, "camera", Child(prefab, "Camera").GetComponent<Camera>() ?? Child(prefab, "Camera").AddComponent<Camera>());
+		Set(viewer, "Maker", Child(prefab, "Maker"));
+	}
+
+	/// <summary>A weapon's slot marks (UIWeaponCount): count open and count used marks under it.</summary>
+	static void WeaponCount(Component page, string field, int count)
+	{
+		Component marks = Of(Field(page, field), "UIWeaponCount") ?? Add(Field(page, field), "UIWeaponCount");
+		GameObject[] open = new GameObject[count];
+		GameObject[] used = new GameObject[count];
+		for (int i = 0; i < count; i++)
+		{
+			open[i] = Child(marks.gameObject, "Open" + i);
+			used[i] = Child(open[i], "Used");
+		}
+		Set(marks, "openMarks", open);
+		Set(marks, "usedMarks", used);
+	}
+
+	/// <summary>The filter button's state (FilterBtnState reads its label when it wakes): label first, then the state.</summary>
+	static void FilterState(Component page)
+	{
+		GameObject box = Child(page.gameObject, "FilterState");
+		GameObject label = Child(box, "Label");
+		label.AddComponent<UILabel>();
+		// Its Localizer (caption "Filter"), which the state turns off while filtering.
+		object caption = Get(Add(label, "Localizer"), "content");
+		caption.GetType().GetField("key").SetValue(caption, "Filter");
+		SetRef(page, "fbState", Add(box, "FilterBtnState"));
+	}
+
+	// The weapon pages: the backpack's weapon tabs (a card opens the detail page), the weapon
+	// detail page (browse, lock, equip, its reform and enchant rows and their tips), the sell and
+	// lock lists (a card picks the weapon), the equip page, the weapon limit's purchase, and a
+	// bottom-bar button for each list.
+	static void WeaponPages(GameObject root, GameObject frame)
+	{
+		Component lobby = Of(root, "BaseLobbyMode");
+		// The buttons' sounds (ButtonSFX.ins), which every page's handler plays.
+		if (Of(root, "ButtonSFX") == null) Add(root, "ButtonSFX");
+		Component backpack = Page(frame, "/backpackweaponpage/");
+		if (backpack != null)
+		{
+			foreach (string tab in new[] { "WithShield", "OneHand", "Hands", "Bow", "Special" })
+				Button(Child(backpack.gameObject, tab + "Tab"), backpack, "selectTab" + tab);
+			Set(Get(backpack, "sortBtn") as Component, "goURL", "/sortingpage/");
+			Set(Get(backpack, "filterBtn") as Component, "goURL", "/filterpage/");
+			Button(Child(backpack.gameObject, "SortButton"), backpack, "Sorting");
+			Button(Child(backpack.gameObject, "FilterButton"), backpack, "FilterWeapon");
+			Button(Child(backpack.gameObject, "EquippedButton"), backpack, "selectBoolEquipWeapon");
+			Button(Child(backpack.gameObject, "BuyWeaponCapButton"), lobby, "BuyWeaponCap");
+			FilterState(backpack);
+			// The page a card's detail closes (BackpackPage.clickWeaponDetail).
+			Set(backpack, "positionURL", "/backpackweaponpage/");
+			SetRef(backpack, "RightPage", Page(frame, "/switchcontentpage/"));
+			Component card = WeaponCard(backpack, "scPrefab");
+			if (card != null) card.gameObject.AddComponent<CardClick>().Set(backpack, "clickWeaponDetail", card);
+		}
+
+		Component detail = Page(frame, "/weapondetailpage/");
+		if (detail != null)
+		{
+			GameObject go = detail.gameObject;
+			// The tip's parts sit in the tip, which the page shows and hides as a whole.
+			foreach (string f in new[] { "tipPowerupPage", "tipEnchantPage", "tipTiltleLabel", "tipContentLabel" })
+				Field(detail, f).transform.SetParent(Field(detail, "tipPage").transform, false);
+			foreach (string f in new[] { "tipEnchantAttrOldLabel", "tipEnchantAttrNewLabel" })
+				Field(detail, f).transform.SetParent(Field(detail, "tipEnchantPage").transform, false);
+			Button(Field(detail, "NextBtn"), detail, "GoToNext");
+			Button(Field(detail, "PrevBtn"), detail, "GoToPrevious");
+			Button(Child(go, "InfoButton"), detail, "OpenWeaponInfo");
+			Button(Field(detail, "LockBtnGO"), detail, "LockThisWeapon");
+			Button(Child(go, "EquipButton"), detail, "OnClickGoEquip");
+			Button(Child(go, "StatusTab"), detail, "SetUpStatus");
+			Button(Child(go, "ReformTab"), detail, "SetUpReform");
+			Button(Child(go, "EnchantTab"), detail, "SetUpEnchant");
+			Button(Field(detail, "resetAllReformButton"), detail, "ClickAllReformButton");
+			Button(Field(detail, "backButton"), detail, "CheckGoBack");
+			Button(Child(Field(detail, "tipPowerupPage"), "OKButton"), detail, "OnClickTipOk");
+			Button(Child(Field(detail, "tipPowerupPage"), "NoButton"), detail, "OnClickTipNo");
+			Button(Child(Field(detail, "tipEnchantPage"), "YesButton"), detail, "enchantTipYes");
+			Button(Child(Field(detail, "tipEnchantPage"), "NoButton"), detail, "enchantTipNo");
+			Set(detail, "AttributeTypeLabel", Row<UILabel>(Field(detail, "StatusPage"), "AttrType", 7));
+			Set(detail, "AttributeNumLabel", Row<UILabel>(Field(detail, "StatusPage"), "AttrNum", 7));
+			Set(detail, "tipCostNameLabel", Row<UILabel>(Field(detail, "tipPowerupPage"), "CostName", 3));
+			Set(detail, "tipCostNumLabel", Row<UILabel>(Field(detail, "tipPowerupPage"), "CostNum", 3));
+			Type reformList = Find("UIReformList");
+			Array lists = Array.CreateInstance(reformList, 5);
+			for (int i = 0; i < 5; i++)
+			{
+				GameObject row = Child(Field(detail, "ReformPage"), "Reform" + i);
+				Component list = Of(row, "UIReformList") ?? Add(row, "UIReformList");
+				EngineHost.FillReferences(row);
+				foreach (string b in new[] { "button_1", "button_2", "button_3" })
+					Button(Field(list, b), Get(list, b) as Component, "Onclick");
+				lists.SetValue(list, i);
+			}
+			Set(detail, "Reformlists", lists);
+			Type enchantList = Find("UIEnchantList");
+			Array enchants = Array.CreateInstance(enchantList, 3);
+			for (int i = 0; i < 3; i++)
+			{
+				GameObject row = Child(Field(detail, "EnchantPage"), "Enchant" + i);
+				Component list = Of(row, "UIEnchantList") ?? Add(row, "UIEnchantList");
+				EngineHost.FillReferences(row);
+				enchants.SetValue(list, i);
+			}
+			Set(detail, "EnchantLists", enchants);
+			WeaponCount(detail, "ReformCout", 5);
+			WeaponCount(detail, "EnchantCout", 3);
+			WeaponModelViewer(detail, "unitModelViewerPrefab");
+			WeaponModelViewer(detail, "weaponModelViewerPrefab");
+			AfterFill.Add(frame, () => WeaponDetailAfterFill(detail));
+		}
+
+		foreach (string url in new[] { "/dismissweapontpage/", "/lockweaponpage/" })
+		{
+			Component list = Page(frame, url);
+			if (list == null) continue;
+			FilterState(list);
+			Component card = WeaponCard(list, "weaponPrefab");
+			if (card != null) card.gameObject.AddComponent<CardClick>().Set(list, "selectWeaponCard", card);
+			Set(Get(list, "sortBtn") as Component, "goURL", "/sortingpage/");
+			Set(Get(list, "filterBtn") as Component, "goURL", "/filterpage/");
+			Button(Child(list.gameObject, "SortButton"), list, "Sorting");
+			Button(Child(list.gameObject, "FilterButton"), list, "FilterWeapon");
+			Button(Child(list.gameObject, "SellButton"), list, "checkSelectWeapon");
+			Button(Child(list.gameObject, "LockButton"), list, "checkSelectWeaponToLock");
+			Button(Child(list.gameObject, "UnlockButton"), list, "checkSelectWeaponToUnlock");
+		}
+
+		Component equip = Page(frame, "/equipweaponpage/");
+		if (equip != null)
+		{
+			Button(Child(equip.gameObject, "EquipButton"), equip, "Equip");
+			Button(Child(equip.gameObject, "BackButton"), equip, "GoBack");
+		}
+
+		Component bottom = Page(frame, "/bottomicon/");
+		if (bottom != null)
+			foreach (string[] nav in new[] { new[] { "WeaponsButton", "/backpackweaponpage/WithShield" }, new[] { "DismissWeaponButton", "/dismissweapontpage/" }, new[] { "LockWeaponButton", "/lockweaponpage/" } })
+			{
+				Component bc = Add(Child(bottom.gameObject, nav[0]), "ButtonController");
+				Set(bc, "goURL", nav[1]);
+				Set(bc, "location", bottom);
+				Button(bc.gameObject, bc, "OnIconClick");
+			}
+	}
+
+	// The gacha, the shop (a tab page over five purchase pages sharing the right-hand shop panel)
+	// and the club: their list cards, the buttons their pages held, and the bottom-bar and home
+	// buttons that open them.
+	static void ShopPages(GameObject frame)
+	{
+		Component right = Page(frame, "/switchcontentpage/");
+		Component shopTabs = Page(frame, "/shoppage/");
+		if (right == null || shopTabs == null) return;
+		// The right-hand page's portrait, and its shop panel shown at "/switchcontentpage/shop/".
+		GameObject status = Field(right, "StatusBase");
+		if (Of(status, "Portraits") == null) EngineHost.FillReferences(Add(status, "Portraits").gameObject);
+		GameObject panel = Child(right.gameObject, "ShopContent");
+		Component content = Add(panel, "ShopContent");
+		EngineHost.FillReferences(panel);
+		foreach (string[] card in new[] { new[] { "UnitCardPrefab", "UnitsCard" }, new[] { "SkillCardPrefab", "StuffsCard" }, new[] { "ItemCardPrefab", "ItemCard" }, new[] { "WeaponPrefab", "WeaponsCard" } })
+			if (Of(Field(content, card[0]), card[1]) == null) EngineHost.FillReferences(Add(Field(content, card[0]), card[1]).gameObject);
+		Button(Child(panel, "AmountUpButton"), content, "AmountUp");
+		Button(Child(panel, "AmountDownButton"), content, "AmountDown");
+		Button(Field(content, "purchaseButton"), content, "CommitPurchse");
+		panel.SetActive(false);
+		List<string> urls = new List<string>((string[])Get(right, "targetURL") ?? new string[0]);
+		List<GameObject> contents = new List<GameObject>((GameObject[])Get(right, "targetContent") ?? new GameObject[0]);
+		urls.Add("/shop/");
+		contents.Add(panel);
+		Set(right, "targetURL", urls.ToArray());
+		Set(right, "targetContent", contents.ToArray());
+
+		string[] tabs = { "/purchaseitempage/", "/purchaseskillpage/", "/karmapurchasepage/", "/purchasegempage/", "/purchasetradeitempage/" };
+		string[] tabButtons = { "ItemTab", "SkillTab", "KarmaTab", "GemTab", "TradeTab" };
+		string[] openTabs = { "openTabA", "openTabB", "openTabC", "openTabD", "openTabE" };
+		Type pageType = Find("UIFramePage");
+		IList all = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(pageType));
+		UIButton[] buttons = new UIButton[tabs.Length];
+		for (int i = 0; i < tabs.Length; i++)
+		{
+			Component page = Page(frame, tabs[i]);
+			all.Add(page);
+			Button(Child(shopTabs.gameObject, tabButtons[i]), shopTabs, openTabs[i]);
+			buttons[i] = Child(shopTabs.gameObject, tabButtons[i]).GetComponent<UIButton>();
+			if (page == null) continue;
+			// Where the page stands: the shop (GoHomePage closes it through this).
+			Set(page, "positionURL", "/shoppage/");
+			SetRef(page, "RightPage", right);
+			foreach (string[] card in new[] { new[] { "CardPrefab", "UnitsCard" }, new[] { "ItemPrefab", "ItemCard" }, new[] { "SkillPrefab", "StuffsCard" }, new[] { "WeaponPrefab", "WeaponsCard" }, new[] { "PurchaseContent", "PurchaseItemCard" } })
+				Template(page, card[0], card[1]).gameObject.AddComponent<SelectClick>().Set(page, "SelectCard");
+			Component gem = Template(page, "GemCardPrefab", "PurchaseGemCard");
+			Button(Child(gem.gameObject, "BuyButton"), gem, "PurchaseGem");
+			Button(Child(gem.gameObject, "GiftBoxButton"), gem, "ShowGiftBoxContent");
+			Component zone = Template(page, "PurchaseMainZoneCard", "PurchaseZoneCard");
+			Button(zone.gameObject, zone, "EnterSection");
+			GameObject giftLabel = Field(page, "GiftBoxContentLabel");
+			if (giftLabel.GetComponent<UILabel>() == null) giftLabel.AddComponent<UILabel>();
+			Child(giftLabel, "State Label").AddComponent<UILabel>();
+			Button(Child(Field(page, "GiftBoxContentPage"), "CloseButton"), page, "CloseGiftBoxContent");
+			foreach (string f in new[] { "CardPrefab", "ItemPrefab", "SkillPrefab", "WeaponPrefab", "PurchaseContent", "GemCardPrefab", "PurchaseMainZoneCard", "GiftBoxContentLabel" })
+				Field(page, f).SetActive(false);
+			Field(page, "GiftBoxContentPage").SetActive(false);
+		}
+		Set(shopTabs, "AllTabs", all);
+		// No tab is open until the page opens one.
+		EmptyFields noTab = shopTabs.gameObject.AddComponent<EmptyFields>();
+		noTab.target = shopTabs;
+		noTab.fields = new[] { "ActiveTab" };
+		Set(shopTabs, "Button", buttons);
+		Component karma = Page(frame, "/karmapurchasepage/");
+		if (karma != null)
+		{
+			Button(Child(karma.gameObject, "UnitTab"), karma, "selectTabUnit");
+			Button(Child(karma.gameObject, "SkillTab"), karma, "selectTabSKill");
+			Button(Child(karma.gameObject, "ItemTab"), karma, "selectTabItem");
+		}
+		Component trade = Page(frame, "/purchasetradeitempage/");
+		if (trade != null)
+		{
+			Button(Child(Field(trade, "ActivityContent"), "BackButton"), trade, "BackToActivityZone");
+			SetRef(content, "purchaseThingsPage", trade);
+		}
+
+		Component gacha = Page(frame, "/gachacontentpage/");
+		if (gacha != null)
+		{
+			SetRef(gacha, "RightPage", right);
+			// The wheel's model is loaded at run time (ModelViewer.Setup); empty in the scene.
+			Component viewer = Get(Get(gacha, "gachaShowWheel") as Component, "ModelFrame") as Component;
+			if (viewer != null)
+			{
+				EmptyFields empty = viewer.gameObject.AddComponent<EmptyFields>();
+				empty.target = viewer;
+				empty.fields = new[] { "charModel" };
+			}
+			Component card = Template(gacha, "GachaCardPrefab", "GachaCard");
+			Button(Child(card.gameObject, "BuyButton"), card, "BuyLottery");
+			card.gameObject.SetActive(false);
+		}
+		Component result = Page(frame, "/gacharesultpage/");
+		if (result != null)
+		{
+			Template(result, "resultObject", "GachaResultCard").gameObject.SetActive(false);
+			Button(Child(result.gameObject, "CloseButton"), result, "ClosePage");
+		}
+
+		Component club = Page(frame, "/clubpage/");
+		if (club != null)
+		{
+			Button(Field(club, "receiveBtn"), club, "ReceiveService");
+			Button(Field(club, "AddServiceBtn"), club, "AddService");
+			Button(Child(club.gameObject, "InfoButton"), club, "WatchInfos");
+			Button(Child(club.gameObject, "CloseButton"), club, "ClosePage");
+		}
+
+		Component bottom = Page(frame, "/bottomicon/");
+		Component home = Page(frame, "/homepage/");
+		foreach (object[] nav in new[] { new object[] { bottom, "GachaButton", "/gachacontentpage/" }, new object[] { bottom, "ShopButton", "/shoppage/" }, new object[] { home, "ClubButton", "/clubpage/" } })
+		{
+			Component from = (Component)nav[0];
+			if (from == null) continue;
+			GameObject go = (string)nav[1] == "ClubButton" ? Field(from, "ClubButton") : Child(from.gameObject, (string)nav[1]);
+			Component bc = Add(go, "ButtonController");
+			Set(bc, "goURL", nav[2]);
+			Set(bc, "location", home);
+			Button(go, bc, "OnIconClick");
+		}
+	}
+
+	// The unit pages: bottom-bar buttons for the unit and friend limits' purchases
+	// (BaseLobbyMode.BuyUnitCap, buyFriendCap) and the team pages.
+	static void UnitPages(GameObject root, GameObject frame)
+	{
+		Component lobby = Of(root, "BaseLobbyMode");
+		Component bottom = Page(frame, "/bottomicon/");
+		if (bottom == null) return;
+		Button(Child(bottom.gameObject, "UnitCapButton"), lobby, "BuyUnitCap");
+		// The friend limit's purchase straight from the bar (the friends page has its own, which asks first).
+		Listener(Child(bottom.gameObject, "FriendCapButton"), lobby, "buyFriendCap");
+		foreach (string[] nav in new[] { new[] { "TeamButton", "/editteampage/" }, new[] { "KnightTeamButton", "/editknightteampage/" } })
+		{
+			Component bc = Add(Child(bottom.gameObject, nav[0]), "ButtonController");
+			Set(bc, "goURL", nav[1]);
+			Set(bc, "location", Page(frame, "/homepage/"));
+			Button(bc.gameObject, bc, "OnIconClick");
+		}
+		UnitListPages(root, frame);
+	}
+
+	/// <summary>
+	/// Page-typed fields under page that hold a blank placeholder (a placeholder page has no URL):
+	/// pointed at page when the type fits, else at the frame's first page of that type, else left
+	/// empty (emptied again when the object wakes, see EmptyFields); star rows filled.
+	/// </summary>
+	static void RealPages(Component page, GameObject frame)
+	{
+		Type pageType = Find("UIFramePage");
+		foreach (MonoBehaviour mb in page.GetComponentsInChildren<MonoBehaviour>(true))
+		{
+			if (mb == null) continue;
+			// A card's star row, one level deeper than the placeholders reach.
+			if (mb.GetType().Name == "UIStarCount") EngineHost.FillReferences(mb.gameObject);
+			List<string> empty = new List<string>();
+			for (Type t = mb.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+				foreach (FieldInfo f in t.GetFields(Fields | BindingFlags.DeclaredOnly))
+				{
+					Component held = pageType.IsAssignableFrom(f.FieldType) ? f.GetValue(mb) as Component : null;
+					if (held == null || Get(held, "URL") != null || held.gameObject.name != f.Name || held.transform.parent != mb.transform) continue;
+					UnityEngine.Object.DestroyImmediate(held.gameObject);
+					Component real = f.FieldType.IsInstanceOfType(page) ? page : null;
+					if (real == null)
+						foreach (Transform p in frame.transform)
+							if (real == null && p.gameObject != held.gameObject) real = p.GetComponent(f.FieldType);
+					f.SetValue(mb, real);
+					if (real == null) empty.Add(f.Name);
+				}
+			if (empty.Count == 0) continue;
+			EmptyFields e = mb.gameObject.AddComponent<EmptyFields>();
+			e.target = mb;
+			e.fields = empty.ToArray();
+		}
+	}
+
+	/// <summary>The unit card the list pages instantiate (UI/Prefab/NewUI/UnitCard): its references, and a tap calls its onClick.</summary>
+	static void UnitCardPrefab(Component page, GameObject frame)
+	{
+		GameObject prefab = Resources.Load("UI/Prefab/NewUI/UnitCard") as GameObject;
+		if (prefab == null || Find("UnitsCard") == null) return;
+		Component card = Of(prefab, "UnitsCard");
+		Stars(card);
+		RealPages(card, frame);
+		// A tap on a copy calls that copy's onClick (the button's target is copied with the card).
+		// (GetComponent on a prefab's placeholder adds the component it asks for, so the button is looked at, not for.)
+		if (prefab.GetComponent<UIButton>().onClick.Count == 0) Button(prefab, card, "onClick");
+	}
+
+	/// <summary>A unit list page: its card template (pointing back at the page), right-hand page, back button and grid.</summary>
+	static Component UnitList(GameObject frame, string url, bool multiple, string back)
+	{
+		Component list = Page(frame, url);
+		if (list == null) return null;
+		Set(list, "multipleChecked", multiple);
+		SetRef(list, "RightPage", Page(frame, "/switchcontentpage/"));
+		Component card = Template(list, "CardPrefab", "UnitsCard");
+		Stars(card);
+		card.gameObject.SetActive(false);
+		Component backButton = Nav(Child(list.gameObject, "BackButton"), list, back);
+		SetRef(list, "backButton", backButton);
+		Set(Get(list, "cardBehavior") as Component, "goURL", "/unitdetailpage/");
+		Set(Get(list, "sortBtn") as Component, "goURL", "/sortingpage/");
+		Set(Get(list, "filterBtn") as Component, "goURL", "/filterpage/");
+		Button(Child(list.gameObject, "SortButton"), list, "Sorting");
+		Button(Child(list.gameObject, "FilterButton"), list, "OpenFilterPage");
+		SetRef(list, "fbState", null);
+		FilterState(list);
+		AfterFill.Add(frame, () => RealPages(list, frame));
+		return list;
+	}
+
+	// The unit list pages: dismiss and lock (several cards chosen, then one button), the limit
+	// break's and the exp book's target lists, the team member list; the exp book and skill
+	// upgrade pages (a card per book, its amount buttons, the commit); bottom-bar buttons for the
+	// dismiss and lock lists.
+	static void UnitListPages(GameObject root, GameObject frame)
+	{
+		Component dismiss = UnitList(frame, "/dismissunitpage/", true, "/homepage/");
+		if (dismiss != null) UnitCardPrefab(dismiss, frame);
+		if (dismiss != null)
+		{
+			Button(Child(dismiss.gameObject, "DismissButton"), dismiss, "DismissAll");
+		}
+		Component locked = UnitList(frame, "/lockedunitspage/", true, "/homepage/");
+		if (locked != null)
+		{
+			Button(Child(locked.gameObject, "LockButton"), locked, "LockedAll");
+			Button(Child(locked.gameObject, "UnlockButton"), locked, "UnlockedAll");
+		}
+		Component key = UnitList(frame, "/usekeypage/", false, "/backpackpage/backpackitempage");
+		if (key != null)
+		{
+			Button(Child(key.gameObject, "BreakLimitButton"), key, "BreakUnitLimit");
+			// The row of keys above the list (ShowItemList).
+			Template(key, "itemCardPrefab", "ItemCard").gameObject.SetActive(false);
+		}
+		UnitList(frame, "/useexpbookpage/", false, "/backpackpage/backpackitempage");
+
+		foreach (string url in new[] { "/expbookupgradepage/", "/unitupgradepage/", "/skillupgradepage/" })
+		{
+			Component up = Page(frame, url);
+			if (up == null) continue;
+			if (url != "/unitupgradepage/")
+			{
+				AfterFill.Add(frame, () => Clear(up, new[] { "backStatus", "Root" }));
+			}
+			else SetRef(up, "Root", Page(frame, "/unitdetailpage/"));
+			Component card = Template(up, "MaterialCardPrefab", "UpgradeCard");
+			Button(Child(card.gameObject, "AmountUpButton"), card, "AmountUp");
+			Button(Child(card.gameObject, "AmountDownButton"), card, "AmountDown");
+			card.gameObject.SetActive(false);
+			Button(Field(up, "UseUpgradeBtn"), up, "CommitUpgrade");
+			SetRef(up, "BackBtn", Nav(Child(up.gameObject, "BackButton"), up, url == "/skillupgradepage/" ? "/backpackpage/backpackskillpage" : "/backpackpage/backpackitempage"));
+			AfterFill.Add(frame, () => RealPages(up, frame));
+		}
+
+		EquipSkillPages(frame);
+
+		Component bottom = Page(frame, "/bottomicon/");
+		if (bottom != null)
+			foreach (string[] nav in new[] { new[] { "DismissUnitButton", "/dismissunitpage/" }, new[] { "LockUnitButton", "/lockedunitspage/" } })
+				Nav(Child(bottom.gameObject, nav[0]), Page(frame, "/homepage/"), nav[1]);
+	}
+
+	// The equip-skill page: the unit's three skill slots (a tap picks the slot), the list of units
+	// that can take the fixed skill and the list of skills the fixed unit can take (a tap picks
+	// the unit or the skill), its back button.
+	static void EquipSkillPages(GameObject frame)
+	{
+		Component equip = Page(frame, "/equipskillpage/");
+		if (equip == null) return;
+		Type cardType = Find("StuffsCard");
+		IList slots = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(cardType));
+		string[] select = { "SelectSlotOne", "SelectSlotTwo", "SelectSlotThree" };
+		for (int i = 0; i < 3; i++)
+		{
+			GameObject slot = Child(equip.gameObject, "Slot" + i);
+			Component card = Of(slot, "StuffsCard") ?? Add(slot, "StuffsCard");
+			EngineHost.FillReferences(slot);
+			Button(slot, equip, select[i]);
+			slots.Add(card);
+		}
+		Set(equip, "skillCards", slots);
+		Component unit = Template(equip, "unitCardPrefab", "UnitsCard");
+		Stars(unit);
+		unit.gameObject.AddComponent<CardClick>().Set(equip, "ChangeUnit", unit);
+		unit.gameObject.SetActive(false);
+		Component skill = Template(equip, "skillCardPrefab", "StuffsCard");
+		Stars(skill);
+		skill.gameObject.AddComponent<CardClick>().Set(equip, "ChangeSkill", skill);
+		skill.gameObject.SetActive(false);
+		Button(Field(equip, "backButton"), equip, "GoBackUnitDetail");
+		SetRef(equip, "fbState", null);
+		FilterState(equip);
+		AfterFill.Add(frame, () => RealPages(equip, frame));
+	}
+
+	// The social pages: the SNS tab page (chat room, friends, friend requests, search) opened from
+	// the bottom bar; each list's card template, the card's own buttons (with the card, as the
+	// scene sent them), the right-hand friend card at "/switchcontentpage/sns/", and the pages'
+	// buttons.
+	static void SocialPages(GameObject root, GameObject frame)
+	{
+		Component sns = Page(frame, "/snspage/");
+		Component chat = Page(frame, "/chatroompage/");
+		Component friends = Page(frame, "/managefriendspage/");
+		Component requests = Page(frame, "/friendrequestspage/");
+		Component search = Page(frame, "/searchfriendspage/");
+		Component right = Page(frame, "/switchcontentpage/");
+		if (sns == null || chat == null || friends == null || requests == null || search == null || right == null) return;
+		Component[] tabs = { chat, friends, requests, search };
+		string[] tabButtons = { "ChatTab", "FriendsTab", "RequestsTab", "SearchTab" };
+		string[] openTabs = { "openTabA", "openTabB", "openTabC", "openTabD" };
+		IList all = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(Find("UIFramePage")));
+		UIButton[] buttons = new UIButton[tabs.Length];
+		for (int i = 0; i < tabs.Length; i++)
+		{
+			all.Add(tabs[i]);
+			// Where the page stands: the SNS page.
+			Set(tabs[i], "positionURL", "/snspage/");
+			Button(Child(sns.gameObject, tabButtons[i]), sns, openTabs[i]);
+			buttons[i] = Child(sns.gameObject, tabButtons[i]).GetComponent<UIButton>();
+		}
+		Set(sns, "AllTabs", all);
+		Set(sns, "Button", buttons);
+		EmptyFields noTab = sns.gameObject.AddComponent<EmptyFields>();
+		noTab.target = sns;
+		noTab.fields = new[] { "ActiveTab" };
+		Back(sns, Child(sns.gameObject, "CloseButton"));
+
+		// The right-hand page shows the selected friend's card.
+		GameObject content = Child(right.gameObject, "SnsContent");
+		Component shown = Of(content, "FriendCard") ?? Add(content, "FriendCard");
+		EngineHost.FillReferences(content);
+		FillCard(shown, right);
+		EmptyFields shownButtons = content.AddComponent<EmptyFields>();
+		shownButtons.target = shown;
+		shownButtons.fields = new[] { "ChannelBtn", "DeleteBtn", "AcceptBtn", "RejectBtn" };
+		content.SetActive(false);
+		List<string> urls = new List<string>((string[])Get(right, "targetURL") ?? new string[0]);
+		List<GameObject> contents = new List<GameObject>((GameObject[])Get(right, "targetContent") ?? new GameObject[0]);
+		urls.Add("/sns/");
+		contents.Add(content);
+		Set(right, "targetURL", urls.ToArray());
+		Set(right, "targetContent", contents.ToArray());
+
+		// Chat room: its tab page, the message field, its buttons, a card's click asks for friendship.
+		SetRef(chat, "tab", sns);
+		UIInput input = Get(chat, "InputBox") as UIInput;
+		if (input != null)
+		{
+			if (input.label == null) input.label = Child(input.gameObject, "Label").AddComponent<UILabel>();
+			input.characterLimit = 50;
+		}
+		Button(Child(chat.gameObject, "SendButton"), chat, "SendMsg");
+		Button(Child(chat.gameObject, "ChangeRoomButton"), chat, "AskChangeRoom");
+		Button(Child(chat.gameObject, "RefreshButton"), chat, "UpdateRoom");
+		foreach (string f in new[] { "ChatCardPrefab", "ChatMyCard" })
+		{
+			Component card = SocialCard(chat, f);
+			card.gameObject.AddComponent<SelectClick>().Set(chat, "MakeFriend");
+		}
+
+		// Friends and requests: one page class at two addresses; the card's buttons act on the card.
+		foreach (Component page in new[] { friends, requests })
+		{
+			SetRef(page, "RightPage", right);
+			SetRef(page, "chatRoom", chat);
+			// The selected card is set at run time (SelectCard); empty in the scene.
+			EmptyFields noCard = page.gameObject.AddComponent<EmptyFields>();
+			noCard.target = page;
+			noCard.fields = new[] { "ActiveFriend" };
+			Component switcher = Get(page, "SwitchFirendList") as Component;
+			if (switcher != null)
+			{
+				UISprite[] tabSprites = Row<UISprite>(switcher.gameObject, "Tab_", 3);
+				Set(switcher, "TabSprite", tabSprites);
+				foreach (UISprite s in tabSprites) s.gameObject.AddComponent<SelectClick>().Set(page, "SetFriendList");
+				// The friend list's tabs switch no team (empty in the scene).
+				EmptyFields noTeam = switcher.gameObject.AddComponent<EmptyFields>();
+				noTeam.target = switcher;
+				noTeam.fields = new[] { "switchTeam", "switchKnightTeam" };
+			}
+			Component sortBtn = Get(page, "sortBtn") as Component;
+			Set(sortBtn, "goURL", "/sortingpage/");
+			SetRef(sortBtn, "location", page);
+			Button(Child(page.gameObject, "SortButton"), page, "Sorting");
+			Button(Field(page, "RejectAllBtn"), page, "RejectAll");
+			Button(Child(page.gameObject, "BuyFriendCapButton"), page, "BuyFriendCap");
+			Component card = Template(page, "FriendCardPrefab", "FriendCard");
+			FillCard(card, page);
+			card.gameObject.AddComponent<SelectClick>().Set(page, "SelectCard");
+			foreach (string[] b in new[] { new[] { "ChannelBtn", "ChatWitchThisGuy" }, new[] { "DeleteBtn", "DeleteFriend" }, new[] { "AcceptBtn", "Accept" }, new[] { "RejectBtn", "Reject" } })
+				Field(card, b[0]).AddComponent<CardButton>().Set(page, b[1], card.gameObject);
+			card.gameObject.SetActive(false);
+		}
+
+		// Search: the field, the search and invite-code buttons; a card's click asks for friendship.
+		UIInput searchInput = Get(search, "searchFirendInput") as UIInput;
+		if (searchInput != null && searchInput.label == null) searchInput.label = Child(searchInput.gameObject, "Label").AddComponent<UILabel>();
+		Button(Child(search.gameObject, "SearchButton"), search, "SearchFriends");
+		Button(Child(search.gameObject, "InviteCodeButton"), search, "GetInviteCode");
+		Button(Child(search.gameObject, "InviteCodeHintButton"), search, "OpenInviteCodeHint");
+		SocialCard(search, "CardPrefab").gameObject.AddComponent<SelectClick>().Set(search, "MakeFriend");
+
+		Component bottom = Page(frame, "/bottomicon/");
+		if (bottom != null)
+		{
+			Component bc = Add(Child(bottom.gameObject, "SNSButton"), "ButtonController");
+			Set(bc, "goURL", "/snspage/");
+			Set(bc, "location", Page(frame, "/homepage/"));
+			Button(bc.gameObject, bc, "OnIconClick");
+		}
+	}
+
+	/// <summary>A friend card's leader unit, filled a level deeper (its stars, its portrait).</summary>
+	static void FillCard(Component card)
+	{
+		Component leader = Get(card, "LeaderUnit") as Component;
+		if (leader == null) return;
+		EngineHost.FillReferences(leader.gameObject);
+		foreach (string f in new[] { "Rare", "unitSprite" })
+		{
+			Component c = Get(leader, f) as Component;
+			if (c != null) EngineHost.FillReferences(c.gameObject);
+		}
+	}
+
+	/// <summary>FillCard, the leader unit pointing back at page (as the page's prefab held it).</summary>
+	static void FillCard(Component card, Component page)
+	{
+		FillCard(card);
+		Component leader = Get(card, "LeaderUnit") as Component;
+		if (leader == null) return;
+		SetRef(leader, "parent", page);
+		SetRef(Get(leader, "btnController") as Component, "location", page);
+	}
+
+	/// <summary>A post or search-result card: a FriendCard without the friend list's buttons (see TemplateWithout).</summary>
+	static Component SocialCard(Component page, string field)
+	{
+		Component card = Template(page, field, "FriendCard");
+		FillCard(card, page);
+		card.gameObject.AddComponent<TemplateWithout>().Set(card, "ChannelBtn", "DeleteBtn", "AcceptBtn", "RejectBtn");
+		return card;
+	}
+
+	/// <summary>A component of type on the object an inspector field points at (as the prefab held it), its references filled.</summary>
+	static Component Holding(Component c, string field, string type)
+	{
+		GameObject go = Field(c, field);
+		Component held = Of(go, type) ?? Add(go, type);
+		EngineHost.FillReferences(go);
+		Stars(held);
+		return held;
+	}
+
+	/// <summary>A card's stars and limit marks (UIStarCount, UILimitCount, below the card): their objects too.</summary>
+	static void Stars(Component card)
+	{
+		Component rare = Get(card, "Rare") as Component;
+		if (rare != null) EngineHost.FillReferences(rare.gameObject);
+		foreach (MonoBehaviour mb in card.GetComponentsInChildren<MonoBehaviour>(true))
+			if (mb.GetType().Name == "UIStarCount" || mb.GetType().Name == "UILimitCount") EngineHost.FillReferences(mb.gameObject);
+	}
+
+	// The item pages: the backpack's skill and item tabs with the right-hand backpack panel (use
+	// an item, upgrade or equip a skill), the amount buttons of the amount dialog, the spellbook
+	// (its slots open a spell's lyrics; harvest, speed up, browse), the gift box (a card's
+	// receive and dismiss, receive all / all but units / by category, dismiss all but SR), and a
+	// bottom-bar button for each.
+	static void ItemPages(GameObject frame)
+	{
+		Component right = Page(frame, "/switchcontentpage/");
+		Component backpack = Page(frame, "/backpackpage/");
+		if (right != null && backpack != null)
+		{
+			SetRef(backpack, "RightPage", right);
+			// The tab pages around the backpack are not the items' part.
+			Clear(backpack, new[] { "RootTabPage", "TabSwitcher" });
+			GameObject panel = Child(right.gameObject, "BackpackContent");
+			Component content = Add(panel, "BackpackContent");
+			EngineHost.FillReferences(panel);
+			Clear(Holding(content, "SkillCardPrefab", "StuffsCard"), new[] { "equipSkillPage", "skillDetailPanel" });
+			Component shown = Holding(content, "ItemCardPrefab", "ItemCard");
+			SetRef(content, "equipSkill", Page(frame, "/equipskillpage/"));
+			SetRef(content, "Parent", backpack);
+			Switch(Field(content, "UseItemBtn")).AddComponent<CardClick>().Set(content, "UseItem", shown);
+			Button(Field(content, "EquipSkillBtn"), content, "EquipSkill");
+			Button(Child(panel, "UpgradeButton"), content, "UpgradeSkill");
+			panel.SetActive(false);
+			List<string> urls = new List<string>((string[])Get(right, "targetURL") ?? new string[0]);
+			List<GameObject> contents = new List<GameObject>((GameObject[])Get(right, "targetContent") ?? new GameObject[0]);
+			urls.Add("/backpack/");
+			contents.Add(panel);
+			Set(right, "targetURL", urls.ToArray());
+			Set(right, "targetContent", contents.ToArray());
+
+			string[] tabs = { "selectTabA", "selectTabB", "selectTabC", "selectTabD", "selectTabE", "selectTabF", "selectTabG" };
+			for (int i = 0; i < tabs.Length; i++)
+				Button(Child(backpack.gameObject, "SkillTab" + (char)('A' + i)), backpack, tabs[i]);
+			Component itemTab = Add(Child(backpack.gameObject, "ItemTab"), "ButtonController");
+			Set(itemTab, "goURL", "/backpackpage/backpackitempage");
+			Set(itemTab, "location", backpack);
+			Button(itemTab.gameObject, itemTab, "OnIconClick");
+			Set(Get(backpack, "sortBtn") as Component, "goURL", "/sortingpage/");
+			Set(Get(backpack, "filterBtn") as Component, "goURL", "/filterpage/");
+			Button(Child(backpack.gameObject, "SortButton"), backpack, "Sorting");
+			Button(Child(backpack.gameObject, "FilterButton"), backpack, "FilterSkill");
+			FilterState(backpack);
+			foreach (string[] card in new[] { new[] { "scPrefab", "StuffsCard" }, new[] { "icPrefab", "ItemCard" } })
+			{
+				Component c = Template(backpack, card[0], card[1]);
+				Stars(c);
+				// A skill card in the backpack is not the equip page's (it sets these when it makes its cards).
+				if (card[1] == "StuffsCard") Clear(c, new[] { "equipSkillPage", "skillDetailPanel" });
+				c.gameObject.AddComponent<SelectClick>().Set(backpack, "SelectCard");
+				c.gameObject.SetActive(false);
+			}
+		}
+
+		Component amount = Page(frame, "/nummessage/");
+		if (amount != null)
+		{
+			Button(Child(amount.gameObject, "AmountUpButton"), amount, "AmountUp");
+			Button(Child(amount.gameObject, "AmountDownButton"), amount, "AmountDown");
+		}
+
+		Component spell = Page(frame, "/spellpage/");
+		if (spell != null)
+		{
+			GameObject list = Field(spell, "defaultList");
+			UISpellSlotRow(spell, list);
+			GameObject info = Field(spell, "infoPage");
+			Component spellInfo = Of(info, "UISpellInfo") ?? Add(info, "UISpellInfo");
+			EngineHost.FillReferences(info);
+			Type lyric = Find("UILyricSlot");
+			Array lyrics = Array.CreateInstance(lyric, 3);
+			for (int i = 0; i < 3; i++)
+			{
+				GameObject row = Child(info, "Lyric" + i);
+				Component slot = Of(row, "UILyricSlot") ?? Add(row, "UILyricSlot");
+				EngineHost.FillReferences(row);
+				lyrics.SetValue(slot, i);
+			}
+			Set(spellInfo, "LyricSlots", lyrics);
+			Button(Child(info, "ReceiveButton"), spell, "RecieveCurrent");
+			Button(Child(info, "InstantButton"), spell, "InstantRecieve");
+			Button(Child(info, "BackButton"), spell, "openDefaultList");
+			Button(Child(spell.gameObject, "ReceiveAllButton"), spell, "RecieveAll");
+			Button(Child(spell.gameObject, "NextButton"), spell, "GoNext");
+			Button(Child(spell.gameObject, "PrevButton"), spell, "GoPrevious");
+			Back(spell, Child(spell.gameObject, "CloseButton"));
+			info.SetActive(false);
+		}
+
+		Component gift = Page(frame, "/giftcontentpage/");
+		if (gift != null)
+		{
+			Component card = Template(gift, "giftCardPrefab", "GiftsCard");
+			foreach (string[] shown in new[] { new[] { "UnitPrefab", "UnitsCard" }, new[] { "SkillPrefab", "StuffsCard" }, new[] { "ItemPrefab", "ItemCard" }, new[] { "WeaponPrefab", "WeaponsCard" } })
+				Holding(card, shown[0], shown[1]);
+			Stars(card);
+			Child(card.gameObject, "ReceiveButton").AddComponent<CardClick>().Set(gift, "ReceiveGift", card);
+			Field(card, "DismissBtn").AddComponent<CardClick>().Set(gift, "Dismiss", card);
+			card.gameObject.SetActive(false);
+			Button(Child(gift.gameObject, "ReceiveAllButton"), gift, "ReceiveAllGift");
+			Button(Child(gift.gameObject, "ReceiveAllButUnitButton"), gift, "ReceiveAllButUnit");
+			Button(Child(gift.gameObject, "CategoryButton"), gift, "OpenCategoryList");
+			Button(Child(gift.gameObject, "DismissButSRButton"), gift, "DismissButSRUnit");
+			Button(Child(gift.gameObject, "RefreshButton"), gift, "updateAll");
+			// The category list's buttons are named by the server's category (the gift type).
+			GameObject categories = Field(gift, "CategoryListPage");
+			foreach (string category in new[] { "item", "skill", "unit", "weapon", "gold", "gem" })
+				Child(categories, category).AddComponent<SelectClick>().Set(gift, "ChoseReceiveCategory");
+			Button(Child(categories, "CloseButton"), gift, "CloseCategoryList");
+			categories.SetActive(false);
+			Back(gift, Child(gift.gameObject, "CloseButton"));
+		}
+
+		Component bottom = Page(frame, "/bottomicon/");
+		if (bottom != null)
+			foreach (string[] nav in new[] { new[] { "ItemsButton", "/backpackpage/backpackitempage" }, new[] { "SkillsButton", "/backpackpage/backpackskillpage" }, new[] { "SpellButton", "/spellpage/" }, new[] { "GiftButton", "/giftcontentpage/" } })
+			{
+				Component bc = Add(Child(bottom.gameObject, nav[0]), "ButtonController");
+				Set(bc, "goURL", nav[1]);
+				Set(bc, "location", Page(frame, "/homepage/"));
+				Button(bc.gameObject, bc, "OnIconClick");
+			}
+	}
+
+	/// <summary>
+	/// Empties the references to pages that the scene filled with a blank placeholder page (one
+	/// with no URL, made under the object holding the field): the scene held a page there, or
+	/// nothing, and the code sets it when it runs.
+	/// </summary>
+	static void NoPagePlaceholders(GameObject go)
+	{
+		Type pageType = Find("UIFramePage");
+		foreach (MonoBehaviour mb in go.GetComponentsInChildren<MonoBehaviour>(true))
+			for (Type t = mb.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+				foreach (FieldInfo f in t.GetFields(Fields | BindingFlags.DeclaredOnly))
+				{
+					Component p = pageType.IsAssignableFrom(f.FieldType) ? f.GetValue(mb) as Component : null;
+					if (p == null || p.transform.parent != mb.transform || p.gameObject.name != f.Name || Get(p, "URL") != null) continue;
+					f.SetValue(mb, null);
+					UnityEngine.Object.DestroyImmediate(p.gameObject);
+				}
+	}
+
+	/// <summary>A page-switching button: closes location (when set) and opens url.</summary>
+	static Component Nav(GameObject go, Component location, string url)
+	{
+		Component bc = Of(go, "ButtonController") ?? Add(go, "ButtonController");
+		Set(bc, "goURL", url);
+		SetRef(bc, "location", location);
+		Button(go, bc, "OnIconClick");
+		return bc;
+	}
+
+	// The guild pages: the guild frame (/knightspage/: its back button and its tab bar), the page
+	// for players without a guild (create one, the guild list, invitations, the search dialog),
+	// the emblem picker, the guild's info page, its member, chat and application tabs, its
+	// buildings, its dungeon and its arena page; the home page's guild button opens the frame.
+	static void GuildPages(GameObject root, GameObject frame)
+	{
+		Component tab = Page(frame, "/knightspage/");
+		if (tab == null) return;
+		Component home = Page(frame, "/homepage/");
+		if (home != null) Nav(Field(home, "knightsGuildButton"), home, "/knightspage/");
+		SetRef(tab, "backButton", Nav(Child(tab.gameObject, "BackButton"), tab, "/homepage/"));
+		// No tab is shown until the frame opens one.
+		EmptyFields noTab = tab.gameObject.AddComponent<EmptyFields>();
+		noTab.target = tab;
+		noTab.fields = new[] { "ActiveTab" };
+		GameObject bar = Field(tab, "tabBar");
+		foreach (string[] t in new[] { new[] { "InfoTab", "/knightsinfo/" }, new[] { "GroupTab", "/knightsgroup/" }, new[] { "BuildTab", "/knightsbuild/" }, new[] { "DungeonTab", "/knightdungeonpage/" }, new[] { "GVGTab", "/knightsgvg/" } })
+			Switch(Child(bar, t[0])).AddComponent<GuildTabClick>().Set(tab, t[1]);
+
+		Component free = Page(frame, "/knightsfreemain/");
+		Component icon = Page(frame, "/knightsselecticon/");
+		Component info = Page(frame, "/knightsinfo/");
+		Component list = Page(frame, "/knightslistview/");
+		Component invite = Page(frame, "/knightsinviteview/");
+		if (info != null)
+		{
+			Template(info, "achievementPrefab", "KnigthsAchievementObject").gameObject.SetActive(false);
+			Button(Field(info, "editButton"), info, "ClickEditNoticeBoard");
+			Button(Field(info, "submitButton"), info, "SubmitNoticeBoard");
+			UIInput notice = Get(info, "noticeBoardInput") as UIInput;
+			if (notice != null && notice.label == null) notice.label = Child(notice.gameObject, "Label").AddComponent<UILabel>();
+		}
+		if (free != null)
+		{
+			Set(free, "knightsSelectIconURL", "/knightsselecticon/");
+			Set(free, "knightsInviteViewURL", "/knightsinviteview/");
+			Set(free, "knightsListViewURL", "/knightslistview/");
+			Set(free, "knigthsTabURL", "/knightspage/");
+			SetRef(free, "selectIconPage", icon);
+			GameObject input = Switch(Field(free, "InputBox"));
+			UIInput field = input.GetComponent<UIInput>();
+			if (field.label == null) field.label = Child(input, "Label").AddComponent<UILabel>();
+			// Create: the page checks the name, then its create button's own click opens the emblem picker.
+			GameObject create = Switch(Field(free, "createButtonCtrl"));
+			Component bc = Of(create, "ButtonController");
+			Set(bc, "goURL", "/knightsselecticon/");
+			SetRef(bc, "location", free);
+			Button(create, free, "CreateKnights");
+			Button(Child(free.gameObject, "RequirementButton"), free, "OpenRequirement");
+			Field(free, "requirementMsg").SetActive(false);
+			GameObject invites = Child(free.gameObject, "InviteListButton");
+			Button(invites, free, "OnClickInviteListButton");
+			Nav(invites, free, "/knightsinviteview/");
+			GameObject guilds = Child(free.gameObject, "ListViewButton");
+			Button(guilds, free, "OnClickListViewButton");
+			Nav(guilds, free, "/knightslistview/");
+		}
+		if (icon != null)
+		{
+			Set(icon, "knightsInfoURL", "/knightsinfo/");
+			SetRef(icon, "knightInfoPage", info);
+			SetRef(icon, "RootTabPage", tab);
+			Component confirm = Get(icon, "confirmBtn") as Component;
+			Set(confirm, "goURL", "/knightspage/");
+			SetRef(confirm, "location", icon);
+			Button(Child(icon.gameObject, "ConfirmButton"), icon, "ClickConfirmButton");
+			Template(icon, "ucPrefab", "UnitsCard").gameObject.SetActive(false);
+			// The lobby's unit cards the picker borrows (BaseLobbyMode.LoadCards) are made from its card prefab.
+			Component lobby = Of(root, "BaseLobbyMode");
+			Component lobbyCard = Holding(lobby, "unitscardPrefab", "UnitsCard");
+			NoPagePlaceholders(lobbyCard.gameObject);
+			lobbyCard.gameObject.SetActive(false);
+			GameObject preload = Field(lobby, "PreloadTrans");
+			if (preload.GetComponent<UIGrid>() == null) preload.AddComponent<UIGrid>();
+			Set(Get(icon, "sortBtn") as Component, "goURL", "/sortingpage/");
+			Button(Child(icon.gameObject, "SortButton"), icon, "CycleSortingKey");
+		}
+		foreach (Component page in new[] { list, invite })
+		{
+			if (page == null) continue;
+			Set(page, "knightsInfoURL", "/knightsinfo/");
+			SetRef(page, "knightInfoPage", info);
+			Set(Get(page, "sortBtn") as Component, "goURL", "/sortingpage/");
+			Button(Child(page.gameObject, "SortButton"), page, "Sorting");
+			Button(Child(page.gameObject, "SearchButton"), page, "OpenGuildSearchPage");
+			GameObject search = Field(page, "guildSearchPage");
+			Set(Of(search, "GuildSearchPage"), "URL", "/guildsearch/");
+			GameObject okText = Field(Of(search, "GuildSearchPage"), "OKStrLabel");
+			if (Of(okText, "Localizer") == null) Add(okText, "Localizer");
+			UIInput searchName = Get(Of(search, "GuildSearchPage"), "nameInput") as UIInput;
+			if (searchName != null && searchName.label == null) searchName.label = Child(searchName.gameObject, "Label").AddComponent<UILabel>();
+			search.SetActive(false);
+			bool isList = page == list;
+			Component card = Template(page, isList ? "knightInfoPrefab" : "knightInvitePrefab", "KnightsInfoCard");
+			Switch(Field(card, "applyButton")).AddComponent<GuildCardClick>().Set(page, isList ? "ApplyJoin" : "AcceptInvite", card);
+			if (!isList) Switch(Child(card.gameObject, "DeclineButton")).AddComponent<CardClick>().Set(page, "DeclineInvite", card);
+			Child(card.gameObject, "DetailButton").AddComponent<GuildCardClick>().Set(page, "WatchDetail", card);
+			card.gameObject.SetActive(false);
+			Field(page, "emptyLabelObj").SetActive(false);
+		}
+		if (list != null) Button(Child(list.gameObject, "RecommendButton"), list, "Recommend");
+		foreach (Component page in new[] { tab, free, icon, info, list, invite })
+			if (page != null) NoPagePlaceholders(page.gameObject);
+		if (invite != null) Button(Child(invite.gameObject, "DeclineAllButton"), invite, "DeclineInviteAll");
+	}
+
+	// The guild's group page (/knightsgroup/): its member, chat and application tabs (and the
+	// management tab, which the page keeps hidden) as toggles, each tab's page on its object. A
+	// member card's click selects it (a manager gets the manage dialog, the shared message page
+	// with its three buttons); the own card edits and submits its self-introduction. An
+	// application card's click selects it, its check box ticks it; select all, agree, decline.
+	// The chat tab is the guild board: its field, send and refresh.
+	static void GuildGroupPages(GameObject frame)
+	{
+		Component group = Page(frame, "/knightsgroup/");
+		if (group == null) return;
+		foreach (string[] t in new[] { new[] { "memberListTab", "OnMemberListTab" }, new[] { "chatRoomTab", "OnChatRoomTab" }, new[] { "applyListTab", "OnApplyListTab" }, new[] { "guildManageTab", "OnGuildManageTab" } })
+		{
+			GameObject tab = Switch(Field(group, t[0]));
+			if (tab.GetComponent<UIToggle>() == null) tab.AddComponent<UIToggle>();
+			Button(tab, group, t[1]);
+		}
+		foreach (string f in new[] { "memberList", "guildManage" })
+		{
+			GameObject go = Field(group, f);
+			Component members = Of(go, "KnightsMemberListPage") ?? Add(go, "KnightsMemberListPage");
+			EngineHost.FillReferences(go);
+			SetRef(members, "manageMsg", Page(frame, "/message/"));
+			Component card = Template(members, "memberCardPrefab", "KnightsMemberCard");
+			FillCard(card);
+			card.gameObject.AddComponent<SelectClick>().Set(members, "SelectCard");
+			UIInput intro = Get(card, "msgLabelInput") as UIInput;
+			if (intro != null && intro.label == null) intro.label = Child(intro.gameObject, "Label").AddComponent<UILabel>();
+			Field(card, "submitMsgButton").AddComponent<GuildMemberIntroClick>().Set(members, card);
+			card.gameObject.SetActive(false);
+			NoPagePlaceholders(go);
+		}
+		GameObject apply = Field(group, "applyList");
+		Component applies = Of(apply, "KnightsApplyListPage") ?? Add(apply, "KnightsApplyListPage");
+		EngineHost.FillReferences(apply);
+		Component applyCard = Template(applies, "applyCardPrefab", "KnightsApplyCard");
+		FillCard(applyCard);
+		applyCard.gameObject.AddComponent<SelectClick>().Set(applies, "SelectCard");
+		Switch(Field(applyCard, "checkBox"));
+		applyCard.gameObject.SetActive(false);
+		SetRef(applies, "RightPage", Page(frame, "/switchcontentpage/"));
+		Button(Child(apply, "SelectAllButton"), applies, "SelectAll");
+		Button(Child(apply, "AgreeButton"), applies, "Agree");
+		Button(Child(apply, "DeclineButton"), applies, "Decline");
+		Field(applies, "emptyLabelObj").SetActive(false);
+		GameObject chat = Field(group, "chatRoom");
+		Component room = Of(chat, "KnightsChatRoomPage") ?? Add(chat, "KnightsChatRoomPage");
+		EngineHost.FillReferences(chat);
+		UIInput input = Get(room, "InputBox") as UIInput;
+		if (input != null)
+		{
+			if (input.label == null) input.label = Child(input.gameObject, "Label").AddComponent<UILabel>();
+			input.characterLimit = 50;
+		}
+		Button(Child(chat, "SendButton"), room, "SendMsg");
+		Button(Child(chat, "RefreshButton"), room, "UpdateRoom");
+		foreach (string f in new[] { "ChatCardPrefab", "ChatMyCard" })
+			SocialCard(room, f).gameObject.AddComponent<SelectClick>().Set(room, "MakeFriend");
+		NoPagePlaceholders(group.gameObject);
+	}
+
+	/// <summary>count raid buff cards under parent (references filled); on sale, each with its amount and buy buttons.</summary>
+	static IList RaidBuffCards(GameObject parent, string name, int count, bool onSale)
+	{
+		IList cards = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(Find("RaidBuffCard")));
+		for (int i = 0; i < count; i++)
+		{
+			GameObject go = Child(parent, name + i);
+			Component card = Of(go, "RaidBuffCard") ?? Add(go, "RaidBuffCard");
+			EngineHost.FillReferences(go);
+			if (onSale)
+			{
+				Button(Child(go, "BuyButton"), card, "PurchaseBuff");
+				Button(Child(go, "AmountUpButton"), card, "AmountUp");
+				Button(Child(go, "AmountDownButton"), card, "AmountDown");
+			}
+			cards.Add(card);
+		}
+		return cards;
+	}
+
+	/// <summary>A list page's card template, kept in an inactive holder under the page so its copies come out active.</summary>
+	static Component QuestCard(Component page, string card)
+	{
+		Component c = Template(page, "CardPrefab", card);
+		GameObject holder = Child(page.gameObject, "Prefabs");
+		holder.SetActive(false);
+		c.transform.SetParent(holder.transform, false);
+		return c;
+	}
+
+	// The quest pages: a tab page (/questpage/, from the home page's quest button) over the main
+	// areas' list (a card enters its area's stage page), the stage page (a card selects its stage,
+	// three difficulties, the event log, go) and the deploy page (quest info, level bonus, start).
+	static void QuestPages(GameObject frame)
+	{
+		Component tab = Page(frame, "/questpage/");
+		Component section = Page(frame, "/mainsection/");
+		Component stage = Page(frame, "/mainstage/");
+		Component deploy = Page(frame, "/maindeploy/");
+		if (tab == null || section == null || stage == null || deploy == null) return;
+		IList all = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(Find("UIFramePage")));
+		all.Add(section);
+		Set(section, "positionURL", "/questpage/");
+		Set(stage, "positionURL", "/questpage/");
+		Set(deploy, "positionURL", "/questpage/");
+		Button(Child(tab.gameObject, "MainTab"), tab, "openTabA");
+		Set(tab, "AllTabs", all);
+		Set(tab, "Button", new[] { Child(tab.gameObject, "MainTab").GetComponent<UIButton>() });
+		EmptyFields noTab = tab.gameObject.AddComponent<EmptyFields>();
+		noTab.target = tab;
+		noTab.fields = new[] { "ActiveTab" };
+		Back(tab, Child(tab.gameObject, "CloseButton"));
+		Component home = Page(frame, "/homepage/");
+		if (home != null) Nav(Child(home.gameObject, "QuestButton"), home, "/questpage/");
+
+		Component area = QuestCard(section, "QuestSectionCard");
+		Component enter = Get(area, "myButton") as Component;
+		Set(enter, "goURL", "/mainstage/");
+		SetRef(enter, "location", section);
+		SetRef(area, "TargetPage", stage);
+		Button(area.gameObject, area, "EnterSection");
+		Button(area.gameObject, enter, "OnIconClick");
+
+		EmptyFields noCard = stage.gameObject.AddComponent<EmptyFields>();
+		noCard.target = stage;
+		noCard.fields = new[] { "ActiveStageCard" };
+		Component card = QuestCard(stage, "QuestStageCard");
+		Button(card.gameObject, card, "SelectStage");
+		Button(Child(stage.gameObject, "EasyButton"), stage, "SelectEasy");
+		Button(Child(stage.gameObject, "NormalButton"), stage, "SelectNormal");
+		Button(Child(stage.gameObject, "HardButton"), stage, "SelectHard");
+		Button(Field(stage, "EventLogBtn"), stage, "OpenEventLog");
+		Component go = Get(stage, "goStageButton") as Component;
+		Set(go, "goURL", "/maindeploy/");
+		SetRef(go, "location", stage);
+		Button(go.gameObject, stage, "GoStage");
+		Button(go.gameObject, go, "OnIconClick");
+		Nav(Child(stage.gameObject, "BackButton"), stage, "/questpage/");
+
+		Button(Child(deploy.gameObject, "StartButton"), deploy, "Commit");
+		Button(Child(deploy.gameObject, "QuestInfoButton"), deploy, "goQuestInfo");
+		Button(Field(deploy, "LevelBonusBtn"), deploy, "DegradateLevel");
+		Nav(Child(deploy.gameObject, "BackButton"), deploy, "/mainstage/");
+		Component info = Page(frame, "/questInfo/");
+		if (info != null) SetRef(deploy, "questInfoPage", info);
+	}
+
+	// The raid pages: a tab page (/raidpage/, from the home page's raid button) over the raid info
+	// (points, rank, buffs on sale), the room search (list, search by number, auto join, the
+	// boss filter; a card joins its room) and the room creation (a boss card picks the boss, a
+	// description, create); the waiting room (members, chat, buffs, the unit choice, kick, start).
+	static void RaidPages(GameObject root, GameObject frame)
+	{
+		Component tab = Page(frame, "/raidpage/");
+		Component info = Page(frame, "/raidinfopage/");
+		Component search = Page(frame, "/raidsearchpage/");
+		Component create = Page(frame, "/raidcreatepage/");
+		Component waiting = Page(frame, "/raidwaitingpage/");
+		if (tab == null || info == null || search == null || create == null || waiting == null) return;
+		Component[] tabs = { info, search, create };
+		string[] tabButtons = { "InfoTab", "SearchTab", "CreateTab" };
+		string[] openTabs = { "openTabA", "openTabB", "openTabC" };
+		IList all = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(Find("UIFramePage")));
+		UIButton[] buttons = new UIButton[tabs.Length];
+		for (int i = 0; i < tabs.Length; i++)
+		{
+			all.Add(tabs[i]);
+			Set(tabs[i], "positionURL", "/raidpage/");
+			SetRef(tabs[i], "RootTabPage", tab);
+			Button(Child(tab.gameObject, tabButtons[i]), tab, openTabs[i]);
+			buttons[i] = Child(tab.gameObject, tabButtons[i]).GetComponent<UIButton>();
+		}
+		Set(tab, "AllTabs", all);
+		Set(tab, "Button", buttons);
+		EmptyFields noTab = tab.gameObject.AddComponent<EmptyFields>();
+		noTab.target = tab;
+		noTab.fields = new[] { "ActiveTab" };
+		Back(tab, Child(tab.gameObject, "CloseButton"));
+
+		Set(info, "purchaseBuffList", RaidBuffCards(info.gameObject, "Buff", 3, true));
+		Button(Child(info.gameObject, "RewardTipsButton"), info, "ShowRewardTips");
+
+		UIInput roomBox = Get(search, "InputRoomBox") as UIInput;
+		if (roomBox != null && roomBox.label == null) roomBox.label = Child(roomBox.gameObject, "Label").AddComponent<UILabel>();
+		Button(Child(search.gameObject, "SearchButton"), search, "SearchRoom");
+		Button(Child(search.gameObject, "AutoJoinButton"), search, "AutoJoin");
+		Button(Child(search.gameObject, "RefreshButton"), search, "RefreshRaidList");
+		Button(Child(search.gameObject, "FilterButton"), search, "FilterRaidList");
+		Component raidCard = Template(search, "RaidCardPrefab", "RaidCard");
+		FillCard(raidCard);
+		Component host = Get(raidCard, "Host") as Component;
+		if (host != null) { EngineHost.FillReferences(host.gameObject); Stars(host); }
+		raidCard.gameObject.AddComponent<CardClick>().Set(search, "EnterWaitingRoom", raidCard);
+		raidCard.gameObject.SetActive(false);
+
+		Component boss = Template(create, "RaidBossCardPrefab", "RaidBossCard");
+		boss.gameObject.AddComponent<CardClick>().Set(create, "ChooseBoss", boss);
+		boss.gameObject.SetActive(false);
+		// The description field shows its text on the page's description label and hands it on as typed.
+		GameObject descriptionBox = Child(create.gameObject, "DescriptionInput");
+		UIInput description = descriptionBox.AddComponent<UIInput>();
+		description.label = Get(create, "Description") as UILabel;
+		description.onChange.Add(new EventDelegate((MonoBehaviour)create, "ReceiveInfoData"));
+		Button(Child(create.gameObject, "CreateButton"), create, "CreateRoom");
+
+		// The waiting room: its three panels (chat, buffs on sale, the unit list), the member cards
+		// (a tap selects the member; one's own opens the unit list), chat cards, buff totals.
+		GameObject w = waiting.gameObject;
+		Button(Child(w, "ChatTab"), waiting, "openChatBox");
+		Button(Child(w, "PurchaseTab"), waiting, "openPurchasePage");
+		Button(Child(w, "CharTab"), waiting, "openCharPage");
+		Button(Child(w, "SendButton"), waiting, "SendChatMsg");
+		Button(Field(waiting, "EnterBtn"), waiting, "EnterIntoStage");
+		Button(Field(waiting, "KickBtn"), waiting, "KickOutTeammate");
+		UIInput chatBox = Get(waiting, "ChatInputBox") as UIInput;
+		if (chatBox != null && chatBox.label == null) chatBox.label = Child(chatBox.gameObject, "Label").AddComponent<UILabel>();
+		Set(waiting, "TotalBuff", RaidBuffCards(Field(waiting, "TBGrid"), "Total", 3, false));
+		Set(waiting, "PurchaseBuff", RaidBuffCards(Field(waiting, "PurchasePage"), "Buff", 3, true));
+		Set(waiting, "teammateList", Activator.CreateInstance(typeof(List<>).MakeGenericType(Find("RaidAllyCard"))));
+		Component ally = Template(waiting, "TeammatePrefab", "RaidAllyCard");
+		Component head = Get(ally, "Head") as Component;
+		if (head != null) { EngineHost.FillReferences(head.gameObject); Stars(head); }
+		Set(ally, "Buffs", RaidBuffCards(Field(ally, "BGrid"), "Buff", 3, false));
+		ally.gameObject.AddComponent<CardClick>().Set(waiting, "SelectTarget", ally);
+		ally.gameObject.SetActive(false);
+		foreach (string f in new[] { "RaidChatCardPrefab", "RaidChatMyCard" })
+		{
+			Component chat = Template(waiting, f, "RaidChatCard");
+			Component chatHead = Get(chat, "Head") as Component;
+			if (chatHead != null) { EngineHost.FillReferences(chatHead.gameObject); Stars(chatHead); }
+			chat.gameObject.SetActive(false);
+		}
+		// The unit list: a unit list page inside the waiting room; a unit card's tap reports to the room.
+		GameObject chooser = Field(waiting, "ChooseCharPage");
+		chooser.SetActive(false);
+		if (chooser.GetComponent<UIPanel>() == null) chooser.AddComponent<UIPanel>();
+		Component list = Of(chooser, "SelectListPage") ?? Add(chooser, "SelectListPage");
+		Set(list, "URL", "/raidwaitingpage/selectunit/");
+		FilterState(list);
+		EngineHost.FillReferences(chooser);
+		EmptyFields noBack = chooser.AddComponent<EmptyFields>();
+		noBack.target = list;
+		noBack.fields = new[] { "RightPage", "backButton", "cardBehavior" };
+		Component unitCard = Holding(list, "CardPrefab", "UnitsCard");
+		// The cards' pages (placeholders of the fill) are the waiting room, as the prefabs held it.
+		foreach (MonoBehaviour mb in w.GetComponentsInChildren<MonoBehaviour>(true))
+			foreach (FieldInfo f in mb.GetType().GetFields(Fields))
+			{
+				Component back = Find("UIFramePage").IsAssignableFrom(f.FieldType) ? f.GetValue(mb) as Component : null;
+				if (back == null || back == waiting || back == list || back.gameObject.name != f.Name || back.transform.parent != mb.transform) continue;
+				UnityEngine.Object.DestroyImmediate(back.gameObject);
+				f.SetValue(mb, f.FieldType.IsAssignableFrom(waiting.GetType()) ? waiting : null);
+			}
+		GameObject unitPrefab = Resources.Load("UI/Prefab/NewUI/UnitCard") as GameObject;
+		Component shared = unitPrefab == null ? null : Of(unitPrefab, "UnitsCard") ?? Add(unitPrefab, "UnitsCard");
+		if (shared != null && unitPrefab.GetComponent<UIButton>() == null) Button(unitPrefab, shared, "onClick");
+
+		Component home = Page(frame, "/homepage/");
+		if (home != null)
+		{
+			GameObject go = Field(home, "raidButton");
+			Component bc = Of(go, "ButtonController") ?? Add(go, "ButtonController");
+			Set(bc, "goURL", "/raidpage/");
+			Set(bc, "location", home);
+			Button(go, bc, "OnIconClick");
+		}
+	}
+
+	// The GM console (GmConsole): a line typed in its field runs on its send button; the log label
+	// shows what the commands print.
+	static void GmConsolePanel(GameObject root)
+	{
+		Component console = Add(Child(root, "GmConsole"), "GmConsole");
+		if (console == null) return;
+		UIInput input = Child(console.gameObject, "Input").AddComponent<UIInput>();
+		input.label = Child(input.gameObject, "Label").AddComponent<UILabel>();
+		Set(console, "input", input);
+		Set(console, "logLabel", Child(console.gameObject, "Log").AddComponent<UILabel>());
+		Button(Child(console.gameObject, "SendButton"), console, "Submit");
+	}
+
+	// The achievement titles: the title page (a card selects a title; receive, wear or take off the
+	// selected one; the filter), its card, condition row and reward templates, the filter page's
+	// category and status buttons (each with its value), a title label on the friend cards, and a
+	// bottom-bar button.
+	static void TitlePages(GameObject frame)
+	{
+		Component titles = Page(frame, "/achievementtitlepage/");
+		Component filter = Page(frame, "/achievementtitlefilterpage/");
+		if (titles == null || filter == null) return;
+		Component card = Template(titles, "titleObject", "AchievementTitleCard");
+		card.gameObject.AddComponent<CardClick>().Set(titles, "SelectTitleCard", card);
+		card.gameObject.SetActive(false);
+		Template(titles, "AchievementTitleConditionPrefab", "AchievementTitleConditionObject").gameObject.SetActive(false);
+		Component reward = Template(titles, "AchievementTitleRewardObject", "GiftsCard");
+		foreach (string[] shown in new[] { new[] { "UnitPrefab", "UnitsCard" }, new[] { "SkillPrefab", "StuffsCard" }, new[] { "ItemPrefab", "ItemCard" }, new[] { "WeaponPrefab", "WeaponsCard" } })
+			Holding(reward, shown[0], shown[1]);
+		// The cards shown in a reward point at the lobby's own pages (not at placeholders).
+		List<KeyValuePair<FieldInfo, MonoBehaviour>> pageFields = new List<KeyValuePair<FieldInfo, MonoBehaviour>>();
+		foreach (MonoBehaviour mb in reward.GetComponentsInChildren<MonoBehaviour>(true))
+			foreach (FieldInfo f in mb.GetType().GetFields(Fields))
+				if (Find("UIFramePage").IsAssignableFrom(f.FieldType)) pageFields.Add(new KeyValuePair<FieldInfo, MonoBehaviour>(f, mb));
+		foreach (KeyValuePair<FieldInfo, MonoBehaviour> pf in pageFields)
+		{
+			Component placeholder = pf.Value == null ? null : pf.Key.GetValue(pf.Value) as Component;
+			Transform up = placeholder == null ? null : placeholder.transform;
+			while (up != null && up != reward.transform) up = up.parent;
+			if (up == null) continue;
+			Component real = null;
+			foreach (Transform t in frame.transform)
+			{
+				Component page = t.gameObject.GetComponent(Find("UIFramePage"));
+				if (page != null && pf.Key.FieldType.IsAssignableFrom(page.GetType()) && (real == null || page == titles)) real = page;
+			}
+			pf.Key.SetValue(pf.Value, real);
+			UnityEngine.Object.DestroyImmediate(placeholder.gameObject);
+		}
+		reward.gameObject.SetActive(false);
+		Button(Switch(Field(titles, "getTitleButton")), titles, "OnClickGetTitleButton");
+		Button(Switch(Field(titles, "changeTitleButton")), titles, "OnClickChangeTitleButton");
+		// The right-hand side: the player's data or the selected title's info, each with its labels and buttons.
+		Transform right = Field(titles, "rightTrans").transform;
+		foreach (string[] side in new[] { new[] { "myDataTrans", "freeGemNumLabel", "payGemNumLabel", "unitNumLabel", "weaponNumLabel", "libraryNumLabel", "subQuestNumLabel", "titleNumLabel" },
+			new[] { "titleInfoTrans", "seletedTitleNameLabel", "seletedTitleDescLabel", "getTitleButton", "changeTitleButton", "contentScrollView", "progressObject", "noRewardObject" } })
+		{
+			Transform t = Field(titles, side[0]).transform;
+			t.SetParent(right, false);
+			for (int i = 1; i < side.Length; i++) Field(titles, side[i]).transform.SetParent(t, false);
+		}
+		foreach (string[] under in new[] { new[] { "getTitleButtonLabel", "getTitleButton" }, new[] { "changeTitleButtonLabel", "changeTitleButton" }, new[] { "contentTable", "contentScrollView" },
+			new[] { "achievementTitleConditionTable", "contentTable" }, new[] { "rewardGrid", "contentTable" }, new[] { "selectedTitleProgressBar", "progressObject" }, new[] { "selectedTitleProgressLabel", "progressObject" } })
+			Field(titles, under[0]).transform.SetParent(Field(titles, under[1]).transform, false);
+		// The filter opens over the page (nothing to close first).
+		Component filterBtn = Get(titles, "filterBtn") as Component;
+		EmptyFields noLocation = filterBtn.gameObject.AddComponent<EmptyFields>();
+		noLocation.target = filterBtn;
+		noLocation.fields = new[] { "location" };
+		Set(filterBtn, "goURL", "/achievementtitlefilterpage/");
+		SetRef(titles, "filterPage", filter);
+		Button(Child(titles.gameObject, "FilterButton"), titles, "OpenFilterPage");
+		FilterState(titles);
+		Back(titles, Child(titles.gameObject, "CloseButton"));
+
+		// The filter's buttons: one category at a time, the statuses each on or off.
+		Type statusType = Find("AchievementTitleStatusType");
+		string[] categories = { "All", "Unit", "Quest", "RareWeapon" };
+		List<UIButton> categoryButtons = new List<UIButton>();
+		List<UIButton> statusButtons = new List<UIButton>();
+		for (int i = 0; i < categories.Length + 3; i++)
+		{
+			bool category = i < categories.Length;
+			GameObject go = Child(filter.gameObject, category ? "Category" + categories[i] : "Status" + (i - categories.Length));
+			Child(go, "Background").AddComponent<UISprite>();
+			Component value = Add(go, "FilterBtnValue");
+			if (category) Set(value, "titleConditionType", categories[i]);
+			else Set(value, "titleStatus", Enum.ToObject(statusType, i - categories.Length));
+			(category ? categoryButtons : statusButtons).Add(go.AddComponent<UIButton>());
+			go.AddComponent<CardClick>().Set(filter, category ? "OnClickCategoryButton" : "OnClickStatusButton", value);
+		}
+		Set(filter, "categoryButtons", categoryButtons);
+		Set(filter, "statusButtons", statusButtons);
+		Button(Child(filter.gameObject, "CloseButton"), filter, "OnClickClose");
+
+		// A friend's title under its name on the friend cards.
+		foreach (string[] list in new[] { new[] { "/managefriendspage/", "FriendCardPrefab" }, new[] { "/friendrequestspage/", "FriendCardPrefab" }, new[] { "/searchfriendspage/", "CardPrefab" } })
+		{
+			Component page = Page(frame, list[0]);
+			GameObject friend = page == null ? null : Get(page, list[1]) is Component c ? c.gameObject : Get(page, list[1]) as GameObject;
+			if (friend == null) continue;
+			GameObject label = Child(friend, "TitleLabel");
+			label.AddComponent<UILabel>();
+			Add(label, "UIAchievementTitleLabel");
+		}
+
+		Component bottom = Page(frame, "/bottomicon/");
+		if (bottom != null)
+		{
+			Component bc = Add(Child(bottom.gameObject, "TitleButton"), "ButtonController");
+			Set(bc, "goURL", "/achievementtitlepage/");
+			Set(bc, "location", Page(frame, "/homepage/"));
+			Button(bc.gameObject, bc, "OnIconClick");
+		}
+	}
+
+	/// <summary>The spellbook's slots (four a page), each opening its spell's lyrics.</summary>
+	static void UISpellSlotRow(Component spell, GameObject list)
+	{
+		Type slotType = Find("UISpellSlot");
+		Array slots = Array.CreateInstance(slotType, 4);
+		for (int i = 0; i < 4; i++)
+		{
+			GameObject go = Child(list, "Spell" + i);
+			Component slot = Of(go, "UISpellSlot") ?? Add(go, "UISpellSlot");
+			EngineHost.FillReferences(go);
+			go.AddComponent<SelectClick>().Set(spell, "openInfo");
+			slots.SetValue(slot, i);
+		}
+		Set(spell, "spellSlots", slots);
+	}
+
+	/// <summary>Sets a reference the scene held, in place of the placeholder the page was given.</summary>
+	static void SetRef(Component c, string field, Component value)
+	{
+		Component placeholder = Get(c, field) as Component;
+		Set(c, field, value);
+		if (placeholder != null && placeholder != value && placeholder.transform.parent == c.transform) UnityEngine.Object.DestroyImmediate(placeholder.gameObject);
 	}
 
 	// Loaded additively by the lobby, which takes UIGachaLevelObject and destroys RedundantListener.
 	static void Gacha()
 	{
-		Prepare(Root("UIGachaLevelObject", "UIGacha", "GachaShowWheel"));
+		GameObject root = Root("UIGachaLevelObject", "UIGacha", "GachaShowWheel");
+		Prepare(root);
+		// A tap leaves the reveal; the skip button ends the draw's reveals (the lobby's handler).
+		Button(Child(root, "BackButton"), Of(root, "UIGacha"), "GoBack");
+		Type lobby = Find("BaseLobbyMode");
+		Button(Child(root, "SkipButton"), lobby == null ? null : lobby.GetField("instance").GetValue(null) as Component, "SkipGachaCallBack");
+		// The model viewer's model is loaded at run time (ModelViewer.Setup); empty in the scene.
+		Component viewer = Get(Of(root, "GachaShowWheel"), "ModelFrame") as Component;
+		if (viewer != null)
+		{
+			EmptyFields empty = viewer.gameObject.AddComponent<EmptyFields>();
+			empty.target = viewer;
+			empty.fields = new[] { "charModel" };
+		}
 		new GameObject("RedundantListener");
+	}
+
+	// The battle: StageMode's UI (the menu holding QuestMenu, the clear panel, the buff views),
+	// SceneController with its camera and info panel (fields the scene held though hidden from
+	// the inspector), the input handler and the unit panel. MultiplayController and
+	// StageCmdExecutor are made at run time (co-op, playback) and are not in the scene.
+	static void Stage()
+	{
+		GameObject modeRoot = Root("StageMode", "StageMode");
+		Component mode = Of(modeRoot, "StageMode");
+		if (mode == null) return;
+		Prepare(modeRoot);
+		GameObject menu = Field(mode, "UIMenuObject");
+		Add(menu, "QuestMenu");
+		Button(Child(menu, "CloseButton"), mode, "CloseMenu");
+		Button(Child(menu, "RetreatButton"), mode, "Exit");
+		GameObject buffView = Field(mode, "UIBuffViewObject");
+		Add(buffView, "BuffViewPanel");
+		GameObject relation = Field(mode, "UIBuffRelationObject");
+		foreach (GameObject panel in new[] { menu, Field(mode, "UIMenuChildObject"), buffView, relation })
+			if (panel.GetComponent<UIPanel>() == null) panel.AddComponent<UIPanel>();
+		Button(Child(modeRoot, "MenuButton"), mode, "OpenMenu");
+		Button(Child(modeRoot, "BuffRelationButton"), mode, "OpenBuffRelation");
+		Button(Child(modeRoot, "UnitBuffButton"), mode, "OpenUnitBuffView");
+		Button(Child(modeRoot, "TotalBuffButton"), mode, "OpenTotalBuffView");
+		Button(Child(modeRoot, "RetreatButton"), mode, "Exit");
+
+		GameObject scRoot = Root("SceneController", "SceneController", "StageInputHandler");
+		Component sc = Of(scRoot, "SceneController");
+		GameObject cam = Child(scRoot, "MainCamera");
+		cam.AddComponent<Camera>();
+		Set(sc, "MainCamera", Add(cam, "AutoCamara"));
+		// The info panel: its turn banner under a parent the panel hides, three chest icons, the action list.
+		GameObject infoGo = Child(scRoot, "PanelInfomation");
+		Component info = Add(infoGo, "PanelInfomation");
+		GameObject banner = Child(infoGo, "TurnBanner");
+		Set(info, "ChangeTurnCaption", Child(banner, "ChangeTurnCaption").AddComponent<UILabel>());
+		UISprite[] chests = new UISprite[3];
+		for (int i = 0; i < 3; i++) chests[i] = Child(infoGo, "Chest" + i).AddComponent<UISprite>();
+		Set(info, "chestSprites", chests);
+		GameObject actions = Child(infoGo, "ActionList");
+		Component list = Add(actions, "ActionList");
+		Set(info, "actionList", list);
+		Set(sc, "panelInfo", info);
+		// The units' thumbnail bar: a scroll view holding the thumbnails' parent.
+		GameObject thumbBar = Child(scRoot, "ThumbBar");
+		thumbBar.AddComponent<UIScrollView>();
+		GameObject thumbs = Child(thumbBar, "Thumbs");
+		thumbs.AddComponent<UIGrid>();
+		Set(sc, "battleThumbParent", thumbs.transform);
+		Button(Child(actions, "EndTurnButton"), list, "EndTurn");
+		Button(Child(actions, "StayButton"), list, "Stay");
+		Button(Child(actions, "CancelButton"), list, "Cancel");
+		Button(Child(actions, "StopSingingButton"), list, "StopSinging");
+		Button(Child(scRoot, "AutoPlayButton"), sc, "ToggleAutoPlay");
+		Button(Child(scRoot, "AutoSkillButton"), sc, "ToggleAutoUseSkill");
+		Button(Child(scRoot, "SkipTurnButton"), sc, "SkipPlayerTurn");
+		Button(Child(scRoot, "NextButton"), sc, "LookAtNext");
+		Prepare(modeRoot);
+		Prepare(scRoot);
+		// The stage UI's root holds one child, its camera (StageClearPanel.Quit hides what is under it).
+		Child(Field(mode, "StageUI"), "UICamera");
+
+		GameObject battle = Root("BattlePanel", "BattlePanel");
+		Prepare(battle);
+		Button(Field(Of(battle, "BattlePanel"), "PSkillButton"), mode, "OnPSkillButton");
+		Set(Of(buffView, "BuffViewPanel"), "battlePanel", Of(battle, "BattlePanel"));
+
+		Component clear = Get(mode, "StageClearPanel") as Component;
+		if (clear != null)
+		{
+			Listener(Field(clear, "retryButton"), clear, "Retry");
+			Button(Child(clear.gameObject, "CloseButton"), clear, "Close");
+			Listener(Child(clear.gameObject, "QuitButton"), clear, "Quit");
+			clear.gameObject.SetActive(false);
+		}
+		// The menu's two challenge rows and its auto-play unlock button.
+		Component questMenu = Of(menu, "QuestMenu");
+		UILabel[] rows = new UILabel[2];
+		for (int i = 0; i < 2; i++) rows[i] = Child(menu, "ChallengeCond" + i).AddComponent<UILabel>();
+		Set(questMenu, "challengeCondText", rows);
+		GameObject unlock = Child(menu, "UnlockAutoPlayButton");
+		Button(unlock, sc, "UnlockAutoPlay");
+		Set(questMenu, "autoplayUnlockBtns", new[] { unlock.GetComponent<UIButton>() });
+		Child(modeRoot, "SkillBoard").AddComponent<UIPanel>();
+		Add(Child(modeRoot, "SkillBoard"), "SkillBoard");
+		Add(Child(modeRoot, "UIPSkillPanel"), "UIPSkillPanel");
+		Add(Child(modeRoot, "LineScript"), "LineScript");
+		Prepare(modeRoot);
+		Prepare(scRoot);
+		// Tip boxes are panels of their own.
+		foreach (GameObject root in new[] { modeRoot, scRoot })
+			foreach (MonoBehaviour mb in root.GetComponentsInChildren<MonoBehaviour>(true))
+				if (mb.GetType().Name == "TipsHintBox" && mb.GetComponent<UIPanel>() == null) mb.gameObject.AddComponent<UIPanel>();
+		Field(mode, "addFriendPanel").SetActive(false);
+		// The unit's floating panel: its owner is set when a unit makes one, not in the prefab.
+		PrefabWithout("UI/Prefab/UnitPanel", "UnitPanel", "Owner", "focusedUnit");
+		// The unit models: no horse (only mounted models hold one), panel, speaker and goal are set at run time.
+		object assets = Find("AssetManager").GetMethod("GetInstance").Invoke(null, null);
+		MethodInfo load = assets.GetType().GetMethod("LoadAsset");
+		foreach (string table in new[] { "unitDatas", "propDatas" })
+			foreach (object unit in (Array)Find("ClientData").GetField(table, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))
+			{
+				string path = (string)unit.GetType().GetMethod("GetModelPath").Invoke(unit, null);
+				if (string.IsNullOrEmpty(path)) continue;
+				PrefabWithout(load.Invoke(assets, new object[] { path, null }) as GameObject, "Unit", "Horse", "panel", "Speaker", "questGoal");
+			}
+		menu.SetActive(false);
+		buffView.SetActive(false);
+		relation.SetActive(false);
 	}
 
 	static void Team()
@@ -381,7 +2069,36 @@ public static class GameHost
 				Button(Field(mb, "OKButton"), mb, "OnOkCallback");
 				Button(Field(mb, "YesButton"), mb, "OnYesCallback");
 				Button(Field(mb, "NoButton"), mb, "OnNoCallback");
+				// The button captions carry their Localizer, which the page switches on and off.
+				string[] keys = { "OK", "Confirm", "Cancel" };
+				string[] labels = { "OKStrLabel", "YesStrLabel", "NoStrLabel" };
+				for (int i = 0; type == "MessagePage" && i < labels.Length; i++)
+				{
+					GameObject go = Field(mb, labels[i]);
+					if (Of(go, "Localizer") != null) continue;
+					object content = Get(Add(go, "Localizer"), "content");
+					content.GetType().GetField("key").SetValue(content, keys[i]);
+				}
+				// The input dialog's two text fields (ten and twenty characters wide), each showing its text on a label.
+				if (type == "MessagePage")
+					foreach (string box in new[] { "InputBoxTen", "InputBoxTweenty" })
+					{
+						GameObject go = Field(mb, box);
+						if (go.GetComponent<UIInput>() == null) go.AddComponent<UIInput>().label = Child(go, "Label").AddComponent<UILabel>();
+					}
 			}
+		}
+	}
+
+	/// <summary>Empties target's fields that the scene left empty (see EmptyFields).</summary>
+	internal static void Clear(Component target, string[] fields)
+	{
+		foreach (string field in fields)
+		{
+			object placeholder = Get(target, field);
+			Set(target, field, null);
+			GameObject go = placeholder is Component ? ((Component)placeholder).gameObject : placeholder as GameObject;
+			if (go != null) UnityEngine.Object.DestroyImmediate(go);
 		}
 	}
 
@@ -425,7 +2142,35 @@ public static class GameHost
 		if (go == null || target == null) return;
 		UIButton button = go.GetComponent<UIButton>();
 		if (button == null) button = go.AddComponent<UIButton>();
+		// A scene sets each target once, however often the inspector's part is run over it.
+		if (button.onClick.Exists(d => d.target == (MonoBehaviour)target && d.methodName == method)) return;
 		button.onClick.Add(new EventDelegate((MonoBehaviour)target, method));
+	}
+
+	/// <summary>The prefab at path holding a type component whose fields (set at run time, not in the prefab) are empty.</summary>
+	static void PrefabWithout(string path, string type, params string[] fields)
+	{
+		PrefabWithout(Resources.Load(path, typeof(GameObject)) as GameObject, type, fields);
+	}
+
+	static void PrefabWithout(GameObject prefab, string type, params string[] fields)
+	{
+		Type t = Find(type);
+		if (prefab == null || t == null) return;
+		Component c = prefab.GetComponent(t);
+		foreach (string field in fields)
+		{
+			Component placeholder = Get(c, field) as Component;
+			Set(c, field, null);
+			if (placeholder != null && placeholder.gameObject != prefab) UnityEngine.Object.DestroyImmediate(placeholder.gameObject);
+		}
+	}
+
+	/// <summary>Makes go call target.method(GameObject) when clicked (a UIEventListener, as the scene set it).</summary>
+	static void Listener(GameObject go, Component target, string method)
+	{
+		if (go == null || target == null) return;
+		UIEventListener.Get(go).onClick = (UIEventListener.VoidDelegate)Delegate.CreateDelegate(typeof(UIEventListener.VoidDelegate), target, method);
 	}
 
 	/// <summary>A text field under parent whose value shows on label.</summary>
@@ -451,7 +2196,7 @@ public static class GameHost
 		{
 			case "click":
 			{
-				GameObject go = GameObject.Find(rest);
+				GameObject go = rest.Contains("#") ? Nth(rest) : GameObject.Find(rest);
 				if (go == null) return "no active object: " + rest;
 				go.SendMessage("OnClick");
 				return null;
@@ -512,10 +2257,218 @@ public static class GameHost
 		return (IEnumerable<GameObject>)live.Invoke(null, null);
 	}
 
+	/// <summary>"PATH#N": the Nth (from 1) active object at PATH, for list cards that share a name.</summary>
+	static GameObject Nth(string pathAndIndex)
+	{
+		int hash = pathAndIndex.LastIndexOf('#');
+		string path = pathAndIndex.Substring(0, hash);
+		int n;
+		if (!int.TryParse(pathAndIndex.Substring(hash + 1), out n)) return null;
+		foreach (GameObject go in Objects())
+			if (go.activeInHierarchy && PathOf(go) == path && --n == 0) return go;
+		return null;
+	}
+
 	static string PathOf(GameObject go)
 	{
 		string path = go.name;
 		for (Transform t = go.transform.parent; t != null; t = t.parent) path = t.name + "/" + path;
 		return path;
+	}
+}
+
+/// <summary>
+/// A list card's click as the scene's button sent it: the page's method with the card.
+/// </summary>
+public class CardClick : MonoBehaviour
+{
+	public MonoBehaviour page;
+	public string method;
+	public Component card;
+
+	public void Set(Component page, string method, Component card)
+	{
+		this.page = (MonoBehaviour)page;
+		this.method = method;
+		this.card = card;
+	}
+
+	void OnClick()
+	{
+		page.GetType().GetMethod(method).Invoke(page, new object[] { card });
+	}
+}
+
+/// <summary>
+/// A guild list card's button as the scene sent it: the page's method with the card's guild.
+/// </summary>
+public class GuildCardClick : MonoBehaviour
+{
+	public MonoBehaviour page;
+	public string method;
+	public Component card;
+
+	public void Set(Component page, string method, Component card)
+	{
+		this.page = (MonoBehaviour)page;
+		this.method = method;
+		this.card = card;
+	}
+
+	void OnClick()
+	{
+		object guild = card.GetType().GetField("guildObject").GetValue(card);
+		page.GetType().GetMethod(method).Invoke(page, new object[] { guild });
+	}
+}
+
+/// <summary>
+/// A tab of the guild frame (/knightspage/): closes the tab shown and opens url in its place.
+/// </summary>
+public class GuildTabClick : MonoBehaviour
+{
+	public MonoBehaviour tabPage;
+	public string url;
+
+	public void Set(Component tabPage, string url)
+	{
+		this.tabPage = (MonoBehaviour)tabPage;
+		this.url = url;
+	}
+
+	void OnClick()
+	{
+		FieldInfo active = tabPage.GetType().GetField("ActiveTab");
+		Component shown = active.GetValue(tabPage) as Component;
+		Type manager = tabPage.GetType().Assembly.GetType("UIFrameManager");
+		if (shown != null && shown != tabPage) manager.GetMethod("CloseURL").Invoke(null, new object[] { (string)shown.GetType().GetField("URL").GetValue(shown) });
+		active.SetValue(tabPage, manager.GetMethod("GetPageFromURL").Invoke(null, new object[] { url }));
+		manager.GetMethod("GoURL").Invoke(null, new object[] { url });
+	}
+}
+
+/// <summary>
+/// The scene table's last word on references: the scene load gives every empty reference a
+/// placeholder after the scene table's part; the actions added here run when the scene wakes,
+/// after that and before any page of the frame opens.
+/// </summary>
+public class AfterFill : MonoBehaviour
+{
+	readonly List<Action> actions = new List<Action>();
+
+	public static void Add(GameObject go, Action action)
+	{
+		AfterFill after = go.GetComponent<AfterFill>() ?? go.AddComponent<AfterFill>();
+		after.actions.Add(action);
+	}
+
+	void Awake()
+	{
+		foreach (Action action in actions) action();
+	}
+}
+
+/// <summary>
+/// Fields a scene left empty, for the game to set at run time. The scene load gives every empty
+/// reference a placeholder after the scene table's part, so they are emptied when the scene wakes
+/// (before the game's Start).
+/// </summary>
+public class EmptyFields : MonoBehaviour
+{
+	internal Component target;
+	internal string[] fields;
+
+	void Awake()
+	{
+		GameHost.Clear(target, fields);
+	}
+}
+
+/// <summary>
+/// A list card's click as the scene's button message sent it: the page's method with the clicked
+/// card's object (PurchaseThingsPage.SelectCard).
+/// </summary>
+public class SelectClick : MonoBehaviour
+{
+	public MonoBehaviour page;
+	public string method;
+
+	public void Set(Component page, string method)
+	{
+		this.page = (MonoBehaviour)page;
+		this.method = method;
+	}
+
+	void OnClick()
+	{
+		page.SendMessage(method, gameObject);
+	}
+}
+
+/// <summary>
+/// A button on a list card as the scene sent it: the page's method with the card's object
+/// (ManageFriendsPage.Accept/Reject/DeleteFriend/ChatWitchThisGuy).
+/// </summary>
+public class CardButton : MonoBehaviour
+{
+	public MonoBehaviour page;
+	public string method;
+	public GameObject card;
+
+	public void Set(Component page, string method, GameObject card)
+	{
+		this.page = (MonoBehaviour)page;
+		this.method = method;
+		this.card = card;
+	}
+
+	void OnClick()
+	{
+		page.SendMessage(method, card);
+	}
+}
+
+/// <summary>
+/// A list card template whose fields the prefab left empty: the scene load gives them
+/// placeholders, so they are emptied when the template first wakes (its page opens), and the
+/// template is hidden then, before the page clones it.
+/// </summary>
+public class TemplateWithout : MonoBehaviour
+{
+	internal Component target;
+	internal string[] fields;
+
+	public void Set(Component target, params string[] fields)
+	{
+		this.target = target;
+		this.fields = fields;
+	}
+
+	void Awake()
+	{
+		GameHost.Clear(target, fields);
+		gameObject.SetActive(false);
+		Destroy(this);
+	}
+}
+
+/// <summary>
+/// A member card's submit button as the scene sent it: KnightsMemberListPage.SubmitMsgLabel with
+/// the card.
+/// </summary>
+public class GuildMemberIntroClick : MonoBehaviour
+{
+	public MonoBehaviour page;
+	public Component card;
+
+	public void Set(Component page, Component card)
+	{
+		this.page = (MonoBehaviour)page;
+		this.card = card;
+	}
+
+	void OnClick()
+	{
+		page.GetType().GetMethod("SubmitMsgLabel").Invoke(page, new object[] { card });
 	}
 }

@@ -506,6 +506,7 @@ public class AchievementTitlePage : UIFramePage
 		ServerResponseObject SRO = new ServerResponseObject();
 
 		yield return StartCoroutine(BaseLobbyMode.instance.UpdateUserData(true));
+		yield return StartCoroutine(ClientData.instance.UserData.UpdateAchievementTitles(false));
 		
 		UpdateAchievementTitleList();
 		

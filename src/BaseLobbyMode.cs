@@ -3021,7 +3021,7 @@ public class BaseLobbyMode : MonoBehaviour
 
 					e = loginRewardPage.OpenDailyReward();
 					while (e.MoveNext()) {
-						yield return null;
+						yield return e.Current;
 					}
 
 					break;

@@ -573,7 +573,7 @@ public class ChatRoomPage : UIFramePage
             IEnumerator roomUpdate = updateRoom();
             while (roomUpdate.MoveNext())
             {
-                yield return null;
+                yield return roomUpdate.Current;
             }
             BaseLobbyMode.instance.CloseConnectingPage();
         }

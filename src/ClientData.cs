@@ -729,7 +729,7 @@ public partial class ClientData
 	public ActivityStoreContent GetShopTradeContent(ShopItemType type, int id)
 	{
 		if (activityContent == null) return null;
-		return Array.Find(activityContent, s => s.shopType == (int)type && s.id == id);
+		return Array.Find(activityContent, s => s.shopType == (int)type && s.shopID == id);
 	}
 
 	/// <summary>

@@ -105,6 +105,7 @@ public class ClubPage : UIFramePage
 
             iapServiceDay = serv;
         }
+        AddServiceBtn.SetActive(!string.IsNullOrEmpty(productID));
 
         if (ClientData.instance.webAnnoURLs.ContainsKey("ClubServiceURL"))
         {

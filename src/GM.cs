@@ -8,6 +8,8 @@ public class GM {
 
 	#region GmNumberContext
 	public void RegisterGmCommand() {
+		foreach (GmCmd cmd in Enum.GetValues(typeof(GmCmd)))
+			if (cmd != GmCmd.none) GmConsole.instance.RegisterCommand(cmd.ToString(), GmWeaponCommand);
 	}
 	#endregion
 
@@ -462,11 +464,20 @@ public class GM {
     }
 
     IEnumerator GmRequest(string[] args) {
-        yield break;
+        Dictionary<string, object> param = new Dictionary<string, object>();
+        param.Add("args", args);
+        ServerResponseObject SRO = new ServerResponseObject();
+        yield return GmConsole.instance.StartCoroutine(ServerUtil.RESTCall("GmCommand", param, SRO));
+        if (SRO.IsFailed) {
+            GmConsole.instance.PrintLog(SRO.Result, LogType.Warning);
+            yield break;
+        }
+        yield return GmConsole.instance.StartCoroutine(GmResponse(JsonMapper.ToObject<GmReposeObject>(SRO.Result)));
     }
 
 	IEnumerator GmResponse(GmReposeObject gmro) {
-        yield break;
+        yield return GmConsole.instance.StartCoroutine(BaseLobbyMode.instance.UpdateUserData(true));
+        GmConsole.instance.PrintLog(string.Format("{0} = {1}", gmro.cmd, gmro.json), LogType.Log);
     }
 
 	#endregion

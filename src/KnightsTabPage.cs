@@ -1,3 +1,4 @@
+using System.Collections;
 using UnityEngine;
 
 /// <summary>
@@ -5,6 +6,8 @@ using UnityEngine;
 /// (ActiveTab), the tab bar (showTab) and the back button, which each tab points at the page to
 /// close (its location) and the address to go to. serverCoolDownTime is when the guild data was
 /// last fetched; pages fetch again 30 s after it, and set it to 0 to force a fetch.
+/// Opening it opens its first tab: the guild's info page for a member of a guild, the page that
+/// creates or finds one for anyone else (the user data is fetched first unless fresh).
 /// </summary>
 public class KnightsTabPage : UIFramePage
 {
@@ -24,6 +27,45 @@ public class KnightsTabPage : UIFramePage
 				tabBar.SetActive(value);
 			}
 		}
+	}
+
+	public string freeMainURL = "/knightsfreemain/";
+	public string infoURL = "/knightsinfo/";
+
+	public override void OnOpen(string[] param)
+	{
+		base.OnOpen(param);
+		StopCoroutine("OpenFirstTab");
+		StartCoroutine("OpenFirstTab");
+	}
+
+	public override void OnClose()
+	{
+		if (ActiveTab != null && ActiveTab != this)
+		{
+			UIFrameManager.CloseURL(ActiveTab.URL);
+		}
+		base.OnClose();
+	}
+
+	IEnumerator OpenFirstTab()
+	{
+		if (Time.realtimeSinceStartup - serverCoolDownTime > 30f)
+		{
+			IEnumerator update = BaseLobbyMode.instance.OnlyUpdateUserData();
+			while (update.MoveNext())
+			{
+				yield return update.Current;
+			}
+		}
+		if (ActiveTab != null && ActiveTab != this)
+		{
+			UIFrameManager.CloseURL(ActiveTab.URL);
+		}
+		bool inGuild = !string.IsNullOrEmpty(ClientData.instance.UserData.guildID);
+		showTab = inGuild;
+		ActiveTab = UIFrameManager.GetPageFromURL(inGuild ? infoURL : freeMainURL);
+		UIFrameManager.GoURL(inGuild ? infoURL : freeMainURL);
 	}
 
 	public void ChangeLocation(UIFramePage location, string goURL)

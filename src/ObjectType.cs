@@ -4,11 +4,11 @@
 /// </summary>
 public enum ObjectType
 {
-	Unit = 0,
+	Item = 0,
 	Skill = 1,
-	Item = 2,
+	Unit = 2,
 	Gold = 3,
 	Gem = 4,
-	Weapon = 5,
+	Weapon = 9,
 	MAX
 }

@@ -2729,7 +2729,7 @@ public class Unit : MonoBehaviour {
             
             int wType = GetWeaponTypeAndEquip();
             Dictionary<string, string> overrideMap = null;
-            overrideMap = ClientData.instance.StaticAnimSetting.OverrideMapping(UnitID, wType, ccf.animation);
+            overrideMap = ClientData.instance.StaticAnimSetting != null ? ClientData.instance.StaticAnimSetting.OverrideMapping(UnitID, wType, ccf.animation) : ccf.animation;
             if (overrideMap != null) {
                 foreach (KeyValuePair<string, string> kvp in overrideMap) {
                     AnimationClip acp = AssetManager.GetInstance().LoadAnimClip(kvp.Value);

@@ -1654,7 +1654,7 @@ public class WeaponSystem
         }
         else
         {
-            string errorCode = JsonMapper.ToObject<string>(sro.Result);
+            string errorCode = sro.Result;
             wro.Done(errorCode);
         }
     }
@@ -1690,7 +1690,7 @@ public class WeaponSystem
         }
         else
         {
-            string errorCode = JsonMapper.ToObject<string>(sro.Result);
+            string errorCode = sro.Result;
             wro.Done(errorCode);
         }
     }
@@ -1741,7 +1741,7 @@ public class WeaponSystem
         }
         else
         {
-            string errorCode = JsonMapper.ToObject<string>(sro.Result);
+            string errorCode = sro.Result;
             wro.Done(errorCode);
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in for the GHome sign-in SDK (com.snda.ghome.sdk): the account it signs in as, read from ghome.json beside these files.
+// Stand-in for the GHome sign-in SDK (com.snda.ghome.sdk): the account it signs in as, read from ghome.json beside these files, or named by $GHOME_USERID.
 using System;
 using System.IO;
 using System.Text.Json;
@@ -30,7 +30,7 @@ namespace GHomeSdk
 		{
 			GHomeSettings settings = new GHomeSettings();
 			string path = FindFile();
-			if (path == null) return settings;
+			if (path != null)
 			using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path)))
 			{
 				JsonElement root = doc.RootElement;
@@ -38,6 +38,13 @@ namespace GHomeSdk
 				if (root.TryGetProperty("userid", out e)) settings.userid = e.ToString();
 				if (root.TryGetProperty("ticket", out e)) settings.ticket = e.ToString();
 				if (root.TryGetProperty("channelCode", out e)) settings.channelCode = e.ToString();
+			}
+			// GHOME_USERID picks another account (a second player on the same machine).
+			string account = Environment.GetEnvironmentVariable("GHOME_USERID");
+			if (!string.IsNullOrEmpty(account))
+			{
+				settings.userid = account;
+				settings.ticket = "local-ticket-" + account;
 			}
 			return settings;
 		}

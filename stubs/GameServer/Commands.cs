@@ -91,16 +91,10 @@ namespace GameServer
 				case "CreateAvatar": return CreateAvatar(call);
 				case "GetUserData": return GetUserData(call);
 				case "GetAvatarData": return GetAvatarData(call);
-				case "ListGuildBuild": return string.IsNullOrEmpty(call.Text("guildID")) ? Ok(new JsonArray()) : Ok("error_notInAGuild");
 				case "GetNotice": return GetNotice(call);
 				case "ClearNotify": return ClearNotify(call);
 				case "GetActivityNow": return Ok(lists["activities"].DeepClone());
-				case "GetShopContent": return Ok(lists["shopContent"].DeepClone());
-				case "GetKPShopContent": return Ok(lists["kpShopContent"].DeepClone());
 				case "GetServerTime": return Ok(DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString());
-				case "GetSpellbook": return Ok(new JsonObject { ["pages"] = new JsonArray() });
-				case "getTitleList": return Ok(new JsonArray());
-				case "GetDailyRewardList": return Ok(new JsonArray());
 				case "CommitEvent": return CommitEvent(call);
 				case "CreateRoom": return CreateRoom(call);
 				case "JoinRoom": return JoinRoom(call);
@@ -215,7 +209,7 @@ namespace GameServer
 			string betaCode = call.Text("betaCode");
 			if (betaCode != null && !Listed("betaCodes", betaCode)) return Ok("errorBetaDeny");
 			string inviteCode = call.Text("inviteCode");
-			if (inviteCode != null && !Listed("inviteCodes", inviteCode)) return Ok("error_InviteCodeInvalid");
+			if (inviteCode != null && !Listed("inviteCodes", inviteCode) && !IsPlayersInviteCode(inviteCode)) return Ok("error_InviteCodeInvalid");
 			Player other = players.FindByAvatarName(name);
 			if (other != null && other != p) return Ok("error_DuplicateName");
 

@@ -1,6 +1,7 @@
 // Stand-in for the game's server: raid rooms, shared by the REST room calls (CreateRoom, JoinRoom,
 // GetRoom, ListRooms in Commands.cs) and the raid room channel (RaidChannel.cs). A room's JSON is
-// SocketUtil.RoomObject's shape.
+// SocketUtil.RoomObject's shape. Room UIDs are "RoomUID<n>": the client shows and searches by the
+// number after that 7-letter prefix (RaidCard.Setup, RaidSearchPage.SearchRoom).
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
@@ -64,7 +65,7 @@ namespace GameServer
 			lock (this)
 			{
 				Room r = new Room();
-				r.roomUID = "room" + (next++);
+				r.roomUID = "RoomUID" + (next++);
 				r.hostID = hostUID;
 				r.areaID = areaID;
 				r.questID = questID;

@@ -1,0 +1,571 @@
+// Stand-in for the game's server: the guild ("knights") calls — create, find and join,
+// invitations, members and applications, the info page and board, buildings, the guild dungeon
+// and the guild arena. Seed data: Data/Guild.json (the guilds, their requests, invitations, board
+// and buildings); a player's membership is his record's userData.guildID and guildJob.
+// Guild answers are KnightsGuildObject rows; failures the client reads as caption keys go in
+// "result" ("error_..."). The dungeon answers {"error": code, "msg": caption key, "data": ..}
+// (src/KnightGuildDungeon.cs).
+using System;
+using System.Collections.Generic;
+using System.Text.Json.Nodes;
+
+namespace GameServer
+{
+	public sealed partial class Commands
+	{
+		JsonObject guildData;
+
+		JsonObject GuildData()
+		{
+			if (guildData == null) guildData = Files.ReadObject("Guild.json");
+			return guildData;
+		}
+
+		JsonArray Guilds { get { return (JsonArray)GuildData()["guilds"]; } }
+
+		string AnswerGuild(string name, Call call)
+		{
+			switch (name)
+			{
+				case "CanCreateGuild": return CanCreateGuild(call);
+				case "CreateGuild": return CreateGuild(call);
+				case "GetGuildList": return GetGuildList(call);
+				case "GetRecommendedGuilds": return GetRecommendedGuilds(call);
+				case "SetGuildInfo": return SetGuildInfo(call);
+				case "RequestJoinGuild": return RequestJoinGuild(call);
+				case "ListInviteJoinGuild": return ListInviteJoinGuild(call);
+				case "ReplyInviteJoinGuild": return ReplyInviteJoinGuild(call);
+				case "ListGuildMembers": return ListGuildMembers(call);
+				case "KickFromGuild": return KickFromGuild(call);
+				case "SetGuildJob": return SetGuildJob(call);
+				case "SetGuildSelfIntro": return SetGuildSelfIntro(call);
+				case "ListGuildRequests": return ListGuildRequests(call);
+				case "ReplyRequestJoinGuild": return ReplyRequestJoinGuild(call);
+				case "ListGuildBoard": return ListGuildBoard(call);
+				case "PostGuildBoard": return PostGuildBoard(call);
+				case "ListGuildBuild": return ListGuildBuild(call);
+				case "UseGuildBuild": return UseGuildBuild(call);
+				case "GetBuildingDate": return GetBuildingDate(call);
+				case "HelpGuildBuild": return HelpGuildBuild(call);
+			}
+			return null;
+		}
+
+		Player GuildCaller(Call call)
+		{
+			string uid = call.Text("UID");
+			return players.Get(string.IsNullOrEmpty(uid) ? call.uid : uid);
+		}
+
+		JsonObject Guild(string guildID)
+		{
+			if (string.IsNullOrEmpty(guildID)) return null;
+			foreach (JsonNode g in Guilds)
+				if (g != null && (string)g["guildID"] == guildID) return (JsonObject)g;
+			return null;
+		}
+
+		static string GuildOf(Player p)
+		{
+			JsonNode id = p == null ? null : p.userData["guildID"];
+			return id == null ? string.Empty : id.ToString();
+		}
+
+		static string JobOf(Player p)
+		{
+			JsonNode job = p.userData["guildJob"];
+			return job == null ? string.Empty : job.ToString();
+		}
+
+		/// <summary>The caller's guild, or null when he is in none.</summary>
+		JsonObject CallerGuild(Player p)
+		{
+			return Guild(GuildOf(p));
+		}
+
+		List<Player> Members(string guildID)
+		{
+			List<Player> members = new List<Player>();
+			foreach (Player p in players.All)
+				if (GuildOf(p) == guildID) members.Add(p);
+			// The president first, then by the day they joined.
+			members.Sort((a, b) => (JobOf(a) == "president" ? 0 : 1).CompareTo(JobOf(b) == "president" ? 0 : 1));
+			return members;
+		}
+
+		/// <summary>The guild as KnightsGuildObject reads it.</summary>
+		JsonObject GuildInfo(JsonObject g)
+		{
+			JsonObject info = new JsonObject();
+			foreach (string key in new[] { "guildID", "name", "leaderID", "iconID", "level", "rank", "contribution", "activityPoint", "direction", "joinMethod", "isHiring", "maxMemberAmount", "noticeBoard", "hireBoard", "createdAt" })
+				info[key] = g[key] == null ? null : g[key].DeepClone();
+			info["memberAmount"] = Members((string)g["guildID"]).Count;
+			info["achievements"] = new JsonArray();
+			return info;
+		}
+
+		void JoinGuild(Player p, JsonObject g, string job)
+		{
+			p.userData["guildID"] = (string)g["guildID"];
+			p.userData["guildJob"] = job;
+			p.userData["joinDate"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+			p.userData["guildActive"] = true;
+			foreach (JsonNode other in Guilds)
+			{
+				RemoveFor((JsonArray)other["requests"], p.UID);
+				RemoveFor((JsonArray)other["invites"], p.UID);
+			}
+		}
+
+		static void RemoveFor(JsonArray list, string uid)
+		{
+			for (int i = list.Count - 1; i >= 0; i--)
+				if (list[i] != null && (string)list[i]["UID"] == uid) list.RemoveAt(i);
+		}
+
+		static JsonArray Page(List<JsonNode> rows, Call call)
+		{
+			int skip = Math.Max(0, call.Int("skip"));
+			int limit = call.param["limit"] == null ? int.MaxValue : call.Int("limit");
+			JsonArray page = new JsonArray();
+			for (int i = skip; i < rows.Count && page.Count < limit; i++) page.Add(rows[i]);
+			return page;
+		}
+
+		/// <summary>Whether the caller's job may do action (the guild settings' permission table).</summary>
+		static bool Allowed(Player p, string action)
+		{
+			switch (JobOf(p))
+			{
+				case "president": return true;
+				case "vicePresident": return action != "SetPresident" && action != "SetVicePresident" && action != "iconID";
+			}
+			return false;
+		}
+
+		// ---- create ----
+
+		int CreateCost { get { return (int)GuildData()["createCost"]; } }
+
+		string CanCreateGuild(Call call)
+		{
+			Player p = GuildCaller(call);
+			if (p == null) return Error("-2");
+			if (CallerGuild(p) != null) return Ok("error_HasGuild");
+			if (p.userData["gold"] == null || (int)p.userData["gold"] < CreateCost) return Ok("error_NotEnoughGold");
+			return Ok("ok");
+		}
+
+		string CreateGuild(Call call)
+		{
+			Player p = GuildCaller(call);
+			if (p == null) return Error("-2");
+			string check = CanCreateGuild(call);
+			if (check != Ok("ok")) return check;
+			string guildName = (call.Text("name") ?? string.Empty).Trim();
+			if (guildName.Length == 0) return Ok("error_KnightsName_empty");
+			foreach (JsonNode g in Guilds)
+				if (string.Equals((string)g["name"], guildName, StringComparison.OrdinalIgnoreCase)) return Ok("error_KnightsName_Exist");
+			int n = Guilds.Count + 1;
+			while (Guild("G" + n) != null) n++;
+			JsonObject guild = new JsonObject
+			{
+				["guildID"] = "G" + n, ["name"] = guildName, ["leaderID"] = p.UID, ["iconID"] = call.Int("iconID"), ["level"] = 1, ["rank"] = Guilds.Count + 1,
+				["contribution"] = 0, ["activityPoint"] = 0, ["direction"] = "Direction_0", ["joinMethod"] = "JoinMethod_1", ["isHiring"] = true,
+				["maxMemberAmount"] = 20, ["noticeBoard"] = string.Empty, ["hireBoard"] = string.Empty, ["createdAt"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+				["requests"] = new JsonArray(), ["invites"] = new JsonArray(), ["board"] = new JsonArray(),
+				["buildings"] = new JsonArray { new JsonObject { ["building_id"] = 1, ["id"] = 101, ["lv"] = 1, ["resource"] = new JsonArray() } }
+			};
+			Guilds.Add(guild);
+			p.userData["gold"] = (int)p.userData["gold"] - CreateCost;
+			JoinGuild(p, guild, "president");
+			return Ok(new JsonObject { ["result"] = "ok", ["guild"] = GuildInfo(guild) });
+		}
+
+		// ---- find and join, invitations ----
+
+		// By id (guildID / guildIDs), by name (a name alone asks whether it is taken: exact; with a
+		// page size it is a search: part of the name), by direction and join method.
+		string GetGuildList(Call call)
+		{
+			List<string> ids = call.Texts("guildIDs");
+			string id = call.Text("guildID");
+			if (!string.IsNullOrEmpty(id)) ids.Add(id);
+			string guildName = call.Text("guildName") ?? string.Empty;
+			bool search = call.param["limit"] != null;
+			string direction = call.Text("direction"), joinMethod = call.Text("joinMethod");
+			List<JsonNode> found = new List<JsonNode>();
+			foreach (JsonNode n in Guilds)
+			{
+				JsonObject g = (JsonObject)n;
+				if (ids.Count > 0 || call.param["guildIDs"] != null) { if (!ids.Contains((string)g["guildID"])) continue; }
+				else if (guildName.Length > 0)
+				{
+					string gn = (string)g["name"];
+					if (search ? gn.IndexOf(guildName, StringComparison.OrdinalIgnoreCase) < 0 : !string.Equals(gn, guildName, StringComparison.OrdinalIgnoreCase)) continue;
+				}
+				if (!string.IsNullOrEmpty(direction) && (string)g["direction"] != direction) continue;
+				if (!string.IsNullOrEmpty(joinMethod) && (string)g["joinMethod"] != joinMethod) continue;
+				found.Add(GuildInfo(g));
+			}
+			return Ok(Page(found, call));
+		}
+
+		string GetRecommendedGuilds(Call call)
+		{
+			Player p = GuildCaller(call);
+			List<JsonNode> found = new List<JsonNode>();
+			foreach (JsonNode n in Guilds)
+				if ((bool)n["isHiring"] && (string)n["guildID"] != GuildOf(p)) found.Add(GuildInfo((JsonObject)n));
+			return Ok(Page(found, call));
+		}
+
+		// A guild that anyone may join (JoinMethod_0) takes the player at once ("joined"); the others
+		// keep his request for their officers ("ok").
+		string RequestJoinGuild(Call call)
+		{
+			Player p = GuildCaller(call);
+			if (p == null) return Error("-2");
+			if (CallerGuild(p) != null) return Ok("error_HasGuild");
+			JsonObject g = Guild(call.Text("guildID"));
+			if (g == null) return Ok("error_GuildNotFound");
+			if (Members((string)g["guildID"]).Count >= (int)g["maxMemberAmount"]) return Ok("error_GuildFull");
+			if ((string)g["joinMethod"] == "JoinMethod_0")
+			{
+				JoinGuild(p, g, "member");
+				return Ok("joined");
+			}
+			JsonArray requests = (JsonArray)g["requests"];
+			RemoveFor(requests, p.UID);
+			requests.Add(new JsonObject { ["UID"] = p.UID, ["msg"] = call.Text("msg") ?? string.Empty, ["createdAt"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") });
+			return Ok("ok");
+		}
+
+		string ListInviteJoinGuild(Call call)
+		{
+			Player p = GuildCaller(call);
+			if (p == null) return Error("-2");
+			List<JsonNode> found = new List<JsonNode>();
+			foreach (JsonNode g in Guilds)
+				foreach (JsonNode i in (JsonArray)g["invites"])
+					if ((string)i["UID"] == p.UID)
+						found.Add(new JsonObject { ["UID"] = p.UID, ["from"] = (string)i["from"], ["guildID"] = (string)g["guildID"], ["active"] = true, ["updatedAt"] = (string)i["updatedAt"] });
+			return Ok(Page(found, call));
+		}
+
+		// reply true joins the inviting guild; false declines its invitation, or every one when no
+		// guild is named.
+		string ReplyInviteJoinGuild(Call call)
+		{
+			Player p = GuildCaller(call);
+			if (p == null) return Error("-2");
+			string guildID = call.Text("guildID");
+			if (call.Text("reply") == "true")
+			{
+				JsonObject g = Guild(guildID);
+				if (g == null) return Ok("error_GuildNotFound");
+				if (CallerGuild(p) != null) return Ok("error_HasGuild");
+				bool invited = false;
+				foreach (JsonNode i in (JsonArray)g["invites"]) if ((string)i["UID"] == p.UID) invited = true;
+				if (!invited) return Ok("error_NoInvitation");
+				JoinGuild(p, g, "member");
+				return Ok("ok");
+			}
+			foreach (JsonNode g in Guilds)
+				if (string.IsNullOrEmpty(guildID) || (string)g["guildID"] == guildID) RemoveFor((JsonArray)g["invites"], p.UID);
+			return Ok("ok");
+		}
+
+		// ---- members and applications ----
+
+		string ListGuildMembers(Call call)
+		{
+			string guildID = call.Text("guildID");
+			if (Guild(guildID) == null) return Ok("error_notInAGuild");
+			List<JsonNode> uids = new List<JsonNode>();
+			foreach (Player m in Members(guildID)) uids.Add(m.UID);
+			return Ok(Page(uids, call));
+		}
+
+		/// <summary>The caller in guildID with the right to action, and the target member; or the error key.</summary>
+		string Officer(Call call, string action, out Player p, out Player target)
+		{
+			p = GuildCaller(call);
+			target = players.Get(call.Text("targetUID"));
+			if (p == null) return Error("-2");
+			if (CallerGuild(p) == null || GuildOf(p) != call.Text("guildID")) return Ok("error_notInAGuild");
+			if (!Allowed(p, action)) return Ok("error_NoPermission");
+			if (target == null || GuildOf(target) != GuildOf(p)) return Ok("error_NotGuildMember");
+			if (target == p) return Ok("error_NoPermission");
+			return null;
+		}
+
+		string KickFromGuild(Call call)
+		{
+			Player p, target;
+			string error = Officer(call, "KickFromGuild", out p, out target);
+			if (error != null) return error;
+			if (JobOf(target) == "president" || (JobOf(target) == "vicePresident" && JobOf(p) != "president")) return Ok("error_NoPermission");
+			target.userData["guildID"] = string.Empty;
+			target.userData["guildJob"] = string.Empty;
+			return Ok("ok");
+		}
+
+		// "president" hands the guild over: the caller becomes a member.
+		string SetGuildJob(Call call)
+		{
+			// The member list asks for "vice-president"; the guild settings name the job "vicePresident".
+			string job = call.Text("job") == "vice-president" ? "vicePresident" : call.Text("job");
+			string action = job == "president" ? "SetPresident" : job == "vicePresident" ? "SetVicePresident" : job == "member" ? "SetMember" : null;
+			if (action == null) return Ok("error_BadRequest");
+			Player p, target;
+			string error = Officer(call, action, out p, out target);
+			if (error != null) return error;
+			target.userData["guildJob"] = job;
+			if (job == "president")
+			{
+				p.userData["guildJob"] = "member";
+				CallerGuild(p)["leaderID"] = target.UID;
+			}
+			return Ok("ok");
+		}
+
+		string SetGuildSelfIntro(Call call)
+		{
+			Player p = GuildCaller(call);
+			if (p == null) return Error("-2");
+			if (CallerGuild(p) == null) return Ok("error_notInAGuild");
+			p.userData["selfIntro"] = call.Text("msg") ?? string.Empty;
+			return Ok("ok");
+		}
+
+		string ListGuildRequests(Call call)
+		{
+			Player p = GuildCaller(call);
+			if (p == null) return Error("-2");
+			JsonObject g = CallerGuild(p);
+			if (g == null || (string)g["guildID"] != call.Text("guildID")) return Ok("error_notInAGuild");
+			List<JsonNode> found = new List<JsonNode>();
+			foreach (JsonNode r in (JsonArray)g["requests"])
+				found.Add(new JsonObject { ["UID"] = (string)r["UID"], ["guildName"] = (string)g["name"], ["msg"] = (string)r["msg"], ["createdAt"] = (string)r["createdAt"] });
+			return Ok(Page(found, call));
+		}
+
+		// Agreeing takes each applicant still without a guild (error_HasGuild when none is left),
+		// up to the guild's size (error_knightsAgreeTooMuch); the answer lists the members taken.
+		string ReplyRequestJoinGuild(Call call)
+		{
+			Player p = GuildCaller(call);
+			if (p == null) return Error("-2");
+			JsonObject g = CallerGuild(p);
+			if (g == null || (string)g["guildID"] != call.Text("guildID")) return Ok("error_notInAGuild");
+			if (!Allowed(p, "ReplyRequestJoinGuild")) return Ok("error_NoPermission");
+			List<string> targets = call.Texts("targetUIDArr");
+			JsonArray requests = (JsonArray)g["requests"];
+			JsonArray taken = new JsonArray();
+			if (call.Text("reply") == "true")
+			{
+				if (Members((string)g["guildID"]).Count + targets.Count > (int)g["maxMemberAmount"]) return Ok("error_knightsAgreeTooMuch");
+				foreach (string uid in targets)
+				{
+					Player applicant = players.Get(uid);
+					if (applicant == null || CallerGuild(applicant) != null) continue;
+					JoinGuild(applicant, g, "member");
+					taken.Add(uid);
+				}
+				foreach (string uid in targets) RemoveFor(requests, uid);
+				if (taken.Count == 0) return Ok("error_HasGuild");
+			}
+			else
+				foreach (string uid in targets) RemoveFor(requests, uid);
+			return Ok(new JsonObject { ["result"] = "ok", ["members"] = taken });
+		}
+
+		// ---- info page and board ----
+
+		string SetGuildInfo(Call call)
+		{
+			Player p = GuildCaller(call);
+			if (p == null) return Error("-2");
+			JsonObject g = CallerGuild(p);
+			if (g == null) return Ok("error_notInAGuild");
+			string key = call.Text("key");
+			if (key != "iconID" && key != "noticeBoard" && key != "hireBoard" && key != "direction" && key != "joinMethod") return Ok("error_BadRequest");
+			if (!Allowed(p, key)) return Ok("error_NoPermission");
+			if (key == "iconID") g[key] = call.Int("val");
+			else g[key] = call.Text("val") ?? string.Empty;
+			return Ok("ok");
+		}
+
+		string ListGuildBoard(Call call)
+		{
+			Player p = GuildCaller(call);
+			if (p == null) return Error("-2");
+			JsonObject g = CallerGuild(p);
+			if (g == null || (string)g["guildID"] != call.Text("guildID")) return Ok("error_notInAGuild");
+			// Newest first.
+			List<JsonNode> posts = new List<JsonNode>();
+			JsonArray board = (JsonArray)g["board"];
+			for (int i = board.Count - 1; i >= 0; i--) posts.Add(board[i].DeepClone());
+			return Ok(Page(posts, call));
+		}
+
+		string PostGuildBoard(Call call)
+		{
+			Player p = GuildCaller(call);
+			if (p == null) return Error("-2");
+			JsonObject g = CallerGuild(p);
+			if (g == null || (string)g["guildID"] != call.Text("guildID")) return Ok("error_notInAGuild");
+			string msg = (call.Text("msg") ?? string.Empty).Trim();
+			if (msg.Length == 0) return Ok("error_EmptyMessage");
+			string now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+			JsonObject post = new JsonObject { ["UID"] = p.UID, ["msg"] = msg, ["guildID"] = (string)g["guildID"], ["type"] = call.Text("type") ?? string.Empty,
+				["name"] = call.Text("name"), ["lv"] = call.Int("lv"), ["date"] = now, ["active"] = true, ["createdAt"] = now, ["updatedAt"] = now };
+			if (call.param["avatarInfo"] is JsonObject avatar) post["avatarInfo"] = avatar.DeepClone();
+			if (call.param["team"] is JsonArray team) post["team"] = team.DeepClone();
+			((JsonArray)g["board"]).Add(post);
+			return Ok("ok");
+		}
+
+		// ---- buildings ----
+
+		JsonArray Buildings(JsonObject g)
+		{
+			JsonArray list = new JsonArray();
+			foreach (JsonNode b in (JsonArray)g["buildings"])
+			{
+				JsonObject row = (JsonObject)b.DeepClone();
+				row["guildID"] = (string)g["guildID"];
+				row["active"] = true;
+				list.Add(row);
+			}
+			return list;
+		}
+
+		string ListGuildBuild(Call call)
+		{
+			string guildID = call.Text("guildID");
+			if (string.IsNullOrEmpty(guildID)) return Ok(new JsonArray());
+			JsonObject g = Guild(guildID);
+			if (g == null) return Ok("error_notInAGuild");
+			return Ok(Buildings(g));
+		}
+
+		static JsonObject BuildingRow(int buildingID, int lv)
+		{
+			foreach (JsonNode n in StaticRows("GuildBuilding.txt"))
+				if ((int)n["building_id"] == buildingID && (int)n["lv"] == lv) return (JsonObject)n;
+			return null;
+		}
+
+		JsonObject GuildBuilding(JsonObject g, int buildingID)
+		{
+			foreach (JsonNode b in (JsonArray)g["buildings"])
+				if ((int)b["building_id"] == buildingID) return (JsonObject)b;
+			return null;
+		}
+
+		// Time layout the building card reads (KnightsBuildingCard: "ddd MMM dd yyyy HH:mm:ss GMT+0800 (CST)").
+		static string BuildingTime(DateTime utc)
+		{
+			return utc.AddHours(8).ToString("ddd MMM dd yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) + " GMT+0800 (CST)";
+		}
+
+		// A reward building (type 10) pays its gift once each parameter1 seconds; the player's last
+		// collection is buildingDate500.
+		string UseGuildBuild(Call call)
+		{
+			Player p = GuildCaller(call);
+			if (p == null) return Error("-2");
+			JsonObject g = CallerGuild(p);
+			if (g == null || (string)g["guildID"] != call.Text("guildID")) return Ok("error_notInAGuild");
+			JsonObject b = GuildBuilding(g, call.Int("building_id"));
+			JsonObject row = b == null ? null : BuildingRow((int)b["building_id"], (int)b["lv"]);
+			if (row == null || (int)row["type"] != 10) return Ok("error_BadRequest");
+			if (p.userData["buildingDate500Utc"] != null && DateTime.UtcNow < DateTime.Parse((string)p.userData["buildingDate500Utc"], null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal).AddSeconds((int)row["parameter1"]))
+				return Ok("error_BuildingNotReady");
+			int gold = Math.Max(100, (int)row["parameter2"]);
+			p.userData["gold"] = (p.userData["gold"] == null ? 0 : (int)p.userData["gold"]) + gold;
+			p.userData["buildingDate500Utc"] = DateTime.UtcNow.ToString("o");
+			p.userData["buildingDate500"] = BuildingTime(DateTime.UtcNow);
+			return Ok(new JsonArray { new JsonObject { ["type"] = "gold", ["value"] = 0, ["amount"] = gold } });
+		}
+
+		string GetBuildingDate(Call call)
+		{
+			Player p = GuildCaller(call);
+			if (p == null) return Error("-2");
+			JsonNode date = p.userData["buildingDate500"];
+			return Ok(new JsonObject { ["buildingDate500"] = date == null ? null : date.ToString() });
+		}
+
+		// Donations toward the next level's materials (gold from the player's gold, items from his
+		// items); the building rises a level once every material is in.
+		string HelpGuildBuild(Call call)
+		{
+			Player p = GuildCaller(call);
+			if (p == null) return Error("-2");
+			JsonObject g = CallerGuild(p);
+			if (g == null || (string)g["guildID"] != call.Text("guildID")) return Ok("error_notInAGuild");
+			JsonObject b = GuildBuilding(g, call.Int("building_id"));
+			if (b == null) return Ok("error_BadRequest");
+			JsonObject next = BuildingRow((int)b["building_id"], (int)b["lv"] + 1);
+			if (next == null) return Ok("error_BuildingMaxLevel");
+			JsonArray given = call.param["resource"] as JsonArray ?? new JsonArray();
+			int total = 0;
+			// Check everything first, then take it.
+			foreach (JsonNode r in given)
+			{
+				int amount = (int)r["amount"];
+				if (amount < 0) return Ok("error_BadRequest");
+				total += amount;
+				if (Owned(p, (string)r["type"], (int)r["id"]) < amount) return Ok((string)r["type"] == "gold" ? "error_NotEnoughGold" : "error_NotEnoughItem");
+			}
+			if (total == 0) return Ok("error_NothingDonated");
+			JsonArray resource = (JsonArray)b["resource"];
+			foreach (JsonNode r in given)
+			{
+				string type = (string)r["type"];
+				int id = (int)r["id"], amount = (int)r["amount"];
+				if (amount == 0) continue;
+				Take(p, type, id, amount);
+				JsonObject have = null;
+				foreach (JsonNode x in resource) if ((string)x["type"] == type && (int)x["id"] == id) have = (JsonObject)x;
+				if (have == null) resource.Add(have = new JsonObject { ["type"] = type, ["id"] = id, ["num"] = 0 });
+				have["num"] = (int)have["num"] + amount;
+			}
+			bool done = true;
+			for (int i = 1; i <= 3; i++)
+			{
+				string type = (string)next["Material" + i + "_Type"];
+				if (type == "0") continue;
+				int have = 0;
+				foreach (JsonNode x in resource) if ((string)x["type"] == type && (int)x["id"] == (int)next["Material" + i]) have = (int)x["num"];
+				if (have < (int)next["Material" + i + "_num"]) done = false;
+			}
+			if (done)
+			{
+				b["lv"] = (int)next["lv"];
+				b["id"] = (int)next["id"];
+				b["resource"] = new JsonArray();
+			}
+			g["contribution"] = (int)g["contribution"] + total;
+			return Ok("ok");
+		}
+
+		static int Owned(Player p, string type, int id)
+		{
+			if (type == "gold") return p.userData["gold"] == null ? 0 : (int)p.userData["gold"];
+			if (type == "item" && p.userData["items"] is JsonArray items)
+				foreach (JsonNode i in items) if (i != null && (int)i["id"] == id) return (int)i["num"];
+			return 0;
+		}
+
+		static void Take(Player p, string type, int id, int amount)
+		{
+			if (type == "gold") p.userData["gold"] = (int)p.userData["gold"] - amount;
+			else if (type == "item")
+				foreach (JsonNode i in (JsonArray)p.userData["items"]) if (i != null && (int)i["id"] == id) i["num"] = (int)i["num"] - amount;
+		}
+	}
+}

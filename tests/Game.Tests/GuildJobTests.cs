@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using UnityEngine;
+using Xunit;
+
+// The guild jobs (issue 17) from the start: the host's scene table against the server stand-in,
+// in-process, up to the lobby, then the guild pages as a player clicks them. The sign-in account
+// (stubs/GHome/ghome.json, 10001) gets the seeded player 20001's record without a guild; the
+// seeded guilds are Oakhall (G1, asks its officers) and Riverwatch (G2, anyone may join), both
+// inviting 20001's copy here.
+public class GuildJobTests : IDisposable
+{
+	const string Frame = "____GameObject/UIFrame/";
+	readonly string resources = EngineHost.ResourcesRoot;
+	readonly string data = Path.Combine(Path.GetTempPath(), "guildjob-" + Guid.NewGuid().ToString("N"));
+	readonly GameServer.Server server;
+	readonly GameServer.Player player;
+
+	public GuildJobTests()
+	{
+		EngineHost.Reset();
+		int port = FreePort();
+		server = GameServer.Server.Start(port, 0);
+		GameServer.Player seeded = server.Players.Get("20001");
+		player = server.Players.Create("10001");
+		player.avatar = (JsonObject)seeded.avatar.DeepClone();
+		player.avatar["UID"] = "10001";
+		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
+			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		player.userData["guildID"] = string.Empty;
+		player.userData["gold"] = 1500;
+		player.userData["eventQueue"] = new JsonArray();
+		player.notices.Clear();
+
+		EngineHost.ResourcesRoot = null;
+		GameHost.Setup(data);
+		GameHost.UseServer(port);
+		GameHost.RegisterScenes();
+	}
+
+	void Enter(string landing = Frame + "knightsfreemain/createButtonCtrl\n")
+	{
+		GameHost.Start();
+		Until("InitMode/TouchObject");
+		Run("click InitMode/TouchObject");
+		Until("InitMode/msgBox/Message:");
+		Run("click InitMode/msgBox/NoButton");
+		Until("scene Op");
+		Run("click TitleMode/LoginButton");
+		Until("topstate/NameLabel: Elin\n", 400);
+		Until("homepage/Marquee0:", 200);
+		// The guild pages fetch the guild at most once in 30 s from the start (KnightsTabPage.serverCoolDownTime).
+		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
+		Run("click " + Frame + "homepage/knightsGuildButton");
+		Until(landing);
+	}
+
+	public void Dispose()
+	{
+		server.Stop();
+		EngineHost.Reset();
+		EngineHost.ResourcesRoot = resources;
+		if (Directory.Exists(data)) Directory.Delete(data, true);
+	}
+
+	// Job 51: an empty name and a taken name are refused with the game's messages; a free name
+	// goes on to the emblem picker, and the picked unit's emblem founds the guild: the player
+	// leads it, pays the fee and sees its info page.
+	[Fact]
+	public void CreateAGuildRefusesEmptyAndTakenNamesThenFoundsIt()
+	{
+		Enter();
+		Run("click " + Frame + "knightsfreemain/createButtonCtrl");
+		Until("message/Message: Error knights name empty");
+		Run("click " + Frame + "message/OKButton");
+		Run("type " + Frame + "knightsfreemain/InputBox oakhall");
+		Run("click " + Frame + "knightsfreemain/createButtonCtrl");
+		Until("message/Message: Error knights name exist");
+		Run("click " + Frame + "message/OKButton");
+		Run("type " + Frame + "knightsfreemain/InputBox Sunfort");
+		Run("click " + Frame + "knightsfreemain/createButtonCtrl");
+		Until(Frame + "knightsselecticon/TheGrid/002002\n", 200);
+		Run("click " + Frame + "knightsselecticon/TheGrid/002002");
+		EngineHost.Step(10);
+		Run("click " + Frame + "knightsselecticon/ConfirmButton");
+		string screen = Until("knightsinfo/achievementTitleLabel: Guild achievements: Sunfort", 300);
+		Assert.Contains("knightsinfo/presidentLabel: President：Elin\n", screen);
+		Assert.Contains("topstate/GoldLabel: 500\n", screen);
+		Assert.Equal("president", (string)player.userData["guildJob"]);
+		Assert.Equal(500, (int)player.userData["gold"]);
+	}
+
+	// Job 52: the invitations list both inviting guilds; declining them all empties it on the
+	// server. In the guild list, asking to join the guild that vets its members leaves a request
+	// with it; the guild that takes anyone takes the player at once and shows its info page.
+	[Fact]
+	public void FindAndJoinAGuildAndAnswerInvitations()
+	{
+		Enter();
+		Run("click " + Frame + "knightsfreemain/InviteListButton");
+		string screen = Until("knightInvitePrefab(Clone)2/nameLabel: Riverwatch", 200);
+		Assert.Contains("knightInvitePrefab(Clone)1/nameLabel: Oakhall", screen);
+		Run("click " + Frame + "knightsinviteview/DeclineAllButton");
+		Assert.True(EngineHost.RunUntil(() => !GameHost.Screen().Contains("knightInvitePrefab(Clone)"), 100));
+		Assert.Empty(Invited());
+
+		// Back from the invitations goes back to the page without a guild.
+		Run("click " + Frame + "knightspage/BackButton");
+		Until(Frame + "knightsfreemain/ListViewButton\n");
+		Run("click " + Frame + "knightsfreemain/ListViewButton");
+		string grid = Frame + "knightslistview/itemGrid/";
+		Until("knightInfoPrefab(Clone)2/nameLabel: Riverwatch", 200);
+		Run("click " + grid + "knightInfoPrefab(Clone)1/applyButton");
+		Until(Frame + "inputmessage/YesButton\n");
+		Run("click " + Frame + "inputmessage/YesButton");
+		Until("message/Message: Apply send success\n");
+		Assert.Equal(string.Empty, (string)player.userData["guildID"]);
+		Run("click " + Frame + "message/OKButton");
+		Run("click " + grid + "knightInfoPrefab(Clone)2/applyButton");
+		Until(Frame + "inputmessage/YesButton\n");
+		Run("click " + Frame + "inputmessage/YesButton");
+		screen = Until("knightsinfo/achievementTitleLabel: Guild achievements: Riverwatch", 300);
+		Assert.Contains("message/Message: Apply send success and joined", screen);
+		Assert.Contains("knightsinfo/memberLabel: Member：2/20", screen);
+		Assert.Equal("G2", (string)player.userData["guildID"]);
+	}
+
+	// Job 53: the president sees the members and makes one vice-president through the manage
+	// dialog; in the applications, agreeing to an applicant who has joined another guild since
+	// shows the game's message, and agreeing to one without a guild takes him in.
+	[Fact]
+	public void PresidentManagesMembersAndApplications()
+	{
+		player.userData["guildID"] = "G1";
+		player.userData["guildJob"] = "president";
+		Enter("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
+		Run("click " + Frame + "knightspage/tabBar/GroupTab");
+		string group = Frame + "knightsgroup/";
+		string screen = Until("nameLabel: Tobi(Member)", 200);
+		Run("click " + CardOf(screen, "Tobi(Member)"));
+		Until(Frame + "message/Title: Guild manage\n");
+		Run("click " + Frame + "message/YesButton");
+		Until("nameLabel: Tobi(Vice-president)", 200);
+		Assert.Equal("vicePresident", (string)server.Players.Get("20003").userData["guildJob"]);
+
+		Run("click " + group + "applyListTab");
+		screen = Until("nameLabel: Rook", 200);
+		Run("click " + CardOf(screen, "Rook") + "/checkBox");
+		Run("click " + group + "applyList/AgreeButton");
+		Until("message/Message: That player is already in a guild.\n");
+		Run("click " + Frame + "message/OKButton");
+		// The refused card is hidden and stays ticked: the next reply names him again.
+		Assert.DoesNotContain(CardOf(screen, "Rook") + "/checkBox", GameHost.Screen());
+		Run("click " + CardOf(screen, "Sena") + "/checkBox");
+		Run("click " + group + "applyList/AgreeButton");
+		Until("fixedmessage/Message: Reply multi join guild success: Oakhall\n");
+		Assert.Equal("G1", (string)server.Players.Get("20005").userData["guildID"]);
+		Assert.Equal("G2", (string)server.Players.Get("20004").userData["guildID"]);
+	}
+
+	/// <summary>The path of the card whose name label reads name, on screen.</summary>
+	static string CardOf(string screen, string name)
+	{
+		foreach (string line in screen.Split('\n'))
+			if (line.EndsWith("/nameLabel: " + name)) return line.Trim().Substring(0, line.Trim().IndexOf("/nameLabel: "));
+		throw new Exception("no card " + name + "\n" + screen);
+	}
+
+	List<string> Invited()
+	{
+		List<string> found = new List<string>();
+		string wire = Post("ListInviteJoinGuild", "{\"uid\":\"10001\",\"param\":{\"UID\":\"10001\"}}");
+		JsonArray list = (JsonArray)JsonNode.Parse((string)JsonNode.Parse(wire)["result"]);
+		foreach (JsonNode n in list) found.Add((string)n["guildID"]);
+		return found;
+	}
+
+	string Post(string name, string body)
+	{
+		using (System.Net.Http.HttpClient http = new System.Net.Http.HttpClient())
+			return http.PostAsync("http://127.0.0.1:" + server.Port + "/" + name, new System.Net.Http.StringContent(body)).Result.Content.ReadAsStringAsync().Result;
+	}
+
+	static void Run(string command)
+	{
+		string output = GameHost.Execute(command);
+		Assert.False(output != null && output.StartsWith("no active object"), output);
+	}
+
+	static string Until(string text, int frames = 120)
+	{
+		string screen = null;
+		bool seen = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
+		Assert.True(seen, "not on screen: " + text + "\n" + screen);
+		return screen;
+	}
+
+	static int FreePort()
+	{
+		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		int port = ((IPEndPoint)l.LocalEndpoint).Port;
+		l.Stop();
+		return port;
+	}
+}

@@ -1,0 +1,269 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using UnityEngine;
+using Xunit;
+
+// The lobby's housekeeping jobs (issue 9) from the start: the host's scene table against the
+// server stand-in, in-process, up to the lobby; then the lobby's pages as a player clicks them.
+// The sign-in account (stubs/GHome/ghome.json, 10001) is given the seeded lobby player 20090's
+// record (two potions, one gem, 3.5 AP, two notices and a queue of events).
+public class LobbyJobTests : IDisposable
+{
+	const string Frame = "____GameObject/UIFrame/";
+	readonly string resources = EngineHost.ResourcesRoot;
+	readonly string data = Path.Combine(Path.GetTempPath(), "lobbyjob-" + Guid.NewGuid().ToString("N"));
+	readonly GameServer.Server server;
+	readonly GameServer.Player player;
+
+	public LobbyJobTests()
+	{
+		EngineHost.Reset();
+		int port = FreePort();
+		server = GameServer.Server.Start(port, 0);
+		GameServer.Player seeded = server.Players.Get("20090");
+		player = server.Players.Create("10001");
+		player.avatar = (JsonObject)seeded.avatar.DeepClone();
+		player.avatar["UID"] = "10001";
+		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
+			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		player.notices = (JsonArray)seeded.notices.DeepClone();
+
+		EngineHost.ResourcesRoot = null;
+		GameHost.Setup(data);
+		GameHost.UseServer(port);
+		GameHost.RegisterScenes();
+	}
+
+	void Enter(bool events)
+	{
+		if (!events)
+		{
+			player.notices.Clear();
+			player.userData["eventQueue"] = new JsonArray();
+		}
+		GameHost.Start();
+		Until("InitMode/TouchObject");
+		Run("click InitMode/TouchObject");
+		Until("InitMode/msgBox/Message:");
+		Run("click InitMode/msgBox/NoButton");
+		Until("scene Op");
+		Run("click TitleMode/LoginButton");
+		Until("topstate/NameLabel: Lobo\n", 400);
+		if (!events) Until("homepage/Marquee0:", 200);
+	}
+
+	public void Dispose()
+	{
+		server.Stop();
+		EngineHost.Reset();
+		EngineHost.ResourcesRoot = resources;
+		if (Directory.Exists(data)) Directory.Delete(data, true);
+	}
+
+	// Jobs 9 and 10: the lobby shows each notice until it is closed (and clears it on the
+	// server), the marquee and banners from the configuration, then runs the event queue: the
+	// login calendar (28 days and the bonus), the area's completion, the story, and commits them.
+	[Fact]
+	public void NoticesAndTheEventQueueRunOnEntryAndAreClearedOnTheServer()
+	{
+		Enter(true);
+		Until("lobbynoticemsg/Message: The server will be down for maintenance tonight.");
+		Run("click " + Frame + "lobbynoticemsg/OKButton");
+		Until("lobbynoticemsg/Message: Welcome back to the lobby.");
+		Run("click " + Frame + "lobbynoticemsg/OKButton");
+		string screen = Until("BonusReward(Clone)/NumLabel: x10");
+		Assert.Contains("RewardPrefab(Clone)/DayLabel: Dadily reward title s: 28\n", screen);
+		Assert.DoesNotContain("lobbynoticemsg/Message", screen);
+		Assert.True(EngineHost.RunUntil(() => player.notices.Count == 0, 30));
+
+		Run("click " + Frame + "dailyrewardpage/CloseButton");
+		Until("message/Message: Completion reward for Area_1: 50%");
+		Run("click " + Frame + "message/OKButton");
+		Until("EventMode(Clone)/Text: Welcome to the lobby.");
+		Run("click ____GameObject/UICamera/EventMode(Clone)/NextButton");
+		Until("EventMode(Clone)/Text: Your login bonus is waiting in the calendar.");
+		Run("click ____GameObject/UICamera/EventMode(Clone)/NextButton");
+		Assert.True(EngineHost.RunUntil(() => ((JsonArray)player.userData["eventQueue"]).Count == 1, 200));
+		// newGift stays queued on the server (only the three kinds are committed); its flag is set here.
+		Assert.Equal("newGift", (string)player.userData["eventQueue"][0]["type"]);
+		Assert.Equal(0, ClientFlag.Get("newGift"));
+	}
+
+	// Job 12: a potion fills the AP and is spent; with full AP the next one is refused with the
+	// game's message and the AP stays.
+	[Fact]
+	public void APPotionFillsTheAPOnceThenFullAPIsRefused()
+	{
+		Enter(false);
+		Run("click " + Frame + "topstate/APButton");
+		Until("aprecoverpage/titleLabel: AP recover page title");
+		EngineHost.Step(10);
+		Cards("aprecoverpage/theGrid", "APRecoverCard")[0].SendMessage("OnClick");
+		Run("click " + Frame + "aprecoverpage/confirmButton");
+		Until("message/Title: Confirm item use title");
+		Run("click " + Frame + "message/OKButton");
+		Until("topstate/APLabel: 21 / 21\n");
+		Assert.Equal(0, (int)player.userData["items"][0]["num"]);
+
+		Run("click " + Frame + "topstate/APButton");
+		Until("aprecoverpage/titleLabel: AP recover page title");
+		EngineHost.Step(10);
+		Cards("aprecoverpage/theGrid", "APRecoverCard")[0].SendMessage("OnClick");
+		Run("click " + Frame + "aprecoverpage/confirmButton");
+		Until("message/Title: Confirm item use title");
+		Run("click " + Frame + "message/OKButton");
+		Until("message/Message: AP is already full.");
+		Assert.Equal(2, (int)player.userData["items"][1]["num"]);
+		Assert.Equal(1, (int)player.userData["gem"]);
+	}
+
+	// Job 11: the list shows every theme; an owned one can be switched to (the lobby takes its
+	// scene and id), one not obtained keeps the button off with the game's caption.
+	[Fact]
+	public void AnOwnedThemeIsChangedToAndOneNotObtainedCannotBe()
+	{
+		Enter(false);
+		Run("click " + Frame + "bottomicon/ThemesButton");
+		Until("themespage/btnLabel: Using themes");
+		Until("basicObjPrefab(Clone)/nameLabel: Festival lobby");
+		List<Component> cards = Cards("themespage/theGrid", "ThemesObjButton");
+		Assert.True(cards.Count == 3, GameHost.Screen());
+
+		cards[1].SendMessage("OnClick");
+		Until("themespage/btnLabel: Change themes");
+		Run("click " + Frame + "themespage/changeBtn");
+		Until("themespage/btnLabel: Using themes");
+		Assert.Equal(1, (int)player.userData["lobbyID"]);
+		Assert.Equal("Lobby/Theme1", ClientData.instance.UserData.lobbyGOPath);
+
+		cards[2].SendMessage("OnClick");
+		Until("themespage/btnLabel: Not obtained");
+		Run("click " + Frame + "themespage/changeBtn");
+		EngineHost.Step(30);
+		Assert.Equal(1, (int)player.userData["lobbyID"]);
+	}
+
+	// Job 13: a gift code gives its gems once (the second try and an empty code get the game's
+	// messages); the name changes, a taken name is refused; push off is sent to the server.
+	[Fact]
+	public void GiftCodeNameAndPushSettingsReachTheServer()
+	{
+		Enter(false);
+		Run("click " + Frame + "bottomicon/SystemButton");
+		Until("systempage/SwitchPushLabel: On");
+		foreach (string[] attempt in new[] { new[] { "GIFT-0001", "Success" }, new[] { "GIFT-0001", "That gift code has already been used." }, new[] { "", "Please enter something." }, new[] { "NOPE", "That gift code is not valid." } })
+		{
+			Run("click " + Frame + "systempage/SpecialGiftGO");
+			Until("inputmessage/Title: Enter gift code");
+			Run("type " + Frame + "inputmessage/InputBoxTen " + attempt[0]);
+			Run("click " + Frame + "inputmessage/YesButton");
+			Until("message/Message: " + attempt[1]);
+			Run("click " + Frame + "message/OKButton");
+			EngineHost.Step(10);
+		}
+		Assert.Equal(11, (int)player.userData["gem"]);
+
+		Run("click " + Frame + "systempage/ChangeNameButton");
+		Until("inputmessage/Title: Change name");
+		Run("type " + Frame + "inputmessage/InputBoxTen Elin");
+		Run("click " + Frame + "inputmessage/YesButton");
+		Until("message/Message: That name is already taken.");
+		Run("click " + Frame + "message/OKButton");
+		Run("click " + Frame + "systempage/ChangeNameButton");
+		Until("inputmessage/Title: Change name");
+		Run("type " + Frame + "inputmessage/InputBoxTen Lupo");
+		Run("click " + Frame + "inputmessage/YesButton");
+		Until("message/Message: Change your name?");
+		Assert.Equal("Lupo", (string)player.avatar["name"]);
+		Assert.Equal("Lupo", ClientData.instance.AvatarData.name);
+		Run("click " + Frame + "message/OKButton");
+
+		// The lobby registered for push on entry and sent it; switched off, it unregisters and sends that.
+		JsonObject push = JsonNode.Parse(Call("GetPushData")) as JsonObject;
+		Assert.True((bool)push["isEnablePush"]);
+		Assert.Equal("local-push-registration-id", (string)push["PushID"]);
+		Run("click " + Frame + "systempage/PushButton");
+		Until("systempage/SwitchPushLabel: Off");
+		push = JsonNode.Parse(Call("GetPushData")) as JsonObject;
+		Assert.False((bool)push["isEnablePush"]);
+		Assert.Equal("", (string)push["PushID"]);
+	}
+
+	// Job 5: the settings page shows a transfer code; at the title a wrong code gets the game's
+	// message, the right one moves the device to the account.
+	[Fact]
+	public void ATransferCodeFromTheSettingsMovesTheAccountAtTheTitle()
+	{
+		Enter(false);
+		Run("click " + Frame + "bottomicon/SystemButton");
+		Until("systempage/SwitchPushLabel:");
+		Run("click " + Frame + "systempage/TransferButton");
+		string screen = Until("message/Title: Account transfer");
+		string code = screen.Substring(screen.IndexOf("[FF0303]") + 8, 8);
+		Run("click " + Frame + "message/OKButton");
+		Run("click " + Frame + "systempage/BackToOpButton");
+		Until("message/Message: Return to the title screen?");
+		Run("click " + Frame + "message/YesButton");
+		Until("scene Op");
+
+		foreach (string[] attempt in new[] { new[] { "00000000", "The transfer code is wrong." }, new[] { code, "The account was transferred." } })
+		{
+			Run("click TitleMode/TransferButton");
+			Run("type TitleMode/TransferPanel/TransferInput " + attempt[0]);
+			Run("click TitleMode/TransferPanel/OKButton");
+			Until("TitleMode/MessageBox/Message: " + attempt[1]);
+			Run("click TitleMode/MessageBox/OKButton");
+			EngineHost.Step(10);
+		}
+		Until("scene Op");
+		Assert.Equal("10001", ClientData.instance.LocalDataCache.seqID);
+	}
+
+	// The server's answer to a call made by hand (wire format of src/ServerUtil.cs) as the player.
+	string Call(string name)
+	{
+		using (System.Net.Http.HttpClient http = new System.Net.Http.HttpClient())
+		{
+			string body = http.PostAsync("http://127.0.0.1:" + server.Port + "/" + name, new System.Net.Http.StringContent("{\"uid\":\"10001\",\"param\":{}}")).Result.Content.ReadAsStringAsync().Result;
+			return (string)JsonNode.Parse(body)["result"];
+		}
+	}
+
+	static List<Component> Cards(string grid, string type)
+	{
+		List<Component> cards = new List<Component>();
+		GameObject g = GameObject.Find(Frame + grid);
+		foreach (Transform t in g.transform)
+			foreach (MonoBehaviour mb in t.GetComponentsInChildren<MonoBehaviour>(false))
+				if (mb.GetType().Name == type && mb.transform == t) cards.Add(mb);
+		return cards;
+	}
+
+	static void Run(string command)
+	{
+		string output = GameHost.Execute(command);
+		Assert.True(output == null, command + ": " + output);
+	}
+
+	/// <summary>Steps frames until the screen shows text (at most frames of them); the screen then.</summary>
+	static string Until(string text, int frames = 300)
+	{
+		string screen = null;
+		bool shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
+		Assert.True(shown, "not on the screen: " + text + "\n" + screen + (EngineHost.Exceptions.Count > 0 ? "\n" + EngineHost.Exceptions[0] : ""));
+		return screen;
+	}
+
+	static int FreePort()
+	{
+		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		int port = ((IPEndPoint)l.LocalEndpoint).Port;
+		l.Stop();
+		return port;
+	}
+}

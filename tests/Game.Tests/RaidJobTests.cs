@@ -1,0 +1,258 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+// The raid jobs (issue 16) from the start: the host's scene table against the server stand-in
+// (with its raid room channel), in-process, up to the lobby's raid page. The sign-in account
+// (10001) is given the seeded player 20002's record (Mira: 1200 raid points, 9.5 AP, no gems).
+// The second member of a room is a plain TCP client on the room channel (the wire format at the
+// top of src/SocketUtil.cs), since one process holds one game.
+public class RaidJobTests : IDisposable
+{
+	const string Frame = "____GameObject/UIFrame/";
+	readonly string resources = EngineHost.ResourcesRoot;
+	readonly string data = Path.Combine(Path.GetTempPath(), "raidjob-" + Guid.NewGuid().ToString("N"));
+	readonly GameServer.Server server;
+	readonly GameServer.Player player;
+	readonly List<TcpClient> peers = new List<TcpClient>();
+
+	public RaidJobTests()
+	{
+		EngineHost.Reset();
+		server = GameServer.Server.Start(FreePort(), FreePort());
+		GameServer.Player seeded = server.Players.Get("20002");
+		player = server.Players.Create("10001");
+		player.avatar = (JsonObject)seeded.avatar.DeepClone();
+		player.avatar["UID"] = "10001";
+		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
+			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		player.userData["eventQueue"] = new JsonArray();
+		player.notices.Clear();
+
+		EngineHost.ResourcesRoot = null;
+		GameHost.Setup(data);
+		GameHost.UseServer(server.Port);
+		GameHost.RegisterScenes();
+		GameHost.Start();
+		Until("InitMode/TouchObject");
+		Run("click InitMode/TouchObject");
+		Until("InitMode/msgBox/Message:");
+		Run("click InitMode/msgBox/NoButton");
+		Until("scene Op");
+		Run("click TitleMode/LoginButton");
+		Until("topstate/NameLabel: Mira\n", 400);
+		Until("homepage/Marquee0:");
+	}
+
+	public void Dispose()
+	{
+		foreach (TcpClient c in peers) c.Close();
+		SocketUtil.Close();
+		server.Stop();
+		EngineHost.Reset();
+		EngineHost.ResourcesRoot = resources;
+		if (Directory.Exists(data)) Directory.Delete(data, true);
+	}
+
+	/// <summary>Opens the raid page (its info tab first), then the create tab, and creates a room for the first boss.</summary>
+	string CreateRoom(string description)
+	{
+		Run("click " + Frame + "homepage/raidButton");
+		Until("raidinfopage/RankScoreLabel:");
+		Run("click " + Frame + "raidpage/CreateTab");
+		Until("RaidBossCardPrefab(Clone)/QuestNameLabel: Raid: Iron Golem");
+		Run("click " + Frame + "raidcreatepage/TheGrid/RaidBossCardPrefab(Clone)#1");
+		Run("type " + Frame + "raidcreatepage/DescriptionInput " + description);
+		Run("click " + Frame + "raidcreatepage/CreateButton");
+		return Until("raidwaitingpage/QuestNameLabel: Raid: Stone Golem\\n(#");
+	}
+
+	// Job 47: a boss that costs more AP than the player has is refused with the game's message;
+	// the other makes a room with its description, which the page enters over the room channel;
+	// a second player sees it in the search list and joins (the host's room gets the member);
+	// a room number that does not exist gets the game's message.
+	[Fact]
+	public void ARoomIsCreatedListedAndJoinedAndAnUnknownNumberIsRefused()
+	{
+		Run("click " + Frame + "homepage/raidButton");
+		Until("raidinfopage/RankScoreLabel:");
+		Run("click " + Frame + "raidpage/CreateTab");
+		Until("RaidBossCardPrefab(Clone)/QuestNameLabel: Raid: Iron Golem");
+		Run("click " + Frame + "raidcreatepage/TheGrid/RaidBossCardPrefab(Clone)#2");
+		Run("click " + Frame + "raidcreatepage/CreateButton");
+		Until("message/Message: Error AP not enough");
+		Run("click " + Frame + "message/OKButton");
+		Assert.Empty(server.Rooms.List(7000, 1, 0));
+
+		Run("click " + Frame + "raidcreatepage/TheGrid/RaidBossCardPrefab(Clone)#1");
+		Run("type " + Frame + "raidcreatepage/DescriptionInput Come help!");
+		Run("click " + Frame + "raidcreatepage/CreateButton");
+		Until("raidwaitingpage/QuestNameLabel: Raid: Stone Golem\\n(#1)");
+		GameServer.Room room = server.Rooms.Get("RoomUID1");
+		Assert.Equal("Come help!", room.description);
+		Assert.Equal(new[] { "10001" }, room.member.ToArray());
+		Assert.Equal("RoomUID1", ClientData.instance.raidCache.roomUID);
+
+		// A second player joins over REST and the room channel: the host's page hears of it.
+		Assert.Equal(string.Empty, server.Rooms.Join(room, "20003"));
+		Peer("RoomUID1", "20003");
+		Assert.True(Wait(() => ClientData.instance.raidCache.member.Count == 2));
+
+		// The host leaves; a search from the search tab lists the room, an unknown number is refused.
+		Run("click " + Frame + "raidpage/SearchTab");
+		Until("RaidCardPrefab(Clone)/RoomInfoLabel: Come help!");
+		Run("type " + Frame + "raidsearchpage/InputRoomBox 99");
+		Run("click " + Frame + "raidsearchpage/SearchButton");
+		Until("message/Message: Connect raid fail: error_RoomNotFound");
+	}
+
+	// Job 48: in the waiting room a chat line goes to every member over the room channel, an
+	// empty one is refused; the start needs four members; a buff bought without gems is refused,
+	// with gems it is charged and lasts its time.
+	[Fact]
+	public void WaitingRoomChatStartCheckAndBuffPurchase()
+	{
+		CreateRoom("Raid now");
+		TcpClient peer = Peer("RoomUID1", "20003");
+		Assert.True(Wait(() => ClientData.instance.raidCache.member.Count == 2));
+
+		Run("type " + Frame + "raidwaitingpage/ChatInputBox Hello team");
+		Run("click " + Frame + "raidwaitingpage/SendButton");
+		string talk = ReadEvent(peer, "talk");
+		string msg = (string)JsonNode.Parse(talk)["msg"];
+		JsonObject envelope = (JsonObject)JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(msg)));
+		Assert.Equal("talk", (string)envelope["__DefinedType"]);
+		Assert.Equal("Hello team", (string)envelope["msg"]);
+		Assert.Equal("10001", (string)envelope["UID"]);
+		Run("click " + Frame + "raidwaitingpage/SendButton");
+		Until("message/Message: Sns err word count min");
+		Run("click " + Frame + "message/OKButton");
+
+		Run("click " + Frame + "raidwaitingpage/EnterBtn");
+		Until("message/Message: Raid member not enough");
+		Run("click " + Frame + "message/OKButton");
+
+		Run("click " + Frame + "raidwaitingpage/PurchaseTab");
+		Until("PurchasePage/Buff0/PriceLabel: 2");
+		Run("click " + Frame + "raidwaitingpage/PurchasePage/Buff0/BuyButton");
+		Until("message/Message: Error num cant be zero");
+		Run("click " + Frame + "message/OKButton");
+		Run("click " + Frame + "raidwaitingpage/PurchasePage/Buff0/AmountUpButton");
+		Run("click " + Frame + "raidwaitingpage/PurchasePage/Buff0/AmountUpButton");
+		Run("click " + Frame + "raidwaitingpage/PurchasePage/Buff0/BuyButton");
+		Until("message/Message: Purchase raid buff caption: Score boost, Gem, 4");
+		Run("click " + Frame + "message/YesButton");
+		Until("message/Message: Error not enough gem");
+		Run("click " + Frame + "message/OKButton");
+
+		player.userData["gem"] = 10;
+		Run("click " + Frame + "raidwaitingpage/PurchasePage/Buff0/AmountUpButton");
+		Run("click " + Frame + "raidwaitingpage/PurchasePage/Buff0/AmountUpButton");
+		Run("click " + Frame + "raidwaitingpage/PurchasePage/Buff0/BuyButton");
+		Until("message/Message: Purchase raid buff caption: Score boost, Gem, 4");
+		Run("click " + Frame + "message/YesButton");
+		Assert.True(Wait(() => ClientData.instance.raidBuffs != null && ClientData.instance.raidBuffs.Count == 1));
+		Assert.Equal(6, (int)player.userData["gem"]);
+		Assert.Equal(6, ClientData.instance.UserData.gem);
+		TimeSpan left = ClientData.instance.raidBuffs[0].endTime - DateTime.Now;
+		Assert.InRange(left.TotalSeconds, 7000, 7200);
+	}
+
+	// Job 50: the raid page opens on the raid info: the player's raid points and rank among the
+	// players with points (20005 has more, 20003 fewer).
+	[Fact]
+	public void RaidInfoShowsThePointsAndRank()
+	{
+		Run("click " + Frame + "homepage/raidButton");
+		Until("raidinfopage/RankScoreLabel: 1200\\n#2");
+		Until("raidinfopage/Buff2/BuffNameLabel: Ability boost");
+	}
+
+	/// <summary>A second member on the room channel: joinRoom, and its reply.</summary>
+	TcpClient Peer(string roomUID, string uid)
+	{
+		TcpClient c = new TcpClient();
+		c.Connect(IPAddress.Loopback, server.RaidPort);
+		peers.Add(c);
+		byte[] join = Encoding.UTF8.GetBytes("{\"id\":1,\"action\":\"joinRoom\",\"data\":{\"roomUID\":\"" + roomUID + "\",\"UID\":\"" + uid + "\"}}\n");
+		c.GetStream().Write(join, 0, join.Length);
+		Assert.Contains("\"error\":0", ReadLine(c));
+		return c;
+	}
+
+	/// <summary>The data of the next event named action on the peer's connection (frames step while waiting).</summary>
+	static string ReadEvent(TcpClient c, string action)
+	{
+		for (int i = 0; i < 20; i++)
+		{
+			JsonObject o = JsonNode.Parse(ReadLine(c)) as JsonObject;
+			if (o["action"] != null && (string)o["action"] == action) return o["data"].ToJsonString();
+		}
+		throw new Xunit.Sdk.XunitException("no " + action + " event");
+	}
+
+	static string ReadLine(TcpClient c)
+	{
+		List<byte> line = new List<byte>();
+		c.ReceiveTimeout = 50;
+		for (int i = 0; i < 400; i++)
+		{
+			try
+			{
+				int b;
+				while ((b = c.GetStream().ReadByte()) >= 0)
+				{
+					if (b == '\n') return Encoding.UTF8.GetString(line.ToArray());
+					line.Add((byte)b);
+				}
+			}
+			catch (IOException) { }
+			EngineHost.Step(1);
+		}
+		throw new Xunit.Sdk.XunitException("nothing read from the room channel");
+	}
+
+	/// <summary>Steps frames (giving the room channel's threads time) until cond holds; at most a few hundred.</summary>
+	static bool Wait(Func<bool> cond)
+	{
+		for (int i = 0; i < 300; i++)
+		{
+			if (cond()) return true;
+			EngineHost.Step(1);
+			Thread.Sleep(2);
+		}
+		return cond();
+	}
+
+	static void Run(string command)
+	{
+		string output = GameHost.Execute(command);
+		Assert.True(output == null, command + ": " + output);
+	}
+
+	/// <summary>Steps frames until the screen shows text; the screen then.</summary>
+	static string Until(string text, int frames = 300)
+	{
+		string screen = null;
+		bool shown = Wait(() => (screen = GameHost.Screen()).Contains(text));
+		if (!shown && frames > 300) shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames - 300);
+		Assert.True(shown, "not on the screen: " + text + "\n" + screen + (EngineHost.Exceptions.Count > 0 ? "\n" + EngineHost.Exceptions[0] : ""));
+		return screen;
+	}
+
+	static int FreePort()
+	{
+		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		int port = ((IPEndPoint)l.LocalEndpoint).Port;
+		l.Stop();
+		return port;
+	}
+}

@@ -1,0 +1,296 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using UnityEngine;
+using Xunit;
+
+// The unit jobs (issue 10) from the start: the host's scene table against the server stand-in,
+// in-process, up to the lobby; then the lobby's own unit calls (BaseLobbyMode) as its pages make
+// them. The sign-in account (stubs/GHome/ghome.json, 10001) is given the seeded player 20001's
+// avatar and units, so it reaches the lobby directly.
+public class UnitJobTests : IDisposable
+{
+	readonly string resources = EngineHost.ResourcesRoot;
+	readonly string data = Path.Combine(Path.GetTempPath(), "unitjob-" + Guid.NewGuid().ToString("N"));
+	readonly GameServer.Server server;
+	readonly JsonObject record;
+
+	public UnitJobTests()
+	{
+		EngineHost.Reset();
+		int port = FreePort();
+		server = GameServer.Server.Start(port, 0);
+		GameServer.Player seeded = server.Players.Get("20001");
+		GameServer.Player player = server.Players.Create("10001");
+		player.avatar = (JsonObject)seeded.avatar.DeepClone();
+		player.avatar["UID"] = "10001";
+		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
+			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		record = player.userData;
+	}
+
+	// Scene 0 to the lobby. One test only boots: a lobby entered again in the same process (after
+	// EngineHost.Reset) does not reach its home page yet (BaseLobbyMode.changeLobbyThemes fails).
+	void Boot()
+	{
+		EngineHost.ResourcesRoot = null;
+		GameHost.Setup(data);
+		GameHost.UseServer(server.Port);
+		GameHost.RegisterScenes();
+		GameHost.Start();
+		Until("InitMode/TouchObject");
+		Run("click InitMode/TouchObject");
+		Until("InitMode/msgBox/Message:");
+		Run("click InitMode/msgBox/NoButton");
+		Until("scene Op");
+		Run("click TitleMode/LoginButton");
+		Until("topstate/NameLabel: Elin\n", 400);
+		Until("bottomicon/ItemsButton");
+	}
+
+	public void Dispose()
+	{
+		server.Stop();
+		EngineHost.Reset();
+		EngineHost.ResourcesRoot = resources;
+		if (Directory.Exists(data)) Directory.Delete(data, true);
+	}
+
+	static UserDataObject User { get { return ClientData.instance.UserData; } }
+
+	// From the lobby, as its pages make the calls:
+	// job 22: the bottom bar's friend-limit and unit-limit buttons buy 5 more for 5 gems each;
+	//   once the gems are gone the game's own message says so and nothing changes;
+	// job 15: a team change is only flagged by the team page; the lobby's watchdog commits it. A
+	//   refused commit (a unit the player does not own) leaves the committed-team cache as it was,
+	//   so the lobby still sees the team as needing a commit;
+	// jobs 16, 18, 19: locking answers the whole user data; an exp book raises one unit's exp, a
+	//   break-limit key its limit; using more items than held shows the game's own message.
+	[Fact]
+	public void LobbyUnitJobs()
+	{
+		Boot();
+		Until("bottomicon/FriendCapButton");
+		Run("click ____GameObject/UIFrame/bottomicon/FriendCapButton");
+		Until("GemLabel: 5\n");
+		Assert.Equal(25, User.friendCap);
+
+		Run("click ____GameObject/UIFrame/bottomicon/UnitCapButton");
+		Until("message/Title: Unit limit");
+		Run("click ____GameObject/UIFrame/message/YesButton");
+		Until("message/Message: Raise the unit limit?");
+		Assert.Equal(55, User.unitCap);
+		Assert.Equal(0, User.gem);
+		Run("click ____GameObject/UIFrame/message/OKButton");
+
+		Run("click ____GameObject/UIFrame/bottomicon/UnitCapButton");
+		Until("message/Title: Unit limit");
+		Run("click ____GameObject/UIFrame/message/YesButton");
+		Until("message/Message: Error not enough gem");
+		Assert.Equal(55, User.unitCap);
+		Assert.Equal(55, (int)record["unitCap"]);
+
+		Run("click ____GameObject/UIFrame/message/OKButton");
+		User.GetTeamList().Add(4001);
+		BaseLobbyMode.deployCommitTeammate = true;
+		Assert.True(EngineHost.RunUntil(() => !BaseLobbyMode.deployCommitTeammate, 100));
+		Assert.Equal("[0,2002,4001]", record["team"]["t0"].ToJsonString());
+		Assert.False(BaseLobbyMode.needToCommitTeam());
+
+		User.GetTeamList()[2] = 2003;
+		BaseLobbyMode.deployCommitTeammate = true;
+		Assert.True(EngineHost.RunUntil(() => !BaseLobbyMode.deployCommitTeammate, 100));
+		Assert.Equal("[0,2002,4001]", record["team"]["t0"].ToJsonString());
+		Assert.True(BaseLobbyMode.needToCommitTeam());
+
+		bool locked = false;
+		Lobby(BaseLobbyMode.instance.lockedunits(new List<int> { 2002, 3003 }, true, () => locked = true));
+		Assert.True(locked);
+		Assert.True(ClientData.instance.GetUnit(2002).locked && ClientData.instance.GetUnit(3003).locked);
+		Assert.False(ClientData.instance.GetUnit(4001).locked);
+
+		Lobby(BaseLobbyMode.instance.UseItem(14, 2, "use", 2002));
+		Assert.Equal(2, ClientData.instance.GetUnit(2002).exp);
+		Assert.Equal(1, ClientData.instance.GetItemNum(14));
+
+		Lobby(BaseLobbyMode.instance.UseItem(3, 1, "use", 4001));
+		Assert.Equal(1, ClientData.instance.GetUnit(4001).limit);
+		Assert.Equal(0, ClientData.instance.GetUnit(4001).exp);
+
+		Lobby(BaseLobbyMode.instance.UseItem(4, 2, "use", 4001));
+		Until("message/Message: You do not have enough of that item.");
+		Assert.Equal(1, ClientData.instance.GetUnit(4001).limit);
+	}
+
+	// The level rules the level-up and limit-break pages rest on: the cap grows with rarity and
+	// with each limit break, and the level is read from the exp on the unit's curve.
+	[Fact]
+	public void LevelCapAndLevelFollowRarityLimitAndExp()
+	{
+		Dictionary<string, string> saved = SystemConfig.instance.global;
+		SystemConfig.instance.global = new Dictionary<string, string> {
+			{ "isLocalStaticData", "true" }, { "isUseAssetBundle", "false" },
+			{ "game_server_protocol", "http" }, { "game_server_address", "127.0.0.1" }, { "game_server_port", server.Port.ToString() } };
+		CoroutineHub.GetInstance().StartCoroutine(AssetManager.GetInstance().PreLoadInitMode());
+		Assert.True(EngineHost.RunUntil(() => AssetManager.GetInstance().DoneLoading(), 100));
+		ClientData.instance.SetupMasterData();
+		SystemConfig.instance.global = saved;
+
+		UnitObject rare1 = new UnitObject { id = 4001 };
+		UnitObject rare4 = new UnitObject { id = 2002, limit = 2 };
+		Assert.Equal(30, rare1.GetMaxLv());
+		Assert.Equal(60, rare4.GetMaxLv());
+		int toLevel3 = rare4.GetLevelExp(3);
+		Assert.True(toLevel3 > 0);
+		Assert.Equal(2, rare4.GetLevel(toLevel3 - 1));
+		Assert.Equal(3, rare4.GetLevel(toLevel3));
+	}
+
+	const string Frame = "____GameObject/UIFrame/";
+
+	// Job 16 from the bottom bar: the dismiss list refuses an empty choice with the game's own
+	// message, then dismisses the two chosen units after its two confirmations; the lock list
+	// locks two chosen units and unlocks one of them again.
+	[Fact]
+	public void DismissAndLockFromTheLists()
+	{
+		Boot();
+		Run("click " + Frame + "bottomicon/DismissUnitButton");
+		Until("dismissunitpage/TheGrid/000003/NameLabel: unit_4001");
+		Run("click " + Frame + "dismissunitpage/DismissButton");
+		Until("message/Message: " + Caption.Get("DismissUnit") + Caption.Get("error_NumCantBeZero"));
+		Run("click " + Frame + "message/OKButton");
+		Run("click " + Frame + "dismissunitpage/TheGrid/000002#1");
+		Run("click " + Frame + "dismissunitpage/TheGrid/000003#1");
+		Run("click " + Frame + "dismissunitpage/DismissButton");
+		Until("message/YesButton");
+		Run("click " + Frame + "message/YesButton");
+		Until("message/Message: " + LanguageLoader.GetInstance().GetCaption("TeamDismissDoubleCaption"));
+		Run("click " + Frame + "message/YesButton");
+		Assert.True(EngineHost.RunUntil(() => ClientData.instance.GetUnit(3003) == null, 100));
+		Assert.Null(ClientData.instance.GetUnit(4001));
+		Assert.NotNull(ClientData.instance.GetUnit(2002));
+		Assert.DoesNotContain("3003", record["units"].ToJsonString());
+		Until("dismissunitpage/TheGrid/000001/NameLabel: unit_2001");
+
+		Run("click " + Frame + "dismissunitpage/BackButton");
+		Until("bottomicon/LockUnitButton");
+		Run("click " + Frame + "bottomicon/LockUnitButton");
+		Until("lockedunitspage/TheGrid/000001/NameLabel: unit_2001");
+		Run("click " + Frame + "lockedunitspage/TheGrid/000000#1");
+		Run("click " + Frame + "lockedunitspage/TheGrid/000001#1");
+		Run("click " + Frame + "lockedunitspage/LockButton");
+		Assert.True(EngineHost.RunUntil(() => ClientData.instance.GetUnit(2001).locked && ClientData.instance.GetUnit(2002).locked, 100));
+		Until("lockedunitspage/TheGrid/000001/NameLabel: unit_2001");
+		Run("click " + Frame + "lockedunitspage/TheGrid/000001#1");
+		Run("click " + Frame + "lockedunitspage/UnlockButton");
+		Assert.True(EngineHost.RunUntil(() => !ClientData.instance.GetUnit(2001).locked, 100));
+		Assert.True(ClientData.instance.GetUnit(2002).locked);
+	}
+
+	// Job 18 from the backpack: an exp book opens the unit list, a unit opens the upgrade page;
+	// the amount stops at the books held, and the commit spends the chosen books on that unit.
+	[Fact]
+	public void ExpBooksLevelAUnitFromTheBackpack()
+	{
+		Boot();
+		Run("click " + Frame + "bottomicon/ItemsButton");
+		Until("icPrefab(Clone)/NameLabel: Item_14");
+		Run("click " + Frame + "backpackpage/TheGrid/icPrefab(Clone)#5");
+		Until("BackpackContent/ItemCardPrefab/NameLabel: Item_14");
+		Run("click " + Frame + "switchcontentpage/BackpackContent/UseItemBtn");
+		Until("useexpbookpage/TheGrid/000001/NameLabel: unit_2002");
+		Run("click " + Frame + "useexpbookpage/TheGrid/000001#1");
+		Until("expbookupgradepage/OriginalCard/NameLabel: unit_2002");
+		string card = Frame + "expbookupgradepage/TheGrid/MaterialCardPrefab(Clone)/";
+		for (int i = 0; i < 4; i++) Run("click " + card + "AmountUpButton");
+		Until("MaterialCardPrefab(Clone)/UseLabel: 3\n");
+		Run("click " + card + "AmountDownButton");
+		Until("expbookupgradepage/ResultCard/ExpLabel: 2/");
+		Run("click " + Frame + "expbookupgradepage/UseUpgradeBtn");
+		Assert.True(EngineHost.RunUntil(() => ClientData.instance.GetUnit(2002).exp == 2, 100));
+		Assert.Equal(1, ClientData.instance.GetItemNum(14));
+		Until("expbookupgradepage/OriginalCard/ExpLabel: 2/");
+		// Nothing chosen: nothing is sent.
+		Run("click " + Frame + "expbookupgradepage/UseUpgradeBtn");
+		EngineHost.Step(30);
+		Assert.Equal(2, ClientData.instance.GetUnit(2002).exp);
+		Assert.Equal(1, ClientData.instance.GetItemNum(14));
+	}
+
+	// Job 19 from the backpack: a key that fits no unit says so; a key that fits lists the units
+	// it fits, refuses a break with no unit chosen, and breaks the chosen units' limits one key each.
+	[Fact]
+	public void KeysBreakTheLimitOfTheChosenUnits()
+	{
+		Boot();
+		Run("click " + Frame + "bottomicon/ItemsButton");
+		Until("icPrefab(Clone)/NameLabel: Item_5");
+		Run("click " + Frame + "backpackpage/TheGrid/icPrefab(Clone)#1");
+		Until("BackpackContent/ItemCardPrefab/NameLabel: Item_3");
+		Run("click " + Frame + "switchcontentpage/BackpackContent/UseItemBtn");
+		Until("message/Message: " + Caption.Get("BreakLimitKeyNoTarget"));
+		Run("click " + Frame + "message/OKButton");
+		Run("click " + Frame + "backpackpage/TheGrid/icPrefab(Clone)#3");
+		Until("BackpackContent/ItemCardPrefab/NameLabel: Item_5");
+		Run("click " + Frame + "switchcontentpage/BackpackContent/UseItemBtn");
+		Until("usekeypage/TheGrid/000001/NameLabel: unit_4001");
+		Run("click " + Frame + "usekeypage/BreakLimitButton");
+		Until("message/Message: " + Caption.Get("error_NoSelectUnit"));
+		Run("click " + Frame + "message/OKButton");
+		Run("click " + Frame + "usekeypage/TheGrid/000001#1");
+		Run("click " + Frame + "usekeypage/BreakLimitButton");
+		Until("message/YesButton");
+		Run("click " + Frame + "message/YesButton");
+		Assert.True(EngineHost.RunUntil(() => ClientData.instance.GetUnit(4001).limit == 1, 100));
+		Assert.Equal(1, ClientData.instance.GetItemNum(5));
+		Until("usekeypage/TheGrid/000000/NameLabel: unit_3003");
+		Run("click " + Frame + "usekeypage/TheGrid/000000#1");
+		Run("click " + Frame + "usekeypage/BreakLimitButton");
+		Until("message/YesButton");
+		Run("click " + Frame + "message/YesButton");
+		Assert.True(EngineHost.RunUntil(() => ClientData.instance.GetUnit(3003).limit == 1, 100));
+		Assert.Equal(0, ClientData.instance.GetItemNum(5));
+		Assert.Equal(1, ClientData.instance.GetUnit(4001).limit);
+	}
+
+	static void Lobby(IEnumerator call)
+	{
+		bool done = false;
+		BaseLobbyMode.instance.StartCoroutine(Step(call, () => done = true));
+		Assert.True(EngineHost.RunUntil(() => done, 300));
+	}
+
+	static IEnumerator Step(IEnumerator e, Action onDone)
+	{
+		while (e.MoveNext()) yield return e.Current;
+		onDone();
+	}
+
+	static void Run(string command)
+	{
+		string output = GameHost.Execute(command);
+		Assert.True(output == null, command + ": " + output);
+	}
+
+	static string Until(string text, int frames = 300)
+	{
+		string screen = null;
+		bool shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
+		Assert.True(shown, "not on the screen: " + text + "\n" + screen);
+		return screen;
+	}
+
+	static int FreePort()
+	{
+		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		int port = ((IPEndPoint)l.LocalEndpoint).Port;
+		l.Stop();
+		return port;
+	}
+}

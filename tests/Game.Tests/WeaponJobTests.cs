@@ -1,0 +1,278 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using LitJson;
+using UnityEngine;
+using Xunit;
+
+// The weapon jobs (issue 11) through WeaponSystem as the pages call it, against the game server
+// stand-in: the client's own checks, the call, and the local patch of UserData agreeing with the
+// server's record. The player is the seeded 20001 (Data/Players.json) with the shipped tables.
+public class WeaponJobTests : IDisposable
+{
+	readonly GameServer.Server server;
+	readonly Dictionary<string, string> savedConfig = SystemConfig.instance.global;
+
+	public WeaponJobTests()
+	{
+		EngineHost.Reset();
+		EngineHost.PersistentDataPath = Path.Combine(Path.GetTempPath(), "weaponjob-" + Guid.NewGuid().ToString("N"));
+		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		server = GameServer.Server.Start(port, 0);
+		// This test's own copy of the player: what it owns to pay with is fixed here.
+		JsonObject seeded = server.Players.Get("20001").userData;
+		seeded["gold"] = 5000;
+		seeded["gem"] = 10;
+		seeded["items"] = new JsonArray();
+		SystemConfig.instance.global = new Dictionary<string, string> {
+			{ "isLocalStaticData", "true" }, { "isUseAssetBundle", "false" },
+			{ "game_server_protocol", "http" }, { "game_server_address", "127.0.0.1" }, { "game_server_port", port.ToString() } };
+		CoroutineHub.GetInstance().StartCoroutine(AssetManager.GetInstance().PreLoadInitMode());
+		Assert.True(EngineHost.RunUntil(() => AssetManager.GetInstance().DoneLoading(), 100));
+		ClientData.instance.SetupMasterData();
+		ClientData.instance.SetupConfig();
+
+		Run(ServerUtil.LoginProcessing("20001", new ServerResponseObject()));
+		ServerResponseObject sro = new ServerResponseObject();
+		Run(ServerUtil.RESTCall("GetUserData", new Dictionary<string, object>(), sro));
+		Assert.False(sro.IsFailed);
+		ClientData.instance.UserData = JsonMapper.ToObject<UserDataObject>(sro.Result);
+	}
+
+	public void Dispose()
+	{
+		server.Stop();
+		SystemConfig.instance.global = savedConfig;
+	}
+
+	static WeaponSystem Weapons { get { return ClientData.instance.weaponSystem; } }
+
+	static void Run(IEnumerator call)
+	{
+		bool done = false;
+		CoroutineHub.GetInstance().StartCoroutine(Step(call, () => done = true));
+		Assert.True(EngineHost.RunUntil(() => done, 300));
+	}
+
+	static IEnumerator Step(IEnumerator e, Action onDone)
+	{
+		while (e.MoveNext()) yield return e.Current;
+		onDone();
+	}
+
+	WeaponResponseObject Request(Func<WeaponResponseObject, IEnumerator> request)
+	{
+		WeaponResponseObject wro = new WeaponResponseObject();
+		Run(request(wro));
+		Assert.True(wro.IsDone);
+		return wro;
+	}
+
+	JsonObject ServerWeapon(string uuid)
+	{
+		JsonObject data = server.Players.Get("20001").userData;
+		foreach (JsonNode w in (JsonArray)data["weapons"]) if ((string)w["uuid"] == uuid) return (JsonObject)w;
+		foreach (KeyValuePair<string, JsonNode> kv in (JsonObject)data["equipments"])
+			foreach (JsonNode w in (JsonArray)kv.Value) if ((string)w["uuid"] == uuid) return (JsonObject)w;
+		return null;
+	}
+
+	static List<string> Uuids(List<WeaponObject> list)
+	{
+		return list.ConvertAll(w => w.uuid);
+	}
+
+	[Fact]
+	public void BrowseListsEachTabByTheLabelOfItsTypesAndTheFiltersOfferTheTabsTypes()
+	{
+		// BackpackPage's tabs: the tab's label against the shipped design rows.
+		Assert.Equal(new[] { "w20001a", "w20001b" }, Uuids(Weapons.GetWeaponsByFilter(WeaponLabel.WithShield)));
+		Assert.Equal(new[] { "w20001c", "w20001d" }, Uuids(Weapons.GetWeaponsByFilter(WeaponLabel.OneHand)));
+		Assert.Equal(new[] { "w20001e" }, Uuids(Weapons.GetWeaponsByFilter(WeaponLabel.Hands)));
+		Assert.Equal(new[] { "w20001f", "w20001g" }, Uuids(Weapons.GetWeaponsByFilter(WeaponLabel.Shoot)));
+		Assert.Equal(new[] { "w20001h" }, Uuids(Weapons.GetWeaponsByFilter(WeaponLabel.Special)));
+		Assert.Equal(new[] { "w20001z" }, Uuids(Weapons.GetEquipmentsByFilter(WeaponLabel.OneHand)));
+		Assert.Equal(8, Weapons.GetWeaponCount());
+
+		// BackpackPage.FilterWeapon offers the WeaponType values whose tens digit is the tab, and
+		// the backpack's default filter (all rarities, every WeaponType) hides no weapon.
+		List<int> allTypes = new List<int>((int[])Enum.GetValues(typeof(WeaponType)));
+		List<int> rares = new List<int> { 1, 2, 3, 4, 5 };
+		foreach (WeaponLabel tab in new[] { WeaponLabel.WithShield, WeaponLabel.OneHand, WeaponLabel.Hands, WeaponLabel.Shoot, WeaponLabel.Special })
+			Assert.Equal(Uuids(Weapons.GetWeaponsByFilter(tab)), Uuids(Weapons.GetWeaponsByFilter(tab, rares, allTypes.FindAll(t => t / 10 == (int)tab), false)));
+		Assert.Equal(8, Weapons.GetWeaponsByFilter(WeaponLabel.All, rares, allTypes, false).Count);
+		foreach (WeaponDesignData row in new[] { 1, 3, 4, 6, 12 }.Select(id => ClientData.instance.weaponDesignTable.GetWeaponDesignData(id)))
+			Assert.Equal(row.label, row.type / 10);
+	}
+
+	[Fact]
+	public void EquipMovesTheWeaponToTheUnitsNextSlotAndSelectsItAWrongTypeIsRefusedFirst()
+	{
+		// Unit 0 holds w20001z in slot 0 of 2 (constant 12); a one-hand sword goes to slot 1.
+		WeaponResponseObject wro = Request(r => Weapons.EquipWeaponRequest(r, "w20001c", 0, int.MaxValue));
+		Assert.Equal(WeaponErrorCode.Success, wro.ErrorCode);
+		Assert.Null(Weapons.GetWeapon("w20001c"));
+		Assert.Equal(new[] { "w20001z", "w20001c" }, Uuids(Weapons.GetUnitEquipments(0)));
+		Assert.Equal("w20001c", ClientData.instance.GetUnit(0).weapon);
+		Assert.Equal(0, Weapons.GetUnitIDByEquipment("w20001c"));
+		JsonObject unit = (JsonObject)((JsonArray)server.Players.Get("20001").userData["units"])[0];
+		Assert.Equal("w20001c", (string)unit["weapon"]);
+		Assert.Equal(2, ((JsonArray)server.Players.Get("20001").userData["equipments"]["0"]).Count);
+
+		// A bow is not among unit 0's weapon types: refused before any call, with the game's text.
+		wro = Request(r => Weapons.EquipWeaponRequest(r, "w20001f", 0, 0));
+		Assert.Equal(WeaponErrorCode.UnitCantEquip, wro.ErrorCode);
+		Assert.Equal(Caption.Get("UnitCantEquip"), wro.ToMessage);
+		Assert.NotNull(Weapons.GetWeapon("w20001f"));
+		// The special weapon is for the listed units only (the avatars 0 and 1000).
+		Assert.True(Weapons.CheckUnitCanEquipWeapon(0, 12));
+		Assert.False(Weapons.CheckUnitCanEquipWeapon(2001, 12));
+		// Choosing a weapon the unit does not hold.
+		wro = Request(r => Weapons.UnitSelectEqeupmentRequest(r, "w20001a", 0));
+		Assert.Equal(WeaponErrorCode.UnitDontHaveEquipment, wro.ErrorCode);
+	}
+
+	[Fact]
+	public void ReformFillsTheNextSlotAndPaysTheCostResetClearsItOrSaysItIsNotNeeded()
+	{
+		// w20001a is level 12: slots 0 and 1 are open (constants 1, 2 = 5, 10), slot 2 is not.
+		WeaponResponseObject wro = Request(r => Weapons.ReformWeaponRequest(r, "w20001a", 0, 1));
+		Assert.Equal(WeaponErrorCode.Success, wro.ErrorCode);
+		Assert.Equal(new[] { 1 }, Weapons.GetWeapon("w20001a").reform.ToArray());
+		Assert.Equal(4500, ClientData.instance.UserData.gold);
+		Assert.Equal(4500, (int)server.Players.Get("20001").userData["gold"]);
+		Assert.Single(Weapons.GetWeaponForgeAttr("w20001a"));
+
+		// Slot 1 costs item 3, which the player lacks: paid in gems (5 of 10) instead.
+		wro = Request(r => Weapons.ReformWeaponRequest(r, "w20001a", 1, 2));
+		Assert.Equal(WeaponErrorCode.Success, wro.ErrorCode);
+		Assert.Equal(5, ClientData.instance.UserData.gem);
+		wro = Request(r => Weapons.ReformWeaponRequest(r, "w20001a", 2, 0));
+		Assert.Equal(WeaponErrorCode.CantReformWeapon, wro.ErrorCode);
+		Assert.Equal(new[] { 1, 2 }, Weapons.GetWeapon("w20001a").reform.ToArray());
+		Assert.Equal("[1,2]", ServerWeapon("w20001a")["reform"].ToJsonString());
+
+		// Reset (constant 13: 1000 gold and two of item 3, else 20 gems for the items) is more than
+		// the player has; a weapon with no reform needs none.
+		wro = Request(r => Weapons.ResetReformRequest(r, "w20001a"));
+		Assert.Equal(WeaponErrorCode.CostNotEnough, wro.ErrorCode);
+		Assert.Equal(Caption.Get("CostNotEnough"), wro.ToMessage);
+		wro = Request(r => Weapons.ResetReformRequest(r, "w20001b"));
+		Assert.Equal(WeaponErrorCode.NotNeedResetReform, wro.ErrorCode);
+
+		// With the items the reset goes through and both sides are empty again.
+		ClientData.instance.SetAnyNum("item", 3, 2);
+		server.Players.Get("20001").userData["items"] = new JsonArray(new JsonObject { ["id"] = 3, ["num"] = 2 });
+		wro = Request(r => Weapons.ResetReformRequest(r, "w20001a"));
+		Assert.Equal(WeaponErrorCode.Success, wro.ErrorCode);
+		Assert.Empty(Weapons.GetWeapon("w20001a").reform);
+		Assert.Equal("[]", ServerWeapon("w20001a")["reform"].ToJsonString());
+		Assert.Equal(0, ClientData.instance.GetAnyNum("item", 3));
+		Assert.Equal(3500, ClientData.instance.UserData.gold);
+	}
+
+	[Fact]
+	public void EnchantPutsTheServersEnchantInTheSlotAndTheAnswerToTheTipKeepsOrRevertsIt()
+	{
+		// Level 12 opens enchant slot 0 only (constants 6..8 = 10, 20, 30). The cost (20 gems, or
+		// 10 for the half the player lacks) leaves 0 gems.
+		WeaponResponseObject wro = Request(r => Weapons.EnchantWeaponRequest(r, "w20001a", 0));
+		Assert.Equal(WeaponErrorCode.Success, wro.ErrorCode);
+		EnchantData first = (EnchantData)wro.Args[0];
+		Assert.Equal(0, ((EnchantData)wro.Args[1]).type);
+		Assert.Equal(0, ClientData.instance.UserData.gem);
+		Assert.Single(Weapons.GetWeapon("w20001a").enchant);
+		Assert.Equal(first.value, Weapons.GetWeaponEnchantAttr("w20001a")[first.type]);
+		wro = Request(r => Weapons.RevertEnchant(r, "w20001a", true));
+		Assert.Equal(WeaponErrorCode.Success, wro.ErrorCode);
+		Assert.Equal(first.type, Weapons.GetWeapon("w20001a").enchant[0].type);
+
+		// Once settled there is nothing to revert; slot 1 needs level 20; no gems left for another.
+		wro = Request(r => Weapons.RevertEnchant(r, "w20001a", false));
+		Assert.Equal(WeaponErrorCode.NoRevertEnchantData, wro.ErrorCode);
+		Assert.Equal(WeaponErrorCode.CantEnchantWeapon, Request(r => Weapons.EnchantWeaponRequest(r, "w20001a", 1)).ErrorCode);
+		Assert.Equal(WeaponErrorCode.CostNotEnough, Request(r => Weapons.EnchantWeaponRequest(r, "w20001a", 0)).ErrorCode);
+
+		// Replacing the enchant and answering No puts the first one back on both sides.
+		ClientData.instance.SetAnyNum("gem", 0, 40);
+		server.Players.Get("20001").userData["gem"] = 40;
+		wro = Request(r => Weapons.EnchantWeaponRequest(r, "w20001a", 0));
+		Assert.Equal(WeaponErrorCode.Success, wro.ErrorCode);
+		Assert.NotEqual(first.type, Weapons.GetWeapon("w20001a").enchant[0].type);
+		Assert.Equal(first.type, ((EnchantData)wro.Args[1]).type);
+		wro = Request(r => Weapons.RevertEnchant(r, "w20001a", false));
+		Assert.Equal(WeaponErrorCode.Success, wro.ErrorCode);
+		Assert.Equal(first.type, Weapons.GetWeapon("w20001a").enchant[0].type);
+		Assert.Equal(first.type, (int)ServerWeapon("w20001a")["enchant"][0]["type"]);
+		Assert.Equal(20, ClientData.instance.UserData.gem);
+	}
+
+	[Fact]
+	public void LockKeepsAWeaponFromTheSaleListAndSellingPaysItsPrice()
+	{
+		WeaponResponseObject wro = Request(r => Weapons.LockWeapon(r, "w20001b", true));
+		Assert.Equal(WeaponErrorCode.Success, wro.ErrorCode);
+		Assert.True(Weapons.GetWeapon("w20001b").locked);
+		Assert.True((bool)ServerWeapon("w20001b")["locked"]);
+		// Locking it again sends nothing and says so.
+		Assert.Equal(WeaponErrorCode.WeaponLockStateSamewithDoLock, Request(r => Weapons.LockWeapon(r, "w20001b", true)).ErrorCode);
+		Assert.DoesNotContain("w20001b", Uuids(Weapons.GetCanSellWeaponList()));
+		Assert.DoesNotContain("w20001d", Uuids(Weapons.GetCanSellWeaponList()));
+
+		// A locked weapon in the sale cancels it before the call.
+		wro = Request(r => Weapons.SellWeaponRequest(r, new List<string> { "w20001e", "w20001b" }));
+		Assert.Equal(WeaponErrorCode.WeaponIsLock, wro.ErrorCode);
+		Assert.Equal("w20001b", wro.Args[0]);
+		Assert.NotNull(Weapons.GetWeapon("w20001e"));
+
+		// The lock page unlocks several at once; the server agrees.
+		wro = Request(r => Weapons.LockWeapons(r, new List<string> { "w20001b", "w20001d" }, false));
+		Assert.Equal(WeaponErrorCode.Success, wro.ErrorCode);
+		Assert.False(Weapons.GetWeapon("w20001d").locked);
+		Assert.False((bool)ServerWeapon("w20001d")["locked"]);
+	}
+
+	[Fact]
+	public void SellingRemovesTheWeaponsAndSetsTheGoldTheServerPaid()
+	{
+		// As SelectWeaponListPage.sellSelectWeapon: waits for the response, which comes before the
+		// request shows its message through the lobby (not built here).
+		WeaponResponseObject wro = new WeaponResponseObject();
+		CoroutineHub.GetInstance().StartCoroutine(Weapons.SellWeaponRequest(wro, new List<string> { "w20001e", "w20001g" }));
+		Assert.True(EngineHost.RunUntil(() => wro.IsDone, 300));
+		Assert.Equal(WeaponErrorCode.Success, wro.ErrorCode);
+		// Rarity 2 (200) and 5 (500).
+		Assert.Equal(700, wro.Args[0]);
+		Assert.Null(Weapons.GetWeapon("w20001e"));
+		Assert.Null(Weapons.GetWeapon("w20001g"));
+		Assert.Null(ServerWeapon("w20001g"));
+		Assert.Equal(5700, ClientData.instance.UserData.gold);
+		Assert.Equal(6, Weapons.GetWeaponCount());
+	}
+
+	[Fact]
+	public void ExpandingSlotsRaisesTheLimitForConstant11GemsUntilTheGemsRunOut()
+	{
+		int limit = Weapons.GetWeaponLimit();
+		Assert.Equal(ClientData.instance.constDesignTable.GetConstValue(9) + 20, limit);
+		WeaponResponseObject wro = Request(r => Weapons.ExpandSlotsRequest(r));
+		Assert.Equal(WeaponErrorCode.Success, wro.ErrorCode);
+		Assert.Equal(limit + 5, Weapons.GetWeaponLimit());
+		Assert.Equal(5, ClientData.instance.UserData.gem);
+		Assert.Equal(WeaponErrorCode.Success, Request(r => Weapons.ExpandSlotsRequest(r)).ErrorCode);
+		// 0 gems left: refused by the client's own check, with the game's text.
+		wro = Request(r => Weapons.ExpandSlotsRequest(r));
+		Assert.Equal(WeaponErrorCode.CostNotEnough, wro.ErrorCode);
+		Assert.Equal(Caption.Get("CostNotEnough"), wro.ToMessage);
+		Assert.Equal(limit + 10, Weapons.GetWeaponLimit());
+		Assert.Equal(30, (int)server.Players.Get("20001").userData["weaponSlotsLimit"]);
+	}
+}
