@@ -10,12 +10,15 @@
 //   frames N          steps N frames (1/30 s of game time each; a server call ends within its frame)
 //   screen            prints the texts of the active labels, then the active buttons' paths
 //   quit              ends
+//   scene NAME        loads that scene now (e.g. the older lobby "Base" after signing in: it needs
+//                     the configuration and login that scene 0 makes)
 // Only "frames" steps the game: click and type act at once and the game reacts on the next frames.
 //
 // Arguments: [--data FOLDER] [--fresh] [--server PORT]. FOLDER is the persistent-data folder (the
 // device's files: userDataCache, settings, downloaded tables); default ./playerdata, or $GAME_DATA_DIR.
 // --fresh empties it first (a new device). --server points the game at a server stand-in on
-// 127.0.0.1:PORT instead of the port in Resources/SystemConfig.txt.
+// 127.0.0.1:PORT instead of the port in Resources/SystemConfig.txt. --scene NAME loads that scene
+// instead of scene 0, as the editor plays the open scene (e.g. StagePreview).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -31,11 +34,13 @@ public static class Program
 		string data = Environment.GetEnvironmentVariable("GAME_DATA_DIR");
 		bool fresh = false;
 		int server = 0;
+		string scene = null;
 		for (int i = 0; i < args.Length; i++)
 		{
 			if (args[i] == "--data" && i + 1 < args.Length) data = args[++i];
 			else if (args[i] == "--fresh") fresh = true;
 			else if (args[i] == "--server" && i + 1 < args.Length) server = int.Parse(args[++i]);
+			else if (args[i] == "--scene" && i + 1 < args.Length) scene = args[++i];
 		}
 		if (string.IsNullOrEmpty(data)) data = Path.Combine(Directory.GetCurrentDirectory(), "playerdata");
 		if (fresh && Directory.Exists(data)) Directory.Delete(data, true);
@@ -44,8 +49,8 @@ public static class Program
 		if (server > 0) GameHost.UseServer(server);
 		GameHost.RegisterScenes();
 		foreach (string missing in GameHost.Missing) Console.WriteLine("host: not in the build: " + missing);
-		GameHost.Start();
-		Console.WriteLine("host: scene 0 loaded; commands: click PATH | type PATH TEXT | frames N | screen | quit");
+		if (scene != null) GameHost.Start(scene); else GameHost.Start();
+		Console.WriteLine("host: " + (scene ?? "scene 0") + " loaded; commands: click PATH | type PATH TEXT | frames N | screen | quit");
 
 		string line;
 		while ((line = Console.ReadLine()) != null)
@@ -78,21 +83,36 @@ public static class GameHost
 	/// <summary>Frames a bare "frames" steps.</summary>
 	public static int DefaultFrames = 30;
 
+	/// <summary>
+	/// A start of the program: the engine's world and the game's own state in memory are new, as in
+	/// a new process (a test starts the program several times in one).
+	/// </summary>
 	public static void Setup(string persistentDataPath)
 	{
+		EngineHost.Reset();
+		ClientData.instance = new ClientData();
+		KnightsTabPage.serverCoolDownTime = 0f;
+		SetStatic(typeof(ButtonController), "_bump", false);
+		SetStatic(typeof(ClientFlag), "flags", null);
+		SetStatic(typeof(ServerUtil), "isLogin", false);
+		SetStatic(typeof(ServerUtil), "loginUID", string.Empty);
+		SetStatic(typeof(AssetManager), "instance", null);
+		SetStatic(typeof(LocalDatabase), "tables", new Dictionary<string, string>());
+		LocalDatabase.HasLocalCache = false;
+		BaseLobbyMode.isPreloaded = false;
 		Directory.CreateDirectory(persistentDataPath);
 		EngineHost.PersistentDataPath = persistentDataPath;
 		Quit = false;
 	}
 
 	/// <summary>
-	/// Points the game at the server stand-in on 127.0.0.1:port: a copy of Resources whose
+	/// Points the game at the server stand-in on 127.0.0.1:port: a copy of Resources (one per process, so hosts started together don't collide) whose
 	/// SystemConfig.txt names that port.
 	/// </summary>
 	public static void UseServer(int port)
 	{
 		string source = EngineHost.ResourcesRoot;
-		string copy = Path.Combine(Path.GetTempPath(), "game-resources-" + port);
+		string copy = Path.Combine(Path.GetTempPath(), "game-resources-" + port + "-" + Environment.ProcessId);
 		foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
 		{
 			string target = Path.Combine(copy, Path.GetRelativePath(source, file));
@@ -103,10 +123,22 @@ public static class GameHost
 		EngineHost.ResourcesRoot = copy;
 	}
 
+	static void SetStatic(Type type, string field, object value)
+	{
+		type.GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value);
+	}
+
 	/// <summary>Loads scene 0 and runs its first frame.</summary>
 	public static void Start()
 	{
 		Application.LoadLevel(0);
+		EngineHost.Step(1);
+	}
+
+	/// <summary>Loads the named scene instead of scene 0 (as the editor plays the open scene) and runs its first frame.</summary>
+	public static void Start(string scene)
+	{
+		Application.LoadLevel(scene);
 		EngineHost.Step(1);
 	}
 
@@ -121,10 +153,10 @@ public static class GameHost
 		EngineHost.RegisterScene(2, "UISystem", UISystem);
 		EngineHost.RegisterScene(3, "UISystemGen", UISystemGen);
 		EngineHost.RegisterScene(4, "Gacha", Gacha);
-		EngineHost.RegisterScene(5, "Stage", Stage);
+		EngineHost.RegisterScene(5, "Stage", () => { Stage(); RaidStage(); });
 		EngineHost.RegisterScene(6, "BattleResult", () => Prepare(Root("UIBattleResultScene", "UIBattleResult")));
 		EngineHost.RegisterScene(7, "GuildArena", () => Roots("KightsGuildArenaMode", "GVGbasicPage"));
-		EngineHost.RegisterScene(8, "Base", () => Roots("LobbyMode", "LobbyPanel", "TeamPanel", "QuestPanel", "SNSPanel", "RaidPanel", "PVPSelectorPanel", "ItemPanel", "GiftPanel", "BuyGemsPanel", "SystemPanel", "LotteryPanel"));
+		EngineHost.RegisterScene(8, "Base", Base);
 		EngineHost.RegisterScene(9, "Team", Team);
 		EngineHost.RegisterScene(10, "State/Team", Team);
 		EngineHost.RegisterScene(11, "StagePreview", () => Roots("StagePreviewMode", "StagePreviewInputHandler"));
@@ -359,9 +391,12 @@ public static class GameHost
 		ItemPages(frame);
 		TitlePages(frame);
 		GmConsolePanel(root);
+		RaidPages(root, frame);
 		GuildPages(root, frame);
 		GuildGroupPages(frame);
-		RaidPages(root, frame);
+		GuildInfoEditing(frame);
+		GuildBuildPages(frame);
+		GuildDungeonPages(frame);
 	}
 
 	static Component Page(GameObject frame, string url)
@@ -576,6 +611,42 @@ public static class GameHost
 		return card;
 	}
 
+	/// <summary>
+	/// The equip page's list (the units for a chosen weapon, or the weapons for a chosen unit): its
+	/// grid and card templates, a tap on a card picking it; and the unit detail page's weapon
+	/// button, which opens the page with its unit chosen.
+	/// </summary>
+	static void EquipWeaponList(Component equip, GameObject frame)
+	{
+		SetRef(equip, "grid", Child(equip.gameObject, "Grid").GetComponent<UIGrid>() ?? Child(equip.gameObject, "Grid").AddComponent<UIGrid>());
+		Component unit = Template(equip, "unitCardPrefab", "UnitsCard");
+		Stars(unit);
+		unit.gameObject.AddComponent<CardClick>().Set(equip, "SelectUnitCard", unit);
+		Component weapon = WeaponCard(equip, "weaponCardPrefab");
+		weapon.gameObject.AddComponent<CardClick>().Set(equip, "SelectWeaponCard", weapon);
+		AfterFill.Add(frame, () => { unit.gameObject.SetActive(false); weapon.gameObject.SetActive(false); Stars(unit); });
+		Component detail = Page(frame, "/unitdetailpage/");
+		if (detail == null) return;
+		SetRef(detail, "equipWeapon", equip);
+		Component go = Get(detail, "GoWeaponBtn") as Component;
+		if (go == null) go = Add(Child(detail.gameObject, "GoWeaponBtn"), "ButtonController");
+		Set(go, "goURL", "/equipweaponpage/fixedunit/");
+		Button(go.gameObject, detail, "ToEquipWeapon");
+	}
+
+	/// <summary>The sort and filter pages open over the weapon list, which stays (their buttons name no page to close).</summary>
+	static void SortFilterStay(Component page, GameObject frame)
+	{
+		AfterFill.Add(frame, () =>
+		{
+			foreach (string f in new[] { "sortBtn", "filterBtn" })
+			{
+				Component button = Get(page, f) as Component;
+				if (button != null) Clear(button, new[] { "location" });
+			}
+		});
+	}
+
 	/// <summary>What the scene load's placeholders leave on the weapon detail page: its tab page holds no tabs, the viewers' models load at run time, its cards' stars.</summary>
 	static void WeaponDetailAfterFill(Component detail)
 	{
@@ -643,9 +714,14 @@ public static class GameHost
 			Button(Child(backpack.gameObject, "EquippedButton"), backpack, "selectBoolEquipWeapon");
 			Button(Child(backpack.gameObject, "BuyWeaponCapButton"), lobby, "BuyWeaponCap");
 			FilterState(backpack);
+			SortFilterStay(backpack, frame);
+			// The sort and filter pages the lists open (BaseLobbyMode.OpenSortingPage/OpenFilterPage).
+			SetRef(lobby, "sortingPage", Page(frame, "/sortingpage/"));
+			SetRef(lobby, "filterPage", Page(frame, "/filterpage/"));
 			// The page a card's detail closes (BackpackPage.clickWeaponDetail).
 			Set(backpack, "positionURL", "/backpackweaponpage/");
-			SetRef(backpack, "RightPage", Page(frame, "/switchcontentpage/"));
+			// No right-hand panel beside the weapon list (the page checks for none); the scene load's placeholder goes.
+			AfterFill.Add(frame, () => Clear(backpack, new[] { "RightPage" }));
 			Component card = WeaponCard(backpack, "scPrefab");
 			if (card != null) card.gameObject.AddComponent<CardClick>().Set(backpack, "clickWeaponDetail", card);
 		}
@@ -711,6 +787,7 @@ public static class GameHost
 			Component list = Page(frame, url);
 			if (list == null) continue;
 			FilterState(list);
+			SortFilterStay(list, frame);
 			Component card = WeaponCard(list, "weaponPrefab");
 			if (card != null) card.gameObject.AddComponent<CardClick>().Set(list, "selectWeaponCard", card);
 			Set(Get(list, "sortBtn") as Component, "goURL", "/sortingpage/");
@@ -727,6 +804,7 @@ public static class GameHost
 		{
 			Button(Child(equip.gameObject, "EquipButton"), equip, "Equip");
 			Button(Child(equip.gameObject, "BackButton"), equip, "GoBack");
+			EquipWeaponList(equip, frame);
 		}
 
 		Component bottom = Page(frame, "/bottomicon/");
@@ -1000,11 +1078,74 @@ public static class GameHost
 		}
 
 		EquipSkillPages(frame);
+		UnitDetailPages(root, frame);
 
 		Component bottom = Page(frame, "/bottomicon/");
 		if (bottom != null)
 			foreach (string[] nav in new[] { new[] { "DismissUnitButton", "/dismissunitpage/" }, new[] { "LockUnitButton", "/lockedunitspage/" } })
 				Nav(Child(bottom.gameObject, nav[0]), Page(frame, "/homepage/"), nav[1]);
+	}
+
+	// The unit library (a bottom-bar button; a card tap opens the unit's detail page) and the
+	// promotion page the detail page's promotion button opens over it (its own page, with the
+	// detail page's unit card, the condition cards and the commit button).
+	static void UnitDetailPages(GameObject root, GameObject frame)
+	{
+		Component detail = Page(frame, "/unitdetailpage/");
+		Component library = Page(frame, "/unitlibrarypage/");
+		if (detail == null || library == null) return;
+		// A scene's string fields are never null (the detail page reads its sub-page before it first opens).
+		Set(detail, "activeURL", "");
+		WeaponModelViewer(detail, "modelViewerPrefab");
+		AfterFill.Add(frame, () => Clear(Of(Field(detail, "modelViewerPrefab"), "ModelViewer"), new[] { "charModel" }));
+		// The limit stories (one card a limit) and the branch stories (one card, cloned for more).
+		GameObject limits = Field(detail, "LimitStoryGrid");
+		GameObject[] stories = new GameObject[6];
+		for (int i = 0; i < stories.Length; i++) stories[i] = Child(limits, "LimitStory" + i);
+		Set(detail, "LimitStoryCard", stories);
+		GameObject branch = Child(Field(detail, "BranchStoryGrid"), "BranchStory");
+		Set(detail, "BranchStoryCards", new List<GameObject> { branch });
+		Set(detail, "BranchStoryNameLabels", new List<UILabel> { Child(branch, "Label").AddComponent<UILabel>() });
+		// The weapon panel's six stat rows (value and name).
+		foreach (MonoBehaviour panel in detail.GetComponentsInChildren<MonoBehaviour>(true))
+			if (panel.GetType().Name == "WeaponSubPanel")
+				foreach (string row in new[] { "propList", "propTypeList" })
+				{
+					UILabel[] labels = new UILabel[6];
+					for (int i = 0; i < labels.Length; i++) labels[i] = Child(panel.gameObject, row + i).AddComponent<UILabel>();
+					Set(panel, row, labels);
+				}
+		SetRef(library, "RightPage", Page(frame, "/switchcontentpage/"));
+		Template(library, "ucPrefab", "UnitsCard").gameObject.SetActive(false);
+		Set(Get(library, "cardBehavior") as Component, "goURL", "/unitdetailpage/");
+		Set(Get(library, "sortBtn") as Component, "goURL", "/sortingpage/");
+		// The library lists units (the skill library is another copy of the page, with a skill card).
+		AfterFill.Add(frame, () => { Clear(library, new[] { "scPrefab" }); RealPages(library, frame); });
+		Component bottom = Page(frame, "/bottomicon/");
+		if (bottom != null) Nav(Child(bottom.gameObject, "LibraryButton"), Page(frame, "/homepage/"), "/unitlibrarypage/");
+
+		GameObject go = Child(frame, "transferpage");
+		Component transfer = Add(go, "TransferPage");
+		if (transfer == null) return;
+		Set(transfer, "URL", "/transferpage/");
+		go.AddComponent<UIPanel>();
+		((IList)Get(Of(frame, "UIFrameManager"), "Pages")).Add(transfer);
+		EngineHost.FillReferences(go);
+		SetRef(transfer, "Root", detail);
+		SetRef(transfer, "backStatus", Get(detail, "unit") as Component);
+		Stars(Get(transfer, "BeforeUnitsCard") as Component);
+		Stars(Get(transfer, "AfterUnitsCard") as Component);
+		Component card = Template(transfer, "PromoteCardPrefab", "PromotionCard");
+		Template(card, "itemCard", "ItemCard");
+		card.gameObject.SetActive(false);
+		Button(Field(transfer, "CommitButton"), transfer, "ClickPromotion");
+		Nav(Child(go, "BackButton"), transfer, "/unitdetailpage/");
+		UIButton promote = Get(detail, "PromotionBtn") as UIButton;
+		if (promote != null) Nav(promote.gameObject, null, "/transferpage/");
+		Component backLibrary = Get(detail, "BackLibraryButton") as Component;
+		if (backLibrary != null) Nav(backLibrary.gameObject, detail, "/unitlibrarypage/");
+		go.SetActive(false);
+		AfterFill.Add(frame, () => { RealPages(detail, frame); RealPages(transfer, frame); });
 	}
 
 	// The equip-skill page: the unit's three skill slots (a tap picks the slot), the list of units
@@ -1022,6 +1163,10 @@ public static class GameHost
 			GameObject slot = Child(equip.gameObject, "Slot" + i);
 			Component card = Of(slot, "StuffsCard") ?? Add(slot, "StuffsCard");
 			EngineHost.FillReferences(slot);
+			// The cooldown label sits in its own frame (the card hides and shows the label's parent).
+			Component cd = Get(card, "CDTime") as Component;
+			if (cd != null && cd.transform.parent == slot.transform) cd.transform.SetParent(Child(slot, "CDFrame").transform, false);
+			Set(card, "isSlot", true);
 			Button(slot, equip, select[i]);
 			slots.Add(card);
 		}
@@ -1469,6 +1614,159 @@ public static class GameHost
 		if (invite != null) Button(Child(invite.gameObject, "DeclineAllButton"), invite, "DeclineInviteAll");
 	}
 
+	// The info page's edit button shows the submit button in its place (CloseSubmitButton puts
+	// them back when editing ends); the submit marks the edit as submitted before sending it.
+	static void GuildInfoEditing(GameObject frame)
+	{
+		Component info = Page(frame, "/knightsinfo/");
+		if (info == null) return;
+		GameObject edit = Field(info, "editButton");
+		GameObject submit = Switch(Field(info, "submitButton"));
+		edit.AddComponent<GuildShowOnClick>().Set(submit, edit);
+		UIButton b = submit.GetComponent<UIButton>();
+		b.onClick.Insert(0, new EventDelegate((MonoBehaviour)info, "isSubmitMsg"));
+		Button(submit, info, "SubmitNoticeBoard");
+	}
+
+	// The guild's buildings (/knightsbuild/): a card per building (its donate button opens the
+	// donation box, or uses a building of type 10, or shows the conditions), its three info lines
+	// that the page switches between, the type tabs (the first shows all; the page names the
+	// others by type), and the donation box: per material slot its name, count and the max, up and
+	// down buttons; use all, reset, cancel and commit.
+	static void GuildBuildPages(GameObject frame)
+	{
+		Component page = Page(frame, "/knightsbuild/");
+		if (page == null) return;
+		Component card = Template(page, "knightsBuildingPrefab", "KnightsBuildingCard");
+		Set(card, "buildingInfoLabel", new List<UILabel>(Row<UILabel>(card.gameObject, "InfoLabel", 3)));
+		Switch(Field(card, "donateButton")).AddComponent<CardClick>().Set(page, "OpenHelpGuildBuildPage", card);
+		Button(Child(card.gameObject, "InfoButton"), page, "ChangeBuildingInfo");
+		card.gameObject.SetActive(false);
+		GameObject tabs = Field(page, "tabGrid");
+		UIButton[] tabButtons = Row<UIButton>(tabs, "Tab", 4);
+		List<UILabel> tabLabels = new List<UILabel>();
+		for (int i = 0; i < tabButtons.Length; i++)
+		{
+			tabButtons[i].gameObject.name = i == 0 ? "000" : "Tab" + i;
+			Switch(tabButtons[i].gameObject);
+			tabLabels.Add(Child(tabButtons[i].gameObject, "Label").AddComponent<UILabel>());
+			GameObject active = Child(tabButtons[i].gameObject, "Active");
+			active.SetActive(false);
+			GuildArgClick tab = tabButtons[i].gameObject.AddComponent<GuildArgClick>();
+			tab.Set(page, "OnClickTab", active, null);
+			tabButtons[i].onClick.Add(new EventDelegate(tab, "Call"));
+		}
+		Set(page, "tabButtons", new List<UIButton>(tabButtons));
+		Set(page, "tabLabels", tabLabels);
+		GameObject helpObject = Field(page, "helpGuildBuildPage");
+		Component help = Of(helpObject, "HelpGuildBuildPage") ?? Add(helpObject, "HelpGuildBuildPage");
+		EngineHost.FillReferences(helpObject);
+		Set(help, "nameLabel", new List<UILabel>(Row<UILabel>(helpObject, "NameLabel", 3)));
+		Set(help, "UseLabel", new List<UILabel>(Row<UILabel>(helpObject, "UseLabel", 3)));
+		List<GameObject> slots = new List<GameObject>();
+		for (int i = 0; i < 3; i++)
+		{
+			GameObject slot = Child(helpObject, "Material" + i);
+			slots.Add(slot);
+			foreach (string[] b in new[] { new[] { "MaxButton", "SetUseMax" }, new[] { "UpButton", "AmountUp" }, new[] { "DownButton", "AmountDown" } })
+				Switch(Child(slot, b[0])).AddComponent<GuildArgClick>().Set(help, b[1], i.ToString(), null);
+		}
+		Set(help, "useObject", slots);
+		Button(Child(helpObject, "UseAllButton"), help, "RefreshUseAll");
+		Button(Child(helpObject, "ResetButton"), help, "ResetUse");
+		Button(Child(helpObject, "CancelButton"), help, "Cancel");
+		Switch(Child(helpObject, "CommitButton")).AddComponent<CardClick>().Set(page, "OnHelpGuildBuild", help);
+		helpObject.SetActive(false);
+		Field(page, "getItemPanelControll").SetActive(false);
+		// The gift a used building gives: shown by the page when it is hidden.
+		Component gift = Get(page, "getItemPanel") as Component;
+		EngineHost.FillReferences(gift.gameObject);
+		Component reward = Get(gift, "rewardObj") as Component;
+		if (reward != null)
+		{
+			EngineHost.FillReferences(reward.gameObject);
+			GameObject item = Field(reward, "ItemPrefab");
+			if (Of(item, "ItemCard") == null) Add(item, "ItemCard");
+			EngineHost.FillReferences(item);
+		}
+		gift.gameObject.SetActive(false);
+		NoPagePlaceholders(page.gameObject);
+	}
+
+	// The guild dungeon (/knightdungeonpage/): a card per zone (its button goes in or reopens
+	// it), the damage ranking, the booty per zone (each booty's slot opens the members waiting
+	// for it), the booty handed out, and the dungeon's rules, each with its close button; the
+	// zone's team list with its quest info, go and back buttons. The quest info and unit list
+	// are the frame's pages.
+	static void GuildDungeonPages(GameObject frame)
+	{
+		Component page = Page(frame, "/knightdungeonpage/");
+		if (page == null) return;
+		SetRef(page, "questInfoPage", Page(frame, "/questKnightInfo/"));
+		Component zone = Template(page, "dungeonObj", "UIKnightDungeonZoneInfo");
+		Button(Child(zone.gameObject, "GoButton"), zone, "ClickGoDungeon");
+		zone.gameObject.SetActive(false);
+		Component damage = Template(page, "DamageBasicObj", "UIKnightDungeonDamageInfo");
+		FillCard(Get(damage, "unitCard") as Component);
+		damage.gameObject.SetActive(false);
+		Component rewards = Template(page, "RewardBasicObj", "UIKnightDungeonRewards");
+		if (rewards.GetComponent<UIAnchor>() == null) rewards.gameObject.AddComponent<UIAnchor>();
+		List<GameObject> slots = new List<GameObject>();
+		for (int i = 0; i < 5; i++)
+		{
+			GameObject slot = Switch(Child(rewards.gameObject, "Reward" + i));
+			Component info = Of(slot, "UIKnightDungeonRewardInfo") ?? Add(slot, "UIKnightDungeonRewardInfo");
+			EngineHost.FillReferences(slot);
+			// A reward's cards show an icon only: no skill pages, no weapon detail, no page behind
+			// the unit (emptied again after the scene load fills them).
+			AfterFill.Add(page.transform.parent.gameObject, () =>
+			{
+				Clear(Get(info, "skillCard") as Component, new[] { "equipSkillPage", "skillDetailPanel" });
+				Clear(Get(info, "weaponCard") as Component, new[] { "weaponInfo" });
+				Clear(Get(info, "unitCard") as Component, new[] { "parent" });
+				Clear(Get(Get(info, "unitCard") as Component, "btnController") as Component, new[] { "location" });
+				foreach (string f in new[] { "itemCard", "skillCard", "unitCard", "weaponCard" }) Stars(Get(info, f) as Component);
+			});
+			slots.Add(slot);
+		}
+		Set(rewards, "rewardObjs", slots.ToArray());
+		NoPagePlaceholders(rewards.gameObject);
+		rewards.gameObject.SetActive(false);
+		Component queue = Template(page, "RewardQueueObj", "UIKnightDungeonRewardQueue");
+		FillCard(Get(queue, "unitCard") as Component);
+		queue.gameObject.SetActive(false);
+		Template(page, "RewardRecordObj", "UIKnightRecObj").gameObject.SetActive(false);
+		Button(Child(page.gameObject, "DamageRankButton"), page, "OpenDamageRankPage");
+		Button(Child(page.gameObject, "RewardButton"), page, "OpenRewardPage");
+		Button(Child(page.gameObject, "RewardRecordButton"), page, "OpenRewardRecordPage");
+		Button(Switch(Field(page, "DungeonInfoButton")), page, "OpenDungeonInfo");
+		// Each dialog with its close button and what it shows (its list, or the rules' texts).
+		foreach (string[] p in new[] { new[] { "DamageRankPage", "CloseDamageRankPage", "DamageGrid" }, new[] { "RewardPage", "CloseRewardPage", "RewardGrid" }, new[] { "RewardQueuePage", "CloseRewardQueuePage", "RewardQueueGrid" }, new[] { "RewardRecordPage", "CloseRewardRecordPage", "RewardRecordGrid" }, new[] { "DungeonPage", "CloseDungeonInfo", "DungeonInfoMsg_1", "DungeonInfoMsg_2", "DungeonInfoMsg_3" } })
+		{
+			GameObject sub = Field(page, p[0]);
+			Button(Child(sub, "CloseButton"), page, p[1]);
+			for (int i = 2; i < p.Length; i++) Field(page, p[i]).transform.SetParent(sub.transform, false);
+			sub.SetActive(false);
+		}
+		GameObject right = Field(page, "teamListRightPage");
+		Button(Child(right, "GoButton"), page, "GoStage");
+		Button(Child(right, "QuestInfoButton"), page, "clickQuestInfoPage");
+		Button(Child(right, "BackButton"), page, "CloseTeamList");
+		// The card dragged onto the team shows only while dragging.
+		Field(page, "draggingUnitCard").SetActive(false);
+		AfterFill.Add(page.transform.parent.gameObject, () =>
+		{
+			Component dragging = Get(page, "draggingUnitCard") as Component;
+			Clear(dragging, new[] { "parent" });
+			Clear(Get(dragging, "btnController") as Component, new[] { "location" });
+		});
+		// The frame holds no knight unit list page: none is open from here.
+		EmptyFields noList = page.gameObject.AddComponent<EmptyFields>();
+		noList.target = page;
+		noList.fields = new[] { "UnitListPage" };
+		NoPagePlaceholders(page.gameObject);
+	}
+
 	// The guild's group page (/knightsgroup/): its member, chat and application tabs (and the
 	// management tab, which the page keeps hidden) as toggles, each tab's page on its object. A
 	// member card's click selects it (a manager gets the manage dialog, the shared message page
@@ -1525,7 +1823,12 @@ public static class GameHost
 		Button(Child(chat, "SendButton"), room, "SendMsg");
 		Button(Child(chat, "RefreshButton"), room, "UpdateRoom");
 		foreach (string f in new[] { "ChatCardPrefab", "ChatMyCard" })
-			SocialCard(room, f).gameObject.AddComponent<SelectClick>().Set(room, "MakeFriend");
+		{
+			Component post = Template(room, f, "FriendCard");
+			FillCard(post);
+			post.gameObject.AddComponent<SelectClick>().Set(room, "MakeFriend");
+			post.gameObject.SetActive(false);
+		}
 		NoPagePlaceholders(group.gameObject);
 	}
 
@@ -1897,6 +2200,22 @@ public static class GameHost
 		new GameObject("RedundantListener");
 	}
 
+	// The raid battle's part of the stage: the co-op message buttons' parent is a panel whose grid
+	// lines them up (SceneController.raidCommBtnParent); a tap on a copy of the button prefab
+	// (UI/Prefab/NewUI/RaidCommBtn) sends its message (RaidCommButton.SendComm).
+	static void RaidStage()
+	{
+		GameObject scRoot = GameObject.Find("SceneController");
+		Component sc = scRoot == null ? null : Of(scRoot, "SceneController");
+		Transform parent = sc == null ? null : Get(sc, "raidCommBtnParent") as Transform;
+		if (parent == null) return;
+		if (parent.GetComponent<UIPanel>() == null) parent.gameObject.AddComponent<UIPanel>();
+		if (parent.GetComponent<UIGrid>() == null) parent.gameObject.AddComponent<UIGrid>();
+		GameObject prefab = Resources.Load("UI/Prefab/NewUI/RaidCommBtn") as GameObject;
+		Component button = prefab == null ? null : Of(prefab, "RaidCommButton");
+		if (button != null) Button(prefab, button, "SendComm");
+	}
+
 	// The battle: StageMode's UI (the menu holding QuestMenu, the clear panel, the buff views),
 	// SceneController with its camera and info panel (fields the scene held though hidden from
 	// the inspector), the input handler and the unit panel. MultiplayController and
@@ -1932,6 +2251,9 @@ public static class GameHost
 		Component info = Add(infoGo, "PanelInfomation");
 		GameObject banner = Child(infoGo, "TurnBanner");
 		Set(info, "ChangeTurnCaption", Child(banner, "ChangeTurnCaption").AddComponent<UILabel>());
+		// The action captions sit in a box of their own, which the battle hides on the enemy's turn.
+		GameObject captionBox = Child(infoGo, "ActionCaptionBox");
+		Set(info, "ActionCaption", Child(captionBox, "ActionCaption").AddComponent<UILabel>());
 		UISprite[] chests = new UISprite[3];
 		for (int i = 0; i < 3; i++) chests[i] = Child(infoGo, "Chest" + i).AddComponent<UISprite>();
 		Set(info, "chestSprites", chests);
@@ -1950,13 +2272,17 @@ public static class GameHost
 		Button(Child(actions, "CancelButton"), list, "Cancel");
 		Button(Child(actions, "StopSingingButton"), list, "StopSinging");
 		Button(Child(scRoot, "AutoPlayButton"), sc, "ToggleAutoPlay");
+		Add(Child(scRoot, "AutoPlayButton"), "AutoPlayButton");
 		Button(Child(scRoot, "AutoSkillButton"), sc, "ToggleAutoUseSkill");
 		Button(Child(scRoot, "SkipTurnButton"), sc, "SkipPlayerTurn");
 		Button(Child(scRoot, "NextButton"), sc, "LookAtNext");
 		Prepare(modeRoot);
 		Prepare(scRoot);
 		// The stage UI's root holds one child, its camera (StageClearPanel.Quit hides what is under it).
-		Child(Field(mode, "StageUI"), "UICamera");
+		// It is the scene's UI camera: the numbers over the units are placed through it.
+		GameObject uiCamera = Child(Field(mode, "StageUI"), "UICamera");
+		uiCamera.AddComponent<Camera>();
+		uiCamera.AddComponent<UICamera>();
 
 		GameObject battle = Root("BattlePanel", "BattlePanel");
 		Prepare(battle);
@@ -1983,6 +2309,7 @@ public static class GameHost
 		Add(Child(modeRoot, "SkillBoard"), "SkillBoard");
 		Add(Child(modeRoot, "UIPSkillPanel"), "UIPSkillPanel");
 		Add(Child(modeRoot, "LineScript"), "LineScript");
+		Add(Child(modeRoot, "TotalComboPanel"), "TotalComboPanel");
 		Prepare(modeRoot);
 		Prepare(scRoot);
 		// Tip boxes are panels of their own.
@@ -2005,6 +2332,198 @@ public static class GameHost
 		menu.SetActive(false);
 		buffView.SetActive(false);
 		relation.SetActive(false);
+	}
+
+	// Scene "Base", the older lobby: LobbyMode with its camera and its panels (hidden until an icon
+	// opens one), and the flying icons under Icons/Home and Icons/Guild, each calling OnIconClick(ID).
+	static void Base()
+	{
+		if (Find("LobbyMode") == null) return;
+		GameObject root = new GameObject("LobbyMode");
+		root.SetActive(false);
+		Component lobby = Add(root, "LobbyMode");
+		GameObject cam = Child(root, "MainCamera");
+		cam.AddComponent<Camera>();
+		Set(lobby, "MainCamera", Add(cam, "AutoCamara"));
+		Set(lobby, "CameraPositionBase", new[] { Vector3.zero });
+		Set(lobby, "CameraRotationBase", new[] { Vector3.zero });
+		string[][] panels = { new[] { "TeamPanel", "TeamPanel" }, new[] { "QuestPanel", "QuestPanel" }, new[] { "SNSPanel", "SNSPanel" },
+			new[] { "RaidPanel", "RaidPanel" }, new[] { "PVPPanel", "PVPSelectorPanel" }, new[] { "itemPanel", "ItemPanel" }, new[] { "giftPanel", "GiftPanel" },
+			new[] { "BuyGemsPanel", "BuyGemsPanel" }, new[] { "SystemPanel", "SystemPanel" }, new[] { "lotteryPanel", "LotteryPanel" } };
+		foreach (string[] panel in panels)
+		{
+			GameObject go = Child(root, panel[1]);
+			go.SetActive(false);
+			go.AddComponent<UIPanel>();
+			Component c = Add(go, panel[1]);
+			Set(lobby, panel[0], panel[1] == "RaidPanel" ? (object)go : c);
+		}
+		Prepare(root);
+		// The panels' buttons, and the gift panel's card (a receive button on each gift).
+		GameObject sysGo = Child(root, "SystemPanel");
+		Component sys = Of(sysGo, "SystemPanel");
+		Button(Child(sysGo, "TransferButton"), sys, "TransformAccount");
+		Button(Child(sysGo, "InviteCodeButton"), sys, "GetInviteCode");
+		Button(Child(sysGo, "PushButton"), sys, "SwitchPush");
+		Button(Child(sysGo, "CloseButton"), sys, "Close");
+		GameObject giftGo = Child(root, "GiftPanel");
+		Component gift = Of(giftGo, "GiftPanel");
+		Set(gift, "giftCards", Activator.CreateInstance(typeof(List<>).MakeGenericType(Find("GiftCard"))));
+		// The card's panel is this one (a blank panel in each card would reload the list as it opens).
+		Set(Add(Field(gift, "itemPrefab"), "GiftCard"), "parent", gift);
+		Component giftCard = Holding(gift, "itemPrefab", "GiftCard");
+		Button(Field(giftCard, "Receive"), giftCard, "ClickButton");
+		Button(Field(giftCard, "DismissBtn"), giftCard, "DismissGiftUnit");
+		Button(Child(giftGo, "ReceiveAllButton"), gift, "ReceiveAllGift");
+		Button(Child(giftGo, "CloseButton"), gift, "Close");
+		// The loading cover fades its own panel.
+		GameObject loading = Field(lobby, "LoadingPanel");
+		if (loading.GetComponentInChildren<UIPanel>() == null) loading.AddComponent<UIPanel>();
+		LegacyShop(Child(root, "ItemPanel"));
+		LegacyGacha(Child(root, "LotteryPanel"));
+		LegacyBuyGems(Child(root, "BuyGemsPanel"));
+		LegacyQuest(Child(root, "QuestPanel"), Of(Child(root, "ItemPanel"), "ItemPanel"));
+		LegacySNS(Child(root, "SNSPanel"));
+		root.SetActive(true);
+		GameObject icons = new GameObject("Icons");
+		foreach (string id in new[] { "icon_quest", "icon_team", "icon_pvp", "icon_sns", "icon_shop", "icon_gift", "icon_sys", "icon_buygems", "icon_gacha", "icon_raid", "Guild/icon_chat" })
+		{
+			GameObject icon = Child(Child(icons, id.StartsWith("Guild/") ? "Guild" : "Home"), id.Replace("Guild/", ""));
+			Child(icon, "Sprite").AddComponent<UISprite>();
+			Child(icon, "Label").AddComponent<UILabel>();
+			icon.AddComponent<UIButton>();
+			Component fly = Add(icon, "FlyingIconObject");
+			Set(fly, "ID", icon.name);
+			// Each icon follows its building (here the icon itself) through the lobby's camera.
+			Set(fly, "Owner", icon);
+			Set(fly, "_Camera", cam.GetComponent<Camera>());
+			Set(fly, "_UICamera", cam.GetComponent<Camera>());
+		}
+	}
+
+	// The older lobby's shop (ItemPanel): its list tabs, the card (ItemInfo: a click buys or uses
+	// it) and the amount dialog (BuyItemPanel) whose parent is this panel.
+	static void LegacyShop(GameObject go)
+	{
+		Component panel = Of(go, "ItemPanel");
+		if (panel == null) return;
+		Button(Child(go, "ItemButton"), panel, "OpenItemList");
+		Button(Child(go, "ShopButton"), panel, "OpenShopList");
+		Button(Field(panel, "skillButton"), panel, "OpenSkillList");
+		Button(Field(panel, "kpShopButton"), panel, "OpenKPShopList");
+		Button(Child(go, "CloseButton"), panel, "CloseProcess");
+		Component card = Holding(panel, "ItemPrefab", "ItemInfo");
+		Button(card.gameObject, card, "onItemClick");
+		Component buy = Get(panel, "buyItemPanel") as Component;
+		OwnParent(buy, "parent", panel);
+		Button(Child(buy.gameObject, "UpButton"), buy, "AmountUp");
+		Button(Child(buy.gameObject, "DownButton"), buy, "AmountDown");
+		Button(Child(buy.gameObject, "OKButton"), buy, "Commit");
+		Button(Child(buy.gameObject, "CloseButton"), buy, "Close");
+		// The dialogs start hidden: the panel opens and closes each once as it opens.
+		buy.gameObject.SetActive(false);
+		Field(panel, "DifficultyPanel").SetActive(false);
+	}
+
+	// The older lobby's quest list (QuestPanel): its tabs (each with its caption), the area cards
+	// (a click lists the area's quests), the title card (back to the areas) and the quest cards
+	// (GoStage: the difficulty dialog, or the shop's AP items when AP is short). The quest list
+	// and the shop share one difficulty dialog under the lobby.
+	static void LegacyQuest(GameObject go, Component shop)
+	{
+		Component panel = Of(go, "QuestPanel");
+		if (panel == null) return;
+		foreach (string[] tab in new[] { new[] { "mainBtn", "openMainQuest" }, new[] { "branchBtn", "openBranchQuest" }, new[] { "irregularBtn", "openIrregularQuest" } })
+		{
+			GameObject btn = Field(panel, tab[0]);
+			Child(btn, "Label").AddComponent<UILabel>();
+			Button(btn, panel, tab[1]);
+		}
+		Button(Child(go, "CloseButton"), panel, "Close");
+		Component area = CardOf(panel, "QuestAreaCardPrefab", "QuestAreaInfo");
+		area.gameObject.AddComponent<UIButton>();
+		Component title = CardOf(panel, "AreaTitlePrefab", "QuestTitleInfo");
+		Button(title.gameObject, title, "BackArea");
+		Component quest = CardOf(panel, "QuestCardPrefab", "QuestInfo");
+		Button(quest.gameObject, quest, "GoStage");
+		GameObject diff = Child(go.transform.parent.gameObject, "QuestDiffPanel");
+		Component dialog = Of(diff, "QuestDiffPanel") ?? Add(diff, "QuestDiffPanel");
+		EngineHost.FillReferences(diff);
+		diff.SetActive(false);
+		OwnParent(panel, "diffcultyPanel", dialog);
+		if (shop != null) OwnParent(shop, "DifficultyPanel", dialog);
+	}
+
+	// The older lobby's chat board (SNSPanel): the room's posts (a post's card asks to befriend its
+	// writer), the friend list, and its dialogs (post, change room, befriend), hidden until opened.
+	static void LegacySNS(GameObject go)
+	{
+		Component panel = Of(go, "SNSPanel");
+		if (panel == null) return;
+		Set(panel, "Cards", Activator.CreateInstance(typeof(List<>).MakeGenericType(Find("SNSCardObject"))));
+		Button(Child(go, "PostButton"), panel, "OpenInputBox");
+		Button(Child(go, "RoomButton"), panel, "OpenChangeRoom");
+		Button(Child(go, "FriendButton"), panel, "OpenFriendList");
+		Button(Child(go, "RoomListButton"), panel, "UpdateRoom");
+		Button(Child(go, "CloseButton"), panel, "Close");
+		Set(Add(Field(panel, "ChatObjectPrefab"), "ChatObject"), "parent", panel);
+		Component chat = Holding(panel, "ChatObjectPrefab", "ChatObject");
+		chat.gameObject.AddComponent<UIButton>();
+		Set(Add(Field(panel, "FriendObjectPrefab"), "FriendObject"), "parent", panel);
+		Component friend = Holding(panel, "FriendObjectPrefab", "FriendObject");
+		Button(Field(friend, "ChannelButton"), friend, "OpenChannel");
+		Button(Field(friend, "AcceptButton"), friend, "Accept");
+		Button(Field(friend, "RejectButton"), friend, "Reject");
+		Button(Field(friend, "DeleteButton"), friend, "DeleteFriend");
+		string[][] dialogs = { new[] { "PostInputPanel", "panel", "Send", "Cancel" }, new[] { "ChangeRoomPanel", "parent", "OK", "No" },
+			new[] { "addFriendPanel", "Parent", "Send", "Cancel" } };
+		foreach (string[] d in dialogs)
+		{
+			Component dialog = Get(panel, d[0]) as Component;
+			OwnParent(dialog, d[1], panel);
+			Button(Child(dialog.gameObject, "OKButton"), dialog, d[2]);
+			Button(Child(dialog.gameObject, "CancelButton"), dialog, d[3]);
+			dialog.gameObject.SetActive(false);
+		}
+	}
+
+	/// <summary>The card prefab in field of panel holding type, whose theParent is panel.</summary>
+	static Component CardOf(Component panel, string field, string type)
+	{
+		Set(Add(Field(panel, field), type), "theParent", panel);
+		return Holding(panel, field, type);
+	}
+
+	// The older lobby's gacha (LotteryPanel): a card per lottery (and per combo) asking before the draw.
+	static void LegacyGacha(GameObject go)
+	{
+		Component panel = Of(go, "LotteryPanel");
+		if (panel == null) return;
+		Set(panel, "lotteryCards", Activator.CreateInstance(typeof(List<>).MakeGenericType(Find("LotteryCard"))));
+		Set(Add(Field(panel, "itemPrefab"), "LotteryCard"), "parent", panel);
+		Component card = Holding(panel, "itemPrefab", "LotteryCard");
+		Button(card.gameObject, card, "OnClick");
+		Button(Child(go, "CloseButton"), panel, "Close");
+	}
+
+	// The older lobby's gem shop (BuyGemsPanel): a card per billing product, its button buying it.
+	static void LegacyBuyGems(GameObject go)
+	{
+		Component panel = Of(go, "BuyGemsPanel");
+		if (panel == null) return;
+		Set(panel, "BuyGemsCards", Activator.CreateInstance(typeof(List<>).MakeGenericType(Find("BuyGemsCards"))));
+		Set(Add(Field(panel, "ItemPrefab"), "BuyGemsCards"), "parent", panel);
+		Component card = Holding(panel, "ItemPrefab", "BuyGemsCards");
+		Button(Field(card, "MoneyButton"), card, "ClickButton");
+		Button(Child(go, "CloseButton"), panel, "Close");
+	}
+
+	/// <summary>Points c.field at owner, dropping the blank placeholder the scene filling made under c.</summary>
+	static void OwnParent(Component c, string field, Component owner)
+	{
+		Component placeholder = Get(c, field) as Component;
+		if (placeholder != null && placeholder.transform.parent == c.transform) UnityEngine.Object.DestroyImmediate(placeholder.gameObject);
+		Set(c, field, owner);
 	}
 
 	static void Team()
@@ -2194,6 +2713,9 @@ public static class GameHost
 		string rest = space < 0 ? string.Empty : line.Substring(space + 1).Trim();
 		switch (cmd)
 		{
+			case "scene":
+				Application.LoadLevel(rest);
+				return null;
 			case "click":
 			{
 				GameObject go = rest.Contains("#") ? Nth(rest) : GameObject.Find(rest);
@@ -2470,5 +2992,61 @@ public class GuildMemberIntroClick : MonoBehaviour
 	void OnClick()
 	{
 		page.GetType().GetMethod("SubmitMsgLabel").Invoke(page, new object[] { card });
+	}
+}
+
+/// <summary>
+/// A button that, as the scene's button did, shows one object and hides another when clicked
+/// (the guild info page's edit button and its submit button).
+/// </summary>
+public class GuildShowOnClick : MonoBehaviour
+{
+	public GameObject show;
+	public GameObject hide;
+
+	public void Set(GameObject show, GameObject hide)
+	{
+		this.show = show;
+		this.hide = hide;
+	}
+
+	void OnClick()
+	{
+		show.SetActive(true);
+		hide.SetActive(false);
+	}
+}
+
+/// <summary>
+/// A button as the scene sent it with its arguments: target's method with one or two
+/// arguments (KnightsBuildPage.OnClickTab(tab's active mark, tab's name), HelpGuildBuildPage's
+/// amount buttons with their slot number). A null second argument is the button's name.
+/// </summary>
+public class GuildArgClick : MonoBehaviour
+{
+	public MonoBehaviour target;
+	public string method;
+	public object first;
+	public object second;
+	bool two;
+
+	public void Set(Component target, string method, object first, object second)
+	{
+		this.target = (MonoBehaviour)target;
+		this.method = method;
+		this.first = first;
+		this.second = second;
+		two = target.GetType().GetMethod(method).GetParameters().Length == 2;
+	}
+
+	public void Call()
+	{
+		object[] args = two ? new[] { first, second ?? gameObject.name } : new[] { first };
+		target.GetType().GetMethod(method).Invoke(target, args);
+	}
+
+	void OnClick()
+	{
+		if (GetComponent<UIButton>() == null || !GetComponent<UIButton>().onClick.Exists(d => d.target == this)) Call();
 	}
 }

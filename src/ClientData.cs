@@ -93,7 +93,7 @@ public partial class ClientData
 	public StageCache stageCache;
 
 	// Backing stores of UserDataObject's guild and title properties, kept across user-data refreshes.
-	public List<KnightsGuildBuilding> guildBuildings_;
+	public List<KnightsGuildBuilding> guildBuildings_ = new List<KnightsGuildBuilding>();
 	public KnightsGuildObject knightsGuild_;
 	public List<AchievementTitleStatus> titleStatus_;
 

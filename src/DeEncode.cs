@@ -88,6 +88,8 @@ namespace CodeStage.AntiCheat.ObscuredTypes
 		/// </summary>
 		public static string Decrypt(string text, string key, string iv)
 		{
+			if (string.IsNullOrEmpty(text))
+				return string.Empty;
 			using (Aes aes = CreateAes(key, iv))
 			using (ICryptoTransform decryptor = aes.CreateDecryptor())
 			{

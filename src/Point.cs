@@ -2,9 +2,9 @@ using System;
 
 /// <summary>
 /// A cell position on the battle grid (X across, Y along). Also used as a pair of numbers, such as
-/// a range from Min to Max. A class, so copies share the value unless built with new Point(p).
+/// a range from Min to Max. A value: each copy is its own (the AI keeps cell positions it later clears).
 /// </summary>
-public class Point
+public struct Point
 {
     public int X { get; set; }
     public int Y { get; set; }
@@ -63,7 +63,7 @@ public class Point
 
     public override bool Equals(object obj)
     {
-        return Equal(obj as Point);
+        return obj is Point && Equal((Point)obj);
     }
 
     public override int GetHashCode()

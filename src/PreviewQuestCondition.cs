@@ -1,7 +1,8 @@
 /// <summary>
-/// QuestInfo.txt groupCondition: Normal groups are the ones shown and looked up.
+/// QuestInfo.txt groupCondition: 0 is a dead area (QuestSectionPage, TabPage), Normal groups are the
+/// ones the editor shows and looks up.
 /// </summary>
 public enum PreviewQuestCondition
 {
-    Normal = 0,
+    Normal = 1,
 }

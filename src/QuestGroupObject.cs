@@ -65,14 +65,15 @@ public class QuestGroupObject
     }
 
     /// <summary>
-    /// The shown (Normal) area with this id, or null.
+    /// The area with this id, or null.
     /// </summary>
     public static QuestGroupObject GetQuestArea(int id)
     {
         Init();
         foreach (QuestGroupObject g in questGroups)
         {
-            if (g.groupId == id && g.groupCondition == (int)PreviewQuestCondition.Normal)
+            // Dead areas (groupCondition 0) are returned too: the callers check it themselves.
+            if (g.groupId == id)
                 return g;
         }
         return null;

@@ -225,7 +225,7 @@ public class StageMode : MonoBehaviour {
     {
         // Reloads the saved battle into memory, so the next OnEnable can decide whether to
         // continue.
-        ClientData.instance.saveString = LocalFileHandler.instance.Load("RC_TacticsSave");
+        ClientData.instance.saveString = DeEncode.Decrypt(LocalFileHandler.instance.Load("RC_TacticsSave"), "ENCRYPTION_KEY_PLACEHOLDER", "ENCRYPTION_IV_PLACEHOLDER");
     }
 
     void OnDestroy()

@@ -217,7 +217,7 @@ public class StagePreviewMode : MonoBehaviour
 	
 	void OnDisable()
 	{
-		ClientData.instance.saveString = LocalFileHandler.instance.Load("RC_TacticsSave");
+		ClientData.instance.saveString = DeEncode.Decrypt(LocalFileHandler.instance.Load("RC_TacticsSave"), "ENCRYPTION_KEY_PLACEHOLDER", "ENCRYPTION_IV_PLACEHOLDER");
 	}
 	
 	void OnDestroy()

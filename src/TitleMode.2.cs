@@ -837,7 +837,7 @@ public class TitleMode : MonoBehaviour
 		yield return new WaitForSeconds(1.2f);
 
 		Debug.Log ("Load RC_TacticsSave...");
-		ClientData.instance.saveString = LocalFileHandler.instance.Load("RC_TacticsSave");
+		ClientData.instance.saveString = DeEncode.Decrypt(LocalFileHandler.instance.Load("RC_TacticsSave"), "ENCRYPTION_KEY_PLACEHOLDER", "ENCRYPTION_IV_PLACEHOLDER");
 		
 		if (ClientData.instance.saveString != string.Empty)
 		{
@@ -894,7 +894,7 @@ public class TitleMode : MonoBehaviour
 		Transition.FadeOut(false);
 		MusicManager.stop(1.9f);
 		yield return new WaitForSeconds(1.9f);
-		ClientData.instance.saveString = LocalFileHandler.instance.Load("RC_TacticsSave");
+		ClientData.instance.saveString = DeEncode.Decrypt(LocalFileHandler.instance.Load("RC_TacticsSave"), "ENCRYPTION_KEY_PLACEHOLDER", "ENCRYPTION_IV_PLACEHOLDER");
 		InitPrefab.Close();
 		Application.LoadLevel("Title");
 		yield return null;

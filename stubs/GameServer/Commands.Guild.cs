@@ -47,6 +47,14 @@ namespace GameServer
 				case "UseGuildBuild": return UseGuildBuild(call);
 				case "GetBuildingDate": return GetBuildingDate(call);
 				case "HelpGuildBuild": return HelpGuildBuild(call);
+				case "GetGuildDungeonData": return GetGuildDungeonData(call);
+				case "GetGuildDungeonDamageRank": return GetGuildDungeonDamageRank(call);
+				case "GetGuildBootyLogs": return GetGuildBootyLogs(call);
+				case "GetGuildBootyNumData": return GetGuildBootyNumData(call);
+				case "EnterDungeon": return EnterDungeon(call);
+				case "UpdatePlayerEndTime": return UpdatePlayerEndTime(call);
+				case "BattleEnd": return DungeonBattleEnd(call);
+				case "ReopenGuildDungeon": return ReopenGuildDungeon(call);
 			}
 			return null;
 		}
@@ -567,5 +575,190 @@ namespace GameServer
 			else if (type == "item")
 				foreach (JsonNode i in (JsonArray)p.userData["items"]) if (i != null && (int)i["id"] == id) i["num"] = (int)i["num"] - amount;
 		}
-	}
+	
+		// The guild dungeon: each guild's "dungeon" in Guild.json holds its zones (hp left, open or
+		// not, the members fighting there and when they finish), the members' damage, the booty
+		// left to hand out, the members waiting for booty and the booty handed out.
+		static string Dungeon(int error, string msg, JsonNode data)
+		{
+			return Ok(new JsonObject { ["error"] = error, ["msg"] = msg, ["data"] = data });
+		}
+
+		JsonObject DungeonOf(Player p)
+		{
+			JsonObject g = CallerGuild(p);
+			if (g == null) return null;
+			// A new guild's zones are all open at their boss's full hp.
+			if (g["dungeon"] == null)
+			{
+				JsonArray zones = new JsonArray();
+				foreach (JsonNode d in DungeonDesigns())
+					zones.Add(new JsonObject { ["dungeonID"] = (int)d["id"], ["hp"] = (int)d["Boss_hp"], ["extraRewardLimit"] = 0, ["available"] = true, ["players"] = new JsonObject() });
+				g["dungeon"] = new JsonObject { ["zones"] = zones, ["damage"] = new JsonArray(), ["booty"] = new JsonArray(), ["register"] = new JsonArray(), ["logs"] = new JsonArray() };
+			}
+			return (JsonObject)g["dungeon"];
+		}
+
+		static JsonObject Zone(JsonObject dungeon, int dungeonID)
+		{
+			foreach (JsonNode z in (JsonArray)dungeon["zones"])
+				if (z != null && (int)z["dungeonID"] == dungeonID) return (JsonObject)z;
+			return null;
+		}
+
+		static long NowSec()
+		{
+			return DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+		}
+
+		/// <summary>A member's name, leading unit and avatar, as the rank and booty rows show them.</summary>
+		void Member(JsonObject row, string uid)
+		{
+			Player m = players.Get(uid);
+			row["name"] = m == null || m.avatar == null ? uid : (string)m.avatar["name"];
+			JsonArray units = m == null ? null : m.userData["units"] as JsonArray;
+			row["leader"] = units != null && units.Count > 0 ? (int)units[0]["id"] : 0;
+			row["avatar"] = m == null || m.avatar == null ? null : m.avatar.DeepClone();
+		}
+
+		JsonArray DungeonZones(JsonObject dungeon)
+		{
+			JsonArray rows = new JsonArray();
+			long now = NowSec();
+			foreach (JsonNode z in (JsonArray)dungeon["zones"])
+			{
+				JsonArray ends = new JsonArray();
+				if (z["players"] is JsonObject fighting)
+					foreach (KeyValuePair<string, JsonNode> kv in fighting) if ((long)kv.Value > now) ends.Add((long)kv.Value);
+				rows.Add(new JsonObject { ["dungeonID"] = (int)z["dungeonID"], ["hp"] = (int)z["hp"], ["extraRewardLimit"] = (long)z["extraRewardLimit"], ["curPlayersEndTime"] = ends, ["available"] = (bool)z["available"] });
+			}
+			return rows;
+		}
+
+		string GetGuildDungeonData(Call call)
+		{
+			JsonObject dungeon = DungeonOf(GuildCaller(call));
+			if (dungeon == null) return Dungeon(1, "KnightDungeonNoGuild", null);
+			return Dungeon(0, null, DungeonZones(dungeon));
+		}
+
+		// Highest damage first.
+		string GetGuildDungeonDamageRank(Call call)
+		{
+			JsonObject dungeon = DungeonOf(GuildCaller(call));
+			if (dungeon == null) return Dungeon(1, "KnightDungeonNoGuild", null);
+			List<JsonObject> rows = new List<JsonObject>();
+			foreach (JsonNode d in (JsonArray)dungeon["damage"])
+			{
+				JsonObject row = new JsonObject { ["damage"] = (int)d["damage"], ["dungeonID"] = (int)d["dungeonID"] };
+				Member(row, (string)d["UID"]);
+				rows.Add(row);
+			}
+			rows.Sort((a, b) => ((int)b["damage"]).CompareTo((int)a["damage"]));
+			return Dungeon(0, null, new JsonArray(rows.ToArray()));
+		}
+
+		string GetGuildBootyLogs(Call call)
+		{
+			JsonObject dungeon = DungeonOf(GuildCaller(call));
+			if (dungeon == null) return Dungeon(1, "KnightDungeonNoGuild", null);
+			JsonArray rows = new JsonArray();
+			foreach (JsonNode l in (JsonArray)dungeon["logs"])
+			{
+				Player m = players.Get((string)l["UID"]);
+				rows.Add(new JsonObject { ["name"] = m == null || m.avatar == null ? (string)l["UID"] : (string)m.avatar["name"], ["type"] = (string)l["type"], ["item"] = (int)l["item"], ["itemCount"] = (int)l["itemCount"], ["time"] = (long)l["time"] });
+			}
+			return Dungeon(0, null, rows);
+		}
+
+		string GetGuildBootyNumData(Call call)
+		{
+			JsonObject dungeon = DungeonOf(GuildCaller(call));
+			if (dungeon == null) return Dungeon(1, "KnightDungeonNoGuild", null);
+			JsonArray register = new JsonArray();
+			foreach (JsonNode r in (JsonArray)dungeon["register"])
+			{
+				JsonObject row = new JsonObject { ["type"] = (string)r["type"], ["item"] = (int)r["item"] };
+				Member(row, (string)r["UID"]);
+				register.Add(row);
+			}
+			return Dungeon(0, null, new JsonObject { ["booty"] = dungeon["booty"].DeepClone(), ["register"] = register });
+		}
+
+		// An open zone with hp left takes a battle; the answer is the stage the battle reads.
+		string EnterDungeon(Call call)
+		{
+			Player p = GuildCaller(call);
+			JsonObject dungeon = DungeonOf(p);
+			if (dungeon == null) return Dungeon(1, "KnightDungeonNoGuild", null);
+			JsonObject zone = Zone(dungeon, call.Int("dungeonID"));
+			if (zone == null || !(bool)zone["available"] || (int)zone["hp"] <= 0) return Dungeon(2, "KnightDungeonZoneClosed", null);
+			JsonObject cache = new JsonObject();
+			cache["chest"] = new JsonArray();
+			cache["reward"] = new JsonArray();
+			cache["id"] = (int)(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() % 1000000000);
+			cache["questID"] = call.Int("dungeonID");
+			cache["userUnits"] = call.param["userUnits"] is JsonObject units ? units.DeepClone() : new JsonObject();
+			cache["enemyUID"] = string.Empty;
+			return Dungeon(0, null, cache);
+		}
+
+		// The battle starts: the member fights in the zone for the guild's dungeonMinutes.
+		string UpdatePlayerEndTime(Call call)
+		{
+			Player p = GuildCaller(call);
+			JsonObject dungeon = DungeonOf(p);
+			if (dungeon == null) return Dungeon(1, "KnightDungeonNoGuild", null);
+			JsonObject zone = Zone(dungeon, call.Int("dungeonID"));
+			if (zone == null) return Dungeon(2, "KnightDungeonZoneClosed", null);
+			long end = NowSec() + 60 * (int)GuildData()["dungeonMinutes"];
+			if (!(zone["players"] is JsonObject fighting)) zone["players"] = fighting = new JsonObject();
+			fighting[p.UID] = end;
+			return Dungeon(0, null, end);
+		}
+
+		// The battle is over: the member leaves the zone.
+		string DungeonBattleEnd(Call call)
+		{
+			Player p = GuildCaller(call);
+			JsonObject dungeon = DungeonOf(p);
+			if (dungeon == null) return Dungeon(1, "KnightDungeonNoGuild", null);
+			JsonObject zone = Zone(dungeon, call.Int("dungeonID"));
+			if (zone == null) return Dungeon(2, "KnightDungeonZoneClosed", null);
+			if (zone["players"] is JsonObject fighting) fighting.Remove(p.UID);
+			return Dungeon(0, null, null);
+		}
+
+		// A closed zone is opened again by its officers at the guild's cost (the design's
+		// replace_cost, from the guild's contribution).
+		string ReopenGuildDungeon(Call call)
+		{
+			Player p = GuildCaller(call);
+			JsonObject g = CallerGuild(p);
+			JsonObject dungeon = DungeonOf(p);
+			if (dungeon == null) return Dungeon(1, "KnightDungeonNoGuild", null);
+			if (JobOf(p) == "member") return Dungeon(3, "KnightDungeonNoRight", null);
+			JsonObject zone = Zone(dungeon, call.Int("dungeonID"));
+			JsonObject design = DungeonDesign(call.Int("dungeonID"));
+			if (zone == null || design == null) return Dungeon(2, "KnightDungeonZoneClosed", null);
+			int cost = (int)design["replace_cost"];
+			if ((int)g["contribution"] < cost) return Dungeon(4, "KnightDungeonNotEnoughContribution", null);
+			g["contribution"] = (int)g["contribution"] - cost;
+			zone["available"] = true;
+			zone["hp"] = (int)design["Boss_hp"];
+			zone["players"] = new JsonObject();
+			return Dungeon(0, null, DungeonZones(dungeon));
+		}
+
+		static JsonArray DungeonDesigns()
+		{
+			return (JsonArray)JsonNode.Parse(System.IO.File.ReadAllText(Files.Find(System.IO.Path.Combine("..", "..", "Resources", "StaticData", "GuildDungeonDesign.txt"))));
+		}
+
+		static JsonObject DungeonDesign(int id)
+		{
+			foreach (JsonNode r in DungeonDesigns()) if (r != null && (int)r["id"] == id) return (JsonObject)r;
+			return null;
+		}
+}
 }

@@ -36,6 +36,8 @@ public class GuildJobTests : IDisposable
 		player.userData["eventQueue"] = new JsonArray();
 		player.notices.Clear();
 
+		// A new start: the guild pages' last fetch (a static) is from no earlier run.
+		KnightsTabPage.serverCoolDownTime = 0f;
 		EngineHost.ResourcesRoot = null;
 		GameHost.Setup(data);
 		GameHost.UseServer(port);
@@ -89,7 +91,7 @@ public class GuildJobTests : IDisposable
 		Run("click " + Frame + "knightsselecticon/ConfirmButton");
 		string screen = Until("knightsinfo/achievementTitleLabel: Guild achievements: Sunfort", 300);
 		Assert.Contains("knightsinfo/presidentLabel: President：Elin\n", screen);
-		Assert.Contains("topstate/GoldLabel: 500\n", screen);
+		Until("topstate/GoldLabel: 500\n", 200);
 		Assert.Equal("president", (string)player.userData["guildJob"]);
 		Assert.Equal(500, (int)player.userData["gold"]);
 	}
@@ -160,6 +162,118 @@ public class GuildJobTests : IDisposable
 		Until("fixedmessage/Message: Reply multi join guild success: Oakhall\n");
 		Assert.Equal("G1", (string)server.Players.Get("20005").userData["guildID"]);
 		Assert.Equal("G2", (string)server.Players.Get("20004").userData["guildID"]);
+	}
+
+	// Job 54: the president edits the notice board on the info page and the guild keeps it; on
+	// the board (the chat tab) an empty post is refused with the game's message, a post is kept
+	// and listed.
+	[Fact]
+	public void PresidentEditsNoticeAndPostsOnTheBoard()
+	{
+		player.userData["guildID"] = "G1";
+		player.userData["guildJob"] = "president";
+		Enter("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
+		// The info page sends the notice and fetches the guild again (at most once in 30 s).
+		float opened = Time.realtimeSinceStartup;
+		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > opened + 31f, 1000));
+		string info = Frame + "knightsinfo/";
+		Run("click " + info + "editButton");
+		Run("type " + info + "noticeBoardInput Bring potions");
+		Run("click " + info + "submitButton");
+		Assert.True(EngineHost.RunUntil(() => Guild("G1").Contains("Bring potions"), 100));
+
+		Run("click " + Frame + "knightspage/tabBar/GroupTab");
+		string chat = Frame + "knightsgroup/chatRoom/";
+		Until("nameLabel: Tobi", 200);
+		Run("click " + Frame + "knightsgroup/chatRoomTab");
+		Until("MsgLabel: Welcome to Oakhall!", 200);
+		Run("click " + chat + "SendButton");
+		Until("message/Message: Sns err word count min\n");
+		Run("click " + Frame + "message/OKButton");
+		Run("type " + chat + "InputBox Meet at the gate");
+		Run("click " + chat + "SendButton");
+		Until("message/Message: Post suc\n", 200);
+		Until("MsgLabel: Meet at the gate\n", 200);
+	}
+
+	// Job 55: the buildings list and filter by type; using the gift building gives its gold once
+	// (a second use is refused with the game's message); donating the most gold to another
+	// building is taken from the player.
+	[Fact]
+	public void BuildingsAreListedUsedAndDonatedTo()
+	{
+		player.userData["guildID"] = "G1";
+		player.userData["guildJob"] = "president";
+		player.userData["gold"] = 1000;
+		Enter("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
+		Run("click " + Frame + "knightspage/tabBar/BuildTab");
+		string build = Frame + "knightsbuild/";
+		Until("00000201/buildingNameLabel: Building_2", 200);
+		Run("click " + build + "tabGrid/010");
+		EngineHost.Step(2);
+		string screen = GameHost.Screen();
+		Assert.Contains("00000301/buildingNameLabel: Building_3", screen);
+		Assert.DoesNotContain("00000101/buildingNameLabel", screen);
+		Run("click " + build + "itemGrid/00000301/donateButton");
+		Until("getItemPanel/label: 得到了 Gold x 100", 200);
+		Assert.Equal(1100, (int)player.userData["gold"]);
+		Run("click " + build + "itemGrid/00000301/donateButton");
+		Until("message/Message: This building cannot be used again yet.\n", 200);
+		Run("click " + Frame + "message/OKButton");
+
+		Run("click " + build + "tabGrid/000");
+		Run("click " + build + "itemGrid/00000101/donateButton");
+		Until(build + "helpGuildBuildPage/CommitButton\n");
+		Run("click " + build + "helpGuildBuildPage/Material0/MaxButton");
+		Run("click " + build + "helpGuildBuildPage/CommitButton");
+		Until("message/Message: Help guild build success msg\n", 200);
+		Assert.True((int)player.userData["gold"] < 1100);
+	}
+
+	// Job 56: the dungeon tab lists the guild's zones; the damage ranking (highest first), the
+	// booty left per zone with the members waiting for one, and the booty handed out come from
+	// the guild. Going into a zone below the level the design asks is refused with the game's
+	// message; the president reopens the closed zone at the guild's cost.
+	[Fact]
+	public void DungeonPagesAndReopeningAZone()
+	{
+		player.userData["guildID"] = "G1";
+		player.userData["guildJob"] = "president";
+		Enter("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
+		Run("click " + Frame + "knightspage/tabBar/DungeonTab");
+		string page = Frame + "knightdungeonpage/";
+		string zone = page + "InfoGrid/dungeonObj(Clone)";
+		string screen = Until("dungeonObj(Clone)/buttonLabel: Can open knight dungeon zone", 300);
+		Assert.Contains(zone + "/progressNum: 32000\n", screen);
+
+		Run("click " + page + "DamageRankButton");
+		screen = Until("DamageBasicObj(Clone)/damageNumLabel: 6000", 200);
+		Assert.True(screen.IndexOf("playerNameLabel: Mira") < screen.IndexOf("playerNameLabel: Tobi"), screen);
+		Run("click " + page + "DamageRankPage/CloseButton");
+		Run("click " + page + "RewardButton");
+		Until("Reward1/numLabel: Residue num2", 200);
+		Run("click " + page + "RewardPage/RewardGrid/RewardBasicObj(Clone)/Reward1");
+		Until("RewardQueueObj(Clone)/playerNameLabel: Mira");
+		Run("click " + page + "RewardQueuePage/CloseButton");
+		Run("click " + page + "RewardPage/CloseButton");
+		Run("click " + page + "RewardRecordButton");
+		Until("RewardRecordObj(Clone)/item: P skill component effect rate 3Gold  x500", 200);
+		Run("click " + page + "RewardRecordPage/CloseButton");
+
+		Run("click " + zone + "/GoButton#1");
+		Until("message/Message: GVE limit lv: 20\n");
+		Run("click " + Frame + "message/OKButton");
+		Run("click " + zone + "/GoButton#2");
+		Until("message/Message: Check re open knight dungeon zone msg: 200\n");
+		Run("click " + Frame + "message/OKButton");
+		Until("message/Message: Knight dungeon re open success\n", 200);
+		Until("dungeonObj(Clone)/progressNum: 80000", 200);
+		Assert.Contains("\"contribution\":1300", (string)JsonNode.Parse(Guild("G1"))["result"]);
+	}
+
+	string Guild(string guildID)
+	{
+		return Post("GetGuildList", "{\"uid\":\"10001\",\"param\":{\"UID\":\"10001\",\"guildID\":\"" + guildID + "\"}}");
 	}
 
 	/// <summary>The path of the card whose name label reads name, on screen.</summary>

@@ -53,7 +53,8 @@ public class QuestJobTests
 	// page's quest button opens the quest page; an area card enters its stages; a stage card, go,
 	// the deploy page's start makes the CreateStage call and the battle scene loads (AP charged
 	// once through ConfirmCreateStage); the menu's unlock uses one auto-battle scroll and turns
-	// auto battle on. Not yet checked: the auto battle playing on to a win or a loss.
+	// auto battle on, which plays the turn. Not checked here (too many frames): the auto battle
+	// playing on to a win or a loss.
 	[Fact]
 	public void LobbyQuestBattle()
 	{
@@ -88,6 +89,8 @@ public class QuestJobTests
 			Run("click ____GameObject/UIFrame/maindeploy/StartButton");
 			string stage = Until("PanelInfomation/TurnCaption: 1/10", 600);
 			Assert.Contains("scene Stage", stage);
+			Unit first = SceneController.GetInstance().Units.Find(u => u.Team == 0);
+			int x = first.gridPos.X, y = first.gridPos.Y;
 			Run("click StageMode/MenuButton");
 			Until("UnlockAutoPlayButton");
 			Run("click StageMode/UIMenuObject/UnlockAutoPlayButton");
@@ -96,17 +99,10 @@ public class QuestJobTests
 			// One auto-battle scroll (item 9) used, and the stage's AP charged once the battle started.
 			Assert.True(EngineHost.RunUntil(() => player.userData["items"].ToJsonString().Contains("{\"id\":9,\"num\":1}"), 300), player.userData["items"].ToJsonString());
 			Assert.Equal(AP - 5, double.Parse(player.userData["AP"].ToString(), System.Globalization.CultureInfo.InvariantCulture), 3);
-			bool ended = EngineHost.RunUntil(() => GameHost.Screen().Contains("StageClearPanel"), 1500);
-			SceneController scc = SceneController.GetInstance();
-			string dbg = "";
-			foreach (string f in new[] { "autoPlay", "canAutoPlay", "isInAutoPlay", "inEventMode", "gameIsEnding" })
-			{
-				var fi = typeof(SceneController).GetField(f, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-				dbg += f + "=" + (fi == null ? "?" : fi.GetValue(scc)) + " ";
-			}
-			dbg += " timeScale=" + Time.timeScale + " ex=" + EngineHost.Exceptions.Count + " turnChanging=" + scc.panelInfo.turnChanging + " unitActing=" + EnemyAI.unitIsActing + " state=" + StageInputHandler.GetInstance().GetCurrentState() + " turn=" + scc.gameState.CurrentTurn;
-			foreach (Unit u in scc.Units) dbg += "\n unit " + u.UnitID + " team " + u.Team + " hp " + (int)u.HP + " at " + u.gridPos.X + "," + u.gridPos.Y + " act " + u.IsActived;
-			Assert.Fail(dbg + ended + "\n" + GameHost.Screen() + "\n" + string.Join("\n", EngineHost.Exceptions.ConvertAll(e => e.ToString().Split('\n')[0] + e.ToString().Split('\n')[1])));
+			// Auto battle plays the player's turn (each unit moves and attacks), the enemy's turn
+			// follows and the second turn begins.
+			Until("PanelInfomation/TurnCaption: 2/10", 1500);
+			Assert.True(first.gridPos.X != x || first.gridPos.Y != y, "the unit did not move");
 		}
 		finally
 		{
@@ -122,6 +118,9 @@ public class QuestJobTests
 		// A new device and a new process: nothing kept in memory from before.
 		EngineHost.Reset();
 		ClientData.instance = new ClientData();
+		// A page button another test clicked just before its world was reset still holds the
+		// buttons' shared one-click-at-a-time flag; a new process starts with it clear.
+		typeof(ButtonController).GetField("_bump", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
 		EngineHost.ResourcesRoot = null;
 		GameHost.Setup(data);
 		GameHost.UseServer(port);

@@ -125,10 +125,7 @@ public class RaidJobTests : IDisposable
 
 		Run("type " + Frame + "raidwaitingpage/ChatInputBox Hello team");
 		Run("click " + Frame + "raidwaitingpage/SendButton");
-		string talk = ReadEvent(peer, "talk");
-		string msg = (string)JsonNode.Parse(talk)["msg"];
-		JsonObject envelope = (JsonObject)JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(msg)));
-		Assert.Equal("talk", (string)envelope["__DefinedType"]);
+		JsonObject envelope = ReadTalk(peer, "talk");
 		Assert.Equal("Hello team", (string)envelope["msg"]);
 		Assert.Equal("10001", (string)envelope["UID"]);
 		Run("click " + Frame + "raidwaitingpage/SendButton");
@@ -166,13 +163,99 @@ public class RaidJobTests : IDisposable
 	}
 
 	// Job 50: the raid page opens on the raid info: the player's raid points and rank among the
-	// players with points (20005 has more, 20003 fewer).
+	// players with points (seeded: 20005 has more, 20002 as many, 20003 fewer); a player
+	// without raid points has no rank yet.
 	[Fact]
 	public void RaidInfoShowsThePointsAndRank()
 	{
 		Run("click " + Frame + "homepage/raidButton");
+		Until("raidinfopage/RankScoreLabel: 0\\n#99999");
+		Run("click " + Frame + "raidpage/CloseButton");
+		player.userData["raidPoint"] = new JsonObject { ["point"] = 1200 };
+		EngineHost.Step(10);
+		Run("click " + Frame + "homepage/raidButton");
 		Until("raidinfopage/RankScoreLabel: 1200\\n#2");
 		Until("raidinfopage/Buff2/BuffNameLabel: Ability boost");
+	}
+
+	// Job 48: a tap on a unit in the waiting room's list makes it the member's unit for the room
+	// (a unit the server no longer holds is refused with the game's message); a second member's
+	// choice, told over the room channel, draws both members' cards; the host selects the other
+	// member's card and kicks it out: the kick goes to the room and the host is told.
+	[Fact]
+	public void WaitingRoomUnitChoiceAndKick()
+	{
+		CreateRoom("Raid now");
+		Run("click " + Frame + "raidwaitingpage/CharTab");
+		Until("ChooseCharPage/TheGrid/000001/NameLabel: unit_2001");
+		JsonArray units = (JsonArray)player.userData["units"];
+		JsonNode second = units[1];
+		units.RemoveAt(1);
+		Run("click " + Frame + "raidwaitingpage/ChooseCharPage/TheGrid/000001");
+		Until("message/Message: Error no select unit");
+		Run("click " + Frame + "message/OKButton");
+		units.Add(second);
+		Run("click " + Frame + "raidwaitingpage/CharTab");
+		Until("ChooseCharPage/TheGrid/000001/NameLabel: unit_2001");
+		Run("click " + Frame + "raidwaitingpage/ChooseCharPage/TheGrid/000001");
+		Until("TeammatePrefab(Clone)/Head/NameTitleLabel: title_2001");
+		GameServer.Room room = server.Rooms.Get("RoomUID1");
+		Assert.Equal(2001, room.usedUnits["10001"]);
+
+		Assert.Equal(string.Empty, server.Rooms.Join(room, "20003"));
+		TcpClient peer = Peer("RoomUID1", "20003");
+		Assert.True(Wait(() => ClientData.instance.raidCache.member.Count == 2));
+		room.usedUnits["20003"] = 1000;
+		Talk(peer, "selectUnit", "\"UID\":\"20003\",\"unitID\":\"1000\"");
+		Until("TeammatePrefab(Clone)/Head/NameLabel: Tobi");
+
+		Run("click " + Frame + "raidwaitingpage/TeammateGrid/TeammatePrefab(Clone)#2");
+		Run("click " + Frame + "raidwaitingpage/KickBtn");
+		Assert.Equal("20003", (string)ReadTalk(peer, "kickUser")["UID"]);
+		Until("message/Message: Kick out user: Tobi");
+	}
+
+	// Job 49: with four members (three peers on the room channel) the host's start goes to the
+	// room with the battle's seed, and the host enters the raid battle in the Stage scene with
+	// the four members' units; each member reports it has loaded, then the host's turn runs on
+	// its timer; a message button sends its message to the room; a member who leaves has its
+	// units taken over by the AI.
+	[Fact]
+	public void RaidBattleStartsOverTheRoomChannel()
+	{
+		CreateRoom("Raid now");
+		Run("click " + Frame + "raidwaitingpage/CharTab");
+		Until("ChooseCharPage/TheGrid/000001/NameLabel: unit_2001");
+		Run("click " + Frame + "raidwaitingpage/ChooseCharPage/TheGrid/000001");
+		Until("TeammatePrefab(Clone)/Head/NameTitleLabel: title_2001");
+		GameServer.Room room = server.Rooms.Get("RoomUID1");
+		List<TcpClient> others = new List<TcpClient>();
+		foreach (string uid in new[] { "20003", "20004", "20005" })
+		{
+			Assert.Equal(string.Empty, server.Rooms.Join(room, uid));
+			others.Add(Peer("RoomUID1", uid));
+			room.usedUnits[uid] = uid == "20005" ? 2001 : 1000;
+		}
+		Assert.True(Wait(() => ClientData.instance.raidCache.member.Count == 4));
+		Run("click " + Frame + "raidwaitingpage/EnterBtn");
+		JsonObject start = ReadTalk(others[0], "startStage");
+		Assert.Equal("10001", (string)start["UID"]);
+
+		Until("scene Stage");
+		string screen = Until("UnitPanel(Clone)/Name: Sena");
+		foreach (string name in new[] { "Mira", "Tobi", "Rook" }) Assert.Contains("UnitPanel(Clone)/Name: " + name + "\n", screen);
+		Assert.True(QuestPassData.IsCoOp);
+		Assert.Equal(int.Parse((string)start["seed"]), QuestPassData.multiData.randTableSeed);
+		Assert.Equal("F10001", (string)ReadTalk(others[0], "_wAIt")["msg"]);
+		foreach (string uid in new[] { "20003", "20004", "20005" }) Talk(others[0], "_wAIt", "\"msg\":\"F" + uid + "\"");
+		Until("TimeBoard/nameLabel: Mira");
+
+		Run("click SceneController/raidCommBtnParent/RaidCommBtn(Clone)#8");
+		Assert.Equal("_COmm_{\"type\":7,\"UID\":\"10001\",\"x\":-1,\"y\":-1}", (string)ReadTalk(others[1], "_cmd")["msg"]);
+
+		others[2].Close();
+		Assert.True(Wait(() => SceneController.GetInstance().Units.Exists(u => u.ownerUID == "20005" && u.aiTakeOver)));
+		Assert.DoesNotContain(SceneController.GetInstance().Units, u => u.ownerUID == "20003" && u.aiTakeOver);
 	}
 
 	/// <summary>A second member on the room channel: joinRoom, and its reply.</summary>
@@ -185,6 +268,26 @@ public class RaidJobTests : IDisposable
 		c.GetStream().Write(join, 0, join.Length);
 		Assert.Contains("\"error\":0", ReadLine(c));
 		return c;
+	}
+
+	/// <summary>A message of the given kind from the peer, as CustomAction sends it: "talk" with the base64 envelope naming the kind.</summary>
+	static void Talk(TcpClient c, string kind, string fields)
+	{
+		string envelope = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"__DefinedType\":\"" + kind + "\"," + fields + "}"));
+		byte[] msg = Encoding.UTF8.GetBytes("{\"id\":2,\"action\":\"talk\",\"data\":{\"msg\":\"" + envelope + "\"}}\n");
+		c.GetStream().Write(msg, 0, msg.Length);
+	}
+
+	/// <summary>The next envelope of the given kind riding on "talk" to the peer (others pass by).</summary>
+	static JsonObject ReadTalk(TcpClient c, string kind)
+	{
+		for (int i = 0; i < 10; i++)
+		{
+			string msg = (string)JsonNode.Parse(ReadEvent(c, "talk"))["msg"];
+			JsonObject envelope = (JsonObject)JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(msg)));
+			if ((string)envelope["__DefinedType"] == kind) return envelope;
+		}
+		throw new Xunit.Sdk.XunitException("no " + kind + " message");
 	}
 
 	/// <summary>The data of the next event named action on the peer's connection (frames step while waiting).</summary>

@@ -256,6 +256,81 @@ public class UnitJobTests : IDisposable
 		Assert.True(EngineHost.RunUntil(() => ClientData.instance.GetUnit(3003).limit == 1, 100));
 		Assert.Equal(0, ClientData.instance.GetItemNum(5));
 		Assert.Equal(1, ClientData.instance.GetUnit(4001).limit);
+		// The work the break starts after its answer (the lobby's event run) ends before the next test.
+		EngineHost.Step(120);
+	}
+
+	// Job 21 from the backpack: a skill's equip button lists the units that can take it; a slot
+	// tapped before a unit is chosen is locked and sends nothing; a unit, then its slot, equips
+	// the skill there, and the unit drops out of the list.
+	[Fact]
+	public void EquipASkillOnTheChosenUnitsSlot()
+	{
+		Boot();
+		Run("click " + Frame + "bottomicon/SkillsButton");
+		Until("BackpackContent/SkillCardPrefab/NameLabel: Skill_5");
+		Run("click " + Frame + "switchcontentpage/BackpackContent/EquipSkillBtn");
+		Until("equipskillpage/TitleLabel: " + Caption.Get("EquipedSkill") + " Skill_5");
+		Until("unitCardPrefab(Clone)/NameLabel: unit_2001");
+		Run("click " + Frame + "equipskillpage/Slot0");
+		Run("click " + Frame + "equipskillpage/unitGrid/unitCardPrefab(Clone)#2");
+		Until("equipskillpage/UnitNameLabel: unit_2001");
+		Assert.Equal(4, ClientData.instance.GetUnit(2001).skill1);
+		Run("click " + Frame + "equipskillpage/Slot2");
+		Assert.True(EngineHost.RunUntil(() => !GameHost.Screen().Contains("NameLabel: unit_2001"), 100));
+		Assert.Equal(5, ClientData.instance.GetUnit(2001).skill3);
+		Assert.Equal(4, ClientData.instance.GetUnit(2001).skill1);
+		Assert.Contains("\"skill3\":5", Unit(2001));
+		Assert.Contains("\"skill1\":4", Unit(2001));
+	}
+
+	// Job 20 from the library: a unit's detail page opens the promotion page with its conditions;
+	// promoting into a unit the player already owns shows the game's own message and changes
+	// nothing; promoting 2002 turns it into 2003 for its gold and items.
+	[Fact]
+	public void PromoteFromTheDetailPage()
+	{
+		Boot();
+		// The lobby's download window first (the library's own window waits for it otherwise).
+		Assert.True(EngineHost.RunUntil(() => !GameHost.Screen().Contains(Caption.Get("pre_download_data")), 300));
+		Run("click " + Frame + "bottomicon/LibraryButton");
+		Until("unitlibrarypage/TheGrid/000001/NameLabel: unit_2002");
+		Run("click " + Frame + "unitlibrarypage/TheGrid/000000");
+		Until("unitdetailpage/unit/NameLabel: unit_2001");
+		Run("click " + Frame + "unitdetailpage/PromotionBtn");
+		Until("transferpage/AfterUnitsCard/NameLabel: unit_2002");
+		Until("PromoteCardPrefab(Clone)/NumLabel: 5000/1000");
+		Run("click " + Frame + "transferpage/CommitButton");
+		Until("message/Message: " + Caption.Get("Transfer_Tips"));
+		Run("click " + Frame + "message/OKButton");
+		Until("message/Message: " + Caption.Get("error_UnitNameDuplicate"));
+		Assert.NotNull(ClientData.instance.GetUnit(2001));
+		Assert.Equal(5000, (int)record["gold"]);
+		Run("click " + Frame + "message/OKButton");
+		Run("click " + Frame + "transferpage/BackButton");
+		Until(Frame + "unitdetailpage/BackLibraryButton");
+		Run("click " + Frame + "unitdetailpage/BackLibraryButton");
+		Until("unitlibrarypage/TheGrid/000001/NameLabel: unit_2002");
+		Run("click " + Frame + "unitlibrarypage/TheGrid/000001#1");
+		Until("unitdetailpage/unit/NameLabel: unit_2002");
+		Run("click " + Frame + "unitdetailpage/PromotionBtn");
+		Until("transferpage/AfterUnitsCard/NameLabel: unit_2003");
+		Run("click " + Frame + "transferpage/CommitButton");
+		Until("message/Message: " + Caption.Get("Transfer_Tips"));
+		Run("click " + Frame + "message/OKButton");
+		Until("message/Message: " + Caption.Get("Transfer_Success"));
+		Assert.Null(ClientData.instance.GetUnit(2002));
+		Assert.NotNull(ClientData.instance.GetUnit(2003));
+		Assert.Equal(0, User.gold);
+		Assert.Null(Unit(2002));
+		Assert.NotNull(Unit(2003));
+	}
+
+	string Unit(int id)
+	{
+		foreach (JsonNode u in record["units"].AsArray())
+			if ((int)u["id"] == id) return u.ToJsonString();
+		return null;
 	}
 
 	static void Lobby(IEnumerator call)

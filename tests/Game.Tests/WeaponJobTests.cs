@@ -276,3 +276,158 @@ public class WeaponJobTests : IDisposable
 		Assert.Equal(30, (int)server.Players.Get("20001").userData["weaponSlotsLimit"]);
 	}
 }
+
+// The weapon jobs from the host, as a player runs them: the bottom bar's weapon lists, a card's
+// detail page and its buttons, the equip page. The signed-in account (10001) holds a copy of the
+// seeded player 20001's weapons and units.
+public class WeaponHostJobTests : IDisposable
+{
+	const string Frame = "____GameObject/UIFrame/";
+	const string Detail = Frame + "weapondetailpage/";
+	readonly GameServer.Server server;
+	readonly GameServer.Player player;
+	readonly string resources = EngineHost.ResourcesRoot;
+	readonly string data = Path.Combine(Path.GetTempPath(), "weaponhost-" + Guid.NewGuid().ToString("N"));
+
+	public WeaponHostJobTests()
+	{
+		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		server = GameServer.Server.Start(port, 0);
+		GameServer.Player seeded = server.Players.Get("20001");
+		player = server.Players.Create("10001");
+		player.avatar = (JsonObject)seeded.avatar.DeepClone();
+		player.avatar["UID"] = "10001";
+		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
+			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		player.userData["gold"] = 5000;
+		player.userData["gem"] = 10;
+
+		EngineHost.Reset();
+		EngineHost.ResourcesRoot = null;
+		GameHost.Setup(data);
+		GameHost.UseServer(port);
+		GameHost.RegisterScenes();
+		GameHost.Start();
+		Until("InitMode/TouchObject");
+		Run("click InitMode/TouchObject");
+		Until("InitMode/msgBox/Message:");
+		Run("click InitMode/msgBox/NoButton");
+		Until("scene Op");
+		Run("click TitleMode/LoginButton");
+		Until("bottomicon/WeaponsButton", 600);
+	}
+
+	public void Dispose()
+	{
+		server.Stop();
+		EngineHost.Reset();
+		EngineHost.ResourcesRoot = resources;
+		if (Directory.Exists(data)) Directory.Delete(data, true);
+	}
+
+	JsonObject Weapon(string uuid)
+	{
+		foreach (JsonNode w in (JsonArray)player.userData["weapons"]) if ((string)w["uuid"] == uuid) return (JsonObject)w;
+		foreach (KeyValuePair<string, JsonNode> kv in (JsonObject)player.userData["equipments"])
+			foreach (JsonNode w in (JsonArray)kv.Value) if ((string)w["uuid"] == uuid) return (JsonObject)w;
+		return null;
+	}
+
+	void OpenDetail(int card)
+	{
+		Run("click " + Frame + "bottomicon/WeaponsButton");
+		Until("backpackweaponpage/recycleGrid/scPrefab(Clone)/NameLabel");
+		// The list settles (its press-held info panel closes) before a tap opens a card.
+		EngineHost.Step(30);
+		Run("click " + Frame + "backpackweaponpage/recycleGrid/scPrefab(Clone)#" + card);
+		Until(Detail + "weapon/NameLabel");
+	}
+
+	// A card opens its weapon's detail page; next and previous step through the tab's list.
+	[Fact]
+	public void ACardOpensItsDetailAndNextAndPreviousBrowseTheTab()
+	{
+		OpenDetail(2);
+		Until(Detail + "weapon/NameLabel: Weapon_2");
+		Run("click " + Detail + "NextBtn");
+		Until(Detail + "weapon/NameLabel: Weapon_1");
+		Run("click " + Detail + "PrevBtn");
+		Until(Detail + "weapon/NameLabel: Weapon_2");
+	}
+
+	// Reform pays its gold and fills the slot; enchant with too few gems for its price offers
+	// the gem price instead (the game's message), then shows old and new for the player to keep.
+	[Fact]
+	public void ReformPaysGoldAndEnchantOffersTheGemPriceThenKeepsTheNewValue()
+	{
+		OpenDetail(1);
+		Run("click " + Detail + "ReformTab");
+		Run("click " + Detail + "ReformPage/Reform0/button_1");
+		Until(Detail + "tipPage/tipPowerupPage/OKButton");
+		Run("click " + Detail + "tipPage/tipPowerupPage/OKButton");
+		Until("topstate/GoldLabel: 4500");
+		Assert.Single((JsonArray)Weapon("w20001a")["reform"]);
+
+		Run("click " + Detail + "EnchantTab");
+		Run("click " + Detail + "EnchantPage/Enchant0");
+		Run("click " + Detail + "tipPage/tipPowerupPage/OKButton");
+		Until(Detail + "tipPage/tipContentLabel: " + Caption.Get("weapon_replace_msg"));
+		Run("click " + Detail + "tipPage/tipPowerupPage/OKButton");
+		Until(Detail + "tipPage/tipEnchantPage/YesButton");
+		Run("click " + Detail + "tipPage/tipEnchantPage/YesButton");
+		Until("topstate/GemLabel: 0");
+		Assert.Single((JsonArray)Weapon("w20001a")["enchant"]);
+	}
+
+	// Selling nothing is refused with the game's message; two picked weapons are sold for gold.
+	[Fact]
+	public void SellRefusesNoPickAndSellsTwoPickedWeapons()
+	{
+		int before = ((JsonArray)player.userData["weapons"]).Count;
+		string list = Frame + "dismissweapontpage/";
+		Run("click " + Frame + "bottomicon/DismissWeaponButton");
+		Until(list + "recycleGrid/weaponPrefab(Clone)/NameLabel");
+		Run("click " + list + "SellButton");
+		Until("message/Message: " + Caption.Get("DismissWeapon") + Caption.Get("error_NumCantBeZero"));
+		Run("click " + Frame + "message/OKButton");
+		Run("click " + list + "recycleGrid/weaponPrefab(Clone)#1");
+		Run("click " + list + "recycleGrid/weaponPrefab(Clone)#2");
+		Run("click " + list + "SellButton");
+		Until("message/Title: " + Caption.Get("WeaponDismissTitle"));
+		Run("click " + Frame + "message/YesButton");
+		Until("topstate/GoldLabel: 5400");
+		Assert.Equal(before - 2, ((JsonArray)player.userData["weapons"]).Count);
+	}
+
+	// From a weapon's detail page the equip page lists the units that can take it; the picked
+	// unit gets it and the page goes home.
+	[Fact]
+	public void EquipFromTheDetailPageListsTheUnitsThatCanTakeTheWeapon()
+	{
+		OpenDetail(2);
+		Run("click " + Detail + "EquipButton");
+		string screen = Until(Frame + "equipweaponpage/Grid/unitCardPrefab(Clone)/NameLabel");
+		Assert.Contains("unit_3003", screen);
+		Run("click " + Frame + "equipweaponpage/Grid/unitCardPrefab(Clone)#2");
+		Run("click " + Frame + "equipweaponpage/EquipButton");
+		Assert.True(EngineHost.RunUntil(() => player.userData["equipments"].ToJsonString().Contains("\"3003\":[{\"uuid\":\"w20001b\""), 300), player.userData["equipments"].ToJsonString());
+		Until("homepage/QuestButton");
+	}
+
+	static void Run(string command)
+	{
+		string output = GameHost.Execute(command);
+		Assert.True(output == null, command + ": " + output);
+	}
+
+	static string Until(string text, int frames = 300)
+	{
+		string screen = null;
+		bool shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
+		Assert.True(shown, "not on the screen: " + text + "\n" + screen);
+		return screen;
+	}
+}

@@ -1,0 +1,248 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using UnityEngine;
+using Xunit;
+
+// Issue 18, the older lobby (scene "Base", LobbyMode): it needs the configuration, the tables and
+// the sign-in that scene 0 makes, so the player signs in from the start and the host then loads
+// "Base" (as the editor plays that scene). LobbyMode.Enter logs in again from userDataCache and
+// fetches the user data itself. The sign-in account (10001) is given player 20001's record.
+public class LegacyJobTests : IDisposable
+{
+	readonly string resources = EngineHost.ResourcesRoot;
+	readonly string data = Path.Combine(Path.GetTempPath(), "legacyjob-" + Guid.NewGuid().ToString("N"));
+	readonly GameServer.Server server;
+	readonly GameServer.Player player;
+
+	public LegacyJobTests()
+	{
+		EngineHost.Reset();
+		ClientData.instance = new ClientData();
+		int port = FreePort();
+		server = GameServer.Server.Start(port, 0);
+		GameServer.Player seeded = server.Players.Get("20001");
+		player = server.Players.Create("10001");
+		player.avatar = (JsonObject)seeded.avatar.DeepClone();
+		player.avatar["UID"] = "10001";
+		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
+			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		player.notices.Clear();
+		player.userData["eventQueue"] = new JsonArray();
+
+		EngineHost.ResourcesRoot = null;
+		GameHost.Setup(data);
+		GameHost.UseServer(port);
+		GameHost.RegisterScenes();
+	}
+
+	void EnterBase()
+	{
+		GameHost.Start();
+		Until("InitMode/TouchObject");
+		Run("click InitMode/TouchObject");
+		Until("InitMode/msgBox/Message:");
+		Run("click InitMode/msgBox/NoButton");
+		Until("scene Op");
+		Run("click TitleMode/LoginButton");
+		Until("homepage/Marquee0:", 400);
+		Run("scene Base");
+		Until("LobbyMode/NameLabel: Elin", 400);
+	}
+
+	public void Dispose()
+	{
+		server.Stop();
+		EngineHost.Reset();
+		EngineHost.ResourcesRoot = resources;
+		if (Directory.Exists(data)) Directory.Delete(data, true);
+	}
+
+	// GiftPanel: the gift icon lists the gifts (ListGifts); receiving one (GetGift) takes it off the
+	// record and the reloaded list; two gifts in a row.
+	[Fact]
+	public void OldLobbyGiftsAreReceived()
+	{
+		EnterBase();
+		Run("click Icons/Home/icon_gift");
+		Until("Detail: Login bonus");
+		// The panel pops in and reloads its list once more while it opens.
+		EngineHost.Step(60);
+		Assert.Equal(6, ((JsonArray)player.userData["gifts"]).Count);
+		Assert.Equal(6, Count(GameHost.Screen(), "(Clone)/Receive\n"));
+		Run("click LobbyMode/GiftPanel/itemGrid/itemPrefab(Clone)/Receive#1");
+		Assert.True(EngineHost.RunUntil(() => ((JsonArray)player.userData["gifts"]).Count == 5, 200));
+		Assert.True(EngineHost.RunUntil(() => Count(GameHost.Screen(), "(Clone)/Receive\n") == 5, 200));
+		Run("click LobbyMode/GiftPanel/itemGrid/itemPrefab(Clone)/Receive#1");
+		Assert.True(EngineHost.RunUntil(() => ((JsonArray)player.userData["gifts"]).Count == 4, 200));
+		Assert.True(EngineHost.RunUntil(() => Count(GameHost.Screen(), "(Clone)/Receive\n") == 4, 200));
+	}
+
+	// GiftPanel: a unit gift the full unit library can't take (unitAddFail) stays in the box and
+	// the panel shows the game's own message.
+	[Fact]
+	public void OldLobbyGiftOverUnitCapShowsMessage()
+	{
+		player.userData["unitCap"] = ((JsonArray)player.userData["units"]).Count;
+		EnterBase();
+		Run("click Icons/Home/icon_gift");
+		Until("Item: unit_2003");
+		EngineHost.Step(60);
+		Run("click LobbyMode/GiftPanel/itemGrid/itemPrefab(Clone)/Receive#4");
+		Until("LobbyMode/MessageBox/Message: Claim gift failed unit");
+		Assert.Equal(6, ((JsonArray)player.userData["gifts"]).Count);
+	}
+
+	// ItemPanel (the shop icon): the shop list's card opens the amount dialog; buying (BuyStuff)
+	// takes the price from the record; too few gems shows the game's own message.
+	[Fact]
+	public void OldLobbyShopBuysItems()
+	{
+		player.userData["gold"] = 5000;
+		player.userData["gem"] = 2;
+		EnterBase();
+		Run("click Icons/Home/icon_shop");
+		Until("LobbyMode/ItemPanel/ItemGrid/ItemPrefab(Clone)/itemName: Item_3");
+		Run("click LobbyMode/ItemPanel/ShopButton");
+		Until("itemAmount: 50 Gold");
+		// The item list's cards go at the end of the frame.
+		EngineHost.Step(1);
+		Run("click LobbyMode/ItemPanel/ItemGrid/ItemPrefab(Clone)#1");
+		Until("buyItemPanel/itemNumLabel: 1");
+		Run("click LobbyMode/ItemPanel/buyItemPanel/UpButton");
+		Until("buyItemPanel/itemNumLabel: 2");
+		Run("click LobbyMode/ItemPanel/buyItemPanel/OKButton");
+		Until("LobbyMode/GoldLabel: 4,900");
+		Assert.Equal(4900, (int)player.userData["gold"]);
+		Run("click LobbyMode/ItemPanel/ItemGrid/ItemPrefab(Clone)#2");
+		Until("buyItemPanel/itemNumLabel: 1");
+		Run("click LobbyMode/ItemPanel/buyItemPanel/OKButton");
+		Until("LobbyMode/MessageBox/Message: Error not enough gem");
+		Assert.Equal(2, (int)player.userData["gem"]);
+	}
+
+	// QuestPanel: the area card lists its quests and a quest card opens the difficulty dialog;
+	// with too little AP the card opens the shop's AP items instead, and closing it still short
+	// of AP shows the game's own message.
+	[Fact]
+	public void OldLobbyQuestListOpensStage()
+	{
+		EnterBase();
+		Run("click Icons/Home/icon_quest");
+		Until("LobbyMode/QuestPanel/Grid/QuestAreaCardPrefab(Clone)");
+		Run("click LobbyMode/QuestPanel/Grid/QuestAreaCardPrefab(Clone)#1");
+		Until("Grid/QuestCardPrefab(Clone)/NumberLabel: QUEST 001");
+		Run("click LobbyMode/QuestPanel/Grid/QuestCardPrefab(Clone)#1");
+		Until("LobbyMode/QuestDiffPanel/TitleLabel: QUEST 001");
+
+		ClientData.instance.UserData.AP = "0";
+		Run("click LobbyMode/QuestPanel/Grid/QuestCardPrefab(Clone)#1");
+		Until("LobbyMode/ItemPanel/panelLabel");
+		Run("click LobbyMode/ItemPanel/CloseButton");
+		Until("LobbyMode/MessageBox/Message: Not enough AP");
+	}
+
+	// LotteryPanel (the gacha icon): a card per lottery and combo; a confirmed draw (Lottery) takes
+	// its price and shows the prize; too few gems shows the game's own message.
+	[Fact]
+	public void OldLobbyGachaDraws()
+	{
+		player.userData["gold"] = 1000;
+		player.userData["gem"] = 1;
+		EnterBase();
+		Run("click Icons/Home/icon_gacha");
+		Until("itemPrefab(Clone)/Title: Lottery_2( 100 Gold )");
+		Run("click LobbyMode/LotteryPanel/itemGrid/itemPrefab(Clone)#3");
+		Run("click LobbyMode/MessageBox/YesButton");
+		Until("UIGachaLevelObject/prizeLabel:");
+		Assert.Equal(900, (int)player.userData["gold"]);
+		Run("click LobbyMode/LotteryPanel/itemGrid/itemPrefab(Clone)#1");
+		Run("click LobbyMode/MessageBox/YesButton");
+		Until("LobbyMode/MessageBox/Message: Error not enough gem");
+		Assert.Equal(1, (int)player.userData["gem"]);
+	}
+
+	// BuyGemsPanel: the billing products are listed; buying one answers unpaid and the panel shows
+	// the game's own failure message; the gems stay as they were.
+	[Fact]
+	public void OldLobbyBuyGemsAnswersUnpaid()
+	{
+		EnterBase();
+		Run("click Icons/Home/icon_buygems");
+		Until("ItemPrefab(Clone)/Title: Gem_300");
+		int gems = (int)player.userData["gem"];
+		Run("click LobbyMode/BuyGemsPanel/ItemGrid/ItemPrefab(Clone)/MoneyButton#1");
+		Until("LobbyMode/MessageBox/Message: some error");
+		Assert.Equal(gems, (int)player.userData["gem"]);
+	}
+
+	// SNSPanel: the room's posts (Fetch); a typed post (PostComment) joins the list; a post's card
+	// asks to befriend its writer (Invite), and asking twice shows the game's own message.
+	[Fact]
+	public void OldLobbyChatPostsAndBefriends()
+	{
+		EnterBase();
+		Run("click Icons/Home/icon_sns");
+		Until("LobbyMode/SNSPanel/Grid/0/Name: Mira");
+		Run("click LobbyMode/SNSPanel/PostButton");
+		Run("type LobbyMode/SNSPanel/PostInputPanel Hello from the old lobby");
+		Run("click LobbyMode/SNSPanel/PostInputPanel/OKButton");
+		Until("Msg: Hello from the old lobby");
+		Run("click LobbyMode/MessageBox/OKButton");
+		Run("click LobbyMode/SNSPanel/Grid/0");
+		Run("click LobbyMode/SNSPanel/addFriendPanel/OKButton");
+		Until("LobbyMode/MessageBox/Message: Friend request sent");
+		Run("click LobbyMode/MessageBox/OKButton");
+		Run("click LobbyMode/SNSPanel/Grid/0");
+		Run("click LobbyMode/SNSPanel/addFriendPanel/OKButton");
+		Until("LobbyMode/MessageBox/Message: Befriend wait for reply");
+	}
+
+	static int Count(string text, string part)
+	{
+		int n = 0;
+		for (int i = text.IndexOf(part); i >= 0; i = text.IndexOf(part, i + 1)) n++;
+		return n;
+	}
+
+	// SystemPanel: the transfer code (GetTransferID) and the invite code (GetInviteCode) are shown
+	// in the lobby's message box.
+	[Fact]
+	public void OldLobbySystemPanelShowsCodes()
+	{
+		EnterBase();
+		Run("click Icons/Home/icon_sys");
+		Until("LobbyMode/SystemPanel/PushCaption");
+		Run("click LobbyMode/SystemPanel/TransferButton");
+		Until("LobbyMode/MessageBox/Title: Account transfer");
+		Run("click LobbyMode/MessageBox/OKButton");
+		Run("click LobbyMode/SystemPanel/InviteCodeButton");
+		Until("LobbyMode/MessageBox/Title: Invite code");
+	}
+
+	static void Run(string command)
+	{
+		string output = GameHost.Execute(command);
+		Assert.True(output == null, command + ": " + output);
+	}
+
+	static string Until(string text, int frames = 300)
+	{
+		string screen = null;
+		bool shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
+		Assert.True(shown, "not on the screen: " + text + "\n" + screen + (EngineHost.Exceptions.Count > 0 ? "\n" + EngineHost.Exceptions[0] : ""));
+		return screen;
+	}
+
+	static int FreePort()
+	{
+		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		int port = ((IPEndPoint)l.LocalEndpoint).Port;
+		l.Stop();
+		return port;
+	}
+}
