@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
+using static HostSteps;
 
 // The guild jobs (issue 17) from the start: the host's scene table against the server stand-in,
 // in-process, up to the lobby, then the guild pages as a player clicks them. The sign-in account
@@ -311,14 +311,5 @@ public class GuildJobTests : IDisposable
 		bool seen = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
 		Assert.True(seen, "not on screen: " + text + "\n" + screen);
 		return screen;
-	}
-
-	static int FreePort()
-	{
-		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-		l.Start();
-		int port = ((IPEndPoint)l.LocalEndpoint).Port;
-		l.Stop();
-		return port;
 	}
 }

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
+using static HostSteps;
 
 // The item jobs (issue 12) as a player runs them: the host's scene table from scene 0 to the
 // lobby against the server stand-in in-process, then the bottom bar's items, spellbook and gift
@@ -197,20 +198,6 @@ public class ItemJobTests : IDisposable
 	{
 		while (e.MoveNext()) yield return e.Current;
 		after();
-	}
-
-	static void Run(string command)
-	{
-		string output = GameHost.Execute(command);
-		Assert.True(output == null, command + ": " + output);
-	}
-
-	static string Until(string text, int frames = 300)
-	{
-		string screen = null;
-		bool shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
-		Assert.True(shown, "not on the screen: " + text + "\n" + screen);
-		return screen;
 	}
 }
 

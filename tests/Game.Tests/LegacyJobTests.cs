@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
+using static HostSteps;
 
 // Issue 18, the older lobby (scene "Base", LobbyMode): it needs the configuration, the tables and
 // the sign-in that scene 0 makes, so the player signs in from the start and the host then loads
@@ -221,28 +220,5 @@ public class LegacyJobTests : IDisposable
 		Run("click LobbyMode/MessageBox/OKButton");
 		Run("click LobbyMode/SystemPanel/InviteCodeButton");
 		Until("LobbyMode/MessageBox/Title: Invite code");
-	}
-
-	static void Run(string command)
-	{
-		string output = GameHost.Execute(command);
-		Assert.True(output == null, command + ": " + output);
-	}
-
-	static string Until(string text, int frames = 300)
-	{
-		string screen = null;
-		bool shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
-		Assert.True(shown, "not on the screen: " + text + "\n" + screen + (EngineHost.Exceptions.Count > 0 ? "\n" + EngineHost.Exceptions[0] : ""));
-		return screen;
-	}
-
-	static int FreePort()
-	{
-		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-		l.Start();
-		int port = ((IPEndPoint)l.LocalEndpoint).Port;
-		l.Stop();
-		return port;
 	}
 }

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
+using static HostSteps;
 
 // The lobby's housekeeping jobs (issue 9) from the start: the host's scene table against the
 // server stand-in, in-process, up to the lobby; then the lobby's pages as a player clicks them.
@@ -241,29 +241,5 @@ public class LobbyJobTests : IDisposable
 			foreach (MonoBehaviour mb in t.GetComponentsInChildren<MonoBehaviour>(false))
 				if (mb.GetType().Name == type && mb.transform == t) cards.Add(mb);
 		return cards;
-	}
-
-	static void Run(string command)
-	{
-		string output = GameHost.Execute(command);
-		Assert.True(output == null, command + ": " + output);
-	}
-
-	/// <summary>Steps frames until the screen shows text (at most frames of them); the screen then.</summary>
-	static string Until(string text, int frames = 300)
-	{
-		string screen = null;
-		bool shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
-		Assert.True(shown, "not on the screen: " + text + "\n" + screen + (EngineHost.Exceptions.Count > 0 ? "\n" + EngineHost.Exceptions[0] : ""));
-		return screen;
-	}
-
-	static int FreePort()
-	{
-		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-		l.Start();
-		int port = ((IPEndPoint)l.LocalEndpoint).Port;
-		l.Stop();
-		return port;
 	}
 }

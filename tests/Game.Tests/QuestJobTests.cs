@@ -1,9 +1,8 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using UnityEngine;
 using Xunit;
+using static HostSteps;
 
 public class QuestJobTests
 {
@@ -126,28 +125,5 @@ public class QuestJobTests
 		GameHost.UseServer(port);
 		GameHost.RegisterScenes();
 		GameHost.Start();
-	}
-
-	static void Run(string command)
-	{
-		string output = GameHost.Execute(command);
-		Assert.True(output == null, command + ": " + output);
-	}
-
-	static string Until(string text, int frames = 300)
-	{
-		string screen = null;
-		bool shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
-		Assert.True(shown, "not on the screen: " + text + "\n" + screen + (EngineHost.Exceptions.Count > 0 ? "\n" + EngineHost.Exceptions[EngineHost.Exceptions.Count - 1] : ""));
-		return screen;
-	}
-
-	static int FreePort()
-	{
-		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-		l.Start();
-		int port = ((IPEndPoint)l.LocalEndpoint).Port;
-		l.Stop();
-		return port;
 	}
 }

@@ -8,6 +8,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using UnityEngine;
 using Xunit;
+using static HostSteps;
 
 // The raid jobs (issue 16) from the start: the host's scene table against the server stand-in
 // (with its raid room channel), in-process, up to the lobby's raid page. The sign-in account
@@ -334,12 +335,6 @@ public class RaidJobTests : IDisposable
 		return cond();
 	}
 
-	static void Run(string command)
-	{
-		string output = GameHost.Execute(command);
-		Assert.True(output == null, command + ": " + output);
-	}
-
 	/// <summary>Steps frames until the screen shows text; the screen then.</summary>
 	static string Until(string text, int frames = 300)
 	{
@@ -348,14 +343,5 @@ public class RaidJobTests : IDisposable
 		if (!shown && frames > 300) shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames - 300);
 		Assert.True(shown, "not on the screen: " + text + "\n" + screen + (EngineHost.Exceptions.Count > 0 ? "\n" + EngineHost.Exceptions[0] : ""));
 		return screen;
-	}
-
-	static int FreePort()
-	{
-		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-		l.Start();
-		int port = ((IPEndPoint)l.LocalEndpoint).Port;
-		l.Stop();
-		return port;
 	}
 }

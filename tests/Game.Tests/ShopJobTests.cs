@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
+using static HostSteps;
 
 // The gacha and shop jobs (issue 13) as a player runs them: the host's scene table from scene 0 to
 // the lobby against the server stand-in in-process, then the bottom bar's gacha and shop buttons,
@@ -224,19 +225,5 @@ public class ShopJobTests : IDisposable
 	{
 		while (e.MoveNext()) yield return e.Current;
 		done();
-	}
-
-	static void Run(string command)
-	{
-		string output = GameHost.Execute(command);
-		Assert.True(output == null, command + ": " + output);
-	}
-
-	static string Until(string text, int frames = 300)
-	{
-		string screen = null;
-		bool shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
-		Assert.True(shown, "not on the screen: " + text + "\n" + screen);
-		return screen;
 	}
 }

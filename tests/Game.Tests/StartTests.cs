@@ -1,11 +1,11 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using UnityEngine;
 using Xunit;
+using static HostSteps;
 
 // The start as a player runs it: the host's scene table (scene 0 InitMode, "Op" TitleMode, the
 // lobby) against the server stand-in, in-process.
@@ -138,29 +138,5 @@ public class StartTests
 		GameHost.UseServer(port);
 		GameHost.RegisterScenes();
 		GameHost.Start();
-	}
-
-	static void Run(string command)
-	{
-		string output = GameHost.Execute(command);
-		Assert.True(output == null, command + ": " + output);
-	}
-
-	/// <summary>Steps frames until the screen shows text (at most frames of them); the screen then.</summary>
-	static string Until(string text, int frames = 300)
-	{
-		string screen = null;
-		bool shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
-		Assert.True(shown, "not on the screen: " + text + "\n" + screen + (EngineHost.Exceptions.Count > 0 ? "\n" + EngineHost.Exceptions[0] : ""));
-		return screen;
-	}
-
-	static int FreePort()
-	{
-		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-		l.Start();
-		int port = ((IPEndPoint)l.LocalEndpoint).Port;
-		l.Stop();
-		return port;
 	}
 }

@@ -2,11 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
+using static HostSteps;
 
 // The unit jobs (issue 10) from the start: the host's scene table against the server stand-in,
 // in-process, up to the lobby; then the lobby's own unit calls (BaseLobbyMode) as its pages make
@@ -344,28 +343,5 @@ public class UnitJobTests : IDisposable
 	{
 		while (e.MoveNext()) yield return e.Current;
 		onDone();
-	}
-
-	static void Run(string command)
-	{
-		string output = GameHost.Execute(command);
-		Assert.True(output == null, command + ": " + output);
-	}
-
-	static string Until(string text, int frames = 300)
-	{
-		string screen = null;
-		bool shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
-		Assert.True(shown, "not on the screen: " + text + "\n" + screen);
-		return screen;
-	}
-
-	static int FreePort()
-	{
-		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-		l.Start();
-		int port = ((IPEndPoint)l.LocalEndpoint).Port;
-		l.Stop();
-		return port;
 	}
 }

@@ -9,6 +9,7 @@ using System.Text.Json.Nodes;
 using LitJson;
 using UnityEngine;
 using Xunit;
+using static HostSteps;
 
 // The weapon jobs (issue 11) through WeaponSystem as the pages call it, against the game server
 // stand-in: the client's own checks, the call, and the local patch of UserData agreeing with the
@@ -415,19 +416,5 @@ public class WeaponHostJobTests : IDisposable
 		Run("click " + Frame + "equipweaponpage/EquipButton");
 		Assert.True(EngineHost.RunUntil(() => player.userData["equipments"].ToJsonString().Contains("\"3003\":[{\"uuid\":\"w20001b\""), 300), player.userData["equipments"].ToJsonString());
 		Until("homepage/QuestButton");
-	}
-
-	static void Run(string command)
-	{
-		string output = GameHost.Execute(command);
-		Assert.True(output == null, command + ": " + output);
-	}
-
-	static string Until(string text, int frames = 300)
-	{
-		string screen = null;
-		bool shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
-		Assert.True(shown, "not on the screen: " + text + "\n" + screen);
-		return screen;
 	}
 }

@@ -1,0 +1,36 @@
+using System.Net;
+using System.Net.Sockets;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// What the job tests do as a player at the host: type a command, wait for the screen, and find a
+/// free port on 127.0.0.1 for the server stand-in. Test files take them with `using static HostSteps;`.
+/// </summary>
+static class HostSteps
+{
+	/// <summary>Runs a host command; it must find what it acts on.</summary>
+	public static void Run(string command)
+	{
+		string output = GameHost.Execute(command);
+		Assert.True(output == null, command + ": " + output);
+	}
+
+	/// <summary>Steps frames until the screen shows text (at most frames of them); the screen then.</summary>
+	public static string Until(string text, int frames = 300)
+	{
+		string screen = null;
+		bool shown = EngineHost.RunUntil(() => (screen = GameHost.Screen()).Contains(text), frames);
+		Assert.True(shown, "not on the screen: " + text + "\n" + screen + (EngineHost.Exceptions.Count > 0 ? "\n" + EngineHost.Exceptions[0] : ""));
+		return screen;
+	}
+
+	public static int FreePort()
+	{
+		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		int port = ((IPEndPoint)l.LocalEndpoint).Port;
+		l.Stop();
+		return port;
+	}
+}
