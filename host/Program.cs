@@ -1794,7 +1794,7 @@ public static class GameHost
 			card.gameObject.AddComponent<SelectClick>().Set(members, "SelectCard");
 			UIInput intro = Get(card, "msgLabelInput") as UIInput;
 			if (intro != null && intro.label == null) intro.label = Child(intro.gameObject, "Label").AddComponent<UILabel>();
-			Field(card, "submitMsgButton").AddComponent<GuildMemberIntroClick>().Set(members, card);
+			Field(card, "submitMsgButton").AddComponent<CardClick>().Set(members, "SubmitMsgLabel", card);
 			card.gameObject.SetActive(false);
 			NoPagePlaceholders(go);
 		}
@@ -2971,27 +2971,6 @@ public class TemplateWithout : MonoBehaviour
 		GameHost.Clear(target, fields);
 		gameObject.SetActive(false);
 		Destroy(this);
-	}
-}
-
-/// <summary>
-/// A member card's submit button as the scene sent it: KnightsMemberListPage.SubmitMsgLabel with
-/// the card.
-/// </summary>
-public class GuildMemberIntroClick : MonoBehaviour
-{
-	public MonoBehaviour page;
-	public Component card;
-
-	public void Set(Component page, Component card)
-	{
-		this.page = (MonoBehaviour)page;
-		this.card = card;
-	}
-
-	void OnClick()
-	{
-		page.GetType().GetMethod("SubmitMsgLabel").Invoke(page, new object[] { card });
 	}
 }
 
