@@ -6,8 +6,11 @@
 //   click PATH        SendMessage("OnClick") to the active object at PATH (GameObject.Find path,
 //                     e.g. InitMode/TouchObject): its UIButton / UIEventListener / OnClick run;
 //                     PATH#N clicks the Nth active object at PATH (list cards sharing a name)
+//   hold PATH         presses the object at PATH for 30 frames (a long press), then lets go (no click)
 //   type PATH TEXT    sets the UIInput at PATH (or under it) to TEXT
+//   slide PATH VALUE  drags the UISlider at PATH (or under it) to VALUE (0 to 1): its onChange runs
 //   frames N          steps N frames (1/30 s of game time each; a server call ends within its frame)
+//   key NAME          holds the key down for the next frame (Input.GetKeyDown; the stage editor's keys)
 //   screen            prints the texts of the active labels, then the active buttons' paths
 //   quit              ends
 //   scene NAME        loads that scene now (e.g. the older lobby "Base" after signing in: it needs
@@ -18,7 +21,8 @@
 // device's files: userDataCache, settings, downloaded tables); default ./playerdata, or $GAME_DATA_DIR.
 // --fresh empties it first (a new device). --server points the game at a server stand-in on
 // 127.0.0.1:PORT instead of the port in Resources/SystemConfig.txt. --scene NAME loads that scene
-// instead of scene 0, as the editor plays the open scene (e.g. StagePreview).
+// instead of scene 0, as the editor plays the open scene (StagePreview, EventEditor). --assets FOLDER is the
+// editor's project folder (Application.dataPath) whose Resources are read and which the editors write.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -41,6 +45,11 @@ public static class Program
 			else if (args[i] == "--fresh") fresh = true;
 			else if (args[i] == "--server" && i + 1 < args.Length) server = int.Parse(args[++i]);
 			else if (args[i] == "--scene" && i + 1 < args.Length) scene = args[++i];
+			else if (args[i] == "--assets" && i + 1 < args.Length)
+			{
+				EngineHost.DataPath = Path.GetFullPath(args[++i]);
+				EngineHost.ResourcesRoot = Path.Combine(EngineHost.DataPath, "Resources");
+			}
 		}
 		if (string.IsNullOrEmpty(data)) data = Path.Combine(Directory.GetCurrentDirectory(), "playerdata");
 		if (fresh && Directory.Exists(data)) Directory.Delete(data, true);
@@ -154,12 +163,13 @@ public static class GameHost
 		EngineHost.RegisterScene(3, "UISystemGen", UISystemGen);
 		EngineHost.RegisterScene(4, "Gacha", Gacha);
 		EngineHost.RegisterScene(5, "Stage", () => { Stage(); RaidStage(); });
-		EngineHost.RegisterScene(6, "BattleResult", () => Prepare(Root("UIBattleResultScene", "UIBattleResult")));
-		EngineHost.RegisterScene(7, "GuildArena", () => Roots("KightsGuildArenaMode", "GVGbasicPage"));
+		EngineHost.RegisterScene(6, "BattleResult", BattleResult);
+		EngineHost.RegisterScene(7, "GuildArena", GuildArena);
 		EngineHost.RegisterScene(8, "Base", Base);
 		EngineHost.RegisterScene(9, "Team", Team);
 		EngineHost.RegisterScene(10, "State/Team", Team);
-		EngineHost.RegisterScene(11, "StagePreview", () => Roots("StagePreviewMode", "StagePreviewInputHandler"));
+		EngineHost.RegisterScene(11, "StagePreview", StagePreview);
+		EngineHost.RegisterScene(12, "EventEditor", EventEditorScene);
 		// Check every class now, so Missing lists them before any scene loads.
 		foreach (string name in new[] { "InitMode", "TitleMode", "UserTreatyPanel", "MessageBox", "InitPrefab", "BaseLobbyMode", "UIFrameManager", "UIPageRegister", "UIFramePage", "GachaShowWheel", "UIGacha",
 			"StageMode", "SceneController", "StageInputHandler", "MultiplayController", "StageCmdExecutor", "StageClearPanel", "QuestMenu", "BattlePanel", "ActionList", "UIBattleResult",
@@ -314,6 +324,7 @@ public static class GameHost
 		new[] { "/mainsection/", "QuestSectionPage" },
 		new[] { "/mainstage/", "QuestStagePage" },
 		new[] { "/maindeploy/", "DeployPage" },
+		new[] { "/selectally/", "SelectAllyPage" },
 		new[] { "/questKnightInfo/", "QuestKnightInfoPage" },
 		new[] { "/rewardinfopage/", "RewardInfoPage" },
 		new[] { "/raidwaitingpage/", "RaidWaitingPage" },
@@ -397,6 +408,8 @@ public static class GameHost
 		GuildInfoEditing(frame);
 		GuildBuildPages(frame);
 		GuildDungeonPages(frame);
+		GuildDungeonTeam(frame);
+		GuildArenaEntry(frame);
 	}
 
 	static Component Page(GameObject frame, string url)
@@ -557,6 +570,8 @@ public static class GameHost
 			Button(Field(system, "SpecialGiftGO"), system, "EnterSpecialGift");
 			Button(Child(system.gameObject, "BackToOpButton"), system, "GoBackOp");
 			Button(Child(system.gameObject, "SaveButton"), system, "SaveSystemSetting");
+			// The debug library panel is shown only by its key (Update: L), hidden at first.
+			Field(system, "tempLibrary").SetActive(false);
 			Back(system, Field(system, "goBackButton"));
 			UISlider[] sliders = { Get(system, "BGVolumn") as UISlider, Get(system, "SVolumn") as UISlider, Get(system, "CVVolumn") as UISlider };
 			string[] changes = { "ChangeBackgroundVolumn", "ChangeSystemVolumn", "ChangeCVVolumn" };
@@ -707,8 +722,9 @@ public static class GameHost
 		{
 			foreach (string tab in new[] { "WithShield", "OneHand", "Hands", "Bow", "Special" })
 				Button(Child(backpack.gameObject, tab + "Tab"), backpack, "selectTab" + tab);
-			Set(Get(backpack, "sortBtn") as Component, "goURL", "/sortingpage/");
-			Set(Get(backpack, "filterBtn") as Component, "goURL", "/filterpage/");
+			// The pages' mode is the address's last part (UISortingPage/UIFilterPage.OnOpen).
+			Set(Get(backpack, "sortBtn") as Component, "goURL", "/sortingpage/weapons");
+			Set(Get(backpack, "filterBtn") as Component, "goURL", "/filterpage/weapon");
 			Button(Child(backpack.gameObject, "SortButton"), backpack, "Sorting");
 			Button(Child(backpack.gameObject, "FilterButton"), backpack, "FilterWeapon");
 			Button(Child(backpack.gameObject, "EquippedButton"), backpack, "selectBoolEquipWeapon");
@@ -790,13 +806,14 @@ public static class GameHost
 			SortFilterStay(list, frame);
 			Component card = WeaponCard(list, "weaponPrefab");
 			if (card != null) card.gameObject.AddComponent<CardClick>().Set(list, "selectWeaponCard", card);
-			Set(Get(list, "sortBtn") as Component, "goURL", "/sortingpage/");
-			Set(Get(list, "filterBtn") as Component, "goURL", "/filterpage/");
+			Set(Get(list, "sortBtn") as Component, "goURL", "/sortingpage/weapons");
+			Set(Get(list, "filterBtn") as Component, "goURL", "/filterpage/weapon");
 			Button(Child(list.gameObject, "SortButton"), list, "Sorting");
 			Button(Child(list.gameObject, "FilterButton"), list, "FilterWeapon");
 			Button(Child(list.gameObject, "SellButton"), list, "checkSelectWeapon");
 			Button(Child(list.gameObject, "LockButton"), list, "checkSelectWeaponToLock");
 			Button(Child(list.gameObject, "UnlockButton"), list, "checkSelectWeaponToUnlock");
+			Back(list, Field(list, "backButton"));
 		}
 
 		Component equip = Page(frame, "/equipweaponpage/");
@@ -816,6 +833,78 @@ public static class GameHost
 				Set(bc, "location", bottom);
 				Button(bc.gameObject, bc, "OnIconClick");
 			}
+		SortFilterPages(frame);
+	}
+
+	// The sort and filter pages the lists open over themselves. Sort: a button a key in each
+	// list's set (its name is the key), a tap hands the button to SelectSortKey. Filter: the
+	// rarity buttons and each mode's type buttons (a tap hands the button's FilterBtnValue to the
+	// page), each in its section's scroll view, the level and not-owned switches, the close button.
+	static void SortFilterPages(GameObject frame)
+	{
+		Component sorting = Page(frame, "/sortingpage/");
+		Component filter = Page(frame, "/filterpage/");
+		if (sorting == null || filter == null) return;
+		MethodInfo select = sorting.GetType().GetMethod("SelectSortKey");
+		foreach (string[] set in new[] {
+			new[] { "ForUnits", "UnitBtnList", "ID", "LastLogin", "Seniority", "Level", "Rare", "LimitBreak", "HP", "Attack", "Defence", "MagicPower", "UnitElem", "UnitClass" },
+			new[] { "ForSkills", "SkillBtnList", "ID", "Seniority", "NumPossessed", "Level", "SkillType" },
+			new[] { "ForWeapons", "WeaponBtnList", "Seniority", "ID", "Level", "Rare", "WeaponType" } })
+		{
+			List<UIButton> buttons = new List<UIButton>();
+			for (int i = 2; i < set.Length; i++)
+			{
+				GameObject go = Child(Field(sorting, set[0]), set[i]);
+				Child(go, "Label").AddComponent<UILabel>().text = Caption.Get(set[i]);
+				Child(go, "Background").AddComponent<UISprite>();
+				UIButton button = go.AddComponent<UIButton>();
+				button.onClick.Add(new EventDelegate(() => select.Invoke(sorting, new object[] { button })));
+				buttons.Add(button);
+			}
+			Set(sorting, set[1], buttons);
+		}
+		// The list that opens the page is its parent (Setup).
+		AfterFill.Add(frame, () => Clear(sorting, new[] { "Parent" }));
+
+		List<UIButton> rares = new List<UIButton>();
+		for (int rare = 1; rare <= 5; rare++) rares.Add(FilterButton(filter, filter.gameObject, "Rare" + rare, "rare", rare, "OnClickRareButton"));
+		Set(filter, "rareButtons", rares);
+		foreach (string[] mode in new[] {
+			new[] { "forSkillType", "forSkillGrid", "skillTypeButtons", "skillType", "notShowLvSkillButton", "notShowNotHaveButton" },
+			new[] { "forUnitElement", "forUnitGrid", "unitElementButtons", "elementType", "notShowLvUnitButton" },
+			new[] { "forWeaponType", "forWeaponGrid", "weaponTypeButtons", "weaponType", "notShowLvWeaponButton" } })
+		{
+			GameObject section = Field(filter, mode[0]);
+			GameObject view = Child(section, "ScrollView");
+			if (view.GetComponent<UIScrollView>() == null) view.AddComponent<UIScrollView>();
+			Field(filter, mode[1]).transform.SetParent(view.transform, false);
+			// The types a mode offers: the skill types from 0, the elements and weapon types above 0.
+			Type type = Find("FilterBtnValue").GetField(mode[3]).FieldType;
+			List<UIButton> buttons = new List<UIButton>();
+			foreach (object value in Enum.GetValues(type))
+				if ((int)value > 0 || ((int)value == 0 && mode[3] == "skillType"))
+					buttons.Add(FilterButton(filter, Field(filter, mode[1]), value.ToString(), mode[3], value, "OnClickValueButton"));
+			Set(filter, mode[2], buttons);
+			for (int i = 4; i < mode.Length; i++)
+			{
+				GameObject go = Field(filter, mode[i]);
+				go.transform.SetParent(section.transform, false);
+				Child(go, "Background").AddComponent<UISprite>();
+				Button(go, filter, mode[i] == "notShowNotHaveButton" ? "OnClickNotShowNotHaveButton" : "OnClickNotShowLvButton");
+			}
+		}
+		Button(Child(filter.gameObject, "CloseButton"), filter, "OnClickClose");
+	}
+
+	/// <summary>A filter button under parent: its sprite, its FilterBtnValue (field = value), a tap calling the filter's method with it.</summary>
+	static UIButton FilterButton(Component filter, GameObject parent, string name, string field, object value, string method)
+	{
+		GameObject go = Child(parent, name);
+		Child(go, "Background").AddComponent<UISprite>();
+		Component fb = Add(go, "FilterBtnValue");
+		Set(fb, field, value);
+		go.AddComponent<CardClick>().Set(filter, method, fb);
+		return go.AddComponent<UIButton>();
 	}
 
 	// The gacha, the shop (a tab page over five purchase pages sharing the right-hand shop panel)
@@ -960,6 +1049,73 @@ public static class GameHost
 			Button(bc.gameObject, bc, "OnIconClick");
 		}
 		UnitListPages(root, frame);
+		TeamPages(frame);
+	}
+
+	// The team pages (normal, and the guild's GvE and GvG teams, which its mode button switches
+	// between): the right-hand portrait at "/switchcontentpage/team/"; the guild team's member
+	// list, a page of its own.
+	static void TeamPages(GameObject frame)
+	{
+		Component right = Page(frame, "/switchcontentpage/");
+		if (right == null) return;
+		Set(right, "targetURL", new List<string>((string[])Get(right, "targetURL") ?? new string[0]) { "/team/" }.ToArray());
+		Set(right, "targetContent", new List<GameObject>((GameObject[])Get(right, "targetContent") ?? new GameObject[0]) { null }.ToArray());
+		TeamPage(frame, right, "/editteampage/", "/changeteammatepage/", "switchKnightTeam");
+		GameObject go = Child(frame, "changeknightteammatepage");
+		Component knightList = Add(go, "SelectKnightListPage");
+		if (knightList == null) return;
+		Set(knightList, "URL", "/changeknightteammatepage/");
+		go.AddComponent<UIPanel>();
+		((IList)Get(Of(frame, "UIFrameManager"), "Pages")).Add(knightList);
+		EngineHost.FillReferences(go);
+		go.SetActive(false);
+		Component knight = TeamPage(frame, right, "/editknightteampage/", "/changeknightteammatepage/", "switchTeam");
+		if (knight != null) Button(Child(knight.gameObject, "ChangeModeButton"), knight, "ClickChangeMode");
+	}
+
+	// A team page: its team strip (a card a slot: a tap picks the slot and opens the member list),
+	// a tab a team (Tab_N), its back button; the member list (a tap puts the unit in the slot, the
+	// remove button empties it, both go back).
+	static Component TeamPage(GameObject frame, Component right, string url, string listUrl, string otherStrip)
+	{
+		Component edit = Page(frame, url);
+		Component list = UnitList(frame, listUrl, false, url);
+		if (edit == null || list == null) return null;
+		// A scene's string fields are never null (a long press on a card reads the page's position).
+		Set(edit, "positionURL", "");
+		Button(Field(list, "UnitRemoveButton"), list, "RemoveFromTeam");
+		SetRef(edit, "UnitListPage", list);
+		SetRef(edit, "RightPage", right);
+		Component strip = Get(edit, "Teammates") as Component;
+		Set(strip, "parent", edit.gameObject);
+		GameObject grid = Field(strip, "GridUI");
+		Array cards = Array.CreateInstance(Find("UnitsCard"), 4);
+		for (int i = 0; i < cards.Length; i++)
+		{
+			GameObject go = Child(grid, "Teammate" + i);
+			Component card = Add(go, "UnitsCard");
+			EngineHost.FillReferences(go);
+			Stars(card);
+			SetRef(card, "parent", edit);
+			go.AddComponent<CardClick>().Set(edit, "SelectTeammate", card);
+			Nav(go, edit, listUrl);
+			cards.SetValue(card, i);
+		}
+		Set(strip, "card", cards);
+		Component tabs = Get(edit, "TeamSwitcher") as Component;
+		SetRef(tabs, strip.GetType().Name == "ShareTeamListPage" ? "switchTeam" : "switchKnightTeam", strip);
+		UISprite[] sprites = new UISprite[3];
+		for (int i = 0; i < sprites.Length; i++)
+		{
+			GameObject tab = Switch(Child(tabs.gameObject, "Tab_" + i));
+			sprites[i] = tab.AddComponent<UISprite>();
+			tab.AddComponent<SelectClick>().Set(tabs, "selectTab_Idx");
+		}
+		Set(tabs, "TabSprite", sprites);
+		Nav(Child(edit.gameObject, "BackButton"), edit, "/homepage/");
+		AfterFill.Add(frame, () => { Clear(tabs, new[] { otherStrip }); RealPages(edit, frame); });
+		return edit;
 	}
 
 	/// <summary>
@@ -1098,6 +1254,19 @@ public static class GameHost
 		Set(detail, "activeURL", "");
 		WeaponModelViewer(detail, "modelViewerPrefab");
 		AfterFill.Add(frame, () => Clear(Of(Field(detail, "modelViewerPrefab"), "ModelViewer"), new[] { "charModel" }));
+		// The detail page's own tab pages (OnOpen opens one) hold no tabs here; they are not the frame's pages.
+		AfterFill.Add(frame, () =>
+		{
+			foreach (string f in new[] { "libTabPage", "teamTabpage" })
+			{
+				Clear(Get(detail, f) as Component, new[] { "ActiveTab" });
+				Set(Get(detail, f) as Component, "URL", "");
+				((Component)Get(detail, f)).gameObject.AddComponent<UIPanel>();
+			}
+			// Shown by the page when wanted: the team view's default state, the detail stats.
+			Field(detail, "defaultState").SetActive(false);
+			Field(detail, "SSPanel").SetActive(false);
+		});
 		// The limit stories (one card a limit) and the branch stories (one card, cloned for more).
 		GameObject limits = Field(detail, "LimitStoryGrid");
 		GameObject[] stories = new GameObject[6];
@@ -1117,8 +1286,24 @@ public static class GameHost
 				}
 		SetRef(library, "RightPage", Page(frame, "/switchcontentpage/"));
 		Template(library, "ucPrefab", "UnitsCard").gameObject.SetActive(false);
-		Set(Get(library, "cardBehavior") as Component, "goURL", "/unitdetailpage/");
-		Set(Get(library, "sortBtn") as Component, "goURL", "/sortingpage/");
+		// The detail page's library view (OnOpen: sub-page "forlibrary") and the sort page's library keys.
+		Set(Get(library, "cardBehavior") as Component, "goURL", "/unitdetailpage/forlibrary");
+		Set(Get(library, "sortBtn") as Component, "goURL", "/sortingpage/library");
+		Button(Child(library.gameObject, "SortButton"), library, "CycleSortingKey");
+		SortFilterStay(library, frame);
+		// The detail page's buttons: browse the library, the passive skill's and the class's info
+		// (a tap on the panel closes it), the detail stats, the voice, the model, the weapon's info.
+		Button(Field(detail, "NextBtn"), detail, "GoToNext");
+		Button(Field(detail, "PrevBtn"), detail, "GoToPrevious");
+		Button(Child(detail.gameObject, "PSkillButton"), detail, "OpenPSkillInfo");
+		Button(Field(detail, "PSkillObj"), detail, "ClosePSkillInfo");
+		Button(Child(detail.gameObject, "ClassButton"), detail, "OpenClassInfo");
+		Button(Field(detail, "ClassInfoLabel"), detail, "CloseClassInfo");
+		Button(Field(detail, "SSDetailButton"), detail, "OpenDetailInfo");
+		Button(Field(detail, "SSPanel"), detail, "CloseDetailInfo");
+		Button(Child(detail.gameObject, "VoiceButton"), detail, "playUnitCV");
+		Button(Child(detail.gameObject, "SwitchModelButton"), detail, "ToggleShowModelImg");
+		Button(Child(Field(detail, "WeaponViewGameObject"), "WeaponInfoButton"), detail, "OpenWeaponDetailInfo");
 		// The library lists units (the skill library is another copy of the page, with a skill card).
 		AfterFill.Add(frame, () => { Clear(library, new[] { "scPrefab" }); RealPages(library, frame); });
 		Component bottom = Page(frame, "/bottomicon/");
@@ -1378,6 +1563,9 @@ public static class GameHost
 			Switch(Field(content, "UseItemBtn")).AddComponent<CardClick>().Set(content, "UseItem", shown);
 			Button(Field(content, "EquipSkillBtn"), content, "EquipSkill");
 			Button(Child(panel, "UpgradeButton"), content, "UpgradeSkill");
+			// The skill upgrade page upgrades the skill shown beside the list.
+			Component upgrade = Page(frame, "/skillupgradepage/");
+			if (upgrade != null) SetRef(upgrade, "UpgradeSkill", Holding(content, "SkillCardPrefab", "StuffsCard"));
 			panel.SetActive(false);
 			List<string> urls = new List<string>((string[])Get(right, "targetURL") ?? new string[0]);
 			List<GameObject> contents = new List<GameObject>((GameObject[])Get(right, "targetContent") ?? new GameObject[0]);
@@ -1393,11 +1581,13 @@ public static class GameHost
 			Set(itemTab, "goURL", "/backpackpage/backpackitempage");
 			Set(itemTab, "location", backpack);
 			Button(itemTab.gameObject, itemTab, "OnIconClick");
-			Set(Get(backpack, "sortBtn") as Component, "goURL", "/sortingpage/");
-			Set(Get(backpack, "filterBtn") as Component, "goURL", "/filterpage/");
+			// The pages' mode is the address's last part (UISortingPage/UIFilterPage.OnOpen).
+			Set(Get(backpack, "sortBtn") as Component, "goURL", "/sortingpage/skills");
+			Set(Get(backpack, "filterBtn") as Component, "goURL", "/filterpage/skill");
 			Button(Child(backpack.gameObject, "SortButton"), backpack, "Sorting");
 			Button(Child(backpack.gameObject, "FilterButton"), backpack, "FilterSkill");
 			FilterState(backpack);
+			SortFilterStay(backpack, frame);
 			foreach (string[] card in new[] { new[] { "scPrefab", "StuffsCard" }, new[] { "icPrefab", "ItemCard" } })
 			{
 				Component c = Template(backpack, card[0], card[1]);
@@ -1767,6 +1957,109 @@ public static class GameHost
 		NoPagePlaceholders(page.gameObject);
 	}
 
+	// The guild dungeon's team list (KnightDungeonPage.OpenTeamList, from an open zone's go
+	// button): the knight team strip (its cards show the GvE team) and the page's team tabs,
+	// Tab_0..Tab_2; the right page's go button (above) starts the battle.
+	static void GuildDungeonTeam(GameObject frame)
+	{
+		Component page = Page(frame, "/knightdungeonpage/");
+		if (page == null) return;
+		GameObject list = Field(page, "teamListPage");
+		Component strip = Of(list, "ShareKnightTeamListPage") ?? Add(list, "ShareKnightTeamListPage");
+		EngineHost.FillReferences(list);
+		Set(strip, "parent", page.gameObject);
+		GameObject grid = Field(strip, "GridUI");
+		Array cards = Array.CreateInstance(Find("UnitsCard"), 3);
+		for (int i = 0; i < cards.Length; i++)
+		{
+			Component card = Add(Child(grid, "Teammate" + i), "UnitsCard");
+			EngineHost.FillReferences(card.gameObject);
+			Stars(card);
+			cards.SetValue(card, i);
+		}
+		Set(strip, "card", cards);
+		UISprite[] sprites = new UISprite[3];
+		GameObject[] tabObjects = new GameObject[3];
+		for (int i = 0; i < sprites.Length; i++)
+		{
+			tabObjects[i] = Switch(Child(list, "Tab_" + i));
+			sprites[i] = tabObjects[i].AddComponent<UISprite>();
+		}
+		Component tabs = Of(page.gameObject, "SecondTabSwitcher");
+		if (tabs == null)
+		{
+			Set(tabs = Add(page.gameObject, "SecondTabSwitcher"), "TabSprite", sprites);
+			SetRef(tabs, "switchKnightTeam", strip);
+		}
+		// A knight team page: no classic team strip.
+		EmptyFields noTeam = page.gameObject.AddComponent<EmptyFields>();
+		noTeam.target = tabs;
+		noTeam.fields = new[] { "switchTeam" };
+		foreach (GameObject tab in tabObjects) tab.AddComponent<SelectClick>().Set(tabs, "selectTab_Idx");
+		list.SetActive(false);
+	}
+
+	// The guild's arena page (/knightsgvg/, the guild frame's GVG tab): start (into the arena's
+	// scene) and the round's results.
+	static void GuildArenaEntry(GameObject frame)
+	{
+		Component page = Page(frame, "/knightsgvg/");
+		if (page == null) return;
+		Button(Child(page.gameObject, "StartButton"), page, "StartGVG");
+		Button(Child(page.gameObject, "RewardButton"), page, "ClickOnRewardButton");
+	}
+
+	// Scene "GuildArena": the arena's mode over its page (GVGbasicPage: the round's top bar; the
+	// home page with the log, the chat and the three teams' heads, and attack, defend, repair and
+	// back; the team pick page with the three teams' cards, each team's button choosing it; the
+	// result page) and the page's message box. The pick and result pages start hidden.
+	static void GuildArena()
+	{
+		GameObject root = Root("GVGbasicPage", "GVGbasicPage");
+		Component page = Of(root, "GVGbasicPage");
+		GameObject modeRoot = Root("KightsGuildArenaMode", "KightsGuildArenaMode");
+		Component mode = Of(modeRoot, "KightsGuildArenaMode");
+		if (page == null || mode == null) return;
+		Prepare(root);
+		Set(mode, "basicPanel", page);
+		foreach (string f in new[] { "teamHeadCard_1", "teamHeadCard_2", "teamHeadCard_3" }) Stars(Get(page, f) as Component);
+		GameObject home = Field(page, "basicPage");
+		Button(Child(home, "AttackButton"), page, "ClickGoAttackEnemy");
+		Button(Child(home, "DefendButton"), page, "ClickGoDefendEnemy");
+		Button(Child(home, "FixButton"), page, "ClickToFixEnemy");
+		Button(Child(home, "BackButton"), page, "BackToHomePage");
+		Button(Child(home, "SendButton"), page, "SendMsg");
+		UIInput chat = Get(page, "chatRoomSendLabel") as UIInput;
+		chat.transform.SetParent(home.transform, false);
+		if (chat.label == null) chat.label = Child(chat.gameObject, "Label").AddComponent<UILabel>();
+		GameObject pick = Field(page, "attackPage");
+		for (int t = 1; t <= 3; t++)
+		{
+			GameObject team = Child(pick, "Team" + t);
+			Set(page, "unitsCardTeam_" + t, Row<UnitsCard>(Child(team, "Cards"), "Card", 6));
+			team.AddComponent<UIButton>();
+			team.AddComponent<SelectClick>().Set(page, "ClickChooseTeam");
+		}
+		Button(Child(pick, "FightButton"), page, "ClickGoFight");
+		Button(Child(pick, "CloseButton"), page, "CloseTeamListPage");
+		GameObject result = Field(page, "resultPage");
+		Button(Child(result, "CloseButton"), page, "CloseResultPage");
+		Prepare(root);
+		pick.SetActive(false);
+		// The pick page's cards show a unit only: no page behind them (emptied when the page first
+		// shows, after the scene load fills them).
+		AfterFill.Add(pick, () =>
+		{
+			foreach (UnitsCard card in pick.GetComponentsInChildren<UnitsCard>(true))
+			{
+				Clear(card, new[] { "parent" });
+				Clear(Get(card, "btnController") as Component, new[] { "location" });
+			}
+		});
+		result.SetActive(false);
+		Field(page, "msgBox").SetActive(false);
+	}
+
 	// The guild's group page (/knightsgroup/): its member, chat and application tabs (and the
 	// management tab, which the page keeps hidden) as toggles, each tab's page on its object. A
 	// member card's click selects it (a manager gets the manage dialog, the shared message page
@@ -1795,6 +2088,10 @@ public static class GameHost
 			UIInput intro = Get(card, "msgLabelInput") as UIInput;
 			if (intro != null && intro.label == null) intro.label = Child(intro.gameObject, "Label").AddComponent<UILabel>();
 			Field(card, "submitMsgButton").AddComponent<CardClick>().Set(members, "SubmitMsgLabel", card);
+			// The card's befriend button asks for a note, then sends the request (MakeFriend → SendFriendRequest).
+			GameObject befriend = Field(card, "addFriendButton");
+			befriend.AddComponent<UIButton>();
+			befriend.AddComponent<CardButton>().Set(members, "MakeFriend", card.gameObject);
 			card.gameObject.SetActive(false);
 			NoPagePlaceholders(go);
 		}
@@ -1903,6 +2200,13 @@ public static class GameHost
 		Button(Child(stage.gameObject, "EasyButton"), stage, "SelectEasy");
 		Button(Child(stage.gameObject, "NormalButton"), stage, "SelectNormal");
 		Button(Child(stage.gameObject, "HardButton"), stage, "SelectHard");
+		// The three difficulties' sprites and their first-reward chests (one button and sprite each).
+		UISprite[] diffs = new UISprite[3];
+		string[] diffButtons = { "EasyButton", "NormalButton", "HardButton" };
+		for (int i = 0; i < 3; i++) diffs[i] = Child(stage.gameObject, diffButtons[i]).GetComponent<UISprite>() ?? Child(stage.gameObject, diffButtons[i]).AddComponent<UISprite>();
+		Set(stage, "diffSprite", diffs);
+		Set(stage, "RewardObjList", Row<UIButton>(Field(stage, "RewardGrid"), "RewardObj", 3));
+		Set(stage, "rewardSprite", Row<UISprite>(Field(stage, "RewardGrid"), "RewardSprite", 3));
 		Button(Field(stage, "EventLogBtn"), stage, "OpenEventLog");
 		Component go = Get(stage, "goStageButton") as Component;
 		Set(go, "goURL", "/maindeploy/");
@@ -1917,6 +2221,61 @@ public static class GameHost
 		Nav(Child(deploy.gameObject, "BackButton"), deploy, "/mainstage/");
 		Component info = Page(frame, "/questInfo/");
 		if (info != null) SetRef(deploy, "questInfoPage", info);
+
+		// The deploy page's team strip: a card a team slot.
+		Component strip = Get(deploy, "Teammates") as Component;
+		Set(strip, "parent", deploy.gameObject);
+		Array members = Array.CreateInstance(Find("UnitsCard"), 3);
+		for (int i = 0; i < members.Length; i++)
+		{
+			GameObject slot = Child(Field(strip, "GridUI"), "Teammate" + i);
+			Component member = Add(slot, "UnitsCard");
+			EngineHost.FillReferences(slot);
+			Stars(member);
+			members.SetValue(member, i);
+		}
+		Set(strip, "card", members);
+		// The helper's slot: its card, and its button opening the ally choice, where a card a
+		// friend picks the helper and goes back (one tab of friends).
+		Component allyCard = Add(Child(Field(strip, "AllyPanel"), "AllyCard"), "UnitsCard");
+		EngineHost.FillReferences(allyCard.gameObject);
+		Stars(allyCard);
+		Component allyButton = Get(strip, "allyButton") as Component;
+		Set(allyButton, "goURL", "/selectally/");
+		SetRef(allyButton, "location", deploy);
+		Button(allyButton.gameObject, allyButton, "OnIconClick");
+		Component select = Page(frame, "/selectally/");
+		if (select != null)
+		{
+			EmptyFields noParent = select.gameObject.AddComponent<EmptyFields>();
+			noParent.target = select;
+			noParent.fields = new[] { "theParent" };
+			Component back = Get(select, "goBackButton") as Component;
+			Set(back, "goURL", "/maindeploy/");
+			SetRef(back, "location", select);
+			Button(back.gameObject, back, "OnIconClick");
+			Component friend = Template(select, "customCard", "UnitsCard");
+			Stars(friend);
+			friend.gameObject.AddComponent<CardClick>().Set(select, "SetAllyID", friend);
+			Set(select, "allyCard", Activator.CreateInstance(typeof(List<>).MakeGenericType(Find("UnitsCard"))));
+			Set(Get(select, "SwitchTab") as Component, "TabSprite", new[] { Child(Field(select, "SwitchTab"), "Tab_0").AddComponent<UISprite>() });
+		}
+
+		// The supply of the team's skills: the deploy page's button, the supply page's answers and its skill icons.
+		Button(Field(deploy, "SupplyBtn"), deploy, "SupplySkills");
+		Component supply = Page(frame, "/supplyskillspage/");
+		if (supply == null) return;
+		Button(Field(supply, "YesButton"), supply, "OnYesCallback");
+		Button(Field(supply, "NoButton"), supply, "OnNoCallback");
+		Button(Field(supply, "OKButton"), supply, "OnOkCallback");
+		IList icons = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(Find("StuffsCard")));
+		for (int i = 0; i < 3; i++)
+		{
+			GameObject icon = Child(Field(supply, "theGrid"), "Skill" + i);
+			icons.Add(Add(icon, "StuffsCard"));
+			EngineHost.FillReferences(icon);
+		}
+		Set(supply, "skillList", icons);
 	}
 
 	// The raid pages: a tab page (/raidpage/, from the home page's raid button) over the raid info
@@ -1978,8 +2337,10 @@ public static class GameHost
 		Button(Child(create.gameObject, "CreateButton"), create, "CreateRoom");
 
 		// The waiting room: its three panels (chat, buffs on sale, the unit list), the member cards
-		// (a tap selects the member; one's own opens the unit list), chat cards, buff totals.
+		// (a tap selects the member; one's own opens the unit list), chat cards, buff totals. It is
+		// a main page of its own (the lobby's return home after a raid battle closes it).
 		GameObject w = waiting.gameObject;
+		Set(waiting, "positionURL", "/raidwaitingpage/");
 		Button(Child(w, "ChatTab"), waiting, "openChatBox");
 		Button(Child(w, "PurchaseTab"), waiting, "openPurchasePage");
 		Button(Child(w, "CharTab"), waiting, "openCharPage");
@@ -2200,6 +2561,42 @@ public static class GameHost
 		new GameObject("RedundantListener");
 	}
 
+	// The battle result (loaded with the battle, shown on a win): its opening plays the items and
+	// the progress (ShowItem), then the continue button steps through exp and the end.
+	static void BattleResult()
+	{
+		GameObject root = Root("UIBattleResultScene", "UIBattleResult");
+		Component result = Of(root, "UIBattleResult");
+		if (result == null) return;
+		// The four teammates' exp cards (each panel sits in its card), the label rows, the reward rows.
+		for (int i = 1; i <= 4; i++)
+		{
+			GameObject card = Child(root, "ExpCard" + i);
+			Add(card, "UIAddExpCard");
+			Set(result, "Teammate" + i, Child(card, "Teammate").AddComponent<UIPanel>());
+		}
+		Set(result, "ProgressRewardDesc", Row<UILabel>(root, "ProgressRewardDesc", 3));
+		Set(result, "LabelRewardItem", Row<UILabel>(root, "RewardItemLabel", 3));
+		Set(result, "LabelPickedItem", Row<UILabel>(root, "PickedItemLabel", 3));
+		Set(result, "bonusRewardLabel", Row<UILabel>(root, "BonusRewardLabel", 2));
+		foreach (string row in new[] { "RewardItemObject", "bonusRewardObject" })
+		{
+			Array objects = Array.CreateInstance(Find("UIBattleRewardObject"), row == "RewardItemObject" ? 3 : 2);
+			for (int i = 0; i < objects.Length; i++) objects.SetValue(Add(Child(root, row + i), "UIBattleRewardObject"), i);
+			Set(result, row, objects);
+		}
+		Prepare(root);
+		Button(Field(result, "ContinueButton"), result, "ContinueShowExp");
+		// The first clear's reward pop-up (GetItem) shows the reward on an item or skill card.
+		Component reward = Get(Get(result, "GetItem") as Component, "rewardObj") as Component;
+		if (reward != null)
+			foreach (string[] card in new[] { new[] { "ItemPrefab", "ItemCard" }, new[] { "SkillPrefab", "StuffsCard" } })
+				Set(reward, card[0], Holding(reward, card[0], card[1]).gameObject);
+		OpeningCall opening = root.AddComponent<OpeningCall>();
+		opening.target = (MonoBehaviour)result;
+		opening.method = "ShowItem";
+	}
+
 	// The raid battle's part of the stage: the co-op message buttons' parent is a panel whose grid
 	// lines them up (SceneController.raidCommBtnParent); a tap on a copy of the button prefab
 	// (UI/Prefab/NewUI/RaidCommBtn) sends its message (RaidCommButton.SendComm).
@@ -2316,7 +2713,14 @@ public static class GameHost
 		foreach (GameObject root in new[] { modeRoot, scRoot })
 			foreach (MonoBehaviour mb in root.GetComponentsInChildren<MonoBehaviour>(true))
 				if (mb.GetType().Name == "TipsHintBox" && mb.GetComponent<UIPanel>() == null) mb.gameObject.AddComponent<UIPanel>();
-		Field(mode, "addFriendPanel").SetActive(false);
+		// After a win with a helper who is not a friend: the friend request's send and cancel.
+		Component addFriend = Get(mode, "addFriendPanel") as Component;
+		Button(Child(addFriend.gameObject, "SendButton"), addFriend, "Send");
+		Button(Child(addFriend.gameObject, "CancelButton"), addFriend, "Cancel");
+		EmptyFields noLobby = addFriend.gameObject.AddComponent<EmptyFields>();
+		noLobby.target = addFriend;
+		noLobby.fields = new[] { "Parent" };
+		addFriend.gameObject.SetActive(false);
 		// The unit's floating panel: its owner is set when a unit makes one, not in the prefab.
 		PrefabWithout("UI/Prefab/UnitPanel", "UnitPanel", "Owner", "focusedUnit");
 		// The unit models: no horse (only mounted models hold one), panel, speaker and goal are set at run time.
@@ -2384,6 +2788,8 @@ public static class GameHost
 		LegacyBuyGems(Child(root, "BuyGemsPanel"));
 		LegacyQuest(Child(root, "QuestPanel"), Of(Child(root, "ItemPanel"), "ItemPanel"));
 		LegacySNS(Child(root, "SNSPanel"));
+		LegacyPvP(Child(root, "PVPSelectorPanel"));
+		LegacyRaid(Child(root, "RaidPanel"));
 		root.SetActive(true);
 		GameObject icons = new GameObject("Icons");
 		foreach (string id in new[] { "icon_quest", "icon_team", "icon_pvp", "icon_sns", "icon_shop", "icon_gift", "icon_sys", "icon_buygems", "icon_gacha", "icon_raid", "Guild/icon_chat" })
@@ -2487,7 +2893,37 @@ public static class GameHost
 		}
 	}
 
+	// The older lobby's raid rooms (RaidPanel): the room list (a host's card joins its room), the
+	// waiting room's member cards, and its buttons (new room, refresh, start, close).
+	static void LegacyRaid(GameObject go)
+	{
+		Component panel = Of(go, "RaidPanel");
+		if (panel == null) return;
+		foreach (string[] card in new[] { new[] { "RaidHostObjectPrefab", "RaidHostObject" }, new[] { "RaidMemberObjectPrefab", "RaidMemberObject" } })
+		{
+			Set(Add(Field(panel, card[0]), card[1]), "parent", panel);
+			Holding(panel, card[0], card[1]);
+		}
+		Button(Child(go, "CreateButton"), panel, "createNewRaid");
+		Button(Child(go, "RefreshButton"), panel, "UpdateRoom");
+		Button(Field(panel, "StartButton"), panel, "StartRaid");
+		Button(Child(go, "CloseButton"), panel, "Close");
+	}
+
 	/// <summary>The card prefab in field of panel holding type, whose theParent is panel.</summary>
+	// The older lobby's PvP list (PVPSelectorPanel): a card per opponent (PVPObject: a click asks
+	// before the battle on a PvP map) and its close button.
+	static void LegacyPvP(GameObject go)
+	{
+		Component panel = Of(go, "PVPSelectorPanel");
+		if (panel == null) return;
+		Set(panel, "Cards", Activator.CreateInstance(typeof(List<>).MakeGenericType(Find("PVPObject"))));
+		Set(Add(Field(panel, "itemPrefab"), "PVPObject"), "parent", panel);
+		Component card = Holding(panel, "itemPrefab", "PVPObject");
+		Button(card.gameObject, card, "onClick");
+		Button(Child(go, "CloseButton"), panel, "Close");
+	}
+
 	static Component CardOf(Component panel, string field, string type)
 	{
 		Set(Add(Field(panel, field), type), "theParent", panel);
@@ -2529,6 +2965,118 @@ public static class GameHost
 	static void Team()
 	{
 		Roots("TeamMode", "UISelectorChar", "UISelectorSkill", "UIStatusView");
+	}
+
+	// The story editor (played from the editor; the code loads no such scene): EventEditor with its
+	// camera (the preview, a copy of UI/Prefab/EventMode2, goes under it), the file list (typing in
+	// the search field lists the files; a card opens one), the line list (a card shows that line),
+	// the line's fields and the editing buttons.
+	static void EventEditorScene()
+	{
+		GameObject root = Root("EventEditor", "EventEditor");
+		Component editor = Of(root, "EventEditor");
+		if (editor == null) return;
+		Set(editor, "Camera", Child(Child(root, "UIRoot"), "Camera").AddComponent<Camera>());
+		GameObject prefabs = Child(root, "Prefabs");
+		prefabs.SetActive(false);
+		foreach (string[] list in new[] { new[] { "skillPanel", "FileList" }, new[] { "dialogPanel", "DialogListPanel" } })
+		{
+			GameObject panel = Child(root, list[0]);
+			Component c = Add(panel, list[1]);
+			Set(c, "scrollView", panel.AddComponent<UIScrollView>());
+			Set(c, "grid", Child(panel, "Grid").AddComponent<UIGrid>());
+			GameObject card = Child(prefabs, list[1] + "Card");
+			Component dc = Add(card, "DialogCard");
+			Set(dc, "skillName", Child(card, "Label").AddComponent<UILabel>());
+			Button(card, dc, "select");
+			Set(c, "DialogPrefab", card);
+			Set(editor, list[0], panel);
+		}
+		foreach (string field in new[] { "FileName", "faceid", "background", "musicFilter", "newName", "cg", "InputSearch" })
+		{
+			Input(root, field, Child(Child(root, field), "Label").AddComponent<UILabel>());
+			Set(editor, field, Child(root, field).GetComponent<UIInput>());
+		}
+		UIInput search = Child(root, "InputSearch").GetComponent<UIInput>();
+		search.onChange.Add(new EventDelegate((MonoBehaviour)editor, "onSearchChange"));
+		foreach (string field in new[] { "musicList", "commandList", "nameList" })
+			Set(editor, field, Child(root, field).AddComponent<UIPopupList>());
+		foreach (string field in new[] { "musicLab", "commandLab", "selectName" })
+			Set(editor, field, Child(root, field).AddComponent<UILabel>());
+		Set(editor, "sound", Child(root, "sound").AddComponent<UIToggle>());
+		foreach (string method in new[] { "save", "newFile", "add", "remove", "up", "down", "editMessage", "addNewName", "removeNewName" })
+			Button(Child(root, method + "Button"), editor, method);
+		EmptyFields empty = root.AddComponent<EmptyFields>();
+		empty.target = editor;
+		empty.fields = new[] { "em" };
+		Prepare(root);
+		// The preview prefab: its speaker's name sits in a box of its own (hidden between speakers).
+		GameObject preview = Resources.Load("UI/Prefab/EventMode2") as GameObject;
+		Component em = Of(preview, "EventMode2");
+		if (em != null) OwnParent(em, "NameLabel", Child(Child(preview, "NameBox"), "NameLabel").AddComponent<UILabel>());
+	}
+
+	// The stage editor (played from the editor): the battle scene with StagePreviewMode in place of
+	// StageMode, its edit panel (mode label and the map/decor/setting lists, the id field, the
+	// area and stage fields, the message panel with its button prefab, the new-stage panel) and
+	// the editing cubes' root; the editor's keys come from the host's key command.
+	static void StagePreview()
+	{
+		Stage();
+		GameObject stageMode = GameObject.Find("StageMode");
+		if (stageMode != null) UnityEngine.Object.DestroyImmediate(stageMode);
+		GameObject root = Root("StagePreviewMode", "StagePreviewMode", "StagePreviewInputHandler");
+		Component mode = Of(root, "StagePreviewMode");
+		if (mode == null) return;
+		foreach (string field in new[] { "UIMenuObject", "UIBuffViewObject", "UIBuffRelationObject" })
+			Child(root, field).AddComponent<UIPanel>();
+		foreach (string field in new[] { "UIMenuObject", "UIBuffViewObject", "UIBuffRelationObject" })
+			Set(mode, field, Child(root, field));
+		new GameObject("SelectTileRoot");
+		GameObject edit = Child(root, "EditPanel");
+		Set(mode, "modeLabel", Child(edit, "ModeLabel").AddComponent<UILabel>());
+		Input(edit, "AssetInput", Child(edit, "AssetLabel").AddComponent<UILabel>());
+		Set(mode, "assertLabel", Child(edit, "AssetInput").GetComponent<UIInput>());
+		Input(edit, "AreaInput", Child(edit, "AreaLabel").AddComponent<UILabel>());
+		Set(mode, "InputAreaId", Child(edit, "AreaInput").GetComponent<UIInput>());
+		Input(edit, "StageInput", Child(edit, "StageLabel").AddComponent<UILabel>());
+		Set(mode, "InputStageId", Child(edit, "StageInput").GetComponent<UIInput>());
+		string[] settings = { "namePanel", "themePanel", "levelPanel", "numsPanel", "widthPanel", "heightPanel" };
+		foreach (string list in new[] { "mapModelist", "decorModelist", "settingModelist" })
+			Set(mode, list, Child(edit, list));
+		GameObject setting = Child(edit, "settingModelist");
+		foreach (string panel in settings) Input(Child(setting, panel), "Input", Child(Child(setting, panel), "Label").AddComponent<UILabel>());
+		Button(Child(setting, "ResetButton"), mode, "resetQuest");
+		Child(edit, "decorModelist").SetActive(false);
+		setting.SetActive(false);
+		Button(Child(edit, "ModeButton"), mode, "changMode");
+		Button(Child(edit, "SaveButton"), mode, "output");
+		Button(Child(edit, "ChangeButton"), mode, "ChangeStagePreview");
+		Button(Child(edit, "ShowAllButton"), mode, "enabledAllObj");
+		// The message panel (a label, and YES/NO copies of the button prefab) and the new-stage panel.
+		GameObject msg = Child(root, "MsgPanel");
+		Set(mode, "msgPanel", msg.AddComponent<UIPanel>());
+		Child(msg, "Label").AddComponent<UILabel>();
+		// The prefabs (under a hidden holder, so only their copies show).
+		GameObject prefabs = Child(root, "Prefabs");
+		prefabs.SetActive(false);
+		GameObject msgBtn = Child(prefabs, "MsgButton");
+		Child(msgBtn, "Label").AddComponent<UILabel>();
+		Set(mode, "msgBtn", msgBtn);
+		GameObject newPanel = Child(prefabs, "NewPanel");
+		foreach (string panel in settings) Input(Child(newPanel, panel), "Input", Child(Child(newPanel, panel), "Label").AddComponent<UILabel>());
+		Child(newPanel, "createButton");
+		Child(newPanel, "cancelButton");
+		Set(mode, "NewPanelPrefab", newPanel);
+		GameObject cube = Child(prefabs, "SelectCube");
+		Add(cube, "SelectCube");
+		cube.AddComponent<MeshRenderer>();
+		Set(mode, "selectTilePrefab", cube);
+		Prepare(root);
+		Field(mode, "addFriendPanel").SetActive(false);
+		GameObject uiCamera = Child(Field(mode, "StageUI"), "UICamera");
+		uiCamera.AddComponent<Camera>();
+		uiCamera.AddComponent<UICamera>();
 	}
 
 	// ---- building blocks ----
@@ -2723,6 +3271,15 @@ public static class GameHost
 				go.SendMessage("OnClick");
 				return null;
 			}
+			case "hold":
+			{
+				GameObject go = rest.Contains("#") ? Nth(rest) : GameObject.Find(rest);
+				if (go == null) return "no active object: " + rest;
+				go.SendMessage("OnPress", true);
+				EngineHost.Step(30);
+				go.SendMessage("OnPress", false);
+				return null;
+			}
 			case "type":
 			{
 				int split = rest.IndexOf(' ');
@@ -2736,11 +3293,28 @@ public static class GameHost
 				input.value = text;
 				return null;
 			}
+			case "slide":
+			{
+				int split = rest.LastIndexOf(' ');
+				GameObject go = split < 0 ? null : GameObject.Find(rest.Substring(0, split));
+				UISlider[] sliders = go == null ? new UISlider[0] : go.GetComponentsInChildren<UISlider>(false);
+				float v;
+				if (sliders.Length == 0 || !float.TryParse(rest.Substring(split + 1), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v)) return "slide PATH VALUE: no slider at " + rest;
+				sliders[0].value = v;
+				return null;
+			}
 			case "frames":
 			{
 				int n = DefaultFrames;
 				if (rest.Length > 0 && !int.TryParse(rest, out n)) return "frames N: N is a number";
 				EngineHost.Step(n);
+				return null;
+			}
+			case "key":
+			{
+				KeyCode key;
+				if (!Enum.TryParse(rest, out key)) return "key NAME: a key name (UpArrow, U, LeftShift...)";
+				EngineHost.KeysDown.Add(key);
 				return null;
 			}
 			case "screen":
@@ -2749,7 +3323,7 @@ public static class GameHost
 				Quit = true;
 				return null;
 		}
-		return "commands: click PATH | type PATH TEXT | frames N | screen | quit";
+		return "commands: click PATH | hold PATH | type PATH TEXT | slide PATH VALUE | key NAME | frames N | screen | scene NAME | quit";
 	}
 
 	/// <summary>The active labels' texts, each with its object's path, then the active buttons' paths.</summary>
@@ -3027,5 +3601,26 @@ public class GuildArgClick : MonoBehaviour
 	void OnClick()
 	{
 		if (GetComponent<UIButton>() == null || !GetComponent<UIButton>().onClick.Exists(d => d.target == this)) Call();
+	}
+}
+
+/// <summary>
+/// A panel's opening animation as the scene played it: each time the panel is shown, its last
+/// event calls the method once the panel has started.
+/// </summary>
+public class OpeningCall : MonoBehaviour
+{
+	public MonoBehaviour target;
+	public string method;
+
+	void OnEnable()
+	{
+		StartCoroutine(Play());
+	}
+
+	IEnumerator Play()
+	{
+		yield return null;
+		target.GetType().GetMethod(method).Invoke(target, null);
 	}
 }

@@ -90,7 +90,8 @@ public partial class ClientData
 	public string cacheBetaCode = string.Empty;
 	public string TransferID = string.Empty;
 	public string saveString = string.Empty;
-	public StageCache stageCache;
+	// The stage started and not yet committed: the user data's (ContinueStage reads it there after a restart).
+	public StageCache stageCache { get { return UserData == null ? null : UserData.stageCache; } set { if (UserData != null) UserData.stageCache = value; } }
 
 	// Backing stores of UserDataObject's guild and title properties, kept across user-data refreshes.
 	public List<KnightsGuildBuilding> guildBuildings_ = new List<KnightsGuildBuilding>();

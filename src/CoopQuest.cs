@@ -223,8 +223,8 @@ public class QuestCondition
     public QuestStatusType CheckConditions()
     {
         SceneController sc = SceneController.GetInstance();
-        // Starts at Failed, the highest status, so any goal still in progress holds the stage back
-        // and goals that are all met win it.
+        // Starts at Failed, the highest status; any goal in progress lowers it, and any goal met
+        // (the lowest) wins it.
         QuestStatusType q = QuestStatusType.Failed;
 
         //敵がいなければ勝利から判定を始める
@@ -248,8 +248,8 @@ public class QuestCondition
                 continue;
             }
             // Keeps the lowest status across the non-defend conditions; this relies on
-            // QuestStatusType ordering InProgress below Succeeded below Failed, so one unmet
-            // condition holds the whole stage back.
+            // QuestStatusType ordering Succeeded below InProgress below Failed, so one met
+            // condition wins the stage.
             if(s < q){
                 q = s;
             }

@@ -71,6 +71,7 @@ public class KnightsGVGPage : UIFramePage
 
     public void StartGVG()
     {
+        InitPrefab.GoGVGScene();
     }
 
     public void ClickOnRewardButton()

@@ -1217,6 +1217,7 @@ public class LobbyMode : MonoBehaviour
 
     IEnumerator LaunchPvPPanel()
     { 
+        PVPPanel.gameObject.SetActive(true);
         yield return null;
     }
 

@@ -37,8 +37,9 @@ using LitJson;
  *          The client hands each event to the callbacks added with AddAction(<name>), with
  *          SocketResponse.result = the data object as JSON text and error = 0.
  *
- * Local event: "disconnect" (result "") when the server closes the connection or it fails. A
- * Close() by the client itself raises nothing.
+ * Local event: "disconnect" (result "") when the server closes the connection or it fails, and after
+ * a Close() by the client itself once the reader sees it closed (the pages leave the room on it),
+ * unless a new connection has replaced the closed one by then.
  *
  * Client error codes (SocketResponse.error, below zero): -1 no address configured, -2 could not
  * connect, -3 not connected or connection lost, -4 no reply within ReplyTimeout seconds.
@@ -395,7 +396,7 @@ public class SocketUtil
 
 	/// <summary>
 	/// Runs while the connection is open: reads once a frame and hands queued events to their
-	/// actions. When the server drops the connection it raises "disconnect".
+	/// actions. When the connection closes it raises "disconnect".
 	/// </summary>
 	private static IEnumerator Pump(Connection c)
 	{
@@ -413,7 +414,7 @@ public class SocketUtil
 				{
 					conn = null;
 				}
-				if (!c.closedByUs)
+				if (conn == null)
 				{
 					Dispatch("disconnect", string.Empty);
 				}

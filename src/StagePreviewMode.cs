@@ -118,6 +118,7 @@ public class StagePreviewMode : MonoBehaviour
 		Screen.sleepTimeout = SleepTimeout.NeverSleep;
 
 		GlobalInputHandler.GetInstance();
+		ClientData.instance.SetupMasterData();
 
 		Application.LoadLevelAdditive("BattleResult");
 	}
@@ -755,7 +756,7 @@ public class StagePreviewMode : MonoBehaviour
         QuestPassData.isPreview = true;
         QuestPassData.allyIsFriend = true;
 
-        QuestPreviewObject.ForceLoadQuests( QuestPassData.AreaID);
+        QuestObject.ForceLoadQuests( QuestPassData.AreaID);
         QuestPreviewObject questOBJ = QuestPreviewObject.GetQuestObject (QuestPassData.StageID, QuestPassData.AreaID);
 
         if(questOBJ == null)
@@ -1788,7 +1789,7 @@ public class StagePreviewMode : MonoBehaviour
 	private string getReplaceString(string temp,string name,int id)
 	{
 		// The old block runs from the "{" before the first occurrence of the quest name up to the
-		// "}" after the next "conditions". When id is at least the quest count of area 1, the
+		// "}" that closes it. When id is at least the quest count of area 1, the
 		// block runs to the last character of the file. The name must therefore be unique in the
 		// file text.
 		QuestPreviewObject[] qpo = QuestPreviewObject.GetQuestObjects(1);
@@ -1801,8 +1802,12 @@ public class StagePreviewMode : MonoBehaviour
 		}
 		else
 		{
-			replaceEndIndex = temp.IndexOf("conditions",replaceIndex);
-			replaceEndIndex = temp.IndexOf("}",replaceEndIndex)+1;
+			// The block ends at the "}" that closes its "{": the conditions hold braces of their own.
+			int depth = 0;
+			for (replaceEndIndex = replaceIndex; replaceEndIndex < temp.Length; replaceEndIndex++)
+				if (temp[replaceEndIndex] == '{') depth++;
+				else if (temp[replaceEndIndex] == '}' && --depth == 0) break;
+			replaceEndIndex++;
 		}
 		return temp.Substring(replaceIndex,replaceEndIndex-replaceIndex) ;
 	}

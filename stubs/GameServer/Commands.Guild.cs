@@ -697,9 +697,20 @@ namespace GameServer
 			cache["chest"] = new JsonArray();
 			cache["reward"] = new JsonArray();
 			cache["id"] = (int)(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() % 1000000000);
-			cache["questID"] = call.Int("dungeonID");
+			// The zone's stage (the design's quest and stage); no AP, gold or exp: the battle is
+			// started and committed as a stage of its own.
+			JsonObject design = DungeonDesign(call.Int("dungeonID"));
+			cache["region"] = design == null ? 0 : (int)design["PVE_quest_id"];
+			cache["questID"] = design == null ? call.Int("dungeonID") : (int)design["PVE_stage_id"];
+			cache["difficulty"] = 0;
+			cache["cost"] = 0;
+			cache["gold"] = 0;
+			cache["exp"] = 0;
+			cache["auto"] = false;
 			cache["userUnits"] = call.param["userUnits"] is JsonObject units ? units.DeepClone() : new JsonObject();
 			cache["enemyUID"] = string.Empty;
+			startedStages[p.UID] = cache;
+			confirmedStages[p.UID] = false;
 			return Dungeon(0, null, cache);
 		}
 

@@ -17,7 +17,7 @@ namespace GameServer
 		{
 			switch (name)
 			{
-				case "UseItem": return UseGivingItem(call);
+				case "UseItem": return call.Text("type") == null ? UseItemInOldLobby(call) : UseGivingItem(call);
 				case "GetSpellbook": return GetSpellbook(call);
 				case "AddCollection": return AddCollection(call);
 				case "HarvestSkill": return HarvestSkill(call, false);
@@ -84,6 +84,20 @@ namespace GameServer
 				AddCount(p, "items", itemID, -1);
 			}
 			return Ok(UserData(p, new List<string>()));
+		}
+
+		// The older lobby (ItemInfo.UseItem) names no type: it uses at once, as "use" does, and takes
+		// the whole user data back (an error key as it is).
+		string UseItemInOldLobby(Call call)
+		{
+			Player p = ItemOwner(call);
+			if (p == null) return Error("-2");
+			call.param["type"] = "use";
+			string answer = UseGivingItem(call) ?? UseAPPotion(call) ?? UseItemOnUnit(call);
+			if (answer == null) return Ok("error_OutOfItem");
+			JsonNode result = JsonNode.Parse(answer)["result"];
+			if (result != null && (string)result == "ok") return Ok(UserData(p, new List<string>()));
+			return answer;
 		}
 
 		// A gift content ({type, value, amount}) into the player's record; false when it does not

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text.Json.Nodes;
 
 namespace GameServer
@@ -77,6 +78,8 @@ namespace GameServer
 			cache["enemyUID"] = enemyUID ?? string.Empty;
 			startedStages[p.UID] = cache;
 			confirmedStages[p.UID] = false;
+			// Kept in the user data too: a client restarted mid-battle finds it there to resume.
+			p.userData["stageCache"] = cache;
 			return Ok(cache);
 		}
 
@@ -96,9 +99,9 @@ namespace GameServer
 			return Ok("ok");
 		}
 
-		// A win pays the stage's gold, its rewards and opened chests, and marks the stage passed at
-		// its difficulty; a loss pays nothing. The stage is over either way, unless it is retried.
-		// The answer is the player's user data.
+		// A win pays the stage's gold, its rewards and opened chests, gives the team the stage's exp,
+		// and marks the stage passed at its difficulty; a loss pays nothing. The stage is over
+		// either way, unless it is retried. The answer is the player's user data.
 		string CommitBattleResult(Call call)
 		{
 			Player p = QuestCaller(call);
@@ -124,12 +127,21 @@ namespace GameServer
 				while (flags.Count <= questID) flags.Add(0);
 				flags[questID] = (int)flags[questID] | (1 << difficulty);
 				data["wins"] = (int)data["wins"] + 1;
+				// The stage's exp (doubled when no unit of the player's side fell), shared by the team.
+				JsonArray team = cache["userUnits"][p.UID] as JsonArray;
+				if (team != null && team.Count > 0 && data["units"] is JsonArray units)
+				{
+					int exp = (int)cache["exp"] * (call.Int("numNonEnemyDeath") == 0 ? 2 : 1) / team.Count;
+					foreach (JsonNode u in units)
+						if (u != null && team.Any(id => (int)id == (int)u["id"])) u["exp"] = (u["exp"] == null ? 0 : (int)u["exp"]) + exp;
+				}
 			}
 			else data["loses"] = (int)data["loses"] + 1;
 			if (call.Text("retry") != "true")
 			{
 				startedStages.Remove(p.UID);
 				confirmedStages.Remove(p.UID);
+				data.Remove("stageCache");
 			}
 			else confirmedStages[p.UID] = false;
 			return Ok(UserData(p, new List<string>()));

@@ -54,6 +54,9 @@ namespace UnityEngine
 		/// <summary>What Input.mousePosition answers.</summary>
 		public static Vector3 MousePosition;
 
+		/// <summary>Keys pressed for the next frame (what Input.GetKeyDown answers); emptied after it.</summary>
+		public static readonly HashSet<KeyCode> KeysDown = new HashSet<KeyCode>();
+
 		/// <summary>How deep inspector placeholders are filled (a placeholder's own fields are filled one level less).</summary>
 		public static int FillDepth = 3;
 
@@ -237,6 +240,7 @@ namespace UnityEngine
 				catch (Exception e) { ReportException(e); }
 			}
 			Coroutines.Run(Coroutines.Phase.EndOfFrame);
+			KeysDown.Clear();
 			ProcessDestroys();
 			ProcessLoads();
 			s_behaviours.RemoveAll(b => b.m_destroyed);
@@ -396,6 +400,7 @@ namespace UnityEngine
 			s_buildDepth = 0;
 			lock (s_requests) s_requests.Clear();
 			Coroutines.Reset();
+			KeysDown.Clear();
 			Resources.ClearCache();
 			Random.seed = 0;
 			Time.s_time = 0f;

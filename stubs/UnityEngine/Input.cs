@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): Input; no device, so no key or button is ever down (EngineHost may set the mouse position).
+// Stand-in for the Unity engine (UnityEngine): Input; no device: a key is down only when EngineHost.KeysDown holds it for a frame (EngineHost may set the mouse position).
 namespace UnityEngine
 {
 	public static class Input
@@ -6,7 +6,7 @@ namespace UnityEngine
 		public static Vector3 mousePosition { get { return EngineHost.MousePosition; } }
 
 		public static float GetAxis(string axisName) { return 0f; }
-		public static bool GetKeyDown(KeyCode key) { return false; }
+		public static bool GetKeyDown(KeyCode key) { return EngineHost.KeysDown.Contains(key); }
 		public static bool GetKeyUp(KeyCode key) { return false; }
 		public static bool GetMouseButton(int button) { return false; }
 	}

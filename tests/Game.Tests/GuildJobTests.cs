@@ -194,6 +194,12 @@ public class GuildJobTests : IDisposable
 		Run("click " + chat + "SendButton");
 		Until("message/Message: Post suc\n", 200);
 		Until("MsgLabel: Meet at the gate\n", 200);
+		// A refresh lists each post once: no card is left from the listing before.
+		Run("click " + chat + "RefreshButton");
+		EngineHost.Step(60);
+		string board = GameHost.Screen();
+		Assert.Single(System.Text.RegularExpressions.Regex.Matches(board, "MsgLabel: Welcome to Oakhall!\n"));
+		Assert.Single(System.Text.RegularExpressions.Regex.Matches(board, "MsgLabel: Meet at the gate\n"));
 	}
 
 	// Job 55: the buildings list and filter by type; using the gift building gives its gold once

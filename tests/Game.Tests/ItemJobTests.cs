@@ -186,6 +186,106 @@ public class ItemJobTests : IDisposable
 		Assert.Contains("g3", player.userData["gifts"].ToJsonString());
 	}
 
+	// The reveal of one gift: a unit gift shows the unit in the draw's reveal, a weapon gift the
+	// weapon; a tap leaves it. A weapon past the weapon limit stays in the box with the game's message.
+	[Fact]
+	public void AGiftedUnitAndWeaponAreRevealedAndAWeaponPastTheLimitIsKept()
+	{
+		player.userData["gifts"] = new JsonArray(Gift("g1", "unit", 2003, 1), Gift("g2", "weapon", 1, 1), Gift("g3", "weapon", 2, 1));
+		string receive = "click " + Frame + "giftcontentpage/TheGrid/giftCardPrefab(Clone)/ReceiveButton#1";
+		const string Reveal = "____GameObject/SceneRoot/UIGachaLevelObject/";
+		Run("click " + Frame + "bottomicon/GiftButton");
+		Until("giftCardPrefab(Clone)/InfoLabel: msg g3");
+
+		foreach (string prize in new[] { "unit_2003", "Weapon_1" })
+		{
+			Run(receive);
+			Until(Reveal + "prizeLabel: " + prize, 400);
+			// The reveal takes a tap once it has been shown (UIGacha.showSeconds).
+			EngineHost.Step(60);
+			Run("click " + Reveal + "BackButton");
+			Assert.True(EngineHost.RunUntil(() => !GameHost.Screen().Contains(Reveal + "prizeLabel"), 300), GameHost.Screen());
+		}
+		Assert.Contains("\"id\":2003", player.userData["units"].ToJsonString());
+		Assert.Single((JsonArray)player.userData["weapons"]);
+
+		player.userData["weaponSlotsLimit"] = 1;
+		Run(receive);
+		Until("message/Message: Claim gift failed\\nError weapon buy too much");
+		Assert.Contains("g3", player.userData["gifts"].ToJsonString());
+	}
+
+	// The skill tab: sorted by level, filtered by type (the filter page's type off), the shown
+	// skill upgraded with a fragment item and taken to the equip page.
+	[Fact]
+	public void SkillTabSortsFiltersUpgradesAndEquipsASkill()
+	{
+		player.userData["items"] = new JsonArray(new JsonObject { ["id"] = 3, ["num"] = 2 });
+		player.userData["skills"] = new JsonArray(new JsonObject { ["id"] = 5, ["num"] = 1 }, new JsonObject { ["id"] = 7, ["num"] = 1 });
+		player.userData["skillObjs"] = new JsonArray(new JsonObject { ["id"] = 5, ["lv"] = 1, ["exp"] = 0 }, new JsonObject { ["id"] = 7, ["lv"] = 1, ["exp"] = 500 });
+		Refresh();
+		const string Card = Frame + "backpackpage/recycleGrid/scPrefab(Clone)";
+		Run("click " + Frame + "bottomicon/SkillsButton");
+		Until(Card + "/NameLabel: Skill_7");
+
+		Run("click " + Frame + "backpackpage/SortButton");
+		Until("sortingpage/ForSkills/Level/Label: Level");
+		Run("click " + Frame + "sortingpage/ForSkills/Level");
+		string screen = Until("backpackpage/sortKeyLabel: Level");
+		Assert.True(screen.IndexOf(Card + "/NameLabel: Skill_7") < screen.IndexOf(Card + "/NameLabel: Skill_5"), screen);
+
+		Run("click " + Frame + "backpackpage/FilterButton");
+		Until("forSkillGrid/Tactical");
+		Run("click " + Frame + "filterpage/forSkillType/ScrollView/forSkillGrid/Tactical");
+		Run("click " + Frame + "filterpage/CloseButton");
+		screen = Until("backpackpage/FilterState/Label: Filtering");
+		Assert.DoesNotContain(Card + "/NameLabel: Skill_7", screen);
+
+		Run("click " + Card + "#1");
+		Run("click " + Frame + "switchcontentpage/BackpackContent/UpgradeButton");
+		Until("skillupgradepage/ResultSkill/NameLabel: Skill_5");
+		Run("click " + Frame + "skillupgradepage/TheGrid/MaterialCardPrefab(Clone)/AmountUpButton#1");
+		Run("click " + Frame + "skillupgradepage/UseUpgradeBtn");
+		Assert.True(EngineHost.RunUntil(() => Own("items", 3) == 1, 100));
+		Assert.Equal(100, (int)player.userData["skillObjs"][0]["exp"]);
+
+		Run("click " + Frame + "skillupgradepage/BackButton");
+		Until(Card + "/NameLabel: Skill_5");
+		Run("click " + Card + "#1");
+		Run("click " + Frame + "switchcontentpage/BackpackContent/EquipSkillBtn");
+		Until("equipskillpage/TitleLabel: Equiped skill Skill_5");
+	}
+
+	// The older lobby (scene "Base"): an owned fragment item's card opens the skills; the chosen
+	// skill takes the item's exp after the confirmation; a skill at its highest level is refused
+	// with the game's message and the item kept.
+	[Fact]
+	public void OldLobbyItemCardTrainsASkillAndRefusesOneAtItsHighestLevel()
+	{
+		player.userData["items"] = new JsonArray(new JsonObject { ["id"] = 3, ["num"] = 2 });
+		player.userData["skills"] = new JsonArray(new JsonObject { ["id"] = 5, ["num"] = 1 }, new JsonObject { ["id"] = 7, ["num"] = 1 });
+		player.userData["skillObjs"] = new JsonArray(new JsonObject { ["id"] = 5, ["lv"] = 1, ["exp"] = 0 }, new JsonObject { ["id"] = 7, ["lv"] = 1, ["exp"] = 999999 });
+		Refresh();
+		Run("scene Base");
+		Until("LobbyMode/NameLabel: Itemo", 400);
+		Run("click Icons/Home/icon_shop");
+		Until("ItemGrid/ItemPrefab(Clone)/itemName: Item_3");
+		Run("click LobbyMode/ItemPanel/ItemGrid/ItemPrefab(Clone)#1");
+		Until("floatingGrid/ItemPrefab(Clone)/itemName: Skill_7");
+
+		Run("click LobbyMode/ItemPanel/floatingGrid/ItemPrefab(Clone)#1");
+		Until("LobbyMode/MessageBox/Message: Confirm item use msg: Item_3");
+		Run("click LobbyMode/MessageBox/YesButton");
+		Until("ItemGrid/ItemPrefab(Clone)/itemAmount: x1");
+		Assert.Equal(100, (int)player.userData["skillObjs"][0]["exp"]);
+
+		Run("click LobbyMode/ItemPanel/floatingGrid/ItemPrefab(Clone)#2");
+		Until("LobbyMode/MessageBox/Message: Confirm item use msg: Item_3");
+		Run("click LobbyMode/MessageBox/YesButton");
+		Until("LobbyMode/MessageBox/Message: Error maxiuxm skill level");
+		Assert.Equal(1, Own("items", 3));
+	}
+
 	// The lobby's own refresh of the player's record (as after any purchase).
 	static void Refresh()
 	{

@@ -22,7 +22,7 @@ public class LegacyJobTests : IDisposable
 		EngineHost.Reset();
 		ClientData.instance = new ClientData();
 		int port = FreePort();
-		server = GameServer.Server.Start(port, 0);
+		server = GameServer.Server.Start(port, FreePort());
 		GameServer.Player seeded = server.Players.Get("20001");
 		player = server.Players.Create("10001");
 		player.avatar = (JsonObject)seeded.avatar.DeepClone();
@@ -133,12 +133,14 @@ public class LegacyJobTests : IDisposable
 		Run("click Icons/Home/icon_quest");
 		Until("LobbyMode/QuestPanel/Grid/QuestAreaCardPrefab(Clone)");
 		Run("click LobbyMode/QuestPanel/Grid/QuestAreaCardPrefab(Clone)#1");
-		Until("Grid/QuestCardPrefab(Clone)/NumberLabel: QUEST 001");
-		Run("click LobbyMode/QuestPanel/Grid/QuestCardPrefab(Clone)#1");
+		string screen = Until("Grid/QuestCardPrefab(Clone)/NumberLabel: QUEST 001");
+		// The card of quest 1 among the area's cards (the list runs newest first).
+		string card = "click LobbyMode/QuestPanel/Grid/QuestCardPrefab(Clone)#" + Count(screen.Substring(0, screen.IndexOf("NumberLabel: QUEST 001") + 12), "QuestCardPrefab(Clone)/NumberLabel:");
+		Run(card);
 		Until("LobbyMode/QuestDiffPanel/TitleLabel: QUEST 001");
 
 		ClientData.instance.UserData.AP = "0";
-		Run("click LobbyMode/QuestPanel/Grid/QuestCardPrefab(Clone)#1");
+		Run(card);
 		Until("LobbyMode/ItemPanel/panelLabel");
 		Run("click LobbyMode/ItemPanel/CloseButton");
 		Until("LobbyMode/MessageBox/Message: Not enough AP");
@@ -220,5 +222,36 @@ public class LegacyJobTests : IDisposable
 		Run("click LobbyMode/MessageBox/OKButton");
 		Run("click LobbyMode/SystemPanel/InviteCodeButton");
 		Until("LobbyMode/MessageBox/Title: Invite code");
+	}
+
+	// RaidPanel: the raid icon lists the rooms of its quest (ListRooms): another player's room is a
+	// card; a tap joins it (JoinRoom, the raid server) and lists the player as a member; leaving
+	// closes the connection and lists the rooms again. A room gone meanwhile is refused with the
+	// answer's code; a new room (CreateRoom) is the player's.
+	[Fact]
+	public void OldLobbyRaidRoomsAreJoinedAndCreated()
+	{
+		GameServer.Room other = server.Rooms.Create("20001", 10, 10, 0, string.Empty);
+		EnterBase();
+		Run("click Icons/Home/icon_raid");
+		Until("LobbyMode/RaidPanel/Grid/RaidHostObjectPrefab(Clone)/Name: " + other.roomUID);
+		Run("click LobbyMode/RaidPanel/Grid/RaidHostObjectPrefab(Clone)");
+		Until("LobbyMode/RaidPanel/title: Waiting");
+		Until("LobbyMode/RaidPanel/Grid/RaidMemberObjectPrefab(Clone)/Name: 10001");
+		Assert.Contains("10001", other.sequence);
+		Run("click LobbyMode/RaidPanel/CloseButton");
+		Until("LobbyMode/RaidPanel/title: Raid Search");
+		Until("RaidHostObjectPrefab(Clone)/Name: " + other.roomUID);
+
+		server.Rooms.Leave(other, "10001");
+		server.Rooms.Leave(other, "20001");
+		Run("click LobbyMode/RaidPanel/Grid/RaidHostObjectPrefab(Clone)");
+		Until("error_RoomNotFound");
+		Run("click LobbyMode/MessageBox/OKButton");
+
+		Run("click LobbyMode/RaidPanel/CreateButton");
+		Until("LobbyMode/RaidPanel/title: Waiting");
+		Until("LobbyMode/RaidPanel/Grid/RaidMemberObjectPrefab(Clone)/Name: 10001");
+		Assert.Contains(server.Rooms.List(10, 10, 0), r => r.hostID == "10001");
 	}
 }

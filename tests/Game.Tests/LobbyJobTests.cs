@@ -67,9 +67,13 @@ public class LobbyJobTests : IDisposable
 	// Jobs 9 and 10: the lobby shows each notice until it is closed (and clears it on the
 	// server), the marquee and banners from the configuration, then runs the event queue: the
 	// login calendar (28 days and the bonus), the area's completion, the story, and commits them.
+	// A story notice naming no story file is passed over (and cleared); an event of a kind the
+	// lobby does not know is dropped and stays on the server.
 	[Fact]
 	public void NoticesAndTheEventQueueRunOnEntryAndAreClearedOnTheServer()
 	{
+		player.notices.Insert(0, new JsonObject { ["title"] = "", ["msg"] = "no_such_story", ["command"] = "event", ["type"] = "", ["imgURL"] = "" });
+		((JsonArray)player.userData["eventQueue"]).Insert(0, new JsonObject { ["type"] = "newTitle", ["param"] = "" });
 		Enter(true);
 		Until("lobbynoticemsg/Message: The server will be down for maintenance tonight.");
 		Run("click " + Frame + "lobbynoticemsg/OKButton");
@@ -77,19 +81,24 @@ public class LobbyJobTests : IDisposable
 		Run("click " + Frame + "lobbynoticemsg/OKButton");
 		string screen = Until("BonusReward(Clone)/NumLabel: x10");
 		Assert.Contains("RewardPrefab(Clone)/DayLabel: Dadily reward title s: 28\n", screen);
+		Assert.Contains("s: 2\n  " + Frame + "dailyrewardpage/TheGrid/RewardPrefab(Clone)/NameLabel: Item_0\n", screen);
 		Assert.DoesNotContain("lobbynoticemsg/Message", screen);
 		Assert.True(EngineHost.RunUntil(() => player.notices.Count == 0, 30));
 
 		Run("click " + Frame + "dailyrewardpage/CloseButton");
-		Until("message/Message: Completion reward for Area_1: 50%");
+		// Three cleared of the area's levels in the quest table, in whole percents rounded down.
+		int levels = 0;
+		foreach (QuestObject q in QuestObject.GetQuestObjects(1)) levels += q.levels.Count;
+		Until("message/Message: Completion reward for Area_1: " + (300 / levels) + "%");
 		Run("click " + Frame + "message/OKButton");
 		Until("EventMode(Clone)/Text: Welcome to the lobby.");
 		Run("click ____GameObject/UICamera/EventMode(Clone)/NextButton");
 		Until("EventMode(Clone)/Text: Your login bonus is waiting in the calendar.");
 		Run("click ____GameObject/UICamera/EventMode(Clone)/NextButton");
-		Assert.True(EngineHost.RunUntil(() => ((JsonArray)player.userData["eventQueue"]).Count == 1, 200));
+		Assert.True(EngineHost.RunUntil(() => ((JsonArray)player.userData["eventQueue"]).Count == 2, 200));
 		// newGift stays queued on the server (only the three kinds are committed); its flag is set here.
-		Assert.Equal("newGift", (string)player.userData["eventQueue"][0]["type"]);
+		Assert.Equal("newTitle", (string)player.userData["eventQueue"][0]["type"]);
+		Assert.Equal("newGift", (string)player.userData["eventQueue"][1]["type"]);
 		Assert.Equal(0, ClientFlag.Get("newGift"));
 	}
 
@@ -221,6 +230,81 @@ public class LobbyJobTests : IDisposable
 		}
 		Until("scene Op");
 		Assert.Equal("10001", ClientData.instance.LocalDataCache.seqID);
+	}
+
+	// Job 9: the community and guild buttons, a web banner's "more" and the full-version button
+	// open their pages in the web views (with the UID where the address asks for it); the banners
+	// rotate and bounce at the end; a web banner's picture does nothing, an in-game one opens its page.
+	[Fact]
+	public void HomeButtonsAndBannersOpenTheirWebPagesAndInGamePages()
+	{
+		player.userData["fullVerURL"] = "http://127.0.0.1:8080/web/full?uid=";
+		Enter(false);
+		HomePage home = HomePage.instance_;
+		string card = Frame + "homepage/actGrid/actBannerPrefab(Clone)/";
+		Run("click " + Frame + "homepage/GamerButton");
+		Assert.Equal("http://127.0.0.1:8080/web/gamer", Shown(home.webView));
+		Run("click " + Frame + "homepage/guildButton");
+		Assert.Equal("http://127.0.0.1:8080/web/guild", Shown(home.fullVerWebView));
+		Run("click " + card + "MoreButton#2");
+		Assert.Equal("http://127.0.0.1:8080/web/event?uid=10001", Shown(home.webView));
+		Run("click " + Frame + "homepage/InvisibleButton");
+		Assert.Equal("http://127.0.0.1:8080/web/full?uid=10001", Shown(home.fullVerWebView));
+
+		UISprite[] dots = home.bannerIdxGrid.GetComponentsInChildren<UISprite>(false);
+		Assert.Equal(2, dots.Length);
+		foreach (int shown in new[] { 1, 0 })
+		{
+			home.AutoMoveBanner();
+			Assert.Equal("board_pagination01", dots[shown].spriteName);
+			Assert.Equal("board_pagination00", dots[1 - shown].spriteName);
+		}
+
+		Run("click " + card + "banner#2");
+		EngineHost.Step(10);
+		Assert.True(home.gameObject.activeSelf);
+		Run("click " + card + "banner#1");
+		Until("aprecoverpage/titleLabel: AP recover page title");
+		Assert.False(home.gameObject.activeSelf);
+	}
+
+	// Job 13: the volume sliders play at once and are kept (as whole percents, rounded down) when
+	// saved; random allies switch off; downloading all data asks first and says when done; the
+	// library opens in place of the settings.
+	[Fact]
+	public void VolumesAreSavedAndRandomAllyDownloadAndLibraryRun()
+	{
+		Enter(false);
+		Run("click " + Frame + "bottomicon/SystemButton");
+		Until("systempage/SwitchAllyLabel: On");
+		Run("slide " + Frame + "systempage/BGVolumn 0.4");
+		Run("slide " + Frame + "systempage/SVolumn 0.756");
+		Run("slide " + Frame + "systempage/CVVolumn 0");
+		Assert.Equal(0.756f, AudioListener.volume, 3);
+		Run("click " + Frame + "systempage/SaveButton");
+		string saved = File.ReadAllText(Path.Combine(data, "systemSetting"));
+		Assert.Contains("\"Volumn_Background\":40,\"Volumn_System\":75,\"Volumn_CV\":0", saved);
+
+		Run("click " + Frame + "systempage/RandomAllyButton");
+		Until("systempage/SwitchAllyLabel: Off");
+		Assert.Equal(1, ClientFlag.Get("noRandomAlly"));
+
+		Run("click " + Frame + "systempage/DownloadButton");
+		Until("message/Message: Download all game data now?");
+		Run("click " + Frame + "message/YesButton");
+		Until("message/Message: Done");
+		Run("click " + Frame + "message/OKButton");
+
+		Run("click " + Frame + "systempage/LibraryButton");
+		Assert.NotNull(GameObject.Find("____GameObject/UICamera/TempSelectorBox(Clone)"));
+		Assert.True(EngineHost.RunUntil(() => !GameHost.Screen().Contains("systempage/"), 60));
+	}
+
+	// The address a web view shows (its plug-in's page), or null when it is hidden.
+	static string Shown(WebViewPage page)
+	{
+		WebViewObject view = typeof(WebViewFrame).GetField("webViewObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(page.webViewFrame) as WebViewObject;
+		return view != null && view.Visible ? view.Url : null;
 	}
 
 	// The server's answer to a call made by hand (wire format of src/ServerUtil.cs) as the player.

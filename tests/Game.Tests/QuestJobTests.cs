@@ -63,29 +63,12 @@ public class QuestJobTests
 		GameServer.Server server = GameServer.Server.Start(port, 0);
 		try
 		{
-			GameServer.Player seeded = server.Players.Get("20001");
-			GameServer.Player player = server.Players.Create("10001");
-			player.avatar = (System.Text.Json.Nodes.JsonObject)seeded.avatar.DeepClone();
-			player.avatar["UID"] = "10001";
-			foreach (var kv in seeded.userData)
-				if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
-			double AP = double.Parse(player.userData["AP"].ToString(), System.Globalization.CultureInfo.InvariantCulture);
+			GameServer.Player player = Elin(server);
+			double AP = APOf(player);
 			Boot(data, port);
-			Until("InitMode/TouchObject");
-			Run("click InitMode/TouchObject");
-			Until("InitMode/msgBox/Message:");
-			Run("click InitMode/msgBox/NoButton");
-			Until("scene Op");
-			Run("click TitleMode/LoginButton");
-			Until("topstate/NameLabel: Elin\n", 400);
-			Run("click ____GameObject/UIFrame/homepage/QuestButton");
-			Until("mainsection/TheGrid/CardPrefab(Clone)");
-			Run("click ____GameObject/UIFrame/mainsection/TheGrid/CardPrefab(Clone)");
-			Until("mainstage/TheGrid/CardPrefab(Clone)");
-			Run("click ____GameObject/UIFrame/mainstage/TheGrid/CardPrefab(Clone)");
-			Run("click ____GameObject/UIFrame/mainstage/goStageButton");
-			Until("maindeploy/StartButton");
-			Run("click ____GameObject/UIFrame/maindeploy/StartButton");
+			SignIn();
+			// Stage 1-0 (the third card: the page lists the newest stage first).
+			Deploy("#3");
 			string stage = Until("PanelInfomation/TurnCaption: 1/10", 600);
 			Assert.Contains("scene Stage", stage);
 			Unit first = SceneController.GetInstance().Units.Find(u => u.Team == 0);
@@ -97,11 +80,334 @@ public class QuestJobTests
 			Run("click StageMode/MsgBox/YesButton");
 			// One auto-battle scroll (item 9) used, and the stage's AP charged once the battle started.
 			Assert.True(EngineHost.RunUntil(() => player.userData["items"].ToJsonString().Contains("{\"id\":9,\"num\":1}"), 300), player.userData["items"].ToJsonString());
-			Assert.Equal(AP - 5, double.Parse(player.userData["AP"].ToString(), System.Globalization.CultureInfo.InvariantCulture), 3);
+			Assert.Equal(AP - 5, APOf(player), 3);
 			// Auto battle plays the player's turn (each unit moves and attacks), the enemy's turn
 			// follows and the second turn begins.
 			Until("PanelInfomation/TurnCaption: 2/10", 1500);
 			Assert.True(first.gridPos.X != x || first.gridPos.Y != y, "the unit did not move");
+		}
+		finally
+		{
+			server.Stop();
+			EngineHost.Reset();
+			EngineHost.ResourcesRoot = resources;
+			if (Directory.Exists(data)) Directory.Delete(data, true);
+		}
+	}
+
+	// Job 45, a win: stage 1-2 (one weak enemy, won by wiping the enemies, as its condition says)
+	// played with auto battle from the lobby ends on the clear panel, then the result screen (the
+	// stage's gold, its reward, the team's exp), whose continue button steps through to the end;
+	// Quit commits the win (CommitBattleResult, result "true") and the lobby shows the gold, and
+	// the server has the stage passed, its reward given and the team's exp raised.
+	[Fact]
+	public void WinShowsTheResultScreenAndReturnsToTheLobby()
+	{
+		string resources = EngineHost.ResourcesRoot;
+		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
+		int port = FreePort();
+		GameServer.Server server = GameServer.Server.Start(port, 0);
+		try
+		{
+			GameServer.Player player = Elin(server);
+			int exp = (int)player.userData["units"][0]["exp"];
+			Boot(data, port);
+			SignIn();
+			Deploy("#2");
+			Until("PanelInfomation/TurnCaption: 1/1", 600);
+			Run("click StageMode/MenuButton");
+			Until("UnlockAutoPlayButton");
+			Run("click StageMode/UIMenuObject/UnlockAutoPlayButton");
+			Until("StageMode/MsgBox/YesButton");
+			Run("click StageMode/MsgBox/YesButton");
+			string result = Until("UIBattleResultScene/ContinueButton", 900);
+			Assert.Contains("UIBattleResultScene/IncommingGoldLabel: 120", result);
+			Assert.Contains("UIBattleResultScene/RewardItemLabel0: Item_9   x 1", result);
+			Assert.Contains("UIBattleResultScene/ExpCard1/Name: Elin", result);
+			// Continue: from the items to the exp page, then the end.
+			Run("click UIBattleResultScene/ContinueButton");
+			Until("UIBattleResultScene/ContinueButton", 300);
+			Run("click UIBattleResultScene/ContinueButton");
+			Until("topstate/GoldLabel: 5120", 300);
+			Assert.Equal("{\"1\":[0,0,1]}", player.userData["questComplete"].ToJsonString());
+			Assert.Equal("{\"1\":2}", player.userData["questProgress"].ToJsonString());
+			// The scroll auto battle used, and the reward's scroll.
+			Assert.Contains("{\"id\":9,\"num\":2}", player.userData["items"].ToJsonString());
+			Assert.True((int)player.userData["units"][0]["exp"] > exp);
+			Assert.Null(player.userData["stageCache"]);
+		}
+		finally
+		{
+			server.Stop();
+			EngineHost.Reset();
+			EngineHost.ResourcesRoot = resources;
+			if (Directory.Exists(data)) Directory.Delete(data, true);
+		}
+	}
+
+	// Job 45, a loss, retry, close and retreat: ending stage 1-2's only turn without acting loses
+	// it (the turn limit); Retry commits the loss as a retry and restarts the stage in place (the
+	// server keeps it); losing again, Close hides the panel, and the retreat (StageMode.Exit, yes)
+	// commits result "false" and returns to the lobby. The AP is charged once.
+	[Fact]
+	public void LossRetryCloseAndRetreat()
+	{
+		string resources = EngineHost.ResourcesRoot;
+		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
+		int port = FreePort();
+		GameServer.Server server = GameServer.Server.Start(port, 0);
+		try
+		{
+			GameServer.Player player = Elin(server);
+			double AP = APOf(player);
+			Boot(data, port);
+			SignIn();
+			Deploy("#2");
+			Until("PanelInfomation/TurnCaption: 1/1", 600);
+			Run("click SceneController/PanelInfomation/ActionList/EndTurnButton");
+			Until("StageMode/StageClearPanel/retryButton", 600);
+			Run("click StageMode/StageClearPanel/retryButton");
+			Assert.True(EngineHost.RunUntil(() => (int)player.userData["loses"] == 1, 300), "the loss was not committed");
+			Assert.NotNull(player.userData["stageCache"]);
+			Until("ActionList/EndTurnButton", 300);
+			Assert.DoesNotContain("StageClearPanel", GameHost.Screen());
+			Run("click SceneController/PanelInfomation/ActionList/EndTurnButton");
+			Until("StageMode/StageClearPanel/CloseButton", 600);
+			Run("click StageMode/StageClearPanel/CloseButton");
+			Assert.DoesNotContain("StageClearPanel", GameHost.Screen());
+			Run("click StageMode/RetreatButton");
+			Until("StageMode/MsgBox/YesButton");
+			Run("click StageMode/MsgBox/YesButton");
+			Until("scene UISystem", 600);
+			Assert.Equal(2, (int)player.userData["loses"]);
+			Assert.Null(player.userData["stageCache"]);
+			Assert.Equal(AP - 3, APOf(player), 3);
+		}
+		finally
+		{
+			server.Stop();
+			EngineHost.Reset();
+			EngineHost.ResourcesRoot = resources;
+			if (Directory.Exists(data)) Directory.Delete(data, true);
+		}
+	}
+
+	// Job 43, resume: a battle left by quitting the program (saved after its setup) is taken up
+	// again at the next sign-in: the title finds the save, checks it against the stage the server
+	// still holds (in the user data), and opens the battle where it was; its AP is charged once.
+	[Fact]
+	public void InterruptedBattleResumesAtTheNextSignIn()
+	{
+		string resources = EngineHost.ResourcesRoot;
+		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
+		int port = FreePort();
+		GameServer.Server server = GameServer.Server.Start(port, 0);
+		try
+		{
+			GameServer.Player player = Elin(server);
+			double AP = APOf(player);
+			Boot(data, port);
+			SignIn();
+			Deploy("#2");
+			Until("PanelInfomation/TurnCaption: 1/1", 600);
+			Assert.True(EngineHost.RunUntil(() => File.Exists(Path.Combine(data, "RC_TacticsSave")) && new FileInfo(Path.Combine(data, "RC_TacticsSave")).Length > 0, 300), "no battle save");
+			int enemyHP = (int)SceneController.GetInstance().Units.Find(u => u.Team != 0).HP;
+
+			// The same device again: its local data is there, so no prologue question.
+			Boot(data, port);
+			Until("InitMode/TouchObject");
+			Run("click InitMode/TouchObject");
+			Until("scene Op");
+			Run("click TitleMode/LoginButton");
+			Until("scene Stage", 400);
+			string stage = Until("PanelInfomation/TurnCaption: 1/1", 600);
+			Assert.Contains("ActionList/EndTurnButton", stage);
+			Assert.Equal(enemyHP, (int)SceneController.GetInstance().Units.Find(u => u.Team != 0).HP);
+			// The battle starts (its AP charged once for both runs) and plays on: ending the only turn loses it.
+			Assert.True(EngineHost.RunUntil(() => APOf(player) < AP, 300), "AP not charged");
+			Run("click SceneController/PanelInfomation/ActionList/EndTurnButton");
+			Until("StageMode/StageClearPanel/retryButton", 600);
+			Assert.Equal(AP - 3, APOf(player), 3);
+		}
+		finally
+		{
+			server.Stop();
+			EngineHost.Reset();
+			EngineHost.ResourcesRoot = resources;
+			if (Directory.Exists(data)) Directory.Delete(data, true);
+		}
+	}
+
+	// Job 42, a helper: stage 1-3 has a helper's slot, so the start asks for a random ally
+	// (RandomAlly), who arrives on turn 2; surviving two turns (the stage's own win condition)
+	// wins it, and after the result screen the game offers the helper, not a friend, a friend
+	// request: Send (AddFriendPanel.Send, the Invite call) shows the game's message, and OK
+	// returns to the lobby.
+	[Fact]
+	public void RandomAllyJoinsAndIsOfferedAFriendRequestAfterTheWin()
+	{
+		string resources = EngineHost.ResourcesRoot;
+		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
+		int port = FreePort();
+		GameServer.Server server = GameServer.Server.Start(port, 0);
+		try
+		{
+			Elin(server);
+			Boot(data, port);
+			SignIn();
+			Deploy("");
+			Until("PanelInfomation/TurnCaption: 1/3", 600);
+			string ally = QuestPassData.allyUID;
+			Assert.False(string.IsNullOrEmpty(ally));
+			Assert.NotEqual("10001", ally);
+			Assert.False(SceneController.GetInstance().allyShowedUp);
+			Run("click SceneController/PanelInfomation/ActionList/EndTurnButton");
+			Until("PanelInfomation/TurnCaption: 2/3", 600);
+			// The player's second turn, once it is the player's to play: the helper is on the field.
+			SceneController sc = SceneController.GetInstance();
+			Assert.True(EngineHost.RunUntil(() => sc.allyShowedUp && !sc.inEventMode, 300), "the helper did not arrive");
+			Run("click SceneController/PanelInfomation/ActionList/EndTurnButton");
+			Until("UIBattleResultScene/ContinueButton", 900);
+			Run("click UIBattleResultScene/ContinueButton");
+			Until("UIBattleResultScene/ContinueButton", 300);
+			Run("click UIBattleResultScene/ContinueButton");
+			Until("StageMode/addFriendPanel/SendButton", 300);
+			Run("click StageMode/addFriendPanel/SendButton");
+			Until("StageMode/MsgBox/Message: Friend request sent", 100);
+			Run("click StageMode/MsgBox/OKButton");
+			Until("scene UISystem", 300);
+		}
+		finally
+		{
+			server.Stop();
+			EngineHost.Reset();
+			EngineHost.ResourcesRoot = resources;
+			if (Directory.Exists(data)) Directory.Delete(data, true);
+		}
+	}
+
+	// Job 42, a friend as the helper: on stage 1-3's deploy page the helper's slot opens the ally
+	// choice, which lists the friends (their data fetched); a friend's card picks that friend's
+	// leader and goes back; the start sends the helper's unit with the team (CreateStage), asks
+	// for no random ally, and the helper stands on the field from the first turn.
+	[Fact]
+	public void FriendChosenAsTheHelper()
+	{
+		string resources = EngineHost.ResourcesRoot;
+		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
+		int port = FreePort();
+		GameServer.Server server = GameServer.Server.Start(port, 0);
+		try
+		{
+			GameServer.Player player = Elin(server);
+			player.userData["friends"] = new System.Text.Json.Nodes.JsonArray("20002");
+			Boot(data, port);
+			SignIn();
+			Run("click ____GameObject/UIFrame/homepage/QuestButton");
+			Until("mainsection/TheGrid/CardPrefab(Clone)");
+			Run("click ____GameObject/UIFrame/mainsection/TheGrid/CardPrefab(Clone)");
+			Until("mainstage/TheGrid/CardPrefab(Clone)");
+			Run("click ____GameObject/UIFrame/mainstage/TheGrid/CardPrefab(Clone)");
+			Run("click ____GameObject/UIFrame/mainstage/goStageButton");
+			Until("maindeploy/StartButton");
+			Run("click ____GameObject/UIFrame/maindeploy/Teammates/allyButton");
+			Until("selectally/TheGrid/000009998620002/NameLabel: Mira");
+			Run("click ____GameObject/UIFrame/selectally/TheGrid/000009998620002");
+			Until("maindeploy/StartButton");
+			Assert.Equal("20002", QuestPassData.allyUID);
+			Assert.True(QuestPassData.allyIsFriend);
+			Assert.Contains("Teammates/AllyPanel/AllyCard/NameLabel: Mira", GameHost.Screen());
+			Run("click ____GameObject/UIFrame/maindeploy/StartButton");
+			Until("PanelInfomation/TurnCaption: 1/3", 600);
+			Assert.Equal("[0]", player.userData["stageCache"]["userUnits"]["20002"].ToJsonString());
+			// Elin, unit 2002 and the friend's leader.
+			Assert.Equal(3, SceneController.GetInstance().Units.FindAll(u => u.Team == 0).Count);
+		}
+		finally
+		{
+			server.Stop();
+			EngineHost.Reset();
+			EngineHost.ResourcesRoot = resources;
+			if (Directory.Exists(data)) Directory.Delete(data, true);
+		}
+	}
+
+	// The sign-in account 10001 given a copy of the seeded player 20001's avatar and record.
+	static GameServer.Player Elin(GameServer.Server server)
+	{
+		GameServer.Player seeded = server.Players.Get("20001");
+		GameServer.Player player = server.Players.Create("10001");
+		player.avatar = (System.Text.Json.Nodes.JsonObject)seeded.avatar.DeepClone();
+		player.avatar["UID"] = "10001";
+		foreach (var kv in seeded.userData)
+			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		return player;
+	}
+
+	static double APOf(GameServer.Player player)
+	{
+		return double.Parse(player.userData["AP"].ToString(), System.Globalization.CultureInfo.InvariantCulture);
+	}
+
+	// A new device: from the tap to start (no prologue) to the lobby.
+	static void SignIn()
+	{
+		Until("InitMode/TouchObject");
+		Run("click InitMode/TouchObject");
+		Until("InitMode/msgBox/Message:");
+		Run("click InitMode/msgBox/NoButton");
+		Until("scene Op");
+		Run("click TitleMode/LoginButton");
+		Until("topstate/NameLabel: Elin\n", 600);
+	}
+
+	// The home page's quest button, the first area, a stage card (card: "" the first, "#2" the
+	// second: 1-3, 1-2, 1-0), go, and the deploy page's start.
+	static void Deploy(string card)
+	{
+		Run("click ____GameObject/UIFrame/homepage/QuestButton");
+		Until("mainsection/TheGrid/CardPrefab(Clone)");
+		Run("click ____GameObject/UIFrame/mainsection/TheGrid/CardPrefab(Clone)");
+		Until("mainstage/TheGrid/CardPrefab(Clone)");
+		Run("click ____GameObject/UIFrame/mainstage/TheGrid/CardPrefab(Clone)" + card);
+		Run("click ____GameObject/UIFrame/mainstage/goStageButton");
+		Until("maindeploy/StartButton");
+		Run("click ____GameObject/UIFrame/maindeploy/StartButton");
+	}
+
+	// Job 42, the supply: a team unit carries skill 5, of which the player has 1 (under the 10 the
+	// deploy page checks for); the deploy page's supply button offers 9 more at the shop's price
+	// (40 gold each), yes buys them (BuyStuffs), the game's success message's OK starts the stage.
+	[Fact]
+	public void SupplySkillsFromTheDeployPageThenStart()
+	{
+		string resources = EngineHost.ResourcesRoot;
+		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
+		int port = FreePort();
+		GameServer.Server server = GameServer.Server.Start(port, 0);
+		try
+		{
+			GameServer.Player player = Elin(server);
+			foreach (var unit in player.userData["units"].AsArray())
+				if ((int)unit["id"] == 0) unit["skill1"] = 5;
+			Boot(data, port);
+			SignIn();
+			Run("click ____GameObject/UIFrame/homepage/QuestButton");
+			Until("mainsection/TheGrid/CardPrefab(Clone)");
+			Run("click ____GameObject/UIFrame/mainsection/TheGrid/CardPrefab(Clone)");
+			Until("mainstage/TheGrid/CardPrefab(Clone)");
+			Run("click ____GameObject/UIFrame/mainstage/TheGrid/CardPrefab(Clone)#2");
+			Run("click ____GameObject/UIFrame/mainstage/goStageButton");
+			Until("maindeploy/SupplyBtn");
+			Run("click ____GameObject/UIFrame/maindeploy/SupplyBtn");
+			Until("supplyskillspage/CostLabel: 360");
+			Run("click ____GameObject/UIFrame/supplyskillspage/YesButton");
+			Until("message/Message: Supply success", 200);
+			Assert.Equal(5000 - 9 * 40, (int)player.userData["gold"]);
+			Assert.Contains("{\"id\":5,\"num\":10}", player.userData["skills"].ToJsonString());
+			Assert.Contains("Teammate0/Skill1Number: x10", GameHost.Screen());
+			Run("click ____GameObject/UIFrame/message/YesButton");
+			Until("PanelInfomation/TurnCaption: 1/1", 600);
 		}
 		finally
 		{

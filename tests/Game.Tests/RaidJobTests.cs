@@ -216,6 +216,29 @@ public class RaidJobTests : IDisposable
 		Until("message/Message: Kick out user: Tobi");
 	}
 
+	// Job 48, the other side of a kick: the player joined another's room from the list; the host
+	// kicks the player out: the player is told, leaves the room channel (the server drops it from
+	// the room) and its game goes back from the waiting room to the raid page (its search tab).
+	[Fact]
+	public void AKickedMemberLeavesTheWaitingRoom()
+	{
+		GameServer.Room room = server.Rooms.Create("20003", 7000, 0, 0, "Join me");
+		TcpClient host = Peer(room.roomUID, "20003");
+		Run("click " + Frame + "homepage/raidButton");
+		Until("raidinfopage/RankScoreLabel:");
+		Run("click " + Frame + "raidpage/SearchTab");
+		Until("RaidCardPrefab(Clone)/RoomInfoLabel: Join me");
+		Run("click " + Frame + "raidsearchpage/TheGrid/RaidCardPrefab(Clone)");
+		Until("raidwaitingpage/QuestNameLabel: Raid: Stone Golem\\n(#" + room.roomUID.Substring(7) + ")");
+		Assert.True(Wait(() => room.member.Contains("10001") && ClientData.instance.raidAvatarCache != null && ClientData.instance.raidAvatarCache.Count == 2));
+
+		Talk(host, "kickUser", "\"UID\":\"10001\"");
+		Until("message/Message: Kick out user: Mira");
+		Assert.True(Wait(() => !GameHost.Screen().Contains("raidwaitingpage/") && !room.sequence.Contains("10001")), GameHost.Screen());
+		Assert.False(SocketUtil.IsConnected());
+		Until("raidsearchpage/DiffLabel: Raid: Stone Golem");
+	}
+
 	// Job 49: with four members (three peers on the room channel) the host's start goes to the
 	// room with the battle's seed, and the host enters the raid battle in the Stage scene with
 	// the four members' units; each member reports it has loaded, then the host's turn runs on
@@ -257,6 +280,93 @@ public class RaidJobTests : IDisposable
 		others[2].Close();
 		Assert.True(Wait(() => SceneController.GetInstance().Units.Exists(u => u.ownerUID == "20005" && u.aiTakeOver)));
 		Assert.DoesNotContain(SceneController.GetInstance().Units, u => u.ownerUID == "20003" && u.aiTakeOver);
+	}
+
+	// Job 49, a lost raid battle: the host is offered to continue; the first continue costs the
+	// continue price in gems (5), the members are told to retry and the battle starts again; the
+	// second costs twice that, which the player no longer has: the game's message, the members
+	// are told no retry, the lost battle ends and the player is back at the lobby's home page.
+	[Fact]
+	public void ALostRaidBattleContinuesForGemsUntilTheyRunOut()
+	{
+		player.userData["gem"] = 7;
+		List<TcpClient> others = EnterRaidBattle();
+		UnitsFall(0);
+		Until("StageMode/MsgBox/Message: Raid restart host");
+		Run("click StageMode/MsgBox/YesButton");
+		Assert.Equal("1", (string)ReadTalk(others[0], "_REtrY")["msg"]);
+		Assert.True(Wait(() => SceneController.GetInstance().Units.Exists(u => u.Team == 0)));
+		Assert.Equal(2, (int)player.userData["gem"]);
+		Assert.Equal(2, ClientData.instance.UserData.gem);
+		Assert.Equal(1, ClientData.instance.raidCache.continueNum);
+
+		EngineHost.Step(30);
+		UnitsFall(0);
+		Until("StageMode/MsgBox/Message: Raid restart host");
+		Run("click StageMode/MsgBox/YesButton");
+		Until("StageMode/MsgBox/Message: Error not enough gem");
+		Assert.Equal("-1", (string)ReadTalk(others[0], "_REtrY")["msg"]);
+		Assert.Equal(2, (int)player.userData["gem"]);
+		Until("scene UISystem", 600);
+		string lobby = Until("homepage/raidButton");
+		Assert.DoesNotContain("raidwaitingpage/", lobby);
+	}
+
+	// Job 49, a won raid battle: once the enemies have fallen the battle's result is shown (the
+	// experience each unit gets, the gold); continue takes the player back to the lobby's home
+	// page, the waiting room closed.
+	[Fact]
+	public void AWonRaidBattleShowsTheResultAndReturnsToTheLobby()
+	{
+		EnterRaidBattle();
+		UnitsFall(3);
+		string result = Until("UIBattleResultScene/ContinueButton", 600);
+		Assert.Contains("UIBattleResultScene/ExpCard1/Name: Mira", result);
+		Assert.Contains("UIBattleResultScene/IncommingGoldLabel: 0", result);
+		// Continue: the first clear's reward (the boss's: 5 gems), the exp, the end.
+		Run("click UIBattleResultScene/ContinueButton");
+		Until("UIBattleResultScene/GetItem/rewardObj/NameLabel: Gemx5");
+		Until("UIBattleResultScene/ContinueButton");
+		Run("click UIBattleResultScene/ContinueButton");
+		Until("UIBattleResultScene/ContinueButton");
+		Run("click UIBattleResultScene/ContinueButton");
+		Until("scene UISystem", 600);
+		string lobby = Until("homepage/raidButton");
+		Assert.DoesNotContain("raidwaitingpage/", lobby);
+	}
+
+	/// <summary>Every unit of the team (0 the players, 3 the enemies) falls, and the check the game makes after each action runs.</summary>
+	static void UnitsFall(int team)
+	{
+		foreach (Unit u in SceneController.GetInstance().Units.ToArray())
+			if (u.Team == team) { u.HP = 0; u.Death(u); }
+		Unit.CheckEveryThing(null);
+	}
+
+	/// <summary>From the lobby into the raid battle as its host, with three members on the room channel (each reports it has loaded).</summary>
+	List<TcpClient> EnterRaidBattle()
+	{
+		CreateRoom("Raid now");
+		Run("click " + Frame + "raidwaitingpage/CharTab");
+		Until("ChooseCharPage/TheGrid/000001/NameLabel: unit_2001");
+		Run("click " + Frame + "raidwaitingpage/ChooseCharPage/TheGrid/000001");
+		Until("TeammatePrefab(Clone)/Head/NameTitleLabel: title_2001");
+		GameServer.Room room = server.Rooms.Get("RoomUID1");
+		List<TcpClient> others = new List<TcpClient>();
+		foreach (string uid in new[] { "20003", "20004", "20005" })
+		{
+			Assert.Equal(string.Empty, server.Rooms.Join(room, uid));
+			others.Add(Peer("RoomUID1", uid));
+			room.usedUnits[uid] = uid == "20005" ? 2001 : 1000;
+		}
+		Assert.True(Wait(() => ClientData.instance.raidCache.member.Count == 4));
+		Run("click " + Frame + "raidwaitingpage/EnterBtn");
+		Until("scene Stage");
+		Until("UnitPanel(Clone)/Name: Sena");
+		Assert.Equal("F10001", (string)ReadTalk(others[0], "_wAIt")["msg"]);
+		foreach (string uid in new[] { "20003", "20004", "20005" }) Talk(others[0], "_wAIt", "\"msg\":\"F" + uid + "\"");
+		Until("TimeBoard/nameLabel: Mira");
+		return others;
 	}
 
 	/// <summary>A second member on the room channel: joinRoom, and its reply.</summary>

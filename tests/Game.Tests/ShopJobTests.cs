@@ -98,6 +98,79 @@ public class ShopJobTests : IDisposable
 		Assert.Equal(700, (int)player.userData["gold"]);
 	}
 
+	// A ten draw whose reveals are skipped: the result page lists every prize of the draw (units
+	// and items alike) and its close button goes back to the lotteries.
+	[Fact]
+	public void SkippedTenDrawListsEveryPrizeOnTheResultPage()
+	{
+		player.userData["gem"] = 50;
+		Run("click " + Frame + "bottomicon/GachaButton");
+		Until("GachaCardPrefab(Clone)/TitleLabel: Lottery_1");
+		Run("click " + Frame + "gachacontentpage/TheGrid/GachaCardPrefab(Clone)/BuyButton#1");
+		Run("click " + Frame + "gachamessage/OKButton");
+		Until("UIGachaLevelObject/prizeLabel: unit_2001");
+		Run("click ____GameObject/SceneRoot/UIGachaLevelObject/SkipButton");
+		Until("gacharesultpage/titleLabel: Skip gacha title");
+		// The page shows its cards over a few frames.
+		EngineHost.Step(30);
+		string screen = GameHost.Screen();
+		Assert.Equal(0, (int)player.userData["gem"]);
+		Assert.Equal(8, Count(screen, "gacharesultpage/theGrid/resultObject(Clone)/unitObj/NameLabel: unit_"));
+		Assert.Equal(2, Count(screen, "gacharesultpage/theGrid/resultObject(Clone)/itemObj/NameLabel: Item_1"));
+		Run("click " + Frame + "gacharesultpage/CloseButton");
+		screen = Until("GachaCardPrefab(Clone)/TitleLabel: Lottery_1");
+		Assert.DoesNotContain("gacharesultpage/", screen);
+	}
+
+	// The karma tab: a unit, then as many of a skill as the karma left pays for (the amount
+	// stops there), each taken from the record; a unit dearer than what is left is refused.
+	[Fact]
+	public void KarmaTabSellsUnitsAndSkillsForKarma()
+	{
+		player.userData["karma"] = 150;
+		Run("click " + Frame + "bottomicon/ShopButton");
+		Until(Panel + "TotalPriceLabel:");
+		Run("click " + Frame + "shoppage/KarmaTab");
+		Until(Panel + "CurrencyLabel: Karma");
+		Until("karmapurchasepage/TheGrid/CardPrefab(Clone)/NameLabel: unit_3003");
+		Run("click " + Panel + "purchaseButton");
+		Until("message/Message: Karma buy caption: 100, Karma");
+		Run("click " + Frame + "message/YesButton");
+		Until("message/Message: Karma buy success: unit_2003");
+		Assert.Equal(50, (int)player.userData["karma"]);
+		Assert.Contains(2003, ClientData.instance.UserData.units.ConvertAll(u => u.id));
+		Run("click " + Frame + "message/OKButton");
+		Run("click ____GameObject/SceneRoot/UIGachaLevelObject/BackButton");
+
+		Run("click " + Frame + "karmapurchasepage/SkillTab");
+		Until(Panel + "TotalPriceLabel: 20\n");
+		for (int i = 0; i < 3; i++) Run("click " + Panel + "AmountUpButton");
+		Until(Panel + "TotalPriceLabel: 40\n");
+		Run("click " + Panel + "purchaseButton");
+		Run("click " + Frame + "message/YesButton");
+		Until("message/Message: Karma buy success: Skill_2");
+		Assert.Equal(10, (int)player.userData["karma"]);
+		Assert.Equal(2, Own("skills", 2));
+		Run("click " + Frame + "message/OKButton");
+
+		Run("click " + Frame + "karmapurchasepage/UnitTab");
+		Until("karmapurchasepage/TheGrid/CardPrefab(Clone)/NameLabel: unit_3003");
+		Run("click " + Frame + "karmapurchasepage/TheGrid/CardPrefab(Clone)#2");
+		Until(Panel + "UnitCardPrefab/NameLabel: unit_3003");
+		Run("click " + Panel + "purchaseButton");
+		Run("click " + Frame + "message/YesButton");
+		Until("message/Message: Error not enough karma");
+		Assert.Equal(10, (int)player.userData["karma"]);
+		Assert.DoesNotContain(3003, ClientData.instance.UserData.units.ConvertAll(u => u.id));
+	}
+
+	static int Count(string text, string part)
+	{
+		int n = 0;
+		for (int i = text.IndexOf(part); i >= 0; i = text.IndexOf(part, i + 1)) n++;
+		return n;
+	}
+
 	// The item tab lists the shop's items; the amount picker sets how many, and the purchase takes
 	// price times amount of the item's currency. Too little of it shows the game's error.
 	[Fact]

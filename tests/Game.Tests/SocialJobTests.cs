@@ -41,6 +41,15 @@ public class SocialJobTests : IDisposable
 	// Scene 0 to the lobby, then the bottom bar's SNS button (the chat room tab opens first).
 	void Boot()
 	{
+		Lobby();
+		Until("bottomicon/SNSButton");
+		Run("click " + Frame + "bottomicon/SNSButton");
+		Until("chatroompage/RoomNumber: Room1");
+	}
+
+	// Scene 0 to the lobby.
+	void Lobby()
+	{
 		EngineHost.ResourcesRoot = null;
 		GameHost.Setup(data);
 		GameHost.UseServer(server.Port);
@@ -53,9 +62,6 @@ public class SocialJobTests : IDisposable
 		Until("scene Op");
 		Run("click TitleMode/LoginButton");
 		Until("topstate/NameLabel: Elin\n", 400);
-		Until("bottomicon/SNSButton");
-		Run("click " + Frame + "bottomicon/SNSButton");
-		Until("chatroompage/RoomNumber: Room1");
 	}
 
 	public void Dispose()
@@ -192,6 +198,77 @@ public class SocialJobTests : IDisposable
 		screen = Until("message/Message: Change room tips");
 		Assert.Contains("RoomNumber: Room2", screen);
 		Assert.Equal(2, (int)record["room"]);
+	}
+
+	// Job 39 from the guild: a member card's befriend button asks its member (with the typed
+	// note), a second request waits for the first, a friend is told so, and the own card has no
+	// such button.
+	[Fact]
+	public void GuildMemberCardsAskForFriendship()
+	{
+		record["guildID"] = "G1";
+		record["guildJob"] = "member";
+		record["friends"] = new JsonArray("20002");
+		Lobby();
+		// The guild pages fetch the guild at most once in 30 s from the start (KnightsTabPage.serverCoolDownTime).
+		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
+		Run("click " + Frame + "homepage/knightsGuildButton");
+		Until("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
+		Run("click " + Frame + "knightspage/tabBar/GroupTab");
+		string screen = Until("nameLabel: Tobi(Member)", 200);
+		string tobi = Member(screen, "Tobi(Member)");
+		Assert.DoesNotContain(Member(screen, "Elin(Member)") + "/addFriendButton", screen);
+		for (int i = 0; i < 2; i++)
+		{
+			Run("click " + tobi + "/addFriendButton");
+			Until("inputmessage/Title: Add friend tip: Tobi(Member), 8");
+			Run("type " + Frame + "inputmessage/InputBoxTweenty Guild mate");
+			Run("click " + Frame + "inputmessage/YesButton");
+			Until(i == 0 ? "message/Message: Friend request sent" : "message/Message: Befriend wait for reply");
+			Run("click " + Frame + "message/OKButton");
+		}
+		JsonArray asked = Check("20003");
+		Assert.Single(asked);
+		Assert.Equal("Guild mate", (string)asked[0]["message"]);
+
+		Run("click " + Member(screen, "Mira(President)") + "/addFriendButton");
+		Until("message/Message: With friendship: Mira(President)");
+		Assert.Empty(Check("20002"));
+	}
+
+	// Job 40 in the older lobby: the chat board's room dialog (ChangeRoomPanel) shows the current
+	// room, moves to the typed one (its posts, kept by the server), and a room out of range shows
+	// the server's refusal, the room unchanged.
+	[Fact]
+	public void OldLobbyRoomDialogChangesTheRoom()
+	{
+		Lobby();
+		Run("scene Base");
+		Until("LobbyMode/NameLabel: Elin", 400);
+		Run("click Icons/Home/icon_sns");
+		Until("LobbyMode/SNSPanel/Grid/0/Name: Mira");
+		Run("click LobbyMode/SNSPanel/RoomButton");
+		Until("ChangeRoomPanel/RoomInput/label: 1\n");
+		Run("type LobbyMode/SNSPanel/ChangeRoomPanel 2");
+		Run("click LobbyMode/SNSPanel/ChangeRoomPanel/OKButton");
+		string screen = Until("LobbyMode/SNSPanel/Grid/0/Msg: Trading swords in room two.");
+		Assert.DoesNotContain("Good morning, room one.", screen);
+		Assert.Equal(2, (int)record["room"]);
+
+		Run("click LobbyMode/SNSPanel/RoomButton");
+		Until("ChangeRoomPanel/RoomInput/label: 2\n");
+		Run("type LobbyMode/SNSPanel/ChangeRoomPanel 0");
+		Run("click LobbyMode/SNSPanel/ChangeRoomPanel/OKButton");
+		Until("LobbyMode/MessageBox/Message: error_InvalidRoom");
+		Assert.Equal(2, (int)record["room"]);
+	}
+
+	// The path of the guild member card showing name.
+	static string Member(string screen, string name)
+	{
+		Match m = Regex.Match(screen, @"(\S+)/nameLabel: " + Regex.Escape(name) + "\n");
+		Assert.True(m.Success, name + " not on the screen\n" + screen);
+		return m.Groups[1].Value;
 	}
 
 	// The requests waiting for a player, as the server holds them.

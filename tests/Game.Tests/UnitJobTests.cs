@@ -325,6 +325,89 @@ public class UnitJobTests : IDisposable
 		Assert.NotNull(Unit(2003));
 	}
 
+	// Job 15 from the bottom bar: a slot of the team strip opens the member list; a unit tapped
+	// there joins the team in that slot and the lobby commits it; another tab edits another team;
+	// removing a team's only member is refused with the game's own message, and nothing changes.
+	[Fact]
+	public void EditATeamFromTheLobby()
+	{
+		Boot();
+		string strip = Frame + "editteampage/Teammates/GridUI/";
+		Run("click " + Frame + "bottomicon/TeamButton");
+		Until("Teammate1/NameLabel: unit_2002");
+		Run("click " + strip + "Teammate2");
+		Until("changeteammatepage/TheGrid/000002/NameLabel: unit_2001");
+		Run("click " + Frame + "changeteammatepage/TheGrid/000002#1");
+		Until("Teammate2/NameLabel: unit_2001");
+		Assert.True(EngineHost.RunUntil(() => record["team"]["t0"].ToJsonString() == "[0,2002,2001]", 100));
+
+		Run("click " + Frame + "editteampage/TeamSwitcher/Tab_1");
+		Assert.True(EngineHost.RunUntil(() => (int)record["teamCurrent"] == 1, 100));
+		Run("click " + strip + "Teammate0");
+		Until("changeteammatepage/UnitRemoveButton");
+		Run("click " + Frame + "changeteammatepage/UnitRemoveButton");
+		Until("message/Message: " + Caption.Get("TeamSizeCanNotBeZero"));
+		Run("click " + Frame + "message/OKButton");
+		Run("click " + Frame + "changeteammatepage/BackButton");
+		Until(strip + "Teammate0");
+		Assert.Equal(new List<int> { 0 }, User.GetTeamList(1));
+		Assert.Equal("[0]", record["team"]["t1"].ToJsonString());
+		Assert.Equal(new List<int> { 0, 2002, 2001 }, User.GetTeamList(0));
+	}
+
+	// Job 15, the guild's teams: the page opens on the GvG team, whose change is sent at once;
+	// its mode button switches to the GvE team, whose change the lobby's watchdog sends; each
+	// team keeps its own members.
+	[Fact]
+	public void EditTheGuildTeamsFromTheLobby()
+	{
+		Boot();
+		string page = Frame + "editknightteampage/";
+		string list = Frame + "changeknightteammatepage/TheGrid/";
+		Run("click " + Frame + "bottomicon/KnightTeamButton");
+		Until("Teammate0/NameLabel: Elin");
+		Run("click " + page + "Teammates/GridUI/Teammate1");
+		Until("changeknightteammatepage/TheGrid/000002/NameLabel: unit_3003");
+		Run("click " + list + "000002#1");
+		Until("Teammate1/NameLabel: unit_3003");
+		Assert.True(EngineHost.RunUntil(() => record["knightGVGTeam"]["gt0"].ToJsonString() == "[0,3003]", 100));
+
+		Run("click " + page + "ChangeModeButton");
+		Until("editknightteampage/changeModeLabel: " + Caption.Get("GVEMode"));
+		Run("click " + page + "Teammates/GridUI/Teammate1");
+		Until("changeknightteammatepage/TheGrid/000003/NameLabel: unit_4002");
+		Run("click " + list + "000003#1");
+		Until("Teammate1/NameLabel: unit_4002");
+		Assert.True(EngineHost.RunUntil(() => record["knightGVETeam"]["kt0"].ToJsonString() == "[0,4002]", 100));
+		Assert.Equal("[0,3003]", record["knightGVGTeam"]["gt0"].ToJsonString());
+		Assert.Equal(new List<int> { 0, 3003 }, User.GetKnightGVGTeamList(0));
+	}
+
+	// Issue 11, equip from the unit's detail page: a long press on a team card opens the unit's
+	// details; its weapon button lists the weapons the unit can take; equip with none chosen sends
+	// nothing; a chosen weapon goes on the unit (and is its selected one), then the details return.
+	[Fact]
+	public void EquipAWeaponFromATeamUnitsDetails()
+	{
+		Boot();
+		Run("click " + Frame + "bottomicon/TeamButton");
+		Until("Teammate1/NameLabel: unit_2002");
+		Run("hold " + Frame + "editteampage/Teammates/GridUI/Teammate1");
+		Until("unitdetailpage/unit/NameLabel: unit_2002");
+		Run("click " + Frame + "unitdetailpage/GoWeaponBtn");
+		Until("equipweaponpage/Grid/weaponCardPrefab(Clone)/NameLabel: Weapon_3");
+		Run("click " + Frame + "equipweaponpage/EquipButton");
+		EngineHost.Step(30);
+		Assert.Null(record["equipments"]["2002"]);
+		Run("click " + Frame + "equipweaponpage/Grid/weaponCardPrefab(Clone)#1");
+		Run("click " + Frame + "equipweaponpage/EquipButton");
+		Assert.True(EngineHost.RunUntil(() => record["equipments"]["2002"] != null, 100));
+		Assert.Contains("w20001e", record["equipments"]["2002"].ToJsonString());
+		Assert.True(EngineHost.RunUntil(() => ClientData.instance.GetUnit(2002).weapon == "w20001e", 100));
+		Assert.Contains("\"weapon\":\"w20001e\"", Unit(2002));
+		Until(Frame + "unitdetailpage/GoWeaponBtn");
+	}
+
 	string Unit(int id)
 	{
 		foreach (JsonNode u in record["units"].AsArray())

@@ -417,4 +417,60 @@ public class WeaponHostJobTests : IDisposable
 		Assert.True(EngineHost.RunUntil(() => player.userData["equipments"].ToJsonString().Contains("\"3003\":[{\"uuid\":\"w20001b\""), 300), player.userData["equipments"].ToJsonString());
 		Until("homepage/QuestButton");
 	}
+
+	// The sort page re-sorts the tab by the chosen key; the filter page offers only the tab's
+	// weapon types, and a rarity taken out hides its weapons until it is put back.
+	[Fact]
+	public void SortAndFilterPagesReorderAndNarrowTheWeaponTab()
+	{
+		string list = Frame + "backpackweaponpage/";
+		Run("click " + Frame + "bottomicon/WeaponsButton");
+		Until(list + "recycleGrid/scPrefab(Clone)/NameLabel: Weapon_2");
+		Run("click " + list + "SortButton");
+		Until(Frame + "sortingpage/ForWeapons/Rare");
+		Run("click " + Frame + "sortingpage/ForWeapons/Rare");
+		string screen = Until(list + "sortKeyLabel: " + Caption.Get("Rare"));
+		Assert.True(screen.IndexOf("NameLabel: Weapon_2") < screen.IndexOf("NameLabel: Weapon_1"), screen);
+
+		Run("click " + list + "FilterButton");
+		screen = Until(Frame + "filterpage/Rare1");
+		Assert.Contains("forWeaponGrid/SwordAndShield", screen);
+		Assert.DoesNotContain("forWeaponGrid/Bow", screen);
+		Run("click " + Frame + "filterpage/Rare1");
+		screen = Until(list + "FilterState/Label: " + Caption.Get("Filtering"));
+		Assert.DoesNotContain("NameLabel: Weapon_1", screen);
+		Assert.Contains("NameLabel: Weapon_2", screen);
+		Run("click " + Frame + "filterpage/Rare1");
+		Until(list + "FilterState/Label: " + Caption.Get("Filter"));
+		Until("NameLabel: Weapon_1");
+		Run("click " + Frame + "filterpage/CloseButton");
+		Assert.DoesNotContain(Frame + "filterpage/", GameHost.Screen());
+	}
+
+	// The lock list unlocks a picked locked weapon. On the sale list, No to the sale's question
+	// lets the picks change again: a second tap unpicks the weapon and the sale says none is picked.
+	[Fact]
+	public void TheLockListUnlocksAndNoToTheSaleLetsThePicksChange()
+	{
+		string locks = Frame + "lockweaponpage/";
+		Run("click " + Frame + "bottomicon/LockWeaponButton");
+		Until(locks + "recycleGrid/weaponPrefab(Clone)/NameLabel: Weapon_7");
+		Assert.True((bool)Weapon("w20001d")["locked"]);
+		Run("click " + locks + "recycleGrid/weaponPrefab(Clone)#4");
+		Run("click " + locks + "UnlockButton");
+		Assert.True(EngineHost.RunUntil(() => !(bool)Weapon("w20001d")["locked"], 300));
+		Run("click " + locks + "backButton");
+		Until(Frame + "bottomicon/DismissWeaponButton");
+
+		string sale = Frame + "dismissweapontpage/";
+		Run("click " + Frame + "bottomicon/DismissWeaponButton");
+		Until(sale + "recycleGrid/weaponPrefab(Clone)/NameLabel");
+		Run("click " + sale + "recycleGrid/weaponPrefab(Clone)#1");
+		Run("click " + sale + "SellButton");
+		Until("message/Title: " + Caption.Get("WeaponDismissTitle"));
+		Run("click " + Frame + "message/NoButton");
+		Run("click " + sale + "recycleGrid/weaponPrefab(Clone)#1");
+		Run("click " + sale + "SellButton");
+		Until("message/Message: " + Caption.Get("DismissWeapon") + Caption.Get("error_NumCantBeZero"));
+	}
 }

@@ -1,0 +1,221 @@
+// Stand-in for the game's server: the guild arena (GvG) calls of src/KnightGuildArena.cs — enter,
+// the round's state (KnightGuildArenaData, only chat and log newer than the times sent), the teams'
+// cool-downs, attack, defend, repair, buying off a cool-down, chat, a battle's end and the round's
+// end. Seed data: Data/Arena.json. Failures answer, in "result", base64 UTF-8 JSON of the client's
+// ClientMsgObject {msg: caption key, act: flags (1 success, 2 show, 4 reload, 8 retry, 32 reset)}.
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace GameServer
+{
+	public sealed partial class Commands
+	{
+		JsonObject arena;
+		long arenaEnd;
+		readonly Dictionary<string, JsonObject> arenaCooldowns = new Dictionary<string, JsonObject>();
+		readonly Dictionary<string, int> arenaStates = new Dictionary<string, int>();
+
+		string AnswerArena(string name, Call call)
+		{
+			switch (name)
+			{
+				case "EnterGuildArena": return EnterGuildArena(call);
+				case "AskKightsGuildArena": return AskKightsGuildArena(call);
+				case "AskArenaTeamCoolDown": return AskArenaTeamCoolDown(call);
+				case "AskArenaBattleResult": return ArenaSide(call) == null ? ArenaFailure("GVGNotInArena", 2) : Ok(new JsonObject { ["win"] = false, ["enemy"] = string.Empty, ["attackCastleValue"] = 0 });
+				case "ToFaceGuildAttack": return UseTeam(call, 0);
+				case "AttackEnemyGuild": return UseTeam(call, 1);
+				case "RepairCastle": return UseTeam(call, 2);
+				case "AskEnterArenaBattle": return AskEnterArenaBattle(call);
+				case "ResetArenaTeamCD": return ResetArenaTeamCD(call);
+				case "SendChat": return SendArenaChat(call);
+				case "GvGBattleEnd": return GvGBattleEnd(call);
+				case "AskArenaEnd": return Ok(new JsonObject { ["leftTime"] = ArenaLeftTime(), ["members"] = new JsonArray() });
+				case "LeaveGuildArena": return LeaveGuildArena(call);
+			}
+			return null;
+		}
+
+		JsonObject Arena()
+		{
+			if (arena == null)
+			{
+				arena = Files.ReadObject("Arena.json");
+				arenaEnd = NowSec() + (int)arena["seconds"];
+			}
+			return arena;
+		}
+
+		long ArenaLeftTime()
+		{
+			Arena();
+			return Math.Max(0, arenaEnd - NowSec());
+		}
+
+		static string ArenaFailure(string msg, int act)
+		{
+			string json = new JsonObject { ["msg"] = msg, ["act"] = act, ["args"] = new JsonArray() }.ToJsonString();
+			return new JsonObject { ["error"] = "arena", ["result"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(json)) }.ToJsonString();
+		}
+
+		/// <summary>The caller's guild's side in the round, or null when his guild is not in it.</summary>
+		JsonObject ArenaSide(Call call)
+		{
+			return Arena()["sides"][GuildOf(Caller(call))] as JsonObject;
+		}
+
+		JsonObject Cooldowns(Player p)
+		{
+			JsonObject cds;
+			if (!arenaCooldowns.TryGetValue(p.UID, out cds))
+			{
+				arenaCooldowns[p.UID] = cds = new JsonObject();
+				foreach (KeyValuePair<string, JsonNode> kv in (JsonObject)Arena()["teamCooldown"]) cds[kv.Key] = NowSec() + (int)kv.Value;
+			}
+			return cds;
+		}
+
+		void ArenaInfo(string guildID, int type, string mainUser, int value)
+		{
+			((JsonArray)Arena()["info"]).Add(new JsonObject { ["guildID"] = guildID, ["type"] = type, ["mainUser"] = mainUser, ["subUser"] = string.Empty, ["value"] = value, ["time"] = NowSec() * 1000 + ((JsonArray)Arena()["info"]).Count });
+		}
+
+		static string AvatarName(Player p)
+		{
+			return p.avatar == null ? p.UID : (string)p.avatar["name"];
+		}
+
+		string EnterGuildArena(Call call)
+		{
+			Player p = Caller(call);
+			JsonObject side = ArenaSide(call);
+			if (side == null) return ArenaFailure("GVGNotInArena", 2);
+			Cooldowns(p);
+			ArenaInfo(GuildOf(p), 0, AvatarName(p), 0);
+			return Ok("ok");
+		}
+
+		static JsonObject SideRow(string guildName, JsonObject side)
+		{
+			return new JsonObject { ["name"] = guildName, ["score"] = (int)side["score"], ["maxDeffence"] = (int)side["maxDeffence"], ["curDeffence"] = (int)side["curDeffence"] };
+		}
+
+		// The round as the caller's guild sees it: both sides, the log entries and chat lines of
+		// his guild newer than the times sent (the log's guild: 0 ours, 1 the enemy's).
+		JsonObject ArenaData(Call call)
+		{
+			Player p = Caller(call);
+			string guildID = GuildOf(p);
+			JsonObject side = ArenaSide(call);
+			string enemyID = (string)side["enemy"];
+			JsonObject enemy = (JsonObject)Arena()["sides"][enemyID];
+			long chatTime = call.param["chatTime"] == null ? -1 : long.Parse(call.param["chatTime"].ToString());
+			long infoTime = call.param["infoTime"] == null ? -1 : long.Parse(call.param["infoTime"].ToString());
+			JsonArray chat = new JsonArray(), info = new JsonArray();
+			foreach (JsonNode c in (JsonArray)Arena()["chat"])
+				if ((string)c["guildID"] == guildID && (long)c["time"] > chatTime) chat.Add(new JsonObject { ["name"] = (string)c["name"], ["text"] = (string)c["text"], ["time"] = (long)c["time"] });
+			foreach (JsonNode i in (JsonArray)Arena()["info"])
+				if ((long)i["time"] > infoTime && ((string)i["guildID"] == guildID || (string)i["guildID"] == enemyID))
+					info.Add(new JsonObject { ["guild"] = (string)i["guildID"] == guildID ? 0 : 1, ["type"] = (int)i["type"], ["mainUser"] = (string)i["mainUser"], ["subUser"] = (string)i["subUser"], ["value"] = (int)i["value"], ["time"] = (long)i["time"] });
+			JsonObject g = Guild(guildID), eg = Guild(enemyID);
+			return new JsonObject
+			{
+				["enemyNum"] = 0,
+				["ourArenaData"] = SideRow(g == null ? guildID : (string)g["name"], side),
+				["enemyArenaData"] = SideRow(eg == null ? enemyID : (string)eg["name"], enemy),
+				["leftTime"] = ArenaLeftTime(),
+				["guildChatArrary"] = chat,
+				["guildArenaInfoArray"] = info
+			};
+		}
+
+		string AskKightsGuildArena(Call call)
+		{
+			if (ArenaSide(call) == null) return ArenaFailure("GVGNotInArena", 2);
+			return Ok(ArenaData(call));
+		}
+
+		string AskArenaTeamCoolDown(Call call)
+		{
+			if (ArenaSide(call) == null) return ArenaFailure("GVGNotInArena", 2);
+			return Ok(new JsonObject { ["cooldown"] = Cooldowns(Caller(call)).DeepClone(), ["servertime"] = NowSec() });
+		}
+
+		// A team of the caller's (gt0..gt2) that is not cooling down defends (0), attacks (1) or
+		// repairs the castle (2), and then cools down.
+		string UseTeam(Call call, int use)
+		{
+			Player p = Caller(call);
+			JsonObject side = ArenaSide(call);
+			if (side == null) return ArenaFailure("GVGNotInArena", 2);
+			string team = call.Text("team") ?? string.Empty;
+			JsonObject cds = Cooldowns(p);
+			if (cds[team] != null && (long)cds[team] > NowSec()) return ArenaFailure("GVGTeamCoolDown", 2);
+			if (!(p.userData["knightGVGTeam"] is JsonObject teams) || !(teams[team] is JsonArray members) || members.Count == 0) return ArenaFailure("TeamSizeCanNotBeZero", 2);
+			cds[team] = NowSec() + (int)Arena()["cooldownSeconds"];
+			if (use == 2)
+			{
+				int value = Math.Min((int)Arena()["repairValue"], (int)side["maxDeffence"] - (int)side["curDeffence"]);
+				side["curDeffence"] = (int)side["curDeffence"] + value;
+				ArenaInfo(GuildOf(p), 4, AvatarName(p), value);
+				return Ok(value.ToString());
+			}
+			if (use == 1)
+			{
+				arenaStates[p.UID] = 1;
+				ArenaInfo(GuildOf(p), 1, AvatarName(p), 0);
+				return Ok(new JsonObject { ["state"] = 1, ["endTime"] = NowSec(), ["serverTime"] = NowSec() });
+			}
+			// Nobody attacks in the stand-in's round: a defender has no one to face.
+			return ArenaFailure("GVGCancelAttackLabel", 2 | 32);
+		}
+
+		// An attacker goes into battle at once (the stand-in's round has no defender to wait for),
+		// on the arena's map (Data/Arena.json's questID, stageID: a stage of Quest.json).
+		string AskEnterArenaBattle(Call call)
+		{
+			Player p = Caller(call);
+			if (ArenaSide(call) == null) return ArenaFailure("GVGNotInArena", 2);
+			if (!arenaStates.ContainsKey(p.UID)) return Ok(new JsonObject { ["enter"] = false });
+			return Ok(new JsonObject { ["enter"] = true, ["questID"] = (int)Arena()["questID"], ["stageID"] = (int)Arena()["stageID"], ["masterData"] = null });
+		}
+
+		// The battle is over: the player is no longer attacking.
+		string GvGBattleEnd(Call call)
+		{
+			Player p = Caller(call);
+			if (ArenaSide(call) == null) return ArenaFailure("GVGNotInArena", 2);
+			arenaStates.Remove(p.UID);
+			return Ok(new JsonObject { ["state"] = 0 });
+		}
+
+		// Buying off a team's cool-down.
+		string ResetArenaTeamCD(Call call)
+		{
+			Player p = Caller(call);
+			if (ArenaSide(call) == null) return ArenaFailure("GVGNotInArena", 2);
+			Cooldowns(p).Remove(call.Text("team") ?? string.Empty);
+			return Ok("ok");
+		}
+
+		string SendArenaChat(Call call)
+		{
+			Player p = Caller(call);
+			if (ArenaSide(call) == null) return ArenaFailure("GVGNotInArena", 2);
+			string text = (call.Text("text") ?? string.Empty).Trim();
+			if (text.Length == 0) return ArenaFailure("Sns err word count min", 2);
+			JsonArray chat = (JsonArray)Arena()["chat"];
+			chat.Add(new JsonObject { ["guildID"] = GuildOf(p), ["name"] = AvatarName(p), ["text"] = text, ["time"] = NowSec() * 1000 + chat.Count });
+			return Ok(ArenaData(call));
+		}
+
+		string LeaveGuildArena(Call call)
+		{
+			Player p = Caller(call);
+			arenaStates.Remove(p.UID);
+			return Ok(new JsonObject { ["msg"] = string.Empty, ["act"] = 1 });
+		}
+	}
+}

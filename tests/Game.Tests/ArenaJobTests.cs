@@ -1,0 +1,199 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json.Nodes;
+using UnityEngine;
+using Xunit;
+using static HostSteps;
+
+// Issue 15 (PvP, job 46) and issue 17 (the guild dungeon's battle, job 56; the guild arena, job 57),
+// from the start as a player runs them. The sign-in account (10001) is given player 20001's record.
+public class ArenaJobTests : IDisposable
+{
+	const string Frame = "____GameObject/UIFrame/";
+	readonly string resources = EngineHost.ResourcesRoot;
+	readonly string data = Path.Combine(Path.GetTempPath(), "arenajob-" + Guid.NewGuid().ToString("N"));
+	readonly GameServer.Server server;
+	readonly GameServer.Player player;
+
+	public ArenaJobTests()
+	{
+		EngineHost.Reset();
+		ClientData.instance = new ClientData();
+		int port = FreePort();
+		server = GameServer.Server.Start(port, 0);
+		GameServer.Player seeded = server.Players.Get("20001");
+		player = server.Players.Create("10001");
+		player.avatar = (JsonObject)seeded.avatar.DeepClone();
+		player.avatar["UID"] = "10001";
+		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
+			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		player.notices.Clear();
+		player.userData["eventQueue"] = new JsonArray();
+
+		KnightsTabPage.serverCoolDownTime = 0f;
+		EngineHost.ResourcesRoot = null;
+		GameHost.Setup(data);
+		GameHost.UseServer(port);
+		GameHost.RegisterScenes();
+	}
+
+	void SignIn()
+	{
+		GameHost.Start();
+		Until("InitMode/TouchObject");
+		Run("click InitMode/TouchObject");
+		Until("InitMode/msgBox/Message:");
+		Run("click InitMode/msgBox/NoButton");
+		Until("scene Op");
+		Run("click TitleMode/LoginButton");
+		Until("homepage/Marquee0:", 400);
+	}
+
+	public void Dispose()
+	{
+		server.Stop();
+		EngineHost.Reset();
+		EngineHost.ResourcesRoot = resources;
+		if (Directory.Exists(data)) Directory.Delete(data, true);
+	}
+
+	// Job 46, from the older lobby: the PvP icon lists the other players (GetPVPList, their
+	// avatars, the own score); "no" in the confirm box starts nothing; "yes" on Mira starts a
+	// battle on the PvP map (CreateStage with her UID) whose enemies are her team at their levels.
+	[Fact]
+	public void PvPListsOpponentsAndFightsTheChosenTeam()
+	{
+		SignIn();
+		Run("scene Base");
+		Until("LobbyMode/NameLabel: Elin", 400);
+		Run("click Icons/Home/icon_pvp");
+		string screen = Until("PVPSelectorPanel/scoreText: 1000", 300);
+		Assert.Contains("itemPrefab(Clone)/NameLabel: Mira\n  LobbyMode/PVPSelectorPanel/itemGrid/itemPrefab(Clone)/LevelLabel: Lv 22\n", screen);
+		Assert.Equal(6, Names(screen).Length);
+		string card = "click LobbyMode/PVPSelectorPanel/itemGrid/itemPrefab(Clone)#";
+		Run(card + (1 + Array.IndexOf(Names(screen), "Mira")));
+		Until("MessageBox/Message: Start quest yes or no");
+		Run("click LobbyMode/MessageBox/NoButton");
+		EngineHost.Step(60);
+		Assert.Contains("scene Base", GameHost.Screen());
+		Run(card + (1 + Array.IndexOf(Names(screen), "Mira")));
+		Run("click LobbyMode/MessageBox/YesButton");
+		Until("TurnCaption: 1/", 400);
+		List<Unit> enemies = SceneController.GetInstance().Units.FindAll(u => u.Team == 3);
+		Assert.Equal(new[] { 0, 2001 }, enemies.ConvertAll(u => u.UnitID).ToArray());
+		Assert.Equal(new[] { 12, 10 }, enemies.ConvertAll(u => u.Lv).ToArray());
+		Assert.All(enemies, u => Assert.Equal("20002", u.ownerUID));
+		Assert.True(QuestPassData.IsPvP);
+		Assert.Equal("20002", ClientData.instance.stageCache.enemyUID);
+	}
+
+	// Job 56, the dungeon's battle: an open zone's go button opens the team list (a member whose
+	// main unit reaches the zone's level); an empty team is refused with the game's message; the
+	// second team tab shows that team, and go commits it and enters the zone (EnterDungeon): the
+	// battle starts with that team and its time limit (UpdatePlayerEndTime).
+	[Fact]
+	public void DungeonTeamListStartsTheZonesBattle()
+	{
+		player.userData["guildID"] = "G1";
+		player.userData["guildJob"] = "member";
+		player.userData["units"][0]["lv"] = 20;
+		player.userData["units"][0]["exp"] = 9500;
+		player.userData["knightGVETeam"] = JsonNode.Parse("{\"kt0\":[],\"kt1\":[0,2002],\"kt2\":[]}");
+		SignIn();
+		// The guild pages fetch the guild at most once in 30 s from the start (KnightsTabPage.serverCoolDownTime).
+		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
+		Run("click " + Frame + "homepage/knightsGuildButton");
+		Until("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
+		Run("click " + Frame + "knightspage/tabBar/DungeonTab");
+		string page = Frame + "knightdungeonpage/";
+		Until("dungeonObj(Clone)/buttonLabel: Can enter knight dungeon zone", 300);
+		Run("click " + page + "InfoGrid/dungeonObj(Clone)/GoButton#1");
+		Run("click " + page + "teamListRightPage/GoButton");
+		Until("message/Message: Team size can not be zero\n");
+		Run("click " + Frame + "message/OKButton");
+		Run("click " + page + "teamListPage/Tab_1");
+		Run("click " + page + "teamListRightPage/GoButton");
+		Until("TurnCaption: 1/", 400);
+		List<int> team = SceneController.GetInstance().Units.FindAll(u => u.Team == 0).ConvertAll(u => u.UnitID);
+		Assert.Equal(new[] { 0, 2002 }, new SortedSet<int>(team));
+		Assert.True(ClientData.instance.guildDungeon.IsInDungeonBattle());
+		Assert.True(EngineHost.RunUntil(() => ClientData.instance.guildDungeon.GetCurBattleLeftTime() > 0, 300));
+		Assert.Equal(1, (int)player.userData["knightGVETeamCurrent"]);
+		Assert.Single(Zones()[0]["curPlayersEndTime"].AsArray());
+		// Retreat: the battle's end is reported (BattleEnd), the member leaves the zone, back to the lobby.
+		Run("click StageMode/RetreatButton");
+		Until("StageMode/MsgBox/Message: Retreat msg");
+		Run("click StageMode/MsgBox/YesButton");
+		Until("homepage/Marquee0:", 600);
+		Assert.False(ClientData.instance.guildDungeon.IsInDungeonBattle());
+		Assert.Empty(Zones()[0]["curPlayersEndTime"].AsArray());
+	}
+
+	// Job 57: the guild's GVG tab starts the arena (scene GuildArena: EnterGuildArena, then the
+	// round's state polled): both sides and the defence show. Repairing with the first team adds
+	// to the castle; the third team is still cooling down, so choosing it offers to buy the
+	// cool-down off (ResetArenaTeamCD), after which it repairs too. A chat line is posted; an
+	// attack is fought and retreated from; back returns to the lobby.
+	[Fact]
+	public void GuildArenaRepairsWithTeamsChatsAndLeaves()
+	{
+		player.userData["guildID"] = "G1";
+		player.userData["guildJob"] = "member";
+		player.userData["knightGVGTeam"] = JsonNode.Parse("{\"gt0\":[2001],\"gt1\":[2002],\"gt2\":[0]}");
+		SignIn();
+		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
+		Run("click " + Frame + "homepage/knightsGuildButton");
+		Until("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
+		Run("click " + Frame + "knightspage/tabBar/GVGTab");
+		Run("click " + Frame + "knightsgvg/StartButton");
+		string screen = Until("GVGbasicPage/myDefendNumLabel: 800 /1000", 300);
+		Assert.Contains("GVGbasicPage/myKnightName: Oakhall\n", screen);
+		Assert.Contains("GVGbasicPage/enemyDefendNumLabel: 950 /1000\n", screen);
+
+		Run("click GVGbasicPage/basicPage/FixButton");
+		Run("click GVGbasicPage/attackPage/Team1");
+		Until("GVGbasicPage/myDefendNumLabel: 850 /1000", 300);
+		Run("click GVGbasicPage/basicPage/FixButton");
+		Run("click GVGbasicPage/attackPage/Team3");
+		Until("msgBox/Title: GVG buy team cold down title");
+		Run("click GVGbasicPage/msgBox/YesButton");
+		EngineHost.Step(30);
+		Run("click GVGbasicPage/attackPage/Team3");
+		Until("GVGbasicPage/myDefendNumLabel: 900 /1000", 300);
+
+		Run("type GVGbasicPage/basicPage/chatRoomSendLabel Ready");
+		Run("click GVGbasicPage/basicPage/SendButton");
+		Assert.True(EngineHost.RunUntil(() => Array.Exists(ClientData.instance.kgArena.GetRecentChatData(), c => c.name == "Elin" && c.text == "Ready"), 100));
+		// Attack with the second team: into battle on the arena's map; a retreat reports its end
+		// (GvGBattleEnd) and comes back to the arena.
+		Run("click GVGbasicPage/basicPage/AttackButton");
+		Run("click GVGbasicPage/attackPage/Team2");
+		Until("TurnCaption: 1/", 400);
+		Assert.Equal(new[] { 2002 }, new SortedSet<int>(SceneController.GetInstance().Units.FindAll(u => u.Team == 0).ConvertAll(u => u.UnitID)));
+		Run("click StageMode/RetreatButton");
+		Until("StageMode/MsgBox/Message: Retreat msg");
+		Run("click StageMode/MsgBox/YesButton");
+		Until("GVGbasicPage/myDefendNumLabel: 900 /1000", 600);
+		Assert.False(ClientData.instance.kgArena.IsBattling());
+		Run("click GVGbasicPage/basicPage/BackButton");
+		Until("homepage/Marquee0:", 400);
+	}
+
+	JsonArray Zones()
+	{
+		using (System.Net.Http.HttpClient http = new System.Net.Http.HttpClient())
+		{
+			string wire = http.PostAsync("http://127.0.0.1:" + server.Port + "/GetGuildDungeonData", new System.Net.Http.StringContent("{\"uid\":\"10001\",\"param\":{\"UID\":\"10001\"}}")).Result.Content.ReadAsStringAsync().Result;
+			return (JsonArray)JsonNode.Parse((string)JsonNode.Parse(wire)["result"])["data"];
+		}
+	}
+
+	static string[] Names(string screen)
+	{
+		List<string> names = new List<string>();
+		foreach (string line in screen.Split('\n'))
+			if (line.Contains("PVPSelectorPanel/itemGrid/itemPrefab(Clone)/NameLabel: ")) names.Add(line.Substring(line.IndexOf(": ") + 2));
+		return names.ToArray();
+	}
+}

@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+using static HostSteps;
+
+// Issue 18, the developer tools, played from the editor (the host's --scene): the stage editor
+// (scene StagePreview, StagePreviewMode) and the story editor (EventEditor with its EventMode2
+// preview) read and write the editor's project folder (Application.dataPath), here a temp copy of
+// Resources with empty decor, music and story folders.
+public class EditorJobTests : IDisposable
+{
+	readonly string resources = EngineHost.ResourcesRoot;
+	readonly string assets = Path.Combine(Path.GetTempPath(), "editorjob-" + Guid.NewGuid().ToString("N"));
+
+	public EditorJobTests()
+	{
+		EngineHost.Reset();
+		ClientData.instance = new ClientData();
+		string source = resources ?? EngineHost.ResourcesRoot;
+		foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+		{
+			string target = Path.Combine(assets, "Resources", Path.GetRelativePath(source, file));
+			Directory.CreateDirectory(Path.GetDirectoryName(target));
+			File.Copy(file, target);
+		}
+		Directory.CreateDirectory(Path.Combine(assets, "Bundles/Resources/Tiles/VillageNight/Object"));
+		Directory.CreateDirectory(Path.Combine(assets, "Bundles/Resources/BGM"));
+		Directory.CreateDirectory(Path.Combine(assets, "Bundles/Resources/Event"));
+		GameHost.Setup(Path.Combine(assets, "playerdata"));
+		EngineHost.DataPath = assets;
+		EngineHost.ResourcesRoot = Path.Combine(assets, "Resources");
+		GameHost.RegisterScenes();
+	}
+
+	public void Dispose()
+	{
+		EngineHost.Reset();
+		EngineHost.DataPath = null;
+		EngineHost.ResourcesRoot = resources;
+		if (Directory.Exists(assets)) Directory.Delete(assets, true);
+	}
+
+	// The stage editor: an unknown stage asks before making a new area file (NO leaves it); a
+	// shipped stage (area 1, stage 0) loads and starts, the map key raises the first cell, the save
+	// button writes it into the area file (the other stages kept), and the stage then runs from it.
+	[Fact]
+	public void StageEditorWritesTheChangedStage()
+	{
+		string file = Path.Combine(assets, "Resources/StaticData/QuestData/1.txt");
+		string shipped = File.ReadAllText(file);
+		int stages = QuestPreviewObject.GetQuestObjects(1).Length;
+		GameHost.Start("StagePreview");
+		Run("type StagePreviewMode/EditPanel/AreaInput 1");
+		Run("type StagePreviewMode/EditPanel/StageInput 99");
+		Run("click StagePreviewMode/EditPanel/ChangeButton");
+		Until("MsgPanel/Label: 是否建立新檔");
+		Run("click StagePreviewMode/MsgPanel/NO");
+		EngineHost.Step(1);
+		Assert.Equal(shipped, File.ReadAllText(file));
+
+		Run("type StagePreviewMode/EditPanel/StageInput 0");
+		Run("click StagePreviewMode/EditPanel/ChangeButton");
+		Until("TurnCaption: 1/10");
+		EngineHost.Step(30);
+		Run("key UpArrow");
+		EngineHost.Step(1);
+		Run("key U");
+		EngineHost.Step(1);
+		Run("click StagePreviewMode/EditPanel/SaveButton");
+		Until("MsgPanel/Label: 儲存成功");
+
+		QuestPreviewObject saved = QuestPreviewObject.GetQuestObject(0, 1);
+		Assert.Equal(2, saved.map[0]);
+		Assert.Equal(saved.width * saved.height - 1, saved.map.FindAll(h => h == 1).Count);
+		Assert.Equal(stages, QuestPreviewObject.GetQuestObjects(1).Length);
+
+		Run("click StagePreviewMode/EditPanel/ChangeButton");
+		EngineHost.Step(1);
+		Until("TurnCaption: 1/10");
+		Assert.Equal(2, SceneController.GetInstance().quest.map[0]);
+	}
+
+	// The story editor: a new file holds one line; a second is added, picked in the line list, its
+	// text (in the preview) and face changed and committed, and the save writes the story under the
+	// typed name, in the game's story format.
+	[Fact]
+	public void StoryEditorWritesANewStory()
+	{
+		GameHost.Start("EventEditor");
+		Run("click EventEditor/newFileButton");
+		EngineHost.Step(30);
+		Run("click EventEditor/addButton");
+		Until("EventEditor/dialogPanel/Grid/000001/Label: NEW");
+		Run("click EventEditor/dialogPanel/Grid/000001");
+		EngineHost.Step(30);
+		Run("type EventEditor/UIRoot/Camera/EventMode2(Clone)/Text Hello there");
+		Run("type EventEditor/faceid 3");
+		Run("click EventEditor/editMessageButton");
+		Run("type EventEditor/FileName my_story");
+		Run("click EventEditor/saveButton");
+
+		EventNode[] story = LitJson.JsonMapper.ToObject<EventNode[]>(File.ReadAllText(Path.Combine(assets, "Bundles/Resources/Event/my_story.txt")));
+		Assert.Equal(2, story.Length);
+		Assert.Equal("message", story[0].message);
+		Assert.Equal("Hello there", story[1].message);
+		Assert.Equal(3, story[1].faceID);
+	}
+}

@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json.Nodes;
+using UnityEngine;
+using Xunit;
+using static HostSteps;
+
+// Issue 10 job 17 from the start: the unit library (its sort page) and a unit's detail page
+// opened from it (next/previous through the sorted library, the passive skill's and the class's
+// info, the model). The sign-in account (10001) is given the seeded player 20001's avatar and
+// units, so it reaches the lobby directly.
+public class UnitDetailJobTests : IDisposable
+{
+	const string Frame = "____GameObject/UIFrame/";
+	const string Library = Frame + "unitlibrarypage/";
+	const string Detail = Frame + "unitdetailpage/";
+	readonly string resources = EngineHost.ResourcesRoot;
+	readonly string data = Path.Combine(Path.GetTempPath(), "unitdetail-" + Guid.NewGuid().ToString("N"));
+	readonly GameServer.Server server;
+
+	public UnitDetailJobTests()
+	{
+		EngineHost.Reset();
+		server = GameServer.Server.Start(FreePort(), 0);
+		GameServer.Player seeded = server.Players.Get("20001");
+		GameServer.Player player = server.Players.Create("10001");
+		player.avatar = (JsonObject)seeded.avatar.DeepClone();
+		player.avatar["UID"] = "10001";
+		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
+			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		EngineHost.ResourcesRoot = null;
+		GameHost.Setup(data);
+		GameHost.UseServer(server.Port);
+		GameHost.RegisterScenes();
+		GameHost.Start();
+		Until("InitMode/TouchObject");
+		Run("click InitMode/TouchObject");
+		Until("InitMode/msgBox/Message:");
+		Run("click InitMode/msgBox/NoButton");
+		Until("scene Op");
+		Run("click TitleMode/LoginButton");
+		Until("bottomicon/LibraryButton", 600);
+	}
+
+	public void Dispose()
+	{
+		server.Stop();
+		EngineHost.Reset();
+		EngineHost.ResourcesRoot = resources;
+		if (Directory.Exists(data)) Directory.Delete(data, true);
+	}
+
+	static void Before(string screen, string first, string second)
+	{
+		Assert.True(screen.IndexOf(first) >= 0 && screen.IndexOf(first) < screen.IndexOf(second), first + " before " + second + "\n" + screen);
+	}
+
+	// The library lists by ID; its sort page offers the unit keys with the level keys shut for the
+	// library, and a key re-sorts the list. The detail page of a card steps through the player's
+	// library units in that order (wrapping), and shows the passive skill's and class's info.
+	[Fact]
+	public void LibrarySortsByTheChosenKeyAndTheDetailPageBrowsesInThatOrder()
+	{
+		Run("click " + Frame + "bottomicon/LibraryButton");
+		Before(Until(Library + "sortKeyLabel: ID"), "NameLabel: unit_2001", "NameLabel: unit_2002");
+		Run("click " + Library + "SortButton");
+		Until(Frame + "sortingpage/ForUnits/Rare");
+		// Level means nothing in the library: its button is off and the page stays.
+		Run("click " + Frame + "sortingpage/ForUnits/Level");
+		EngineHost.Step(5);
+		Assert.Contains(Frame + "sortingpage/ForUnits/Rare", GameHost.Screen());
+		Run("click " + Frame + "sortingpage/ForUnits/Rare");
+		string screen = Until(Library + "sortKeyLabel: " + Caption.Get("Rare"));
+		Assert.DoesNotContain(Frame + "sortingpage/", screen);
+		Before(screen, "NameLabel: unit_2002", "NameLabel: unit_2001");
+
+		Run("click " + Library + "TheGrid/000001#1");
+		Until(Detail + "unit/NameLabel: unit_2002");
+		// Each step ends a moment after the unit shows (a press before then is dropped).
+		foreach (string[] step in new[] { new[] { "NextBtn", "unit_2001" }, new[] { "NextBtn", "unit_2002" }, new[] { "PrevBtn", "unit_2001" } })
+		{
+			Run("click " + Detail + step[0]);
+			Until(Detail + "unit/NameLabel: " + step[1]);
+			EngineHost.Step(10);
+		}
+
+		Assert.DoesNotContain(Detail + "ClassInfoLabel:", GameHost.Screen());
+		Run("click " + Detail + "PSkillButton");
+		Run("click " + Detail + "ClassButton");
+		Until(Detail + "PSkillObj/InfoLabel: " + Caption.Get("P_Skill_Info_1"));
+		Until(Detail + "ClassInfoLabel: " + Caption.Get("class_info_1"));
+		Run("click " + Detail + "ClassInfoLabel");
+		Assert.DoesNotContain(Detail + "ClassInfoLabel:", GameHost.Screen());
+		Run("click " + Detail + "SwitchModelButton");
+		Until(Detail + "SwitchModelLabel: " + Caption.Get("SwitchImage"));
+	}
+}
