@@ -21,7 +21,7 @@
 // device's files: userDataCache, settings, downloaded tables); default ./playerdata, or $GAME_DATA_DIR.
 // --fresh empties it first (a new device). --server points the game at a server stand-in on
 // 127.0.0.1:PORT instead of the port in Resources/SystemConfig.txt. --scene NAME loads that scene
-// instead of scene 0, as the editor plays the open scene (StagePreview, EventEditor). --assets FOLDER is the
+// instead of scene 0, as the editor plays the open scene (StagePreview, EventEditor, Preview). --assets FOLDER is the
 // editor's project folder (Application.dataPath) whose Resources are read and which the editors write.
 using System;
 using System.Collections;
@@ -170,6 +170,7 @@ public static class GameHost
 		EngineHost.RegisterScene(10, "State/Team", Team);
 		EngineHost.RegisterScene(11, "StagePreview", StagePreview);
 		EngineHost.RegisterScene(12, "EventEditor", EventEditorScene);
+		EngineHost.RegisterScene(13, "Preview", PreviewScene);
 		// Check every class now, so Missing lists them before any scene loads.
 		foreach (string name in new[] { "InitMode", "TitleMode", "UserTreatyPanel", "MessageBox", "InitPrefab", "BaseLobbyMode", "UIFrameManager", "UIPageRegister", "UIFramePage", "GachaShowWheel", "UIGacha",
 			"StageMode", "SceneController", "StageInputHandler", "MultiplayController", "StageCmdExecutor", "StageClearPanel", "QuestMenu", "BattlePanel", "ActionList", "UIBattleResult",
@@ -849,7 +850,8 @@ public static class GameHost
 		foreach (string[] set in new[] {
 			new[] { "ForUnits", "UnitBtnList", "ID", "LastLogin", "Seniority", "Level", "Rare", "LimitBreak", "HP", "Attack", "Defence", "MagicPower", "UnitElem", "UnitClass" },
 			new[] { "ForSkills", "SkillBtnList", "ID", "Seniority", "NumPossessed", "Level", "SkillType" },
-			new[] { "ForWeapons", "WeaponBtnList", "Seniority", "ID", "Level", "Rare", "WeaponType" } })
+			new[] { "ForWeapons", "WeaponBtnList", "Seniority", "ID", "Level", "Rare", "WeaponType" },
+			new[] { "ForGuilds", "GuildBtnList", "GuildMember", "GuildRanking", "GuildLevel", "GuildCreateTime" } })
 		{
 			List<UIButton> buttons = new List<UIButton>();
 			for (int i = 2; i < set.Length; i++)
@@ -1178,12 +1180,14 @@ public static class GameHost
 		Component backButton = Nav(Child(list.gameObject, "BackButton"), list, back);
 		SetRef(list, "backButton", backButton);
 		Set(Get(list, "cardBehavior") as Component, "goURL", "/unitdetailpage/");
-		Set(Get(list, "sortBtn") as Component, "goURL", "/sortingpage/");
-		Set(Get(list, "filterBtn") as Component, "goURL", "/filterpage/");
+		// The pages' mode is the address's last part (UISortingPage/UIFilterPage.OnOpen); they open over the list.
+		Set(Get(list, "sortBtn") as Component, "goURL", "/sortingpage/units");
+		Set(Get(list, "filterBtn") as Component, "goURL", "/filterpage/unit");
 		Button(Child(list.gameObject, "SortButton"), list, "Sorting");
 		Button(Child(list.gameObject, "FilterButton"), list, "OpenFilterPage");
 		SetRef(list, "fbState", null);
 		FilterState(list);
+		SortFilterStay(list, frame);
 		AfterFill.Add(frame, () => RealPages(list, frame));
 		return list;
 	}
@@ -1772,16 +1776,19 @@ public static class GameHost
 			lobbyCard.gameObject.SetActive(false);
 			GameObject preload = Field(lobby, "PreloadTrans");
 			if (preload.GetComponent<UIGrid>() == null) preload.AddComponent<UIGrid>();
-			Set(Get(icon, "sortBtn") as Component, "goURL", "/sortingpage/");
+			Set(Get(icon, "sortBtn") as Component, "goURL", "/sortingpage/units");
 			Button(Child(icon.gameObject, "SortButton"), icon, "CycleSortingKey");
+			SortFilterStay(icon, frame);
 		}
 		foreach (Component page in new[] { list, invite })
 		{
 			if (page == null) continue;
 			Set(page, "knightsInfoURL", "/knightsinfo/");
 			SetRef(page, "knightInfoPage", info);
-			Set(Get(page, "sortBtn") as Component, "goURL", "/sortingpage/");
+			// The sort page's guild keys (UISortingPage.OnOpen: the address's last part), over the list.
+			Set(Get(page, "sortBtn") as Component, "goURL", "/sortingpage/guilds");
 			Button(Child(page.gameObject, "SortButton"), page, "Sorting");
+			SortFilterStay(page, frame);
 			Button(Child(page.gameObject, "SearchButton"), page, "OpenGuildSearchPage");
 			GameObject search = Field(page, "guildSearchPage");
 			Set(Of(search, "GuildSearchPage"), "URL", "/guildsearch/");
@@ -2587,11 +2594,14 @@ public static class GameHost
 		}
 		Prepare(root);
 		Button(Field(result, "ContinueButton"), result, "ContinueShowExp");
-		// The first clear's reward pop-up (GetItem) shows the reward on an item or skill card.
-		Component reward = Get(Get(result, "GetItem") as Component, "rewardObj") as Component;
-		if (reward != null)
-			foreach (string[] card in new[] { new[] { "ItemPrefab", "ItemCard" }, new[] { "SkillPrefab", "StuffsCard" } })
-				Set(reward, card[0], Holding(reward, card[0], card[1]).gameObject);
+		// The reward rows and the pop-up of the first clear's reward or a chest's (GetItem) show a
+		// reward on an item or skill card.
+		List<Component> rewards = new List<Component> { Get(Get(result, "GetItem") as Component, "rewardObj") as Component };
+		foreach (string row in new[] { "RewardItemObject", "bonusRewardObject" }) foreach (object o in (Array)Get(result, row)) rewards.Add((Component)o);
+		foreach (Component reward in rewards)
+			if (reward != null)
+				foreach (string[] card in new[] { new[] { "ItemPrefab", "ItemCard" }, new[] { "SkillPrefab", "StuffsCard" } })
+					Set(reward, card[0], Holding(reward, card[0], card[1]).gameObject);
 		OpeningCall opening = root.AddComponent<OpeningCall>();
 		opening.target = (MonoBehaviour)result;
 		opening.method = "ShowItem";
@@ -2962,9 +2972,85 @@ public static class GameHost
 		Set(c, field, owner);
 	}
 
+	// Scene "Team", the older lobby's team scene (TeamMode): the main menu (its buttons open the team
+	// view, the unit list, the library and the skill list; the back button shows it again and hides
+	// them), the team view (UISelectTeam, four slot cards), the unit list (UISelectorChar, whose grid
+	// holds TeamMode's cards of UI/Prefab/ui2/CharCard), the skill list and the unit's status view.
 	static void Team()
 	{
-		Roots("TeamMode", "UISelectorChar", "UISelectorSkill", "UIStatusView");
+		if (Find("TeamMode") == null) return;
+		GameObject root = new GameObject("TeamMode");
+		root.SetActive(false);
+		Component mode = Add(root, "TeamMode");
+		GameObject menu = Child(root, "MainMenu");
+		Component menuSwitch = Add(menu, "SwitchSelector");
+		string[][] views = { new[] { "SelectTeam", "UISelectTeam" }, new[] { "CharSelector", "UISelectorChar" }, new[] { "SkillSelector", "UISelectorSkill" }, new[] { "StatusView", "UIStatusView" } };
+		Component[] v = new Component[views.Length];
+		for (int i = 0; i < views.Length; i++)
+		{
+			GameObject go = Child(root, views[i][0]);
+			go.SetActive(false);
+			v[i] = Add(go, views[i][1]);
+			if (i < 3) Set(v[i], i == 0 ? "mainMenu" : "Switch", i == 0 ? menuSwitch : Add(go, "SwitchSelector"));
+		}
+		Component team = v[0], chars = v[1], skills = v[2], status = v[3];
+		foreach (Component c in new[] { team, chars, skills }) Set(c, "OpenView", status);
+		Set(mode, "mainMenu", menu);
+		Set(mode, "charSelector", chars);
+		Set(team, "charSelector", chars);
+		Set(chars, "grid", Child(chars.gameObject, "Grid").AddComponent<UIGrid>());
+		Set(status, "teamPanel", team);
+		Set(status, "skillPanel", skills);
+		Set(status, "parent", chars);
+		// The team view's four slots (a click picks or moves a unit into that slot).
+		IList cards = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(Find("UnitCard")));
+		for (int i = 0; i < 4; i++)
+		{
+			GameObject card = Child(Child(team.gameObject, "Cards"), "Card" + i);
+			cards.Add(Add(card, "UnitCard"));
+			Button(card, Add(card, "UISelectorNode"), "Select");
+		}
+		Set(team, "cards", cards);
+		GameObject prefab = Resources.Load("UI/Prefab/ui2/CharCard", typeof(GameObject)) as GameObject;
+		Component node = Of(prefab, "UISelectorNode") ?? Add(prefab, "UISelectorNode");
+		if (Of(prefab, "UnitCard") == null) Add(prefab, "UnitCard");
+		Button(prefab, node, "Select");
+		EngineHost.FillReferences(prefab);
+		Set(chars, "unitCardPrefab", prefab);
+		Prepare(root);
+		foreach (Component c in new[] { menuSwitch, (Component)Get(chars, "Switch"), (Component)Get(skills, "Switch"), Add(team.gameObject, "SwitchSelector") })
+		{
+			Set(c, "GOListDisable", new GameObject[0]);
+			Set(c, "GOListEnable", new GameObject[0]);
+		}
+		// The menu shows itself and hides the views; its buttons hide it and open one.
+		Set(menuSwitch, "GOListDisable", new[] { team.gameObject, chars.gameObject, skills.gameObject, status.gameObject, Field(status, "BGObject"), Field(status, "ModelViewer") });
+		string[][] menuButtons = { new[] { "TeamButton", "ChooseTeammate", "Open" }, new[] { "UnitsButton", "Open" }, new[] { "LibraryButton", "OpenCharLibrary" }, new[] { "SkillsButton", "Open" } };
+		Component[] opens = { team, chars, chars, skills };
+		for (int i = 0; i < menuButtons.Length; i++)
+		{
+			GameObject btn = Child(menu, menuButtons[i][0]);
+			for (int m = 1; m < menuButtons[i].Length; m++) Button(btn, opens[i], menuButtons[i][m]);
+			Button(btn, menuSwitch, "CloseSelf");
+		}
+		Button(Field(mode, "backButton"), menuSwitch, "Open");
+		Button(Child(team.gameObject, "NextButton"), team, "GoNextTeam");
+		Button(Child(team.gameObject, "PrevButton"), team, "GoPrevTeam");
+		Button(Child(team.gameObject, "PropertyButton"), team, "CycleDisplayProperty");
+		Button(Child(team.gameObject, "CloseButton"), team, "Close");
+		Button(Field(chars, "Cancel"), chars, "BackLastPage");
+		// The status view: its team button moves this unit into a slot (the team view in mode 1).
+		Button(Field(status, "teamEditButton"), team, "SwapTeammate");
+		Button(Field(status, "teamEditButton"), status, "Close");
+		Button(Field(status, "teamEditButton"), team, "Open");
+		// The story's text drags in its scroll view by its collider.
+		Field(Get(status, "StoryGroup") as Component, "Detail").AddComponent<BoxCollider>();
+		Button(Field(status, "dismissButton"), status, "Dismiss");
+		Button(Field(status, "promoteButton"), status, "ClickPromotion");
+		for (int i = 1; i <= 3; i++) Button(Field(status, "Skill" + i), status, "SelectSkillSlot" + i);
+		Button(Field(skills, "unequipButton"), status, "UnequipSkill");
+		Button(Field(skills, "cancelButton"), skills, "Close");
+		root.SetActive(true);
 	}
 
 	// The story editor (played from the editor; the code loads no such scene): EventEditor with its
@@ -3014,6 +3100,63 @@ public static class GameHost
 		GameObject preview = Resources.Load("UI/Prefab/EventMode2") as GameObject;
 		Component em = Of(preview, "EventMode2");
 		if (em != null) OwnParent(em, "NameLabel", Child(Child(preview, "NameBox"), "NameLabel").AddComponent<UILabel>());
+	}
+
+	// The model and skill viewer (played from the editor; the code loads no such scene): PreviewMode
+	// with its camera (CameraMovement turns the camera's parent), the model's root, the unit panel
+	// (the id field and its buttons), the weapon list and the skill list (the list button builds a
+	// card per skill, the filter button shows them; a card plays its skill on the model).
+	static void PreviewScene()
+	{
+		GameObject root = Root("PreviewMode", "PreviewMode");
+		Component mode = Of(root, "PreviewMode");
+		if (mode == null) return;
+		GameObject pivot = Child(root, "CameraRoot");
+		GameObject cam = Child(pivot, "Camera");
+		cam.AddComponent<Camera>();
+		Component move = Add(cam, "CameraMovement");
+		Set(move, "Parent", pivot);
+		Set(mode, "MainCamera", move);
+		Component model = Add(Child(root, "ModelRoot"), "ModelRoot");
+		Set(mode, "SceneRoot", model);
+		// The avatars and the horse are made at run time; the unit models hold no horse or panel.
+		EmptyFields empty = root.AddComponent<EmptyFields>();
+		empty.target = model;
+		empty.fields = new[] { "myUnit", "myUnitMale", "myUnitFemale", "HorseModel" };
+		string folder = Application.dataPath + "/Bundles/Resources/Unit/";
+		List<string> units = new List<string> { "2000" };
+		if (Directory.Exists(folder)) foreach (string file in Directory.GetFiles(folder, "*.prefab")) units.Add(Path.GetFileNameWithoutExtension(file));
+		object assets = Find("AssetManager").GetMethod("GetInstance").Invoke(null, null);
+		foreach (string id in units)
+			PrefabWithout(assets.GetType().GetMethod("LoadAsset").Invoke(assets, new object[] { "Unit/" + id + ".prefab", null }) as GameObject, "Unit", "Horse", "panel", "Speaker", "questGoal");
+		GameObject unit = Child(root, "UnitPanel");
+		Component panel = Add(unit, "ChangeUnitPanel");
+		Input(unit, "InputID", Child(unit, "IDLabel").AddComponent<UILabel>());
+		Set(panel, "InputID", Child(unit, "InputID").GetComponent<UIInput>());
+		Set(mode, "UnitPanel", panel);
+		foreach (string method in new[] { "ChangeUnit", "ChangeU_Next", "ChangeU_Last" })
+			Button(Child(unit, method + "Button"), panel, method);
+		GameObject prefabs = Child(root, "Prefabs");
+		prefabs.SetActive(false);
+		foreach (string[] list in new[] { new[] { "SkillPanel", "SkillPreviewPanel", "skillCardPrefab", "MP_SkillCard", "UseSkill" }, new[] { "WeaponPanel", "WeaponList", "DialogPrefab", "WeaponCard", "select" } })
+		{
+			GameObject go = Child(root, list[0]);
+			Component c = Add(go, list[1]);
+			Set(c, "scrollView", go.AddComponent<UIScrollView>());
+			Set(c, "grid", Child(go, "Grid").AddComponent<UIGrid>());
+			GameObject card = Child(prefabs, list[3]);
+			Component cc = Add(card, list[3]);
+			Set(cc, "skillName", Child(card, "Label").AddComponent<UILabel>());
+			Button(card, cc, list[4]);
+			Set(c, list[2], card);
+			Set(mode, list[0], go);
+		}
+		Component skills = Of(Field(mode, "SkillPanel"), "SkillPreviewPanel");
+		Button(Child(root, "SkillListButton"), skills, "InitialList");
+		Button(Child(root, "FilterButton"), skills, "FilterSkillList");
+		Button(Child(root, "SkillButton"), mode, "ControlSkillPanel");
+		Button(Child(root, "WeaponButton"), mode, "showWeapon");
+		Prepare(root);
 	}
 
 	// The stage editor (played from the editor): the battle scene with StagePreviewMode in place of

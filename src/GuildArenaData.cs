@@ -121,6 +121,7 @@ public class KnightGuildArenaData {
 	
 	public void SetNewData (KnightGuildArenaData data) {
 		this.enemyNum = data.enemyNum;
+		this.leftTime = data.leftTime;
 
 		if (data.ourArenaData != null) {
 			this.ourArenaData = data.ourArenaData;

@@ -201,6 +201,7 @@ public class KightsGuildArenaMode : MonoBehaviour
                         // the refreshed time, then the same time again below.
                         if (kgao.Success)
                         {
+                            basicPanel.SetResultPage();
                             break;
                         }
                         else if (kgao.ReloadData)

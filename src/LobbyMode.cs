@@ -1232,6 +1232,8 @@ public class LobbyMode : MonoBehaviour
     IEnumerator LaunchRaid()
     {
         instance.MainCamera.FreezeScene(true);
+        var raid = QuestGroupObject.GetMostOKRaidQuest();
+        RaidPanel.GetComponent<RaidPanel>().Setup(raid.Key.Key, raid.Key.Value);
         RaidPanel.SetActive(true);
         yield break;
     }

@@ -660,6 +660,7 @@ public class RaidPanel : MonoBehaviour
                 return;
 
             playerAvatarList = ao;
+            ClientData.instance.raidAvatarCache = ao;
         }, null);
         while (fetchAvatar.MoveNext())
             yield return fetchAvatar.Current;

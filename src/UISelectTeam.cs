@@ -41,6 +41,8 @@ public class UISelectTeam : UISelector {
   IEnumerator SubmitTeam()
   {
       yield return null;
+      IEnumerator e = LobbyMode.instance.CommitTeamDataBackground();
+      while (e.MoveNext()) yield return e.Current;
   }
 
   void OnSelectCard(UISelectorNode node)
@@ -353,6 +355,7 @@ public class UISelectTeam : UISelector {
       else
         mainMenu.Open();
         base.Close();
+        CoroutineHub.GetInstance().StartCoroutine(SubmitTeam());
     }
     
     public void ChangeNextPropertyLabel()

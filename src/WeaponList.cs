@@ -110,6 +110,7 @@ public class WeaponList : MonoBehaviour {
     }
 	
 	public void updateList() {
+		StartCoroutine(open());
 	}
 	
 	// Update is called once per frame

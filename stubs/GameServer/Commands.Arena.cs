@@ -1,10 +1,12 @@
 // Stand-in for the game's server: the guild arena (GvG) calls of src/KnightGuildArena.cs — enter,
 // the round's state (KnightGuildArenaData, only chat and log newer than the times sent), the teams'
-// cool-downs, attack, defend, repair, buying off a cool-down, chat, a battle's end and the round's
-// end. Seed data: Data/Arena.json. Failures answer, in "result", base64 UTF-8 JSON of the client's
-// ClientMsgObject {msg: caption key, act: flags (1 success, 2 show, 4 reload, 8 retry, 32 reset)}.
+// cool-downs, attack, defend (against the enemies waiting at the castle), repair, buying off a
+// cool-down, chat, a battle's end and the round's end. Seed data: Data/Arena.json. Failures answer,
+// in "result", base64 UTF-8 JSON of the client's ClientMsgObject {msg: caption key, act: flags
+// (1 success, 2 show, 4 reload, 8 retry, 32 reset)}.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -77,9 +79,9 @@ namespace GameServer
 			return cds;
 		}
 
-		void ArenaInfo(string guildID, int type, string mainUser, int value)
+		void ArenaInfo(string guildID, int type, string mainUser, int value, string subUser = "")
 		{
-			((JsonArray)Arena()["info"]).Add(new JsonObject { ["guildID"] = guildID, ["type"] = type, ["mainUser"] = mainUser, ["subUser"] = string.Empty, ["value"] = value, ["time"] = NowSec() * 1000 + ((JsonArray)Arena()["info"]).Count });
+			((JsonArray)Arena()["info"]).Add(new JsonObject { ["guildID"] = guildID, ["type"] = type, ["mainUser"] = mainUser, ["subUser"] = subUser, ["value"] = value, ["time"] = NowSec() * 1000 + ((JsonArray)Arena()["info"]).Count });
 		}
 
 		static string AvatarName(Player p)
@@ -122,7 +124,7 @@ namespace GameServer
 			JsonObject g = Guild(guildID), eg = Guild(enemyID);
 			return new JsonObject
 			{
-				["enemyNum"] = 0,
+				["enemyNum"] = side["attackers"] is JsonArray waiting ? waiting.Count : 0,
 				["ourArenaData"] = SideRow(g == null ? guildID : (string)g["name"], side),
 				["enemyArenaData"] = SideRow(eg == null ? enemyID : (string)eg["name"], enemy),
 				["leftTime"] = ArenaLeftTime(),
@@ -168,8 +170,18 @@ namespace GameServer
 				ArenaInfo(GuildOf(p), 1, AvatarName(p), 0);
 				return Ok(new JsonObject { ["state"] = 1, ["endTime"] = NowSec(), ["serverTime"] = NowSec() });
 			}
-			// Nobody attacks in the stand-in's round: a defender has no one to face.
-			return ArenaFailure("GVGCancelAttackLabel", 2 | 32);
+			// A defender faces the first enemy waiting at his guild's castle (Data/Arena.json's
+			// attackers), on the arena's map, sent with the answer (state 2: in a battle, not
+			// attacking); with nobody waiting, the defence is called off.
+			JsonArray attackers = side["attackers"] as JsonArray;
+			if (attackers == null || attackers.Count == 0) return ArenaFailure("GVGCancelAttackLabel", 2 | 32);
+			string attacker = (string)attackers[0];
+			attackers.RemoveAt(0);
+			ArenaInfo(GuildOf(p), 5, AvatarName(p), 0, attacker);
+			int questID = (int)Arena()["questID"];
+			string map = File.ReadAllText(Files.Find(Path.Combine("..", "..", "Resources", "StaticData", "QuestData", questID + ".txt")));
+			JsonObject masterData = new JsonObject { ["path"] = "StaticData/QuestData/" + questID + ".txt", ["data"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(map)) };
+			return Ok(new JsonObject { ["state"] = 2, ["questID"] = questID, ["stageID"] = (int)Arena()["stageID"], ["masterData"] = masterData });
 		}
 
 		// An attacker goes into battle at once (the stand-in's round has no defender to wait for),

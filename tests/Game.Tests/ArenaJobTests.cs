@@ -180,6 +180,47 @@ public class ArenaJobTests : IDisposable
 		Until("homepage/Marquee0:", 400);
 	}
 
+	// Job 57, the round's results, defence and the round's end: the GVG page's reward button opens
+	// the round's results (the configured page) in the home page's web view; an enemy waits at the
+	// castle (the page counts him); defending with the first team fights him on the arena's map
+	// (ToFaceGuildAttack, then CreateStage) and a retreat comes back to the arena; with nobody left
+	// to face, the next defence is called off with the game's message. When the round's time runs
+	// out, its end is asked for (AskArenaEnd) and the result page shows.
+	[Fact]
+	public void GuildArenaDefendsThenTheRoundEndsOnTheResultPage()
+	{
+		player.userData["guildID"] = "G1";
+		player.userData["guildJob"] = "member";
+		player.userData["knightGVGTeam"] = JsonNode.Parse("{\"gt0\":[2001],\"gt1\":[2002],\"gt2\":[0]}");
+		SignIn();
+		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
+		Run("click " + Frame + "homepage/knightsGuildButton");
+		Until("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
+		Run("click " + Frame + "knightspage/tabBar/GVGTab");
+		Run("click " + Frame + "knightsgvg/RewardButton");
+		object view = typeof(WebViewFrame).GetField("webViewObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(BaseLobbyMode.instance.GetHomePageWebView().webViewFrame);
+		Assert.Equal(ClientData.GetGVGPageSettings().resultWebURL, ((WebViewObject)view).Url);
+		Run("click " + Frame + "knightsgvg/StartButton");
+		Until("GVGbasicPage/enemyAttackNumLabel: 1\n", 300);
+		Run("click GVGbasicPage/basicPage/DefendButton");
+		Run("click GVGbasicPage/attackPage/Team1");
+		Until("TurnCaption: 1/", 400);
+		Assert.Equal(new[] { 2001 }, new SortedSet<int>(SceneController.GetInstance().Units.FindAll(u => u.Team == 0).ConvertAll(u => u.UnitID)));
+		Run("click StageMode/RetreatButton");
+		Until("StageMode/MsgBox/Message: Retreat msg");
+		Run("click StageMode/MsgBox/YesButton");
+		Until("GVGbasicPage/enemyAttackNumLabel: 0\n", 600);
+		Run("click GVGbasicPage/basicPage/DefendButton");
+		Run("click GVGbasicPage/attackPage/Team2");
+		Until("GVGbasicPage/msgBox/Message: GVG cancel attack label", 300);
+		Run("click GVGbasicPage/msgBox/YesButton");
+		// The round's time runs out (the stand-in's clock for it set to now).
+		object commands = typeof(GameServer.Server).GetField("commands", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(server);
+		commands.GetType().GetField("arenaEnd", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(commands, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+		string end = Until("GVGbasicPage/resultPage/CloseButton", 600);
+		Assert.DoesNotContain("GVGbasicPage/basicPage/DefendButton", end);
+	}
+
 	JsonArray Zones()
 	{
 		using (System.Net.Http.HttpClient http = new System.Net.Http.HttpClient())

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 using static HostSteps;
@@ -105,5 +106,42 @@ public class EditorJobTests : IDisposable
 		Assert.Equal("message", story[0].message);
 		Assert.Equal("Hello there", story[1].message);
 		Assert.Equal(3, story[1].faceID);
+	}
+
+	// The model and skill viewer (scene Preview, PreviewMode): it opens on unit 2000, its unit list
+	// read from the project's unit folder; a typed id shows that unit standing idle, and the weapon
+	// list the weapons of its types. The skill list holds a card per skill; the filter keeps only skills with effects (none of the shipped
+	// ones), a second press shows all; a card plays its skill on the model, which then goes back
+	// to idle.
+	[Fact]
+	public void ViewerShowsAUnitAndPlaysItsSkill()
+	{
+		Directory.CreateDirectory(Path.Combine(assets, "Bundles/Resources/Unit"));
+		foreach (string id in new[] { "2001", "3003" }) File.WriteAllText(Path.Combine(assets, "Bundles/Resources/Unit", id + ".prefab"), "");
+		GameHost.Start("Preview");
+		Until("PreviewMode/UnitPanel/IDLabel: 2000");
+		EngineHost.Step(3);
+		ModelRoot root = PreviewMode.instance.SceneRoot;
+		Assert.Equal(new[] { 0, 1, 2001, 3003 }, PreviewMode.instance.unitList.OrderBy(i => i));
+		Run("type PreviewMode/UnitPanel/InputID 2001");
+		Run("click PreviewMode/UnitPanel/ChangeUnitButton");
+		EngineHost.Step(1);
+		Assert.Equal("2001(Clone)", root.UnitModel.name);
+		Assert.True(root.UnitModel.animation.IsPlaying("Idle"));
+		Run("click PreviewMode/WeaponButton");
+		Until("PreviewMode/WeaponPanel/Grid/000002/Label: Weapon_8");
+
+		Run("click PreviewMode/SkillButton");
+		Run("click PreviewMode/SkillListButton");
+		Run("click PreviewMode/FilterButton");
+		EngineHost.Step(1);
+		Assert.DoesNotContain("SkillPanel/Grid/0000", GameHost.Screen());
+		Run("click PreviewMode/FilterButton");
+		Until("PreviewMode/SkillPanel/Grid/000008/Label: Skill_8");
+		Run("click PreviewMode/SkillPanel/Grid/000004");
+		EngineHost.Step(1);
+		Assert.True(root.UnitModel.animation.IsPlaying("Attack"));
+		EngineHost.Step(30);
+		Assert.True(root.UnitModel.animation.IsPlaying("Idle"));
 	}
 }

@@ -318,4 +318,40 @@ public class GuildJobTests : IDisposable
 		Assert.True(seen, "not on screen: " + text + "\n" + screen);
 		return screen;
 	}
+
+	// The guild list's sort page offers the guild keys; a key renames each card by it (the grid
+	// orders by name): by ranking Riverwatch (2) goes before Oakhall (1), by level Oakhall (2)
+	// before Riverwatch (1). The emblem picker's sort page offers the unit keys.
+	[Fact]
+	public void GuildListAndEmblemPickerSortByTheChosenKey()
+	{
+		Enter();
+		Run("click " + Frame + "knightsfreemain/ListViewButton");
+		string grid = Frame + "knightslistview/itemGrid/";
+		Until("knightInfoPrefab(Clone)2/nameLabel: Riverwatch", 200);
+		foreach (string[] sort in new[] { new[] { "GuildRanking", "999997G2/nameLabel: Riverwatch", "999998G1/nameLabel: Oakhall" }, new[] { "GuildLevel", "999997G1/nameLabel: Oakhall", "999998G2/nameLabel: Riverwatch" } })
+		{
+			Run("click " + Frame + "knightslistview/SortButton");
+			Until(Frame + "sortingpage/ForGuilds/" + sort[0] + "\n");
+			Run("click " + Frame + "sortingpage/ForGuilds/" + sort[0]);
+			string screen = Until(Frame + "knightslistview/SortLabel: " + Caption.Get(sort[0]) + "\n");
+			Assert.Contains(grid + sort[1] + "\n", screen);
+			Assert.Contains(grid + sort[2] + "\n", screen);
+			Assert.DoesNotContain(Frame + "sortingpage/", screen);
+		}
+
+		Run("click " + Frame + "knightspage/BackButton");
+		Until(Frame + "knightsfreemain/createButtonCtrl\n");
+		Run("type " + Frame + "knightsfreemain/InputBox Sunfort");
+		Run("click " + Frame + "knightsfreemain/createButtonCtrl");
+		Until(Frame + "knightsselecticon/TheGrid/002002\n", 200);
+		Run("click " + Frame + "knightsselecticon/SortButton");
+		Until(Frame + "sortingpage/ForUnits/Rare\n");
+		Assert.DoesNotContain(Frame + "sortingpage/ForGuilds/", GameHost.Screen());
+		Run("click " + Frame + "sortingpage/ForUnits/Rare");
+		// Each card is renamed by the key (999999 less the rarity and one), no longer by its id.
+		string picker = Until(Frame + "knightsselecticon/sortKeyLabel: " + Caption.Get("Rare") + "\n");
+		Assert.Contains(Frame + "knightsselecticon/TheGrid/999995/NameLabel: unit_2001\n", picker);
+		Assert.DoesNotContain(Frame + "knightsselecticon/TheGrid/002002\n", picker);
+	}
 }

@@ -215,14 +215,15 @@ public class ItemJobTests : IDisposable
 		Assert.Contains("g3", player.userData["gifts"].ToJsonString());
 	}
 
-	// The skill tab: sorted by level, filtered by type (the filter page's type off), the shown
-	// skill upgraded with a fragment item and taken to the equip page.
+	// The skill tab: sorted by level (a skill at its highest level takes no item), filtered by
+	// type (the filter page's type off), the shown skill upgraded with a fragment item and taken
+	// to the equip page.
 	[Fact]
 	public void SkillTabSortsFiltersUpgradesAndEquipsASkill()
 	{
 		player.userData["items"] = new JsonArray(new JsonObject { ["id"] = 3, ["num"] = 2 });
 		player.userData["skills"] = new JsonArray(new JsonObject { ["id"] = 5, ["num"] = 1 }, new JsonObject { ["id"] = 7, ["num"] = 1 });
-		player.userData["skillObjs"] = new JsonArray(new JsonObject { ["id"] = 5, ["lv"] = 1, ["exp"] = 0 }, new JsonObject { ["id"] = 7, ["lv"] = 1, ["exp"] = 500 });
+		player.userData["skillObjs"] = new JsonArray(new JsonObject { ["id"] = 5, ["lv"] = 1, ["exp"] = 0 }, new JsonObject { ["id"] = 7, ["lv"] = 1, ["exp"] = 999999 });
 		Refresh();
 		const string Card = Frame + "backpackpage/recycleGrid/scPrefab(Clone)";
 		Run("click " + Frame + "bottomicon/SkillsButton");
@@ -233,6 +234,19 @@ public class ItemJobTests : IDisposable
 		Run("click " + Frame + "sortingpage/ForSkills/Level");
 		string screen = Until("backpackpage/sortKeyLabel: Level");
 		Assert.True(screen.IndexOf(Card + "/NameLabel: Skill_7") < screen.IndexOf(Card + "/NameLabel: Skill_5"), screen);
+		// Skill_7 is at its highest level: its upgrade page shows no result and no commit, and
+		// takes no item.
+		Run("click " + Card + "#1");
+		Run("click " + Frame + "switchcontentpage/BackpackContent/UpgradeButton");
+		Until("skillupgradepage/TheGrid/MaterialCardPrefab(Clone)/AmountUpButton");
+		Run("click " + Frame + "skillupgradepage/TheGrid/MaterialCardPrefab(Clone)/AmountUpButton#1");
+		EngineHost.Step(10);
+		screen = GameHost.Screen();
+		Assert.DoesNotContain("MaterialCardPrefab(Clone)/UseLabel: 1", screen);
+		Assert.DoesNotContain("skillupgradepage/ResultSkill/", screen);
+		Assert.DoesNotContain("skillupgradepage/UseUpgradeBtn", screen);
+		Run("click " + Frame + "skillupgradepage/BackButton");
+		Until(Card + "/NameLabel: Skill_7");
 
 		Run("click " + Frame + "backpackpage/FilterButton");
 		Until("forSkillGrid/Tactical");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
@@ -231,7 +232,7 @@ public class LegacyJobTests : IDisposable
 	[Fact]
 	public void OldLobbyRaidRoomsAreJoinedAndCreated()
 	{
-		GameServer.Room other = server.Rooms.Create("20001", 10, 10, 0, string.Empty);
+		GameServer.Room other = server.Rooms.Create("20001", 7000, 0, 0, string.Empty);
 		EnterBase();
 		Run("click Icons/Home/icon_raid");
 		Until("LobbyMode/RaidPanel/Grid/RaidHostObjectPrefab(Clone)/Name: " + other.roomUID);
@@ -252,6 +253,61 @@ public class LegacyJobTests : IDisposable
 		Run("click LobbyMode/RaidPanel/CreateButton");
 		Until("LobbyMode/RaidPanel/title: Waiting");
 		Until("LobbyMode/RaidPanel/Grid/RaidMemberObjectPrefab(Clone)/Name: 10001");
-		Assert.Contains(server.Rooms.List(10, 10, 0), r => r.hostID == "10001");
+		Assert.Contains(server.Rooms.List(7000, 0, 0), r => r.hostID == "10001");
+	}
+
+	// Scene "Team" (TeamMode, the team icon): the team view (UISelectTeam) picks a unit for a slot
+	// from the unit list (ChooseTeammate), moves to the next team
+	// (GoNextTeam); closing it sends the teams (CommitTeamData) and the record holds them.
+	[Fact]
+	public void OldTeamSceneEditsTeams()
+	{
+		EnterBase();
+		Run("click Icons/Home/icon_team");
+		Until("scene Team");
+		EngineHost.Step(60);
+		Run("click TeamMode/MainMenu/TeamButton");
+		Until("Cards/Card1/NameLabel: unit_2002");
+		// The view takes its card clicks from its first frame on.
+		EngineHost.Step(1);
+		Run("click TeamMode/SelectTeam/Cards/Card1");
+		Pick("unit_2001");
+		Until("Cards/Card1/NameLabel: unit_2001");
+		Run("click TeamMode/SelectTeam/NextButton");
+		Assert.DoesNotContain("Cards/Card1/NameLabel: unit_", Until("Cards/Card0/NameLabel: Elin"));
+		Run("click TeamMode/SelectTeam/CloseButton");
+		Assert.True(EngineHost.RunUntil(() => (int)player.userData["teamCurrent"] == 1, 200));
+		Assert.Equal("[0,2001]", player.userData["team"]["t0"].ToJsonString());
+		Until("TeamMode/MainMenu/TeamButton");
+	}
+
+	// Status view (a unit from the unit list): its team button opens the team view to move that
+	// unit (SwapTeammate): a slot click swaps it with that slot's unit; closing goes back to the
+	// unit and sends the team.
+	[Fact]
+	public void OldTeamSceneSwapsFromStatusView()
+	{
+		EnterBase();
+		Run("click Icons/Home/icon_team");
+		Until("scene Team");
+		EngineHost.Step(60);
+		Run("click TeamMode/MainMenu/UnitsButton");
+		Pick("unit_2002");
+		Until("StatusView/TitleName: title_2002 unit_2002");
+		Run("click TeamMode/StatusView/teamEditButton");
+		Until("Cards/Card1/NameLabel: unit_2002");
+		EngineHost.Step(1);
+		Run("click TeamMode/SelectTeam/Cards/Card0");
+		Until("Cards/Card0/NameLabel: unit_2002");
+		Run("click TeamMode/SelectTeam/CloseButton");
+		Until("StatusView/TitleName: title_2002 unit_2002");
+		Assert.True(EngineHost.RunUntil(() => player.userData["team"]["t0"].ToJsonString() == "[2002,0]", 200));
+	}
+
+	/// <summary>Clicks the unit list's card named name.</summary>
+	static void Pick(string name)
+	{
+		string line = Until("/NameLabel: " + name + "\n").Split('\n').First(l => l.Contains("CharSelector/Grid/") && l.EndsWith("/NameLabel: " + name));
+		Run("click " + line.Trim().Substring(0, line.Trim().IndexOf("/NameLabel")));
 	}
 }

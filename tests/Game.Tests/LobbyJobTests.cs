@@ -253,9 +253,12 @@ public class LobbyJobTests : IDisposable
 
 		UISprite[] dots = home.bannerIdxGrid.GetComponentsInChildren<UISprite>(false);
 		Assert.Equal(2, dots.Length);
-		foreach (int shown in new[] { 1, 0 })
+		// The page's own timer (real time) may have moved them already: start from the lit dot.
+		int shown = dots[0].spriteName == "board_pagination01" ? 0 : 1;
+		for (int move = 0; move < 2; move++)
 		{
 			home.AutoMoveBanner();
+			shown = 1 - shown;
 			Assert.Equal("board_pagination01", dots[shown].spriteName);
 			Assert.Equal("board_pagination00", dots[1 - shown].spriteName);
 		}

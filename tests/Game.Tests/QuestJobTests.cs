@@ -95,11 +95,13 @@ public class QuestJobTests
 		}
 	}
 
-	// Job 45, a win: stage 1-2 (one weak enemy, won by wiping the enemies, as its condition says)
-	// played with auto battle from the lobby ends on the clear panel, then the result screen (the
-	// stage's gold, its reward, the team's exp), whose continue button steps through to the end;
-	// Quit commits the win (CommitBattleResult, result "true") and the lobby shows the gold, and
-	// the server has the stage passed, its reward given and the team's exp raised.
+	// Job 45, a win: stage 1-2 (one weak enemy, won by wiping the enemies, as its condition says;
+	// its cells strewn with the stage's chests, 10 gold each) played with auto battle from the
+	// lobby: the units that step on a chest open it (CheckChest); the clear panel, then the result
+	// screen (the stage's gold, its reward, the opened chests, the team's exp), whose continue
+	// button shows the chest's item, then steps through to the end; Quit commits the win
+	// (CommitBattleResult, result "true", the opened count) and the lobby shows the gold with the
+	// chests', and the server has the stage passed, its reward given and the team's exp raised.
 	[Fact]
 	public void WinShowsTheResultScreenAndReturnsToTheLobby()
 	{
@@ -123,12 +125,18 @@ public class QuestJobTests
 			string result = Until("UIBattleResultScene/ContinueButton", 900);
 			Assert.Contains("UIBattleResultScene/IncommingGoldLabel: 120", result);
 			Assert.Contains("UIBattleResultScene/RewardItemLabel0: Item_9   x 1", result);
+			Assert.Contains("UIBattleResultScene/PickedItemLabel0: Stage opened chest", result);
 			Assert.Contains("UIBattleResultScene/ExpCard1/Name: Elin", result);
-			// Continue: from the items to the exp page, then the end.
+			int opened = QuestPassData.OpenedChest;
+			Assert.InRange(opened, 1, 3);
+			// Continue: the chest's item, the exp page, then the end.
+			Run("click UIBattleResultScene/ContinueButton");
+			Until("GetItem/label: Pick item at battle caption", 300);
+			Until("UIBattleResultScene/ContinueButton", 300);
 			Run("click UIBattleResultScene/ContinueButton");
 			Until("UIBattleResultScene/ContinueButton", 300);
 			Run("click UIBattleResultScene/ContinueButton");
-			Until("topstate/GoldLabel: 5120", 300);
+			Until("topstate/GoldLabel: " + (5120 + 10 * opened), 300);
 			Assert.Equal("{\"1\":[0,0,1]}", player.userData["questComplete"].ToJsonString());
 			Assert.Equal("{\"1\":2}", player.userData["questProgress"].ToJsonString());
 			// The scroll auto battle used, and the reward's scroll.

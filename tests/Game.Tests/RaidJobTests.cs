@@ -335,6 +335,38 @@ public class RaidJobTests : IDisposable
 		Assert.DoesNotContain("raidwaitingpage/", lobby);
 	}
 
+	// Issue 18, the older lobby's raid panel (scene "Base"): its icon sets the panel on the raid
+	// stage suited to the player; the panel creates a room, a second member joins over the room
+	// channel; the host's start creates and starts the stage, tells the room the battle's
+	// settings and enters the Stage scene with both members' units.
+	[Fact]
+	public void OldLobbyRaidPanelStartsTheRaidForItsMembers()
+	{
+		Run("scene Base");
+		Until("LobbyMode/NameLabel: Mira", 400);
+		Run("click Icons/Home/icon_raid");
+		Until("LobbyMode/RaidPanel/title: Raid Search");
+		Run("click LobbyMode/RaidPanel/CreateButton");
+		Until("RaidMemberObjectPrefab(Clone)/Name: 10001");
+		GameServer.Room room = server.Rooms.Get("RoomUID1");
+		Assert.Equal(7000, room.areaID);
+		Assert.Equal(string.Empty, server.Rooms.Join(room, "20005"));
+		TcpClient peer = Peer("RoomUID1", "20005");
+		Until("RaidMemberObjectPrefab(Clone)/Name: 20005");
+
+		Run("click LobbyMode/RaidPanel/StartButton");
+		string msg = (string)ReadTalk(peer, "talk")["msg"];
+		Assert.StartsWith("_stARtraID_", msg);
+		JsonNode sets = JsonNode.Parse(msg.Substring("_stARtraID_".Length));
+		Assert.Equal(7000, (int)sets["areaID"]);
+		Assert.Equal(2, sets["playerData"].AsArray().Count);
+		Until("scene Stage");
+		string screen = Until("UnitPanel(Clone)/Name: Sena");
+		Assert.Contains("UnitPanel(Clone)/Name: Mira\n", screen);
+		Assert.True(QuestPassData.IsCoOp);
+		Assert.Equal((int)sets["randTableSeed"], QuestPassData.multiData.randTableSeed);
+	}
+
 	/// <summary>Every unit of the team (0 the players, 3 the enemies) falls, and the check the game makes after each action runs.</summary>
 	static void UnitsFall(int team)
 	{

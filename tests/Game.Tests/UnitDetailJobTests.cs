@@ -95,4 +95,35 @@ public class UnitDetailJobTests : IDisposable
 		Run("click " + Detail + "SwitchModelButton");
 		Until(Detail + "SwitchModelLabel: " + Caption.Get("SwitchImage"));
 	}
+
+	// The dismiss list's sort page offers the unit keys and a key re-sorts the list; its filter
+	// page offers the unit elements, and an element taken out hides its units until it is put
+	// back.
+	[Fact]
+	public void UnitListSortsAndFiltersOverTheList()
+	{
+		string list = Frame + "dismissunitpage/";
+		Run("click " + Frame + "bottomicon/DismissUnitButton");
+		Before(Until(list + "TheGrid/000003/NameLabel: unit_4001"), "NameLabel: unit_3003", "NameLabel: unit_4001");
+		Run("click " + list + "SortButton");
+		Until(Frame + "sortingpage/ForUnits/UnitElem");
+		Run("click " + Frame + "sortingpage/ForUnits/UnitElem");
+		string screen = Until(list + "sortKeyLabel: " + Caption.Get("UnitElem"));
+		Assert.DoesNotContain(Frame + "sortingpage/", screen);
+		// The team's unit first, then the others by element (unit_4001's before unit_3003's).
+		Before(screen, "NameLabel: unit_2002", "NameLabel: unit_2001");
+		Before(screen, "NameLabel: unit_4001", "NameLabel: unit_3003");
+
+		Run("click " + list + "FilterButton");
+		Until(Frame + "filterpage/forUnitElement/ScrollView/forUnitGrid/Light");
+		Run("click " + Frame + "filterpage/forUnitElement/ScrollView/forUnitGrid/Light");
+		screen = Until(list + "FilterState/Label: " + Caption.Get("Filtering"));
+		Assert.DoesNotContain("NameLabel: unit_2001", screen);
+		Assert.Contains("NameLabel: unit_2002", screen);
+		Run("click " + Frame + "filterpage/forUnitElement/ScrollView/forUnitGrid/Light");
+		Until(list + "FilterState/Label: " + Caption.Get("Filter"));
+		Until("NameLabel: unit_2001");
+		Run("click " + Frame + "filterpage/CloseButton");
+		Assert.DoesNotContain(Frame + "filterpage/", GameHost.Screen());
+	}
 }
