@@ -3018,6 +3018,9 @@ public static class GameHost
 		EngineHost.FillReferences(prefab);
 		Set(chars, "unitCardPrefab", prefab);
 		Prepare(root);
+		// The status view's tip boxes are panels of their own.
+		foreach (MonoBehaviour mb in root.GetComponentsInChildren<MonoBehaviour>(true))
+			if (mb.GetType().Name == "TipsHintBox" && mb.GetComponent<UIPanel>() == null) mb.gameObject.AddComponent<UIPanel>();
 		foreach (Component c in new[] { menuSwitch, (Component)Get(chars, "Switch"), (Component)Get(skills, "Switch"), Add(team.gameObject, "SwitchSelector") })
 		{
 			Set(c, "GOListDisable", new GameObject[0]);

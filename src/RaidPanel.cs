@@ -514,6 +514,7 @@ public class RaidPanel : MonoBehaviour
         }
 
         QuestPassData.IsCoOp = true;
+        ClientData.instance.raidAvatarCache = QuestPassData.multiData.playerData.ConvertAll(p => p.avatarData);
         QuestPassData.StageID = QuestPassData.multiData.stageID;
         QuestPassData.AreaID = QuestPassData.multiData.areaID;
         QuestPassData.OpenedChest = 0;

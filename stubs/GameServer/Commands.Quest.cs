@@ -15,6 +15,8 @@ namespace GameServer
 		JsonObject questRules;
 		readonly Dictionary<string, JsonObject> startedStages = new Dictionary<string, JsonObject>();
 		readonly Dictionary<string, bool> confirmedStages = new Dictionary<string, bool>();
+		/// <summary>A raid room's stage, as its host created it for every member (by room UID).</summary>
+		readonly Dictionary<string, JsonObject> roomStages = new Dictionary<string, JsonObject>();
 
 		string AnswerQuest(string name, Call call)
 		{
@@ -80,19 +82,31 @@ namespace GameServer
 			confirmedStages[p.UID] = false;
 			// Kept in the user data too: a client restarted mid-battle finds it there to resume.
 			p.userData["stageCache"] = cache;
+			Room room = CallersRoom(call);
+			if (room != null) roomStages[room.roomUID] = cache;
 			return Ok(cache);
 		}
 
-		// The battle has started: its AP is charged once.
+		// The battle has started: its AP is charged once. A raid member who did not create the
+		// stage (the host did, for the room) enters the stage of its room.
 		string ConfirmCreateStage(Call call)
 		{
 			Player p = QuestCaller(call);
 			if (p == null) return Error("-2");
 			JsonObject cache;
-			if (!startedStages.TryGetValue(p.UID, out cache)) return Error("error_BadRequest");
+			if (!startedStages.TryGetValue(p.UID, out cache))
+				foreach (KeyValuePair<string, JsonObject> kv in roomStages)
+				{
+					Room r = server.Rooms.Get(kv.Key);
+					if (r == null || !r.sequence.Contains(p.UID)) continue;
+					startedStages[p.UID] = cache = (JsonObject)kv.Value.DeepClone();
+					confirmedStages[p.UID] = false;
+					break;
+				}
+			if (cache == null) return Error("error_BadRequest");
 			if (!confirmedStages[p.UID])
 			{
-				double ap = AP(p) - (int)cache["cost"];
+				double ap = Math.Max(0, AP(p) - (int)cache["cost"]);
 				p.userData["AP"] = ap.ToString(CultureInfo.InvariantCulture);
 				confirmedStages[p.UID] = true;
 			}
@@ -124,8 +138,11 @@ namespace GameServer
 				if (!(data["questComplete"] is JsonObject complete)) data["questComplete"] = complete = new JsonObject();
 				JsonArray flags = complete[area.ToString()] as JsonArray;
 				if (flags == null) complete[area.ToString()] = flags = new JsonArray();
+				// Entry 0 counts the area's cleared levels (stage and difficulty), entry questID (stages
+				// count from 1) holds the stage's cleared difficulties, one bit each.
 				while (flags.Count <= questID) flags.Add(0);
-				flags[questID] = (int)flags[questID] | (1 << difficulty);
+				if (questID > 0 && ((int)flags[questID] & (1 << difficulty)) == 0) flags[0] = (int)flags[0] + 1;
+				if (questID > 0) flags[questID] = (int)flags[questID] | (1 << difficulty);
 				data["wins"] = (int)data["wins"] + 1;
 				// The stage's exp (doubled when no unit of the player's side fell), shared by the team.
 				JsonArray team = cache["userUnits"][p.UID] as JsonArray;

@@ -107,7 +107,7 @@ namespace GameServer
 				JsonArray flags = p.userData["questComplete"] is JsonObject complete ? complete[area.ToString()] as JsonArray : null;
 				int cleared = 0;
 				if (flags != null)
-					for (int q = 0; q < flags.Count; q++)
+					for (int q = 1; q < flags.Count; q++)
 					{
 						if (questID > -1 && q != questID) continue;
 						int bits = flags[q] == null ? 0 : (int)flags[q];

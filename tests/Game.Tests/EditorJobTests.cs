@@ -60,7 +60,7 @@ public class EditorJobTests : IDisposable
 		EngineHost.Step(1);
 		Assert.Equal(shipped, File.ReadAllText(file));
 
-		Run("type StagePreviewMode/EditPanel/StageInput 0");
+		Run("type StagePreviewMode/EditPanel/StageInput 1");
 		Run("click StagePreviewMode/EditPanel/ChangeButton");
 		Until("TurnCaption: 1/10");
 		EngineHost.Step(30);
@@ -71,7 +71,7 @@ public class EditorJobTests : IDisposable
 		Run("click StagePreviewMode/EditPanel/SaveButton");
 		Until("MsgPanel/Label: 儲存成功");
 
-		QuestPreviewObject saved = QuestPreviewObject.GetQuestObject(0, 1);
+		QuestPreviewObject saved = QuestPreviewObject.GetQuestObject(1, 1);
 		Assert.Equal(2, saved.map[0]);
 		Assert.Equal(saved.width * saved.height - 1, saved.map.FindAll(h => h == 1).Count);
 		Assert.Equal(stages, QuestPreviewObject.GetQuestObjects(1).Length);

@@ -273,11 +273,17 @@ public class LegacyJobTests : IDisposable
 		Run("click TeamMode/SelectTeam/Cards/Card1");
 		Pick("unit_2001");
 		Until("Cards/Card1/NameLabel: unit_2001");
+		// A second pick into an empty slot lists the units again, the replaced one among them. A
+		// player's next click comes a frame later: the list's loading, ended by the close, stops then.
+		EngineHost.Step(1);
+		Run("click TeamMode/SelectTeam/Cards/Card2");
+		Pick("unit_2002");
+		Until("Cards/Card2/NameLabel: unit_2002");
 		Run("click TeamMode/SelectTeam/NextButton");
 		Assert.DoesNotContain("Cards/Card1/NameLabel: unit_", Until("Cards/Card0/NameLabel: Elin"));
 		Run("click TeamMode/SelectTeam/CloseButton");
 		Assert.True(EngineHost.RunUntil(() => (int)player.userData["teamCurrent"] == 1, 200));
-		Assert.Equal("[0,2001]", player.userData["team"]["t0"].ToJsonString());
+		Assert.Equal("[0,2001,2002]", player.userData["team"]["t0"].ToJsonString());
 		Until("TeamMode/MainMenu/TeamButton");
 	}
 
@@ -302,6 +308,31 @@ public class LegacyJobTests : IDisposable
 		Run("click TeamMode/SelectTeam/CloseButton");
 		Until("StatusView/TitleName: title_2002 unit_2002");
 		Assert.True(EngineHost.RunUntil(() => player.userData["team"]["t0"].ToJsonString() == "[2002,0]", 200));
+	}
+
+	// Status view: its promote button sends PromoteUnit and reloads the user data. Unit 2001 would
+	// become 2002, which the player has: refused, nothing spent; 2002 becomes 2003 for its gold and items.
+	[Fact]
+	public void OldTeamScenePromotesFromStatusView()
+	{
+		EnterBase();
+		Run("click Icons/Home/icon_team");
+		Until("scene Team");
+		EngineHost.Step(60);
+		Run("click TeamMode/MainMenu/UnitsButton");
+		Pick("unit_2001");
+		Until("StatusView/TitleName: title_2001 unit_2001");
+		Run("click TeamMode/StatusView/promoteButton");
+		EngineHost.Step(30);
+		Assert.Equal("2001,2002", string.Join(",", ((JsonArray)player.userData["units"]).Select(u => (int)u["id"]).Where(id => id / 1000 == 2)));
+		Assert.Equal(5000, (int)player.userData["gold"]);
+		Run("click TeamMode/backButton");
+		Run("click TeamMode/MainMenu/UnitsButton");
+		Pick("unit_2002");
+		Until("StatusView/TitleName: title_2002 unit_2002");
+		Run("click TeamMode/StatusView/promoteButton");
+		Assert.True(EngineHost.RunUntil(() => ClientData.instance.UserData.GetUnitObjByID(2003) != null, 200));
+		Assert.Equal(0, (int)player.userData["gold"]);
 	}
 
 	/// <summary>Clicks the unit list's card named name.</summary>

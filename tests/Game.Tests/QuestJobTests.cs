@@ -67,7 +67,7 @@ public class QuestJobTests
 			double AP = APOf(player);
 			Boot(data, port);
 			SignIn();
-			// Stage 1-0 (the third card: the page lists the newest stage first).
+			// Stage 1-1 (the third card: the page lists the newest stage first).
 			Deploy("#3");
 			string stage = Until("PanelInfomation/TurnCaption: 1/10", 600);
 			Assert.Contains("scene Stage", stage);
@@ -95,7 +95,7 @@ public class QuestJobTests
 		}
 	}
 
-	// Job 45, a win: stage 1-2 (one weak enemy, won by wiping the enemies, as its condition says;
+	// Job 45, a win: stage 1-3 (one weak enemy, won by wiping the enemies, as its condition says;
 	// its cells strewn with the stage's chests, 10 gold each) played with auto battle from the
 	// lobby: the units that step on a chest open it (CheckChest); the clear panel, then the result
 	// screen (the stage's gold, its reward, the opened chests, the team's exp), whose continue
@@ -137,8 +137,22 @@ public class QuestJobTests
 			Until("UIBattleResultScene/ContinueButton", 300);
 			Run("click UIBattleResultScene/ContinueButton");
 			Until("topstate/GoldLabel: " + (5120 + 10 * opened), 300);
-			Assert.Equal("{\"1\":[0,0,1]}", player.userData["questComplete"].ToJsonString());
-			Assert.Equal("{\"1\":2}", player.userData["questProgress"].ToJsonString());
+			Assert.Equal("{\"1\":[1,0,0,1]}", player.userData["questComplete"].ToJsonString());
+			Assert.Equal("{\"1\":3}", player.userData["questProgress"].ToJsonString());
+			// The progress the result screen showed: 1 level cleared of the area's 12 (4 stages, 3
+			// difficulties each). Back on the stage page the won stage is cleared at easy (not new),
+			// the first is still new; the area card shows the same progress, rounded down.
+			Assert.Contains("UIBattleResultScene/ProgressRateLabel: 8.33%", result);
+			Run("click ____GameObject/UIFrame/maindeploy/BackButton");
+			Until("mainstage/TheGrid/CardPrefab(Clone)");
+			EngineHost.Step(2);
+			QuestStageCard[] cards = GameObject.Find("____GameObject/UIFrame/mainstage/TheGrid").GetComponentsInChildren<QuestStageCard>(false);
+			QuestStageCard won = Array.Find(cards, c => c.stage == 3), first = Array.Find(cards, c => c.stage == 1);
+			Assert.Equal(1, won.diffFinish);
+			Assert.False(won.NewSprite.gameObject.activeSelf);
+			Assert.True(first.NewSprite.gameObject.activeSelf);
+			Run("click ____GameObject/UIFrame/mainstage/BackButton");
+			Until("mainsection/TheGrid/CardPrefab(Clone)/ProgressLabel: 8%", 300);
 			// The scroll auto battle used, and the reward's scroll.
 			Assert.Contains("{\"id\":9,\"num\":2}", player.userData["items"].ToJsonString());
 			Assert.True((int)player.userData["units"][0]["exp"] > exp);
@@ -153,7 +167,7 @@ public class QuestJobTests
 		}
 	}
 
-	// Job 45, a loss, retry, close and retreat: ending stage 1-2's only turn without acting loses
+	// Job 45, a loss, retry, close and retreat: ending stage 1-3's only turn without acting loses
 	// it (the turn limit); Retry commits the loss as a retry and restarts the stage in place (the
 	// server keeps it); losing again, Close hides the panel, and the retreat (StageMode.Exit, yes)
 	// commits result "false" and returns to the lobby. The AP is charged once.
@@ -246,7 +260,7 @@ public class QuestJobTests
 		}
 	}
 
-	// Job 42, a helper: stage 1-3 has a helper's slot, so the start asks for a random ally
+	// Job 42, a helper: stage 1-4 has a helper's slot, so the start asks for a random ally
 	// (RandomAlly), who arrives on turn 2; surviving two turns (the stage's own win condition)
 	// wins it, and after the result screen the game offers the helper, not a friend, a friend
 	// request: Send (AddFriendPanel.Send, the Invite call) shows the game's message, and OK
@@ -294,7 +308,7 @@ public class QuestJobTests
 		}
 	}
 
-	// Job 42, a friend as the helper: on stage 1-3's deploy page the helper's slot opens the ally
+	// Job 42, a friend as the helper: on stage 1-4's deploy page the helper's slot opens the ally
 	// choice, which lists the friends (their data fetched); a friend's card picks that friend's
 	// leader and goes back; the start sends the helper's unit with the team (CreateStage), asks
 	// for no random ally, and the helper stands on the field from the first turn.
@@ -370,7 +384,7 @@ public class QuestJobTests
 	}
 
 	// The home page's quest button, the first area, a stage card (card: "" the first, "#2" the
-	// second: 1-3, 1-2, 1-0), go, and the deploy page's start.
+	// second: 1-4, 1-3, 1-1), go, and the deploy page's start.
 	static void Deploy(string card)
 	{
 		Run("click ____GameObject/UIFrame/homepage/QuestButton");

@@ -367,6 +367,60 @@ public class RaidJobTests : IDisposable
 		Assert.Equal((int)sets["randTableSeed"], QuestPassData.multiData.randTableSeed);
 	}
 
+	// Issue 16, the older lobby's raid panel as a member: the player joins a host's room from the
+	// list; the host (a peer) creates the stage for the room and tells the room the battle's
+	// settings; the member's game enters the Stage, the server confirms the room's stage for it
+	// (its AP charged) and the unit panels name both members.
+	[Fact]
+	public void OldLobbyRaidMemberEntersTheHostsStage()
+	{
+		Run("scene Base");
+		Until("LobbyMode/NameLabel: Mira", 400);
+		Run("click Icons/Home/icon_raid");
+		Until("LobbyMode/RaidPanel/title: Raid Search");
+		var raid = QuestGroupObject.GetMostOKRaidQuest();
+		GameServer.Room room = server.Rooms.Create("20005", raid.Key.Key, raid.Key.Value, 0, string.Empty);
+		TcpClient host = Peer(room.roomUID, "20005");
+		Run("click LobbyMode/RaidPanel/RefreshButton");
+		Until("RaidHostObjectPrefab(Clone)/Name: " + room.roomUID);
+		Run("click LobbyMode/RaidPanel/Grid/RaidHostObjectPrefab(Clone)");
+		Assert.True(Wait(() => room.member.Contains("10001")));
+
+		string[] uids = { "20005", "10001" };
+		string units = "{\"20005\":[2001],\"10001\":[" + ClientData.instance.UserData.GetTeamList(ClientData.instance.UserData.teamCurrent)[0] + "]}";
+		JsonNode hostData = JsonNode.Parse((string)JsonNode.Parse(Post("FetchUserData", "20005", "{\"UIDs\":[\"20005\"]}"))["result"])[0];
+		Assert.Contains("\"error\":\"\"", Post("CreateStage", "20005", "{\"UID\":\"20005\",\"region\":" + raid.Key.Key + ",\"questID\":" + raid.Key.Value + ",\"difficulty\":0,\"hostID\":\"20005\",\"roomUID\":\"" + room.roomUID + "\",\"userUnits\":" + units + "}"));
+		UserDataObject[] udos = { LitJson.JsonMapper.ToObject<UserDataObject>(hostData.ToJsonString()), ClientData.instance.UserData };
+		StageSettingData sets = new StageSettingData { areaID = raid.Key.Key, stageID = raid.Key.Value, randTableSeed = 4321, randTableSize = 2000 };
+		foreach (QuestPreviewObject.UnitSlot e in raid.Value.enemys)
+			sets.units.Add(new UnitSaveData { ID = e.id, team = 3, gridPos = new Point(e.x, e.y), HP = -1, Lv = raid.Value.levels[0], aiType = e.aiType, ownerUID = "AI", initIdx = sets.units.Count });
+		for (int i = 0; i < uids.Length; i++)
+		{
+			int unitID = udos[i].GetTeamList(udos[i].teamCurrent)[0];
+			QuestPreviewObject.UnitSlot a = raid.Value.allies[i];
+			UnitSaveData u = new UnitSaveData { team = 0, gridPos = new Point(a.x, a.y), ownerUID = uids[i], initIdx = sets.units.Count };
+			u.BakeFromUserData(udos[i], unitID);
+			sets.units.Add(u);
+			MultiPlayUserData m = new MultiPlayUserData { UID = uids[i], avatarData = LitJson.JsonMapper.ToObject<AvatarObject>(server.Players.Get(uids[i]).avatar.ToJsonString()) };
+			m.BakeFromUserData(udos[i], unitID);
+			sets.playerData.Add(m);
+		}
+		double ap = double.Parse(player.userData["AP"].ToString(), System.Globalization.CultureInfo.InvariantCulture);
+		Talk(host, "talk", "\"msg\":" + System.Text.Json.JsonSerializer.Serialize("_stARtraID_" + LitJson.JsonMapper.ToJson(sets)));
+
+		Until("scene Stage");
+		string screen = Until("UnitPanel(Clone)/Name: Sena");
+		Assert.Contains("UnitPanel(Clone)/Name: Mira\n", screen);
+		Assert.True(Wait(() => double.Parse(player.userData["AP"].ToString(), System.Globalization.CultureInfo.InvariantCulture) < ap), GameHost.Screen());
+		Assert.DoesNotContain("MsgBox/Message:", GameHost.Screen());
+	}
+
+	string Post(string name, string uid, string param)
+	{
+		using (System.Net.Http.HttpClient http = new System.Net.Http.HttpClient())
+			return http.PostAsync("http://127.0.0.1:" + server.Port + "/" + name, new System.Net.Http.StringContent("{\"uid\":\"" + uid + "\",\"param\":" + param + "}")).Result.Content.ReadAsStringAsync().Result;
+	}
+
 	/// <summary>Every unit of the team (0 the players, 3 the enemies) falls, and the check the game makes after each action runs.</summary>
 	static void UnitsFall(int team)
 	{
