@@ -2007,13 +2007,14 @@ public static class GameHost
 	}
 
 	// The guild's arena page (/knightsgvg/, the guild frame's GVG tab): start (into the arena's
-	// scene) and the round's results.
+	// scene), the round's results and the GvG team's page.
 	static void GuildArenaEntry(GameObject frame)
 	{
 		Component page = Page(frame, "/knightsgvg/");
 		if (page == null) return;
 		Button(Child(page.gameObject, "StartButton"), page, "StartGVG");
 		Button(Child(page.gameObject, "RewardButton"), page, "ClickOnRewardButton");
+		Button(Child(page.gameObject, "EditTeamButton"), page, "EditGVGTeam");
 	}
 
 	// Scene "GuildArena": the arena's mode over its page (GVGbasicPage: the round's top bar; the

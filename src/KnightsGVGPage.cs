@@ -86,5 +86,6 @@ public class KnightsGVGPage : UIFramePage
 
     public void EditGVGTeam()
     {
+        UIFrameManager.GoURL("/editknightteampage/");
     }
 }

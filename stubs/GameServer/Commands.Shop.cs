@@ -169,6 +169,16 @@ namespace GameServer
 			return u["limit"] != null ? (int)u["limit"] : 0;
 		}
 
+		// The unit's entry in the library, its maxLimit raised to the unit's limit.
+		static void AddToLibrary(Player p, int id)
+		{
+			JsonArray library = ListOf(p, "unitsLibrary");
+			int limit = UnitLimit(p, id);
+			JsonObject known = Find(library, "id", id);
+			if (known == null) library.Add(new JsonObject { ["id"] = id, ["maxLimit"] = limit });
+			else if ((int)known["maxLimit"] < limit) known["maxLimit"] = limit;
+		}
+
 		/// <summary>
 		/// Takes price in coin ("gem", "gold", "karma", "item" or "skill" with payID, or
 		/// "Item_&lt;id&gt;"); the error key when the player has too little, else null.
@@ -216,11 +226,7 @@ namespace GameServer
 							units.Add(new JsonObject { ["id"] = id, ["lv"] = 1, ["exp"] = 0, ["limit"] = 0, ["userID"] = p.UID });
 						else
 							u["limit"] = Math.Min(MaxUnitLimit, (u["limit"] != null ? (int)u["limit"] : 0) + 1);
-						JsonArray library = ListOf(p, "unitsLibrary");
-						int limit = UnitLimit(p, id);
-						JsonObject known = Find(library, "id", id);
-						if (known == null) library.Add(new JsonObject { ["id"] = id, ["maxLimit"] = limit });
-						else if ((int)known["maxLimit"] < limit) known["maxLimit"] = limit;
+						AddToLibrary(p, id);
 					}
 					break;
 				case 3: p.userData["gold"] = IntOf(p, "gold") + amount; break;

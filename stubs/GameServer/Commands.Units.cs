@@ -277,6 +277,7 @@ namespace GameServer
 			p.userData["gold"] = IntOf(p.userData, "gold") - gold;
 			unit["id"] = next;
 			unit["limit"] = 0;
+			AddToLibrary(p, next);
 			foreach (string key in new[] { "team", "knightGVETeam", "knightGVGTeam" })
 				if (p.userData[key] is JsonObject teams)
 					foreach (KeyValuePair<string, JsonNode> kv in teams)

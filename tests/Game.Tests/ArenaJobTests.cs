@@ -146,6 +146,14 @@ public class ArenaJobTests : IDisposable
 		Run("click " + Frame + "homepage/knightsGuildButton");
 		Until("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
 		Run("click " + Frame + "knightspage/tabBar/GVGTab");
+		// The page's team button opens the guild team page on the GvG team; a change is sent at once.
+		Run("click " + Frame + "knightsgvg/EditTeamButton");
+		Until("Teammate0/NameLabel: unit_2001");
+		Run("click " + Frame + "editknightteampage/Teammates/GridUI/Teammate1");
+		Until("changeknightteammatepage/TheGrid/000000/NameLabel: unit_3003");
+		Run("click " + Frame + "changeknightteammatepage/TheGrid/000000");
+		Until("Teammate1/NameLabel: unit_3003");
+		Assert.True(EngineHost.RunUntil(() => player.userData["knightGVGTeam"]["gt0"].ToJsonString() == "[2001,3003]", 100));
 		Run("click " + Frame + "knightsgvg/StartButton");
 		string screen = Until("GVGbasicPage/myDefendNumLabel: 800 /1000", 300);
 		Assert.Contains("GVGbasicPage/myKnightName: Oakhall\n", screen);

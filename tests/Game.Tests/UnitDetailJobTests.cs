@@ -58,7 +58,7 @@ public class UnitDetailJobTests : IDisposable
 
 	// The library lists by ID; its sort page offers the unit keys with the level keys shut for the
 	// library, and a key re-sorts the list. The detail page of a card steps through the player's
-	// library units in that order (wrapping), and shows the passive skill's and class's info.
+	// library units in that order, and shows the passive skill's and class's info.
 	[Fact]
 	public void LibrarySortsByTheChosenKeyAndTheDetailPageBrowsesInThatOrder()
 	{
@@ -78,7 +78,7 @@ public class UnitDetailJobTests : IDisposable
 		Run("click " + Library + "TheGrid/000001#1");
 		Until(Detail + "unit/NameLabel: unit_2002");
 		// Each step ends a moment after the unit shows (a press before then is dropped).
-		foreach (string[] step in new[] { new[] { "NextBtn", "unit_2001" }, new[] { "NextBtn", "unit_2002" }, new[] { "PrevBtn", "unit_2001" } })
+		foreach (string[] step in new[] { new[] { "NextBtn", "unit_2001" }, new[] { "NextBtn", "unit_3003" }, new[] { "PrevBtn", "unit_2001" } })
 		{
 			Run("click " + Detail + step[0]);
 			Until(Detail + "unit/NameLabel: " + step[1]);
