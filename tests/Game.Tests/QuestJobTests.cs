@@ -12,11 +12,7 @@ public class QuestJobTests
 	[Fact]
 	public void TutorialBattleFromTheStartEndsBackInOp()
 	{
-		string resources = EngineHost.ResourcesRoot;
-		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
-		int port = FreePort();
-		GameServer.Server server = GameServer.Server.Start(port, 0);
-		try
+		Play((server, data, port) =>
 		{
 			Boot(data, port);
 			Until("InitMode/TouchObject");
@@ -38,14 +34,7 @@ public class QuestJobTests
 			Until("StageMode/MsgBox/YesButton");
 			Run("click StageMode/MsgBox/YesButton");
 			Until("scene Op", 300);
-		}
-		finally
-		{
-			server.Stop();
-			EngineHost.Reset();
-			EngineHost.ResourcesRoot = resources;
-			if (Directory.Exists(data)) Directory.Delete(data, true);
-		}
+		});
 	}
 
 	// Jobs 41-44 from the lobby (the sign-in account 10001 is given 20001's record): the home
@@ -57,11 +46,7 @@ public class QuestJobTests
 	[Fact]
 	public void LobbyQuestBattle()
 	{
-		string resources = EngineHost.ResourcesRoot;
-		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
-		int port = FreePort();
-		GameServer.Server server = GameServer.Server.Start(port, 0);
-		try
+		Play((server, data, port) =>
 		{
 			GameServer.Player player = Elin(server);
 			double AP = APOf(player);
@@ -85,14 +70,7 @@ public class QuestJobTests
 			// follows and the second turn begins.
 			Until("PanelInfomation/TurnCaption: 2/10", 1500);
 			Assert.True(first.gridPos.X != x || first.gridPos.Y != y, "the unit did not move");
-		}
-		finally
-		{
-			server.Stop();
-			EngineHost.Reset();
-			EngineHost.ResourcesRoot = resources;
-			if (Directory.Exists(data)) Directory.Delete(data, true);
-		}
+		});
 	}
 
 	// Job 45, a win: stage 1-3 (one weak enemy, won by wiping the enemies, as its condition says;
@@ -105,11 +83,7 @@ public class QuestJobTests
 	[Fact]
 	public void WinShowsTheResultScreenAndReturnsToTheLobby()
 	{
-		string resources = EngineHost.ResourcesRoot;
-		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
-		int port = FreePort();
-		GameServer.Server server = GameServer.Server.Start(port, 0);
-		try
+		Play((server, data, port) =>
 		{
 			GameServer.Player player = Elin(server);
 			int exp = (int)player.userData["units"][0]["exp"];
@@ -157,14 +131,7 @@ public class QuestJobTests
 			Assert.Contains("{\"id\":9,\"num\":2}", player.userData["items"].ToJsonString());
 			Assert.True((int)player.userData["units"][0]["exp"] > exp);
 			Assert.Null(player.userData["stageCache"]);
-		}
-		finally
-		{
-			server.Stop();
-			EngineHost.Reset();
-			EngineHost.ResourcesRoot = resources;
-			if (Directory.Exists(data)) Directory.Delete(data, true);
-		}
+		});
 	}
 
 	// Job 45, a loss, retry, close and retreat: ending stage 1-3's only turn without acting loses
@@ -174,11 +141,7 @@ public class QuestJobTests
 	[Fact]
 	public void LossRetryCloseAndRetreat()
 	{
-		string resources = EngineHost.ResourcesRoot;
-		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
-		int port = FreePort();
-		GameServer.Server server = GameServer.Server.Start(port, 0);
-		try
+		Play((server, data, port) =>
 		{
 			GameServer.Player player = Elin(server);
 			double AP = APOf(player);
@@ -204,14 +167,7 @@ public class QuestJobTests
 			Assert.Equal(2, (int)player.userData["loses"]);
 			Assert.Null(player.userData["stageCache"]);
 			Assert.Equal(AP - 3, APOf(player), 3);
-		}
-		finally
-		{
-			server.Stop();
-			EngineHost.Reset();
-			EngineHost.ResourcesRoot = resources;
-			if (Directory.Exists(data)) Directory.Delete(data, true);
-		}
+		});
 	}
 
 	// Job 43, resume: a battle left by quitting the program (saved after its setup) is taken up
@@ -220,11 +176,7 @@ public class QuestJobTests
 	[Fact]
 	public void InterruptedBattleResumesAtTheNextSignIn()
 	{
-		string resources = EngineHost.ResourcesRoot;
-		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
-		int port = FreePort();
-		GameServer.Server server = GameServer.Server.Start(port, 0);
-		try
+		Play((server, data, port) =>
 		{
 			GameServer.Player player = Elin(server);
 			double AP = APOf(player);
@@ -250,14 +202,7 @@ public class QuestJobTests
 			Run("click SceneController/PanelInfomation/ActionList/EndTurnButton");
 			Until("StageMode/StageClearPanel/retryButton", 600);
 			Assert.Equal(AP - 3, APOf(player), 3);
-		}
-		finally
-		{
-			server.Stop();
-			EngineHost.Reset();
-			EngineHost.ResourcesRoot = resources;
-			if (Directory.Exists(data)) Directory.Delete(data, true);
-		}
+		});
 	}
 
 	// Job 42, a helper: stage 1-4 has a helper's slot, so the start asks for a random ally
@@ -268,11 +213,7 @@ public class QuestJobTests
 	[Fact]
 	public void RandomAllyJoinsAndIsOfferedAFriendRequestAfterTheWin()
 	{
-		string resources = EngineHost.ResourcesRoot;
-		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
-		int port = FreePort();
-		GameServer.Server server = GameServer.Server.Start(port, 0);
-		try
+		Play((server, data, port) =>
 		{
 			Elin(server);
 			Boot(data, port);
@@ -298,14 +239,7 @@ public class QuestJobTests
 			Until("StageMode/MsgBox/Message: Friend request sent", 100);
 			Run("click StageMode/MsgBox/OKButton");
 			Until("scene UISystem", 300);
-		}
-		finally
-		{
-			server.Stop();
-			EngineHost.Reset();
-			EngineHost.ResourcesRoot = resources;
-			if (Directory.Exists(data)) Directory.Delete(data, true);
-		}
+		});
 	}
 
 	// Job 42, a friend as the helper: on stage 1-4's deploy page the helper's slot opens the ally
@@ -315,11 +249,7 @@ public class QuestJobTests
 	[Fact]
 	public void FriendChosenAsTheHelper()
 	{
-		string resources = EngineHost.ResourcesRoot;
-		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
-		int port = FreePort();
-		GameServer.Server server = GameServer.Server.Start(port, 0);
-		try
+		Play((server, data, port) =>
 		{
 			GameServer.Player player = Elin(server);
 			player.userData["friends"] = new System.Text.Json.Nodes.JsonArray("20002");
@@ -344,6 +274,20 @@ public class QuestJobTests
 			Assert.Equal("[0]", player.userData["stageCache"]["userUnits"]["20002"].ToJsonString());
 			// Elin, unit 2002 and the friend's leader.
 			Assert.Equal(3, SceneController.GetInstance().Units.FindAll(u => u.Team == 0).Count);
+		});
+	}
+
+	// The sign-in account 10001 given a copy of the seeded player 20001's avatar and record.
+	/// <summary>A job on a server of its own and a fresh device folder, both gone afterwards.</summary>
+	static void Play(Action<GameServer.Server, string, int> job)
+	{
+		string resources = EngineHost.ResourcesRoot;
+		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
+		int port = FreePort();
+		GameServer.Server server = GameServer.Server.Start(port, 0);
+		try
+		{
+			job(server, data, port);
 		}
 		finally
 		{
@@ -354,7 +298,6 @@ public class QuestJobTests
 		}
 	}
 
-	// The sign-in account 10001 given a copy of the seeded player 20001's avatar and record.
 	static GameServer.Player Elin(GameServer.Server server)
 	{
 		GameServer.Player seeded = server.Players.Get("20001");
@@ -403,11 +346,7 @@ public class QuestJobTests
 	[Fact]
 	public void SupplySkillsFromTheDeployPageThenStart()
 	{
-		string resources = EngineHost.ResourcesRoot;
-		string data = Path.Combine(Path.GetTempPath(), "quest-" + Guid.NewGuid().ToString("N"));
-		int port = FreePort();
-		GameServer.Server server = GameServer.Server.Start(port, 0);
-		try
+		Play((server, data, port) =>
 		{
 			GameServer.Player player = Elin(server);
 			foreach (var unit in player.userData["units"].AsArray())
@@ -430,14 +369,7 @@ public class QuestJobTests
 			Assert.Contains("Teammate0/Skill1Number: x10", GameHost.Screen());
 			Run("click ____GameObject/UIFrame/message/YesButton");
 			Until("PanelInfomation/TurnCaption: 1/1", 600);
-		}
-		finally
-		{
-			server.Stop();
-			EngineHost.Reset();
-			EngineHost.ResourcesRoot = resources;
-			if (Directory.Exists(data)) Directory.Delete(data, true);
-		}
+		});
 	}
 
 	static void Boot(string data, int port)
