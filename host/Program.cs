@@ -13,8 +13,13 @@
 //   key NAME          holds the key down for the next frame (Input.GetKeyDown; the stage editor's keys)
 //   screen            prints the texts of the active labels, then the active buttons' paths
 //   quit              ends
+//   tap PATH          a finger's tap on the object at PATH (a battle map cell: TileRoot/Grid_X_Y)
+//   units             the battle's units: index, team, owner, unit id, cell, HP, acted, AI-run
 //   scene NAME        loads that scene now (e.g. the older lobby "Base" after signing in: it needs
 //                     the configuration and login that scene 0 makes)
+//   set TYPE.FIELD V  a value the scene file would hold for that object's inspector field (the
+//                     developer's switches, e.g. set SceneController.recording true): applied each
+//                     time a scene builds that object
 // Only "frames" steps the game: click and type act at once and the game reacts on the next frames.
 //
 // Arguments: [--data FOLDER] [--fresh] [--server PORT]. FOLDER is the persistent-data folder (the
@@ -111,6 +116,7 @@ public static class GameHost
 		BaseLobbyMode.isPreloaded = false;
 		Directory.CreateDirectory(persistentDataPath);
 		EngineHost.PersistentDataPath = persistentDataPath;
+		Inspector.Clear();
 		Quit = false;
 	}
 
@@ -256,6 +262,16 @@ public static class GameHost
 		Input(transfer, "TransferInput", Get(mode, "TransferInputLabel") as UILabel);
 		transfer.SetActive(false);
 		Field(mode, "WaitingWindow").SetActive(false);
+		TitleDevButtons(root, mode);
+	}
+
+	// The title's developer buttons: download every asset bundle now (TitleMode.OnClickTestDownloadAll),
+	// and a button whose handler only logs (ButtonTest.Test).
+	static void TitleDevButtons(GameObject root, Component mode)
+	{
+		Button(Child(root, "TestDownloadAllButton"), mode, "OnClickTestDownloadAll");
+		GameObject test = Child(root, "ButtonTest");
+		Button(test, Add(test, "ButtonTest"), "Test");
 	}
 
 	// The lobby's loading screen; it loads UISystemGen additively on first entry.
@@ -325,6 +341,7 @@ public static class GameHost
 		new[] { "/mainsection/", "QuestSectionPage" },
 		new[] { "/mainstage/", "QuestStagePage" },
 		new[] { "/maindeploy/", "DeployPage" },
+		new[] { "/pvpstage/", "QuestStagePage" },
 		new[] { "/selectally/", "SelectAllyPage" },
 		new[] { "/questKnightInfo/", "QuestKnightInfoPage" },
 		new[] { "/rewardinfopage/", "RewardInfoPage" },
@@ -355,6 +372,7 @@ public static class GameHost
 		new[] { "/unitlibrarypage/", "UnitLibraryPage" },
 		new[] { "/achievementtitlepage/", "AchievementTitlePage" },
 		new[] { "/achievementtitlefilterpage/", "AchievementTitleFilterPage" },
+		new[] { "/testpage/", "TestPage" },
 	};
 
 	// The lobby: BaseLobbyMode on ____GameObject (InitPrefab keeps it), the frame manager with the
@@ -396,6 +414,7 @@ public static class GameHost
 		}
 		LobbyHousekeeping(root, frame);
 		QuestPages(frame);
+		PvPStagePage(frame);
 		WeaponPages(root, frame);
 		ShopPages(frame);
 		UnitPages(root, frame);
@@ -411,6 +430,32 @@ public static class GameHost
 		GuildDungeonPages(frame);
 		GuildDungeonTeam(frame);
 		GuildArenaEntry(frame);
+		GoURLField(frame);
+	}
+
+	// The lobby's developer field (TestGoURLButton): an address typed into it, Go opens that page
+	// (UIFrameManager.GoURL, e.g. /testpage/hello), Close closes it.
+	static void GoURLField(GameObject frame)
+	{
+		GameObject go = Child(frame, "TestGoURL");
+		Component field = Add(go, "TestGoURLButton");
+		if (field == null) return;
+		Input(go, "Input", Child(go, "Label").AddComponent<UILabel>());
+		Set(field, "Input", Child(go, "Input").GetComponent<UIInput>());
+		Button(Child(go, "GoButton"), field, "Go");
+		Button(Child(go, "CloseButton"), field, "Close");
+	}
+
+	// The story's log (EventMode.LogPanel, a UILogPanel): the log button shows the lines read so far,
+	// each a copy of the panel's hidden row under its grid; the panel's close button hides it.
+	static void StoryLog(GameObject story, Component em)
+	{
+		Component log = Get(em, "LogPanel") as Component;
+		if (log == null) return;
+		Button(Child(story, "LogButton"), em, "ShowLogPanel");
+		Button(Child(log.gameObject, "CloseButton"), log, "Close");
+		((Component)Get(log, "UILogObjectTemplate")).gameObject.SetActive(false);
+		log.gameObject.SetActive(false);
 	}
 
 	static Component Page(GameObject frame, string url)
@@ -601,6 +646,7 @@ public static class GameHost
 			if (speaker != null && speaker.transform.parent == story.transform) speaker.transform.SetParent(Child(story, "NameBox").transform, false);
 			Button(Child(story, "NextButton"), em, "Next");
 			Button(Child(story, "SkipButton"), em, "Skip");
+			StoryLog(story, em);
 		}
 	}
 
@@ -2167,6 +2213,59 @@ public static class GameHost
 		return c;
 	}
 
+	// A stage page: a card selects its stage, three difficulties and their first-reward chests, the
+	// event log, and go (the deploy page).
+	static void StagePage(Component stage)
+	{
+		EmptyFields noCard = stage.gameObject.AddComponent<EmptyFields>();
+		noCard.target = stage;
+		noCard.fields = new[] { "ActiveStageCard" };
+		Component card = QuestCard(stage, "QuestStageCard");
+		Button(card.gameObject, card, "SelectStage");
+		Button(Child(stage.gameObject, "EasyButton"), stage, "SelectEasy");
+		Button(Child(stage.gameObject, "NormalButton"), stage, "SelectNormal");
+		Button(Child(stage.gameObject, "HardButton"), stage, "SelectHard");
+		// The three difficulties' sprites and their first-reward chests (one button and sprite each).
+		UISprite[] diffs = new UISprite[3];
+		string[] diffButtons = { "EasyButton", "NormalButton", "HardButton" };
+		for (int i = 0; i < 3; i++) diffs[i] = Child(stage.gameObject, diffButtons[i]).GetComponent<UISprite>() ?? Child(stage.gameObject, diffButtons[i]).AddComponent<UISprite>();
+		Set(stage, "diffSprite", diffs);
+		Set(stage, "RewardObjList", Row<UIButton>(Field(stage, "RewardGrid"), "RewardObj", 3));
+		Set(stage, "rewardSprite", Row<UISprite>(Field(stage, "RewardGrid"), "RewardSprite", 3));
+		Button(Field(stage, "EventLogBtn"), stage, "OpenEventLog");
+		Component go = Get(stage, "goStageButton") as Component;
+		Set(go, "goURL", "/maindeploy/");
+		SetRef(go, "location", stage);
+		Button(go.gameObject, stage, "GoStage");
+		Button(go.gameObject, go, "OnIconClick");
+	}
+
+	// The quest page's PvP area: its third tab (where the tab page sends areas from 5000 up, the PvP
+	// maps' area among them), a stage page on the PvP maps set to deploy a PvP battle (its inspector
+	// switch PVP), over the opponents' list (PVPSelectorPanel, filled as the page opens; a card picks
+	// the opponent).
+	static void PvPStagePage(GameObject frame)
+	{
+		Component tab = Page(frame, "/questpage/");
+		Component stage = Page(frame, "/pvpstage/");
+		if (tab == null || stage == null) return;
+		IList all = (IList)Get(tab, "AllTabs");
+		all.Add(null);
+		all.Add(stage);
+		Button(Child(tab.gameObject, "PvPTab"), tab, "openTabC");
+		Set(stage, "positionURL", "/questpage/");
+		Set(stage, "SectionID", PVPObject.PvPAreaID);
+		Set(stage, "PVP", true);
+		StagePage(stage);
+		GameObject list = Child(stage.gameObject, "PVPSelectorPanel");
+		Component panel = Add(list, "PVPSelectorPanel");
+		EngineHost.FillReferences(list);
+		Set(panel, "Cards", new List<PVPObject>());
+		Set(Add(Field(panel, "itemPrefab"), "PVPObject"), "parent", panel);
+		Component card = Holding(panel, "itemPrefab", "PVPObject");
+		Button(card.gameObject, card, "onClick");
+	}
+
 	// The quest pages: a tab page (/questpage/, from the home page's quest button) over the main
 	// areas' list (a card enters its area's stage page), the stage page (a card selects its stage,
 	// three difficulties, the event log, go) and the deploy page (quest info, level bonus, start).
@@ -2200,27 +2299,7 @@ public static class GameHost
 		Button(area.gameObject, area, "EnterSection");
 		Button(area.gameObject, enter, "OnIconClick");
 
-		EmptyFields noCard = stage.gameObject.AddComponent<EmptyFields>();
-		noCard.target = stage;
-		noCard.fields = new[] { "ActiveStageCard" };
-		Component card = QuestCard(stage, "QuestStageCard");
-		Button(card.gameObject, card, "SelectStage");
-		Button(Child(stage.gameObject, "EasyButton"), stage, "SelectEasy");
-		Button(Child(stage.gameObject, "NormalButton"), stage, "SelectNormal");
-		Button(Child(stage.gameObject, "HardButton"), stage, "SelectHard");
-		// The three difficulties' sprites and their first-reward chests (one button and sprite each).
-		UISprite[] diffs = new UISprite[3];
-		string[] diffButtons = { "EasyButton", "NormalButton", "HardButton" };
-		for (int i = 0; i < 3; i++) diffs[i] = Child(stage.gameObject, diffButtons[i]).GetComponent<UISprite>() ?? Child(stage.gameObject, diffButtons[i]).AddComponent<UISprite>();
-		Set(stage, "diffSprite", diffs);
-		Set(stage, "RewardObjList", Row<UIButton>(Field(stage, "RewardGrid"), "RewardObj", 3));
-		Set(stage, "rewardSprite", Row<UISprite>(Field(stage, "RewardGrid"), "RewardSprite", 3));
-		Button(Field(stage, "EventLogBtn"), stage, "OpenEventLog");
-		Component go = Get(stage, "goStageButton") as Component;
-		Set(go, "goURL", "/maindeploy/");
-		SetRef(go, "location", stage);
-		Button(go.gameObject, stage, "GoStage");
-		Button(go.gameObject, go, "OnIconClick");
+		StagePage(stage);
 		Nav(Child(stage.gameObject, "BackButton"), stage, "/questpage/");
 
 		Button(Child(deploy.gameObject, "StartButton"), deploy, "Commit");
@@ -2651,6 +2730,7 @@ public static class GameHost
 
 		GameObject scRoot = Root("SceneController", "SceneController", "StageInputHandler");
 		Component sc = Of(scRoot, "SceneController");
+		ApplyInspector(sc);
 		GameObject cam = Child(scRoot, "MainCamera");
 		cam.AddComponent<Camera>();
 		Set(sc, "MainCamera", Add(cam, "AutoCamara"));
@@ -2801,6 +2881,7 @@ public static class GameHost
 		LegacySNS(Child(root, "SNSPanel"));
 		LegacyPvP(Child(root, "PVPSelectorPanel"));
 		LegacyRaid(Child(root, "RaidPanel"));
+		LegacyTeam(Child(root, "TeamPanel"), lobby);
 		root.SetActive(true);
 		GameObject icons = new GameObject("Icons");
 		foreach (string id in new[] { "icon_quest", "icon_team", "icon_pvp", "icon_sns", "icon_shop", "icon_gift", "icon_sys", "icon_buygems", "icon_gacha", "icon_raid", "Guild/icon_chat" })
@@ -2951,6 +3032,46 @@ public static class GameHost
 		Component card = Holding(panel, "itemPrefab", "LotteryCard");
 		Button(card.gameObject, card, "OnClick");
 		Button(Child(go, "CloseButton"), panel, "Close");
+	}
+
+	// The older lobby's team panel (TeamPanel, opened by LobbyMode.handleLaunchTeamPanel from the lobby's
+	// TeamButton): its views (members, all units), a card per unit (UnitInfo: its change button
+	// deploys or withdraws it, a tap opens the unit's detail), the detail (UnitDetailInfo: browse,
+	// story, skills, dismiss) beside the panel, and the skill list (SkillSelector) it opens.
+	static void LegacyTeam(GameObject go, Component lobby)
+	{
+		Component panel = Of(go, "TeamPanel");
+		if (panel == null) return;
+		Button(Child(lobby.gameObject, "TeamButton"), lobby, "handleLaunchTeamPanel");
+		Button(Field(panel, "Button1stTeam"), panel, "SelectTeam1st");
+		Button(Field(panel, "Button2ndTeam"), panel, "SelectTeam2nd");
+		foreach (string b in new[] { "Button1stTeam", "Button2ndTeam" }) Child(Field(panel, b), "Label").AddComponent<UILabel>();
+		Button(Child(go, "CloseButton"), panel, "Close");
+		Set(Add(Field(panel, "UnitCardPrefab"), "UnitInfo"), "TeamPanel", panel);
+		Component card = Holding(panel, "UnitCardPrefab", "UnitInfo");
+		card.gameObject.AddComponent<UIButton>();
+		Button(Field(card, "ChangeButton"), card, "ChanegeTeam");
+		Component detail = Holding(panel, "UnitDetailInfo", "UnitDetailInfo");
+		detail.transform.SetParent(lobby.transform, false);
+		detail.gameObject.SetActive(false);
+		detail.gameObject.AddComponent<UIPanel>();
+		GameObject story = Field(detail, "StoryGroup");
+		Child(story, "Label").AddComponent<UILabel>();
+		Child(story, "Grid").AddComponent<UIGrid>();
+		story.AddComponent<UIScrollView>();
+		string[][] buttons = { new[] { "dismissButton", "Dismiss" }, new[] { "Skill1", "OnSkillClick1" }, new[] { "Skill2", "OnSkillClick2" },
+			new[] { "Skill3", "OnSkillClick3" }, new[] { "PSkill", "PSkillInfo" } };
+		foreach (string[] b in buttons) Button(Field(detail, b[0]), detail, b[1]);
+		Button(Child(detail.gameObject, "StoryButton"), detail, "TriggerCharacterStory");
+		Button(Child(detail.gameObject, "NextButton"), detail, "NextDetailInfo");
+		Button(Child(detail.gameObject, "LastButton"), detail, "LastDetailInfo");
+		Button(Child(detail.gameObject, "CloseButton"), detail, "Close");
+		Component selector = Get(lobby, "SkillSelector") as Component;
+		selector.gameObject.SetActive(false);
+		if (selector.GetComponent<UIPanel>() == null) selector.gameObject.AddComponent<UIPanel>();
+		Component skill = Holding(selector, "ItemPrefab", "ItemInfo");
+		Button(skill.gameObject, skill, "onItemClick");
+		Button(Child(selector.gameObject, "CloseButton"), selector, "CloseProcess");
 	}
 
 	// The older lobby's gem shop (BuyGemsPanel): a card per billing product, its button buying it.
@@ -3466,11 +3587,67 @@ public static class GameHost
 			}
 			case "screen":
 				return Screen();
+			case "set":
+				return SetInspector(rest);
+			case "tap":
+				return Tap(rest);
+			case "units":
+				return UnitsOnField();
 			case "quit":
 				Quit = true;
 				return null;
 		}
-		return "commands: click PATH | hold PATH | type PATH TEXT | slide PATH VALUE | key NAME | frames N | screen | scene NAME | quit";
+		return "commands: click PATH | hold PATH | type PATH TEXT | slide PATH VALUE | key NAME | tap PATH | units | frames N | screen | scene NAME | set TYPE.FIELD VALUE | quit";
+	}
+
+	/// <summary>A finger's tap on the object at PATH (a battle map cell, TileRoot/Grid_X_Y): OnMouseDown, then OnMouseUp.</summary>
+	static string Tap(string path)
+	{
+		GameObject go = GameObject.Find(path);
+		if (go == null) return "no active object: " + path;
+		go.SendMessage("OnMouseDown");
+		go.SendMessage("OnMouseUp");
+		return null;
+	}
+
+	/// <summary>The battle's units, one a line: index, team, owner, unit id, cell, HP, acted, run by the AI for a player who left.</summary>
+	static string UnitsOnField()
+	{
+		SceneController sc = SceneController.GetInstance();
+		if (sc == null || sc.Units == null) return "no battle";
+		StringBuilder b = new StringBuilder();
+		b.Append("  turn ").Append(sc.gameState.TurnCount).Append(" team ").Append(sc.gameState.CurrentTurn);
+		if (sc.IsCoOp) b.Append(", to act: ").Append(MultiplayController.GetInstance().tokenHolderUID).Append(", host ").Append(MultiplayController.GetInstance().hostUID);
+		b.Append('\n');
+		foreach (Unit u in sc.Units)
+			b.Append("  unit ").Append(u.initIdx).Append(" team ").Append(u.Team).Append(' ').Append(u.ownerUID).Append(' ').Append(u.UnitID)
+				.Append(" at ").Append(u.gridPos.X).Append(',').Append(u.gridPos.Y).Append(" HP ").Append((int)u.HP)
+				.Append(u.IsActived ? " acted" : string.Empty).Append(u.aiTakeOver ? " AI" : string.Empty).Append('\n');
+		return b.ToString().TrimEnd('\n');
+	}
+
+	// Inspector values set with "set", by TYPE.FIELD.
+	static readonly Dictionary<string, string> Inspector = new Dictionary<string, string>();
+
+	static string SetInspector(string rest)
+	{
+		string[] parts = rest.Split(' ', 2);
+		int dot = parts[0].IndexOf('.');
+		Type type = dot < 0 || parts.Length < 2 ? null : game.GetType(parts[0].Substring(0, dot));
+		if (type == null || type.GetField(parts[0].Substring(dot + 1), Fields) == null) return "set TYPE.FIELD VALUE: a field of a game class";
+		Inspector[parts[0]] = parts[1];
+		return null;
+	}
+
+	// A scene object gets the values set for its class, as its scene file gave them.
+	static void ApplyInspector(Component c)
+	{
+		foreach (KeyValuePair<string, string> kv in Inspector)
+			if (kv.Key.StartsWith(c.GetType().Name + "."))
+			{
+				FieldInfo f = c.GetType().GetField(kv.Key.Substring(c.GetType().Name.Length + 1), Fields);
+				f.SetValue(c, Convert.ChangeType(kv.Value, f.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+			}
 	}
 
 	/// <summary>The active labels' texts, each with its object's path, then the active buttons' paths.</summary>

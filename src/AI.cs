@@ -2404,6 +2404,7 @@ public class AI
 						// The area is built from the switch skill, because the shape may change
 						// with stand and target.
 						List<Point> pattern = GetSkillAOEPosition(switchSkill, userPos,gridPos);
+						if (pattern == null) continue;
 
                         // if ski ignore geo limit
                         // check if target stand too high

@@ -114,7 +114,7 @@ public class AssetManager
             DebugLog = lines[lines.Length - 5] + lines[lines.Length - 4] + lines[lines.Length - 3] + lines[lines.Length - 2] + lines[lines.Length - 1];
         }
 
-        return Mathf.FloorToInt(downloader.progress * 100) + "%\n" + DebugLog;
+        return Mathf.FloorToInt((downloader == null ? 1 : downloader.progress) * 100) + "%\n" + DebugLog;
     }
 
     /// <summary>

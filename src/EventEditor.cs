@@ -66,9 +66,8 @@ public class EventEditor:MonoBehaviour
 		musicList.Clear ();
 		musicList.AddItem ("null");
 		foreach (string path in Directory.GetFiles(Application.dataPath + "/Bundles/Resources/BGM", "*.mp3" )) {
-			// Splits on backslash only, so the file name comes out right only when the path uses
-			// Windows separators; otherwise the whole path is kept.
-			string[] pathArr = path.Split ('\\');
+			// Splits on either separator, so the file name comes out right on Windows and elsewhere.
+			string[] pathArr = path.Split ('\\', '/');
 			string file = pathArr [pathArr.Length - 1];
 			file = file.Replace (".mp3" , string.Empty);
 			// An empty filter lists every track; otherwise the match is a case-sensitive substring
@@ -432,8 +431,8 @@ public class EventEditor:MonoBehaviour
 		FileList sliderList = skillPanel.GetComponent<FileList> ();
 		sliderList.clearList ();
 		foreach (string path in Directory.GetFiles(Application.dataPath + "/Bundles/Resources/Event", "*.txt" )) {
-			// Splits on backslash only, like the music list.
-			string[] pathArr = path.Split ('\\');
+			// Splits on either separator, like the music list.
+			string[] pathArr = path.Split ('\\', '/');
 			string file = pathArr [pathArr.Length - 1];
 			file = file.Replace (".txt", string.Empty);
 			fileList.Add (file);

@@ -52,6 +52,8 @@ public class PVPObject : UnityEngine.MonoBehaviour {
 			}
 		}
 
+		// Without the older lobby (the new UI's PvP page) the card only picks the opponent; the page's map starts it.
+		if(null == LobbyMode.instance) return;
         // Range with integer arguments excludes the maximum, so any valid map index can be picked.
         int stageIdRand = UnityEngine.Random.Range(0, qObjs.Length);
 		int stageId = qObjs[stageIdRand].id;

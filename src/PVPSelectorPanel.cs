@@ -62,7 +62,7 @@ public class PVPSelectorPanel : UnityEngine.MonoBehaviour
 	IEnumerator updatePVPList()
 	{
 		// Show loading...
-		LobbyMode.instance.LoadingPanel.Show();
+		if(null != LobbyMode.instance) LobbyMode.instance.LoadingPanel.Show();
 
         Dictionary<string, object> param = new Dictionary<string, object>();
 		int totalLv = 0;
@@ -100,7 +100,7 @@ public class PVPSelectorPanel : UnityEngine.MonoBehaviour
 		if(SRO.IsFailed)
 		{
 			Debug.LogWarning("Failed to get PvP list!!!");
-			LobbyMode.instance.LoadingPanel.Close();
+			if(null != LobbyMode.instance) LobbyMode.instance.LoadingPanel.Close();
 			yield break;
 		}
 
@@ -143,7 +143,7 @@ public class PVPSelectorPanel : UnityEngine.MonoBehaviour
 		}
 
 		// loading End..
-		LobbyMode.instance.LoadingPanel.Close();
+		if(null != LobbyMode.instance) LobbyMode.instance.LoadingPanel.Close();
 		
 		loadData();
 	}

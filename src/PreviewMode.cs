@@ -53,6 +53,7 @@ public class PreviewMode : MonoBehaviour
 	{
 		yield return null;
 		ClientData.instance.SetupMasterData();
+		ClientData.instance.SetupConfig();
 		yield return null;
 		LoadModelList();
 		yield return null;

@@ -1788,6 +1788,7 @@ public class SceneController : MonoBehaviour
                 cmdExecutor = ceT.AddComponent<StageCmdExecutor>();
             }
 
+            ParseSettingAndLoadQuest(LocalFileHandler.instance.Load("TestTest123.txt"));
             string json = LocalFileHandler.instance.Load("TempCmdList.txt");
             List<StageCommand> commands = JsonMapper.ToObject<List<StageCommand>>(json);
 
@@ -2742,7 +2743,7 @@ public class SceneController : MonoBehaviour
         if (!recording && !IsCoOp)
             return false;
 
-        if (cmd == null || MultiplayController.GetInstance().CmdDontRec)
+        if (cmd == null || (IsCoOp && MultiplayController.GetInstance().CmdDontRec))
             return false;
 
         if (stageCommands == null)
@@ -3737,6 +3738,7 @@ public class SceneController : MonoBehaviour
         }
         else
         {
+            mc.Wait(false);
             endingCallback.Invoke();
         }
     }
@@ -6088,7 +6090,7 @@ public class SceneController : MonoBehaviour
             try
             {
                 string testCmdData = LitJson.JsonMapper.ToJson(stageCommands);
-                LocalFileHandler.instance.Save(testCmdData, "CmdList.js");
+                LocalFileHandler.instance.Save(testCmdData, "TempCmdList.txt");
             }
             catch(Exception e)
             {

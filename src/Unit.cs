@@ -2139,7 +2139,7 @@ public class Unit : MonoBehaviour {
         gridPos.Y = moveY;
         
         if (gameState.CurrentTurn != 0
-        || sc.IsCoOp
+        || sc.IsCoOp || sc.playback
             || sc.IsInAutoPlay) {
             EnemyAI.unitIsActing = false;
         }

@@ -438,7 +438,7 @@ public class UnitDetailInfo : MonoBehaviour
 		
 		private void DoubleAcceptDismiss(GameObject go)
 		{
-			StartCoroutine(Dismissing());
+			LobbyMode.instance.StartCoroutine(Dismissing());
 		}
 		
 		public void TriggerCharacterStory()

@@ -161,7 +161,8 @@ namespace GameServer
 				data.Remove("stageCache");
 			}
 			else confirmedStages[p.UID] = false;
-			return Ok(UserData(p, new List<string>()));
+			// The client restarts the stage on a user data answer (a retry) and goes on after "{}".
+			return call.Text("retry") == "true" ? Ok(UserData(p, new List<string>())) : Ok("{}");
 		}
 
 		static void GiveDrop(JsonObject data, JsonObject drop)

@@ -22,40 +22,22 @@ public class ArenaJobTests : IDisposable
 		ClientData.instance = new ClientData();
 		int port = FreePort();
 		server = GameServer.Server.Start(port, 0);
-		GameServer.Player seeded = server.Players.Get("20001");
-		player = server.Players.Create("10001");
-		player.avatar = (JsonObject)seeded.avatar.DeepClone();
-		player.avatar["UID"] = "10001";
-		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
-			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		player = SignInAs(server, "20001");
 		player.notices.Clear();
 		player.userData["eventQueue"] = new JsonArray();
 
 		KnightsTabPage.serverCoolDownTime = 0f;
-		EngineHost.ResourcesRoot = null;
-		GameHost.Setup(data);
-		GameHost.UseServer(port);
-		GameHost.RegisterScenes();
+		Device(data, port);
 	}
 
 	void SignIn()
 	{
-		GameHost.Start();
-		Until("InitMode/TouchObject");
-		Run("click InitMode/TouchObject");
-		Until("InitMode/msgBox/Message:");
-		Run("click InitMode/msgBox/NoButton");
-		Until("scene Op");
-		Run("click TitleMode/LoginButton");
-		Until("homepage/Marquee0:", 400);
+		Login("homepage/Marquee0:", 400);
 	}
 
 	public void Dispose()
 	{
-		server.Stop();
-		EngineHost.Reset();
-		EngineHost.ResourcesRoot = resources;
-		if (Directory.Exists(data)) Directory.Delete(data, true);
+		Clean(server, data, resources);
 	}
 
 	// Job 46, from the older lobby: the PvP icon lists the other players (GetPVPList, their
@@ -86,6 +68,35 @@ public class ArenaJobTests : IDisposable
 		Assert.All(enemies, u => Assert.Equal("20002", u.ownerUID));
 		Assert.True(QuestPassData.IsPvP);
 		Assert.Equal("20002", ClientData.instance.stageCache.enemyUID);
+	}
+
+	// Job 46, from the new UI: the quest page's PvP tab shows the PvP map (area 9999, its stage 1
+	// selected) over the opponents' list, filled as the page opens; a card picks Mira (no battle yet),
+	// the map's go opens the deploy page, whose start sends CreateStage with her UID: the battle's
+	// enemies are her team.
+	[Fact]
+	public void QuestPagePvPTabFightsThePickedOpponent()
+	{
+		SignIn();
+		Run("click " + Frame + "homepage/QuestButton");
+		Until("questpage/PvPTab");
+		Run("click " + Frame + "questpage/PvPTab");
+		string screen = Until("pvpstage/PVPSelectorPanel/scoreText: 1000", 300);
+		Assert.Contains("pvpstage/TheGrid/CardPrefab(Clone)/NameLabel: PvP\n", screen);
+		Assert.Equal(6, Names(screen).Length);
+		Run("click " + Frame + "pvpstage/PVPSelectorPanel/itemGrid/itemPrefab(Clone)#" + (1 + Array.IndexOf(Names(screen), "Mira")));
+		EngineHost.Step(30);
+		Assert.Contains("scene UISystem", GameHost.Screen());
+		Run("click " + Frame + "pvpstage/goStageButton");
+		Until("maindeploy/stageLabel: PvP");
+		Run("click " + Frame + "maindeploy/StartButton");
+		Until("TurnCaption: 1/", 400);
+		Assert.Equal(new[] { 9999, 1 }, new[] { QuestPassData.AreaID, QuestPassData.StageID });
+		Assert.True(QuestPassData.IsPvP);
+		Assert.Equal("20002", ClientData.instance.stageCache.enemyUID);
+		List<Unit> enemies = SceneController.GetInstance().Units.FindAll(u => u.Team == 3);
+		Assert.Equal(new[] { 0, 2001 }, enemies.ConvertAll(u => u.UnitID).ToArray());
+		Assert.All(enemies, u => Assert.Equal("20002", u.ownerUID));
 	}
 
 	// Job 56, the dungeon's battle: an open zone's go button opens the team list (a member whose

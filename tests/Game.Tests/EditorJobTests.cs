@@ -84,9 +84,10 @@ public class EditorJobTests : IDisposable
 
 	// The story editor: a new file holds one line; a second is added, picked in the line list, its
 	// text (in the preview) and face changed and committed, and the save writes the story under the
-	// typed name, in the game's story format.
+	// typed name, in the game's story format. The search field then lists it by name (the project
+	// folder's paths split on either separator), its card opens it, and an edited line saves over it.
 	[Fact]
-	public void StoryEditorWritesANewStory()
+	public void StoryEditorWritesANewStoryAndOpensIt()
 	{
 		GameHost.Start("EventEditor");
 		Run("click EventEditor/newFileButton");
@@ -106,13 +107,26 @@ public class EditorJobTests : IDisposable
 		Assert.Equal("message", story[0].message);
 		Assert.Equal("Hello there", story[1].message);
 		Assert.Equal(3, story[1].faceID);
+
+		Run("type EventEditor/InputSearch my");
+		Until("EventEditor/skillPanel/Grid/000000/Label: my_story");
+		Run("click EventEditor/skillPanel/Grid/000000");
+		Until("EventEditor/UIRoot/Camera/EventMode2(Clone)/Text/label: message");
+		Run("click EventEditor/dialogPanel/Grid/000001");
+		Until("EventEditor/UIRoot/Camera/EventMode2(Clone)/Text/label: Hello there");
+		Run("type EventEditor/UIRoot/Camera/EventMode2(Clone)/Text Good bye");
+		Run("click EventEditor/saveButton");
+		story = LitJson.JsonMapper.ToObject<EventNode[]>(File.ReadAllText(Path.Combine(assets, "Bundles/Resources/Event/my_story.txt")));
+		Assert.Equal(new[] { "message", "Good bye" }, story.Select(n => n.message));
+		Assert.Equal(3, story[1].faceID);
 	}
 
 	// The model and skill viewer (scene Preview, PreviewMode): it opens on unit 2000, its unit list
 	// read from the project's unit folder; a typed id shows that unit standing idle, and the weapon
 	// list the weapons of its types. The skill list holds a card per skill; the filter keeps only skills with effects (none of the shipped
 	// ones), a second press shows all; a card plays its skill on the model, which then goes back
-	// to idle.
+	// to idle. Unit 0 is the main character's avatar in place of the model, coloured from the
+	// client configuration's avatar colours (the scene loads them itself).
 	[Fact]
 	public void ViewerShowsAUnitAndPlaysItsSkill()
 	{
@@ -143,5 +157,13 @@ public class EditorJobTests : IDisposable
 		Assert.True(root.UnitModel.animation.IsPlaying("Attack"));
 		EngineHost.Step(30);
 		Assert.True(root.UnitModel.animation.IsPlaying("Idle"));
+
+		Run("type PreviewMode/UnitPanel/InputID 0");
+		Run("click PreviewMode/UnitPanel/ChangeUnitButton");
+		Until("PreviewMode/ModelRoot/HairIDLabel: 03");
+		Assert.False(root.UnitModel.activeSelf);
+		Assert.Same(root.myUnitFemale, root.myUnit);
+		Assert.True(root.myUnit.gameObject.activeSelf);
+		Assert.Equal(180 / 255f, root.myUnit.GetComponent<AvatarConfig>().HairColor.r, 3);
 	}
 }

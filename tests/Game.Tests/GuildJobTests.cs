@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
@@ -25,12 +24,7 @@ public class GuildJobTests : IDisposable
 		EngineHost.Reset();
 		int port = FreePort();
 		server = GameServer.Server.Start(port, 0);
-		GameServer.Player seeded = server.Players.Get("20001");
-		player = server.Players.Create("10001");
-		player.avatar = (JsonObject)seeded.avatar.DeepClone();
-		player.avatar["UID"] = "10001";
-		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
-			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		player = SignInAs(server, "20001");
 		player.userData["guildID"] = string.Empty;
 		player.userData["gold"] = 1500;
 		player.userData["eventQueue"] = new JsonArray();
@@ -38,22 +32,12 @@ public class GuildJobTests : IDisposable
 
 		// A new start: the guild pages' last fetch (a static) is from no earlier run.
 		KnightsTabPage.serverCoolDownTime = 0f;
-		EngineHost.ResourcesRoot = null;
-		GameHost.Setup(data);
-		GameHost.UseServer(port);
-		GameHost.RegisterScenes();
+		Device(data, port);
 	}
 
 	void Enter(string landing = Frame + "knightsfreemain/createButtonCtrl\n")
 	{
-		GameHost.Start();
-		Until("InitMode/TouchObject");
-		Run("click InitMode/TouchObject");
-		Until("InitMode/msgBox/Message:");
-		Run("click InitMode/msgBox/NoButton");
-		Until("scene Op");
-		Run("click TitleMode/LoginButton");
-		Until("topstate/NameLabel: Elin\n", 400);
+		Login("topstate/NameLabel: Elin\n", 400);
 		Until("homepage/Marquee0:", 200);
 		// The guild pages fetch the guild at most once in 30 s from the start (KnightsTabPage.serverCoolDownTime).
 		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
@@ -63,10 +47,7 @@ public class GuildJobTests : IDisposable
 
 	public void Dispose()
 	{
-		server.Stop();
-		EngineHost.Reset();
-		EngineHost.ResourcesRoot = resources;
-		if (Directory.Exists(data)) Directory.Delete(data, true);
+		Clean(server, data, resources);
 	}
 
 	// Job 51: an empty name and a taken name are refused with the game's messages; a free name

@@ -1,11 +1,15 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
 /// What the job tests do as a player at the host: type a command, wait for the screen, and find a
-/// free port on 127.0.0.1 for the server stand-in. Test files take them with `using static HostSteps;`.
+/// free port on 127.0.0.1 for the server stand-in; the device, sign-in and clean-up every job test
+/// goes through. Test files take them with `using static HostSteps;`.
 /// </summary>
 static class HostSteps
 {
@@ -40,5 +44,73 @@ static class HostSteps
 		int port = ((IPEndPoint)l.LocalEndpoint).Port;
 		l.Stop();
 		return port;
+	}
+
+	/// <summary>The sign-in account (stubs/GHome/ghome.json, 10001) given a seeded player's avatar and user data.</summary>
+	public static GameServer.Player SignInAs(GameServer.Server server, string seeded)
+	{
+		GameServer.Player from = server.Players.Get(seeded);
+		GameServer.Player player = server.Players.Create("10001");
+		player.avatar = (JsonObject)from.avatar.DeepClone();
+		player.avatar["UID"] = "10001";
+		foreach (KeyValuePair<string, JsonNode> kv in from.userData)
+			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		return player;
+	}
+
+	/// <summary>A device keeping its data in the folder data, pointed at the server on port (through a copy of
+	/// the checkout's Resources), with the host's scenes.</summary>
+	public static void Device(string data, int port)
+	{
+		EngineHost.ResourcesRoot = null;
+		GameHost.Setup(data);
+		GameHost.UseServer(port);
+		GameHost.RegisterScenes();
+	}
+
+	/// <summary>Scene 0 to the title (no local data kept), its sign-in, until the lobby shows text.</summary>
+	public static void Login(string lobby, int frames = 600)
+	{
+		GameHost.Start();
+		Until("InitMode/TouchObject");
+		Run("click InitMode/TouchObject");
+		Until("InitMode/msgBox/Message:");
+		Run("click InitMode/msgBox/NoButton");
+		Until("scene Op");
+		Run("click TitleMode/LoginButton");
+		Until(lobby, frames);
+	}
+
+	/// <summary>The end of a job test: the server stopped, the world reset, the device's folder removed.</summary>
+	public static void Clean(GameServer.Server server, string data, string resources)
+	{
+		server.Stop();
+		EngineHost.Reset();
+		EngineHost.ResourcesRoot = resources;
+		if (Directory.Exists(data)) Directory.Delete(data, true);
+	}
+
+	// The home page's quest button, the first area, a stage card (card: "" the first, "#2" the
+	// second: 1-4, 1-3, 1-1), go, and the deploy page's start.
+	public static void Deploy(string card)
+	{
+		Run("click ____GameObject/UIFrame/homepage/QuestButton");
+		Until("mainsection/TheGrid/CardPrefab(Clone)");
+		Run("click ____GameObject/UIFrame/mainsection/TheGrid/CardPrefab(Clone)");
+		Until("mainstage/TheGrid/CardPrefab(Clone)");
+		Run("click ____GameObject/UIFrame/mainstage/TheGrid/CardPrefab(Clone)" + card);
+		Run("click ____GameObject/UIFrame/mainstage/goStageButton");
+		Until("maindeploy/StartButton");
+		Run("click ____GameObject/UIFrame/maindeploy/StartButton");
+	}
+
+	// In battle, the menu's unlock: one auto-battle scroll used, and auto battle plays on.
+	public static void AutoBattle()
+	{
+		Run("click StageMode/MenuButton");
+		Until("UnlockAutoPlayButton");
+		Run("click StageMode/UIMenuObject/UnlockAutoPlayButton");
+		Until("StageMode/MsgBox/YesButton");
+		Run("click StageMode/MsgBox/YesButton");
 	}
 }

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
@@ -21,10 +19,7 @@ public class ItemJobTests : IDisposable
 
 	public ItemJobTests()
 	{
-		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-		probe.Start();
-		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-		probe.Stop();
+		int port = FreePort();
 		server = GameServer.Server.Start(port, 0);
 		player = server.Players.Create("10001");
 		player.avatar = new JsonObject { ["name"] = "Itemo", ["UID"] = "10001", ["classID"] = 0, ["faceID"] = 1, ["hairID"] = 1, ["hairColorID"] = 0, ["skinColorID"] = 0, ["eyesColorID"] = 0, ["gender"] = 0 };
@@ -34,26 +29,13 @@ public class ItemJobTests : IDisposable
 		player.userData["gem"] = 10;
 
 		EngineHost.Reset();
-		EngineHost.ResourcesRoot = null;
-		GameHost.Setup(data);
-		GameHost.UseServer(port);
-		GameHost.RegisterScenes();
-		GameHost.Start();
-		Until("InitMode/TouchObject");
-		Run("click InitMode/TouchObject");
-		Until("InitMode/msgBox/Message:");
-		Run("click InitMode/msgBox/NoButton");
-		Until("scene Op");
-		Run("click TitleMode/LoginButton");
-		Until("bottomicon/GiftButton", 600);
+		Device(data, port);
+		Login("bottomicon/GiftButton", 600);
 	}
 
 	public void Dispose()
 	{
-		server.Stop();
-		EngineHost.Reset();
-		EngineHost.ResourcesRoot = resources;
-		if (Directory.Exists(data)) Directory.Delete(data, true);
+		Clean(server, data, resources);
 	}
 
 	int Own(string kind, int id)

@@ -24,41 +24,23 @@ public class LegacyJobTests : IDisposable
 		ClientData.instance = new ClientData();
 		int port = FreePort();
 		server = GameServer.Server.Start(port, FreePort());
-		GameServer.Player seeded = server.Players.Get("20001");
-		player = server.Players.Create("10001");
-		player.avatar = (JsonObject)seeded.avatar.DeepClone();
-		player.avatar["UID"] = "10001";
-		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
-			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		player = SignInAs(server, "20001");
 		player.notices.Clear();
 		player.userData["eventQueue"] = new JsonArray();
 
-		EngineHost.ResourcesRoot = null;
-		GameHost.Setup(data);
-		GameHost.UseServer(port);
-		GameHost.RegisterScenes();
+		Device(data, port);
 	}
 
 	void EnterBase()
 	{
-		GameHost.Start();
-		Until("InitMode/TouchObject");
-		Run("click InitMode/TouchObject");
-		Until("InitMode/msgBox/Message:");
-		Run("click InitMode/msgBox/NoButton");
-		Until("scene Op");
-		Run("click TitleMode/LoginButton");
-		Until("homepage/Marquee0:", 400);
+		Login("homepage/Marquee0:", 400);
 		Run("scene Base");
 		Until("LobbyMode/NameLabel: Elin", 400);
 	}
 
 	public void Dispose()
 	{
-		server.Stop();
-		EngineHost.Reset();
-		EngineHost.ResourcesRoot = resources;
-		if (Directory.Exists(data)) Directory.Delete(data, true);
+		Clean(server, data, resources);
 	}
 
 	// GiftPanel: the gift icon lists the gifts (ListGifts); receiving one (GetGift) takes it off the
@@ -232,7 +214,7 @@ public class LegacyJobTests : IDisposable
 	[Fact]
 	public void OldLobbyRaidRoomsAreJoinedAndCreated()
 	{
-		GameServer.Room other = server.Rooms.Create("20001", 7000, 0, 0, string.Empty);
+		GameServer.Room other = server.Rooms.Create("20001", 7000, 1, 0, string.Empty);
 		EnterBase();
 		Run("click Icons/Home/icon_raid");
 		Until("LobbyMode/RaidPanel/Grid/RaidHostObjectPrefab(Clone)/Name: " + other.roomUID);
@@ -253,7 +235,7 @@ public class LegacyJobTests : IDisposable
 		Run("click LobbyMode/RaidPanel/CreateButton");
 		Until("LobbyMode/RaidPanel/title: Waiting");
 		Until("LobbyMode/RaidPanel/Grid/RaidMemberObjectPrefab(Clone)/Name: 10001");
-		Assert.Contains(server.Rooms.List(7000, 0, 0), r => r.hostID == "10001");
+		Assert.Contains(server.Rooms.List(7000, 1, 0), r => r.hostID == "10001");
 	}
 
 	// Scene "Team" (TeamMode, the team icon): the team view (UISelectTeam) picks a unit for a slot
@@ -333,6 +315,103 @@ public class LegacyJobTests : IDisposable
 		Run("click TeamMode/StatusView/promoteButton");
 		Assert.True(EngineHost.RunUntil(() => ClientData.instance.UserData.GetUnitObjByID(2003) != null, 200));
 		Assert.Equal(0, (int)player.userData["gold"]);
+	}
+
+	// Scene "Base", the team panel (TeamPanel, LobbyMode.handleLaunchTeamPanel): the members view
+	// keeps its last member ("Team size can not be zero"); the all-units view deploys units;
+	// closing sends the team (CommitTeamData) and the record holds it.
+	[Fact]
+	public void OldLobbyTeamPanelEditsTeam()
+	{
+		OpenTeamPanel();
+		Run("click LobbyMode/TeamPanel/Grid/UnitCardPrefab(Clone)/ChangeButton#2");
+		Until("LobbyMode/TeamPanel/LimitLabel: 1/ 4");
+		// A player's next click comes a frame later, on the rebuilt cards.
+		EngineHost.Step(1);
+		Run("click LobbyMode/TeamPanel/Grid/UnitCardPrefab(Clone)/ChangeButton#1");
+		Until("LobbyMode/MessageBox/Message: Team size can not be zero");
+		Run("click LobbyMode/MessageBox/OKButton");
+		Run("click LobbyMode/TeamPanel/Button2ndTeam");
+		Until("LobbyMode/TeamPanel/LimitLabel: 6/ 30");
+		EngineHost.Step(1);
+		Run("click LobbyMode/TeamPanel/Grid/UnitCardPrefab(Clone)/ChangeButton#2");
+		Run("click LobbyMode/TeamPanel/Grid/UnitCardPrefab(Clone)/ChangeButton#4");
+		Run("click LobbyMode/TeamPanel/CloseButton");
+		Assert.True(EngineHost.RunUntil(() => player.userData["team"]["t0"].ToJsonString() == "[0,2001,3003]", 200));
+	}
+
+	// The team panel's card opens the unit's detail (UnitDetailInfo); Dismiss asks twice, then
+	// sends Dismiss: the unit leaves the record for its karma, and the panel comes back without it.
+	[Fact]
+	public void OldLobbyDetailDismissesUnit()
+	{
+		OpenDetail(4, "unit_3003");
+		Run("click LobbyMode/UnitDetailInfo/dismissButton");
+		Until("LobbyMode/MessageBox/Message: Team dismiss caption");
+		Run("click LobbyMode/MessageBox/YesButton");
+		Until("LobbyMode/MessageBox/Message: Team dismiss double caption");
+		Run("click LobbyMode/MessageBox/YesButton");
+		Until("LobbyMode/TeamPanel/LimitLabel: 5/ 30");
+		Assert.DoesNotContain(((JsonArray)player.userData["units"]), u => (int)u["id"] == 3003);
+		Assert.True((int)player.userData["karma"] > 0);
+	}
+
+	// The detail's story button (TriggerCharacterStory) shows the unit's story, and hides it again.
+	[Fact]
+	public void OldLobbyDetailShowsStory()
+	{
+		OpenDetail(2, "unit_2001");
+		Run("click LobbyMode/UnitDetailInfo/StoryButton");
+		Until("LobbyMode/UnitDetailInfo/StoryGroup/Label: story_2001");
+		Run("click LobbyMode/UnitDetailInfo/StoryButton");
+		Assert.DoesNotContain("StoryGroup/Label", Until("LobbyMode/UnitDetailInfo/Name: unit_2001"));
+	}
+
+	// The detail's skill slots: a fixed slot is refused ("Is fixed skill"); a filled slot is
+	// emptied and a skill from the list (SkillSelector, ItemInfo) equipped, each sent with
+	// CommitSkill; a skill another slot holds is refused ("Has exsisted skill").
+	[Fact]
+	public void OldLobbyDetailEquipsSkill()
+	{
+		OpenDetail(2, "unit_2001");
+		Run("click LobbyMode/UnitDetailInfo/Skill1");
+		Until("LobbyMode/MessageBox/Message: Is fixed skill");
+		Run("click LobbyMode/MessageBox/OKButton");
+		Run("click LobbyMode/UnitDetailInfo/Skill2");
+		Until("LobbyMode/UnitDetailInfo/Skill2: Change new skill");
+		Run("click LobbyMode/UnitDetailInfo/Skill2");
+		Until("ItemPrefab(Clone)/itemName: Skill_5");
+		Run("click LobbyMode/SkillSelector/ItemGrid/ItemPrefab(Clone)#2");
+		JsonNode unit = ((JsonArray)player.userData["units"]).First(u => (int)u["id"] == 2001);
+		Assert.True(EngineHost.RunUntil(() => (int?)unit["skill2"] == 5, 200));
+		Until("LobbyMode/UnitDetailInfo/Skill2: Skill_5");
+		// The list closes in two steps of 0.45 s.
+		EngineHost.Step(30);
+		Run("click LobbyMode/UnitDetailInfo/Skill3");
+		Assert.True(EngineHost.RunUntil(() => (int?)unit["skill3"] == -1, 200));
+		Run("click LobbyMode/UnitDetailInfo/Skill3");
+		Until("ItemPrefab(Clone)/itemName: Skill_5");
+		Run("click LobbyMode/SkillSelector/ItemGrid/ItemPrefab(Clone)#2");
+		Until("LobbyMode/MessageBox/Message: Has exsisted skill");
+		Assert.Equal(-1, (int)unit["skill3"]);
+	}
+
+	void OpenTeamPanel()
+	{
+		EnterBase();
+		Run("click LobbyMode/TeamButton");
+		Until("LobbyMode/TeamPanel/LimitLabel: 2/ 4");
+	}
+
+	/// <summary>The team panel's all-units view, and the detail of its card n.</summary>
+	void OpenDetail(int card, string name)
+	{
+		OpenTeamPanel();
+		Run("click LobbyMode/TeamPanel/Button2ndTeam");
+		Until("LobbyMode/TeamPanel/LimitLabel: 6/ 30");
+		EngineHost.Step(1);
+		Run("click LobbyMode/TeamPanel/Grid/UnitCardPrefab(Clone)#" + card);
+		Until("LobbyMode/UnitDetailInfo/Name: " + name);
 	}
 
 	/// <summary>Clicks the unit list's card named name.</summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
@@ -24,18 +23,10 @@ public class LobbyJobTests : IDisposable
 		EngineHost.Reset();
 		int port = FreePort();
 		server = GameServer.Server.Start(port, 0);
-		GameServer.Player seeded = server.Players.Get("20090");
-		player = server.Players.Create("10001");
-		player.avatar = (JsonObject)seeded.avatar.DeepClone();
-		player.avatar["UID"] = "10001";
-		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
-			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
-		player.notices = (JsonArray)seeded.notices.DeepClone();
+		player = SignInAs(server, "20090");
+		player.notices = (JsonArray)server.Players.Get("20090").notices.DeepClone();
 
-		EngineHost.ResourcesRoot = null;
-		GameHost.Setup(data);
-		GameHost.UseServer(port);
-		GameHost.RegisterScenes();
+		Device(data, port);
 	}
 
 	void Enter(bool events)
@@ -45,23 +36,13 @@ public class LobbyJobTests : IDisposable
 			player.notices.Clear();
 			player.userData["eventQueue"] = new JsonArray();
 		}
-		GameHost.Start();
-		Until("InitMode/TouchObject");
-		Run("click InitMode/TouchObject");
-		Until("InitMode/msgBox/Message:");
-		Run("click InitMode/msgBox/NoButton");
-		Until("scene Op");
-		Run("click TitleMode/LoginButton");
-		Until("topstate/NameLabel: Lobo\n", 400);
+		Login("topstate/NameLabel: Lobo\n", 400);
 		if (!events) Until("homepage/Marquee0:", 200);
 	}
 
 	public void Dispose()
 	{
-		server.Stop();
-		EngineHost.Reset();
-		EngineHost.ResourcesRoot = resources;
-		if (Directory.Exists(data)) Directory.Delete(data, true);
+		Clean(server, data, resources);
 	}
 
 	// Jobs 9 and 10: the lobby shows each notice until it is closed (and clears it on the

@@ -15,6 +15,7 @@ public class QuestJobTests
 		Play((server, data, port) =>
 		{
 			Boot(data, port);
+			GameHost.Start();
 			Until("InitMode/TouchObject");
 			Run("click InitMode/TouchObject");
 			Until("InitMode/msgBox/Message:");
@@ -48,21 +49,17 @@ public class QuestJobTests
 	{
 		Play((server, data, port) =>
 		{
-			GameServer.Player player = Elin(server);
+			GameServer.Player player = SignInAs(server, "20001");
 			double AP = APOf(player);
 			Boot(data, port);
-			SignIn();
+			Login("topstate/NameLabel: Elin\n");
 			// Stage 1-1 (the third card: the page lists the newest stage first).
 			Deploy("#3");
 			string stage = Until("PanelInfomation/TurnCaption: 1/10", 600);
 			Assert.Contains("scene Stage", stage);
 			Unit first = SceneController.GetInstance().Units.Find(u => u.Team == 0);
 			int x = first.gridPos.X, y = first.gridPos.Y;
-			Run("click StageMode/MenuButton");
-			Until("UnlockAutoPlayButton");
-			Run("click StageMode/UIMenuObject/UnlockAutoPlayButton");
-			Until("StageMode/MsgBox/YesButton");
-			Run("click StageMode/MsgBox/YesButton");
+			AutoBattle();
 			// One auto-battle scroll (item 9) used, and the stage's AP charged once the battle started.
 			Assert.True(EngineHost.RunUntil(() => player.userData["items"].ToJsonString().Contains("{\"id\":9,\"num\":1}"), 300), player.userData["items"].ToJsonString());
 			Assert.Equal(AP - 5, APOf(player), 3);
@@ -85,17 +82,13 @@ public class QuestJobTests
 	{
 		Play((server, data, port) =>
 		{
-			GameServer.Player player = Elin(server);
+			GameServer.Player player = SignInAs(server, "20001");
 			int exp = (int)player.userData["units"][0]["exp"];
 			Boot(data, port);
-			SignIn();
+			Login("topstate/NameLabel: Elin\n");
 			Deploy("#2");
 			Until("PanelInfomation/TurnCaption: 1/1", 600);
-			Run("click StageMode/MenuButton");
-			Until("UnlockAutoPlayButton");
-			Run("click StageMode/UIMenuObject/UnlockAutoPlayButton");
-			Until("StageMode/MsgBox/YesButton");
-			Run("click StageMode/MsgBox/YesButton");
+			AutoBattle();
 			string result = Until("UIBattleResultScene/ContinueButton", 900);
 			Assert.Contains("UIBattleResultScene/IncommingGoldLabel: 120", result);
 			Assert.Contains("UIBattleResultScene/RewardItemLabel0: Item_9   x 1", result);
@@ -143,10 +136,10 @@ public class QuestJobTests
 	{
 		Play((server, data, port) =>
 		{
-			GameServer.Player player = Elin(server);
+			GameServer.Player player = SignInAs(server, "20001");
 			double AP = APOf(player);
 			Boot(data, port);
-			SignIn();
+			Login("topstate/NameLabel: Elin\n");
 			Deploy("#2");
 			Until("PanelInfomation/TurnCaption: 1/1", 600);
 			Run("click SceneController/PanelInfomation/ActionList/EndTurnButton");
@@ -178,10 +171,10 @@ public class QuestJobTests
 	{
 		Play((server, data, port) =>
 		{
-			GameServer.Player player = Elin(server);
+			GameServer.Player player = SignInAs(server, "20001");
 			double AP = APOf(player);
 			Boot(data, port);
-			SignIn();
+			Login("topstate/NameLabel: Elin\n");
 			Deploy("#2");
 			Until("PanelInfomation/TurnCaption: 1/1", 600);
 			Assert.True(EngineHost.RunUntil(() => File.Exists(Path.Combine(data, "RC_TacticsSave")) && new FileInfo(Path.Combine(data, "RC_TacticsSave")).Length > 0, 300), "no battle save");
@@ -189,6 +182,7 @@ public class QuestJobTests
 
 			// The same device again: its local data is there, so no prologue question.
 			Boot(data, port);
+			GameHost.Start();
 			Until("InitMode/TouchObject");
 			Run("click InitMode/TouchObject");
 			Until("scene Op");
@@ -215,9 +209,9 @@ public class QuestJobTests
 	{
 		Play((server, data, port) =>
 		{
-			Elin(server);
+			SignInAs(server, "20001");
 			Boot(data, port);
-			SignIn();
+			Login("topstate/NameLabel: Elin\n");
 			Deploy("");
 			Until("PanelInfomation/TurnCaption: 1/3", 600);
 			string ally = QuestPassData.allyUID;
@@ -251,10 +245,10 @@ public class QuestJobTests
 	{
 		Play((server, data, port) =>
 		{
-			GameServer.Player player = Elin(server);
+			GameServer.Player player = SignInAs(server, "20001");
 			player.userData["friends"] = new System.Text.Json.Nodes.JsonArray("20002");
 			Boot(data, port);
-			SignIn();
+			Login("topstate/NameLabel: Elin\n");
 			Run("click ____GameObject/UIFrame/homepage/QuestButton");
 			Until("mainsection/TheGrid/CardPrefab(Clone)");
 			Run("click ____GameObject/UIFrame/mainsection/TheGrid/CardPrefab(Clone)");
@@ -298,46 +292,9 @@ public class QuestJobTests
 		}
 	}
 
-	static GameServer.Player Elin(GameServer.Server server)
-	{
-		GameServer.Player seeded = server.Players.Get("20001");
-		GameServer.Player player = server.Players.Create("10001");
-		player.avatar = (System.Text.Json.Nodes.JsonObject)seeded.avatar.DeepClone();
-		player.avatar["UID"] = "10001";
-		foreach (var kv in seeded.userData)
-			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
-		return player;
-	}
-
 	static double APOf(GameServer.Player player)
 	{
 		return double.Parse(player.userData["AP"].ToString(), System.Globalization.CultureInfo.InvariantCulture);
-	}
-
-	// A new device: from the tap to start (no prologue) to the lobby.
-	static void SignIn()
-	{
-		Until("InitMode/TouchObject");
-		Run("click InitMode/TouchObject");
-		Until("InitMode/msgBox/Message:");
-		Run("click InitMode/msgBox/NoButton");
-		Until("scene Op");
-		Run("click TitleMode/LoginButton");
-		Until("topstate/NameLabel: Elin\n", 600);
-	}
-
-	// The home page's quest button, the first area, a stage card (card: "" the first, "#2" the
-	// second: 1-4, 1-3, 1-1), go, and the deploy page's start.
-	static void Deploy(string card)
-	{
-		Run("click ____GameObject/UIFrame/homepage/QuestButton");
-		Until("mainsection/TheGrid/CardPrefab(Clone)");
-		Run("click ____GameObject/UIFrame/mainsection/TheGrid/CardPrefab(Clone)");
-		Until("mainstage/TheGrid/CardPrefab(Clone)");
-		Run("click ____GameObject/UIFrame/mainstage/TheGrid/CardPrefab(Clone)" + card);
-		Run("click ____GameObject/UIFrame/mainstage/goStageButton");
-		Until("maindeploy/StartButton");
-		Run("click ____GameObject/UIFrame/maindeploy/StartButton");
 	}
 
 	// Job 42, the supply: a team unit carries skill 5, of which the player has 1 (under the 10 the
@@ -348,11 +305,11 @@ public class QuestJobTests
 	{
 		Play((server, data, port) =>
 		{
-			GameServer.Player player = Elin(server);
+			GameServer.Player player = SignInAs(server, "20001");
 			foreach (var unit in player.userData["units"].AsArray())
 				if ((int)unit["id"] == 0) unit["skill1"] = 5;
 			Boot(data, port);
-			SignIn();
+			Login("topstate/NameLabel: Elin\n");
 			Run("click ____GameObject/UIFrame/homepage/QuestButton");
 			Until("mainsection/TheGrid/CardPrefab(Clone)");
 			Run("click ____GameObject/UIFrame/mainsection/TheGrid/CardPrefab(Clone)");
@@ -380,10 +337,6 @@ public class QuestJobTests
 		// A page button another test clicked just before its world was reset still holds the
 		// buttons' shared one-click-at-a-time flag; a new process starts with it clear.
 		typeof(ButtonController).GetField("_bump", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
-		EngineHost.ResourcesRoot = null;
-		GameHost.Setup(data);
-		GameHost.UseServer(port);
-		GameHost.RegisterScenes();
-		GameHost.Start();
+		Device(data, port);
 	}
 }

@@ -28,27 +28,12 @@ public class RaidJobTests : IDisposable
 	{
 		EngineHost.Reset();
 		server = GameServer.Server.Start(FreePort(), FreePort());
-		GameServer.Player seeded = server.Players.Get("20002");
-		player = server.Players.Create("10001");
-		player.avatar = (JsonObject)seeded.avatar.DeepClone();
-		player.avatar["UID"] = "10001";
-		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
-			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		player = SignInAs(server, "20002");
 		player.userData["eventQueue"] = new JsonArray();
 		player.notices.Clear();
 
-		EngineHost.ResourcesRoot = null;
-		GameHost.Setup(data);
-		GameHost.UseServer(server.Port);
-		GameHost.RegisterScenes();
-		GameHost.Start();
-		Until("InitMode/TouchObject");
-		Run("click InitMode/TouchObject");
-		Until("InitMode/msgBox/Message:");
-		Run("click InitMode/msgBox/NoButton");
-		Until("scene Op");
-		Run("click TitleMode/LoginButton");
-		Until("topstate/NameLabel: Mira\n", 400);
+		Device(data, server.Port);
+		Login("topstate/NameLabel: Mira\n", 400);
 		Until("homepage/Marquee0:");
 	}
 
@@ -90,7 +75,7 @@ public class RaidJobTests : IDisposable
 		Run("click " + Frame + "raidcreatepage/CreateButton");
 		Until("message/Message: Error AP not enough");
 		Run("click " + Frame + "message/OKButton");
-		Assert.Empty(server.Rooms.List(7000, 1, 0));
+		Assert.Empty(server.Rooms.List(7000, 2, 0));
 
 		Run("click " + Frame + "raidcreatepage/TheGrid/RaidBossCardPrefab(Clone)#1");
 		Run("type " + Frame + "raidcreatepage/DescriptionInput Come help!");
@@ -222,7 +207,7 @@ public class RaidJobTests : IDisposable
 	[Fact]
 	public void AKickedMemberLeavesTheWaitingRoom()
 	{
-		GameServer.Room room = server.Rooms.Create("20003", 7000, 0, 0, "Join me");
+		GameServer.Room room = server.Rooms.Create("20003", 7000, 1, 0, "Join me");
 		TcpClient host = Peer(room.roomUID, "20003");
 		Run("click " + Frame + "homepage/raidButton");
 		Until("raidinfopage/RankScoreLabel:");
@@ -415,6 +400,156 @@ public class RaidJobTests : IDisposable
 		Assert.DoesNotContain("MsgBox/Message:", GameHost.Screen());
 	}
 
+	// Issue 16, two games in one raid battle: this game (the host) makes the room, a second game
+	// (a host process of its own, signed in as Tobi) finds it in the list and joins; both pick
+	// their units (two channel peers fill the room and leave as the battle starts: the AI runs
+	// their units). The host moves its unit and ends its action: the second game shows the same
+	// battle (every unit's cell and HP) and it is its turn. The second player quits during its
+	// turn: its unit is run by the AI and the battle goes on to the next round.
+	[Fact]
+	public void TwoGamesPlayOneRaidBattleAndTheAIRunsTheLeaversUnit()
+	{
+		CreateRoom("Two games");
+		Run("click " + Frame + "raidwaitingpage/CharTab");
+		Until("ChooseCharPage/TheGrid/000001/NameLabel: unit_2001");
+		Run("click " + Frame + "raidwaitingpage/ChooseCharPage/TheGrid/000001");
+		Until("TeammatePrefab(Clone)/Head/NameTitleLabel: title_2001");
+		using (OtherGame tobi = new OtherGame(Path.GetDirectoryName(resources), server.Port, "20003"))
+		{
+			tobi.Until("InitMode/TouchObject");
+			tobi.Do("click InitMode/TouchObject");
+			tobi.Until("InitMode/msgBox/Message:");
+			tobi.Do("click InitMode/msgBox/NoButton");
+			tobi.Until("scene Op");
+			tobi.Do("click TitleMode/LoginButton");
+			tobi.Until("homepage/Marquee0:");
+			tobi.Do("click " + Frame + "homepage/raidButton");
+			tobi.Until("raidinfopage/RankScoreLabel:");
+			tobi.Do("click " + Frame + "raidpage/SearchTab");
+			tobi.Until("RaidCardPrefab(Clone)/RoomInfoLabel: Two games");
+			tobi.Do("click " + Frame + "raidsearchpage/TheGrid/RaidCardPrefab(Clone)");
+			tobi.Do("click " + Frame + "raidwaitingpage/CharTab");
+			tobi.Until("ChooseCharPage/TheGrid/000000/NameLabel: Tobi");
+			tobi.Do("click " + Frame + "raidwaitingpage/ChooseCharPage/TheGrid/000000");
+			GameServer.Room room = server.Rooms.Get("RoomUID1");
+			List<TcpClient> others = new List<TcpClient>();
+			foreach (string uid in new[] { "20004", "20005" })
+			{
+				Assert.Equal(string.Empty, server.Rooms.Join(room, uid));
+				others.Add(Peer("RoomUID1", uid));
+				room.usedUnits[uid] = uid == "20005" ? 2001 : 1000;
+			}
+			tobi.Until("TeammatePrefab(Clone)/Head/NameLabel: Sena");
+			Assert.True(room.usedUnits.ContainsKey("20003") && ClientData.instance.raidCache.member.Count == 4);
+
+			Run("click " + Frame + "raidwaitingpage/EnterBtn");
+			for (int i = 0; i < 100 && !(GameHost.Screen().Contains("TimeBoard/nameLabel: Mira") && tobi.Screen.Contains("scene Stage\n") && !tobi.Screen.Contains("UpdateWindowObject/Label")); i++)
+			{
+				foreach (TcpClient c in others) Talk(c, "_wAIt", "\"msg\":\"F" + (c == others[0] ? "20004" : "20005") + "\"");
+				tobi.Do("screen");
+			}
+			foreach (TcpClient c in others) c.Close();
+			tobi.Until("AI\n  unit 5 team 0 20005 2001 at 1,7 HP 652 AI", "units");
+			Assert.True(Wait(() => SceneController.GetInstance().Units.FindAll(u => u.aiTakeOver).Count == 2));
+
+			Run("tap TileRoot/Grid_1_1");
+			tobi.Do("frames 30");
+			Run("tap TileRoot/Grid_3_1");
+			tobi.Do("frames 90");
+			Run("click SceneController/PanelInfomation/ActionList/StayButton");
+			tobi.Until("TimeBoard/nameLabel: Tobi");
+			string units = tobi.Do("units");
+			Assert.Contains("  turn 1 team 0, to act: 20003, host 10001\n", units);
+			Assert.Contains("  unit 2 team 0 10001 2001 at 3,1 HP 585 acted\n  unit 3 team 0 20003 1000 at 1,3 HP 558\n", units);
+			Assert.Equal(GameHost.Execute("units") + "\n", units);
+
+			tobi.Quit();
+		}
+		Assert.True(Wait(() => SceneController.GetInstance().Units.Exists(u => u.ownerUID == "20003" && u.aiTakeOver)));
+		Until("TurnCaption: 2/10", 900);
+		Until("TimeBoard/nameLabel: Mira");
+		Assert.Contains("  unit 3 team 0 20003 1000 at 1,3 HP 558 AI\n", GameHost.Execute("units"));
+	}
+
+	/// <summary>
+	/// A second game: the built host (Host.dll beside these tests) as a process of its own, signed in
+	/// as the account uid, pointed at the server stand-in; typed commands through its standard input.
+	/// Each command steps this game's world too (as far as the other game's frames go), so the two
+	/// play side by side.
+	/// </summary>
+	sealed class OtherGame : IDisposable
+	{
+		readonly System.Diagnostics.Process process;
+		readonly System.Collections.Concurrent.BlockingCollection<string> lines = new System.Collections.Concurrent.BlockingCollection<string>();
+		readonly string data = Path.Combine(Path.GetTempPath(), "raidjob-other-" + Guid.NewGuid().ToString("N"));
+		public string Screen = string.Empty;
+
+		public OtherGame(string root, int port, string uid)
+		{
+			System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("dotnet")
+			{
+				WorkingDirectory = root,
+				RedirectStandardInput = true,
+				RedirectStandardOutput = true,
+				RedirectStandardError = true,
+				UseShellExecute = false,
+			};
+			foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--data", data, "--fresh", "--server", port.ToString() }) start.ArgumentList.Add(a);
+			start.Environment["GHOME_USERID"] = uid;
+			process = System.Diagnostics.Process.Start(start);
+			process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
+			process.ErrorDataReceived += (s, e) => { };
+			process.BeginOutputReadLine();
+			process.BeginErrorReadLine();
+		}
+
+		/// <summary>Runs a command in the other game, then steps both games' frames; what it printed.</summary>
+		public string Do(string command)
+		{
+			process.StandardInput.WriteLine(command);
+			process.StandardInput.WriteLine("frames 10");
+			process.StandardInput.WriteLine("?");
+			StringBuilder output = new StringBuilder();
+			string line;
+			while (lines.TryTake(out line, 60000))
+			{
+				if (line.StartsWith("commands: click PATH"))
+				{
+					int n;
+					EngineHost.Step(10 + (command.StartsWith("frames ") && int.TryParse(command.Substring(7), out n) ? n : 0));
+					if (command == "screen") Screen = output.ToString();
+					return output.ToString();
+				}
+				if (line.StartsWith("  ") || line.StartsWith("scene ")) output.Append(line).Append('\n');
+			}
+			throw new Xunit.Sdk.XunitException("the other game did not answer: " + command);
+		}
+
+		/// <summary>Steps both games until the other's screen (or another command's output) shows text, at most 900 frames.</summary>
+		public string Until(string text, string command = "screen")
+		{
+			for (int i = 0; i < 90; i++)
+			{
+				string shown = Do(command);
+				if (shown.Contains(text)) return shown;
+			}
+			throw new Xunit.Sdk.XunitException("not on the other game's screen: " + text + "\n" + Do(command));
+		}
+
+		public void Quit()
+		{
+			process.StandardInput.WriteLine("quit");
+			Assert.True(process.WaitForExit(30000));
+		}
+
+		public void Dispose()
+		{
+			try { if (!process.HasExited) process.Kill(true); } catch (Exception) { }
+			process.Dispose();
+			try { if (Directory.Exists(data)) Directory.Delete(data, true); } catch (Exception) { }
+		}
+	}
+
 	string Post(string name, string uid, string param)
 	{
 		using (System.Net.Http.HttpClient http = new System.Net.Http.HttpClient())
@@ -478,7 +613,7 @@ public class RaidJobTests : IDisposable
 	/// <summary>The next envelope of the given kind riding on "talk" to the peer (others pass by).</summary>
 	static JsonObject ReadTalk(TcpClient c, string kind)
 	{
-		for (int i = 0; i < 10; i++)
+		for (int i = 0; i < 40; i++)
 		{
 			string msg = (string)JsonNode.Parse(ReadEvent(c, "talk"))["msg"];
 			JsonObject envelope = (JsonObject)JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(msg)));

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -27,12 +26,7 @@ public class SocialJobTests : IDisposable
 	{
 		EngineHost.Reset();
 		server = GameServer.Server.Start(FreePort(), 0);
-		GameServer.Player seeded = server.Players.Get("20001");
-		GameServer.Player player = server.Players.Create("10001");
-		player.avatar = (JsonObject)seeded.avatar.DeepClone();
-		player.avatar["UID"] = "10001";
-		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
-			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		GameServer.Player player = SignInAs(server, "20001");
 		record = player.userData;
 		record["friends"] = new JsonArray();
 		record["room"] = 1;
@@ -50,26 +44,13 @@ public class SocialJobTests : IDisposable
 	// Scene 0 to the lobby.
 	void Lobby()
 	{
-		EngineHost.ResourcesRoot = null;
-		GameHost.Setup(data);
-		GameHost.UseServer(server.Port);
-		GameHost.RegisterScenes();
-		GameHost.Start();
-		Until("InitMode/TouchObject");
-		Run("click InitMode/TouchObject");
-		Until("InitMode/msgBox/Message:");
-		Run("click InitMode/msgBox/NoButton");
-		Until("scene Op");
-		Run("click TitleMode/LoginButton");
-		Until("topstate/NameLabel: Elin\n", 400);
+		Device(data, server.Port);
+		Login("topstate/NameLabel: Elin\n", 400);
 	}
 
 	public void Dispose()
 	{
-		server.Stop();
-		EngineHost.Reset();
-		EngineHost.ResourcesRoot = resources;
-		if (Directory.Exists(data)) Directory.Delete(data, true);
+		Clean(server, data, resources);
 	}
 
 	// Job 38: two players ask; the requests tab lists them with their messages. Accepting one makes

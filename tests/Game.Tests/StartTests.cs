@@ -133,10 +133,7 @@ public class StartTests
 	static void Boot(string data, int port)
 	{
 		// The checkout's Resources, which UseServer copies with the server's port.
-		EngineHost.ResourcesRoot = null;
-		GameHost.Setup(data);
-		GameHost.UseServer(port);
-		GameHost.RegisterScenes();
+		Device(data, port);
 		GameHost.Start();
 	}
 }

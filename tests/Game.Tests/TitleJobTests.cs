@@ -24,41 +24,23 @@ public class TitleJobTests : IDisposable
 		ClientData.instance = new ClientData();
 		int port = FreePort();
 		server = GameServer.Server.Start(port, 0);
-		GameServer.Player seeded = server.Players.Get("20001");
-		player = server.Players.Create("10001");
-		player.avatar = (JsonObject)seeded.avatar.DeepClone();
-		player.avatar["UID"] = "10001";
-		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
-			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		player = SignInAs(server, "20001");
 		player.userData["titleReceived"] = new JsonArray();
 		player.userData["titleID"] = -1;
 		player.notices.Clear();
 		player.userData["eventQueue"] = new JsonArray();
 
-		EngineHost.ResourcesRoot = null;
-		GameHost.Setup(data);
-		GameHost.UseServer(port);
-		GameHost.RegisterScenes();
+		Device(data, port);
 	}
 
 	void Enter()
 	{
-		GameHost.Start();
-		Until("InitMode/TouchObject");
-		Run("click InitMode/TouchObject");
-		Until("InitMode/msgBox/Message:");
-		Run("click InitMode/msgBox/NoButton");
-		Until("scene Op");
-		Run("click TitleMode/LoginButton");
-		Until("homepage/Marquee0:", 400);
+		Login("homepage/Marquee0:", 400);
 	}
 
 	public void Dispose()
 	{
-		server.Stop();
-		EngineHost.Reset();
-		EngineHost.ResourcesRoot = resources;
-		if (Directory.Exists(data)) Directory.Delete(data, true);
+		Clean(server, data, resources);
 	}
 
 	const string Titles = Frame + "achievementtitlepage/";

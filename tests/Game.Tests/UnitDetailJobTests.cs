@@ -23,32 +23,14 @@ public class UnitDetailJobTests : IDisposable
 	{
 		EngineHost.Reset();
 		server = GameServer.Server.Start(FreePort(), 0);
-		GameServer.Player seeded = server.Players.Get("20001");
-		GameServer.Player player = server.Players.Create("10001");
-		player.avatar = (JsonObject)seeded.avatar.DeepClone();
-		player.avatar["UID"] = "10001";
-		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
-			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
-		EngineHost.ResourcesRoot = null;
-		GameHost.Setup(data);
-		GameHost.UseServer(server.Port);
-		GameHost.RegisterScenes();
-		GameHost.Start();
-		Until("InitMode/TouchObject");
-		Run("click InitMode/TouchObject");
-		Until("InitMode/msgBox/Message:");
-		Run("click InitMode/msgBox/NoButton");
-		Until("scene Op");
-		Run("click TitleMode/LoginButton");
-		Until("bottomicon/LibraryButton", 600);
+		GameServer.Player player = SignInAs(server, "20001");
+		Device(data, server.Port);
+		Login("bottomicon/LibraryButton", 600);
 	}
 
 	public void Dispose()
 	{
-		server.Stop();
-		EngineHost.Reset();
-		EngineHost.ResourcesRoot = resources;
-		if (Directory.Exists(data)) Directory.Delete(data, true);
+		Clean(server, data, resources);
 	}
 
 	static void Before(string screen, string first, string second)

@@ -23,12 +23,7 @@ public class UnitJobTests : IDisposable
 		EngineHost.Reset();
 		int port = FreePort();
 		server = GameServer.Server.Start(port, 0);
-		GameServer.Player seeded = server.Players.Get("20001");
-		GameServer.Player player = server.Players.Create("10001");
-		player.avatar = (JsonObject)seeded.avatar.DeepClone();
-		player.avatar["UID"] = "10001";
-		foreach (KeyValuePair<string, JsonNode> kv in seeded.userData)
-			if (kv.Key != "UID" && kv.Key != "publicID") player.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+		GameServer.Player player = SignInAs(server, "20001");
 		record = player.userData;
 	}
 
@@ -36,27 +31,14 @@ public class UnitJobTests : IDisposable
 	// EngineHost.Reset) does not reach its home page yet (BaseLobbyMode.changeLobbyThemes fails).
 	void Boot()
 	{
-		EngineHost.ResourcesRoot = null;
-		GameHost.Setup(data);
-		GameHost.UseServer(server.Port);
-		GameHost.RegisterScenes();
-		GameHost.Start();
-		Until("InitMode/TouchObject");
-		Run("click InitMode/TouchObject");
-		Until("InitMode/msgBox/Message:");
-		Run("click InitMode/msgBox/NoButton");
-		Until("scene Op");
-		Run("click TitleMode/LoginButton");
-		Until("topstate/NameLabel: Elin\n", 400);
+		Device(data, server.Port);
+		Login("topstate/NameLabel: Elin\n", 400);
 		Until("bottomicon/ItemsButton");
 	}
 
 	public void Dispose()
 	{
-		server.Stop();
-		EngineHost.Reset();
-		EngineHost.ResourcesRoot = resources;
-		if (Directory.Exists(data)) Directory.Delete(data, true);
+		Clean(server, data, resources);
 	}
 
 	static UserDataObject User { get { return ClientData.instance.UserData; } }
