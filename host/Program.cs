@@ -2222,6 +2222,10 @@ public static class GameHost
 		noCard.fields = new[] { "ActiveStageCard" };
 		Component card = QuestCard(stage, "QuestStageCard");
 		Button(card.gameObject, card, "SelectStage");
+		// The card's chest marks, one a difficulty; the page's unit card points at this page.
+		Set(card, "DiffSprite", new List<UISprite>(Row<UISprite>(card.gameObject, "DiffSprite", 3)));
+		GameObject frame = stage.transform.parent.gameObject;
+		AfterFill.Add(frame, () => RealPages(stage, frame));
 		Button(Child(stage.gameObject, "EasyButton"), stage, "SelectEasy");
 		Button(Child(stage.gameObject, "NormalButton"), stage, "SelectNormal");
 		Button(Child(stage.gameObject, "HardButton"), stage, "SelectHard");
@@ -2264,6 +2268,10 @@ public static class GameHost
 		Set(Add(Field(panel, "itemPrefab"), "PVPObject"), "parent", panel);
 		Component card = Holding(panel, "itemPrefab", "PVPObject");
 		Button(card.gameObject, card, "onClick");
+		// Leaving the page closes the list (its cards go), so it fills anew as the page shows again.
+		ClosingCall close = stage.gameObject.AddComponent<ClosingCall>();
+		close.target = (MonoBehaviour)panel;
+		close.method = "Close";
 	}
 
 	// The quest pages: a tab page (/questpage/, from the home page's quest button) over the main
@@ -2308,6 +2316,8 @@ public static class GameHost
 		Nav(Child(deploy.gameObject, "BackButton"), deploy, "/mainstage/");
 		Component info = Page(frame, "/questInfo/");
 		if (info != null) SetRef(deploy, "questInfoPage", info);
+		// The page's own cards and tips point at it; no stage page's tips or unit list here.
+		AfterFill.Add(frame, () => { Clear(Get(deploy, "riTips") as Component, new[] { "questTypeA" }); Clear(deploy, new[] { "UnitListPage" }); RealPages(deploy, frame); });
 
 		// The deploy page's team strip: a card a team slot.
 		Component strip = Get(deploy, "Teammates") as Component;
@@ -3925,6 +3935,23 @@ public class GuildArgClick : MonoBehaviour
 	void OnClick()
 	{
 		if (GetComponent<UIButton>() == null || !GetComponent<UIButton>().onClick.Exists(d => d.target == this)) Call();
+	}
+}
+
+/// <summary>
+/// A page's close as the scene passed it on: when the page is closed (made inactive, not destroyed), the
+/// target's method runs (PVPSelectorPanel.Close), and the target is left set to show with the page again.
+/// </summary>
+public class ClosingCall : MonoBehaviour
+{
+	public MonoBehaviour target;
+	public string method;
+
+	void OnDisable()
+	{
+		if (gameObject.activeSelf) return;
+		target.GetType().GetMethod(method).Invoke(target, null);
+		target.gameObject.SetActive(true);
 	}
 }
 

@@ -231,6 +231,6 @@ public class PVPSelectorPanel : UnityEngine.MonoBehaviour
 			Destroy(item.gameObject);
 		}
 		Cards.Clear();
-		LobbyMode.instance.CloseMsgBox(null);
+		if(null != LobbyMode.instance) LobbyMode.instance.CloseMsgBox(null);
 	}
 }

@@ -70,7 +70,7 @@ public class UnitInfo : MonoBehaviour
 	
 	void OnClick()
 	{
-		if (itemID < 0) { TeamPanel.UnitDetailInfo.SetUnitID(UnitID); TeamPanel.UnitDetailInfo.Open(); return; }
+		if (TeamPanel.getCurrentTeam() != 4) { TeamPanel.UnitDetailInfo.SetUnitID(UnitID); TeamPanel.UnitDetailInfo.Open(); return; }
 		string msg = string.Format(Caption.Get("ConfirmItemUseToUnitMsg"), UnitDataObject.IsMyMainUnit(UnitID) ? ClientData.instance.AvatarData.name : Caption.GetUnitName(UnitID), Caption.GetItemCaption(ShopItemType.Item, itemID, CaptionType.Name));
 		SystemSFX.GetInstance().Play("SFX/System/ok");
 		// Using the item happens only after confirmation, through the ItemInfo found under the

@@ -71,9 +71,9 @@ public class ArenaJobTests : IDisposable
 	}
 
 	// Job 46, from the new UI: the quest page's PvP tab shows the PvP map (area 9999, its stage 1
-	// selected) over the opponents' list, filled as the page opens; a card picks Mira (no battle yet),
-	// the map's go opens the deploy page, whose start sends CreateStage with her UID: the battle's
-	// enemies are her team.
+	// selected) over the opponents' list, filled as the page opens (anew, each opponent once, when
+	// the tab is left and opened again); a card picks Mira (no battle yet), the map's go opens the
+	// deploy page, whose start sends CreateStage with her UID: the battle's enemies are her team.
 	[Fact]
 	public void QuestPagePvPTabFightsThePickedOpponent()
 	{
@@ -83,6 +83,12 @@ public class ArenaJobTests : IDisposable
 		Run("click " + Frame + "questpage/PvPTab");
 		string screen = Until("pvpstage/PVPSelectorPanel/scoreText: 1000", 300);
 		Assert.Contains("pvpstage/TheGrid/CardPrefab(Clone)/NameLabel: PvP\n", screen);
+		Assert.Equal(6, Names(screen).Length);
+		// Leaving the tab and coming back lists each opponent once.
+		Run("click " + Frame + "questpage/MainTab");
+		Run("click " + Frame + "questpage/PvPTab");
+		EngineHost.Step(30);
+		screen = Until("itemPrefab(Clone)/NameLabel: Mira", 300);
 		Assert.Equal(6, Names(screen).Length);
 		Run("click " + Frame + "pvpstage/PVPSelectorPanel/itemGrid/itemPrefab(Clone)#" + (1 + Array.IndexOf(Names(screen), "Mira")));
 		EngineHost.Step(30);

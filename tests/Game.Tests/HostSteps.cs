@@ -37,12 +37,20 @@ static class HostSteps
 		return screen;
 	}
 
+	// Each port once in a process: a server's two ports asked for in a row may be given the same.
+	static readonly HashSet<int> given = new HashSet<int>();
+
 	public static int FreePort()
 	{
-		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-		l.Start();
-		int port = ((IPEndPoint)l.LocalEndpoint).Port;
-		l.Stop();
+		int port;
+		do
+		{
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+		}
+		while (!given.Add(port));
 		return port;
 	}
 

@@ -396,6 +396,47 @@ public class LegacyJobTests : IDisposable
 		Assert.Equal(-1, (int)unit["skill3"]);
 	}
 
+	// The item panel's exp book (item 14; the list walks Item.txt's ids from 0) opens the team
+	// panel's item view (TeamPanel.SelectTeam4rd); a confirmed card uses one on that unit (UseItem):
+	// its exp rises. A unit at its highest level is refused with the game's own message. Closed,
+	// the team panel's card opens the unit's detail again, showing the new exp.
+	[Fact]
+	public void OldLobbyExpBookLevelsUnit()
+	{
+		JsonArray units = (JsonArray)player.userData["units"];
+		JsonNode maxed = units.First(u => (int)u["id"] == 3003);
+		maxed["lv"] = 30;
+		maxed["exp"] = ((JsonArray)JsonNode.Parse(File.ReadAllText(Path.Combine(resources, "StaticData", "LevelInfo.txt")))).Where(r => (int)r["Level"] < 30).Sum(r => (int)r["expType"][1]);
+		JsonNode books = ((JsonArray)player.userData["items"]).First(i => (int)i["id"] == 14);
+		EnterBase();
+		Run("click Icons/Home/icon_shop");
+		Until("ItemGrid/ItemPrefab(Clone)/itemName: Item_14");
+		EngineHost.Step(1);
+		Run("click LobbyMode/ItemPanel/ItemGrid/ItemPrefab(Clone)#7");
+		Until("LobbyMode/TeamPanel/Grid/UnitCardPrefab(Clone)/Name: unit_4002");
+		Run("click LobbyMode/TeamPanel/Grid/UnitCardPrefab(Clone)#2");
+		Until("LobbyMode/MessageBox/Message: Confirm item use to unit msg: unit_2001, Item_14");
+		Run("click LobbyMode/MessageBox/YesButton");
+		Assert.True(EngineHost.RunUntil(() => (int)units.First(u => (int)u["id"] == 2001)["exp"] == 1 && (int)books["num"] == 2, 200));
+		EngineHost.Step(30);
+		Run("click LobbyMode/TeamPanel/Grid/UnitCardPrefab(Clone)#4");
+		Until("LobbyMode/MessageBox/Message: Confirm item use to unit msg: unit_3003, Item_14");
+		Run("click LobbyMode/MessageBox/YesButton");
+		Until("LobbyMode/MessageBox/Message: Error maxiuxm unit level");
+		Assert.Equal(2, (int)books["num"]);
+		Run("click LobbyMode/MessageBox/OKButton");
+		Run("click LobbyMode/TeamPanel/CloseButton");
+		Run("click LobbyMode/ItemPanel/CloseButton");
+		EngineHost.Step(60);
+		Run("click LobbyMode/TeamButton");
+		Until("LobbyMode/TeamPanel/LimitLabel: 2/ 4");
+		Run("click LobbyMode/TeamPanel/Button2ndTeam");
+		Until("LobbyMode/TeamPanel/LimitLabel: 6/ 30");
+		EngineHost.Step(1);
+		Run("click LobbyMode/TeamPanel/Grid/UnitCardPrefab(Clone)#2");
+		Until("LobbyMode/UnitDetailInfo/Exp: 1/50");
+	}
+
 	void OpenTeamPanel()
 	{
 		EnterBase();

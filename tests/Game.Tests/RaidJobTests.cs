@@ -468,7 +468,12 @@ public class RaidJobTests : IDisposable
 		Assert.True(Wait(() => SceneController.GetInstance().Units.Exists(u => u.ownerUID == "20003" && u.aiTakeOver)));
 		Until("TurnCaption: 2/10", 900);
 		Until("TimeBoard/nameLabel: Mira");
-		Assert.Contains("  unit 3 team 0 20003 1000 at 1,3 HP 558 AI\n", GameHost.Execute("units"));
+		// The AI ran the leaver's unit in its turn (it walked toward the enemies, none in its reach
+		// yet), and the enemies, at 7,4 and 7,2, came on in theirs.
+		string after = GameHost.Execute("units");
+		Assert.Matches("  unit 3 team 0 20003 1000 at (?!1,3 )\\d,\\d HP \\d+ AI\n", after);
+		Assert.DoesNotContain("3003 at 7,4 ", after);
+		Assert.DoesNotContain("4001 at 7,2 ", after);
 	}
 
 	/// <summary>
