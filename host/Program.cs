@@ -1151,16 +1151,7 @@ public static class GameHost
 			cards.SetValue(card, i);
 		}
 		Set(strip, "card", cards);
-		Component tabs = Get(edit, "TeamSwitcher") as Component;
-		SetRef(tabs, strip.GetType().Name == "ShareTeamListPage" ? "switchTeam" : "switchKnightTeam", strip);
-		UISprite[] sprites = new UISprite[3];
-		for (int i = 0; i < sprites.Length; i++)
-		{
-			GameObject tab = Switch(Child(tabs.gameObject, "Tab_" + i));
-			sprites[i] = tab.AddComponent<UISprite>();
-			tab.AddComponent<SelectClick>().Set(tabs, "selectTab_Idx");
-		}
-		Set(tabs, "TabSprite", sprites);
+		Component tabs = TeamTabs(edit, strip.GetType().Name == "ShareTeamListPage" ? "switchTeam" : "switchKnightTeam", strip);
 		Nav(Child(edit.gameObject, "BackButton"), edit, "/homepage/");
 		AfterFill.Add(frame, () => { Clear(tabs, new[] { otherStrip }); RealPages(edit, frame); });
 		return edit;
@@ -2244,6 +2235,30 @@ public static class GameHost
 		Button(go.gameObject, go, "OnIconClick");
 	}
 
+	// A page's team tabs (TeamSwitcher): a tab a team, each shown on the strip held in field.
+	static Component TeamTabs(Component page, string field, Component strip)
+	{
+		Component tabs = Get(page, "TeamSwitcher") as Component;
+		SetRef(tabs, field, strip);
+		UISprite[] sprites = new UISprite[3];
+		for (int i = 0; i < sprites.Length; i++)
+		{
+			GameObject tab = Switch(Child(tabs.gameObject, "Tab_" + i));
+			sprites[i] = tab.AddComponent<UISprite>();
+			tab.AddComponent<SelectClick>().Set(tabs, "selectTab_Idx");
+		}
+		Set(tabs, "TabSprite", sprites);
+		return tabs;
+	}
+
+	// The deploy page's team tabs (TeamSwitcher, a tab a team, as on the edit-team page): a tab
+	// shows that team on the page's strip; no knight team here.
+	static void DeployTeamTabs(Component deploy, Component strip, GameObject frame)
+	{
+		Component tabs = TeamTabs(deploy, "switchTeam", strip);
+		AfterFill.Add(frame, () => Clear(tabs, new[] { "switchKnightTeam" }));
+	}
+
 	// The quest page's PvP area: its third tab (where the tab page sends areas from 5000 up, the PvP
 	// maps' area among them), a stage page on the PvP maps set to deploy a PvP battle (its inspector
 	// switch PVP), over the opponents' list (PVPSelectorPanel, filled as the page opens; a card picks
@@ -2332,6 +2347,7 @@ public static class GameHost
 			members.SetValue(member, i);
 		}
 		Set(strip, "card", members);
+		DeployTeamTabs(deploy, strip, frame);
 		// The helper's slot: its card, and its button opening the ally choice, where a card a
 		// friend picks the helper and goes back (one tab of friends).
 		Component allyCard = Add(Child(Field(strip, "AllyPanel"), "AllyCard"), "UnitsCard");
@@ -3235,6 +3251,18 @@ public static class GameHost
 		GameObject preview = Resources.Load("UI/Prefab/EventMode2") as GameObject;
 		Component em = Of(preview, "EventMode2");
 		if (em != null) OwnParent(em, "NameLabel", Child(Child(preview, "NameBox"), "NameLabel").AddComponent<UILabel>());
+		if (em != null) PreviewButtons(preview, em);
+	}
+
+	// The preview's own buttons, as on the lobby's story player: next (Next with its parameter left
+	// unset in the scene, so false: the line is read, not replayed), skip, and the log.
+	static void PreviewButtons(GameObject preview, Component em)
+	{
+		EngineHost.FillReferences(preview);
+		GameObject next = Switch(Child(preview, "NextButton"));
+		if (next.GetComponent<GuildArgClick>() == null) next.AddComponent<GuildArgClick>().Set(em, "Next", false, null);
+		Button(Child(preview, "SkipButton"), em, "Skip");
+		StoryLog(preview, em);
 	}
 
 	// The model and skill viewer (played from the editor; the code loads no such scene): PreviewMode

@@ -223,7 +223,7 @@ namespace GameServer
 						JsonArray units = ListOf(p, "units");
 						JsonObject u = Find(units, "id", id);
 						if (u == null)
-							units.Add(new JsonObject { ["id"] = id, ["lv"] = 1, ["exp"] = 0, ["limit"] = 0, ["userID"] = p.UID });
+							units.Add(WithSkillSlots(new JsonObject { ["id"] = id, ["lv"] = 1, ["exp"] = 0, ["limit"] = 0, ["userID"] = p.UID }));
 						else
 							u["limit"] = Math.Min(MaxUnitLimit, (u["limit"] != null ? (int)u["limit"] : 0) + 1);
 						AddToLibrary(p, id);

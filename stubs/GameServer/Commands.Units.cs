@@ -63,6 +63,16 @@ namespace GameServer
 			return units;
 		}
 
+		// A new unit record's skill slots, as the client makes one (UnitsCard.CreateUnitObjectLvLimit):
+		// slot n holds the unit's fixed skill n (Unit.txt fixedSkill), else -1 (empty).
+		static JsonObject WithSkillSlots(JsonObject unit)
+		{
+			JsonArray fixedSkill = Row("Unit.txt", (int)unit["id"])?["fixedSkill"] as JsonArray;
+			for (int i = 0; i < 3; i++)
+				unit["skill" + (i + 1)] = fixedSkill != null && i < fixedSkill.Count ? (int)fixedSkill[i] : -1;
+			return unit;
+		}
+
 		static JsonObject UnitOf(Player p, int id)
 		{
 			foreach (JsonNode u in Units(p))
@@ -287,17 +297,21 @@ namespace GameServer
 			return Ok("ok");
 		}
 
-		// Skills 1 to 3 of the unit: each a skill the player holds, or 0 for an empty slot.
+		// Skills 1 to 3 of the unit: each a skill the player holds, the unit's fixed skill, or -1
+		// for an empty slot.
 		string CommitSkill(Call call)
 		{
 			Player p = UnitOwner(call);
 			if (p == null) return Error("-2");
 			JsonObject unit = UnitOf(p, call.Int("UnitID"));
 			if (unit == null) return Error("error_NoSelectUnit");
+			JsonArray fixedSkill = Row("Unit.txt", (int)unit["id"])?["fixedSkill"] as JsonArray ?? new JsonArray();
 			foreach (string slot in new[] { "skill1", "skill2", "skill3" })
 			{
 				int skill = call.Int(slot);
-				if (skill > 0 && Held(p, "skillObjs", skill) == null && Held(p, "skills", skill) == null) return Error("error_OutOfItem");
+				bool isFixed = false;
+				foreach (JsonNode f in fixedSkill) if ((int)f == skill) isFixed = true;
+				if (skill >= 0 && !isFixed && Held(p, "skillObjs", skill) == null && Held(p, "skills", skill) == null) return Error("error_OutOfItem");
 			}
 			foreach (string slot in new[] { "skill1", "skill2", "skill3" }) unit[slot] = call.Int(slot);
 			return Ok("ok");

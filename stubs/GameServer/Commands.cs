@@ -230,7 +230,7 @@ namespace GameServer
 			if (units == null) p.userData["units"] = units = new JsonArray();
 			bool has = false;
 			foreach (JsonNode u in units) if (u != null && (int)u["id"] == unitID) has = true;
-			if (!has) units.Add(new JsonObject { ["id"] = unitID, ["lv"] = 1, ["exp"] = 0, ["userID"] = uid });
+			if (!has) units.Add(WithSkillSlots(new JsonObject { ["id"] = unitID, ["lv"] = 1, ["exp"] = 0, ["userID"] = uid }));
 			if (p.userData["team"] is JsonObject team)
 				foreach (KeyValuePair<string, JsonNode> kv in team)
 					if (kv.Value is JsonArray members && members.Count == 0) members.Add(unitID);

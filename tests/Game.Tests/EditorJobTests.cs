@@ -121,6 +121,31 @@ public class EditorJobTests : IDisposable
 		Assert.Equal(3, story[1].faceID);
 	}
 
+	// The story preview's own buttons: next reads the following line and the editor follows it (an
+	// edit then saves into that line), the log lists the lines read, skip closes the preview.
+	[Fact]
+	public void StoryPreviewReadsOnAndTheEditorFollows()
+	{
+		string preview = "EventEditor/UIRoot/Camera/EventMode2(Clone)/";
+		File.WriteAllText(Path.Combine(assets, "Bundles/Resources/Event/two_lines.txt"), "[{\"name\":\"Guide\",\"message\":\"First line.\"},{\"name\":\"Guide\",\"message\":\"Second line.\"}]");
+		GameHost.Start("EventEditor");
+		Run("type EventEditor/InputSearch tw");
+		Until("EventEditor/skillPanel/Grid/000000/Label: two_lines");
+		Run("click EventEditor/skillPanel/Grid/000000");
+		Until(preview + "Text/label: First line.");
+		Run("click " + preview + "NextButton");
+		Until(preview + "Text/label: Second line.");
+		Run("type " + preview + "Text Changed.");
+		Run("click EventEditor/saveButton");
+		EventNode[] story = LitJson.JsonMapper.ToObject<EventNode[]>(File.ReadAllText(Path.Combine(assets, "Bundles/Resources/Event/two_lines.txt")));
+		Assert.Equal(new[] { "First line.", "Changed." }, story.Select(n => n.message));
+		Run("click " + preview + "LogButton");
+		Until(preview + "LogPanel/Grid/UILogObjectTemplate(Clone)/Label: First line.");
+		Run("click " + preview + "SkipButton");
+		EngineHost.Step(30);
+		Assert.DoesNotContain("EventMode2(Clone)", GameHost.Screen());
+	}
+
 	// The model and skill viewer (scene Preview, PreviewMode): it opens on unit 2000, its unit list
 	// read from the project's unit folder; a typed id shows that unit standing idle, and the weapon
 	// list the weapons of its types. The skill list holds a card per skill; the filter keeps only skills with effects (none of the shipped
