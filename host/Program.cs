@@ -2251,14 +2251,6 @@ public static class GameHost
 		return tabs;
 	}
 
-	// The deploy page's team tabs (TeamSwitcher, a tab a team, as on the edit-team page): a tab
-	// shows that team on the page's strip; no knight team here.
-	static void DeployTeamTabs(Component deploy, Component strip, GameObject frame)
-	{
-		Component tabs = TeamTabs(deploy, "switchTeam", strip);
-		AfterFill.Add(frame, () => Clear(tabs, new[] { "switchKnightTeam" }));
-	}
-
 	// The quest page's PvP area: its third tab (where the tab page sends areas from 5000 up, the PvP
 	// maps' area among them), a stage page on the PvP maps set to deploy a PvP battle (its inspector
 	// switch PVP), over the opponents' list (PVPSelectorPanel, filled as the page opens; a card picks
@@ -2331,8 +2323,8 @@ public static class GameHost
 		Nav(Child(deploy.gameObject, "BackButton"), deploy, "/mainstage/");
 		Component info = Page(frame, "/questInfo/");
 		if (info != null) SetRef(deploy, "questInfoPage", info);
-		// The page's own cards and tips point at it; no stage page's tips or unit list here.
-		AfterFill.Add(frame, () => { Clear(Get(deploy, "riTips") as Component, new[] { "questTypeA" }); Clear(deploy, new[] { "UnitListPage" }); RealPages(deploy, frame); });
+		// The page's own cards and tips point at it; no stage page's tips or unit list, no knight team here.
+		AfterFill.Add(frame, () => { Clear(Get(deploy, "riTips") as Component, new[] { "questTypeA" }); Clear(deploy, new[] { "UnitListPage" }); RealPages(deploy, frame); Clear(Get(deploy, "TeamSwitcher") as Component, new[] { "switchKnightTeam" }); });
 
 		// The deploy page's team strip: a card a team slot.
 		Component strip = Get(deploy, "Teammates") as Component;
@@ -2347,7 +2339,8 @@ public static class GameHost
 			members.SetValue(member, i);
 		}
 		Set(strip, "card", members);
-		DeployTeamTabs(deploy, strip, frame);
+		// Its team tabs (as on the edit-team page): a tab shows that team on the strip.
+		TeamTabs(deploy, "switchTeam", strip);
 		// The helper's slot: its card, and its button opening the ally choice, where a card a
 		// friend picks the helper and goes back (one tab of friends).
 		Component allyCard = Add(Child(Field(strip, "AllyPanel"), "AllyCard"), "UnitsCard");

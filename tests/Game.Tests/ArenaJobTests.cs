@@ -35,6 +35,20 @@ public class ArenaJobTests : IDisposable
 		Login("homepage/Marquee0:", 400);
 	}
 
+	// A member of guild G1 with three GvG teams, from the lobby to the guild page's GVG tab (the
+	// guild pages fetch the guild at most once in 30 s from the start).
+	void GVGTab()
+	{
+		player.userData["guildID"] = "G1";
+		player.userData["guildJob"] = "member";
+		player.userData["knightGVGTeam"] = JsonNode.Parse("{\"gt0\":[2001],\"gt1\":[2002],\"gt2\":[0]}");
+		SignIn();
+		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
+		Run("click " + Frame + "homepage/knightsGuildButton");
+		Until("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
+		Run("click " + Frame + "knightspage/tabBar/GVGTab");
+	}
+
 	public void Dispose()
 	{
 		Clean(server, data, resources);
@@ -155,14 +169,7 @@ public class ArenaJobTests : IDisposable
 	[Fact]
 	public void GuildArenaRepairsWithTeamsChatsAndLeaves()
 	{
-		player.userData["guildID"] = "G1";
-		player.userData["guildJob"] = "member";
-		player.userData["knightGVGTeam"] = JsonNode.Parse("{\"gt0\":[2001],\"gt1\":[2002],\"gt2\":[0]}");
-		SignIn();
-		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
-		Run("click " + Frame + "homepage/knightsGuildButton");
-		Until("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
-		Run("click " + Frame + "knightspage/tabBar/GVGTab");
+		GVGTab();
 		// The page's team button opens the guild team page on the GvG team; a change is sent at once.
 		Run("click " + Frame + "knightsgvg/EditTeamButton");
 		Until("Teammate0/NameLabel: unit_2001");
@@ -214,14 +221,7 @@ public class ArenaJobTests : IDisposable
 	[Fact]
 	public void GuildArenaDefendsThenTheRoundEndsOnTheResultPage()
 	{
-		player.userData["guildID"] = "G1";
-		player.userData["guildJob"] = "member";
-		player.userData["knightGVGTeam"] = JsonNode.Parse("{\"gt0\":[2001],\"gt1\":[2002],\"gt2\":[0]}");
-		SignIn();
-		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
-		Run("click " + Frame + "homepage/knightsGuildButton");
-		Until("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
-		Run("click " + Frame + "knightspage/tabBar/GVGTab");
+		GVGTab();
 		Run("click " + Frame + "knightsgvg/RewardButton");
 		object view = typeof(WebViewFrame).GetField("webViewObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(BaseLobbyMode.instance.GetHomePageWebView().webViewFrame);
 		Assert.Equal(ClientData.GetGVGPageSettings().resultWebURL, ((WebViewObject)view).Url);
