@@ -262,6 +262,10 @@ public static class GameHost
 		Input(transfer, "TransferInput", Get(mode, "TransferInputLabel") as UILabel);
 		transfer.SetActive(false);
 		Field(mode, "WaitingWindow").SetActive(false);
+		// The loading panel fades out through its panel (LoadingFreeze.Closing); shown only while the title waits.
+		GameObject loading = Field(mode, "LoadingPanel");
+		if (loading.GetComponent<UIPanel>() == null) loading.AddComponent<UIPanel>();
+		loading.SetActive(false);
 		TitleDevButtons(root, mode);
 	}
 
@@ -336,6 +340,8 @@ public static class GameHost
 		new[] { "/knightsgroup/", "KnightsGroupPage" },
 		new[] { "/knightsbuild/", "KnightsBuildPage" },
 		new[] { "/knightsgvg/", "KnightsGVGPage" },
+		new[] { "/guildsearch/", "GuildSearchPage" },
+		new[] { "/guildmanage/", "MessagePage" },
 		new[] { "/questInfo/", "QuestInfoPage" },
 		new[] { "/questpage/", "TabPage" },
 		new[] { "/mainsection/", "QuestSectionPage" },
@@ -713,6 +719,9 @@ public static class GameHost
 	static void WeaponDetailAfterFill(Component detail)
 	{
 		Clear(Get(detail, "teamTabpage") as Component, new[] { "ActiveTab" });
+		// The page's own tab page is not the frame's (a scene's string fields are never null), and fades in through its panel.
+		Set(Get(detail, "teamTabpage") as Component, "URL", "");
+		if (Field(detail, "teamTabpage").GetComponent<UIPanel>() == null) Field(detail, "teamTabpage").AddComponent<UIPanel>();
 		foreach (string f in new[] { "unitModelViewerPrefab", "weaponModelViewerPrefab" })
 			Clear(Of(Field(detail, f), "ModelViewer"), new[] { "charModel" });
 		foreach (MonoBehaviour mb in detail.GetComponentsInChildren<MonoBehaviour>(true))
@@ -785,6 +794,8 @@ public static class GameHost
 			Set(backpack, "positionURL", "/backpackweaponpage/");
 			// No right-hand panel beside the weapon list (the page checks for none); the scene load's placeholder goes.
 			AfterFill.Add(frame, () => Clear(backpack, new[] { "RightPage" }));
+			// Nor the tab pages around it (the scene load's placeholders go), and its cards as their prefabs held them.
+			AfterFill.Add(frame, () => { Clear(backpack, new[] { "RootTabPage", "TabSwitcher" }); CardTemplates(backpack, frame); });
 			Component card = WeaponCard(backpack, "scPrefab");
 			if (card != null) card.gameObject.AddComponent<CardClick>().Set(backpack, "clickWeaponDetail", card);
 		}
@@ -808,6 +819,8 @@ public static class GameHost
 			Button(Child(go, "EnchantTab"), detail, "SetUpEnchant");
 			Button(Field(detail, "resetAllReformButton"), detail, "ClickAllReformButton");
 			Button(Field(detail, "backButton"), detail, "CheckGoBack");
+			// Where the page stands (its back button closes it through this): the page itself.
+			Set(detail, "positionURL", "/weapondetailpage/");
 			Button(Child(Field(detail, "tipPowerupPage"), "OKButton"), detail, "OnClickTipOk");
 			Button(Child(Field(detail, "tipPowerupPage"), "NoButton"), detail, "OnClickTipNo");
 			Button(Child(Field(detail, "tipEnchantPage"), "YesButton"), detail, "enchantTipYes");
@@ -843,6 +856,7 @@ public static class GameHost
 			WeaponModelViewer(detail, "unitModelViewerPrefab");
 			WeaponModelViewer(detail, "weaponModelViewerPrefab");
 			AfterFill.Add(frame, () => WeaponDetailAfterFill(detail));
+			AfterFill.Add(frame, () => CardTemplates(detail, frame));
 		}
 
 		foreach (string url in new[] { "/dismissweapontpage/", "/lockweaponpage/" })
@@ -869,6 +883,7 @@ public static class GameHost
 			Button(Child(equip.gameObject, "EquipButton"), equip, "Equip");
 			Button(Child(equip.gameObject, "BackButton"), equip, "GoBack");
 			EquipWeaponList(equip, frame);
+			AfterFill.Add(frame, () => CardTemplates(equip, frame));
 		}
 
 		Component bottom = Page(frame, "/bottomicon/");
@@ -998,6 +1013,8 @@ public static class GameHost
 			// Where the page stands: the shop (GoHomePage closes it through this).
 			Set(page, "positionURL", "/shoppage/");
 			SetRef(page, "RightPage", right);
+			SetRef(page, "RootTabPage", shopTabs);
+			AfterFill.Add(frame, () => CardTemplates(page, frame));
 			foreach (string[] card in new[] { new[] { "CardPrefab", "UnitsCard" }, new[] { "ItemPrefab", "ItemCard" }, new[] { "SkillPrefab", "StuffsCard" }, new[] { "WeaponPrefab", "WeaponsCard" }, new[] { "PurchaseContent", "PurchaseItemCard" } })
 				Template(page, card[0], card[1]).gameObject.AddComponent<SelectClick>().Set(page, "SelectCard");
 			Component gem = Template(page, "GemCardPrefab", "PurchaseGemCard");
@@ -1191,6 +1208,28 @@ public static class GameHost
 		}
 	}
 
+	/// <summary>
+	/// A page's card templates as their prefabs held them, once the scene load's placeholders are in:
+	/// a skill card points at no equip page or detail panel (the equip page sets them on its own
+	/// cards), a card holds no copy of its own kind (its info card is another object), the pages the
+	/// cards point at are the real ones (RealPages), and the stars and limit marks have their objects.
+	/// </summary>
+	static void CardTemplates(Component page, GameObject frame)
+	{
+		foreach (MonoBehaviour mb in page.GetComponentsInChildren<MonoBehaviour>(true))
+		{
+			if (!mb) continue;
+			if (mb.GetType().Name == "StuffsCard") Clear(mb, new[] { "equipSkillPage", "skillDetailPanel" });
+			if (mb.GetType().Name == "UILimitCount") EngineHost.FillReferences(mb.gameObject);
+			foreach (FieldInfo f in mb.GetType().GetFields(Fields))
+			{
+				Component copy = f.FieldType == mb.GetType() ? f.GetValue(mb) as Component : null;
+				if (copy != null && copy.gameObject.name == f.Name && copy.transform.parent == mb.transform) Clear(mb, new[] { f.Name });
+			}
+		}
+		RealPages(page, frame);
+	}
+
 	/// <summary>The unit card the list pages instantiate (UI/Prefab/NewUI/UnitCard): its references, and a tap calls its onClick.</summary>
 	static void UnitCardPrefab(Component page, GameObject frame)
 	{
@@ -1199,6 +1238,8 @@ public static class GameHost
 		Component card = Of(prefab, "UnitsCard");
 		Stars(card);
 		RealPages(card, frame);
+		// The list sets the page its button stands on (UnitLibraryPage: ButtonController.location); the prefab's names none.
+		Clear(Of(prefab, "ButtonController") ?? Add(prefab, "ButtonController"), new[] { "location" });
 		// A tap on a copy calls that copy's onClick (the button's target is copied with the card).
 		// (GetComponent on a prefab's placeholder adds the component it asks for, so the button is looked at, not for.)
 		if (prefab.GetComponent<UIButton>().onClick.Count == 0) Button(prefab, card, "onClick");
@@ -1210,6 +1251,8 @@ public static class GameHost
 		Component list = Page(frame, url);
 		if (list == null) return null;
 		Set(list, "multipleChecked", multiple);
+		// A scene's string fields are never null (a long press on a card reads the page's position).
+		if (Get(list, "positionURL") == null) Set(list, "positionURL", "");
 		SetRef(list, "RightPage", Page(frame, "/switchcontentpage/"));
 		Component card = Template(list, "CardPrefab", "UnitsCard");
 		Stars(card);
@@ -1345,8 +1388,12 @@ public static class GameHost
 		Button(Child(detail.gameObject, "VoiceButton"), detail, "playUnitCV");
 		Button(Child(detail.gameObject, "SwitchModelButton"), detail, "ToggleShowModelImg");
 		Button(Child(Field(detail, "WeaponViewGameObject"), "WeaponInfoButton"), detail, "OpenWeaponDetailInfo");
+		// A unit's dismiss (then back to the team page, BackTeamButton) and lock (on the team view only).
+		Button(Field(detail, "DismissBtn"), detail, "Dismiss");
+		Button(Field(detail, "LockBtnGO"), detail, "LockThisUnit");
+		Set(Get(detail, "BackTeamButton") as Component, "goURL", "/editteampage/");
 		// The library lists units (the skill library is another copy of the page, with a skill card).
-		AfterFill.Add(frame, () => { Clear(library, new[] { "scPrefab" }); RealPages(library, frame); });
+		AfterFill.Add(frame, () => { Clear(library, new[] { "scPrefab", "TabSwitcher" }); RealPages(library, frame); });
 		Component bottom = Page(frame, "/bottomicon/");
 		if (bottom != null) Nav(Child(bottom.gameObject, "LibraryButton"), Page(frame, "/homepage/"), "/unitlibrarypage/");
 
@@ -1592,8 +1639,6 @@ public static class GameHost
 		if (right != null && backpack != null)
 		{
 			SetRef(backpack, "RightPage", right);
-			// The tab pages around the backpack are not the items' part.
-			Clear(backpack, new[] { "RootTabPage", "TabSwitcher" });
 			GameObject panel = Child(right.gameObject, "BackpackContent");
 			Component content = Add(panel, "BackpackContent");
 			EngineHost.FillReferences(panel);
@@ -1638,6 +1683,9 @@ public static class GameHost
 				c.gameObject.AddComponent<SelectClick>().Set(backpack, "SelectCard");
 				c.gameObject.SetActive(false);
 			}
+			// The tab pages around the backpack are not the items' part (the scene load's placeholders
+			// go; after SortFilterStay, which empties the sort and filter buttons' pages first).
+			AfterFill.Add(frame, () => { Clear(backpack, new[] { "RootTabPage", "TabSwitcher" }); CardTemplates(backpack, frame); CardTemplates(right, frame); });
 		}
 
 		Component amount = Page(frame, "/nummessage/");
@@ -1697,6 +1745,7 @@ public static class GameHost
 			Button(Child(categories, "CloseButton"), gift, "CloseCategoryList");
 			categories.SetActive(false);
 			Back(gift, Child(gift.gameObject, "CloseButton"));
+			AfterFill.Add(frame, () => CardTemplates(gift, frame));
 		}
 
 		Component bottom = Page(frame, "/bottomicon/");
@@ -1770,6 +1819,11 @@ public static class GameHost
 			Button(Field(info, "submitButton"), info, "SubmitNoticeBoard");
 			UIInput notice = Get(info, "noticeBoardInput") as UIInput;
 			if (notice != null && notice.label == null) notice.label = Child(notice.gameObject, "Label").AddComponent<UILabel>();
+			// The emblem button goes to the emblem picker (OnChangeIconID clicks it itself).
+			Component changeIcon = Get(info, "changeIconButton") as Component;
+			Set(changeIcon, "goURL", "/knightsselecticon/");
+			SetRef(changeIcon, "location", info);
+			Button(Switch(changeIcon.gameObject), info, "OnChangeIconID");
 		}
 		if (free != null)
 		{
@@ -1817,6 +1871,32 @@ public static class GameHost
 			Button(Child(icon.gameObject, "SortButton"), icon, "CycleSortingKey");
 			SortFilterStay(icon, frame);
 		}
+		// The search dialog (/guildsearch/), one page of the frame that both lists open: the name,
+		// the join-method and direction pickers (a choice sets its filter and closes the picker),
+		// search (yes) and cancel (no).
+		Component search = Page(frame, "/guildsearch/");
+		if (search != null)
+		{
+			Button(Field(search, "YesButton"), search, "OnYesCallback");
+			Button(Field(search, "NoButton"), search, "OnNoCallback");
+			GameObject okText = Field(search, "OKStrLabel");
+			if (Of(okText, "Localizer") == null) Add(okText, "Localizer");
+			UIInput searchName = Get(search, "nameInput") as UIInput;
+			if (searchName != null && searchName.label == null) searchName.label = Child(searchName.gameObject, "Label").AddComponent<UILabel>();
+			foreach (string[] pick in new[] { new[] { "JoinButton", "OpenJoinSelection", "joinSelectionObj", "ChangeJoin", "NoAssign", "JoinMethod_0", "JoinMethod_1" }, new[] { "DirectionButton", "OpenDirectionSelection", "directionSelectionObj", "ChangeDirection", "NoAssign", "Direction_0", "Direction_1", "Direction_2" } })
+			{
+				GameObject opener = Child(search.gameObject, pick[0]);
+				Button(opener, search, pick[1]);
+				GameObject choices = Field(search, pick[2]);
+				for (int i = 4; i < pick.Length; i++)
+				{
+					GameObject choice = Switch(Child(choices, pick[i]));
+					choice.AddComponent<GuildArgClick>().Set(search, pick[3], pick[i], null);
+					choice.AddComponent<GuildShowOnClick>().Set(opener, choices);
+				}
+				choices.SetActive(false);
+			}
+		}
 		foreach (Component page in new[] { list, invite })
 		{
 			if (page == null) continue;
@@ -1827,13 +1907,7 @@ public static class GameHost
 			Button(Child(page.gameObject, "SortButton"), page, "Sorting");
 			SortFilterStay(page, frame);
 			Button(Child(page.gameObject, "SearchButton"), page, "OpenGuildSearchPage");
-			GameObject search = Field(page, "guildSearchPage");
-			Set(Of(search, "GuildSearchPage"), "URL", "/guildsearch/");
-			GameObject okText = Field(Of(search, "GuildSearchPage"), "OKStrLabel");
-			if (Of(okText, "Localizer") == null) Add(okText, "Localizer");
-			UIInput searchName = Get(Of(search, "GuildSearchPage"), "nameInput") as UIInput;
-			if (searchName != null && searchName.label == null) searchName.label = Child(searchName.gameObject, "Label").AddComponent<UILabel>();
-			search.SetActive(false);
+			SetRef(page, "guildSearchPage", search);
 			bool isList = page == list;
 			Component card = Template(page, isList ? "knightInfoPrefab" : "knightInvitePrefab", "KnightsInfoCard");
 			Switch(Field(card, "applyButton")).AddComponent<GuildCardClick>().Set(page, isList ? "ApplyJoin" : "AcceptInvite", card);
@@ -2102,13 +2176,16 @@ public static class GameHost
 			}
 		});
 		result.SetActive(false);
+		// The box is shown and hidden by the page itself; its address (which its buttons close)
+		// names no page of the lobby's frame.
+		Set(Get(page, "msgBox") as Component, "URL", "/gvgmsgbox/");
 		Field(page, "msgBox").SetActive(false);
 	}
 
 	// The guild's group page (/knightsgroup/): its member, chat and application tabs (and the
 	// management tab, which the page keeps hidden) as toggles, each tab's page on its object. A
-	// member card's click selects it (a manager gets the manage dialog, the shared message page
-	// with its three buttons); the own card edits and submits its self-introduction. An
+	// member card's click selects it (a manager gets the manage dialog, a message page with its
+	// three buttons); the own card edits and submits its self-introduction. An
 	// application card's click selects it, its check box ticks it; select all, agree, decline.
 	// The chat tab is the guild board: its field, send and refresh.
 	static void GuildGroupPages(GameObject frame)
@@ -2126,13 +2203,26 @@ public static class GameHost
 			GameObject go = Field(group, f);
 			Component members = Of(go, "KnightsMemberListPage") ?? Add(go, "KnightsMemberListPage");
 			EngineHost.FillReferences(go);
-			SetRef(members, "manageMsg", Page(frame, "/message/"));
+			// The manage dialog, a message page of its own: it turns each of its buttons on or off
+			// with its collider (ButtonSwitch), which would leave the shared message page's buttons
+			// off; the yes button's caption is the label under it (OpenManageBox names the job there).
+			Component manage = Page(frame, "/guildmanage/");
+			SetRef(members, "manageMsg", manage);
+			foreach (string b in new[] { "OKButton", "YesButton", "NoButton" }) Switch(Field(manage, b));
+			Field(manage, "YesStrLabel").transform.SetParent(Field(manage, "YesButton").transform, false);
 			Component card = Template(members, "memberCardPrefab", "KnightsMemberCard");
 			FillCard(card);
 			card.gameObject.AddComponent<SelectClick>().Set(members, "SelectCard");
 			UIInput intro = Get(card, "msgLabelInput") as UIInput;
 			if (intro != null && intro.label == null) intro.label = Child(intro.gameObject, "Label").AddComponent<UILabel>();
-			Field(card, "submitMsgButton").AddComponent<CardClick>().Set(members, "SubmitMsgLabel", card);
+			// The own card's edit button selects its field and shows the submit button in its place;
+			// the submit marks the edit as submitted and sends it.
+			GameObject editIntro = Switch(Field(card, "editMsgButton"));
+			GameObject submitIntro = Field(card, "submitMsgButton");
+			editIntro.AddComponent<GuildArgClick>().Set(members, "EditMsgLabel", intro, null);
+			editIntro.AddComponent<GuildShowOnClick>().Set(submitIntro, editIntro);
+			Button(submitIntro, card, "isSubmitMsg");
+			submitIntro.AddComponent<CardClick>().Set(members, "SubmitMsgLabel", card);
 			// The card's befriend button asks for a note, then sends the request (MakeFriend → SendFriendRequest).
 			GameObject befriend = Field(card, "addFriendButton");
 			befriend.AddComponent<UIButton>();
@@ -2323,6 +2413,25 @@ public static class GameHost
 		Nav(Child(deploy.gameObject, "BackButton"), deploy, "/mainstage/");
 		Component info = Page(frame, "/questInfo/");
 		if (info != null) SetRef(deploy, "questInfoPage", info);
+		// The info page's map cell (copied once a cell): its tile sprite, named by the cell's kind
+		// in MapCellObject.CellType's order, the allies' number label and the enemy's icon.
+		if (info != null)
+		{
+			Component cell = Holding(info, "mapCellObjPrefab", "MapCellObject");
+			if (Field(cell, "cellPrefab").GetComponent<UISprite>() == null) Field(cell, "cellPrefab").AddComponent<UISprite>();
+			Set(cell, "spriteNameList", new List<string> { "cell_move", "cell_enemy", "cell_player", "cell_neutral", "cell_block" });
+			cell.gameObject.SetActive(false);
+			// Its team cards: four members and the helper last; the page they point at is this one.
+			IList mates = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(Find("UnitsCard")));
+			for (int i = 0; i < 5; i++)
+			{
+				GameObject slot = Child(Field(info, "teammatesGrid"), "Teammate" + i);
+				mates.Add(Of(slot, "UnitsCard") ?? Add(slot, "UnitsCard"));
+				EngineHost.FillReferences(slot);
+			}
+			Set(info, "teammatesList", mates);
+			AfterFill.Add(frame, () => RealPages(info, frame));
+		}
 		// The page's own cards and tips point at it; no stage page's tips or unit list, no knight team here.
 		AfterFill.Add(frame, () => { Clear(Get(deploy, "riTips") as Component, new[] { "questTypeA" }); Clear(deploy, new[] { "UnitListPage" }); RealPages(deploy, frame); Clear(Get(deploy, "TeamSwitcher") as Component, new[] { "switchKnightTeam" }); });
 
@@ -2695,15 +2804,35 @@ public static class GameHost
 		Button(Field(result, "ContinueButton"), result, "ContinueShowExp");
 		// The reward rows and the pop-up of the first clear's reward or a chest's (GetItem) show a
 		// reward on an item or skill card.
-		List<Component> rewards = new List<Component> { Get(Get(result, "GetItem") as Component, "rewardObj") as Component };
+		List<Component> rewards = new List<Component> { Get(Get(result, "GetItem") as Component, "rewardObj") as Component, Get(result, "ProgressRewardItemObject") as Component };
 		foreach (string row in new[] { "RewardItemObject", "bonusRewardObject" }) foreach (object o in (Array)Get(result, row)) rewards.Add((Component)o);
+		// On an item, skill or unit card: no equip-skill page behind the skill card, no lobby page behind the unit card.
 		foreach (Component reward in rewards)
 			if (reward != null)
-				foreach (string[] card in new[] { new[] { "ItemPrefab", "ItemCard" }, new[] { "SkillPrefab", "StuffsCard" } })
-					Set(reward, card[0], Holding(reward, card[0], card[1]).gameObject);
+				foreach (string[] card in new[] { new[] { "ItemPrefab", "ItemCard" }, new[] { "SkillPrefab", "StuffsCard" }, new[] { "UnitPrefab", "UnitsCard" } })
+				{
+					Component c = Holding(reward, card[0], card[1]);
+					Set(reward, card[0], c.gameObject);
+					if (card[1] == "StuffsCard") AfterFill.Add(root, () => Clear(c, new[] { "equipSkillPage", "skillDetailPanel" }));
+					if (card[1] == "UnitsCard") AfterFill.Add(root, () => NoLobbyPage(c));
+				}
+		// The exp cards' unit thumbnails and stars.
+		for (int i = 1; i <= 4; i++)
+		{
+			Component card = Of(Child(root, "ExpCard" + i), "UIAddExpCard");
+			AfterFill.Add(root, () => { NoLobbyPage(Get(card, "unitThumb") as Component); Stars(card); });
+		}
 		OpeningCall opening = root.AddComponent<OpeningCall>();
 		opening.target = (MonoBehaviour)result;
 		opening.method = "ShowItem";
+	}
+
+	/// <summary>A unit card outside the lobby's pages: no page it belongs to, none its button closes.</summary>
+	static void NoLobbyPage(Component unitCard)
+	{
+		if (unitCard == null) return;
+		Clear(unitCard, new[] { "parent" });
+		Clear(Get(unitCard, "btnController") as Component, new[] { "location" });
 	}
 
 	// The raid battle's part of the stage: the co-op message buttons' parent is a panel whose grid
@@ -2746,6 +2875,10 @@ public static class GameHost
 		Button(Child(modeRoot, "UnitBuffButton"), mode, "OpenUnitBuffView");
 		Button(Child(modeRoot, "TotalBuffButton"), mode, "OpenTotalBuffView");
 		Button(Child(modeRoot, "RetreatButton"), mode, "Exit");
+		// The speed button (its own OnClick doubles the battle's speed; a retry shows it again).
+		Add(Child(modeRoot, "SpeedUpButton"), "BattleSpeedUp");
+		// The object pool of its own (the skill buttons and the damage numbers; leaving destroys it).
+		new GameObject("TrashMan").AddComponent<TrashMan>();
 
 		GameObject scRoot = Root("SceneController", "SceneController", "StageInputHandler");
 		Component sc = Of(scRoot, "SceneController");
@@ -2794,7 +2927,11 @@ public static class GameHost
 		GameObject battle = Root("BattlePanel", "BattlePanel");
 		Prepare(battle);
 		Button(Field(Of(battle, "BattlePanel"), "PSkillButton"), mode, "OnPSkillButton");
-		Set(Of(buffView, "BuffViewPanel"), "battlePanel", Of(battle, "BattlePanel"));
+		SetRef(Of(buffView, "BuffViewPanel"), "battlePanel", Of(battle, "BattlePanel"));
+		// The buff list's item (icon, name, text, source), copied once a buff; the template itself hidden.
+		Holding(Of(buffView, "BuffViewPanel"), "buffPrefab", "BuffViewItem").gameObject.SetActive(false);
+		Button(Child(buffView, "CloseButton"), mode, "CloseBuffView");
+		Button(Child(relation, "CloseButton"), mode, "CloseBuffRelation");
 
 		Component clear = Get(mode, "StageClearPanel") as Component;
 		if (clear != null)
@@ -2819,6 +2956,9 @@ public static class GameHost
 		Add(Child(modeRoot, "TotalComboPanel"), "TotalComboPanel");
 		Prepare(modeRoot);
 		Prepare(scRoot);
+		// The line pop-up's face plays its one clip (LineScript.Start reads its name).
+		GameObject lineFace = Field(Of(Child(modeRoot, "LineScript"), "LineScript"), "faceObj");
+		if (lineFace.GetComponent<Animation>() == null) lineFace.AddComponent<Animation>().clip = new AnimationClip { name = "FaceIn" };
 		// Tip boxes are panels of their own.
 		foreach (GameObject root in new[] { modeRoot, scRoot })
 			foreach (MonoBehaviour mb in root.GetComponentsInChildren<MonoBehaviour>(true))
@@ -2831,8 +2971,15 @@ public static class GameHost
 		noLobby.target = addFriend;
 		noLobby.fields = new[] { "Parent" };
 		addFriend.gameObject.SetActive(false);
+		// The action button a unit copies for each skill (UI/ActionButton): its morale cost label
+		// sits in a box of its own, which the button hides when the skill costs none.
+		GameObject actionButton = Resources.Load("UI/ActionButton", typeof(GameObject)) as GameObject;
+		UILabel moraleCost = Get(Of(actionButton, "ActionButton"), "MoraleCostLabel") as UILabel;
+		if (moraleCost != null && moraleCost.transform.parent == actionButton.transform) moraleCost.transform.SetParent(Child(actionButton, "MoraleCostBox").transform, false);
 		// The unit's floating panel: its owner is set when a unit makes one, not in the prefab.
 		PrefabWithout("UI/Prefab/UnitPanel", "UnitPanel", "Owner", "focusedUnit");
+		// So is the damage number's (UI/BattleResult, from the pool).
+		PrefabWithout("UI/BattleResult", "DamageDisplay", "Owner");
 		// The unit models: no horse (only mounted models hold one), panel, speaker and goal are set at run time.
 		object assets = Find("AssetManager").GetMethod("GetInstance").Invoke(null, null);
 		MethodInfo load = assets.GetType().GetMethod("LoadAsset");
@@ -2945,7 +3092,7 @@ public static class GameHost
 	// The older lobby's quest list (QuestPanel): its tabs (each with its caption), the area cards
 	// (a click lists the area's quests), the title card (back to the areas) and the quest cards
 	// (GoStage: the difficulty dialog, or the shop's AP items when AP is short). The quest list
-	// and the shop share one difficulty dialog under the lobby.
+	// and the shop share one difficulty dialog under the lobby; its buttons start the stage.
 	static void LegacyQuest(GameObject go, Component shop)
 	{
 		Component panel = Of(go, "QuestPanel");
@@ -2966,6 +3113,9 @@ public static class GameHost
 		GameObject diff = Child(go.transform.parent.gameObject, "QuestDiffPanel");
 		Component dialog = Of(diff, "QuestDiffPanel") ?? Add(diff, "QuestDiffPanel");
 		EngineHost.FillReferences(diff);
+		// Its difficulty buttons (the quest's three levels), each starting the stage at its own.
+		for (int d = 0; d < 3; d++)
+			Switch(Child(diff, "Difficulty" + d + "Button")).AddComponent<GuildArgClick>().Set(dialog, "GoStage", d, null);
 		diff.SetActive(false);
 		OwnParent(panel, "diffcultyPanel", dialog);
 		if (shop != null) OwnParent(shop, "DifficultyPanel", dialog);
@@ -3279,6 +3429,9 @@ public static class GameHost
 		EmptyFields empty = root.AddComponent<EmptyFields>();
 		empty.target = model;
 		empty.fields = new[] { "myUnit", "myUnitMale", "myUnitFemale", "HorseModel" };
+		// Nor does any model the viewer loads (any id typed): no horse, no battle panel.
+		EngineHost.NotInPrefabs.Add(Find("Horse"));
+		EngineHost.NotInPrefabs.Add(Find("UnitPanel"));
 		string folder = Application.dataPath + "/Bundles/Resources/Unit/";
 		List<string> units = new List<string> { "2000" };
 		if (Directory.Exists(folder)) foreach (string file in Directory.GetFiles(folder, "*.prefab")) units.Add(Path.GetFileNameWithoutExtension(file));
@@ -3636,8 +3789,14 @@ public static class GameHost
 	{
 		GameObject go = GameObject.Find(path);
 		if (go == null) return "no active object: " + path;
-		go.SendMessage("OnMouseDown");
-		go.SendMessage("OnMouseUp");
+		// As the engine sends them: only to the object's scripts that have them (a skill button has no OnMouseDown).
+		foreach (string message in new[] { "OnMouseDown", "OnMouseUp" })
+			foreach (MonoBehaviour mb in go.GetComponentsInChildren<MonoBehaviour>(true))
+				if (mb.gameObject == go && mb.GetType().GetMethod(message, Fields | BindingFlags.FlattenHierarchy) != null)
+				{
+					go.SendMessage(message);
+					break;
+				}
 		return null;
 	}
 
@@ -3793,6 +3952,12 @@ public class GuildTabClick : MonoBehaviour
 		Component shown = active.GetValue(tabPage) as Component;
 		Type manager = tabPage.GetType().Assembly.GetType("UIFrameManager");
 		if (shown != null && shown != tabPage) manager.GetMethod("CloseURL").Invoke(null, new object[] { (string)shown.GetType().GetField("URL").GetValue(shown) });
+		// A tab's page the frame shows without being its tab (the info page back from the emblem picker) closes too.
+		foreach (GuildTabClick tab in transform.parent.GetComponentsInChildren<GuildTabClick>())
+		{
+			Component page = manager.GetMethod("GetPageFromURL").Invoke(null, new object[] { tab.url }) as Component;
+			if (tab.url != url && page != null && page.gameObject.activeSelf) manager.GetMethod("CloseURL").Invoke(null, new object[] { tab.url });
+		}
 		active.SetValue(tabPage, manager.GetMethod("GetPageFromURL").Invoke(null, new object[] { url }));
 		manager.GetMethod("GoURL").Invoke(null, new object[] { url });
 	}
@@ -3905,7 +4070,8 @@ public class TemplateWithout : MonoBehaviour
 
 /// <summary>
 /// A button that, as the scene's button did, shows one object and hides another when clicked
-/// (the guild info page's edit button and its submit button).
+/// (the guild info page's and a member card's edit button and its submit button, a choice of the
+/// guild search's pickers and the picker).
 /// </summary>
 public class GuildShowOnClick : MonoBehaviour
 {
@@ -3928,7 +4094,8 @@ public class GuildShowOnClick : MonoBehaviour
 /// <summary>
 /// A button as the scene sent it with its arguments: target's method with one or two
 /// arguments (KnightsBuildPage.OnClickTab(tab's active mark, tab's name), HelpGuildBuildPage's
-/// amount buttons with their slot number). A null second argument is the button's name.
+/// amount buttons with their slot number, the guild search's choices with their value, a member
+/// card's edit button with its field). A null second argument is the button's name.
 /// </summary>
 public class GuildArgClick : MonoBehaviour
 {

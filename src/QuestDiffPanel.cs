@@ -2,8 +2,8 @@ using UnityEngine;
 
 /// <summary>
 /// The legacy lobby's difficulty panel for one stage: Setup shows it for the stage, the ally
-/// list (AllySelectPanel) reports the chosen ally back by index. One instance, set when the
-/// panel wakes.
+/// list (AllySelectPanel) reports the chosen ally back by index, and a difficulty button starts
+/// the stage. One instance, set when the panel wakes.
 /// </summary>
 public class QuestDiffPanel : MonoBehaviour
 {
@@ -48,5 +48,17 @@ public class QuestDiffPanel : MonoBehaviour
 	public void SetAllyWithIndex(int index)
 	{
 		allyIndex = index;
+	}
+
+	/// <summary>
+	/// A difficulty button (0 to 2, the quest's levels): the listed card of this stage sends its
+	/// own stage request at that difficulty.
+	/// </summary>
+	public void GoStage(int difficulty)
+	{
+		QuestInfo card = System.Array.Find(LobbyMode.instance.QuestPanel.Grid.GetComponentsInChildren<QuestInfo>(), c => c.AreaID == AreaID && c.StageID == StageID);
+		card.difficulty = difficulty;
+		card.StartCoroutine("goStage");
+		gameObject.SetActive(false);
 	}
 }

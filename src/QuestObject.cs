@@ -37,9 +37,11 @@ public class QuestObject : QuestPreviewObject
         }
     }
 
+    // An area found with no quests is read again on the next ask (the stage editor may just have
+    // written its table).
     private static void Init(int areaID)
     {
-        if (currentAreaID != areaID)
+        if (currentAreaID != areaID || questObjects == null)
             ForceLoadQuests(areaID);
     }
 

@@ -18,6 +18,10 @@ namespace GameServer
 		long arenaEnd;
 		readonly Dictionary<string, JsonObject> arenaCooldowns = new Dictionary<string, JsonObject>();
 		readonly Dictionary<string, int> arenaStates = new Dictionary<string, int>();
+		/// <summary>A player's arena battle under way: the team (gt0..gt2), attack or defence, the attacker faced.</summary>
+		readonly Dictionary<string, JsonObject> arenaBattles = new Dictionary<string, JsonObject>();
+		/// <summary>A player's last arena battle's result (KnightGuildArenaBattleResult).</summary>
+		readonly Dictionary<string, JsonObject> arenaResults = new Dictionary<string, JsonObject>();
 
 		string AnswerArena(string name, Call call)
 		{
@@ -26,7 +30,7 @@ namespace GameServer
 				case "EnterGuildArena": return EnterGuildArena(call);
 				case "AskKightsGuildArena": return AskKightsGuildArena(call);
 				case "AskArenaTeamCoolDown": return AskArenaTeamCoolDown(call);
-				case "AskArenaBattleResult": return ArenaSide(call) == null ? ArenaFailure("GVGNotInArena", 2) : Ok(new JsonObject { ["win"] = false, ["enemy"] = string.Empty, ["attackCastleValue"] = 0 });
+				case "AskArenaBattleResult": return AskArenaBattleResult(call);
 				case "ToFaceGuildAttack": return UseTeam(call, 0);
 				case "AttackEnemyGuild": return UseTeam(call, 1);
 				case "RepairCastle": return UseTeam(call, 2);
@@ -167,6 +171,7 @@ namespace GameServer
 			if (use == 1)
 			{
 				arenaStates[p.UID] = 1;
+				arenaBattles[p.UID] = new JsonObject { ["team"] = team, ["attack"] = true };
 				ArenaInfo(GuildOf(p), 1, AvatarName(p), 0);
 				return Ok(new JsonObject { ["state"] = 1, ["endTime"] = NowSec(), ["serverTime"] = NowSec() });
 			}
@@ -178,6 +183,7 @@ namespace GameServer
 			string attacker = (string)attackers[0];
 			attackers.RemoveAt(0);
 			ArenaInfo(GuildOf(p), 5, AvatarName(p), 0, attacker);
+			arenaBattles[p.UID] = new JsonObject { ["team"] = team, ["attack"] = false, ["enemy"] = attacker };
 			int questID = (int)Arena()["questID"];
 			string map = File.ReadAllText(Files.Find(Path.Combine("..", "..", "Resources", "StaticData", "QuestData", questID + ".txt")));
 			JsonObject masterData = new JsonObject { ["path"] = "StaticData/QuestData/" + questID + ".txt", ["data"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(map)) };
@@ -194,13 +200,58 @@ namespace GameServer
 			return Ok(new JsonObject { ["enter"] = true, ["questID"] = (int)Arena()["questID"], ["stageID"] = (int)Arena()["stageID"], ["masterData"] = null });
 		}
 
-		// The battle is over: the player is no longer attacking.
+		// The battle is over: the player is no longer attacking. The HP list the client sends
+		// ({UnitID, HP} of every unit left on the map) tells the result: won when a unit of the team
+		// (an id of the team's) still stands and every other unit has fallen. A won attack
+		// takes the arena's attackValue off the enemy's castle for each unit of the team standing
+		// (at most what the castle has left) and adds as much to the side's score; a won defence
+		// logs the attacker beaten. The result is kept for AskArenaBattleResult.
 		string GvGBattleEnd(Call call)
 		{
 			Player p = Caller(call);
-			if (ArenaSide(call) == null) return ArenaFailure("GVGNotInArena", 2);
+			JsonObject side = ArenaSide(call);
+			if (side == null) return ArenaFailure("GVGNotInArena", 2);
 			arenaStates.Remove(p.UID);
+			JsonObject battle;
+			if (arenaBattles.TryGetValue(p.UID, out battle))
+			{
+				arenaBattles.Remove(p.UID);
+				List<int> team = new List<int>();
+				if (p.userData["knightGVGTeam"] is JsonObject teams && teams[(string)battle["team"]] is JsonArray members)
+					foreach (JsonNode m in members) if (m != null) team.Add((int)m);
+				int standing = 0, enemiesStanding = 0;
+				if (call.param["hpList"] is JsonArray hpList)
+					foreach (JsonNode u in hpList)
+					{
+						if (u == null) continue;
+						bool ours = team.Contains((int)u["UnitID"]);
+						if ((int)u["HP"] > 0) { if (ours) standing++; else enemiesStanding++; }
+					}
+				bool win = standing > 0 && enemiesStanding == 0;
+				bool attack = (bool)battle["attack"];
+				JsonObject enemy = (JsonObject)Arena()["sides"][(string)side["enemy"]];
+				JsonObject eg = Guild((string)side["enemy"]);
+				int value = 0;
+				if (win && attack)
+				{
+					value = Math.Min((int)Arena()["attackValue"] * standing, (int)enemy["curDeffence"]);
+					enemy["curDeffence"] = (int)enemy["curDeffence"] - value;
+					side["score"] = (int)side["score"] + value;
+					ArenaInfo(GuildOf(p), 3, AvatarName(p), value);
+				}
+				else if (win) ArenaInfo(GuildOf(p), 2, AvatarName(p), 0, (string)battle["enemy"]);
+				arenaResults[p.UID] = new JsonObject { ["win"] = win, ["enemy"] = attack ? (eg == null ? (string)side["enemy"] : (string)eg["name"]) : (string)battle["enemy"], ["attackCastleValue"] = value };
+			}
 			return Ok(new JsonObject { ["state"] = 0 });
+		}
+
+		// The player's last battle's result (none yet: not won).
+		string AskArenaBattleResult(Call call)
+		{
+			if (ArenaSide(call) == null) return ArenaFailure("GVGNotInArena", 2);
+			JsonObject result;
+			if (arenaResults.TryGetValue(Caller(call).UID, out result)) return Ok(result.DeepClone());
+			return Ok(new JsonObject { ["win"] = false, ["enemy"] = string.Empty, ["attackCastleValue"] = 0 });
 		}
 
 		// Buying off a team's cool-down.

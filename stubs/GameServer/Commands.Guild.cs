@@ -728,7 +728,9 @@ namespace GameServer
 			return Dungeon(0, null, end);
 		}
 
-		// The battle is over: the member leaves the zone.
+		// The battle is over: the member leaves the zone. The HP list the client sends ({UnitID, HP}
+		// of every unit still on the map) holds the boss's (the design's Boss_id) HP left: what it lost
+		// since the battle began comes off the zone's hp and is added to the member's damage there.
 		string DungeonBattleEnd(Call call)
 		{
 			Player p = GuildCaller(call);
@@ -737,7 +739,53 @@ namespace GameServer
 			JsonObject zone = Zone(dungeon, call.Int("dungeonID"));
 			if (zone == null) return Dungeon(2, "KnightDungeonZoneClosed", null);
 			if (zone["players"] is JsonObject fighting) fighting.Remove(p.UID);
+			JsonObject design = DungeonDesign(call.Int("dungeonID"));
+			int damage = 0;
+			if (design != null && call.param["hpList"] is JsonArray hpList)
+			{
+				// A boss that fell is no longer on the map: none left.
+				int left = 0;
+				foreach (JsonNode u in hpList)
+					if (u != null && (int)u["UnitID"] == (int)design["Boss_id"]) left = Math.Max(0, (int)u["HP"]);
+				damage = Math.Max(0, BossBattleHP(design) - left);
+			}
+			damage = Math.Min(damage, (int)zone["hp"]);
+			if (damage > 0)
+			{
+				zone["hp"] = (int)zone["hp"] - damage;
+				JsonObject row = null;
+				foreach (JsonNode d in (JsonArray)dungeon["damage"])
+					if (d != null && (string)d["UID"] == p.UID && (int)d["dungeonID"] == (int)zone["dungeonID"]) row = (JsonObject)d;
+				if (row == null) ((JsonArray)dungeon["damage"]).Add(row = new JsonObject { ["UID"] = p.UID, ["dungeonID"] = (int)zone["dungeonID"], ["damage"] = 0 });
+				row["damage"] = (int)row["damage"] + damage;
+			}
 			return Dungeon(0, null, null);
+		}
+
+		// The boss's HP as its battle begins, as the client sets it up: the zone's stage (the
+		// design's quest and stage, difficulty 0) places it at its level there (its own levels, else
+		// the stage's), its HP grown to that level along its unit's curve (Unit.txt maxHP, curveHP:
+		// 15/25/40% of maxHP at level 0, 60/70/80% at 60, all of it at 90), unless the stage gives
+		// its hp.
+		static int BossBattleHP(JsonObject design)
+		{
+			JsonNode stage = null;
+			foreach (JsonNode q in (JsonArray)JsonNode.Parse(System.IO.File.ReadAllText(Files.Find(System.IO.Path.Combine("..", "..", "Resources", "StaticData", "QuestData", (int)design["PVE_quest_id"] + ".txt")))))
+				if (q != null && (int)q["id"] == (int)design["PVE_stage_id"]) stage = q;
+			JsonObject unit = Row("Unit.txt", (int)design["Boss_id"]);
+			if (stage == null || unit == null) return 0;
+			foreach (JsonNode e in (JsonArray)stage["enemys"])
+			{
+				if (e == null || (int)e["id"] != (int)design["Boss_id"]) continue;
+				if (e["hp"] is JsonArray hp && hp.Count > 0) return (int)hp[0];
+				int level = e["levels"] is JsonArray levels && levels.Count > 0 ? (int)levels[0] : (int)stage["levels"][0];
+				int type = (int)unit["curveHP"], finalValue = (int)unit["maxHP"];
+				if (type < 0 || type > 2) return 0;
+				float minimum = (float)finalValue * new[] { 0.15f, 0.25f, 0.40f }[type];
+				float middle = (float)finalValue * new[] { 0.60f, 0.70f, 0.80f }[type];
+				return (int)(level > 60 ? (float)(middle + ((level - 60f) * ((float)finalValue - middle)) / 30f) : (float)(minimum + ((level * (middle - minimum)) / 60)));
+			}
+			return 0;
 		}
 
 		// A closed zone is opened again by its officers at the guild's cost (the design's

@@ -42,6 +42,17 @@ namespace GameServer
 			return lobbyData;
 		}
 
+		// The login calendar's reward of the player's day (loginRewardCounter, from 1; a day past the
+		// 28 regular ones is the bonus, the calendar's last entry), as the calendar lists it.
+		void GiveDailyReward(Player p)
+		{
+			JsonArray days = (JsonArray)Lobby()["dailyRewards"];
+			int day = IntOf(p, "loginRewardCounter");
+			if (day < 1 || days.Count == 0) return;
+			JsonNode reward = days[Math.Min(Math.Min(day, 29), days.Count) - 1];
+			Grant(p, (int)reward["type"], (int)reward["id"], (int)reward["amount"]);
+		}
+
 		// Static tables the game reads (Resources/StaticData), for the few rules an answer needs.
 		static JsonArray LobbyTable(string file)
 		{

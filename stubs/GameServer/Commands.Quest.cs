@@ -154,6 +154,14 @@ namespace GameServer
 				}
 			}
 			else data["loses"] = (int)data["loses"] + 1;
+			// A PvP battle (one against another player) moves the player's score: up by pvpWinScore
+			// for a win, down by pvpLoseScore (not below 0) for a loss; the score before it is kept.
+			if (!string.IsNullOrEmpty((string)cache["enemyUID"]))
+			{
+				int score = PvPScore(p);
+				data["pvpOldScore"] = score;
+				data["pvpScore"] = call.Text("result") == "true" ? score + (int)QuestRules()["pvpWinScore"] : Math.Max(0, score - (int)QuestRules()["pvpLoseScore"]);
+			}
 			if (call.Text("retry") != "true")
 			{
 				startedStages.Remove(p.UID);
@@ -248,7 +256,7 @@ namespace GameServer
 			Player p = QuestCaller(call);
 			if (p == null) return Error("-2");
 			int score = PvPScore(p);
-			return Ok(new JsonObject { ["score"] = score, ["oldScore"] = score });
+			return Ok(new JsonObject { ["score"] = score, ["oldScore"] = p.userData["pvpOldScore"] == null ? score : (int)p.userData["pvpOldScore"] });
 		}
 
 		// Another player with an avatar who is not a friend, as user data; none is an empty answer.

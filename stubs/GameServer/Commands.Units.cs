@@ -189,7 +189,8 @@ namespace GameServer
 
 		// Items used on one unit (exp books add their basicValue each as exp, up to the unit's
 		// level cap; break-limit keys, Item.txt type 1, raise its limit by one each, up to 6) or on
-		// one skill (skill books add basicValue each as exp). Other uses belong to other parts.
+		// one skill (what its upgrade card previews, SkillExpOf, up to the skill's highest level).
+		// Other uses belong to other parts.
 		string UseItemOnUnit(Call call)
 		{
 			int unitID = call.Text("unitID") == null ? -1 : call.Int("unitID");
@@ -231,11 +232,40 @@ namespace GameServer
 				if (p.userData["skillObjs"] is JsonArray skills)
 					foreach (JsonNode s in skills)
 						if (s != null && (int)s["id"] == skillID) skill = (JsonObject)s;
-				if (skill == null) return Ok("error_NoSelectUnit");
-				skill["exp"] = IntOf(skill, "exp") + IntOf(item, "basicValue") * count;
+				JsonObject skillData = Row("Skill.txt", skillID);
+				if (skill == null || skillData == null) return Ok("error_NoSelectUnit");
+				int exp = IntOf(skill, "exp");
+				int rare = IntOf(skillData, "rare");
+				int maxLv = Math.Max(1, IntOf(skillData, "maxLevel"));
+				int maxExp = SkillLevelExp(rare, maxLv);
+				if (exp >= maxExp) return Ok("error_MaxiuxmSkillLevel");
+				exp = Math.Min(maxExp, exp + SkillExpOf(item, IntOf(skillData, "element"), count));
+				skill["exp"] = exp;
+				int lv = 1;
+				while (lv < maxLv && SkillLevelExp(rare, lv + 1) <= exp) lv++;
+				skill["lv"] = lv;
 			}
 			held["num"] = IntOf(held, "num") - count;
 			return Ok("ok");
+		}
+
+		// UpgradeCard.RefreshUse: basicValue each, times effectType[element] percent when the item
+		// has one for the skill's element, in floats as the card does.
+		static int SkillExpOf(JsonObject item, int element, int count)
+		{
+			float oneItemExp = 1.0f;
+			if (item["effectType"] is JsonArray percents && element < percents.Count)
+				oneItemExp = (int)percents[element] * 0.01f;
+			return (int)Math.Floor(IntOf(item, "basicValue") * oneItemExp * count);
+		}
+
+		// SkillObject.GetLevelExp: the sum of SkillLevelInfo's expType[rare - 1] for levels 1 to lv-1.
+		static int SkillLevelExp(int rare, int lv)
+		{
+			int sum = 0;
+			foreach (JsonNode n in StaticRows("SkillLevelInfo.txt"))
+				if (n != null && (int)n["Level"] < lv && n["expType"] is JsonArray costs && rare >= 1 && rare - 1 < costs.Count) sum += (int)costs[rare - 1];
+			return sum;
 		}
 
 		// UnitObject.GetMaxLv: 30, plus 10 at each of rarity 3, 4 and 5, plus 5 per limit break.
@@ -260,8 +290,9 @@ namespace GameServer
 			return 90;
 		}
 
-		// The unit becomes the one UnitPromotion.txt names, at limit 0, for the row's gold and
-		// items (one of each), once its limit is 6; its teams follow it.
+		// The unit becomes the one UnitPromotion.txt names, at limit 0, once its limit is 6, for the
+		// conditions TransferPage lists: one of each item, breakThrough[0] of item 17 and
+		// breakThrough[i] of item i + 2, the row's gold, gem and karma (kp); its teams follow it.
 		string PromoteUnit(Call call)
 		{
 			Player p = UnitOwner(call);
@@ -273,18 +304,29 @@ namespace GameServer
 			int next = IntOf(promo, "promote");
 			if (UnitOf(p, next) != null) return Ok("error_UnitNameDuplicate");
 			if (IntOf(unit, "limit") < 6) return Ok("error_NotEnough_limit");
-			int gold = IntOf(promo, "gold");
-			if (IntOf(p.userData, "gold") < gold) return Ok("error_NotEnough_gold");
-			List<JsonObject> spent = new List<JsonObject>();
+			Dictionary<int, int> needs = new Dictionary<int, int>();
 			if (promo["item"] is JsonArray items)
-				foreach (JsonNode i in items)
+				foreach (JsonNode i in items) needs[(int)i] = (needs.ContainsKey((int)i) ? needs[(int)i] : 0) + 1;
+			if (promo["breakThrough"] is JsonArray breakThrough)
+				for (int i = 0; i < breakThrough.Count && i < 7; i++)
 				{
-					JsonObject held = Held(p, "items", (int)i);
-					if (held == null || IntOf(held, "num") < 1) return Ok("error_NotEnough_item");
-					spent.Add(held);
+					int item = i == 0 ? 17 : i + 2;
+					if ((int)breakThrough[i] >= 1) needs[item] = (needs.ContainsKey(item) ? needs[item] : 0) + (int)breakThrough[i];
 				}
-			foreach (JsonObject held in spent) held["num"] = IntOf(held, "num") - 1;
-			p.userData["gold"] = IntOf(p.userData, "gold") - gold;
+			foreach (KeyValuePair<int, int> need in needs)
+			{
+				JsonObject held = Held(p, "items", need.Key);
+				if (held == null || IntOf(held, "num") < need.Value) return Ok("error_NotEnough_item");
+			}
+			foreach (string currency in new[] { "gold", "gem", "karma" })
+				if (IntOf(p.userData, currency) < IntOf(promo, currency == "karma" ? "kp" : currency)) return Ok("error_NotEnough_" + currency);
+			foreach (KeyValuePair<int, int> need in needs)
+			{
+				JsonObject held = Held(p, "items", need.Key);
+				held["num"] = IntOf(held, "num") - need.Value;
+			}
+			foreach (string currency in new[] { "gold", "gem", "karma" })
+				p.userData[currency] = IntOf(p.userData, currency) - IntOf(promo, currency == "karma" ? "kp" : currency);
 			unit["id"] = next;
 			unit["limit"] = 0;
 			AddToLibrary(p, next);

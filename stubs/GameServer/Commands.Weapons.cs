@@ -353,9 +353,9 @@ namespace GameServer
 		}
 
 		// The answer to the enchant's result tip: WeaponDetailPage sends its Yes (take the new
-		// enchant) as revert true; false puts the slot's earlier enchant back. A slot that was
-		// empty before keeps the new one (the client has no way to empty it again). Answers the
-		// slot's enchant.
+		// enchant) as revert true; false puts the slot's earlier enchant back, or empties a slot
+		// that had none and answers the blank enchant (type 0, value 0) that the client shows for
+		// a slot with none. Answers the slot's enchant.
 		string RevertEnchant(Call call)
 		{
 			Player p = Caller(call);
@@ -367,7 +367,12 @@ namespace GameServer
 			if (!pendingEnchants.TryGetValue(uuid, out pending)) return WeaponError(NoRevertEnchantData);
 			pendingEnchants.Remove(uuid);
 			int idx = (int)pending["idx"];
-			JsonNode stays = call.Text("revert") == "true" || pending["old"] == null ? pending["new"] : pending["old"];
+			JsonNode stays = call.Text("revert") == "true" ? pending["new"] : pending["old"];
+			if (stays == null)
+			{
+				List(weapon, "enchant").RemoveAt(idx);
+				return Ok(new JsonObject { ["idx"] = idx, ["enchant"] = new JsonObject { ["type"] = 0, ["value"] = 0 } });
+			}
 			List(weapon, "enchant")[idx] = stays.DeepClone();
 			return Ok(new JsonObject { ["idx"] = idx, ["enchant"] = stays.DeepClone() });
 		}

@@ -224,7 +224,7 @@ namespace GameServer
 			p.avatar = avatar;
 
 			// The avatar's own unit: 1000 for a male avatar (gender 1), 0 for a female one (the
-			// unit data TitleMode shows for each), leading every team.
+			// unit data TitleMode shows for each), leading every team and guild team.
 			int unitID = call.Int("gender") == 1 ? 1000 : 0;
 			JsonArray units = p.userData["units"] as JsonArray;
 			if (units == null) p.userData["units"] = units = new JsonArray();
@@ -234,6 +234,7 @@ namespace GameServer
 			if (p.userData["team"] is JsonObject team)
 				foreach (KeyValuePair<string, JsonNode> kv in team)
 					if (kv.Value is JsonArray members && members.Count == 0) members.Add(unitID);
+			Players.StartGuildTeams(p.userData);
 			p.userData["createdAt"] = now;
 			return Ok(avatar);
 		}
@@ -283,7 +284,13 @@ namespace GameServer
 			List<string> names = call.Texts("eventNames");
 			if (p.userData["eventQueue"] is JsonArray queue)
 				for (int i = queue.Count - 1; i >= 0; i--)
-					if (queue[i] != null && names.Contains((string)queue[i]["type"])) queue.RemoveAt(i);
+					if (queue[i] != null && names.Contains((string)queue[i]["type"]))
+					{
+						// The login calendar seen: the day's reward (loginRewardCounter, counting today;
+						// past day 28 the bonus, Lobby.json's dailyRewards) is given.
+						if ((string)queue[i]["type"] == "dailyRewardCheck") GiveDailyReward(p);
+						queue.RemoveAt(i);
+					}
 			return Ok("ok");
 		}
 

@@ -35,9 +35,23 @@ namespace GameServer
 				if (seed["userData"] is JsonObject data)
 					foreach (KeyValuePair<string, JsonNode> kv in data) p.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
 				p.userData["publicID"] = p.publicID;
+				StartGuildTeams(p.userData);
 				if (seed["notices"] is JsonArray notices) p.notices = (JsonArray)notices.DeepClone();
 			}
 			return players;
+		}
+
+		/// <summary>Each empty GvE and GvG team (knightGVETeam, knightGVGTeam) starts with the leader of the
+		/// normal team (its current team's first member), as UserDataObject's guild team lists are read
+		/// from entry 0.</summary>
+		public static void StartGuildTeams(JsonObject userData)
+		{
+			int current = userData["teamCurrent"] == null ? 0 : (int)userData["teamCurrent"];
+			if (!(userData["team"] is JsonObject team) || !(team["t" + current] is JsonArray members) || members.Count == 0) return;
+			foreach (string key in new[] { "knightGVETeam", "knightGVGTeam" })
+				if (userData[key] is JsonObject teams)
+					foreach (KeyValuePair<string, JsonNode> kv in teams)
+						if (kv.Value is JsonArray guildTeam && guildTeam.Count == 0) guildTeam.Add(members[0].DeepClone());
 		}
 
 		public Player Get(string uid)

@@ -60,6 +60,10 @@ namespace UnityEngine
 		/// <summary>How deep inspector placeholders are filled (a placeholder's own fields are filled one level less).</summary>
 		public static int FillDepth = 3;
 
+		/// <summary>Component types the scene's prefabs hold none of (named by the host): a blank prefab neither adds
+		/// one when asked for it nor fills a field of that type with a placeholder.</summary>
+		public static readonly HashSet<Type> NotInPrefabs = new HashSet<Type>();
+
 		/// <summary>Longest wait, in real milliseconds, for a WWW request to finish before a frame runs.</summary>
 		public static int RequestTimeoutMs = 30000;
 
@@ -401,6 +405,7 @@ namespace UnityEngine
 			lock (s_requests) s_requests.Clear();
 			Coroutines.Reset();
 			KeysDown.Clear();
+			NotInPrefabs.Clear();
 			Resources.ClearCache();
 			Random.seed = 0;
 			Time.s_time = 0f;

@@ -105,7 +105,7 @@ namespace UnityEngine
 			return type;
 		}
 
-		internal static bool CanAutoAdd(Type type) { return Concrete(type) != null; }
+		internal static bool CanAutoAdd(Type type) { return Concrete(type) != null && !EngineHost.NotInPrefabs.Contains(type); }
 
 		// Creates the component and attaches it, without any message.
 		internal static Component Attach(GameObject go, Type type)

@@ -22,6 +22,7 @@ namespace UnityEngine
 					// Hidden from the inspector: nobody could have set it in a scene.
 					if (f.IsDefined(typeof(HideInInspector), true)) continue;
 					if (!typeof(Object).IsAssignableFrom(f.FieldType)) continue;
+					if (c.m_gameObject.m_autoAdd && EngineHost.NotInPrefabs.Contains(f.FieldType)) continue;
 					Object current = f.GetValue(c) as Object;
 					if (current) continue;
 					Object placeholder = Make(c.m_gameObject, f.Name, f.FieldType, depth);

@@ -87,7 +87,8 @@ public class ArenaJobTests : IDisposable
 	// Job 46, from the new UI: the quest page's PvP tab shows the PvP map (area 9999, its stage 1
 	// selected) over the opponents' list, filled as the page opens (anew, each opponent once, when
 	// the tab is left and opened again); a card picks Mira (no battle yet), the map's go opens the
-	// deploy page, whose start sends CreateStage with her UID: the battle's enemies are her team.
+	// deploy page (1 AP, as the server charges), whose start sends CreateStage with her UID: the
+	// battle's enemies are her team. Won, the score moves from 1000 to 1020 (the old one shown beside).
 	[Fact]
 	public void QuestPagePvPTabFightsThePickedOpponent()
 	{
@@ -108,7 +109,7 @@ public class ArenaJobTests : IDisposable
 		EngineHost.Step(30);
 		Assert.Contains("scene UISystem", GameHost.Screen());
 		Run("click " + Frame + "pvpstage/goStageButton");
-		Until("maindeploy/stageLabel: PvP");
+		Assert.Contains("maindeploy/apCostLabel: Consume AP n: 1\n", Until("maindeploy/stageLabel: PvP"));
 		Run("click " + Frame + "maindeploy/StartButton");
 		Until("TurnCaption: 1/", 400);
 		Assert.Equal(new[] { 9999, 1 }, new[] { QuestPassData.AreaID, QuestPassData.StageID });
@@ -117,12 +118,16 @@ public class ArenaJobTests : IDisposable
 		List<Unit> enemies = SceneController.GetInstance().Units.FindAll(u => u.Team == 3);
 		Assert.Equal(new[] { 0, 2001 }, enemies.ConvertAll(u => u.UnitID).ToArray());
 		Assert.All(enemies, u => Assert.Equal("20002", u.ownerUID));
+		// Back on the PvP tab.
+		Assert.Contains("PVPSelectorPanel/oldScoreText: 1000\n", Win("pvpstage/PVPSelectorPanel/scoreText: 1020"));
+		Assert.Equal("8.5", player.userData["AP"].ToString());
 	}
 
 	// Job 56, the dungeon's battle: an open zone's go button opens the team list (a member whose
 	// main unit reaches the zone's level); an empty team is refused with the game's message; the
 	// second team tab shows that team, and go commits it and enters the zone (EnterDungeon): the
-	// battle starts with that team and its time limit (UpdatePlayerEndTime).
+	// battle starts with that team and its time limit (UpdatePlayerEndTime). Won (auto battle), its
+	// end (BattleEnd, the units' HP) takes the boss's HP lost off the zone's and ranks the damage.
 	[Fact]
 	public void DungeonTeamListStartsTheZonesBattle()
 	{
@@ -152,20 +157,28 @@ public class ArenaJobTests : IDisposable
 		Assert.True(EngineHost.RunUntil(() => ClientData.instance.guildDungeon.GetCurBattleLeftTime() > 0, 300));
 		Assert.Equal(1, (int)player.userData["knightGVETeamCurrent"]);
 		Assert.Single(Zones()[0]["curPlayersEndTime"].AsArray());
-		// Retreat: the battle's end is reported (BattleEnd), the member leaves the zone, back to the lobby.
-		Run("click StageMode/RetreatButton");
-		Until("StageMode/MsgBox/Message: Retreat msg");
-		Run("click StageMode/MsgBox/YesButton");
-		Until("homepage/Marquee0:", 600);
+		// The boss (unit 4001, level 5 on the zone's stage: 402 HP) beaten; the member leaves the zone,
+		// whose 32000 HP lose 402; the rank lists his damage after the seeded members'.
+		Win("homepage/Marquee0:", false);
 		Assert.False(ClientData.instance.guildDungeon.IsInDungeonBattle());
 		Assert.Empty(Zones()[0]["curPlayersEndTime"].AsArray());
+		Until("homepage/knightsGuildButton", 600);
+		Run("click " + Frame + "homepage/knightsGuildButton");
+		Until("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
+		Run("click " + Frame + "knightspage/tabBar/DungeonTab");
+		Until("dungeonObj(Clone)/progressNum: 31598", 300);
+		Run("click " + page + "DamageRankButton");
+		string rank = Until("damageNumLabel: 402", 300);
+		Assert.Contains("playerNameLabel: Elin\n", rank);
 	}
 
 	// Job 57: the guild's GVG tab starts the arena (scene GuildArena: EnterGuildArena, then the
 	// round's state polled): both sides and the defence show. Repairing with the first team adds
 	// to the castle; the third team is still cooling down, so choosing it offers to buy the
 	// cool-down off (ResetArenaTeamCD), after which it repairs too. A chat line is posted; an
-	// attack is fought and retreated from; back returns to the lobby.
+	// attack is fought and won (auto battle): its end (GvGBattleEnd, the units' HP) takes 100 off
+	// the enemy's castle for each of the team's units standing on the map (two) and adds as much to
+	// our score; back returns to the lobby.
 	[Fact]
 	public void GuildArenaRepairsWithTeamsChatsAndLeaves()
 	{
@@ -197,16 +210,13 @@ public class ArenaJobTests : IDisposable
 		Run("type GVGbasicPage/basicPage/chatRoomSendLabel Ready");
 		Run("click GVGbasicPage/basicPage/SendButton");
 		Assert.True(EngineHost.RunUntil(() => Array.Exists(ClientData.instance.kgArena.GetRecentChatData(), c => c.name == "Elin" && c.text == "Ready"), 100));
-		// Attack with the second team: into battle on the arena's map; a retreat reports its end
-		// (GvGBattleEnd) and comes back to the arena.
+		// Attack with the second team: into battle on the arena's map, won; back at the arena.
 		Run("click GVGbasicPage/basicPage/AttackButton");
 		Run("click GVGbasicPage/attackPage/Team2");
 		Until("TurnCaption: 1/", 400);
 		Assert.Equal(new[] { 2002 }, new SortedSet<int>(SceneController.GetInstance().Units.FindAll(u => u.Team == 0).ConvertAll(u => u.UnitID)));
-		Run("click StageMode/RetreatButton");
-		Until("StageMode/MsgBox/Message: Retreat msg");
-		Run("click StageMode/MsgBox/YesButton");
-		Until("GVGbasicPage/myDefendNumLabel: 900 /1000", 600);
+		screen = Win("GVGbasicPage/enemyDefendNumLabel: 750 /1000");
+		Assert.Contains("GVGbasicPage/myScore: 320\n", screen);
 		Assert.False(ClientData.instance.kgArena.IsBattling());
 		Run("click GVGbasicPage/basicPage/BackButton");
 		Until("homepage/Marquee0:", 400);
@@ -244,6 +254,21 @@ public class ArenaJobTests : IDisposable
 		commands.GetType().GetField("arenaEnd", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(commands, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
 		string end = Until("GVGbasicPage/resultPage/CloseButton", 600);
 		Assert.DoesNotContain("GVGbasicPage/basicPage/DefendButton", end);
+	}
+
+	// Auto battle plays the battle to a win (its enemies weakened to 1 HP first, a test's shortcut,
+	// when weaken), and the result screens are gone through until the screen shows text; the screen then.
+	static string Win(string text, bool weaken = true)
+	{
+		if (weaken) SceneController.GetInstance().Units.FindAll(u => u.Team == 3).ForEach(u => u.HP = 1);
+		AutoBattle();
+		Until("UIBattleResultScene/ContinueButton", 3000);
+		for (int i = 0; i < 5 && !GameHost.Screen().Contains(text); i++)
+		{
+			if (GameHost.Screen().Contains("UIBattleResultScene/ContinueButton")) Run("click UIBattleResultScene/ContinueButton");
+			EngineHost.RunUntil(() => GameHost.Screen().Contains("ContinueButton") || GameHost.Screen().Contains(text), 600);
+		}
+		return Until(text, 1);
 	}
 
 	JsonArray Zones()

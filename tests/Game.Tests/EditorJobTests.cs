@@ -42,24 +42,36 @@ public class EditorJobTests : IDisposable
 		if (Directory.Exists(assets)) Directory.Delete(assets, true);
 	}
 
-	// The stage editor: an unknown stage asks before making a new area file (NO leaves it); a
-	// shipped stage (area 1, stage 0) loads and starts, the map key raises the first cell, the save
-	// button writes it into the area file (the other stages kept), and the stage then runs from it.
+	// The stage editor: an unknown stage asks before making a new area file (NO leaves it, YES
+	// makes it from the new-stage panel and the stage opens at once); a shipped stage (area 1,
+	// stage 1) loads and starts, the map key raises the first cell, the save button writes it into
+	// the area file (the other stages kept), and the stage then runs from it; stage 2 (a unit to
+	// defeat) opens too.
 	[Fact]
 	public void StageEditorWritesTheChangedStage()
 	{
 		string file = Path.Combine(assets, "Resources/StaticData/QuestData/1.txt");
-		string shipped = File.ReadAllText(file);
 		int stages = QuestPreviewObject.GetQuestObjects(1).Length;
 		GameHost.Start("StagePreview");
-		Run("type StagePreviewMode/EditPanel/AreaInput 1");
-		Run("type StagePreviewMode/EditPanel/StageInput 99");
+		EngineHost.Step(30);
+		Run("type StagePreviewMode/EditPanel/AreaInput 42");
+		Run("type StagePreviewMode/EditPanel/StageInput 2");
 		Run("click StagePreviewMode/EditPanel/ChangeButton");
 		Until("MsgPanel/Label: 是否建立新檔");
 		Run("click StagePreviewMode/MsgPanel/NO");
 		EngineHost.Step(1);
-		Assert.Equal(shipped, File.ReadAllText(file));
+		Assert.False(File.Exists(Path.Combine(assets, "Resources/StaticData/QuestData/42.txt")));
+		Run("click StagePreviewMode/EditPanel/ChangeButton");
+		Until("MsgPanel/YES/Label: YES");
+		Run("click StagePreviewMode/MsgPanel/YES");
+		EngineHost.Step(1);
+		foreach (string field in new[] { "themePanel Village", "levelPanel 1", "numsPanel 2", "widthPanel 6", "heightPanel 5" })
+			Run("type StagePreviewMode/EditPanel/NewPanel(Clone)/" + field.Replace(" ", "/Input "));
+		Run("click StagePreviewMode/EditPanel/NewPanel(Clone)/createButton");
+		Until("TurnCaption: 1/5");
+		Assert.Equal(6, SceneController.GetInstance().quest.width);
 
+		Run("type StagePreviewMode/EditPanel/AreaInput 1");
 		Run("type StagePreviewMode/EditPanel/StageInput 1");
 		Run("click StagePreviewMode/EditPanel/ChangeButton");
 		Until("TurnCaption: 1/10");
@@ -80,6 +92,9 @@ public class EditorJobTests : IDisposable
 		EngineHost.Step(1);
 		Until("TurnCaption: 1/10");
 		Assert.Equal(2, SceneController.GetInstance().quest.map[0]);
+		Run("type StagePreviewMode/EditPanel/StageInput 2");
+		Run("click StagePreviewMode/EditPanel/ChangeButton");
+		Until("TurnCaption: 1/12");
 	}
 
 	// The story editor: a new file holds one line; a second is added, picked in the line list, its
@@ -151,7 +166,8 @@ public class EditorJobTests : IDisposable
 	// list the weapons of its types. The skill list holds a card per skill; the filter keeps only skills with effects (none of the shipped
 	// ones), a second press shows all; a card plays its skill on the model, which then goes back
 	// to idle. Unit 0 is the main character's avatar in place of the model, coloured from the
-	// client configuration's avatar colours (the scene loads them itself).
+	// client configuration's avatar colours (the scene loads them itself); the next button goes on
+	// to unit 1, the other avatar.
 	[Fact]
 	public void ViewerShowsAUnitAndPlaysItsSkill()
 	{
@@ -190,5 +206,8 @@ public class EditorJobTests : IDisposable
 		Assert.Same(root.myUnitFemale, root.myUnit);
 		Assert.True(root.myUnit.gameObject.activeSelf);
 		Assert.Equal(180 / 255f, root.myUnit.GetComponent<AvatarConfig>().HairColor.r, 3);
+		Run("click PreviewMode/UnitPanel/ChangeU_NextButton");
+		Until("PreviewMode/UnitPanel/IDLabel: 1");
+		Assert.Same(root.myUnitMale, root.myUnit);
 	}
 }

@@ -77,9 +77,10 @@ public class GuildJobTests : IDisposable
 		Assert.Equal(500, (int)player.userData["gold"]);
 	}
 
-	// Job 52: the invitations list both inviting guilds; declining them all empties it on the
-	// server. In the guild list, asking to join the guild that vets its members leaves a request
-	// with it; the guild that takes anyone takes the player at once and shows its info page.
+	// Job 52: the invitations list both inviting guilds (a search by name keeps one); declining
+	// them all empties it on the server. In the guild list, asking to join the guild that vets its
+	// members leaves a request with it; the guild that takes anyone, found by a search by part of
+	// its name, takes the player at once and shows its info page.
 	[Fact]
 	public void FindAndJoinAGuildAndAnswerInvitations()
 	{
@@ -87,6 +88,12 @@ public class GuildJobTests : IDisposable
 		Run("click " + Frame + "knightsfreemain/InviteListButton");
 		string screen = Until("knightInvitePrefab(Clone)2/nameLabel: Riverwatch", 200);
 		Assert.Contains("knightInvitePrefab(Clone)1/nameLabel: Oakhall", screen);
+		// Search keeps the invitations whose guild's name holds the text.
+		Run("click " + Frame + "knightsinviteview/SearchButton");
+		Run("type " + Frame + "guildsearch/nameInput River");
+		Run("click " + Frame + "guildsearch/YesButton");
+		Assert.True(EngineHost.RunUntil(() => !GameHost.Screen().Contains("nameLabel: Oakhall"), 100));
+		Assert.Contains("knightInvitePrefab(Clone)2/nameLabel: Riverwatch", GameHost.Screen());
 		Run("click " + Frame + "knightsinviteview/DeclineAllButton");
 		Assert.True(EngineHost.RunUntil(() => !GameHost.Screen().Contains("knightInvitePrefab(Clone)"), 100));
 		Assert.Empty(Invited());
@@ -103,7 +110,13 @@ public class GuildJobTests : IDisposable
 		Until("message/Message: Apply send success\n");
 		Assert.Equal(string.Empty, (string)player.userData["guildID"]);
 		Run("click " + Frame + "message/OKButton");
-		Run("click " + grid + "knightInfoPrefab(Clone)2/applyButton");
+		// Search finds the guild by a part of its name: it alone is listed.
+		Run("click " + Frame + "knightslistview/SearchButton");
+		Run("type " + Frame + "guildsearch/nameInput river");
+		Run("click " + Frame + "guildsearch/YesButton");
+		Until("knightInfoPrefab(Clone)1/nameLabel: Riverwatch", 200);
+		Assert.DoesNotContain("knightInfoPrefab(Clone)2/", GameHost.Screen());
+		Run("click " + grid + "knightInfoPrefab(Clone)1/applyButton");
 		Until(Frame + "inputmessage/YesButton\n");
 		Run("click " + Frame + "inputmessage/YesButton");
 		screen = Until("knightsinfo/achievementTitleLabel: Guild achievements: Riverwatch", 300);
@@ -112,8 +125,8 @@ public class GuildJobTests : IDisposable
 		Assert.Equal("G2", (string)player.userData["guildID"]);
 	}
 
-	// Job 53: the president sees the members and makes one vice-president through the manage
-	// dialog; in the applications, agreeing to an applicant who has joined another guild since
+	// Job 53: the president writes his self-introduction on his own member card, and makes a
+	// member vice-president through the manage dialog; in the applications, agreeing to an applicant who has joined another guild since
 	// shows the game's message, and agreeing to one without a guild takes him in.
 	[Fact]
 	public void PresidentManagesMembersAndApplications()
@@ -124,9 +137,16 @@ public class GuildJobTests : IDisposable
 		Run("click " + Frame + "knightspage/tabBar/GroupTab");
 		string group = Frame + "knightsgroup/";
 		string screen = Until("nameLabel: Tobi(Member)", 200);
+		// The own card's edit button opens its field; the text submitted is the self-introduction.
+		string own = CardOf(screen, "Elin(President)");
+		Run("click " + own + "/editMsgButton");
+		Run("type " + own + "/msgLabelInput Healer, online nightly");
+		Run("click " + own + "/submitMsgButton");
+		Until(own + "/msgLabel: Healer, online nightly\n", 200);
+		Assert.Equal("Healer, online nightly", (string)player.userData["selfIntro"]);
 		Run("click " + CardOf(screen, "Tobi(Member)"));
-		Until(Frame + "message/Title: Guild manage\n");
-		Run("click " + Frame + "message/YesButton");
+		Until(Frame + "guildmanage/YesButton/YesStrLabel: Make vice-president\n");
+		Run("click " + Frame + "guildmanage/YesButton");
 		Until("nameLabel: Tobi(Vice-president)", 200);
 		Assert.Equal("vicePresident", (string)server.Players.Get("20003").userData["guildJob"]);
 
@@ -145,8 +165,8 @@ public class GuildJobTests : IDisposable
 		Assert.Equal("G2", (string)server.Players.Get("20004").userData["guildID"]);
 	}
 
-	// Job 54: the president edits the notice board on the info page and the guild keeps it; on
-	// the board (the chat tab) an empty post is refused with the game's message, a post is kept
+	// Job 54: the president edits the notice board on the info page and the guild keeps it, and
+	// changes the guild's emblem; on the board (the chat tab) an empty post is refused with the game's message, a post is kept
 	// and listed.
 	[Fact]
 	public void PresidentEditsNoticeAndPostsOnTheBoard()
@@ -162,6 +182,13 @@ public class GuildJobTests : IDisposable
 		Run("type " + info + "noticeBoardInput Bring potions");
 		Run("click " + info + "submitButton");
 		Assert.True(EngineHost.RunUntil(() => Guild("G1").Contains("Bring potions"), 100));
+		// The emblem button opens the picker on the player's units; the one confirmed is the emblem.
+		Run("click " + info + "changeIconButton");
+		Until(Frame + "knightsselecticon/TheGrid/002003\n", 200);
+		Run("click " + Frame + "knightsselecticon/TheGrid/002003");
+		Run("click " + Frame + "knightsselecticon/ConfirmButton");
+		Until(info + "achievementTitleLabel: Guild achievements: Oakhall", 200);
+		Assert.Contains("\"iconID\":2002", (string)JsonNode.Parse(Guild("G1"))["result"]);
 
 		Run("click " + Frame + "knightspage/tabBar/GroupTab");
 		string chat = Frame + "knightsgroup/chatRoom/";

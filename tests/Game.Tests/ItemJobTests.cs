@@ -198,8 +198,8 @@ public class ItemJobTests : IDisposable
 	}
 
 	// The skill tab: sorted by level (a skill at its highest level takes no item), filtered by
-	// type (the filter page's type off), the shown skill upgraded with a fragment item and taken
-	// to the equip page.
+	// type (the filter page's type off), the shown skill upgraded with a fragment item by the exp
+	// its page previews (the item's percent for the skill's element) and taken to the equip page.
 	[Fact]
 	public void SkillTabSortsFiltersUpgradesAndEquipsASkill()
 	{
@@ -241,9 +241,10 @@ public class ItemJobTests : IDisposable
 		Run("click " + Frame + "switchcontentpage/BackpackContent/UpgradeButton");
 		Until("skillupgradepage/ResultSkill/NameLabel: Skill_5");
 		Run("click " + Frame + "skillupgradepage/TheGrid/MaterialCardPrefab(Clone)/AmountUpButton#1");
+		Until("skillupgradepage/TotalExpLabel: 1\n");
 		Run("click " + Frame + "skillupgradepage/UseUpgradeBtn");
 		Assert.True(EngineHost.RunUntil(() => Own("items", 3) == 1, 100));
-		Assert.Equal(100, (int)player.userData["skillObjs"][0]["exp"]);
+		Assert.Equal(1, (int)player.userData["skillObjs"][0]["exp"]);
 
 		Run("click " + Frame + "skillupgradepage/BackButton");
 		Until(Card + "/NameLabel: Skill_5");
@@ -253,14 +254,14 @@ public class ItemJobTests : IDisposable
 	}
 
 	// The older lobby (scene "Base"): an owned fragment item's card opens the skills; the chosen
-	// skill takes the item's exp after the confirmation; a skill at its highest level is refused
-	// with the game's message and the item kept.
+	// skill takes the item's exp after the confirmation, up to its highest level; a skill at its
+	// highest level is refused with the game's message and the item kept.
 	[Fact]
 	public void OldLobbyItemCardTrainsASkillAndRefusesOneAtItsHighestLevel()
 	{
 		player.userData["items"] = new JsonArray(new JsonObject { ["id"] = 3, ["num"] = 2 });
-		player.userData["skills"] = new JsonArray(new JsonObject { ["id"] = 5, ["num"] = 1 }, new JsonObject { ["id"] = 7, ["num"] = 1 });
-		player.userData["skillObjs"] = new JsonArray(new JsonObject { ["id"] = 5, ["lv"] = 1, ["exp"] = 0 }, new JsonObject { ["id"] = 7, ["lv"] = 1, ["exp"] = 999999 });
+		player.userData["skills"] = new JsonArray(new JsonObject { ["id"] = 4, ["num"] = 1 }, new JsonObject { ["id"] = 7, ["num"] = 1 });
+		player.userData["skillObjs"] = new JsonArray(new JsonObject { ["id"] = 4, ["lv"] = 4, ["exp"] = 100 }, new JsonObject { ["id"] = 7, ["lv"] = 1, ["exp"] = 999999 });
 		Refresh();
 		Run("scene Base");
 		Until("LobbyMode/NameLabel: Itemo", 400);
@@ -272,8 +273,8 @@ public class ItemJobTests : IDisposable
 		Run("click LobbyMode/ItemPanel/floatingGrid/ItemPrefab(Clone)#1");
 		Until("LobbyMode/MessageBox/Message: Confirm item use msg: Item_3");
 		Run("click LobbyMode/MessageBox/YesButton");
-		Until("ItemGrid/ItemPrefab(Clone)/itemAmount: x1");
-		Assert.Equal(100, (int)player.userData["skillObjs"][0]["exp"]);
+		Until("itemName: Skill_4\n  LobbyMode/ItemPanel/floatingGrid/ItemPrefab(Clone)/itemAmount: Lv5");
+		Assert.Equal(140, (int)player.userData["skillObjs"][0]["exp"]);
 
 		Run("click LobbyMode/ItemPanel/floatingGrid/ItemPrefab(Clone)#2");
 		Until("LobbyMode/MessageBox/Message: Confirm item use msg: Item_3");

@@ -106,9 +106,9 @@ public class LegacyJobTests : IDisposable
 		Assert.Equal(2, (int)player.userData["gem"]);
 	}
 
-	// QuestPanel: the area card lists its quests and a quest card opens the difficulty dialog;
-	// with too little AP the card opens the shop's AP items instead, and closing it still short
-	// of AP shows the game's own message.
+	// QuestPanel: the area card lists its quests; with too little AP a quest card opens the shop's
+	// AP items instead, and closing it still short of AP shows the game's own message. With the AP,
+	// the card opens the difficulty dialog, whose button starts the card's stage at that difficulty.
 	[Fact]
 	public void OldLobbyQuestListOpensStage()
 	{
@@ -119,14 +119,21 @@ public class LegacyJobTests : IDisposable
 		string screen = Until("Grid/QuestCardPrefab(Clone)/NumberLabel: QUEST 001");
 		// The card of quest 1 among the area's cards (the list runs newest first).
 		string card = "click LobbyMode/QuestPanel/Grid/QuestCardPrefab(Clone)#" + Count(screen.Substring(0, screen.IndexOf("NumberLabel: QUEST 001") + 12), "QuestCardPrefab(Clone)/NumberLabel:");
-		Run(card);
-		Until("LobbyMode/QuestDiffPanel/TitleLabel: QUEST 001");
-
+		string ap = ClientData.instance.UserData.AP;
 		ClientData.instance.UserData.AP = "0";
 		Run(card);
 		Until("LobbyMode/ItemPanel/panelLabel");
 		Run("click LobbyMode/ItemPanel/CloseButton");
 		Until("LobbyMode/MessageBox/Message: Not enough AP");
+		Run("click LobbyMode/MessageBox/OKButton");
+
+		ClientData.instance.UserData.AP = ap;
+		Run(card);
+		Until("LobbyMode/QuestDiffPanel/TitleLabel: QUEST 001");
+		Run("click LobbyMode/QuestDiffPanel/Difficulty1Button");
+		Until("TurnCaption: 1/10", 400);
+		Assert.Equal(1, QuestPassData.difficulty);
+		Assert.Equal(1, QuestPassData.StageID);
 	}
 
 	// LotteryPanel (the gacha icon): a card per lottery and combo; a confirmed draw (Lottery) takes
@@ -293,7 +300,7 @@ public class LegacyJobTests : IDisposable
 	}
 
 	// Status view: its promote button sends PromoteUnit and reloads the user data. Unit 2001 would
-	// become 2002, which the player has: refused, nothing spent; 2002 becomes 2003 for its gold and items.
+	// become 2002, which the player has: refused, nothing spent; 2002 becomes 2003 for its gold, items and karma.
 	[Fact]
 	public void OldTeamScenePromotesFromStatusView()
 	{
@@ -312,6 +319,8 @@ public class LegacyJobTests : IDisposable
 		Run("click TeamMode/MainMenu/UnitsButton");
 		Pick("unit_2002");
 		Until("StatusView/TitleName: title_2002 unit_2002");
+		player.userData["items"].AsArray().Add(new JsonObject { ["id"] = 17, ["num"] = 4 });
+		player.userData["karma"] = 50;
 		Run("click TeamMode/StatusView/promoteButton");
 		Assert.True(EngineHost.RunUntil(() => ClientData.instance.UserData.GetUnitObjByID(2003) != null, 200));
 		Assert.Equal(0, (int)player.userData["gold"]);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
@@ -47,7 +48,8 @@ public class LobbyJobTests : IDisposable
 
 	// Jobs 9 and 10: the lobby shows each notice until it is closed (and clears it on the
 	// server), the marquee and banners from the configuration, then runs the event queue: the
-	// login calendar (28 days and the bonus), the area's completion, the story, and commits them.
+	// login calendar (28 days and the bonus; today, the player's third day, marked), the area's
+	// completion, the story, and commits them: the day's reward (200 gold) is given.
 	// A story notice naming no story file is passed over (and cleared); an event of a kind the
 	// lobby does not know is dropped and stays on the server.
 	[Fact]
@@ -65,6 +67,8 @@ public class LobbyJobTests : IDisposable
 		Assert.Contains("s: 2\n  " + Frame + "dailyrewardpage/TheGrid/RewardPrefab(Clone)/NameLabel: Item_0\n", screen);
 		Assert.DoesNotContain("lobbynoticemsg/Message", screen);
 		Assert.True(EngineHost.RunUntil(() => player.notices.Count == 0, 30));
+		RewardCard[] days = GameObject.Find(Frame + "dailyrewardpage/TheGrid").GetComponentsInChildren<RewardCard>(false);
+		Assert.Equal(new[] { "Dadily reward title s: 3" }, Array.FindAll(days, d => d.TodayDecSprite.gameObject.activeSelf).Select(d => d.DayLabel.text));
 
 		Run("click " + Frame + "dailyrewardpage/CloseButton");
 		// Three cleared of the area's levels in the quest table, in whole percents rounded down.
@@ -81,6 +85,7 @@ public class LobbyJobTests : IDisposable
 		Assert.Equal("newTitle", (string)player.userData["eventQueue"][0]["type"]);
 		Assert.Equal("newGift", (string)player.userData["eventQueue"][1]["type"]);
 		Assert.Equal(0, ClientFlag.Get("newGift"));
+		Assert.Equal(3200, (int)player.userData["gold"]);
 	}
 
 	// Job 12: a potion fills the AP and is spent; with full AP the next one is refused with the

@@ -127,10 +127,13 @@ public class QuestJobTests
 		});
 	}
 
-	// Job 45, a loss, retry, close and retreat: ending stage 1-3's only turn without acting loses
-	// it (the turn limit); Retry commits the loss as a retry and restarts the stage in place (the
-	// server keeps it); losing again, Close hides the panel, and the retreat (StageMode.Exit, yes)
-	// commits result "false" and returns to the lobby. The AP is charged once.
+	// Job 45, a loss, retry, close and retreat: in stage 1-3's only turn a unit 2002 uses its skill
+	// by hand from its button on the enemy, the total-buff view lists the buffs, and ending the
+	// turn without the kill loses it (the turn limit); Retry commits the loss as a retry and
+	// restarts the stage in place (the server keeps it; saved again); there the avatar attacks by
+	// hand (a tap on the enemy: her fixed attack), losing again, Close hides the panel, and the
+	// retreat (StageMode.Exit, yes) commits result "false" and returns to the lobby. The AP is
+	// charged once.
 	[Fact]
 	public void LossRetryCloseAndRetreat()
 	{
@@ -142,13 +145,24 @@ public class QuestJobTests
 			Login("topstate/NameLabel: Elin\n");
 			Deploy("#2");
 			Until("PanelInfomation/TurnCaption: 1/1", 600);
+			ByHand(SceneController.GetInstance().Units.Find(u => u.UnitID == 2002), "Skill_2");
+			Run("click StageMode/TotalBuffButton");
+			Until("buffPrefab(Clone)00/nameLabel: Buff_Name_0");
+			Run("click StageMode/UIBuffViewObject/CloseButton");
 			Run("click SceneController/PanelInfomation/ActionList/EndTurnButton");
 			Until("StageMode/StageClearPanel/retryButton", 600);
+			string save = Path.Combine(data, "RC_TacticsSave");
+			File.Delete(save);
 			Run("click StageMode/StageClearPanel/retryButton");
 			Assert.True(EngineHost.RunUntil(() => (int)player.userData["loses"] == 1, 300), "the loss was not committed");
 			Assert.NotNull(player.userData["stageCache"]);
 			Until("ActionList/EndTurnButton", 300);
 			Assert.DoesNotContain("StageClearPanel", GameHost.Screen());
+			Assert.True(EngineHost.RunUntil(() => File.Exists(save), 60), "not saved after the retry");
+			Run("click StageMode/MsgBox/OKButton");
+			// The restarted stage settles (a tap at once is taken, then dropped) before it takes taps.
+			EngineHost.Step(150);
+			ByHand(SceneController.GetInstance().Units.Find(u => u.UnitID == 0), null);
 			Run("click SceneController/PanelInfomation/ActionList/EndTurnButton");
 			Until("StageMode/StageClearPanel/CloseButton", 600);
 			Run("click StageMode/StageClearPanel/CloseButton");
@@ -297,8 +311,33 @@ public class QuestJobTests
 		return double.Parse(player.userData["AP"].ToString(), System.Globalization.CultureInfo.InvariantCulture);
 	}
 
-	// Job 42, the supply: a team unit carries skill 5, of which the player has 1 (under the 10 the
-	// deploy page checks for); the deploy page's supply button offers 9 more at the shop's price
+	// A unit acts by hand on the battle's enemy (once the battle takes taps): a tap on the
+	// unit, its skill's button (skill: the first button's caption) or none (its default attack), a
+	// tap on the enemy's cell, yes; the enemy's HP drops.
+	static void ByHand(Unit unit, string skill)
+	{
+		const string button = "SceneController/PanelInfomation/ActionList/ActionButton(Clone)";
+		Unit enemy = SceneController.GetInstance().Units.Find(u => u.Team != 0);
+		StageInputHandler input = StageInputHandler.GetInstance();
+		Assert.True(EngineHost.RunUntil(() => !StageMode.instance.UIMenuObject.activeSelf && !input.BlockCellClick()
+			&& input.GetCurrentState() == StageInputHandler.StageInputStates.InitialState && !GameHost.Screen().Contains("ChangeTurnCaption"), 300), "the battle takes no tap");
+		int hp = enemy.HP;
+		Run("tap TileRoot/Grid_" + unit.gridPos.X + "_" + unit.gridPos.Y);
+		Until(button + "/cap: " + (skill ?? "Skill_"));
+		if (skill != null) Run("tap " + button);
+		Until("ActionCaption: Battle " + (skill == null ? "choose action" : "target unit"));
+		Assert.True(EngineHost.RunUntil(() => !input.BlockCellClick(), 60), "the button's tap still blocks the cells");
+		Run("tap TileRoot/Grid_" + enemy.gridPos.X + "_" + enemy.gridPos.Y);
+		Until(button + "/Cancel: Action yes");
+		Assert.True(EngineHost.RunUntil(() => !input.BlockButtonClick(), 60), "the camera still moves");
+		Run("tap " + button);
+		Assert.True(EngineHost.RunUntil(() => enemy.HP < hp && unit.IsActived, 600), "the enemy's HP did not drop");
+	}
+
+	// Job 42, the supply: the deploy page's info button opens and closes the stage's info (its map
+	// cells, the three team slots numbered, and the team); a team unit carries skill 5, of which the
+	// player has 1 (under the 10 the deploy page checks for; the avatar's in her second slot, the
+	// first holding her fixed attack); the deploy page's supply button offers 9 more at the shop's price
 	// (40 gold each), yes buys them (BuyStuffs), the game's success message's OK starts the stage.
 	[Fact]
 	public void SupplySkillsFromTheDeployPageThenStart()
@@ -307,7 +346,7 @@ public class QuestJobTests
 		{
 			GameServer.Player player = SignInAs(server, "20001");
 			foreach (var unit in player.userData["units"].AsArray())
-				if ((int)unit["id"] == 0) unit["skill1"] = 5;
+				if ((int)unit["id"] == 0) unit["skill2"] = 5;
 			Boot(data, port);
 			Login("topstate/NameLabel: Elin\n");
 			Run("click ____GameObject/UIFrame/homepage/QuestButton");
@@ -317,13 +356,17 @@ public class QuestJobTests
 			Run("click ____GameObject/UIFrame/mainstage/TheGrid/CardPrefab(Clone)#2");
 			Run("click ____GameObject/UIFrame/mainstage/goStageButton");
 			Until("maindeploy/SupplyBtn");
+			Run("click ____GameObject/UIFrame/maindeploy/QuestInfoButton");
+			Until("questInfo/mapRoot/mapCellObjPrefab(Clone)/charaNumLabel: 3");
+			Assert.Contains("questInfo/teammatesGrid/Teammate0/NameLabel: Elin", GameHost.Screen());
+			Run("click ____GameObject/UIFrame/maindeploy/QuestInfoButton");
 			Run("click ____GameObject/UIFrame/maindeploy/SupplyBtn");
 			Until("supplyskillspage/CostLabel: 360");
 			Run("click ____GameObject/UIFrame/supplyskillspage/YesButton");
 			Until("message/Message: Supply success", 200);
 			Assert.Equal(5000 - 9 * 40, (int)player.userData["gold"]);
 			Assert.Contains("{\"id\":5,\"num\":10}", player.userData["skills"].ToJsonString());
-			Assert.Contains("Teammate0/Skill1Number: x10", GameHost.Screen());
+			Assert.Contains("Teammate0/Skill2Number: x10", GameHost.Screen());
 			Run("click ____GameObject/UIFrame/message/YesButton");
 			Until("PanelInfomation/TurnCaption: 1/1", 600);
 		});

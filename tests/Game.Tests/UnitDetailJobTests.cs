@@ -18,12 +18,13 @@ public class UnitDetailJobTests : IDisposable
 	readonly string resources = EngineHost.ResourcesRoot;
 	readonly string data = Path.Combine(Path.GetTempPath(), "unitdetail-" + Guid.NewGuid().ToString("N"));
 	readonly GameServer.Server server;
+	readonly GameServer.Player player;
 
 	public UnitDetailJobTests()
 	{
 		EngineHost.Reset();
 		server = GameServer.Server.Start(FreePort(), 0);
-		GameServer.Player player = SignInAs(server, "20001");
+		player = SignInAs(server, "20001");
 		Device(data, server.Port);
 		Login("bottomicon/LibraryButton", 600);
 	}
@@ -31,6 +32,18 @@ public class UnitDetailJobTests : IDisposable
 	public void Dispose()
 	{
 		Clean(server, data, resources);
+	}
+
+	JsonNode Unit(int id)
+	{
+		foreach (JsonNode u in (JsonArray)player.userData["units"]) if ((int)u["id"] == id) return u;
+		return null;
+	}
+
+	bool Locked(int id)
+	{
+		JsonNode locked = Unit(id)["locked"];
+		return locked != null && (bool)locked;
 	}
 
 	static void Before(string screen, string first, string second)
@@ -107,5 +120,48 @@ public class UnitDetailJobTests : IDisposable
 		Until("NameLabel: unit_2001");
 		Run("click " + Frame + "filterpage/CloseButton");
 		Assert.DoesNotContain(Frame + "filterpage/", GameHost.Screen());
+	}
+
+	// A team unit's details (a long press on its card, then back from its weapon list: the team
+	// view) lock it on the server; a locked unit's dismiss button asks nothing; the lock button
+	// unlocks it.
+	[Fact]
+	public void ATeamUnitIsLockedAndUnlockedFromItsDetailPage()
+	{
+		Run("click " + Frame + "bottomicon/TeamButton");
+		Until("Teammate1/NameLabel: unit_2002");
+		Run("hold " + Frame + "editteampage/Teammates/GridUI/Teammate1");
+		Until(Detail + "unit/NameLabel: unit_2002");
+		Run("click " + Detail + "GoWeaponBtn");
+		Until(Frame + "equipweaponpage/BackButton");
+		Run("click " + Frame + "equipweaponpage/BackButton");
+		Until(Detail + "LockBtnGO");
+		Run("click " + Detail + "LockBtnGO");
+		Assert.True(EngineHost.RunUntil(() => Locked(2002), 300));
+		Run("click " + Detail + "DismissBtn");
+		EngineHost.Step(10);
+		Assert.DoesNotContain("message/Message", GameHost.Screen());
+		Run("click " + Detail + "LockBtnGO");
+		Assert.True(EngineHost.RunUntil(() => !Locked(2002), 300));
+	}
+
+	// A unit's details from the dismiss list (a long press on its card): dismiss asks twice, then
+	// the unit leaves the player for its karma and the team page opens.
+	[Fact]
+	public void AUnitIsDismissedFromItsDetailPage()
+	{
+		string list = Frame + "dismissunitpage/";
+		Run("click " + Frame + "bottomicon/DismissUnitButton");
+		Until(list + "TheGrid/000003/NameLabel: unit_4001");
+		Run("hold " + list + "TheGrid/000003");
+		Until(Detail + "unit/NameLabel: unit_4001");
+		Run("click " + Detail + "DismissBtn");
+		Until("message/Message: " + Caption.Get("TeamDismissCaption"));
+		Run("click " + Frame + "message/YesButton");
+		Until("message/Message: " + Caption.Get("TeamDismissDoubleCaption"));
+		Run("click " + Frame + "message/YesButton");
+		Until(Frame + "editteampage/BackButton");
+		Assert.Null(Unit(4001));
+		Until("topstate/KarmaLabel: 100");
 	}
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
@@ -267,7 +268,8 @@ public class UnitJobTests : IDisposable
 
 	// Job 20 from the library: a unit's detail page opens the promotion page with its conditions;
 	// promoting into a unit the player already owns shows the game's own message and changes
-	// nothing; promoting 2002 turns it into 2003 for its gold and items.
+	// nothing; 2002 without the page's 4 of item 17 and 50 karma is refused likewise; with them it
+	// turns into 2003 for all the page lists.
 	[Fact]
 	public void PromoteFromTheDetailPage()
 	{
@@ -296,6 +298,16 @@ public class UnitJobTests : IDisposable
 		Until("unitdetailpage/unit/NameLabel: unit_2002");
 		Run("click " + Frame + "unitdetailpage/PromotionBtn");
 		Until("transferpage/AfterUnitsCard/NameLabel: unit_2003");
+		Assert.Contains("PromoteCardPrefab(Clone)/NumLabel: 0/4\n", Until("PromoteCardPrefab(Clone)/NumLabel: 0/50\n"));
+		Run("click " + Frame + "transferpage/CommitButton");
+		Until("message/Message: " + Caption.Get("Transfer_Tips"));
+		Run("click " + Frame + "message/OKButton");
+		Until("message/Message: " + Caption.Get("error_NotEnough_item"));
+		Assert.NotNull(Unit(2002));
+		Assert.Equal(5000, (int)record["gold"]);
+		record["items"].AsArray().Add(new JsonObject { ["id"] = 17, ["num"] = 4 });
+		record["karma"] = 50;
+		Run("click " + Frame + "message/OKButton");
 		Run("click " + Frame + "transferpage/CommitButton");
 		Until("message/Message: " + Caption.Get("Transfer_Tips"));
 		Run("click " + Frame + "message/OKButton");
@@ -303,6 +315,8 @@ public class UnitJobTests : IDisposable
 		Assert.Null(ClientData.instance.GetUnit(2002));
 		Assert.NotNull(ClientData.instance.GetUnit(2003));
 		Assert.Equal(0, User.gold);
+		Assert.Equal(0, User.karma);
+		Assert.Equal(new[] { 0, 2, 0 }, new[] { 10, 14, 17 }.Select(id => ClientData.instance.GetItemNum(id)));
 		Assert.Null(Unit(2002));
 		Assert.NotNull(Unit(2003));
 	}

@@ -209,6 +209,14 @@ public class WeaponJobTests : IDisposable
 		Assert.Equal(first.type, Weapons.GetWeapon("w20001a").enchant[0].type);
 		Assert.Equal(first.type, (int)ServerWeapon("w20001a")["enchant"][0]["type"]);
 		Assert.Equal(20, ClientData.instance.UserData.gem);
+
+		// No on a slot that had no enchant empties it again: the server's record has none, the
+		// client's slot is blank (type 0, value 0), as the page shows a slot with none.
+		wro = Request(r => Weapons.EnchantWeaponRequest(r, "w20001d", 0));
+		Assert.Equal(WeaponErrorCode.Success, wro.ErrorCode);
+		Assert.Equal(WeaponErrorCode.Success, Request(r => Weapons.RevertEnchant(r, "w20001d", false)).ErrorCode);
+		Assert.Equal(0, Weapons.GetWeapon("w20001d").enchant[0].value);
+		Assert.Equal("[]", ServerWeapon("w20001d")["enchant"].ToJsonString());
 	}
 
 	[Fact]
@@ -321,7 +329,8 @@ public class WeaponHostJobTests : IDisposable
 		Until(Detail + "weapon/NameLabel");
 	}
 
-	// A card opens its weapon's detail page; next and previous step through the tab's list.
+	// A card opens its weapon's detail page; next and previous step through the tab's list; the
+	// back button leaves the page for the backpack.
 	[Fact]
 	public void ACardOpensItsDetailAndNextAndPreviousBrowseTheTab()
 	{
@@ -331,6 +340,8 @@ public class WeaponHostJobTests : IDisposable
 		Until(Detail + "weapon/NameLabel: Weapon_1");
 		Run("click " + Detail + "PrevBtn");
 		Until(Detail + "weapon/NameLabel: Weapon_2");
+		Run("click " + Detail + "backButton");
+		Assert.DoesNotContain(Detail, Until(Frame + "backpackpage/SkillTabA"));
 	}
 
 	// Reform pays its gold and fills the slot; enchant with too few gems for its price offers
