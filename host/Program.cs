@@ -793,9 +793,8 @@ public static class GameHost
 			// The page a card's detail closes (BackpackPage.clickWeaponDetail).
 			Set(backpack, "positionURL", "/backpackweaponpage/");
 			// No right-hand panel beside the weapon list (the page checks for none); the scene load's placeholder goes.
-			AfterFill.Add(frame, () => Clear(backpack, new[] { "RightPage" }));
 			// Nor the tab pages around it (the scene load's placeholders go), and its cards as their prefabs held them.
-			AfterFill.Add(frame, () => { Clear(backpack, new[] { "RootTabPage", "TabSwitcher" }); CardTemplates(backpack, frame); });
+			AfterFill.Add(frame, () => { Clear(backpack, new[] { "RightPage", "RootTabPage", "TabSwitcher" }); CardTemplates(backpack, frame); });
 			Component card = WeaponCard(backpack, "scPrefab");
 			if (card != null) card.gameObject.AddComponent<CardClick>().Set(backpack, "clickWeaponDetail", card);
 		}
@@ -2198,18 +2197,18 @@ public static class GameHost
 			if (tab.GetComponent<UIToggle>() == null) tab.AddComponent<UIToggle>();
 			Button(tab, group, t[1]);
 		}
+		// The manage dialog, a message page of its own: it turns each of its buttons on or off
+		// with its collider (ButtonSwitch), which would leave the shared message page's buttons
+		// off; the yes button's caption is the label under it (OpenManageBox names the job there).
+		Component manage = Page(frame, "/guildmanage/");
+		foreach (string b in new[] { "OKButton", "YesButton", "NoButton" }) Switch(Field(manage, b));
+		Field(manage, "YesStrLabel").transform.SetParent(Field(manage, "YesButton").transform, false);
 		foreach (string f in new[] { "memberList", "guildManage" })
 		{
 			GameObject go = Field(group, f);
 			Component members = Of(go, "KnightsMemberListPage") ?? Add(go, "KnightsMemberListPage");
 			EngineHost.FillReferences(go);
-			// The manage dialog, a message page of its own: it turns each of its buttons on or off
-			// with its collider (ButtonSwitch), which would leave the shared message page's buttons
-			// off; the yes button's caption is the label under it (OpenManageBox names the job there).
-			Component manage = Page(frame, "/guildmanage/");
 			SetRef(members, "manageMsg", manage);
-			foreach (string b in new[] { "OKButton", "YesButton", "NoButton" }) Switch(Field(manage, b));
-			Field(manage, "YesStrLabel").transform.SetParent(Field(manage, "YesButton").transform, false);
 			Component card = Template(members, "memberCardPrefab", "KnightsMemberCard");
 			FillCard(card);
 			card.gameObject.AddComponent<SelectClick>().Set(members, "SelectCard");

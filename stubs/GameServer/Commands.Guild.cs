@@ -769,9 +769,7 @@ namespace GameServer
 		// its hp.
 		static int BossBattleHP(JsonObject design)
 		{
-			JsonNode stage = null;
-			foreach (JsonNode q in (JsonArray)JsonNode.Parse(System.IO.File.ReadAllText(Files.Find(System.IO.Path.Combine("..", "..", "Resources", "StaticData", "QuestData", (int)design["PVE_quest_id"] + ".txt")))))
-				if (q != null && (int)q["id"] == (int)design["PVE_stage_id"]) stage = q;
+			JsonObject stage = Row("QuestData/" + (int)design["PVE_quest_id"] + ".txt", (int)design["PVE_stage_id"]);
 			JsonObject unit = Row("Unit.txt", (int)design["Boss_id"]);
 			if (stage == null || unit == null) return 0;
 			foreach (JsonNode e in (JsonArray)stage["enemys"])

@@ -53,12 +53,6 @@ namespace GameServer
 			Grant(p, (int)reward["type"], (int)reward["id"], (int)reward["amount"]);
 		}
 
-		// Static tables the game reads (Resources/StaticData), for the few rules an answer needs.
-		static JsonArray LobbyTable(string file)
-		{
-			return (JsonArray)JsonNode.Parse(File.ReadAllText(Files.Find(Path.Combine("..", "..", "Resources", "StaticData", file))));
-		}
-
 		string LobbyUID(Call call)
 		{
 			string uid = call.Text("UID");
@@ -93,7 +87,7 @@ namespace GameServer
 			foreach (JsonNode t in LobbyThemes(p))
 				if (t != null && (int)t["id"] == id) owned = true;
 			JsonNode row = null;
-			foreach (JsonNode t in LobbyTable("Themes.txt"))
+			foreach (JsonNode t in StaticRows("Themes.txt"))
 				if (t != null && (int)t["id"] == id) row = t;
 			if (!owned || row == null)
 			{
@@ -122,8 +116,8 @@ namespace GameServer
 		// the highest level of the player's own (main) units, a level worked out from the exp.
 		static int LobbyAPMax(Player p)
 		{
-			JsonArray levels = LobbyTable("LevelInfo.txt");
-			JsonArray unitRows = LobbyTable("Unit.txt");
+			JsonArray levels = StaticRows("LevelInfo.txt");
+			JsonArray unitRows = StaticRows("Unit.txt");
 			int best = 1;
 			if (p.userData["units"] is JsonArray units)
 				foreach (JsonNode u in units)

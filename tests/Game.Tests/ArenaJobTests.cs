@@ -262,13 +262,7 @@ public class ArenaJobTests : IDisposable
 	{
 		if (weaken) SceneController.GetInstance().Units.FindAll(u => u.Team == 3).ForEach(u => u.HP = 1);
 		AutoBattle();
-		Until("UIBattleResultScene/ContinueButton", 3000);
-		for (int i = 0; i < 5 && !GameHost.Screen().Contains(text); i++)
-		{
-			if (GameHost.Screen().Contains("UIBattleResultScene/ContinueButton")) Run("click UIBattleResultScene/ContinueButton");
-			EngineHost.RunUntil(() => GameHost.Screen().Contains("ContinueButton") || GameHost.Screen().Contains(text), 600);
-		}
-		return Until(text, 1);
+		return PastResult(text, 3000);
 	}
 
 	JsonArray Zones()

@@ -31,12 +31,7 @@ public class DevToolJobTests
 			Assert.Contains("\"randTableSeed\"", File.ReadAllText(Path.Combine(data, "TestTest123.txt")));
 			Dictionary<int, string> recorded = Places();
 			// The win's result screens, through to the lobby.
-			Until("UIBattleResultScene/ContinueButton", 900);
-			while (!GameHost.Screen().Contains("topstate/NameLabel"))
-			{
-				if (GameHost.Screen().Contains("UIBattleResultScene/ContinueButton")) Run("click UIBattleResultScene/ContinueButton");
-				Assert.True(EngineHost.RunUntil(() => GameHost.Screen().Contains("ContinueButton") || GameHost.Screen().Contains("topstate/NameLabel"), 300), GameHost.Screen());
-			}
+			PastResult("topstate/NameLabel", 900);
 
 			// The scene's switches turned over for the next battle: the same stage (the lobby is back
 			// on its deploy page) played back.

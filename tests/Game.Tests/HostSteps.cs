@@ -112,6 +112,19 @@ static class HostSteps
 		Run("click ____GameObject/UIFrame/maindeploy/StartButton");
 	}
 
+	// After a battle, its result screens gone through (Continue, at most five) until the screen
+	// shows text (the first screen within frames); the screen then.
+	public static string PastResult(string text, int frames)
+	{
+		Until("UIBattleResultScene/ContinueButton", frames);
+		for (int i = 0; i < 5 && !GameHost.Screen().Contains(text); i++)
+		{
+			if (GameHost.Screen().Contains("UIBattleResultScene/ContinueButton")) Run("click UIBattleResultScene/ContinueButton");
+			EngineHost.RunUntil(() => GameHost.Screen().Contains("ContinueButton") || GameHost.Screen().Contains(text), 600);
+		}
+		return Until(text, 1);
+	}
+
 	// In battle, the menu's unlock: one auto-battle scroll used, and auto battle plays on.
 	public static void AutoBattle()
 	{
