@@ -1326,8 +1326,8 @@ public static class GameHost
 	}
 
 	// The unit library (a bottom-bar button; a card tap opens the unit's detail page) and the
-	// promotion page the detail page's promotion button opens over it (its own page, with the
-	// detail page's unit card, the condition cards and the commit button).
+	// promotion page the detail page's promotion button opens in it (a page of its own inside the
+	// detail page, in place of the detail's unit card: closing the detail page closes it too).
 	static void UnitDetailPages(GameObject root, GameObject frame)
 	{
 		Component detail = Page(frame, "/unitdetailpage/");
@@ -1396,7 +1396,7 @@ public static class GameHost
 		Component bottom = Page(frame, "/bottomicon/");
 		if (bottom != null) Nav(Child(bottom.gameObject, "LibraryButton"), Page(frame, "/homepage/"), "/unitlibrarypage/");
 
-		GameObject go = Child(frame, "transferpage");
+		GameObject go = Child(detail.gameObject, "transferpage");
 		Component transfer = Add(go, "TransferPage");
 		if (transfer == null) return;
 		Set(transfer, "URL", "/transferpage/");
@@ -1411,9 +1411,18 @@ public static class GameHost
 		Template(card, "itemCard", "ItemCard");
 		card.gameObject.SetActive(false);
 		Button(Field(transfer, "CommitButton"), transfer, "ClickPromotion");
-		Nav(Child(go, "BackButton"), transfer, "/unitdetailpage/");
+		// Back closes the promotion page only (ButtonController.CloseSelf); the promotion button
+		// opens it in the detail page, which stays (the button names no page to close).
+		GameObject back = Child(go, "BackButton");
+		Component closer = Of(back, "ButtonController") ?? Add(back, "ButtonController");
+		SetRef(closer, "location", transfer);
+		Button(back, closer, "CloseSelf");
 		UIButton promote = Get(detail, "PromotionBtn") as UIButton;
-		if (promote != null) Nav(promote.gameObject, null, "/transferpage/");
+		if (promote != null)
+		{
+			Component open = Nav(promote.gameObject, null, "/transferpage/");
+			AfterFill.Add(frame, () => Clear(open, new[] { "location" }));
+		}
 		Component backLibrary = Get(detail, "BackLibraryButton") as Component;
 		if (backLibrary != null) Nav(backLibrary.gameObject, detail, "/unitlibrarypage/");
 		go.SetActive(false);
@@ -1913,11 +1922,19 @@ public static class GameHost
 			if (!isList) Switch(Child(card.gameObject, "DeclineButton")).AddComponent<CardClick>().Set(page, "DeclineInvite", card);
 			Child(card.gameObject, "DetailButton").AddComponent<GuildCardClick>().Set(page, "WatchDetail", card);
 			card.gameObject.SetActive(false);
-			Field(page, "emptyLabelObj").SetActive(false);
+			// The caption an empty list shows.
+			GameObject empty = Field(page, "emptyLabelObj");
+			if (empty.GetComponent<UILabel>() == null) empty.AddComponent<UILabel>();
+			object emptyText = Get(Of(empty, "Localizer") ?? Add(empty, "Localizer"), "content");
+			emptyText.GetType().GetField("key").SetValue(emptyText, isList ? "KnightsListEmpty" : "KnightsInviteEmpty");
+			empty.SetActive(false);
 		}
 		if (list != null) Button(Child(list.gameObject, "RecommendButton"), list, "Recommend");
 		foreach (Component page in new[] { tab, free, icon, info, list, invite })
 			if (page != null) NoPagePlaceholders(page.gameObject);
+		// The pages the scene load gives the info page (RightPage, its settings button's location)
+		// and the picker (RightPage, its selected card's pages) are the real ones.
+		AfterFill.Add(frame, () => { if (info != null) RealPages(info, frame); if (icon != null) RealPages(icon, frame); });
 		if (invite != null) Button(Child(invite.gameObject, "DeclineAllButton"), invite, "DeclineInviteAll");
 	}
 
@@ -2140,7 +2157,13 @@ public static class GameHost
 		if (page == null || mode == null) return;
 		Prepare(root);
 		Set(mode, "basicPanel", page);
-		foreach (string f in new[] { "teamHeadCard_1", "teamHeadCard_2", "teamHeadCard_3" }) Stars(Get(page, f) as Component);
+		foreach (string f in new[] { "teamHeadCard_1", "teamHeadCard_2", "teamHeadCard_3" })
+		{
+			Component head = Get(page, f) as Component;
+			Stars(head);
+			// A team's head shows a unit only: no page behind it.
+			AfterFill.Add(root, () => NoLobbyPage(head));
+		}
 		GameObject home = Field(page, "basicPage");
 		Button(Child(home, "AttackButton"), page, "ClickGoAttackEnemy");
 		Button(Child(home, "DefendButton"), page, "ClickGoDefendEnemy");
@@ -2203,6 +2226,13 @@ public static class GameHost
 		Component manage = Page(frame, "/guildmanage/");
 		foreach (string b in new[] { "OKButton", "YesButton", "NoButton" }) Switch(Field(manage, b));
 		Field(manage, "YesStrLabel").transform.SetParent(Field(manage, "YesButton").transform, false);
+		// Its OK button makes the member president and its No button kicks him (OpenManageBox): their captions say so.
+		foreach (string[] l in new[] { new[] { "OKStrLabel", "SetPresident" }, new[] { "NoStrLabel", "KickOut" } })
+		{
+			GameObject go = Field(manage, l[0]);
+			object content = Get(Of(go, "Localizer") ?? Add(go, "Localizer"), "content");
+			content.GetType().GetField("key").SetValue(content, l[1]);
+		}
 		foreach (string f in new[] { "memberList", "guildManage" })
 		{
 			GameObject go = Field(group, f);
@@ -2261,6 +2291,8 @@ public static class GameHost
 			post.gameObject.SetActive(false);
 		}
 		NoPagePlaceholders(group.gameObject);
+		// The member cards' leader unit stands on the group page (its parent and its button's location).
+		AfterFill.Add(frame, () => RealPages(group, frame));
 	}
 
 	/// <summary>count raid buff cards under parent (references filled); on sale, each with its amount and buy buttons.</summary>
@@ -2364,6 +2396,7 @@ public static class GameHost
 		Set(Add(Field(panel, "itemPrefab"), "PVPObject"), "parent", panel);
 		Component card = Holding(panel, "itemPrefab", "PVPObject");
 		Button(card.gameObject, card, "onClick");
+		Templates(panel.gameObject, card);
 		// Leaving the page closes the list (its cards go), so it fills anew as the page shows again.
 		ClosingCall close = stage.gameObject.AddComponent<ClosingCall>();
 		close.target = (MonoBehaviour)panel;
@@ -2935,9 +2968,14 @@ public static class GameHost
 		Component clear = Get(mode, "StageClearPanel") as Component;
 		if (clear != null)
 		{
+			// The loss's controls sit in its fail window, which a loss shows and Close hides.
+			GameObject failWindow = Field(clear, "stageFailWindow");
+			Field(clear, "failCostLabel").transform.SetParent(failWindow.transform, false);
+			Field(clear, "retryButton").transform.SetParent(failWindow.transform, false);
 			Listener(Field(clear, "retryButton"), clear, "Retry");
-			Button(Child(clear.gameObject, "CloseButton"), clear, "Close");
-			Listener(Child(clear.gameObject, "QuitButton"), clear, "Quit");
+			Button(Child(failWindow, "CloseButton"), clear, "Close");
+			Listener(Child(failWindow, "QuitButton"), clear, "Quit");
+			failWindow.SetActive(false);
 			clear.gameObject.SetActive(false);
 		}
 		// The menu's two challenge rows and its auto-play unlock button.
@@ -2979,7 +3017,15 @@ public static class GameHost
 		PrefabWithout("UI/Prefab/UnitPanel", "UnitPanel", "Owner", "focusedUnit");
 		// So is the damage number's (UI/BattleResult, from the pool).
 		PrefabWithout("UI/BattleResult", "DamageDisplay", "Owner");
-		// The unit models: no horse (only mounted models hold one), panel, speaker and goal are set at run time.
+		UnitModels();
+		menu.SetActive(false);
+		buffView.SetActive(false);
+		relation.SetActive(false);
+	}
+
+	// The unit models: no horse (only mounted models hold one), panel, speaker and goal are set at run time.
+	static void UnitModels()
+	{
 		object assets = Find("AssetManager").GetMethod("GetInstance").Invoke(null, null);
 		MethodInfo load = assets.GetType().GetMethod("LoadAsset");
 		foreach (string table in new[] { "unitDatas", "propDatas" })
@@ -2989,9 +3035,6 @@ public static class GameHost
 				if (string.IsNullOrEmpty(path)) continue;
 				PrefabWithout(load.Invoke(assets, new object[] { path, null }) as GameObject, "Unit", "Horse", "panel", "Speaker", "questGoal");
 			}
-		menu.SetActive(false);
-		buffView.SetActive(false);
-		relation.SetActive(false);
 	}
 
 	// Scene "Base", the older lobby: LobbyMode with its camera and its panels (hidden until an icon
@@ -3034,6 +3077,7 @@ public static class GameHost
 		Component giftCard = Holding(gift, "itemPrefab", "GiftCard");
 		Button(Field(giftCard, "Receive"), giftCard, "ClickButton");
 		Button(Field(giftCard, "DismissBtn"), giftCard, "DismissGiftUnit");
+		Templates(giftGo, giftCard);
 		Button(Child(giftGo, "ReceiveAllButton"), gift, "ReceiveAllGift");
 		Button(Child(giftGo, "CloseButton"), gift, "Close");
 		// The loading cover fades its own panel.
@@ -3042,7 +3086,28 @@ public static class GameHost
 		LegacyShop(Child(root, "ItemPanel"));
 		LegacyGacha(Child(root, "LotteryPanel"));
 		LegacyBuyGems(Child(root, "BuyGemsPanel"));
-		LegacyQuest(Child(root, "QuestPanel"), Of(Child(root, "ItemPanel"), "ItemPanel"));
+		// The next-stage button (GoNextStageButton, whose button is the lobby's LobbyGoNextStageButton)
+		// shares the quest list's difficulty dialog; Enter shows it.
+		Component next = Get(lobby, "nextStageButton") as Component;
+		OwnParent(lobby, "LobbyGoNextStageButton", Switch(next.gameObject).GetComponent<UIButton>());
+		next.gameObject.SetActive(false);
+		LegacyQuest(Child(root, "QuestPanel"), Of(Child(root, "ItemPanel"), "ItemPanel"), next);
+		// The login calendar (ShowDailyPanel): a RewardCard a day, without the new lobby's page, day marks,
+		// info card and unit card; hidden until it shows with the message box, whose OK button hides it.
+		Component daily = Get(lobby, "dailyRewardPanel") as Component;
+		foreach (string f in new[] { "RewardPrefab", "BonusReward" })
+		{
+			Component card = Holding(daily, f, "RewardCard");
+			AfterFill.Add(daily.gameObject, () =>
+			{
+				Clear(card, new[] { "parent", "RewardStatusBGSprite", "InfoTarget", "UnitSprite" });
+				card.gameObject.SetActive(false);
+			});
+		}
+		daily.gameObject.SetActive(false);
+		Component box = Get(lobby, "MessageBox") as Component;
+		GameObject ok = Field(box, "OKButton");
+		ok.AddComponent<GuildShowOnClick>().Set(ok, daily.gameObject);
 		LegacySNS(Child(root, "SNSPanel"));
 		LegacyPvP(Child(root, "PVPSelectorPanel"));
 		LegacyRaid(Child(root, "RaidPanel"));
@@ -3090,9 +3155,10 @@ public static class GameHost
 
 	// The older lobby's quest list (QuestPanel): its tabs (each with its caption), the area cards
 	// (a click lists the area's quests), the title card (back to the areas) and the quest cards
-	// (GoStage: the difficulty dialog, or the shop's AP items when AP is short). The quest list
-	// and the shop share one difficulty dialog under the lobby; its buttons start the stage.
-	static void LegacyQuest(GameObject go, Component shop)
+	// (GoStage: the difficulty dialog, or the shop's AP items when AP is short). The quest list,
+	// the shop and the next-stage button share one difficulty dialog under the lobby; its buttons
+	// start the stage.
+	static void LegacyQuest(GameObject go, Component shop, Component next)
 	{
 		Component panel = Of(go, "QuestPanel");
 		if (panel == null) return;
@@ -3109,6 +3175,7 @@ public static class GameHost
 		Button(title.gameObject, title, "BackArea");
 		Component quest = CardOf(panel, "QuestCardPrefab", "QuestInfo");
 		Button(quest.gameObject, quest, "GoStage");
+		Templates(go, area, title, quest);
 		GameObject diff = Child(go.transform.parent.gameObject, "QuestDiffPanel");
 		Component dialog = Of(diff, "QuestDiffPanel") ?? Add(diff, "QuestDiffPanel");
 		EngineHost.FillReferences(diff);
@@ -3118,6 +3185,7 @@ public static class GameHost
 		diff.SetActive(false);
 		OwnParent(panel, "diffcultyPanel", dialog);
 		if (shop != null) OwnParent(shop, "DifficultyPanel", dialog);
+		if (next != null) OwnParent(next, "DifficultyPanel", dialog);
 	}
 
 	// The older lobby's chat board (SNSPanel): the room's posts (a post's card asks to befriend its
@@ -3181,7 +3249,16 @@ public static class GameHost
 		Set(Add(Field(panel, "itemPrefab"), "PVPObject"), "parent", panel);
 		Component card = Holding(panel, "itemPrefab", "PVPObject");
 		Button(card.gameObject, card, "onClick");
+		Templates(panel.gameObject, card);
 		Button(Child(go, "CloseButton"), panel, "Close");
+	}
+
+	// A list's card templates wait in an inactive holder, so only their copies show in the list.
+	static void Templates(GameObject list, params Component[] cards)
+	{
+		GameObject holder = Child(list, "Prefabs");
+		holder.SetActive(false);
+		foreach (Component card in cards) card.transform.SetParent(holder.transform, false);
 	}
 
 	static Component CardOf(Component panel, string field, string type)
@@ -3199,6 +3276,7 @@ public static class GameHost
 		Set(Add(Field(panel, "itemPrefab"), "LotteryCard"), "parent", panel);
 		Component card = Holding(panel, "itemPrefab", "LotteryCard");
 		Button(card.gameObject, card, "OnClick");
+		Templates(go, card);
 		Button(Child(go, "CloseButton"), panel, "Close");
 	}
 
@@ -3483,7 +3561,8 @@ public static class GameHost
 			Child(root, field).AddComponent<UIPanel>();
 		foreach (string field in new[] { "UIMenuObject", "UIBuffViewObject", "UIBuffRelationObject" })
 			Set(mode, field, Child(root, field));
-		new GameObject("SelectTileRoot");
+		// The unit models once its Awake has read the tables (started as the first scene, the stage's had none).
+		AfterFill.Add(new GameObject("SelectTileRoot"), UnitModels);
 		GameObject edit = Child(root, "EditPanel");
 		Set(mode, "modeLabel", Child(edit, "ModeLabel").AddComponent<UILabel>());
 		Input(edit, "AssetInput", Child(edit, "AssetLabel").AddComponent<UILabel>());
@@ -3524,6 +3603,9 @@ public static class GameHost
 		cube.AddComponent<MeshRenderer>();
 		Set(mode, "selectTilePrefab", cube);
 		Prepare(root);
+		// Its tip box is a panel of its own, as the stage's is.
+		GameObject tips = Field(mode, "Tips");
+		if (tips.GetComponent<UIPanel>() == null) tips.AddComponent<UIPanel>();
 		Field(mode, "addFriendPanel").SetActive(false);
 		GameObject uiCamera = Child(Field(mode, "StageUI"), "UICamera");
 		uiCamera.AddComponent<Camera>();

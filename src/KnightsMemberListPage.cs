@@ -343,6 +343,7 @@ public class KnightsMemberListPage : MonoBehaviour
 			// keeps its previous original.
 			memberCard.SetOriginMsg(memberCard.msgLabelInput.value);
 			memberCard.DisplayOriginMsg();
+			ClientData.instance.UserData.selfIntro = memberCard.msgLabelInput.value;
         }
 
         BaseLobbyMode.instance.CloseConnectingPage();

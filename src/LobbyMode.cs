@@ -1390,6 +1390,8 @@ public class LobbyMode : MonoBehaviour
                 break;
             default:
                 Debug.LogWarning(" got wrong completion progress.");
+                instance.MainCamera.FreezeScene(false);
+                FlyingIconObject.ParentLayer.SetActive(true);
                 yield break;
         }
         this.MessageBox.Show(Caption.Get("CompletionRewardTitle"), Caption.Get("CompletionRewardCaption", chapter, completion), null, false);

@@ -52,11 +52,18 @@ public class QuestDiffPanel : MonoBehaviour
 
 	/// <summary>
 	/// A difficulty button (0 to 2, the quest's levels): the listed card of this stage sends its
-	/// own stage request at that difficulty.
+	/// own stage request at that difficulty; with no card listed (the lobby's next-stage button),
+	/// a card made on the lobby for this stage sends it.
 	/// </summary>
 	public void GoStage(int difficulty)
 	{
 		QuestInfo card = System.Array.Find(LobbyMode.instance.QuestPanel.Grid.GetComponentsInChildren<QuestInfo>(), c => c.AreaID == AreaID && c.StageID == StageID);
+		if (card == null)
+		{
+			card = LobbyMode.instance.gameObject.AddComponent<QuestInfo>();
+			card.AreaID = AreaID;
+			card.StageID = StageID;
+		}
 		card.difficulty = difficulty;
 		card.StartCoroutine("goStage");
 		gameObject.SetActive(false);

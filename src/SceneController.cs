@@ -3420,6 +3420,8 @@ public class SceneController : MonoBehaviour
         quest = new QuestObject();
         quest.width = 8;
         quest.height = 8;
+        quest.enemys = new List<QuestObject.UnitSlot>();
+        quest.allies = new List<QuestObject.UnitSlot>();
 
         questConditions = quest.GenerateConditions();
 

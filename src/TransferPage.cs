@@ -367,7 +367,7 @@ public class TransferPage : UIFramePage
         nonParamFunc clearFunc = delegate
         {
             this.Root.Close();
-            this.OnClose();
+            UIFrameManager.CloseURL(this.URL);
 
             UIFrameManager.GoURL(this.Root.BackTeamButton.goURL);
 

@@ -711,7 +711,9 @@ namespace GameServer
 			cache["enemyUID"] = string.Empty;
 			startedStages[p.UID] = cache;
 			confirmedStages[p.UID] = false;
-			return Dungeon(0, null, cache);
+			// Kept in the user data too, as CreateStage does: a client restarted mid-battle resumes it.
+			p.userData["stageCache"] = cache;
+			return Dungeon(0, null, cache.DeepClone());
 		}
 
 		// The battle starts: the member fights in the zone for the guild's dungeonMinutes.

@@ -169,8 +169,9 @@ namespace GameServer
 			return u["limit"] != null ? (int)u["limit"] : 0;
 		}
 
-		// The unit's entry in the library, its maxLimit raised to the unit's limit.
-		static void AddToLibrary(Player p, int id)
+		// The unit's entry in the library, its maxLimit raised to the unit's limit (each unit a
+		// player holds: seeded, the avatar's, a gift, a draw, a promotion).
+		internal static void AddToLibrary(Player p, int id)
 		{
 			JsonArray library = ListOf(p, "unitsLibrary");
 			int limit = UnitLimit(p, id);

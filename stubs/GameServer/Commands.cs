@@ -157,6 +157,8 @@ namespace GameServer
 			string uid = call.Text("UID");
 			if (string.IsNullOrEmpty(uid) || uid == "none") return Error("-2");
 			if (players.Get(uid) == null) players.Create(uid);
+			// The time of the sign-in (seconds since 1970), which the member and friend cards show as the last login.
+			players.Get(uid).userData["lastAPUpdate"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 			return Ok("ok");
 		}
 
@@ -231,6 +233,7 @@ namespace GameServer
 			bool has = false;
 			foreach (JsonNode u in units) if (u != null && (int)u["id"] == unitID) has = true;
 			if (!has) units.Add(WithSkillSlots(new JsonObject { ["id"] = unitID, ["lv"] = 1, ["exp"] = 0, ["userID"] = uid }));
+			AddToLibrary(p, unitID);
 			if (p.userData["team"] is JsonObject team)
 				foreach (KeyValuePair<string, JsonNode> kv in team)
 					if (kv.Value is JsonArray members && members.Count == 0) members.Add(unitID);

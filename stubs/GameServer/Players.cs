@@ -1,5 +1,6 @@
 // Stand-in for the game's server: the players, kept in memory for one run. Seeded from
-// Data/Players.json ({UID, publicID, avatar, userData, [notices]} each); a new account's user data starts as
+// Data/Players.json ({UID, publicID, avatar, userData, [notices]} each; each unit held is in the
+// library); a new account's user data starts as
 // Data/NewUser.json. Shapes are those the client parses: avatar = AvatarObject, userData =
 // UserDataObject (LitJson reads them by field name).
 using System;
@@ -35,6 +36,8 @@ namespace GameServer
 				if (seed["userData"] is JsonObject data)
 					foreach (KeyValuePair<string, JsonNode> kv in data) p.userData[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
 				p.userData["publicID"] = p.publicID;
+				if (p.userData["units"] is JsonArray units)
+					foreach (JsonNode u in units) if (u != null) Commands.AddToLibrary(p, (int)u["id"]);
 				StartGuildTeams(p.userData);
 				if (seed["notices"] is JsonArray notices) p.notices = (JsonArray)notices.DeepClone();
 			}

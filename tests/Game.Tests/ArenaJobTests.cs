@@ -131,20 +131,7 @@ public class ArenaJobTests : IDisposable
 	[Fact]
 	public void DungeonTeamListStartsTheZonesBattle()
 	{
-		player.userData["guildID"] = "G1";
-		player.userData["guildJob"] = "member";
-		player.userData["units"][0]["lv"] = 20;
-		player.userData["units"][0]["exp"] = 9500;
-		player.userData["knightGVETeam"] = JsonNode.Parse("{\"kt0\":[],\"kt1\":[0,2002],\"kt2\":[]}");
-		SignIn();
-		// The guild pages fetch the guild at most once in 30 s from the start (KnightsTabPage.serverCoolDownTime).
-		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
-		Run("click " + Frame + "homepage/knightsGuildButton");
-		Until("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
-		Run("click " + Frame + "knightspage/tabBar/DungeonTab");
-		string page = Frame + "knightdungeonpage/";
-		Until("dungeonObj(Clone)/buttonLabel: Can enter knight dungeon zone", 300);
-		Run("click " + page + "InfoGrid/dungeonObj(Clone)/GoButton#1");
+		string page = DungeonTeamList();
 		Run("click " + page + "teamListRightPage/GoButton");
 		Until("message/Message: Team size can not be zero\n");
 		Run("click " + Frame + "message/OKButton");
@@ -170,6 +157,47 @@ public class ArenaJobTests : IDisposable
 		Run("click " + page + "DamageRankButton");
 		string rank = Until("damageNumLabel: 402", 300);
 		Assert.Contains("playerNameLabel: Elin\n", rank);
+	}
+
+	// A member of guild G1 whose avatar reaches the zone's level, from the lobby to the dungeon
+	// tab's team list of its open zone (the guild pages fetch the guild at most once in 30 s from
+	// the start, KnightsTabPage.serverCoolDownTime); the dungeon page's path.
+	string DungeonTeamList()
+	{
+		player.userData["guildID"] = "G1";
+		player.userData["guildJob"] = "member";
+		player.userData["units"][0]["lv"] = 20;
+		player.userData["units"][0]["exp"] = 9500;
+		player.userData["knightGVETeam"] = JsonNode.Parse("{\"kt0\":[],\"kt1\":[0,2002],\"kt2\":[]}");
+		SignIn();
+		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
+		Run("click " + Frame + "homepage/knightsGuildButton");
+		Until("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
+		Run("click " + Frame + "knightspage/tabBar/DungeonTab");
+		string page = Frame + "knightdungeonpage/";
+		Until("dungeonObj(Clone)/buttonLabel: Can enter knight dungeon zone", 300);
+		Run("click " + page + "InfoGrid/dungeonObj(Clone)/GoButton#1");
+		return page;
+	}
+
+	// Job 56, resumed: a dungeon battle left by quitting the program (saved after its setup) is
+	// taken up again at the next sign-in on that device, with its team, as a quest battle is.
+	[Fact]
+	public void DungeonBattleQuitMidwayResumesAtTheNextSignIn()
+	{
+		string page = DungeonTeamList();
+		Run("click " + page + "teamListPage/Tab_1");
+		Run("click " + page + "teamListRightPage/GoButton");
+		Until("TurnCaption: 1/", 400);
+		Assert.True(EngineHost.RunUntil(() => File.Exists(Path.Combine(data, "RC_TacticsSave")) && new FileInfo(Path.Combine(data, "RC_TacticsSave")).Length > 0, 300), "no battle save");
+
+		// The same device again (a new process).
+		Device(data, server.Port);
+		SignInAgainIntoTheBattle();
+		Until("TurnCaption: 1/", 600);
+		Until("UnitBattleThumb(Clone)/nameLabel: Elin");
+		List<int> team = SceneController.GetInstance().Units.FindAll(u => u.Team == 0).ConvertAll(u => u.UnitID);
+		Assert.Equal(new[] { 0, 2002 }, new SortedSet<int>(team));
 	}
 
 	// Job 57: the guild's GVG tab starts the arena (scene GuildArena: EnterGuildArena, then the

@@ -42,7 +42,8 @@ public class EditorJobTests : IDisposable
 		if (Directory.Exists(assets)) Directory.Delete(assets, true);
 	}
 
-	// The stage editor: an unknown stage asks before making a new area file (NO leaves it, YES
+	// The stage editor: it opens on its built-in test stage (three enemies, three allies); an
+	// unknown stage asks before making a new area file (NO leaves it, YES
 	// makes it from the new-stage panel and the stage opens at once); a shipped stage (area 1,
 	// stage 1) loads and starts, the map key raises the first cell, the save button writes it into
 	// the area file (the other stages kept), and the stage then runs from it; stage 2 (a unit to
@@ -54,6 +55,9 @@ public class EditorJobTests : IDisposable
 		int stages = QuestPreviewObject.GetQuestObjects(1).Length;
 		GameHost.Start("StagePreview");
 		EngineHost.Step(30);
+		string units = GameHost.Execute("units");
+		Assert.Contains("team 3  4999 at 4,5", units);
+		Assert.Contains("team 0  3002 at 3,1", units);
 		Run("type StagePreviewMode/EditPanel/AreaInput 42");
 		Run("type StagePreviewMode/EditPanel/StageInput 2");
 		Run("click StagePreviewMode/EditPanel/ChangeButton");

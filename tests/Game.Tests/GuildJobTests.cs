@@ -103,13 +103,19 @@ public class GuildJobTests : IDisposable
 		Until(Frame + "knightsfreemain/ListViewButton\n");
 		Run("click " + Frame + "knightsfreemain/ListViewButton");
 		string grid = Frame + "knightslistview/itemGrid/";
-		Until("knightInfoPrefab(Clone)2/nameLabel: Riverwatch", 200);
+		screen = Until("knightInfoPrefab(Clone)2/nameLabel: Riverwatch", 200);
+		Assert.Contains("Policy：Competitive\\nJoin：Anyone may join\n", screen);
 		Run("click " + grid + "knightInfoPrefab(Clone)1/applyButton");
 		Until(Frame + "inputmessage/YesButton\n");
 		Run("click " + Frame + "inputmessage/YesButton");
 		Until("message/Message: Apply send success\n");
 		Assert.Equal(string.Empty, (string)player.userData["guildID"]);
 		Run("click " + Frame + "message/OKButton");
+		// A search that finds nothing says so.
+		Run("click " + Frame + "knightslistview/SearchButton");
+		Run("type " + Frame + "guildsearch/nameInput nowhere");
+		Run("click " + Frame + "guildsearch/YesButton");
+		Until(Frame + "knightslistview/emptyLabelObj: No guild found.\n", 200);
 		// Search finds the guild by a part of its name: it alone is listed.
 		Run("click " + Frame + "knightslistview/SearchButton");
 		Run("type " + Frame + "guildsearch/nameInput river");
@@ -139,13 +145,23 @@ public class GuildJobTests : IDisposable
 		string screen = Until("nameLabel: Tobi(Member)", 200);
 		// The own card's edit button opens its field; the text submitted is the self-introduction.
 		string own = CardOf(screen, "Elin(President)");
+		// Member cards tell the days since joining and since the last sign-in (the player's: now).
+		string joined = string.Format("{0:#}", (DateTime.Now - DateTime.Parse("2024-01-03T00:00:00Z")).TotalDays);
+		Assert.Contains(CardOf(screen, "Tobi(Member)") + "/joinDayLabel: Join days：" + joined + "天前\n", screen);
+		Assert.Contains(own + "/lastLoginLabel: Last login：現在\n", screen);
 		Run("click " + own + "/editMsgButton");
 		Run("type " + own + "/msgLabelInput Healer, online nightly");
 		Run("click " + own + "/submitMsgButton");
 		Until(own + "/msgLabel: Healer, online nightly\n", 200);
 		Assert.Equal("Healer, online nightly", (string)player.userData["selfIntro"]);
+		// The member list opened again keeps it.
+		Run("click " + group + "memberListTab");
+		EngineHost.Step(60);
+		Until(own + "/msgLabel: Healer, online nightly\n", 200);
 		Run("click " + CardOf(screen, "Tobi(Member)"));
-		Until(Frame + "guildmanage/YesButton/YesStrLabel: Make vice-president\n");
+		screen = Until(Frame + "guildmanage/YesButton/YesStrLabel: Make vice-president\n");
+		Assert.Contains(Frame + "guildmanage/OKStrLabel: Make president\n", screen);
+		Assert.Contains(Frame + "guildmanage/NoStrLabel: Kick out\n", screen);
 		Run("click " + Frame + "guildmanage/YesButton");
 		Until("nameLabel: Tobi(Vice-president)", 200);
 		Assert.Equal("vicePresident", (string)server.Players.Get("20003").userData["guildJob"]);
@@ -171,8 +187,8 @@ public class GuildJobTests : IDisposable
 	[Fact]
 	public void PresidentEditsNoticeAndPostsOnTheBoard()
 	{
-		player.userData["guildID"] = "G1";
-		player.userData["guildJob"] = "president";
+		// A copy of Oakhall's seeded president (Mira: no library seeded, her units make it), named Elin.
+		SignInAs(server, "20002").avatar["name"] = "Elin";
 		Enter("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
 		// The info page sends the notice and fetches the guild again (at most once in 30 s).
 		float opened = Time.realtimeSinceStartup;
@@ -184,11 +200,11 @@ public class GuildJobTests : IDisposable
 		Assert.True(EngineHost.RunUntil(() => Guild("G1").Contains("Bring potions"), 100));
 		// The emblem button opens the picker on the player's units; the one confirmed is the emblem.
 		Run("click " + info + "changeIconButton");
-		Until(Frame + "knightsselecticon/TheGrid/002003\n", 200);
-		Run("click " + Frame + "knightsselecticon/TheGrid/002003");
+		Until(Frame + "knightsselecticon/TheGrid/002002\n", 200);
+		Run("click " + Frame + "knightsselecticon/TheGrid/000001");
 		Run("click " + Frame + "knightsselecticon/ConfirmButton");
 		Until(info + "achievementTitleLabel: Guild achievements: Oakhall", 200);
-		Assert.Contains("\"iconID\":2002", (string)JsonNode.Parse(Guild("G1"))["result"]);
+		Assert.Contains("\"iconID\":0,", (string)JsonNode.Parse(Guild("G1"))["result"]);
 
 		Run("click " + Frame + "knightspage/tabBar/GroupTab");
 		string chat = Frame + "knightsgroup/chatRoom/";

@@ -89,6 +89,18 @@ static class HostSteps
 		Until(lobby, frames);
 	}
 
+	/// <summary>The same device started again: its local data is there, so no prologue question; the
+	/// sign-in takes up the battle it left.</summary>
+	public static void SignInAgainIntoTheBattle()
+	{
+		GameHost.Start();
+		Until("InitMode/TouchObject");
+		Run("click InitMode/TouchObject");
+		Until("scene Op");
+		Run("click TitleMode/LoginButton");
+		Until("scene Stage", 400);
+	}
+
 	/// <summary>The end of a job test: the server stopped, the world reset, the device's folder removed.</summary>
 	public static void Clean(GameServer.Server server, string data, string resources)
 	{

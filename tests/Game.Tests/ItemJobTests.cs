@@ -241,16 +241,46 @@ public class ItemJobTests : IDisposable
 		Run("click " + Frame + "switchcontentpage/BackpackContent/UpgradeButton");
 		Until("skillupgradepage/ResultSkill/NameLabel: Skill_5");
 		Run("click " + Frame + "skillupgradepage/TheGrid/MaterialCardPrefab(Clone)/AmountUpButton#1");
-		Until("skillupgradepage/TotalExpLabel: 1\n");
+		Until("skillupgradepage/TotalExpLabel: 100\n");
 		Run("click " + Frame + "skillupgradepage/UseUpgradeBtn");
 		Assert.True(EngineHost.RunUntil(() => Own("items", 3) == 1, 100));
-		Assert.Equal(1, (int)player.userData["skillObjs"][0]["exp"]);
+		Assert.Equal(100, (int)player.userData["skillObjs"][0]["exp"]);
 
 		Run("click " + Frame + "skillupgradepage/BackButton");
 		Until(Card + "/NameLabel: Skill_5");
 		Run("click " + Card + "#1");
 		Run("click " + Frame + "switchcontentpage/BackpackContent/EquipSkillBtn");
 		Until("equipskillpage/TitleLabel: Equiped skill Skill_5");
+	}
+
+	// Fire Ball (element 5) one level short of its highest: items past its cap (item 5, then
+	// item 3) are taken at the item's percent for the element, the page takes no more once the
+	// cap is reached, and the skill stops at its cap (the rest of the item's exp is dropped).
+	[Fact]
+	public void SkillItemsFillASkillToItsCapAndTheRestIsDropped()
+	{
+		player.userData["items"] = new JsonArray(new JsonObject { ["id"] = 3, ["num"] = 2 }, new JsonObject { ["id"] = 5, ["num"] = 1 });
+		player.userData["skills"] = new JsonArray(new JsonObject { ["id"] = 4, ["num"] = 1 });
+		player.userData["skillObjs"] = new JsonArray(new JsonObject { ["id"] = 4, ["lv"] = 4, ["exp"] = 100 });
+		Refresh();
+		const string Up = Frame + "skillupgradepage/TheGrid/MaterialCardPrefab(Clone)/AmountUpButton#";
+		Run("click " + Frame + "bottomicon/SkillsButton");
+		Until(Frame + "backpackpage/SkillTabF");
+		Run("click " + Frame + "backpackpage/SkillTabF");
+		Until("scPrefab(Clone)/NameLabel: Skill_4");
+		Run("click " + Frame + "backpackpage/recycleGrid/scPrefab(Clone)#1");
+		Run("click " + Frame + "switchcontentpage/BackpackContent/UpgradeButton");
+		Until("skillupgradepage/ResultSkill/NameLabel: Skill_4");
+		// The cards stand in Item.txt's order (3, 4, 6, 7, 8, 17, 5): item 5 is the last.
+		Run("click " + Up + "7");
+		Until("skillupgradepage/TotalExpLabel: 99\n");
+		Run("click " + Up + "1");
+		EngineHost.Step(5);
+		Assert.Contains("skillupgradepage/TotalExpLabel: 99\n", GameHost.Screen());
+		Run("click " + Frame + "skillupgradepage/UseUpgradeBtn");
+		Assert.True(EngineHost.RunUntil(() => Own("items", 5) == 0, 100));
+		Assert.Equal(140, (int)player.userData["skillObjs"][0]["exp"]);
+		Assert.Equal(2, Own("items", 3));
 	}
 
 	// The older lobby (scene "Base"): an owned fragment item's card opens the skills; the chosen

@@ -136,6 +136,49 @@ public class LegacyJobTests : IDisposable
 		Assert.Equal(1, QuestPassData.StageID);
 	}
 
+	// The next-stage button (GoNextStageButton) takes the stage after the highest cleared one: with
+	// too little AP the shop's AP items open and closing them shows the game's own message; with
+	// the AP, the quest list's difficulty dialog starts that stage at the chosen difficulty.
+	[Fact]
+	public void OldLobbyNextStageButtonStartsStage()
+	{
+		player.userData["questProgress"] = new JsonObject { ["1"] = 3 };
+		EnterBase();
+		Until("LobbyMode/nextStageButton/CaptionText: Go next stage 1-4");
+		string ap = ClientData.instance.UserData.AP;
+		ClientData.instance.UserData.AP = "0";
+		Run("click LobbyMode/nextStageButton");
+		Until("LobbyMode/ItemPanel/panelLabel");
+		Run("click LobbyMode/ItemPanel/CloseButton");
+		Until("LobbyMode/MessageBox/Message: Not enough AP");
+		Run("click LobbyMode/MessageBox/OKButton");
+
+		ClientData.instance.UserData.AP = ap;
+		Run("click LobbyMode/nextStageButton");
+		Until("LobbyMode/QuestDiffPanel/TitleLabel: QUEST 004");
+		Run("click LobbyMode/QuestDiffPanel/Difficulty2Button");
+		Until("TurnCaption: 1/3", 400);
+		Assert.Equal(2, QuestPassData.difficulty);
+		Assert.Equal(4, QuestPassData.StageID);
+	}
+
+	// A daily reward in the event queue: the login calendar shows with the game's message; once it
+	// is closed the lobby's icons open their panels.
+	[Fact]
+	public void OldLobbyDailyRewardShowsCalendar()
+	{
+		Login("homepage/Marquee0:", 400);
+		player.userData["eventQueue"] = new JsonArray(new JsonObject { ["type"] = "dailyRewardCheck", ["param"] = "" });
+		Run("scene Base");
+		Until("dailyRewardPanel/TheGrid/BonusReward(Clone)/NumLabel: x10", 600);
+		Until("LobbyMode/MessageBox/Title: Login bonus");
+		Run("click LobbyMode/MessageBox/OKButton");
+		string screen = Until("Icons/Home/icon_gift\n");
+		Assert.DoesNotContain("dailyRewardPanel/TheGrid", screen);
+		Run("click Icons/Home/icon_gift");
+		Until("Detail: Login bonus");
+	}
+
 	// LotteryPanel (the gacha icon): a card per lottery and combo; a confirmed draw (Lottery) takes
 	// its price and shows the prize; too few gems shows the game's own message.
 	[Fact]

@@ -130,10 +130,9 @@ public class QuestJobTests
 	// Job 45, a loss, retry, close and retreat: in stage 1-3's only turn a unit 2002 uses its skill
 	// by hand from its button on the enemy, the total-buff view lists the buffs, and ending the
 	// turn without the kill loses it (the turn limit); Retry commits the loss as a retry and
-	// restarts the stage in place (the server keeps it; saved again); there the avatar attacks by
-	// hand (a tap on the enemy: her fixed attack), losing again, Close hides the panel, and the
-	// retreat (StageMode.Exit, yes) commits result "false" and returns to the lobby. The AP is
-	// charged once.
+	// restarts the stage in place (the server keeps it; saved again); lost again, Close hides the
+	// panel, and the retreat (StageMode.Exit, yes) commits result "false" and returns to the
+	// lobby. The AP is charged once.
 	[Fact]
 	public void LossRetryCloseAndRetreat()
 	{
@@ -150,22 +149,20 @@ public class QuestJobTests
 			Until("buffPrefab(Clone)00/nameLabel: Buff_Name_0");
 			Run("click StageMode/UIBuffViewObject/CloseButton");
 			Run("click SceneController/PanelInfomation/ActionList/EndTurnButton");
-			Until("StageMode/StageClearPanel/retryButton", 600);
+			Until("StageMode/StageClearPanel/stageFailWindow/retryButton", 600);
 			string save = Path.Combine(data, "RC_TacticsSave");
 			File.Delete(save);
-			Run("click StageMode/StageClearPanel/retryButton");
+			Run("click StageMode/StageClearPanel/stageFailWindow/retryButton");
 			Assert.True(EngineHost.RunUntil(() => (int)player.userData["loses"] == 1, 300), "the loss was not committed");
 			Assert.NotNull(player.userData["stageCache"]);
 			Until("ActionList/EndTurnButton", 300);
 			Assert.DoesNotContain("StageClearPanel", GameHost.Screen());
 			Assert.True(EngineHost.RunUntil(() => File.Exists(save), 60), "not saved after the retry");
 			Run("click StageMode/MsgBox/OKButton");
-			// The restarted stage settles (a tap at once is taken, then dropped) before it takes taps.
 			EngineHost.Step(150);
-			ByHand(SceneController.GetInstance().Units.Find(u => u.UnitID == 0), null);
 			Run("click SceneController/PanelInfomation/ActionList/EndTurnButton");
-			Until("StageMode/StageClearPanel/CloseButton", 600);
-			Run("click StageMode/StageClearPanel/CloseButton");
+			Until("StageMode/StageClearPanel/stageFailWindow/CloseButton", 900);
+			Run("click StageMode/StageClearPanel/stageFailWindow/CloseButton");
 			Assert.DoesNotContain("StageClearPanel", GameHost.Screen());
 			Run("click StageMode/RetreatButton");
 			Until("StageMode/MsgBox/YesButton");
@@ -180,6 +177,8 @@ public class QuestJobTests
 	// Job 43, resume: a battle left by quitting the program (saved after its setup) is taken up
 	// again at the next sign-in: the title finds the save, checks it against the stage the server
 	// still holds (in the user data), and opens the battle where it was; its AP is charged once.
+	// Lost there and retried, the avatar attacks by hand (a tap on the enemy: her fixed attack)
+	// and wins (the enemy left one hit): the result screen shows no loss controls.
 	[Fact]
 	public void InterruptedBattleResumesAtTheNextSignIn()
 	{
@@ -194,22 +193,25 @@ public class QuestJobTests
 			Assert.True(EngineHost.RunUntil(() => File.Exists(Path.Combine(data, "RC_TacticsSave")) && new FileInfo(Path.Combine(data, "RC_TacticsSave")).Length > 0, 300), "no battle save");
 			int enemyHP = (int)SceneController.GetInstance().Units.Find(u => u.Team != 0).HP;
 
-			// The same device again: its local data is there, so no prologue question.
+			// The same device again.
 			Boot(data, port);
-			GameHost.Start();
-			Until("InitMode/TouchObject");
-			Run("click InitMode/TouchObject");
-			Until("scene Op");
-			Run("click TitleMode/LoginButton");
-			Until("scene Stage", 400);
+			SignInAgainIntoTheBattle();
 			string stage = Until("PanelInfomation/TurnCaption: 1/1", 600);
 			Assert.Contains("ActionList/EndTurnButton", stage);
 			Assert.Equal(enemyHP, (int)SceneController.GetInstance().Units.Find(u => u.Team != 0).HP);
 			// The battle starts (its AP charged once for both runs) and plays on: ending the only turn loses it.
 			Assert.True(EngineHost.RunUntil(() => APOf(player) < AP, 300), "AP not charged");
 			Run("click SceneController/PanelInfomation/ActionList/EndTurnButton");
-			Until("StageMode/StageClearPanel/retryButton", 600);
+			Until("StageMode/StageClearPanel/stageFailWindow/retryButton", 600);
 			Assert.Equal(AP - 3, APOf(player), 3);
+			Run("click StageMode/StageClearPanel/stageFailWindow/retryButton");
+			Until("ActionList/EndTurnButton", 300);
+			Run("click StageMode/MsgBox/OKButton");
+			// The restarted stage settles (a tap at once is taken, then dropped) before it takes taps.
+			EngineHost.Step(150);
+			SceneController.GetInstance().Units.Find(u => u.Team != 0).HP = 1;
+			ByHand(SceneController.GetInstance().Units.Find(u => u.UnitID == 0), null);
+			Assert.DoesNotContain("StageClearPanel/stageFailWindow", Until("UIBattleResultScene/ContinueButton", 600));
 		});
 	}
 

@@ -162,6 +162,30 @@ public class UnitDetailJobTests : IDisposable
 		Run("click " + Frame + "message/YesButton");
 		Until(Frame + "editteampage/BackButton");
 		Assert.Null(Unit(4001));
-		Until("topstate/KarmaLabel: 100");
+		Until("topstate/KarmaLabel: 150");
+	}
+
+	// A team unit's promotion (the seeded 2002 to 2003, with what the player holds): the page
+	// opens in the unit's details and lists what it takes; once confirmed the unit is promoted
+	// for it, and the team page is left open under the game's message.
+	[Fact]
+	public void ATeamUnitIsPromotedFromItsDetailPage()
+	{
+		string transfer = Detail + "transferpage/";
+		Run("click " + Frame + "bottomicon/TeamButton");
+		Until("Teammate1/NameLabel: unit_2002");
+		Run("hold " + Frame + "editteampage/Teammates/GridUI/Teammate1");
+		Until(Detail + "unit/NameLabel: unit_2002");
+		Run("click " + Detail + "PromotionBtn");
+		Until(transfer + "AfterUnitsCard/NameLabel: unit_2003");
+		Assert.Contains("itemCard/NameLabel: Item_17\n", Until("PromoteCardPrefab(Clone)/NumLabel: 4/4\n"));
+		Run("click " + transfer + "CommitButton");
+		Until("message/Message: " + Caption.Get("Transfer_Tips"));
+		Run("click " + Frame + "message/OKButton");
+		string screen = Until("message/Message: " + Caption.Get("Transfer_Success"));
+		Assert.Contains("Teammate1/NameLabel: unit_2003", screen);
+		Assert.DoesNotContain("transferpage/", screen);
+		Assert.Null(Unit(2002));
+		Assert.Equal(0, (int)player.userData["karma"]);
 	}
 }

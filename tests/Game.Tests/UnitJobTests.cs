@@ -268,11 +268,12 @@ public class UnitJobTests : IDisposable
 
 	// Job 20 from the library: a unit's detail page opens the promotion page with its conditions;
 	// promoting into a unit the player already owns shows the game's own message and changes
-	// nothing; 2002 without the page's 4 of item 17 and 50 karma is refused likewise; with them it
-	// turns into 2003 for all the page lists.
+	// nothing; 2002 one short of the page's 4 of item 17 is refused likewise; with them it turns
+	// into 2003 for all the page lists.
 	[Fact]
 	public void PromoteFromTheDetailPage()
 	{
+		record["items"].AsArray().First(i => (int)i["id"] == 17)["num"] = 3;
 		Boot();
 		// The lobby's download window first (the library's own window waits for it otherwise).
 		Assert.True(EngineHost.RunUntil(() => !GameHost.Screen().Contains(Caption.Get("pre_download_data")), 300));
@@ -283,14 +284,14 @@ public class UnitJobTests : IDisposable
 		Run("click " + Frame + "unitdetailpage/PromotionBtn");
 		Until("transferpage/AfterUnitsCard/NameLabel: unit_2002");
 		Until("PromoteCardPrefab(Clone)/NumLabel: 5000/1000");
-		Run("click " + Frame + "transferpage/CommitButton");
+		Run("click " + Frame + "unitdetailpage/transferpage/CommitButton");
 		Until("message/Message: " + Caption.Get("Transfer_Tips"));
 		Run("click " + Frame + "message/OKButton");
 		Until("message/Message: " + Caption.Get("error_UnitNameDuplicate"));
 		Assert.NotNull(ClientData.instance.GetUnit(2001));
 		Assert.Equal(5000, (int)record["gold"]);
 		Run("click " + Frame + "message/OKButton");
-		Run("click " + Frame + "transferpage/BackButton");
+		Run("click " + Frame + "unitdetailpage/transferpage/BackButton");
 		Until(Frame + "unitdetailpage/BackLibraryButton");
 		Run("click " + Frame + "unitdetailpage/BackLibraryButton");
 		Until("unitlibrarypage/TheGrid/000001/NameLabel: unit_2002");
@@ -298,17 +299,16 @@ public class UnitJobTests : IDisposable
 		Until("unitdetailpage/unit/NameLabel: unit_2002");
 		Run("click " + Frame + "unitdetailpage/PromotionBtn");
 		Until("transferpage/AfterUnitsCard/NameLabel: unit_2003");
-		Assert.Contains("PromoteCardPrefab(Clone)/NumLabel: 0/4\n", Until("PromoteCardPrefab(Clone)/NumLabel: 0/50\n"));
-		Run("click " + Frame + "transferpage/CommitButton");
+		Assert.Contains("PromoteCardPrefab(Clone)/NumLabel: 3/4\n", Until("PromoteCardPrefab(Clone)/NumLabel: 50/50\n"));
+		Run("click " + Frame + "unitdetailpage/transferpage/CommitButton");
 		Until("message/Message: " + Caption.Get("Transfer_Tips"));
 		Run("click " + Frame + "message/OKButton");
 		Until("message/Message: " + Caption.Get("error_NotEnough_item"));
 		Assert.NotNull(Unit(2002));
 		Assert.Equal(5000, (int)record["gold"]);
-		record["items"].AsArray().Add(new JsonObject { ["id"] = 17, ["num"] = 4 });
-		record["karma"] = 50;
+		record["items"].AsArray().First(i => (int)i["id"] == 17)["num"] = 4;
 		Run("click " + Frame + "message/OKButton");
-		Run("click " + Frame + "transferpage/CommitButton");
+		Run("click " + Frame + "unitdetailpage/transferpage/CommitButton");
 		Until("message/Message: " + Caption.Get("Transfer_Tips"));
 		Run("click " + Frame + "message/OKButton");
 		Until("message/Message: " + Caption.Get("Transfer_Success"));
