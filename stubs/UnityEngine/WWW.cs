@@ -10,7 +10,16 @@ namespace UnityEngine
 {
 	public class WWW : IDisposable
 	{
-		static readonly HttpClient s_client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+		static readonly HttpClient s_client = NewClient();
+
+		// Each request on a connection of its own: a kept-alive connection the server has meanwhile
+		// closed fails the next request written to it ("Broken pipe").
+		static HttpClient NewClient()
+		{
+			HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+			client.DefaultRequestHeaders.ConnectionClose = true;
+			return client;
+		}
 
 		readonly string m_url;
 		readonly byte[] m_postData;
