@@ -4152,7 +4152,8 @@ public class TemplateWithout : MonoBehaviour
 /// <summary>
 /// A button that, as the scene's button did, shows one object and hides another when clicked
 /// (the guild info page's and a member card's edit button and its submit button, a choice of the
-/// guild search's pickers and the picker).
+/// guild search's pickers and the picker; the older lobby's message box OK, which hides the login
+/// calendar).
 /// </summary>
 public class GuildShowOnClick : MonoBehaviour
 {
