@@ -759,9 +759,15 @@ public static class GameHost
 		GameObject label = Child(box, "Label");
 		label.AddComponent<UILabel>();
 		// Its Localizer (caption "Filter"), which the state turns off while filtering.
-		object caption = Get(Add(label, "Localizer"), "content");
-		caption.GetType().GetField("key").SetValue(caption, "Filter");
+		Localized(label, "Filter");
 		SetRef(page, "fbState", Add(box, "FilterBtnState"));
+	}
+
+	/// <summary>The object's Localizer (added when it has none) shows the caption of key.</summary>
+	static void Localized(GameObject go, string key)
+	{
+		object content = Get(Of(go, "Localizer") ?? Add(go, "Localizer"), "content");
+		content.GetType().GetField("key").SetValue(content, key);
 	}
 
 	// The weapon pages: the backpack's weapon tabs (a card opens the detail page), the weapon
@@ -1925,8 +1931,7 @@ public static class GameHost
 			// The caption an empty list shows.
 			GameObject empty = Field(page, "emptyLabelObj");
 			if (empty.GetComponent<UILabel>() == null) empty.AddComponent<UILabel>();
-			object emptyText = Get(Of(empty, "Localizer") ?? Add(empty, "Localizer"), "content");
-			emptyText.GetType().GetField("key").SetValue(emptyText, isList ? "KnightsListEmpty" : "KnightsInviteEmpty");
+			Localized(empty, isList ? "KnightsListEmpty" : "KnightsInviteEmpty");
 			empty.SetActive(false);
 		}
 		if (list != null) Button(Child(list.gameObject, "RecommendButton"), list, "Recommend");
@@ -2227,12 +2232,8 @@ public static class GameHost
 		foreach (string b in new[] { "OKButton", "YesButton", "NoButton" }) Switch(Field(manage, b));
 		Field(manage, "YesStrLabel").transform.SetParent(Field(manage, "YesButton").transform, false);
 		// Its OK button makes the member president and its No button kicks him (OpenManageBox): their captions say so.
-		foreach (string[] l in new[] { new[] { "OKStrLabel", "SetPresident" }, new[] { "NoStrLabel", "KickOut" } })
-		{
-			GameObject go = Field(manage, l[0]);
-			object content = Get(Of(go, "Localizer") ?? Add(go, "Localizer"), "content");
-			content.GetType().GetField("key").SetValue(content, l[1]);
-		}
+		Localized(Field(manage, "OKStrLabel"), "SetPresident");
+		Localized(Field(manage, "NoStrLabel"), "KickOut");
 		foreach (string f in new[] { "memberList", "guildManage" })
 		{
 			GameObject go = Field(group, f);
@@ -2319,9 +2320,7 @@ public static class GameHost
 	static Component QuestCard(Component page, string card)
 	{
 		Component c = Template(page, "CardPrefab", card);
-		GameObject holder = Child(page.gameObject, "Prefabs");
-		holder.SetActive(false);
-		c.transform.SetParent(holder.transform, false);
+		Templates(page.gameObject, c);
 		return c;
 	}
 
@@ -3675,9 +3674,7 @@ public static class GameHost
 				for (int i = 0; type == "MessagePage" && i < labels.Length; i++)
 				{
 					GameObject go = Field(mb, labels[i]);
-					if (Of(go, "Localizer") != null) continue;
-					object content = Get(Add(go, "Localizer"), "content");
-					content.GetType().GetField("key").SetValue(content, keys[i]);
+					if (Of(go, "Localizer") == null) Localized(go, keys[i]);
 				}
 				// The input dialog's two text fields (ten and twenty characters wide), each showing its text on a label.
 				if (type == "MessagePage")

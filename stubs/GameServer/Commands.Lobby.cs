@@ -106,12 +106,6 @@ namespace GameServer
 
 		// ---- AP ----
 
-		static double LobbyAP(Player p)
-		{
-			double ap;
-			return p.userData["AP"] != null && double.TryParse(p.userData["AP"].ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out ap) ? ap : 0;
-		}
-
 		// The AP limit as the client counts it (UserDataObject.GetAPMax): the level-info limit at
 		// the highest level of the player's own (main) units, a level worked out from the exp.
 		static int LobbyAPMax(Player p)
@@ -176,7 +170,7 @@ namespace GameServer
 					if (i != null && (int)i["id"] == itemID) held = (JsonObject)i;
 			if (held == null || (int)held["num"] < count) return Ok("error_NotEnough_item");
 			int max = LobbyAPMax(p);
-			if (LobbyAP(p) >= max) return Ok("error_APFull");
+			if (AP(p) >= max) return Ok("error_APFull");
 			held["num"] = (int)held["num"] - count;
 			LobbySetAP(p, max);
 			return Ok(UserData(p, new List<string>()));
@@ -187,7 +181,7 @@ namespace GameServer
 			Player p = players.Get(LobbyUID(call));
 			if (p == null) return Error("-2");
 			int max = LobbyAPMax(p);
-			if (LobbyAP(p) >= max) return Ok("error_APFull");
+			if (AP(p) >= max) return Ok("error_APFull");
 			int cost = (int)Lobby()["apGemCost"];
 			int gem = p.userData["gem"] == null ? 0 : (int)p.userData["gem"];
 			if (gem < cost) return Ok("error_NotEnough_gem");

@@ -128,10 +128,7 @@ public class UnitDetailJobTests : IDisposable
 	[Fact]
 	public void ATeamUnitIsLockedAndUnlockedFromItsDetailPage()
 	{
-		Run("click " + Frame + "bottomicon/TeamButton");
-		Until("Teammate1/NameLabel: unit_2002");
-		Run("hold " + Frame + "editteampage/Teammates/GridUI/Teammate1");
-		Until(Detail + "unit/NameLabel: unit_2002");
+		TeamUnitDetail();
 		Run("click " + Detail + "GoWeaponBtn");
 		Until(Frame + "equipweaponpage/BackButton");
 		Run("click " + Frame + "equipweaponpage/BackButton");
@@ -143,6 +140,15 @@ public class UnitDetailJobTests : IDisposable
 		Assert.DoesNotContain("message/Message", GameHost.Screen());
 		Run("click " + Detail + "LockBtnGO");
 		Assert.True(EngineHost.RunUntil(() => !Locked(2002), 300));
+	}
+
+	// The team page's second card (unit 2002) opened in its details by a long press.
+	void TeamUnitDetail()
+	{
+		Run("click " + Frame + "bottomicon/TeamButton");
+		Until("Teammate1/NameLabel: unit_2002");
+		Run("hold " + Frame + "editteampage/Teammates/GridUI/Teammate1");
+		Until(Detail + "unit/NameLabel: unit_2002");
 	}
 
 	// A unit's details from the dismiss list (a long press on its card): dismiss asks twice, then
@@ -172,10 +178,7 @@ public class UnitDetailJobTests : IDisposable
 	public void ATeamUnitIsPromotedFromItsDetailPage()
 	{
 		string transfer = Detail + "transferpage/";
-		Run("click " + Frame + "bottomicon/TeamButton");
-		Until("Teammate1/NameLabel: unit_2002");
-		Run("hold " + Frame + "editteampage/Teammates/GridUI/Teammate1");
-		Until(Detail + "unit/NameLabel: unit_2002");
+		TeamUnitDetail();
 		Run("click " + Detail + "PromotionBtn");
 		Until(transfer + "AfterUnitsCard/NameLabel: unit_2003");
 		Assert.Contains("itemCard/NameLabel: Item_17\n", Until("PromoteCardPrefab(Clone)/NumLabel: 4/4\n"));
