@@ -728,6 +728,19 @@ public static class GameHost
 			if (mb.GetType().Name == "UIStarCount") EngineHost.FillReferences(mb.gameObject);
 	}
 
+	/// <summary>The six stat rows (value and name) of each weapon panel (WeaponSubPanel) under page.</summary>
+	static void StatRows(Component page)
+	{
+		foreach (MonoBehaviour panel in page.GetComponentsInChildren<MonoBehaviour>(true))
+			if (panel.GetType().Name == "WeaponSubPanel")
+				foreach (string row in new[] { "propList", "propTypeList" })
+				{
+					UILabel[] labels = new UILabel[6];
+					for (int i = 0; i < labels.Length; i++) labels[i] = Child(panel.gameObject, row + i).AddComponent<UILabel>();
+					Set(panel, row, labels);
+				}
+	}
+
 	/// <summary>A model viewer prefab the page instantiates (its camera and model holder; the model is loaded at run time).</summary>
 	static void WeaponModelViewer(Component page, string field)
 	{
@@ -803,6 +816,7 @@ public static class GameHost
 			AfterFill.Add(frame, () => { Clear(backpack, new[] { "RightPage", "RootTabPage", "TabSwitcher" }); CardTemplates(backpack, frame); });
 			Component card = WeaponCard(backpack, "scPrefab");
 			if (card != null) card.gameObject.AddComponent<CardClick>().Set(backpack, "clickWeaponDetail", card);
+			StatRows(backpack);
 		}
 
 		Component detail = Page(frame, "/weapondetailpage/");
@@ -872,6 +886,9 @@ public static class GameHost
 			SortFilterStay(list, frame);
 			Component card = WeaponCard(list, "weaponPrefab");
 			if (card != null) card.gameObject.AddComponent<CardClick>().Set(list, "selectWeaponCard", card);
+			// Its cards and weapon panels as their prefabs held them (no skill pages, the real pages, the stat rows a long press shows).
+			AfterFill.Add(frame, () => CardTemplates(list, frame));
+			StatRows(list);
 			Set(Get(list, "sortBtn") as Component, "goURL", "/sortingpage/weapons");
 			Set(Get(list, "filterBtn") as Component, "goURL", "/filterpage/weapon");
 			Button(Child(list.gameObject, "SortButton"), list, "Sorting");
@@ -1224,7 +1241,10 @@ public static class GameHost
 		foreach (MonoBehaviour mb in page.GetComponentsInChildren<MonoBehaviour>(true))
 		{
 			if (!mb) continue;
-			if (mb.GetType().Name == "StuffsCard") Clear(mb, new[] { "equipSkillPage", "skillDetailPanel" });
+			// A skill card's own placeholder pages (one that holds the real page keeps it).
+			if (mb.GetType().Name == "StuffsCard")
+				foreach (string name in new[] { "equipSkillPage", "skillDetailPanel" })
+					if (Get(mb, name) is Component held && held.transform.parent == mb.transform) Clear(mb, new[] { name });
 			if (mb.GetType().Name == "UILimitCount") EngineHost.FillReferences(mb.gameObject);
 			foreach (FieldInfo f in mb.GetType().GetFields(Fields))
 			{
@@ -1364,15 +1384,7 @@ public static class GameHost
 		GameObject branch = Child(Field(detail, "BranchStoryGrid"), "BranchStory");
 		Set(detail, "BranchStoryCards", new List<GameObject> { branch });
 		Set(detail, "BranchStoryNameLabels", new List<UILabel> { Child(branch, "Label").AddComponent<UILabel>() });
-		// The weapon panel's six stat rows (value and name).
-		foreach (MonoBehaviour panel in detail.GetComponentsInChildren<MonoBehaviour>(true))
-			if (panel.GetType().Name == "WeaponSubPanel")
-				foreach (string row in new[] { "propList", "propTypeList" })
-				{
-					UILabel[] labels = new UILabel[6];
-					for (int i = 0; i < labels.Length; i++) labels[i] = Child(panel.gameObject, row + i).AddComponent<UILabel>();
-					Set(panel, row, labels);
-				}
+		StatRows(detail);
 		SetRef(library, "RightPage", Page(frame, "/switchcontentpage/"));
 		Template(library, "ucPrefab", "UnitsCard").gameObject.SetActive(false);
 		// The detail page's library view (OnOpen: sub-page "forlibrary") and the sort page's library keys.
@@ -1687,6 +1699,8 @@ public static class GameHost
 			Button(Child(backpack.gameObject, "SortButton"), backpack, "Sorting");
 			Button(Child(backpack.gameObject, "FilterButton"), backpack, "FilterSkill");
 			FilterState(backpack);
+			// The sort and filter are the skill lists' (SortSkill, FilterSkill): the item list shows neither.
+			backpack.gameObject.AddComponent<HiddenInMode>().Set(backpack, "bagMode", "ITEM", Child(backpack.gameObject, "SortButton"), Child(backpack.gameObject, "FilterButton"), Child(backpack.gameObject, "FilterState"));
 			SortFilterStay(backpack, frame);
 			foreach (string[] card in new[] { new[] { "scPrefab", "StuffsCard" }, new[] { "icPrefab", "ItemCard" } })
 			{
@@ -2117,6 +2131,8 @@ public static class GameHost
 			cards.SetValue(card, i);
 		}
 		Set(strip, "card", cards);
+		// The cards' page and their buttons' location: the dungeon page.
+		RealPages(page, frame);
 		UISprite[] sprites = new UISprite[3];
 		GameObject[] tabObjects = new GameObject[3];
 		for (int i = 0; i < sprites.Length; i++)
@@ -2587,6 +2603,8 @@ public static class GameHost
 		// a main page of its own (the lobby's return home after a raid battle closes it).
 		GameObject w = waiting.gameObject;
 		Set(waiting, "positionURL", "/raidwaitingpage/");
+		// Its tab page is the raid's (a placeholder has no URL).
+		SetRef(waiting, "rootTab", tab);
 		Button(Child(w, "ChatTab"), waiting, "openChatBox");
 		Button(Child(w, "PurchaseTab"), waiting, "openPurchasePage");
 		Button(Child(w, "CharTab"), waiting, "openCharPage");
@@ -2697,6 +2715,8 @@ public static class GameHost
 			UnityEngine.Object.DestroyImmediate(placeholder.gameObject);
 		}
 		reward.gameObject.SetActive(false);
+		// Its cards as their prefabs held them, once the scene load's placeholders are in.
+		AfterFill.Add(frame, () => CardTemplates(reward, frame));
 		Button(Switch(Field(titles, "getTitleButton")), titles, "OnClickGetTitleButton");
 		Button(Switch(Field(titles, "changeTitleButton")), titles, "OnClickChangeTitleButton");
 		// The right-hand side: the player's data or the selected title's info, each with its labels and buttons.
@@ -4219,6 +4239,33 @@ public class ClosingCall : MonoBehaviour
 		if (gameObject.activeSelf) return;
 		target.GetType().GetMethod(method).Invoke(target, null);
 		target.gameObject.SetActive(true);
+	}
+}
+
+/// <summary>
+/// Objects a page's tabs showed outside one of its modes (the page's enum field, by name): hidden
+/// while the page is in that mode.
+/// </summary>
+public class HiddenInMode : MonoBehaviour
+{
+	public MonoBehaviour page;
+	public FieldInfo field;
+	public string mode;
+	public GameObject[] objects;
+
+	public void Set(Component page, string field, string mode, params GameObject[] objects)
+	{
+		this.page = (MonoBehaviour)page;
+		this.field = page.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+		this.mode = mode;
+		this.objects = objects;
+	}
+
+	void LateUpdate()
+	{
+		bool shown = field.GetValue(page).ToString() != mode;
+		foreach (GameObject go in objects)
+			if (go.activeSelf != shown) go.SetActive(shown);
 	}
 }
 

@@ -58,7 +58,7 @@ public class KnightsGroupPage : UIFramePage
         BaseLobbyMode.instance.TriggerTutorial("Tut/knights_organize");
 
         //若30秒內兩次都呼叫，不跟server要求
-        if (UnityEngine.Time.realtimeSinceStartup - KnightsTabPage.serverCoolDownTime > 30)
+        if (KnightsTabPage.serverCoolDownTime == 0 || UnityEngine.Time.realtimeSinceStartup - KnightsTabPage.serverCoolDownTime > 30)
         {
             IEnumerator userUpdate = BaseLobbyMode.instance.OnlyUpdateUserData();
             IEnumerator guildUpdate = ClientData.instance.UserData.UpdateKnightsGuild();

@@ -220,8 +220,8 @@ public class KnightsInfoPage : UIFramePage
 	{
 		BaseLobbyMode.instance.OpenConnectingPage();
 		// Server data is refreshed at most once every 30 seconds, using a timer shared with
-		// KnightsTabPage. Inside that window the cached guild is shown.
-		if (Time.realtimeSinceStartup - KnightsTabPage.serverCoolDownTime > 30f)
+		// KnightsTabPage (0: never fetched, or marked for a fetch). Inside that window the cached guild is shown.
+		if (KnightsTabPage.serverCoolDownTime == 0f || Time.realtimeSinceStartup - KnightsTabPage.serverCoolDownTime > 30f)
 		{
 			IEnumerator UserDataSer = BaseLobbyMode.instance.OnlyUpdateUserData();
 			IEnumerator GuilsSer = ClientData.instance.UserData.UpdateKnightsGuild();

@@ -50,7 +50,7 @@ public class KnightsTabPage : UIFramePage
 
 	IEnumerator OpenFirstTab()
 	{
-		if (Time.realtimeSinceStartup - serverCoolDownTime > 30f)
+		if (serverCoolDownTime == 0f || Time.realtimeSinceStartup - serverCoolDownTime > 30f)
 		{
 			IEnumerator update = BaseLobbyMode.instance.OnlyUpdateUserData();
 			while (update.MoveNext())

@@ -1789,10 +1789,10 @@ public class StagePreviewMode : MonoBehaviour
 	private string getReplaceString(string temp,string name,int id)
 	{
 		// The old block runs from the "{" before the first occurrence of the quest name up to the
-		// "}" that closes it. When id is at least the quest count of area 1, the
+		// "}" that closes it. When id is at least the quest count of the stage's own area, the
 		// block runs to the last character of the file. The name must therefore be unique in the
 		// file text.
-		QuestPreviewObject[] qpo = QuestPreviewObject.GetQuestObjects(1);
+		QuestPreviewObject[] qpo = QuestPreviewObject.GetQuestObjects(QuestPassData.AreaID);
 		int replaceIndex = temp.IndexOf(name);
 		replaceIndex = temp.LastIndexOf("{",replaceIndex);
 		int replaceEndIndex = 0;

@@ -295,7 +295,7 @@ namespace GameServer
 			return Ok(Page(uids, call));
 		}
 
-		/// <summary>The caller in guildID with the right to action, and the target member; or the error key.</summary>
+		/// <summary>The caller in guildID with the right to action, and the target member ranked below the caller; or the error key.</summary>
 		string Officer(Call call, string action, out Player p, out Player target)
 		{
 			p = GuildCaller(call);
@@ -304,7 +304,7 @@ namespace GameServer
 			if (CallerGuild(p) == null || GuildOf(p) != call.Text("guildID")) return Ok("error_notInAGuild");
 			if (!Allowed(p, action)) return Ok("error_NoPermission");
 			if (target == null || GuildOf(target) != GuildOf(p)) return Ok("error_NotGuildMember");
-			if (target == p) return Ok("error_NoPermission");
+			if (JobOf(target) == "president" || (JobOf(target) == "vicePresident" && JobOf(p) != "president")) return Ok("error_NoPermission");
 			return null;
 		}
 
@@ -313,7 +313,6 @@ namespace GameServer
 			Player p, target;
 			string error = Officer(call, "KickFromGuild", out p, out target);
 			if (error != null) return error;
-			if (JobOf(target) == "president" || (JobOf(target) == "vicePresident" && JobOf(p) != "president")) return Ok("error_NoPermission");
 			target.userData["guildID"] = string.Empty;
 			target.userData["guildJob"] = string.Empty;
 			return Ok("ok");
@@ -593,7 +592,7 @@ namespace GameServer
 			{
 				JsonArray zones = new JsonArray();
 				foreach (JsonNode d in DungeonDesigns())
-					zones.Add(new JsonObject { ["dungeonID"] = (int)d["id"], ["hp"] = (int)d["Boss_hp"], ["extraRewardLimit"] = 0, ["available"] = true, ["players"] = new JsonObject() });
+					zones.Add(new JsonObject { ["dungeonID"] = (int)d["id"], ["hp"] = (int)d["Boss_hp"], ["extraRewardLimit"] = 0L, ["available"] = true, ["players"] = new JsonObject() });
 				g["dungeon"] = new JsonObject { ["zones"] = zones, ["damage"] = new JsonArray(), ["booty"] = new JsonArray(), ["register"] = new JsonArray(), ["logs"] = new JsonArray() };
 			}
 			return (JsonObject)g["dungeon"];

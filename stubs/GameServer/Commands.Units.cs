@@ -188,8 +188,8 @@ namespace GameServer
 		}
 
 		// Items used on one unit (exp books add their basicValue each as exp, up to the unit's
-		// level cap; break-limit keys, Item.txt type 1, raise its limit by one each, up to 6) or on
-		// one skill (what its upgrade card previews, SkillExpOf, up to the skill's highest level).
+		// level cap; break-limit keys, Item.txt type 1, raise the limit of a unit they fit, KeyFits,
+		// by one each, up to 6) or on one skill (what its upgrade card previews, SkillExpOf, up to the skill's highest level).
 		// Other uses belong to other parts.
 		string UseItemOnUnit(Call call)
 		{
@@ -212,6 +212,7 @@ namespace GameServer
 				if (unit == null || data == null) return Ok("error_NoSelectUnit");
 				if (IntOf(item, "type") == 1)
 				{
+					if (!KeyFits(item, unitID, data)) return Ok("error_NoSelectUnit");
 					int limit = IntOf(unit, "limit");
 					if (limit + count > 6) return Ok("error_MaxiuxmUnitLevel");
 					unit["limit"] = limit + count;
@@ -247,6 +248,20 @@ namespace GameServer
 			}
 			held["num"] = IntOf(held, "num") - count;
 			return Ok("ok");
+		}
+
+		// BackpackContent.GetBreakLimitKeyFilter: a key fits the units its effectType lists, and a
+		// unit from 2000 of the rarity (tens) and element (units) its basicValue gives, where those
+		// are in range (-1: none).
+		static bool KeyFits(JsonObject item, int unitID, JsonObject data)
+		{
+			if (item["effectType"] is JsonArray units)
+				foreach (JsonNode u in units)
+					if ((int)u == unitID) return true;
+			int key = IntOf(item, "basicValue");
+			if (unitID < 2000 || key == -1) return false;
+			int rare = key / 10, element = key % 10;
+			return (rare < 1 || rare > 5 || IntOf(data, "rare") == rare) && (element < 0 || element > 6 || IntOf(data, "element") == element);
 		}
 
 		// UpgradeCard.RefreshUse: basicValue each, times effectType[element] percent when the item

@@ -35,15 +35,13 @@ public class ArenaJobTests : IDisposable
 		Login("homepage/Marquee0:", 400);
 	}
 
-	// A member of guild G1 with three GvG teams, from the lobby to the guild page's GVG tab (the
-	// guild pages fetch the guild at most once in 30 s from the start).
+	// A member of guild G1 with three GvG teams, from the lobby to the guild page's GVG tab.
 	void GVGTab()
 	{
 		player.userData["guildID"] = "G1";
 		player.userData["guildJob"] = "member";
 		player.userData["knightGVGTeam"] = JsonNode.Parse("{\"gt0\":[2001],\"gt1\":[2002],\"gt2\":[0]}");
 		SignIn();
-		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
 		Run("click " + Frame + "homepage/knightsGuildButton");
 		Until("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
 		Run("click " + Frame + "knightspage/tabBar/GVGTab");
@@ -160,8 +158,7 @@ public class ArenaJobTests : IDisposable
 	}
 
 	// A member of guild G1 whose avatar reaches the zone's level, from the lobby to the dungeon
-	// tab's team list of its open zone (the guild pages fetch the guild at most once in 30 s from
-	// the start, KnightsTabPage.serverCoolDownTime); the dungeon page's path.
+	// tab's team list of its open zone; the dungeon page's path.
 	string DungeonTeamList()
 	{
 		player.userData["guildID"] = "G1";
@@ -170,7 +167,6 @@ public class ArenaJobTests : IDisposable
 		player.userData["units"][0]["exp"] = 9500;
 		player.userData["knightGVETeam"] = JsonNode.Parse("{\"kt0\":[],\"kt1\":[0,2002],\"kt2\":[]}");
 		SignIn();
-		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
 		Run("click " + Frame + "homepage/knightsGuildButton");
 		Until("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
 		Run("click " + Frame + "knightspage/tabBar/DungeonTab");

@@ -44,7 +44,8 @@ public class EditorJobTests : IDisposable
 
 	// The stage editor: it opens on its built-in test stage (three enemies, three allies); an
 	// unknown stage asks before making a new area file (NO leaves it, YES
-	// makes it from the new-stage panel and the stage opens at once); a shipped stage (area 1,
+	// makes it from the new-stage panel and the stage opens at once, and its middle stage saves in
+	// place); a shipped stage (area 1,
 	// stage 1) loads and starts, the map key raises the first cell, the save button writes it into
 	// the area file (the other stages kept), and the stage then runs from it; stage 2 (a unit to
 	// defeat) opens too.
@@ -69,11 +70,18 @@ public class EditorJobTests : IDisposable
 		Until("MsgPanel/YES/Label: YES");
 		Run("click StagePreviewMode/MsgPanel/YES");
 		EngineHost.Step(1);
-		foreach (string field in new[] { "themePanel Village", "levelPanel 1", "numsPanel 2", "widthPanel 6", "heightPanel 5" })
+		foreach (string field in new[] { "themePanel Village", "levelPanel 1", "numsPanel 6", "widthPanel 6", "heightPanel 5" })
 			Run("type StagePreviewMode/EditPanel/NewPanel(Clone)/" + field.Replace(" ", "/Input "));
 		Run("click StagePreviewMode/EditPanel/NewPanel(Clone)/createButton");
 		Until("TurnCaption: 1/5");
 		Assert.Equal(6, SceneController.GetInstance().quest.width);
+		// A middle stage of the new area (its id past area 1's stage count) saves in place.
+		Run("type StagePreviewMode/EditPanel/StageInput 5");
+		Run("click StagePreviewMode/EditPanel/ChangeButton");
+		EngineHost.Step(60);
+		Run("click StagePreviewMode/EditPanel/SaveButton");
+		Until("MsgPanel/Label: 儲存成功");
+		Assert.Equal(6, QuestPreviewObject.GetQuestObjects(42).Length);
 
 		Run("type StagePreviewMode/EditPanel/AreaInput 1");
 		Run("type StagePreviewMode/EditPanel/StageInput 1");

@@ -39,8 +39,7 @@ public class GuildJobTests : IDisposable
 	{
 		Login("topstate/NameLabel: Elin\n", 400);
 		Until("homepage/Marquee0:", 200);
-		// The guild pages fetch the guild at most once in 30 s from the start (KnightsTabPage.serverCoolDownTime).
-		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
+		// Right after the sign-in (the guild never fetched yet).
 		Run("click " + Frame + "homepage/knightsGuildButton");
 		Until(landing);
 	}
@@ -75,6 +74,9 @@ public class GuildJobTests : IDisposable
 		Until("topstate/GoldLabel: 500\n", 200);
 		Assert.Equal("president", (string)player.userData["guildJob"]);
 		Assert.Equal(500, (int)player.userData["gold"]);
+		// The new guild's dungeon lists its zones at full hp.
+		Run("click " + Frame + "knightspage/tabBar/DungeonTab");
+		Until("dungeonObj(Clone)/progressNum: 50000", 300);
 	}
 
 	// Job 52: the invitations list both inviting guilds (a search by name keeps one); declining
@@ -179,6 +181,21 @@ public class GuildJobTests : IDisposable
 		Until("fixedmessage/Message: Reply multi join guild success: Oakhall\n");
 		Assert.Equal("G1", (string)server.Players.Get("20005").userData["guildID"]);
 		Assert.Equal("G2", (string)server.Players.Get("20004").userData["guildID"]);
+	}
+
+	// A vice-president may not demote the president: the game's refusal, and the guild keeps its president.
+	[Fact]
+	public void VicePresidentCannotDemoteThePresident()
+	{
+		player.userData["guildID"] = "G1";
+		player.userData["guildJob"] = "vicePresident";
+		Enter("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
+		Run("click " + Frame + "knightspage/tabBar/GroupTab");
+		Run("click " + CardOf(Until("nameLabel: Mira(President)", 200), "Mira(President)"));
+		Until(Frame + "guildmanage/YesButton/YesStrLabel: Make member\n");
+		Run("click " + Frame + "guildmanage/YesButton");
+		Until("message/Message: You are not allowed to do that.\n");
+		Assert.Equal("president", (string)server.Players.Get("20002").userData["guildJob"]);
 	}
 
 	// Job 54: the president edits the notice board on the info page and the guild keeps it, and

@@ -233,6 +233,10 @@ public class ItemJobTests : IDisposable
 		Run("click " + Frame + "backpackpage/FilterButton");
 		Until("forSkillGrid/Tactical");
 		Run("click " + Frame + "filterpage/forSkillType/ScrollView/forSkillGrid/Tactical");
+		// Rarity 1 off leaves no card (both are rarity 1); back on, Skill_5 again.
+		Run("click " + Frame + "filterpage/Rare1");
+		Assert.DoesNotContain(Card + "/NameLabel: Skill_5", GameHost.Screen());
+		Run("click " + Frame + "filterpage/Rare1");
 		Run("click " + Frame + "filterpage/CloseButton");
 		screen = Until("backpackpage/FilterState/Label: Filtering");
 		Assert.DoesNotContain(Card + "/NameLabel: Skill_7", screen);
@@ -281,6 +285,11 @@ public class ItemJobTests : IDisposable
 		Assert.True(EngineHost.RunUntil(() => Own("items", 5) == 0, 100));
 		Assert.Equal(140, (int)player.userData["skillObjs"][0]["exp"]);
 		Assert.Equal(2, Own("items", 3));
+		// Skill items are no limit-break keys: back on the skill list, no limit-break animation.
+		Run("click " + Frame + "skillupgradepage/BackButton");
+		Until("scPrefab(Clone)/NameLabel: Skill_4");
+		EngineHost.Step(30);
+		Assert.DoesNotContain("UIGachaLevelObject", GameHost.Screen());
 	}
 
 	// The older lobby (scene "Base"): an owned fragment item's card opens the skills; the chosen

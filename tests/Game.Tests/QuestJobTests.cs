@@ -271,7 +271,7 @@ public class QuestJobTests
 			Until("mainstage/TheGrid/CardPrefab(Clone)");
 			Run("click ____GameObject/UIFrame/mainstage/TheGrid/CardPrefab(Clone)");
 			Run("click ____GameObject/UIFrame/mainstage/goStageButton");
-			Until("maindeploy/StartButton");
+			Assert.Contains("maindeploy/diffLabel: Easy", Until("maindeploy/StartButton"));
 			Run("click ____GameObject/UIFrame/maindeploy/Teammates/allyButton");
 			Until("selectally/TheGrid/000009998620002/NameLabel: Mira");
 			Run("click ____GameObject/UIFrame/selectally/TheGrid/000009998620002");

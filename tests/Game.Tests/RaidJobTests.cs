@@ -221,7 +221,7 @@ public class RaidJobTests : IDisposable
 		Until("message/Message: Kick out user: Mira");
 		Assert.True(Wait(() => !GameHost.Screen().Contains("raidwaitingpage/") && !room.sequence.Contains("10001")), GameHost.Screen());
 		Assert.False(SocketUtil.IsConnected());
-		Until("raidsearchpage/DiffLabel: Raid: Stone Golem");
+		Until("raidsearchpage/DiffLabel: Easy");
 	}
 
 	// Job 49: with four members (three peers on the room channel) the host's start goes to the

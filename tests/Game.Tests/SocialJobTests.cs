@@ -191,8 +191,6 @@ public class SocialJobTests : IDisposable
 		record["guildJob"] = "member";
 		record["friends"] = new JsonArray("20002");
 		Lobby();
-		// The guild pages fetch the guild at most once in 30 s from the start (KnightsTabPage.serverCoolDownTime).
-		Assert.True(EngineHost.RunUntil(() => Time.realtimeSinceStartup > 31f, 1000));
 		Run("click " + Frame + "homepage/knightsGuildButton");
 		Until("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
 		Run("click " + Frame + "knightspage/tabBar/GroupTab");

@@ -96,6 +96,8 @@ public class TitleJobTests : IDisposable
 		Run("click " + Info + "changeTitleButton");
 		Until("achievementtitlepage/titleNameLabel: None\n");
 		Assert.Equal(-1, (int)player.userData["titleID"]);
+		Run("click " + Titles + "CloseButton");
+		Assert.True(EngineHost.RunUntil(() => !GameHost.Screen().Contains(Titles), 300));
 	}
 
 	// The reward already taken on another device is refused with the game's message and nothing

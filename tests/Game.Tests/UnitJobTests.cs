@@ -99,13 +99,17 @@ public class UnitJobTests : IDisposable
 		Assert.Equal(2, ClientData.instance.GetUnit(2002).exp);
 		Assert.Equal(1, ClientData.instance.GetItemNum(14));
 
-		Lobby(BaseLobbyMode.instance.UseItem(3, 1, "use", 4001));
+		Lobby(BaseLobbyMode.instance.UseItem(23, 1, "use", 4001));
 		Assert.Equal(1, ClientData.instance.GetUnit(4001).limit);
 		Assert.Equal(0, ClientData.instance.GetUnit(4001).exp);
 
-		Lobby(BaseLobbyMode.instance.UseItem(4, 2, "use", 4001));
+		Lobby(BaseLobbyMode.instance.UseItem(23, 2, "use", 4001));
 		Until("message/Message: You do not have enough of that item.");
+		// Key 22 (rarity 2, element 4) does not fit 4001 (rarity 1, element 2).
+		Lobby(BaseLobbyMode.instance.UseItem(22, 1, "use", 4001));
+		Until("message/Message: " + Caption.Get("error_NoSelectUnit"));
 		Assert.Equal(1, ClientData.instance.GetUnit(4001).limit);
+		Assert.Equal(1, ClientData.instance.GetItemNum(22));
 	}
 
 	// The level rules the level-up and limit-break pages rest on: the cap grows with rarity and
@@ -204,23 +208,26 @@ public class UnitJobTests : IDisposable
 		Assert.Equal(1, ClientData.instance.GetItemNum(14));
 	}
 
-	// Job 19 from the backpack: a key that fits no unit says so; a key that fits lists the units
-	// it fits, refuses a break with no unit chosen, and breaks the chosen units' limits one key each.
+	// Job 19 from the backpack: a key that fits no unit (item 24: rarity 5, element 5) says so; a
+	// key that fits (item 23: rarity 1 and element 2, and unit 4002 by name) lists the units it
+	// fits, refuses a break with no unit chosen, and breaks the chosen units' limits one key each.
 	[Fact]
 	public void KeysBreakTheLimitOfTheChosenUnits()
 	{
 		Boot();
 		Run("click " + Frame + "bottomicon/ItemsButton");
-		Until("icPrefab(Clone)/NameLabel: Item_5");
-		Run("click " + Frame + "backpackpage/TheGrid/icPrefab(Clone)#1");
-		Until("BackpackContent/ItemCardPrefab/NameLabel: Item_3");
+		Until("icPrefab(Clone)/NameLabel: Item_24");
+		Run("click " + Frame + "backpackpage/TheGrid/icPrefab(Clone)#13");
+		Until("BackpackContent/ItemCardPrefab/NameLabel: Item_24");
 		Run("click " + Frame + "switchcontentpage/BackpackContent/UseItemBtn");
 		Until("message/Message: " + Caption.Get("BreakLimitKeyNoTarget"));
 		Run("click " + Frame + "message/OKButton");
-		Run("click " + Frame + "backpackpage/TheGrid/icPrefab(Clone)#3");
-		Until("BackpackContent/ItemCardPrefab/NameLabel: Item_5");
+		Run("click " + Frame + "backpackpage/TheGrid/icPrefab(Clone)#12");
+		Until("BackpackContent/ItemCardPrefab/NameLabel: Item_23");
 		Run("click " + Frame + "switchcontentpage/BackpackContent/UseItemBtn");
-		Until("usekeypage/TheGrid/000001/NameLabel: unit_4001");
+		string screen = Until("usekeypage/TheGrid/000001/NameLabel: unit_4002");
+		Assert.Contains("usekeypage/TheGrid/000000/NameLabel: unit_4001", screen);
+		Assert.DoesNotContain("unit_3003", screen);
 		Run("click " + Frame + "usekeypage/BreakLimitButton");
 		Until("message/Message: " + Caption.Get("error_NoSelectUnit"));
 		Run("click " + Frame + "message/OKButton");
@@ -228,16 +235,16 @@ public class UnitJobTests : IDisposable
 		Run("click " + Frame + "usekeypage/BreakLimitButton");
 		Until("message/YesButton");
 		Run("click " + Frame + "message/YesButton");
-		Assert.True(EngineHost.RunUntil(() => ClientData.instance.GetUnit(4001).limit == 1, 100));
-		Assert.Equal(1, ClientData.instance.GetItemNum(5));
-		Until("usekeypage/TheGrid/000000/NameLabel: unit_3003");
+		Assert.True(EngineHost.RunUntil(() => ClientData.instance.GetUnit(4002).limit == 1, 100));
+		Assert.Equal(1, ClientData.instance.GetItemNum(23));
+		Until("usekeypage/TheGrid/000000/NameLabel: unit_4001");
 		Run("click " + Frame + "usekeypage/TheGrid/000000#1");
 		Run("click " + Frame + "usekeypage/BreakLimitButton");
 		Until("message/YesButton");
 		Run("click " + Frame + "message/YesButton");
-		Assert.True(EngineHost.RunUntil(() => ClientData.instance.GetUnit(3003).limit == 1, 100));
-		Assert.Equal(0, ClientData.instance.GetItemNum(5));
-		Assert.Equal(1, ClientData.instance.GetUnit(4001).limit);
+		Assert.True(EngineHost.RunUntil(() => ClientData.instance.GetUnit(4001).limit == 1, 100));
+		Assert.Equal(0, ClientData.instance.GetItemNum(23));
+		Assert.Equal(1, ClientData.instance.GetUnit(4002).limit);
 		// The work the break starts after its answer (the lobby's event run) ends before the next test.
 		EngineHost.Step(120);
 	}

@@ -376,6 +376,9 @@ public class WeaponHostJobTests : IDisposable
 		string list = Frame + "dismissweapontpage/";
 		Run("click " + Frame + "bottomicon/DismissWeaponButton");
 		Until(list + "recycleGrid/weaponPrefab(Clone)/NameLabel");
+		// A long press shows the weapon's stats.
+		Run("hold " + list + "recycleGrid/weaponPrefab(Clone)#2");
+		Until("weaponPrefab(Clone)/weaponInfo/propList0: 60\n");
 		Run("click " + list + "SellButton");
 		Until("message/Message: " + Caption.Get("DismissWeapon") + Caption.Get("error_NumCantBeZero"));
 		Run("click " + Frame + "message/OKButton");
@@ -444,6 +447,9 @@ public class WeaponHostJobTests : IDisposable
 		Run("click " + locks + "recycleGrid/weaponPrefab(Clone)#4");
 		Run("click " + locks + "UnlockButton");
 		Assert.True(EngineHost.RunUntil(() => !(bool)Weapon("w20001d")["locked"], 300));
+		Run("click " + locks + "recycleGrid/weaponPrefab(Clone)#1");
+		Run("click " + locks + "LockButton");
+		Assert.True(EngineHost.RunUntil(() => (bool)Weapon("w20001a")["locked"], 300));
 		Run("click " + locks + "backButton");
 		Until(Frame + "bottomicon/DismissWeaponButton");
 
