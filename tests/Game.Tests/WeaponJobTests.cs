@@ -376,9 +376,9 @@ public class WeaponHostJobTests : IDisposable
 		string list = Frame + "dismissweapontpage/";
 		Run("click " + Frame + "bottomicon/DismissWeaponButton");
 		Until(list + "recycleGrid/weaponPrefab(Clone)/NameLabel");
-		// A long press shows the weapon's stats.
+		// A long press shows the weapon's stats, by name.
 		Run("hold " + list + "recycleGrid/weaponPrefab(Clone)#2");
-		Until("weaponPrefab(Clone)/weaponInfo/propList0: 60\n");
+		Assert.Contains("weaponPrefab(Clone)/weaponInfo/propTypeList0: Attack\n", Until("weaponPrefab(Clone)/weaponInfo/propList0: 60\n"));
 		Run("click " + list + "SellButton");
 		Until("message/Message: " + Caption.Get("DismissWeapon") + Caption.Get("error_NumCantBeZero"));
 		Run("click " + Frame + "message/OKButton");
