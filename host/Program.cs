@@ -1214,7 +1214,7 @@ public static class GameHost
 				foreach (FieldInfo f in t.GetFields(Fields | BindingFlags.DeclaredOnly))
 				{
 					Component held = pageType.IsAssignableFrom(f.FieldType) ? f.GetValue(mb) as Component : null;
-					if (held == null || Get(held, "URL") != null || held.gameObject.name != f.Name || held.transform.parent != mb.transform) continue;
+					if (!Placeholder(mb, f.Name, held) || Get(held, "URL") != null) continue;
 					UnityEngine.Object.DestroyImmediate(held.gameObject);
 					Component real = f.FieldType.IsInstanceOfType(page) ? page : null;
 					if (real == null)
@@ -1232,8 +1232,8 @@ public static class GameHost
 
 	/// <summary>
 	/// A page's card templates as their prefabs held them, once the scene load's placeholders are in:
-	/// a skill card points at no equip page or detail panel (the equip page sets them on its own
-	/// cards), a card holds no copy of its own kind (its info card is another object), the pages the
+	/// a skill card points at no placeholder equip page or detail panel (the equip page sets them on its
+	/// own cards), a card holds no copy of its own kind (its info card is another object), the pages the
 	/// cards point at are the real ones (RealPages), and the stars and limit marks have their objects.
 	/// </summary>
 	static void CardTemplates(Component page, GameObject frame)
@@ -1241,18 +1241,23 @@ public static class GameHost
 		foreach (MonoBehaviour mb in page.GetComponentsInChildren<MonoBehaviour>(true))
 		{
 			if (!mb) continue;
-			// A skill card's own placeholder pages (one that holds the real page keeps it).
+			// A skill card's placeholder pages (one that holds the real page keeps it).
 			if (mb.GetType().Name == "StuffsCard")
 				foreach (string name in new[] { "equipSkillPage", "skillDetailPanel" })
-					if (Get(mb, name) is Component held && held.transform.parent == mb.transform) Clear(mb, new[] { name });
+					if (Placeholder(mb, name, Get(mb, name))) Clear(mb, new[] { name });
 			if (mb.GetType().Name == "UILimitCount") EngineHost.FillReferences(mb.gameObject);
 			foreach (FieldInfo f in mb.GetType().GetFields(Fields))
 			{
-				Component copy = f.FieldType == mb.GetType() ? f.GetValue(mb) as Component : null;
-				if (copy != null && copy.gameObject.name == f.Name && copy.transform.parent == mb.transform) Clear(mb, new[] { f.Name });
+				if (f.FieldType == mb.GetType() && Placeholder(mb, f.Name, f.GetValue(mb))) Clear(mb, new[] { f.Name });
 			}
 		}
 		RealPages(page, frame);
+	}
+
+	/// <summary>Whether held is the blank object the scene load put under holder for its field (named after it).</summary>
+	static bool Placeholder(Component holder, string field, object held)
+	{
+		return held is Component c && c != null && c.gameObject.name == field && c.transform.parent == holder.transform;
 	}
 
 	/// <summary>The unit card the list pages instantiate (UI/Prefab/NewUI/UnitCard): its references, and a tap calls its onClick.</summary>
