@@ -728,6 +728,15 @@ public static class GameHost
 			if (mb.GetType().Name == "UIStarCount") EngineHost.FillReferences(mb.gameObject);
 	}
 
+	/// <summary>The card template's long-press panel is its page's (weaponInfo), which the page hides when the press ends.</summary>
+	static void PageWeaponInfo(Component page, Component card)
+	{
+		GameObject go = Field(page, "weaponInfo");
+		Component panel = Of(go, "WeaponSubPanel") ?? Add(go, "WeaponSubPanel");
+		Set(page, "weaponInfo", panel);
+		SetRef(card, "weaponInfo", panel);
+	}
+
 	/// <summary>The six stat rows (value and name) of each weapon panel (WeaponSubPanel) under page.</summary>
 	static void StatRows(Component page)
 	{
@@ -816,6 +825,7 @@ public static class GameHost
 			AfterFill.Add(frame, () => { Clear(backpack, new[] { "RightPage", "RootTabPage", "TabSwitcher" }); CardTemplates(backpack, frame); });
 			Component card = WeaponCard(backpack, "scPrefab");
 			if (card != null) card.gameObject.AddComponent<CardClick>().Set(backpack, "clickWeaponDetail", card);
+			PageWeaponInfo(backpack, card);
 			StatRows(backpack);
 		}
 
@@ -886,6 +896,7 @@ public static class GameHost
 			SortFilterStay(list, frame);
 			Component card = WeaponCard(list, "weaponPrefab");
 			if (card != null) card.gameObject.AddComponent<CardClick>().Set(list, "selectWeaponCard", card);
+			PageWeaponInfo(list, card);
 			// Its cards and weapon panels as their prefabs held them (no skill pages, the real pages, the stat rows a long press shows).
 			AfterFill.Add(frame, () => CardTemplates(list, frame));
 			StatRows(list);

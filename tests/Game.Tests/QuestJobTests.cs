@@ -57,6 +57,8 @@ public class QuestJobTests
 			Deploy("#3");
 			string stage = Until("PanelInfomation/TurnCaption: 1/10", 600);
 			Assert.Contains("scene Stage", stage);
+			// The loading window found a comic to show.
+			Assert.NotNull(ClientData.instance.loadScrCache.GetCachedImg(null));
 			Unit first = SceneController.GetInstance().Units.Find(u => u.Team == 0);
 			int x = first.gridPos.X, y = first.gridPos.Y;
 			AutoBattle();

@@ -335,6 +335,8 @@ public class WeaponHostJobTests : IDisposable
 	public void ACardOpensItsDetailAndNextAndPreviousBrowseTheTab()
 	{
 		OpenDetail(2);
+		// Its stats, each by name.
+		Assert.DoesNotContain("UnitProp_", Until(Detail + "StatusPage/AttrType2: "));
 		Until(Detail + "weapon/NameLabel: Weapon_2");
 		Run("click " + Detail + "NextBtn");
 		Until(Detail + "weapon/NameLabel: Weapon_1");
@@ -376,9 +378,16 @@ public class WeaponHostJobTests : IDisposable
 		string list = Frame + "dismissweapontpage/";
 		Run("click " + Frame + "bottomicon/DismissWeaponButton");
 		Until(list + "recycleGrid/weaponPrefab(Clone)/NameLabel");
-		// A long press shows the weapon's stats, by name.
+		// A long press shows the weapon's stats, each by name, on the page's panel; the release hides
+		// it, and another card's press shows that card's.
 		Run("hold " + list + "recycleGrid/weaponPrefab(Clone)#2");
-		Assert.Contains("weaponPrefab(Clone)/weaponInfo/propTypeList0: Attack\n", Until("weaponPrefab(Clone)/weaponInfo/propList0: 60\n"));
+		string stats = Until(list + "weaponInfo/propList0: 60\n");
+		Assert.Contains(list + "weaponInfo/propTypeList0: Attack\n", stats);
+		Assert.DoesNotContain("UnitProp_", stats);
+		EngineHost.Step(1);
+		Assert.DoesNotContain("weaponInfo/", GameHost.Screen());
+		Run("hold " + list + "recycleGrid/weaponPrefab(Clone)#1");
+		Until(list + "weaponInfo/propList0: 28\n");
 		Run("click " + list + "SellButton");
 		Until("message/Message: " + Caption.Get("DismissWeapon") + Caption.Get("error_NumCantBeZero"));
 		Run("click " + Frame + "message/OKButton");
@@ -414,6 +423,11 @@ public class WeaponHostJobTests : IDisposable
 		string list = Frame + "backpackweaponpage/";
 		Run("click " + Frame + "bottomicon/WeaponsButton");
 		Until(list + "recycleGrid/scPrefab(Clone)/NameLabel: Weapon_2");
+		// A long press shows the weapon's stats on the page's panel, which the release hides.
+		Run("hold " + list + "recycleGrid/scPrefab(Clone)#1");
+		Until(list + "weaponInfo/propList0: ");
+		EngineHost.Step(1);
+		Assert.DoesNotContain("weaponInfo/", GameHost.Screen());
 		Run("click " + list + "SortButton");
 		Until(Frame + "sortingpage/ForWeapons/Rare");
 		Run("click " + Frame + "sortingpage/ForWeapons/Rare");
