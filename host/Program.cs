@@ -731,8 +731,7 @@ public static class GameHost
 	/// <summary>The card template's long-press panel is its page's (weaponInfo), which the page hides when the press ends.</summary>
 	static void PageWeaponInfo(Component page, Component card)
 	{
-		GameObject go = Field(page, "weaponInfo");
-		Component panel = Of(go, "WeaponSubPanel") ?? Add(go, "WeaponSubPanel");
+		Component panel = Holding(page, "weaponInfo", "WeaponSubPanel");
 		Set(page, "weaponInfo", panel);
 		SetRef(card, "weaponInfo", panel);
 	}

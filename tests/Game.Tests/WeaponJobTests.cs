@@ -329,6 +329,17 @@ public class WeaponHostJobTests : IDisposable
 		Until(Detail + "weapon/NameLabel");
 	}
 
+	// A long press on card: the screen shows shown while it is held, and no weapon panel once it has
+	// ended; the screen while held.
+	static string LongPress(string card, string shown)
+	{
+		Run("hold " + card);
+		string stats = Until(shown);
+		EngineHost.Step(1);
+		Assert.DoesNotContain("weaponInfo/", GameHost.Screen());
+		return stats;
+	}
+
 	// A card opens its weapon's detail page; next and previous step through the tab's list; the
 	// back button leaves the page for the backpack.
 	[Fact]
@@ -380,14 +391,10 @@ public class WeaponHostJobTests : IDisposable
 		Until(list + "recycleGrid/weaponPrefab(Clone)/NameLabel");
 		// A long press shows the weapon's stats, each by name, on the page's panel; the release hides
 		// it, and another card's press shows that card's.
-		Run("hold " + list + "recycleGrid/weaponPrefab(Clone)#2");
-		string stats = Until(list + "weaponInfo/propList0: 60\n");
+		string stats = LongPress(list + "recycleGrid/weaponPrefab(Clone)#2", list + "weaponInfo/propList0: 60\n");
 		Assert.Contains(list + "weaponInfo/propTypeList0: Attack\n", stats);
 		Assert.DoesNotContain("UnitProp_", stats);
-		EngineHost.Step(1);
-		Assert.DoesNotContain("weaponInfo/", GameHost.Screen());
-		Run("hold " + list + "recycleGrid/weaponPrefab(Clone)#1");
-		Until(list + "weaponInfo/propList0: 28\n");
+		LongPress(list + "recycleGrid/weaponPrefab(Clone)#1", list + "weaponInfo/propList0: 28\n");
 		Run("click " + list + "SellButton");
 		Until("message/Message: " + Caption.Get("DismissWeapon") + Caption.Get("error_NumCantBeZero"));
 		Run("click " + Frame + "message/OKButton");
@@ -424,10 +431,7 @@ public class WeaponHostJobTests : IDisposable
 		Run("click " + Frame + "bottomicon/WeaponsButton");
 		Until(list + "recycleGrid/scPrefab(Clone)/NameLabel: Weapon_2");
 		// A long press shows the weapon's stats on the page's panel, which the release hides.
-		Run("hold " + list + "recycleGrid/scPrefab(Clone)#1");
-		Until(list + "weaponInfo/propList0: ");
-		EngineHost.Step(1);
-		Assert.DoesNotContain("weaponInfo/", GameHost.Screen());
+		LongPress(list + "recycleGrid/scPrefab(Clone)#1", list + "weaponInfo/propList0: ");
 		Run("click " + list + "SortButton");
 		Until(Frame + "sortingpage/ForWeapons/Rare");
 		Run("click " + Frame + "sortingpage/ForWeapons/Rare");
