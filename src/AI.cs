@@ -1000,19 +1000,22 @@ public class AI
 			lastMinComboCount = potentialComboAVGCount;
 			lastAVGComboCount = aiVictimComboed;
 			lastAVGComboDestC = pos;
-			// The fallback branch also overwrites the chosen skill and target. The skill and
-			// target left in the note come from whichever branch updated last.
-			bestSkill = cellSkill;
-			skillTargetPos = cellTarget;
+			// The fallback branch sets the chosen skill and target only while no preferred
+			// cell has been found.
+			if (bestAVGComboDestC < 0)
+			{
+				bestSkill = cellSkill;
+				skillTargetPos = cellTarget;
+			}
 		}
 
 		}
 		
-		if (bestAVGComboDestC > 0)
+		if (bestAVGComboDestC >= 0)
 		{
 		        currentNote.moveTo = moveCell[bestAVGComboDestC].pos;
 		}
-		else if (lastAVGComboDestC > 0)
+		else if (lastAVGComboDestC >= 0)
 		{
 		        currentNote.moveTo = moveCell[lastAVGComboDestC].pos;
 		}
@@ -1896,7 +1899,7 @@ public class AI
             {
                 currentNote.moveTo = moveCell[bestDmgIdx].pos;
             }
-            else
+            else if (bestDefIdx >= 0 && bestDefIdx < moveCell.Count)
             {
                 currentNote.moveTo = moveCell[bestDefIdx].pos;
             }
@@ -3520,7 +3523,9 @@ public class AI
         finalDest.Sort(
             (a, b) =>
             {
-                return a.path.Count.CompareTo(b.path.Count);
+                int aLen = a.path == null ? int.MaxValue : a.path.Count;
+                int bLen = b.path == null ? int.MaxValue : b.path.Count;
+                return aLen.CompareTo(bLen);
             }
         );
         if (!chosenDestination.IsValid())
