@@ -42,6 +42,7 @@ public class AchievementTitleFilterPage : ScrollablePage, IPopUpPage
 		string type = (string)iAction.data;
 		
 		ButtonSFX.ins.Click();
+		currConditionType = type;
 		UpdateActiveTypeBtn(type);
 		return true;
 	}
@@ -56,18 +57,18 @@ public class AchievementTitleFilterPage : ScrollablePage, IPopUpPage
 	}
 	
 	/// <summary>
-	/// Only statuses already in currStatusTypes can survive here, so checking a button whose status
-	/// was never in that list does not add it.
+	/// Every checked status button is collected, whether or not its status was already in
+	/// currStatusTypes.
 	/// </summary>
 	private bool Action_OK()
 	{
 		List<AchievementTitleStatusType> newStatusTypes = new List<AchievementTitleStatusType>();
-		for(int i = 0 ; i < currStatusTypes.Count ; i++)
+		for(int i = 0 ; i < statusBtns.Length ; i++)
 		{
 			// Relies on statusBtns[n] standing for the status with enum value n.
-			if(statusBtns[(int)currStatusTypes[i]].isChecked)
+			if(statusBtns[i].isChecked)
 			{
-				newStatusTypes.Add(currStatusTypes[i]);
+				newStatusTypes.Add((AchievementTitleStatusType)i);
 			}
 		}
 		
