@@ -122,12 +122,11 @@ public class ActionCutscene
                         skillCounteringUnits.Add(u);
                         skillCounterInfos.Add(new_info);
                     }
-                    // This is set on every iteration, so it ends as the index of the last info
-                    // added, not a target index. It is used below as targets[assultIndex]. It is
-                    // only in range when multiHit is 1 and the moving target is the last one.
+                    // This is set on every iteration, so it ends as the index of the last target.
+                    // It is used below as targets[assultIndex].
                     if (skill.SelfMove > 0)
                     {
-                        assultIndex = infos.Count;
+                        assultIndex = i;
                     }
                     infos.Add(new_info);
                 }
@@ -1001,13 +1000,12 @@ public class ActionCutscene
             {
                 targets.Add(u);
                 handledUnits.Add(u);
-            }
 
-            // This runs even for a null, skipped or repeated u, so a lead skill expects every
-            // effected grid to hold a unit.
-            if (affectSkill.IDName.Contains("Leadlike_"))
-            {
-                u.BeingLead();
+                // Each targeted unit is led once.
+                if (affectSkill.IDName.Contains("Leadlike_"))
+                {
+                    u.BeingLead();
+                }
             }
         }
 
