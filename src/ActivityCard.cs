@@ -103,9 +103,9 @@ public class ActivityCard : MonoBehaviour
 			{
 				tex = downloader.texture;
 
-				// Added only after a miss; a card asking for the same URL again mid-download would
-				// throw on the duplicate key.
-				cachedBanners.Add(bannerData.bannerURL, tex);
+				// Stored only after a miss; a card asking for the same URL again mid-download
+				// overwrites the entry with the same texture.
+				cachedBanners[bannerData.bannerURL] = tex;
 				if (needSave)
 				{
 					System.IO.BinaryWriter wf = new System.IO.BinaryWriter(System.IO.File.OpenWrite(cacheDir + bannerData.bannerURL.GetHashCode().ToString()));
