@@ -114,11 +114,11 @@ public class AllySelectPanel : MonoBehaviour {
 
             // Main units are drawn from avatar data; GenCard has already set up the face for other
             // units.
-            if (UnitDataObject.IsMyMainUnit(unit.id)) {
+            if (ao != null && UnitDataObject.IsMyMainUnit(unit.id)) {
                 card.Face.Setup(ao.gender, ao.faceID, ao.hairID, ao.eyesColorID, ao.hairColorID, ao.skinColorID);
             }
             
-            card.NameLabel.text = ao.name;
+            card.NameLabel.text = ao != null ? ao.name : string.Empty;
             card.LevelLabel.text = "Lv." + unit.lv.ToString();
             card.ClassLabel.text = Caption.Get("class_" + ud2._class.ToString());
 
