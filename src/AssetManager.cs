@@ -1124,7 +1124,11 @@ public class AssetManager
             int limitcount = giftPanel.limitCount[unitID];
             for (int x = 0; x < limitcount; x++)
             {
-                filePaths.Add(unitID.ToString() + "_g" + (ClientData.instance.GetUnit(unitID).limit - x + 1).ToString());
+                UnitObject uo = ClientData.instance.GetUnit(unitID);
+                if (uo != null)
+                {
+                    filePaths.Add(unitID.ToString() + "_g" + (uo.limit - x + 1).ToString());
+                }
             }
         }
 
@@ -2372,6 +2376,10 @@ public class AssetManager
         if (downloader.error != null)
         {
             Debug.LogWarning(bundleName + " load failed! ok?");
+        }
+        else if (!loadedBundles.ContainsKey(bundleName))
+        {
+            loadedBundles.Add(bundleName, downloader.assetBundle);
         }
     }
 
