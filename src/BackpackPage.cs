@@ -601,10 +601,10 @@ public class BackpackPage : UIFramePage
         for (int i = 0; i < skillNum; i++)
         {
             GameObject newSkillObj = null;
-            // New cards are created only while the pool holds fewer than 40. Once the pool is
-            // full, existing pooled cards are rebound by index, and the loop stops when i passes
-            // the pool size. The grid then swaps cards through onDragChangeItem while scrolling.
-            if (uiRecycleScrollViewItemList.Count < 40
+            // Existing pooled cards are rebound by index first. New cards are created only once
+            // those run out and while the pool holds fewer than 40, and the loop stops when i
+            // passes the pool size. The grid then swaps cards through onDragChangeItem while scrolling.
+            if (i >= uiRecycleScrollViewItemList.Count && uiRecycleScrollViewItemList.Count < 40
                 && uiRecycleScrollViewItemList.Count <= skillNum)
             {
                 newSkillObj = Instantiate(scPrefab) as GameObject;
@@ -749,7 +749,7 @@ public class BackpackPage : UIFramePage
             GameObject newWeaponObj = null;
             // Same 40-card pool rule as for skills. Weapon cards are built from scPrefab, so that
             // prefab must carry a WeaponsCard component.
-            if (uiRecycleScrollViewItemList.Count < 40
+            if (i >= uiRecycleScrollViewItemList.Count && uiRecycleScrollViewItemList.Count < 40
                 && uiRecycleScrollViewItemList.Count <= weaponNum)
             {
                 WeaponObject temp = weapons[i];

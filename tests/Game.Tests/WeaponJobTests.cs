@@ -432,11 +432,14 @@ public class WeaponHostJobTests : IDisposable
 		Until(list + "recycleGrid/scPrefab(Clone)/NameLabel: Weapon_2");
 		// A long press shows the weapon's stats on the page's panel, which the release hides.
 		LongPress(list + "recycleGrid/scPrefab(Clone)#1", list + "weaponInfo/propList0: ");
+		int cards = GameObject.Find(list + "recycleGrid").transform.childCount;
 		Run("click " + list + "SortButton");
 		Until(Frame + "sortingpage/ForWeapons/Rare");
 		Run("click " + Frame + "sortingpage/ForWeapons/Rare");
 		string screen = Until(list + "sortKeyLabel: " + Caption.Get("Rare"));
 		Assert.True(screen.IndexOf("NameLabel: Weapon_2") < screen.IndexOf("NameLabel: Weapon_1"), screen);
+		// The sorted list is shown on the cards it had; none is added.
+		Assert.Equal(cards, GameObject.Find(list + "recycleGrid").transform.childCount);
 
 		Run("click " + list + "FilterButton");
 		screen = Until(Frame + "filterpage/Rare1");
