@@ -920,7 +920,7 @@ public class BaseLobbyMode : MonoBehaviour
 				
 				param2.Add("msg", notice.msg);
 
-				if (string.IsNullOrEmpty(notice.title)) {
+				if (!string.IsNullOrEmpty(notice.title)) {
 					param2.Add("title", notice.title);
 				}
 				
@@ -1056,7 +1056,7 @@ public class BaseLobbyMode : MonoBehaviour
 	private void AddTeammateToBase(int id, Transform trans, float animOffset = 0f)
 	{
 		UnitDataObject ud = ClientData.GetUnitData(id);
-		ClientData.ClassConfig classConfig = ClientData.instance.GetClassConfig(ud._class);
+		ClientData.ClassConfig classConfig = (ud != null) ? ClientData.instance.GetClassConfig(ud._class) : null;
 		bool isMyMainUnit = UnitDataObject.IsMyMainUnit(id);
 		if (ud == null || classConfig == null) {
 			Debug.LogWarning("Missing unit data or class config: " + id);
@@ -3123,7 +3123,7 @@ public class BaseLobbyMode : MonoBehaviour
 		completion = myCompletionInt.ToString() + "%";
 		CloseConnectingPage();
 		OpenMsg(Caption.Get("CompletionRewardTitle"), 
-		        Caption.Get("CompletionRewardCaption", Caption.Get(qgObj.name), completion), null);
+		        Caption.Get("CompletionRewardCaption", (qgObj != null ? Caption.Get(qgObj.name) : chapter), completion), null);
 		
 		while (msgBox.gameObject.activeSelf) {
 			yield return null;
