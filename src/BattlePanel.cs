@@ -80,9 +80,8 @@ public class BattlePanel : MonoBehaviour {
                 for (int i = 0; i < CurrentUnit.buffs.Count; i++) {
                     var buff = CurrentUnit.buffs[i];
                     if (buff.activationTimes > 0) {
-                        // Add throws if two counted buffs share an id, or if a counted buff
-                        // follows an uncounted one with the same id.
-                        tmpBuffDic.Add(buff.id, buff.activationTimes - buff.timesUsed);
+                        // A later buff with the same id replaces the earlier entry.
+                        tmpBuffDic[buff.id] = buff.activationTimes - buff.timesUsed;
                     }
                     else if (!tmpBuffDic.ContainsKey(buff.id)) {
                         tmpBuffDic.Add(buff.id, 1);
@@ -174,8 +173,8 @@ public class BattlePanel : MonoBehaviour {
                     Class.text = Caption.Get("class_" + _class.ToString());
                     Lv.text = CurrentUnit.Lv.ToString();
                 }
-                // ud can be null here, although the lines above allow for that case.
-                Element.spriteName = UnitsCard.GetElementSpriteName(ud.element);
+                // ud can be null here, as the lines above allow for.
+                Element.spriteName = ud == null ? string.Empty : UnitsCard.GetElementSpriteName(ud.element);
 
                 var passiveSkill = CurrentUnit.passiveSkills as PassiveSkill;
                 if (passiveSkill != null && passiveSkill.id >= 1) {
