@@ -92,7 +92,9 @@ public class BattleThumbnail : MonoBehaviour {
     }
 
     instances.ForEach(delegate(BattleThumbnail bt) {
-      Destroy(bt.gameObject);
+      if (bt != null) {
+        Destroy(bt.gameObject);
+      }
     });
 
     // Destroy is deferred to the end of the frame, but the list is emptied right away so lookups
