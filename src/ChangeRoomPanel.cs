@@ -7,12 +7,15 @@ public class ChangeRoomPanel : MonoBehaviour
 	public SNSPanel parent;
 
 	/// <summary>
-	/// Convert.ToInt32 throws on non-numeric text; empty text gives 0 and null gives 0.
+	/// Empty or non-numeric text leaves the dialog open without changing room.
 	/// </summary>
 	public void OK()
 	{
 		SystemSFX.GetInstance().Play("SFX/System/ok");
-		parent.ChangeRoom(Convert.ToInt32(RoomInput.value), string.Empty, null);
+		int room;
+		if (!int.TryParse(RoomInput.value, out room))
+			return;
+		parent.ChangeRoom(room, string.Empty, null);
 		gameObject.SetActive(false);
 	}
 
