@@ -598,7 +598,7 @@ public class DeployPage : UIFramePage {
       }
       ClientData.instance.friendUserDataCache = udo;
     }, null, allyIgnoreArr);
-    if (e.MoveNext())
+    while (e.MoveNext())
       yield return e.Current;
 
     e = ClientData.instance.FetchAvatar(ClientData.instance.UserData.friends,
@@ -609,7 +609,7 @@ public class DeployPage : UIFramePage {
       }
       ClientData.instance.friendAvatarCache = ao;
     }, null);
-    if (e.MoveNext())
+    while (e.MoveNext())
       yield return e.Current;
 
     Dictionary<string, object> param = new Dictionary<string, object>();
