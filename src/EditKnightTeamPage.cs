@@ -138,6 +138,6 @@ public class EditKnightTeamPage : UIFramePage {
     SwitchContentPage.SetupPortraitGossip(RightPage, ListType.Teammate);
     // Preload cards& open.
     StopCoroutine("preloadOwnUnits");
-    StartCoroutine(preloadOwnUnits());
+    StartCoroutine("preloadOwnUnits");
   }
 }
