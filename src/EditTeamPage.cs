@@ -50,7 +50,7 @@ public class EditTeamPage : UIFramePage
         // Stops any preload still running from an earlier open, so two loaders never drive the
         // same progress window.
         StopCoroutine("preloadOwnUnits");
-        StartCoroutine(preloadOwnUnits());
+        StartCoroutine("preloadOwnUnits");
 
         // Base OnOpen runs last, after the right page and the preload have been started.
         base.OnOpen(param);
