@@ -832,7 +832,7 @@ public class EquipSkillPage : UIFramePage
         for (int idx = 0; idx < unitCount; idx++)
         {
             GameObject item = null;
-            if (activeChildren.Count < 40 && activeChildren.Count <= unitCount)
+            if (idx >= activeChildren.Count && activeChildren.Count < 40 && activeChildren.Count <= unitCount)
             {
                 item = Instantiate(unitCardPrefab) as GameObject;
                 unitGrid.AddChild(item.transform);
