@@ -308,43 +308,48 @@ public class EventEditor:MonoBehaviour
 
 	
 	/// <summary>
-	/// Builds the JSON by hand: empty or null fields and a faceID of -1 are left out. Values are
-	/// not escaped, so a quote or backslash in a message gives invalid JSON.
+	/// Builds the JSON by hand: empty or null fields and a faceID of -1 are left out. Quotes and
+	/// backslashes in values are escaped.
 	/// </summary>
+	private static string escapeJson (string s)
+	{
+		return s.Replace ("\\", "\\\\").Replace ("\"", "\\\"");
+	}
+
 	public string getDialogStr ()
 	{
 		string retString = "[\n";
 		foreach (EventNode dialog in dialogArr) {
 			retString += "{\n";
 			if (dialog.name != null && dialog.name != string.Empty) {
-				retString +="\"name\":\"" + dialog.name + "\",\n";
+				retString +="\"name\":\"" + escapeJson (dialog.name) + "\",\n";
 			}
 			if (dialog.message != null && dialog.message != string.Empty) {
-				retString +="\"message\":\"" + dialog.message + "\",\n";
+				retString +="\"message\":\"" + escapeJson (dialog.message) + "\",\n";
 			}
 			if (dialog.faceID != -1) {
 				retString +="\"faceID\":" + (dialog.faceID).ToString () + ",\n";
 			}
 			if (dialog.command != null && dialog.command != string.Empty) {
-				retString +="\"command\":\"" + dialog.command + "\",\n";
+				retString +="\"command\":\"" + escapeJson (dialog.command) + "\",\n";
 			}
 			if (dialog.param != null && dialog.param != string.Empty) {
-				retString +="\"param\":\"" + dialog.param + "\",\n";
+				retString +="\"param\":\"" + escapeJson (dialog.param) + "\",\n";
 			}
 			if (dialog.music != null && dialog.music != string.Empty) {
-				retString +="\"music\":\"" + dialog.music + "\",\n";
+				retString +="\"music\":\"" + escapeJson (dialog.music) + "\",\n";
 			}
 			if (dialog.sound != null && dialog.sound != string.Empty) {
-				retString +="\"sound\":\"" + dialog.sound + "\",\n";
+				retString +="\"sound\":\"" + escapeJson (dialog.sound) + "\",\n";
 			}
 			if (dialog.background != null && dialog.background != string.Empty) {
-				retString +="\"background\":\"" + dialog.background + "\",\n";
+				retString +="\"background\":\"" + escapeJson (dialog.background) + "\",\n";
 			}
 			if (dialog.preloadCG != null && dialog.preloadCG != string.Empty) {
-				retString +="\"preloadCG\":\"" + dialog.preloadCG + "\",\n";
+				retString +="\"preloadCG\":\"" + escapeJson (dialog.preloadCG) + "\",\n";
 			}
 			if (dialog.cg != null && dialog.cg != string.Empty) {
-				retString +="\"cg\":\"" + dialog.cg + "\",\n";
+				retString +="\"cg\":\"" + escapeJson (dialog.cg) + "\",\n";
 			}
 			// Drops the trailing ",\n" after the last field. With no field written, this cuts into
 			// the "{\n" instead.
@@ -365,6 +370,7 @@ public class EventEditor:MonoBehaviour
 		if (em && !em.IsClose) {
 			em.Skip ();
 		}
+		lastIndex = 0;
 		FileName.value = eventID;
 		GameObject MonstarClone = (GameObject)(UnityEngine.Object.Instantiate (Resources.Load ("UI/Prefab/EventMode2")));
 		MonstarClone.transform.parent = Camera.transform.parent;
