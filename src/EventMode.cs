@@ -645,7 +645,10 @@ public class EventMode : MonoBehaviour
                     {
                         AvatarObject avatar = ClientData.instance.AvatarData;
 
-                        currentSprite.Setup(avatar.gender, avatar.faceID, avatar.hairID, avatar.eyesColorID, avatar.hairColorID, avatar.skinColorID);
+                        if (avatar != null)
+                        {
+                            currentSprite.Setup(avatar.gender, avatar.faceID, avatar.hairID, avatar.eyesColorID, avatar.hairColorID, avatar.skinColorID);
+                        }
                     }
                     else
                     {
@@ -712,6 +715,7 @@ public class EventMode : MonoBehaviour
                         // advancing; any other value is logged and the script continues.
                         if (sceneIndex >= 0 && sceneIndex < Application.levelCount)
                         {
+                            eventRefCount--;
                             Application.LoadLevel(sceneIndex);
                             return;
                         }
