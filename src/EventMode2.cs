@@ -51,14 +51,15 @@ public class EventMode2 : MonoBehaviour
 	private Vector3 currentFaceLocalPos;
 
 	/// <summary>
-	/// True while any shown event has opened and not yet finished closing; Show adds one and
-	/// Closing takes one away.
+	/// True while any shown event has opened and not yet finished closing; the first Show of a
+	/// panel adds one and Closing takes one away.
 	/// </summary>
 	public static bool eventRunning
 	{
 		get	{ return eventRefCount > 0; }
 	}
 	private static int eventRefCount = 0;
+	private bool eventCounted = false;
 	
 	private void Awake()
 	{
@@ -152,7 +153,11 @@ public class EventMode2 : MonoBehaviour
 		// increment.
 		if (eventRefCount < 0)
 			eventRefCount = 0;
-		eventRefCount++;
+		if (!eventCounted)
+		{
+			eventCounted = true;
+			eventRefCount++;
+		}
 
 		IsClose = false;
 		gameObject.SetActive(true);
@@ -246,7 +251,11 @@ public class EventMode2 : MonoBehaviour
 		gameObject.SetActive(false);
 		GameObject.Destroy(gameObject);
 		Resources.UnloadUnusedAssets();
-		eventRefCount--;
+		if (eventCounted)
+		{
+			eventCounted = false;
+			eventRefCount--;
+		}
 	}
 
 	/// <summary>
@@ -313,7 +322,7 @@ public class EventMode2 : MonoBehaviour
 			if (downloader.error == null)
 			{
 				tex = downloader.texture;
-				cachedBanners.Add(url, tex);
+				cachedBanners[url] = tex;
 
 				// Only network downloads are written to disk; a texture read from the disk cache
 				// is not written back.
