@@ -3158,8 +3158,6 @@ public static class GameHost
 			Set(fly, "ID", icon.name);
 			// Each icon follows its building (here the icon itself) through the lobby's camera.
 			Set(fly, "Owner", icon);
-			Set(fly, "_Camera", cam.GetComponent<Camera>());
-			Set(fly, "_UICamera", cam.GetComponent<Camera>());
 		}
 	}
 

@@ -116,6 +116,15 @@ public class FlyingIconObject : MonoBehaviour
 			return;
 		}
 
+		if (_Camera == null)
+		{
+			_Camera = Camera.main;
+		}
+		if (_UICamera == null)
+		{
+			_UICamera = NGUITools.FindCameraForLayer(base.gameObject.layer);
+		}
+
 		Vector3 pos = _Camera.WorldToScreenPoint(this.Owner.transform.position);
 		pos.z = 0f;
 		Vector3 worldPos = _UICamera.ScreenToWorldPoint(pos);

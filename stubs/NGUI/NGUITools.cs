@@ -39,4 +39,16 @@ static public class NGUITools
 		box.center = Vector3.zero;
 		box.size = new Vector3(w.width, w.height, 0f);
 	}
+
+	/// <summary>The first enabled camera in the scene whose culling mask draws the layer, or null.</summary>
+	static public Camera FindCameraForLayer (int layer)
+	{
+		foreach (GameObject go in EngineHost.LiveObjects())
+		{
+			if (!go.activeInHierarchy) continue;
+			Camera c = go.GetComponent<Camera>();
+			if (c != null && c.enabled && (c.cullingMask & (1 << layer)) != 0) return c;
+		}
+		return null;
+	}
 }

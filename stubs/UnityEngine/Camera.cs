@@ -6,6 +6,8 @@ namespace UnityEngine
 		public float aspect = 16f / 9f;
 		public float fieldOfView = 60f;
 		public float orthographicSize = 5f;
+		// The layers this camera draws, a bit a layer; all of them by default.
+		public int cullingMask = -1;
 		public Rect rect = new Rect(0f, 0f, 1f, 1f);
 
 		public static Camera main

@@ -41,6 +41,9 @@ namespace UnityEngine
 
 		public bool activeSelf { get { return m_activeSelf; } }
 
+		/// <summary>The render layer (0 to 31); cameras draw the layers in their culling mask.</summary>
+		public int layer;
+
 		public bool activeInHierarchy
 		{
 			get
