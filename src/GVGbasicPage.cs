@@ -426,8 +426,11 @@ public class GVGbasicPage : MonoBehaviour {
 		while (retry) {
 			retry = false;
 			
-			// Running the same enumerator again after Retry continues from where it ended instead
-			// of sending again; any new request depends on how the arena call is written.
+			// After Retry the request is sent again with a fresh enumerator and response object.
+			if (kgao.IsDone) {
+				kgao = new KnightGuildArenaResponseObject();
+				e = ClientData.instance.kgArena.AttackEnemyGuild(kgao, chooseTeamIndex);
+			}
 			while (e.MoveNext()) {
 				yield return e.Current;
 			}
@@ -511,10 +514,11 @@ public class GVGbasicPage : MonoBehaviour {
 			}
 			
 			if (kgao.IsDone) {
-				// Every result other than success sets retry, so a failed reset runs the same
-				// enumerator again.
+				// Only a response marked for retry sends the reset again, with a fresh enumerator.
 				if (kgao.Success == true) {
-				} else {
+				} else if (kgao.Retry == true) {
+					kgao = new KnightGuildArenaResponseObject();
+					e = ClientData.instance.kgArena.ResetArenaTeamCD(kgao, chooseTeamIndex);
 					retry = true;  
 				}
 			}

@@ -226,6 +226,13 @@ public class ArenaJobTests : IDisposable
 		Run("click GVGbasicPage/basicPage/FixButton");
 		Run("click GVGbasicPage/attackPage/Team3");
 		Until("msgBox/Title: GVG buy team cold down title");
+		// A buy-off the server refuses (the guild out of the arena for it) ends, and the game goes on.
+		player.userData["guildID"] = "G9";
+		Run("click GVGbasicPage/msgBox/YesButton");
+		EngineHost.Step(10);
+		player.userData["guildID"] = "G1";
+		Run("click GVGbasicPage/attackPage/Team3");
+		Until("msgBox/Title: GVG buy team cold down title");
 		Run("click GVGbasicPage/msgBox/YesButton");
 		EngineHost.Step(30);
 		Run("click GVGbasicPage/attackPage/Team3");
