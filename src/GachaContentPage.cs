@@ -223,9 +223,9 @@ public class GachaContentPage : UIFramePage {
 				downloadImage = new WWW(aLotteryBannerCache.url);
 			}
 			yield return downloadImage;
-			// Only an error that contains "403" is skipped; any other error still sets the texture
-			// and may save the result.
-			if (downloadImage.error == null || !downloadImage.error.Contains("403")) {
+			// Any error is skipped; only a successful load sets the texture and may save the
+			// result.
+			if (downloadImage.error == null) {
 				if (!GachaTextureList.ContainsKey(i)) {
 					GachaTextureList.Add(i, downloadImage.texture);
 				} else {
