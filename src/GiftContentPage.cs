@@ -480,7 +480,7 @@ public class GiftContentPage : UIFramePage
 		}
 
 		StopCoroutine("receiveGift");
-		StartCoroutine(receiveGift());
+		StartCoroutine("receiveGift");
 	}
 
 	private IEnumerator receiveGift()
