@@ -189,7 +189,7 @@ public class HelpGuildBuildPage : MonoBehaviour
 
         int _index = System.Convert.ToInt32(idxStr);
 
-        useCount[_index] = GetUseMax(_index);
+        useCount[_index] = Mathf.Max(0, GetUseMax(_index));
 
         RefreshUse(_index);
 
