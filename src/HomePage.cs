@@ -287,6 +287,10 @@ public class HomePage : UIFramePage
 	/// </summary>
 	public void AutoMoveBanner()
 	{
+		if (bannerIdxSprites.Count <= 1)
+		{
+			return;
+		}
 		if (activeBannerIdx + autoDirection >= bannerIdxSprites.Count)
 		{
 			autoDirection = -1;
