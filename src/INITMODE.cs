@@ -427,8 +427,8 @@ public class InitMode : MonoBehaviour
             }
             else
             {
-                // A successful call ends the retry loop even if parsing throws; clientInfo then
-                // keeps its earlier value.
+                // A successful call ends the retry loop once its result parses; otherwise the
+                // call is retried.
                 try
                 {
                     this.displayOtherInfo = false;
@@ -437,12 +437,12 @@ public class InitMode : MonoBehaviour
                     ClientData.instance.clientInfo = clientInfo;
 
                     AssetManager.GetInstance().SetBundleBaseURL(clientInfo.fileurl);
+                    break;
                 }
                 catch (Exception)
                 {
+                    this.isClientInfoRetryDownload = true;
                 }
-
-                break;
             }
 
             yield return new WaitForSeconds(15.0f);
