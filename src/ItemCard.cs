@@ -153,6 +153,7 @@ public class ItemCard : MonoBehaviour {
             }
             else
             {
+                IconSprite.atlas = defaultAtlas;
                 IconSprite.spriteName = GetItemIconName(itemID);
             }
 
