@@ -373,9 +373,9 @@ public class KnightGuildArena
             {
                 enterBattle = false;
 
-                // In this method, errors are passed as the first argument of Done(string), so they
-                // are parsed as JSON. ArenaBattleMatch instead passes its errors in Args.
-                kgao.Done("CreateStage Failed!");
+                // In this method, errors are passed as a message object. ArenaBattleMatch instead
+                // passes its errors in Args.
+                kgao.Done(ShowMsgObject("CreateStage Failed!"));
                 yield break;
             }
             if(sro2.Result == "not_enough_ap" || sro2.Result == "incorrect_time")
@@ -387,18 +387,16 @@ public class KnightGuildArena
 
                 enterBattle = false;
 
-                kgao.Done(errorMsgKey);
+                kgao.Done(ShowMsgObject(errorMsgKey));
                 yield break;
             }
 
             //以下功能為了檢查是否有無效之處理
             if(!sro2.Result.StartsWith("{"))
             {
-                string caption = Caption.Get(sro2.Result);
-
                 enterBattle = false;
 
-                kgao.Done(caption);
+                kgao.Done(ShowMsgObject(sro2.Result));
                 yield break;
             }
 
@@ -426,6 +424,14 @@ public class KnightGuildArena
 
             kgao.Done(cmo);
         }
+    }
+
+    private static ClientMsgObject ShowMsgObject(string msg)
+    {
+        ClientMsgObject cmObj = new ClientMsgObject();
+        cmObj.msg = msg;
+        cmObj.SetShowMsgAct();
+        return cmObj;
     }
 
     public IEnumerator AttackEnemyGuild(KnightGuildArenaResponseObject kgao, int team)
@@ -753,6 +759,7 @@ public class KnightGuildArena
                 data.leftTime = leftTime;
 
                 kgArenaData.SetNewData(data);
+                this.clientAfterAskTime = Time.realtimeSinceStartup;
                 kgao.Done();
                 yield break;
             }
