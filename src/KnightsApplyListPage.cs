@@ -104,8 +104,8 @@ public class KnightsApplyListPage : MonoBehaviour
 
 			// A page shorter than the page size ends paging, e.g. page size 20 with 7 results
 			// means no further request. The request itself sends ItemLimitPerMemberPage as its
-			// limit, while this check uses ItemLimitPerPage.
-			if(newResult.Count < ClientData.GetGuildSetting().ItemLimitPerPage)
+			// limit, and this check uses the same value.
+			if(newResult.Count < ClientData.GetGuildSetting().ItemLimitPerMemberPage)
 			{
 				this.itemsEnd = true;
 				// The empty label is only updated when the list ends, and is shown only when
@@ -202,7 +202,7 @@ public class KnightsApplyListPage : MonoBehaviour
 		List<string> targetUIDList = new List<string>();
 		for(int i = 0; i < this.applyCardList.Count; i ++)
 		{
-			if(this.applyCardList[i].checkBox.IsChecked)
+			if(this.applyCardList[i].gameObject.activeSelf && this.applyCardList[i].checkBox.IsChecked)
 				targetUIDList.Add(this.applyCardList[i].UID);
 		}
 		if(targetUIDList.Count == 0)
@@ -226,7 +226,7 @@ public class KnightsApplyListPage : MonoBehaviour
 		List<string> targetUIDList = new List<string>();
 		for(int i = 0; i < this.applyCardList.Count; i ++)
 		{
-			if(this.applyCardList[i].checkBox.IsChecked)
+			if(this.applyCardList[i].gameObject.activeSelf && this.applyCardList[i].checkBox.IsChecked)
 				targetUIDList.Add(this.applyCardList[i].UID);
 		}
 		if(targetUIDList.Count == 0)

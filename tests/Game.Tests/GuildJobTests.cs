@@ -174,11 +174,11 @@ public class GuildJobTests : IDisposable
 		Run("click " + group + "applyList/AgreeButton");
 		Until("message/Message: That player is already in a guild.\n");
 		Run("click " + Frame + "message/OKButton");
-		// The refused card is hidden and stays ticked: the next reply names him again.
+		// The refused card is hidden: the next reply names only the player ticked since.
 		Assert.DoesNotContain(CardOf(screen, "Rook") + "/checkBox", GameHost.Screen());
 		Run("click " + CardOf(screen, "Sena") + "/checkBox");
 		Run("click " + group + "applyList/AgreeButton");
-		Until("fixedmessage/Message: Reply multi join guild success: Oakhall\n");
+		Until("fixedmessage/Message: Reply join guild success\n");
 		Assert.Equal("G1", (string)server.Players.Get("20005").userData["guildID"]);
 		Assert.Equal("G2", (string)server.Players.Get("20004").userData["guildID"]);
 	}
