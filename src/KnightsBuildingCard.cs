@@ -413,7 +413,7 @@ public class KnightsBuildingCard : MonoBehaviour {
         DateTime now = ClientData.GetApproxServerTime();
         // The date must match this exact text layout; if parsing fails, rewardTime stays at
         // DateTime's minimum value and the reward shows as claimable.
-        DateTime.TryParseExact(date, "ddd MMM dd yyyy HH:mm:ss GMT+0800 (CST)", null,
+        DateTime.TryParseExact(date, "ddd MMM dd yyyy HH:mm:ss 'GMT+0800 (CST)'", System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.AdjustToUniversal, out rewardTime);
         DateTime nextRewardTime = rewardTime.AddSeconds(gbData.parameter1);
         long diffTicks = nextRewardTime.Ticks - now.Ticks;
