@@ -259,7 +259,8 @@ public class KnightsChatRoomPage : MonoBehaviour
         if (SRO.IsFailed)
         {
             Debug.Log("ListGuildBoard failed!");
-            // On failure this exits without closing the connecting page, and the old cards stay.
+            // On failure this closes the connecting page and exits, and the old cards stay.
+            BaseLobbyMode.instance.CloseConnectingPage();
             yield break;
         }
 
