@@ -207,6 +207,7 @@ public class KnightsInfoPage : UIFramePage
 		else
 		{
 			// Reloads the guild after saving so the notice board shows what the server stored.
+			KnightsTabPage.serverCoolDownTime = float.MinValue;
 			serCall = GetGuild();
 			while (serCall.MoveNext())
 			{
