@@ -186,7 +186,7 @@ public class KnightsListViewPage : UIFramePage
 		{
 			StopCoroutine("GetKnightsGuildList");
 			StopCoroutine("GetRecommendedGuilds");
-			StartCoroutine(GetKnightsGuildList(string.Empty, string.Empty,string.Empty));
+			StartCoroutine(GetKnightsGuildList(searchGuildName, searchDirection, searchJoinMethod));
 		}
 	}
 
