@@ -409,7 +409,7 @@ public class KnightsMemberListPage : MonoBehaviour
             List<string> newResult = JsonMapper.ToObject<List<string>>(SRO.Result);
 			// A page shorter than the limit marks the end of the list, so scrolling stops
 			// requesting more.
-			if(newResult.Count < ClientData.GetGuildSetting().ItemLimitPerPage)
+			if(newResult.Count < ClientData.GetGuildSetting().ItemLimitPerMemberPage)
 				itemsEnd = true;
 			List<string> idList = new List<string>();
 			foreach(string item in newResult)
