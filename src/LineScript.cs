@@ -17,6 +17,7 @@ public class LineScript : MonoBehaviour {
     public UIPanel Panel;
 
     public string str;
+    int closeToken;
     
    
 	// Use this for initialization
@@ -77,6 +78,7 @@ public class LineScript : MonoBehaviour {
 
     public void OnStart()
     {
+        closeToken++;
         Panel.alpha = 1;
         anim.enabled = true;
         gameObject.SetActive(true);
@@ -85,8 +87,10 @@ public class LineScript : MonoBehaviour {
 
     IEnumerator _closeScriptLine()
     { 
+        int token = closeToken;
         yield return new WaitForSeconds (0.5f);
-        gameObject.SetActive(false);
+        if (token == closeToken)
+            gameObject.SetActive(false);
     }
 
 	public static void Close()
