@@ -18,6 +18,11 @@ public class LoadingFreeze : MonoBehaviour {
 	public void Show()
 	{
 		StopCoroutine("Closing");
+		if(gameObject.activeSelf) {
+			UIPanel p = GetComponentInChildren<UIPanel>();
+			HOTween.Kill(p);
+			p.alpha = 1f;
+		}
 		gameObject.SetActive(true);
 	}
 	/// <summary>
@@ -29,7 +34,7 @@ public class LoadingFreeze : MonoBehaviour {
 		if(!gameObject.activeSelf)
 			return;
 		StopCoroutine("Closing");
-		StartCoroutine(Closing());
+		StartCoroutine("Closing");
 	}
 
 	IEnumerator Closing()

@@ -24,6 +24,12 @@ namespace Holoville.HOTween
 			s_tweens.Add(new Tween(p_target, p_duration, p_parms));
 		}
 
+		/// <summary>Stops the target's tweens where they are; returns how many were stopped.</summary>
+		public static int Kill(object p_target)
+		{
+			return s_tweens.RemoveAll(t => t.target == p_target);
+		}
+
 		static void Update()
 		{
 			float dt = Time.deltaTime;

@@ -45,6 +45,8 @@ namespace Holoville.HOTween
 		float m_elapsed;
 		bool m_started;
 
+		internal object target { get { return m_target; } }
+
 		public Tween(object target, float duration, TweenParms parms)
 		{
 			m_target = target;
