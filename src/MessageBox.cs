@@ -84,7 +84,7 @@ public class MessageBox : MonoBehaviour {
 	}
 	
 	/// <summary>
-	/// The Yes/No form leaves Ok set from an earlier single-button show.
+	/// The Yes/No form clears Ok left from an earlier single-button show.
 	/// </summary>
 	public void Show(string title, string msg, Callback yes, Callback no)
 	{
@@ -106,6 +106,7 @@ public class MessageBox : MonoBehaviour {
 		Title.text = title;
 		Yes = yes;
 		No = no;
+		Ok = null;
 		gameObject.SetActive(true);
 		gameObject.transform.parent.gameObject.SetActive(true);
 		PopAnimation();
