@@ -160,6 +160,7 @@ public class MessagePage : UIFramePage
 		Title.text = title;
 		Message.text = msg;
 		Ok = ok;
+		No = null;
 		if (GlobalStates.CurrentMode == GlobalStates.Mode.StageMode)
 		{
 			SceneController.GetInstance().inEventMode = true;
