@@ -238,5 +238,6 @@ public class ModelViewer : MonoBehaviour
 		// Resets unitID to 0, not -1, so the next Setup with the same id still loads a fresh
 		// model.
 		unitID = 0;
+		weaponID = -999;
 	}
 }
