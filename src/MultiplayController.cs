@@ -198,7 +198,7 @@ public class MultiplayController : MonoBehaviour {
         for(int i = 0; i < playerUIDs.Count; i++) {
             nextIdx = MiscUtilities.WrapInt(idx + i, playerUIDs.Count, 0);
             var playerUnit = sc.Units.Find(u => u.ownerUID == playerUIDs[nextIdx]);
-            if(playerUnit.Team == team && (playerUnit.IsActived == false) && (int)playerUnit.HP > 0) break;
+            if(playerUnit != null && playerUnit.Team == team && (playerUnit.IsActived == false) && (int)playerUnit.HP > 0) break;
         }
         return playerUIDs[nextIdx];
     }
@@ -641,7 +641,11 @@ public class MultiplayController : MonoBehaviour {
         }
         cmdListening = true;
         while(true) {
-            if(sc.gameIsEnding) yield break;
+            if(sc.gameIsEnding) {
+                // A co-op retry (SceneController.RestartCoOpGame) clears the flag, and the loop goes on.
+                yield return null;
+                continue;
+            }
             if(sc.panelInfo.turnChanging || syncing || sc.CoOpIsWaiting) {
                 yield return null;
                 continue;
@@ -796,6 +800,7 @@ public class MultiplayController : MonoBehaviour {
                             unit = sc.DeadUnits.Find(u1 => u1.initIdx == info.units[i].initIdx);
                             if(unit == null) {
                                 Log("Fatal error!! Unit with initIdx " + info.units[i].initIdx + " not found!!", "red");
+                                syncing = false;
                                 yield break;
                             } else {
                                 Log("Out-of-sync:" + unit.initIdx + " should be alive", "yellow");
