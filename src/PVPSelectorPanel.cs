@@ -52,7 +52,7 @@ public class PVPSelectorPanel : UnityEngine.MonoBehaviour
 	public void UpdatePVPList()
 	{
 		StopCoroutine("updatePVPList");
-		StartCoroutine(updatePVPList());
+		StartCoroutine("updatePVPList");
 	}
 	
 	/// <summary>
@@ -69,16 +69,17 @@ public class PVPSelectorPanel : UnityEngine.MonoBehaviour
 
 		if ( null == ClientData.instance.UserData.GetTeamList ( -1 ) )
 		{
-			// Returns with the loading panel still shown.
+			// Returns after closing the loading panel.
+			LobbyMode.instance.LoadingPanel.Close();
 			yield break;
 		}
 
-		// Matches units whose id equals the team slot index.
+		// Matches units whose id is in the team list.
 		for ( int i = 0 ; i < ClientData.instance.UserData.GetTeamList ( -1 ).Count ; i ++ )
 		{
 			for ( int j = 0 ; j < ClientData.instance.UserData.units.Count ; j ++ )
 			{
-				if ( ClientData.instance.UserData.units [ j ].id == i )
+				if ( ClientData.instance.UserData.units [ j ].id == ClientData.instance.UserData.GetTeamList ( -1 ) [ i ] )
 				{
 					totalLv += ClientData.instance.UserData.units [ j ].lv;
 					break;
@@ -150,11 +151,10 @@ public class PVPSelectorPanel : UnityEngine.MonoBehaviour
 
 	void loadData() 
 	{
-		// Cards are made only for ranking entries that have an avatar count to match, so the two
-		// lists are read by the same index.
+		// Cards are made for every ranking entry; each avatar is looked up by UID.
 		int avatarCount = ClientData.instance.PvPAvatarData.Count;
 		
-		for(int i = 0; i < avatarCount; i++)
+		for(int i = 0; i < ClientData.instance.PvPRankingDataList.Count; i++)
 		{
 			RankingObject ro = ClientData.instance.PvPRankingDataList[i];
 			
@@ -178,7 +178,7 @@ public class PVPSelectorPanel : UnityEngine.MonoBehaviour
 			}
 			
 			// Main units skip the image in GenCard and are drawn here from the avatar found above.
-			if(UnitDataObject.IsMyMainUnit(ro.team[0]))
+			if(UnitDataObject.IsMyMainUnit(ro.team[0]) && j < avatarCount)
 			{
 				AvatarObject ao = ClientData.instance.PvPAvatarData[j];
 				card.Face.Setup(ao.gender, ao.faceID, ao.hairID, ao.eyesColorID, ao.hairColorID, ao.skinColorID);
