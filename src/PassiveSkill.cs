@@ -592,8 +592,8 @@ public class PassiveSkill
 
             foreach (Effect effect in effects)
             {
-                // This still rolls the chance, so its result is random like the "is" variant.
-                if (effect != null && effect.isOccurrence())
+                // Only effects that cannot fail count, so the preview result is not random.
+                if (effect != null && !effect.isProb())
                 {
                     bool isElement = effect.hasElement((Unit.Element)skill.Element);
                     bool isSkillType = effect.hasSkillType(skill);
@@ -657,7 +657,7 @@ public class PassiveSkill
 			
             foreach (Effect effect in effects)
             {
-                if (effect != null && effect.isOccurrence())
+                if (effect != null && !effect.isProb())
                 {
 					bool isElement = effect.hasElement((Unit.Element)skill.Element);
 					bool isSkillType = effect.hasSkillType(skill);
@@ -685,13 +685,12 @@ public class PassiveSkill
         {
 			if (effect.hasSkillType(skill) || effect.hasTargetID (skill.id) ) 
 			{
-				if (effect.isOccurrence())
-	                return true;
+				return effect.isOccurrence();
 			}
         }
 
-        // Runs only after the first check fails; it rolls the chance again, so an immune effect
-        // can get two draws on one call.
+        // Runs only when the skill matched neither check above, so an immune effect gets one
+        // draw on one call.
         if (null != effect && null != effect.getSkTypeList() && effect.isOccurrence())//新增 取得List
         {
             List<Skill.Type> skTypeList = effect.getSkTypeList();
