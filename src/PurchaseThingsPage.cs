@@ -142,6 +142,7 @@ public class PurchaseThingsPage : UIFramePage
 		// StopCoroutine by name does not stop routines started from an IEnumerator, so a previous
 		// LaunchTutorial may still be running alongside the new one.
 		StopCoroutine( "LaunchTutorial" );
+		openListLock = false;
 		StartCoroutine( LaunchTutorial( tutKey, tutFile ) );
 		
 		base.OnOpen( param );
@@ -370,12 +371,14 @@ public class PurchaseThingsPage : UIFramePage
 	{
 		StartCoroutine( openList( true ) );
 	}
-	static bool openListLock = false;
+	bool openListLock = false;
 	public IEnumerator openList( bool needConntectPage )
 	{
 		// evoid openList twice .
 		if( openListLock ) yield break;
 		openListLock = true;
+		try
+		{
 		
 		Debug.Log( "openlist start" );
 		if( needConntectPage ) BaseLobbyMode.instance.OpenConnectingPage();
@@ -540,6 +543,11 @@ public class PurchaseThingsPage : UIFramePage
 		if( needConntectPage ) BaseLobbyMode.instance.CloseConnectingPage();
 		
 		openListLock = false;
+		}
+		finally
+		{
+			openListLock = false;
+		}
 	}
 	public void clearList()
 	{
