@@ -118,9 +118,9 @@ public class QuestInfoPage : UIFramePage
 						// edge yields a neighbour index that wraps into the next or previous
 						// column instead of failing.
 						int cellIndex = (chara.x+dx)*qo.height + (chara.y+dy);
-						// Only overflow past the end is caught; the break leaves the inner dy loop
-						// only, so the remaining dx columns are still marked.
-						if ( cellIndex >= mapCellObjList.Count )
+						// Indices before the start or past the end are caught; the break leaves the
+						// inner dy loop only, so the remaining dx columns are still marked.
+						if ( cellIndex < 0 || cellIndex >= mapCellObjList.Count )
 						{
 							Debug.LogError("Mis-placed 3x3 unit!");
 							break;
