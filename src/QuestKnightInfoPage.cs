@@ -69,6 +69,7 @@ public class QuestKnightInfoPage : UIFramePage
 			mapCellObjList[i].transform.localScale = Vector3.one;
 			mapCellObjList[i].isBlock = ( qo.map_element[i] > 49 );
 			mapCellObjList[i].charaID = 0;
+			mapCellObjList[i].isEnemy = false;
 		}
 		
 		for ( int i=valCount ; i<mapCellObjList.Count; ++i )
