@@ -103,7 +103,8 @@ public class QuestSectionCard : MonoBehaviour
                         // Percentage of cleared levels across all quests in the area, using
                         // integer maths, e.g. 7 cleared of 20 levels gives 7 * 100 / 20 = 35.
                         // totalQuest is 0 when the area has no quests or levels.
-                        progress = ClientData.instance.UserData.questComplete[SectionID.ToString()][0] * 100 / totalQuest;
+                        if (totalQuest > 0)
+                            progress = ClientData.instance.UserData.questComplete[SectionID.ToString()][0] * 100 / totalQuest;
                     }
 
                     if (false == ProgressLabel.gameObject.activeInHierarchy)
@@ -205,7 +206,7 @@ public class QuestSectionCard : MonoBehaviour
                             while (quest.time.weekdays.Contains(dc))
                             {
                                 daysAfter++;
-                                dc++;
+                                dc = (dc + 1) % 7;
                             }
                             var roughTime = new DateTime(cur.Year, cur.Month, cur.Day, 0, 0, 0);
                             end = roughTime.AddDays(daysAfter + 1);
@@ -213,7 +214,7 @@ public class QuestSectionCard : MonoBehaviour
                         }
                     }
                     else
-                        end = new DateTime(cur.Year, cur.Month, cur.Day, quest.time.hourEnd, 0, 0);
+                        end = new DateTime(cur.Year, cur.Month, cur.Day, 0, 0, 0).AddHours(quest.time.hourEnd);
                     TimeSpan span = end - cur;
                     // Windows more than a year away are treated as having no end and the label is
                     // hidden.
