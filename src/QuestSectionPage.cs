@@ -213,10 +213,10 @@ public class QuestSectionPage : UIFramePage
 		{
 			recycleScrollView.ResetPosition();
 		}
-		// This is the last index, not a count: a single group gives 0 and skips cache setup,
-		// though the loops below still run for index 0.
+		// This is the last index, not a count: a single group gives 0, and cache setup runs
+		// whenever at least one group exists.
 		int dataSize = QuestGroupObject.GetQuestGroups().Length - 1;
-		if (dataSize > 0) {
+		if (dataSize >= 0) {
 			if (null == images) {
 				images = new Dictionary<string, Texture2D>();
 			}
@@ -310,9 +310,9 @@ public class QuestSectionPage : UIFramePage
 			{
 				GameObject go = null;
 
-				// At most 41 recycled items are created; once that pool is full, existing items
-				// are reused by position.
-				if (itemList.Count < 41 && itemList.Count <= dataSize)
+				// At most 41 recycled items are created; existing items are reused by position
+				// before any new one is added.
+				if (dataSize - i >= itemList.Count && itemList.Count < 41 && itemList.Count <= dataSize)
 				{
 					go = Instantiate(CardPrefab) as GameObject;
 					recycleGrid.AddChild(go.transform);
