@@ -194,7 +194,7 @@ public class QuestStagePage : UIFramePage
             for (int fIdx = 0; fIdx < thisQuestObj.firstRewards.Count; fIdx++)
             {
                 RewardInfo _reward = ClientData.GetRewardInfo(thisQuestObj.firstRewards[fIdx]);
-                if (_reward.content != null && _reward.content.Count > 0)
+                if (_reward != null && _reward.content != null && _reward.content.Count > 0)
                 {
                     _card.firstReward.Add(_reward.content[0].GetRarity());
                 }
@@ -363,7 +363,7 @@ public class QuestStagePage : UIFramePage
             }
 
             RewardInfo tempInfo = ClientData.GetRewardInfo(firstRewards[rewardIdx]);
-            bool hasReward = tempInfo != null && tempInfo.content.Count > 0;
+            bool hasReward = tempInfo != null && tempInfo.content != null && tempInfo.content.Count > 0;
             bool isPass = ClientData.instance.UserData.QuestPassed(SectionID, StageID, rewardIdx);
             if (isPass == true)
             {
