@@ -180,9 +180,11 @@ public class RaidCreatePage : UIFramePage
                 yield return e1.Current;
             }
 
-            // If the image download failed, images has no entry for the url and this lookup throws
-            // an exception.
-            bossCard.Setup(quest.Value.id, regionId, quest.Value, images[group.imgUrl]);
+            // If the image download failed, images has no entry for the url and the card gets no
+            // texture.
+            Texture2D bossTex;
+            images.TryGetValue(group.imgUrl, out bossTex);
+            bossCard.Setup(quest.Value.id, regionId, quest.Value, bossTex);
             bossCard.SetChoose(false, false);
             bossList.Add(bossCard);
         }
