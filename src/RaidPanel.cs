@@ -724,6 +724,7 @@ public class RaidPanel : MonoBehaviour
             Debug.LogWarning("CreateStage Failed!");
             yield return new WaitForSeconds(2);
             Application.LoadLevel("Base");
+            yield break;
         }
         else if (res.Result == "not_enough_ap" || res.Result == "incorrect_time")
         {
