@@ -527,6 +527,10 @@ public class RaidWaitingPage : UIFramePage {
 
         if(ClientData.instance.raidUserDataCache == null || ClientData.instance.raidAvatarCache == null){
             Debug.LogWarning("Failed to get player data or avatar data!");
+			BaseLobbyMode.instance.OpenMsg(Caption.Get("Error"), Caption.Get("ConnectRaidFail", string.Empty), (GameObject go) => { 
+				GoBackPage();
+			});
+			BaseLobbyMode.instance.CloseConnectingPage();
         }else{
             for(int unitIdx = 0 ; unitIdx < ssd.units.Count ; unitIdx++){
                 if(ssd.units[unitIdx].IsAI()){
