@@ -279,7 +279,7 @@ namespace RalnoTec
 
             if (code == 0)
             {
-                m_Status = GUpdateStatus.ERROR;
+                m_Status = GUpdateStatus.DONE;
             }
         }
 
