@@ -384,6 +384,7 @@ public class SNSPanel : MonoBehaviour
 
     void OnEnable()
     {
+        CurrentTargetUID = null;
         UpdateRoom();
         RoomNumber.text = Caption.Get("Room") + ClientData.instance.UserData.room.ToString();
 
@@ -443,19 +444,22 @@ public class SNSPanel : MonoBehaviour
                 ServerResponseObject sro = new ServerResponseObject();
                 IEnumerator e2 = ClientData.instance.FetchAvatar(queryIDList, sro);
                 if (e2.MoveNext()) yield return e2.Current;
-                if (sro.IsFailed)
-                { }
 
                 while (e.MoveNext()) yield return e.Current;
                 while (e2.MoveNext()) yield return e2.Current;
+                if (sro.IsFailed)
+                {
+                    Debug.Log("FetchAvatar Failed");
+                    yield break;
+                }
 
                 for (int i = 0; i < queryIDList.Count; i++)
                 {
                     UserDataObject uo = ClientData.instance.GetUserDataWithUID(queryIDList[i]);
                     AvatarObject ao = ClientData.instance.GetAvatarWithUID(queryIDList[i]);
                     List<int> team = uo.GetTeamList(-1);
-                    // Users without a team list are skipped and get no card.
-                    if (team == null)
+                    // Users without a team list or an avatar are skipped and get no card.
+                    if (team == null || ao == null)
                         continue;
                     FriendObject newFO;
                     // The avatar appearance is used only if the team leader is a main unit;
