@@ -175,7 +175,7 @@ public class SceneController : MonoBehaviour
                     // Stops any request already in flight so a double confirm does not send two
                     // commits.
                     StopCoroutine("AutoPlayRequest");
-                    StartCoroutine(AutoPlayRequest());
+                    StartCoroutine("AutoPlayRequest");
                     StageMode.instance.CloseMenu();
                 }
                 , null);
@@ -2109,7 +2109,7 @@ public class SceneController : MonoBehaviour
 
         if (quest.BG != null)
         {
-            if (!string.IsNullOrEmpty(quest.BG) || !quest.BG.Equals("0"))
+            if (!string.IsNullOrEmpty(quest.BG) && !quest.BG.Equals("0"))
             {
                 //Destroy old BG
                 foreach (Transform child in BGParent)
@@ -3103,6 +3103,9 @@ public class SceneController : MonoBehaviour
 
                     teamCounter++;
                 }
+
+                if (teamCounter >= allyTeamSize)
+                    continue;
 
                 UnitDataObject umd = ClientData.GetUnitData(uOut.id);
 

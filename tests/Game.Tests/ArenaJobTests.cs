@@ -201,8 +201,8 @@ public class ArenaJobTests : IDisposable
 	// to the castle; the third team is still cooling down, so choosing it offers to buy the
 	// cool-down off (ResetArenaTeamCD), after which it repairs too. A chat line is posted; an
 	// attack is fought and won (auto battle): its end (GvGBattleEnd, the units' HP) takes 100 off
-	// the enemy's castle for each of the team's units standing on the map (two) and adds as much to
-	// our score; back returns to the lobby.
+	// the enemy's castle for each of the team's units standing on the map (one, placed once) and adds as
+	// much to our score; back returns to the lobby.
 	[Fact]
 	public void GuildArenaRepairsWithTeamsChatsAndLeaves()
 	{
@@ -245,9 +245,9 @@ public class ArenaJobTests : IDisposable
 		Run("click GVGbasicPage/basicPage/AttackButton");
 		Run("click GVGbasicPage/attackPage/Team2");
 		Until("TurnCaption: 1/", 400);
-		Assert.Equal(new[] { 2002 }, new SortedSet<int>(SceneController.GetInstance().Units.FindAll(u => u.Team == 0).ConvertAll(u => u.UnitID)));
-		screen = Win("GVGbasicPage/enemyDefendNumLabel: 750 /1000");
-		Assert.Contains("GVGbasicPage/myScore: 320\n", screen);
+		Assert.Equal(new[] { 2002 }, SceneController.GetInstance().Units.FindAll(u => u.Team == 0).ConvertAll(u => u.UnitID));
+		screen = Win("GVGbasicPage/enemyDefendNumLabel: 850 /1000");
+		Assert.Contains("GVGbasicPage/myScore: 220\n", screen);
 		Assert.False(ClientData.instance.kgArena.IsBattling());
 		Run("click GVGbasicPage/basicPage/BackButton");
 		Until("homepage/Marquee0:", 400);
