@@ -200,14 +200,10 @@ public class SearchFriendsPage : UIFramePage {
 		if (TheScroll != null) {
 			TheScroll.ResetPosition();
 		}
-		// One player without units aborts the whole list and shows the empty message, even after
-		// earlier cards were made.
+		// Players without units are skipped; the empty message shows only if no card is made.
 		foreach(UserDataObject udo in ClientData.instance.FetchUserDataCache) {
 			if(udo.units == null || udo.units.Count < 1) {
-				hasResult = false;
-				UpdateResultLabel();
-				BaseLobbyMode.instance.CloseConnectingPage();
-				yield break;
+				continue;
 			}
 			UpdateResultLabel();
 
@@ -233,6 +229,10 @@ public class SearchFriendsPage : UIFramePage {
 				fc.gameObject.SetActive(false);
 				Destroy(fc.gameObject);
 			}
+		}
+		if (searchList.Count < 1) {
+			hasResult = false;
+			UpdateResultLabel();
 		}
 		// Lets NGUI lay out the new cards on its next update, then scrolls back to the top.
 		TheGrid.repositionNow = true;
