@@ -102,7 +102,7 @@ public class SelectAllyPage : UIFramePage {
 		if (ClientData.instance.UserData.friends.Count % displayRange == 0) disableIdx--;
 		SwitchTab.SetDisableStartIdx(disableIdx);
 		//重新取得顯示列表
-		IEnumerator updating = BaseLobbyMode.instance.updatingFriendList(displayRange, 0, true, true);
+		IEnumerator updating = BaseLobbyMode.instance.updatingFriendList(displayRange, SwitchTab.GetTabIdx(), true, true);
 		while (updating.MoveNext())
 		{
 			yield return updating.Current;
@@ -318,6 +318,8 @@ public class SelectAllyPage : UIFramePage {
 
 		// Shifts the default -1 to 0, so a card with no found value still gets a valid index.
 		++value;
+		// Keeps the value within the ready range, so both indices stay non-negative and ready cards stay before cooling ones.
+		value = Mathf.Clamp(value, 0, 99999);
 
 		// A higher value gives a lower index and sorts earlier. Cards still on cooldown get the
 		// larger base, so they always fall after ready ones. For example, level 49 gives 99950
