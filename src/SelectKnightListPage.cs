@@ -609,11 +609,12 @@ public class SelectKnightListPage : UIFramePage
                     if (teamIdx >= teamList.Count)
                     {
                         // check monster name dunplicated
-                        string monsterName = ClientData.GetUnitData(unitID).name;
+                        string monsterName = udo != null ? udo.name : null;
                         bool dup = false;
                         foreach (int i in teamList)
                         {
-                            if (ClientData.GetUnitData(i).name.Equals(monsterName))
+                            UnitDataObject memberUdo = ClientData.GetUnitData(i);
+                            if (memberUdo != null && memberUdo.name != null && memberUdo.name.Equals(monsterName))
                             {
                                 dup = true;
                                 break;
@@ -642,6 +643,10 @@ public class SelectKnightListPage : UIFramePage
             {
                 if (teamIdx >= teamList.Count)
                 {
+                    if (sameUnitDifRare)
+                    {
+                        teamList[replaceIdx] = unitID;
+                    }
                     teamList.Add(teamList[replaceIdx]);
                     updated = RemoveFromIdx(replaceIdx);
                 }
@@ -822,7 +827,7 @@ public class SelectKnightListPage : UIFramePage
             // The leader marker needs the unit to be the user's leader and also to sit first in
             // the team list. Other team members only get the "friend" marker.
             if (ClientData.instance.UserData.GetLeader().id == IDList[i]
-                 && existsUnits[0] == IDList[i])
+                 && existsUnits.Count > 0 && existsUnits[0] == IDList[i])
             {
                 cardController.OpenIdentitySprite(true, "leader");
             }
