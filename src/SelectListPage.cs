@@ -298,8 +298,15 @@ public class SelectListPage : UIFramePage
 			itemCards=new List<ItemCard>();
 		}
 		ItemScroll.ResetPosition();
-		// Item ids 19 to 21 inclusive, three cards in all, are added on each call; clearList
-		// destroys them again on close.
+		// Item ids 19 to 21 inclusive, three cards in all, are added once while the page is open and
+		// set up again on later calls, so their owned counts stay current; clearList destroys them
+		// again on close.
+		if (itemCards.Count > 0) {
+			foreach (ItemCard shown in itemCards) {
+				shown.Setup(shown.itemID, StuffCardType.OnlyIcon);
+			}
+			yield break;
+		}
 		for (int i=19; i<=21; i++) {
 			GameObject newCard=GameObject.Instantiate(itemCardPrefab) as GameObject;
 			ItemCard ic=newCard.GetComponent<ItemCard>();
