@@ -264,7 +264,7 @@ public class SelectWeaponListPage : UIFramePage
 				
 				WeaponsCard card = go.GetComponent<WeaponsCard>();
                 card.Setup(wo.uuid, WeaponCardType.OnlyIcon);
-                card.SelectCard(false,false);
+                card.SelectCard(selectWeaponID.Contains(wo.uuid),false);
 				MiscUtilities.ResetLocalTransformation(go.transform);
 				recycleGrid.repositionNow = true;
 				itemList = recycleGrid.GetChildList(false);
@@ -277,7 +277,7 @@ public class SelectWeaponListPage : UIFramePage
 				
 				WeaponsCard card = go.GetComponent<WeaponsCard>();
                 card.Setup(wo.uuid, WeaponCardType.OnlyIcon);
-                card.SelectCard(false,false);
+                card.SelectCard(selectWeaponID.Contains(wo.uuid),false);
 				recycleGrid.repositionNow = true;
 			}
 			else
@@ -485,8 +485,8 @@ public class SelectWeaponListPage : UIFramePage
         while (!wro.IsDone)
             yield return null;
 
-        // On failure selectWeaponID and bCheckSell are kept, so the picks stay and new taps are
-        // still ignored.
+        // On failure selectWeaponID is kept, so the picks stay, and bCheckSell is cleared so taps
+        // work again.
         if (wro.ErrorCode == 0)
         {
             selectWeaponID.Clear();
@@ -496,6 +496,7 @@ public class SelectWeaponListPage : UIFramePage
         else
         {
             Debug.LogWarning(wro.ToMessage);
+            bCheckSell = false;
         }
         BaseLobbyMode.instance.CloseConnectingPage();
     }
@@ -523,6 +524,7 @@ public class SelectWeaponListPage : UIFramePage
 		else
 		{
 			Debug.LogWarning(wro.ToMessage);
+			bCheckSell = false;
 		}
 		// The notice coroutine is restarted so lobby notices reload after a sell; failures log a
 		// warning, and either way the connecting page closes.
