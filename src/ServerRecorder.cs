@@ -16,7 +16,7 @@ public class ServerRecorder {
     public static void Add(string function, string param, string result) {
 
         // When the flag is "false", a function already recorded is not stored again.
-        bool isRecordable = SystemConfig.instance.global["canRecordSameFunction"] == "false";
+        bool isRecordable = SystemConfig.instance.global["canRecordSameFunction"] != "false";
         if (!isRecordable)
         {
             // Get falls back to any record for the same function, so this skips adding when the
