@@ -343,6 +343,9 @@ public class SpellPage : UIFramePage
 		if (SRO.IsFailed)
 		{
 			Debug.LogError(SRO.Result);
+			BaseLobbyMode.instance.CloseConnectingPage();
+			if (finishCallback != null)
+				finishCallback();
 			yield break;
 		}
         else
