@@ -113,7 +113,7 @@ public class StageClearPanel : MonoBehaviour
             {
                 sb.Append(LanguageLoader.GetInstance().GetCaption("Skill_" + drop.value));
             }
-            if (drop.type == "items")
+            if (drop.type == "item")
             {
                 sb.Append(LanguageLoader.GetInstance().GetCaption("Item_" + drop.value));
             }
