@@ -273,7 +273,7 @@ public class StuffsCard : MonoBehaviour
 		// When neither the external nor the built-in icon exists, the skill-type icon from the
 		// default atlas is shown instead.
 		if (!iconSprite.isValid) {
-			if (iconSprite.atlas == null) {
+			if (defaultAtlas != null) {
 				iconSprite.atlas = defaultAtlas;
 			}
 			iconSprite.spriteName = GetSkillTypeName(skillID, false);
