@@ -64,6 +64,7 @@ public class TextureAnimator : MonoBehaviour
 		columnCount = column;
 		rowCount = row;
 		isRowMajor = rowMajor;
+		animRenderer.material.mainTexture = spriteSheet;
 
 		scale = new Vector2 (1f/ columnCount, 1f/rowCount);
 		animRenderer.material.mainTextureScale = scale;
@@ -87,6 +88,7 @@ public class TextureAnimator : MonoBehaviour
 	}
 
 	public void Stop() {
+		state = State.Stopped;
 		currentFrame = 0;
 		timer = 0;
 	}
