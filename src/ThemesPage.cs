@@ -422,8 +422,8 @@ public class ThemesPage : UIFramePage {
     IEnumerator changeThemes() {
         BaseLobbyMode.instance.OpenLoadingPage();
 
-        // isChangingThemes is reset only on success; every early exit below leaves it true,
-        // blocking later change requests while the page stays alive.
+        // isChangingThemes is reset on every exit below, so change requests are blocked only
+        // while this one is running.
         isChangingThemes = true;
         yield return null;
 
@@ -442,7 +442,8 @@ public class ThemesPage : UIFramePage {
             delegate(GameObject go) {
             });
 
-            BaseLobbyMode.instance.CloseConnectingPage();
+            isChangingThemes = false;
+            BaseLobbyMode.instance.CloseLoadingPage();
             yield break;
         }
 
@@ -453,7 +454,8 @@ public class ThemesPage : UIFramePage {
             delegate(GameObject go) {
             });
 
-            BaseLobbyMode.instance.CloseConnectingPage();
+            isChangingThemes = false;
+            BaseLobbyMode.instance.CloseLoadingPage();
             yield break;
         }
 
@@ -462,7 +464,8 @@ public class ThemesPage : UIFramePage {
             delegate(GameObject go) {
             });
 
-            BaseLobbyMode.instance.CloseConnectingPage();
+            isChangingThemes = false;
+            BaseLobbyMode.instance.CloseLoadingPage();
             yield break;
         }
 
