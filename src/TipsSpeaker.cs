@@ -47,9 +47,9 @@ public class TipsSpeaker : MonoBehaviour {
 					int	MaxLength = DialogData.gossip.Count;
 					if(MaxLength>0){
 						int randI = Random.Range(0, MaxLength);
-						// Redraws until the line differs from the previous one, so a list with a
-						// single gossip line loops forever here after its first use.
-						while(randI == lastGossip){
+						// Redraws until the line differs from the previous one when the list has
+						// more than one gossip line.
+						while(MaxLength > 1 && randI == lastGossip){
 							randI = Random.Range(0, MaxLength);
 							yield return new WaitForSeconds(1f);
 						}
