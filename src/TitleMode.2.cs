@@ -866,10 +866,11 @@ public class TitleMode : MonoBehaviour
 				ClientData.instance.saveString = string.Empty;
 				LocalFileHandler.instance.Save(string.Empty, "RC_TacticsSave");
 				
-				// LoadLevel does not stop this coroutine. Execution continues past the yield, and
-				// GoStageScene below is still reached after the save has been cleared.
+				// LoadLevel does not stop this coroutine, so it ends here and GoStageScene below is
+				// not reached after the save has been cleared.
 				Application.LoadLevel("UISystem");
 				yield return null;
+				yield break;
 			}
 			
 			InitPrefab.GoStageScene();
@@ -957,8 +958,8 @@ public class TitleMode : MonoBehaviour
 		}
 		else
 		{
-			// There is no yield break after GoBackToTitle. The coroutine keeps going into the
-			// avatar fetch even after an error result.
+			// An error result returns to the title and ends the coroutine before the avatar
+			// fetch.
 			if (SRO.Result.StartsWith("err"))
 			{
 				string caption = Caption.Get(SRO.Result);
@@ -969,6 +970,7 @@ public class TitleMode : MonoBehaviour
 				yield return new WaitForSeconds(2f);
 				
 				GoBackToTitle();
+				yield break;
 			}
 			
 			// Login completed
@@ -1060,13 +1062,16 @@ public class TitleMode : MonoBehaviour
 			
 			ServerResponseObject SRO2 = new ServerResponseObject();
 			// The login after a free account is created still uses the gHome account id, not the
-			// newly issued newID. On failure the coroutine only logs and stops, so the loading
-			// message stays on screen.
+			// newly issued newID. On failure a retry message is shown and the title is reloaded.
 			yield return StartCoroutine(ServerUtil.LoginProcessing(ClientData.instance.gHomeInfo.accountID, SRO2));
 
 			if (SRO2.IsFailed)
 			{
 				Debug.Log("Error: Do GetFreeAccount() Again");
+				serverRes.Open(false);
+				serverRes.Message(Caption.Get("FailedToConnectRetrying"), -1);
+				yield return new WaitForSeconds(2f);
+				GoBackToTitle();
 				yield break;
 			}
 			
