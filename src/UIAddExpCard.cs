@@ -148,7 +148,8 @@ public class UIAddExpCard : MonoBehaviour {
 				else
 				{
 					ExpBar.value += tempAdd;
-					LevelUP.gameObject.SetActive(false);
+					if(!HOTween.IsTweening(LevelUP))
+						LevelUP.gameObject.SetActive(false);
 				}
 			}	
 		}

@@ -30,6 +30,12 @@ namespace Holoville.HOTween
 			return s_tweens.RemoveAll(t => t.target == p_target);
 		}
 
+		/// <summary>True while a tween of the target runs or waits out its delay.</summary>
+		public static bool IsTweening(object p_target)
+		{
+			return s_tweens.Exists(t => t.target == p_target);
+		}
+
 		static void Update()
 		{
 			float dt = Time.deltaTime;
