@@ -366,9 +366,9 @@ public class Unit : MonoBehaviour {
                 }
             }
 
-            if (isActived)
+            if (isActived && Team != 0)
                 ActivatedStuff();
-            else
+            else if (!isActived)
                 SetColorAndGA(inactiveColor, inactiveGA);
 
             if (!instance.IsCoOp && Team == 0)
@@ -1908,7 +1908,7 @@ public class Unit : MonoBehaviour {
 
         // Blink, Teleport and buff-zone-only skills leave steps null unless IsBuffZone set it
         // above.
-        while (steps.MoveNext())
+        while (steps != null && steps.MoveNext())
             yield return steps.Current;
 
         if (affectskill.skillType != Skill.Type.Song) {
@@ -2627,9 +2627,10 @@ public class Unit : MonoBehaviour {
         UnitDataObject udo = !isProp ? ClientData.GetUnitData(UnitID) : ClientData.GetPropData(UnitID);
 
         // Props never load a class config and are always placed in team 2, the neutral faction.
-        if (!isProp)
-            LoadClassConfig(udo._class);
-        else
+        if (!isProp) {
+            if (udo != null)
+                LoadClassConfig(udo._class);
+        } else
             Team = 2;
         
         if (udo == null) {

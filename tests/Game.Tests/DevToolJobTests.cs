@@ -29,6 +29,12 @@ public class DevToolJobTests
 			string commands = Path.Combine(data, "TempCmdList.txt");
 			Assert.True(EngineHost.RunUntil(() => File.Exists(commands), 1200), "no command list saved");
 			Assert.Contains("\"randTableSeed\"", File.ReadAllText(Path.Combine(data, "TestTest123.txt")));
+			// A unit's finished action is recorded once.
+			List<string> activated = new List<string>();
+			foreach (LitJson.JsonData c in LitJson.JsonMapper.ToObject<List<LitJson.JsonData>>(File.ReadAllText(commands)))
+				if ((int)c["type"] == (int)StageCommand.CommandType.Activated) activated.Add(c["subUnitIdx"] + "/" + c["turn"]);
+			Assert.NotEmpty(activated);
+			Assert.Equal(new HashSet<string>(activated).Count, activated.Count);
 			Dictionary<int, string> recorded = Places();
 			// The win's result screens, through to the lobby.
 			PastResult("topstate/NameLabel", 900);
