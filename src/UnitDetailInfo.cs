@@ -396,7 +396,7 @@ public class UnitDetailInfo : MonoBehaviour
 		
 		public void Close()
 		{
-			StartCoroutine(Closing());
+			StartCoroutine("Closing");
 			SystemSFX.GetInstance().Play("SFX/System/cancel");
 			if(TeamPanel.instance != null)
 				TeamPanel.instance.gameObject.SetActive(true);
