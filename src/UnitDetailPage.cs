@@ -769,12 +769,9 @@ public class UnitDetailPage : UIFramePage {
 
 		yield return null;
 
-		// On the team upgrade tab, only the card and default settings are refreshed and the tab
-		// URL is opened again, instead of running a full Setup.
+		// On the team upgrade tab, the unit is set up and the tab URL is opened again.
 		if (activeURL.Equals("/forteam/") && teamTabpage.ActiveTab.URL.Contains("upgrade")) {
-			unitID = useList[currentIdx];
-			unit.Setup(unitID, infoType, isLib);
-			RefreshDefaultSetting();
+			Setup(useList[currentIdx], infoType, isLib);
 			UIFrameManager.GoURL(teamTabpage.ActiveTab.URL);
 		} else {
 			Setup(useList[currentIdx], infoType, isLib);
