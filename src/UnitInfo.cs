@@ -77,7 +77,7 @@ public class UnitInfo : MonoBehaviour
 		// item panel.
 		LobbyMode.instance.MessageBox.Show(Caption.Get("ConfirmItemUseTitle"), msg, (gameobject)=>{
 					ItemInfo info = LobbyMode.instance.itemPanel.GetComponentInChildren<ItemInfo>();
-					if(info == null) Debug.LogError(" didn't find item info");
+					if(info == null) { Debug.LogError(" didn't find item info"); return; }
 					info.UseEXPBook(UnitID, itemID);
 					return;
 				}, null);
