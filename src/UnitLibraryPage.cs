@@ -195,9 +195,8 @@ public class UnitLibraryPage : UIFramePage
             }
             SortSkill();
             
-            // Assumes the grid already has at least one child after SortSkill; GetChild(0) on an
-            // empty grid is not guarded.
-            Transform firstCard = TheGrid.GetChild(0).transform;
+            // The grid may have no children after SortSkill; then no card is selected.
+            Transform firstCard = TheGrid.transform.childCount > 0 ? TheGrid.GetChild(0).transform : null;
             if (firstCard != null)
                 SelectCard(firstCard.gameObject);
             
