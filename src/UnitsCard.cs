@@ -1113,7 +1113,7 @@ public class UnitsCard : MonoBehaviour
 					}
 					else
 					{
-						WeaponIconSprite.spriteName = wbody.icon;
+						WeaponIconSprite.spriteName = (wbody == null) ? string.Empty : wbody.icon;
 					}
 				}
 			}
@@ -1526,9 +1526,8 @@ public class UnitsCard : MonoBehaviour
 	IEnumerator OnHoldCoroutine()
 	{
 		// A hold counts only once 0.8 seconds of real time have passed since the press. Releasing
-		// sets pressedOn back to float.MaxValue, which makes the difference negative, so the loop
-		// exits at once and nullifyHold ends the coroutine.
-		while (Time.realtimeSinceStartup - pressedOn <= holdThreshold)
+		// sets nullifyHold, so the loop exits at once and nullifyHold ends the coroutine.
+		while (!nullifyHold && Time.realtimeSinceStartup - pressedOn <= holdThreshold)
 			yield return null;
 
 		// A drag or a release before the threshold sets nullifyHold, so a press that became a drag
