@@ -156,7 +156,10 @@ public class UpgradeCard : MonoBehaviour
 					if(skill != null && itemData != null) {
 						// Same trim as for units but with the element-scaled exp per item,
 						// truncated to int.
-						this.useCount -= (int)( outOfRangeExp / (itemData.basicValue * itemData.effectType[skill.Element] * 0.01f));
+						if (skill.Element < itemData.effectType.Count)
+							this.useCount -= (int)( outOfRangeExp / (itemData.basicValue * itemData.effectType[skill.Element] * 0.01f));
+						else
+							this.useCount -= (int)( outOfRangeExp / (itemData.basicValue * 1.0f));
 					}
 				}
 				isShake = true;
