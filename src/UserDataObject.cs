@@ -83,13 +83,13 @@ public class UserDataObject
         if (team.Count == 0)
             return null;
 
-        // Throws KeyNotFoundException when the "t"+index key is absent; the Add below only runs
-        // when the key exists with a null value, and Add would then throw because the key is
-        // already present.
-        List<int> retList = team["t" + index];
+        // A missing "t"+index key, or one holding a null value, gets a new empty list stored under
+        // that key.
+        List<int> retList;
+        team.TryGetValue("t" + index, out retList);
         if (retList == null)
         {
-            team.Add("t" + index, new List<int>());
+            team["t" + index] = new List<int>();
             retList = team["t" + index];
         }
 
@@ -150,8 +150,8 @@ public class UserDataObject
     {
         List<int> retTeamList = new List<int>();
 
-        // The count of three teams is fixed here; every key from "kt0" to "kt2" must exist or the
-        // lookup throws.
+        // The count of three teams is fixed here; a missing key from "kt0" to "kt2" gets a new
+        // empty team.
         for (int i = 0; i < 3; ++i)
         {
             if (knightGVETeam == null)
@@ -159,10 +159,11 @@ public class UserDataObject
             if (knightGVETeam.Count == 0)
                 return new List<int>();
 
-            List<int> retList = knightGVETeam["kt" + i];
+            List<int> retList;
+            knightGVETeam.TryGetValue("kt" + i, out retList);
             if (retList == null)
             {
-                knightGVETeam.Add("kt" + i, new List<int>());
+                knightGVETeam["kt" + i] = new List<int>();
                 retList = knightGVETeam["kt" + i];
             }
 
