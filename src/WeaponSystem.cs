@@ -232,7 +232,7 @@ public class WeaponSystem
             int removeIdx = -1;
             for (int j = 0; j < weaponList.Count; j++)
             {
-                if (weaponList[j].id == ids[i])
+                if (weaponList[j].id == ids[i] && !tmpIndexs.Contains(j))
                 {
                     uuidList.Add(weaponList[j].uuid);
                     removeIdx = j;
@@ -1427,6 +1427,11 @@ public class WeaponSystem
             // move.
             weapon = GetWeapon(uuid);
             SetWeapon(null, uuid);
+            List<WeaponObject> unitSlots = GetUnitEquipments(unitID);
+            if (slotIdx < unitSlots.Count && unitSlots[slotIdx] != null)
+            {
+                ClientData.instance.UserData.weapons.Add(unitSlots[slotIdx]);
+            }
             SetEquipment(weapon, unitID, slotIdx);
             WeaponResponseObject wro1 = new WeaponResponseObject();
             // After equipping, the weapon is also made the unit's selected weapon. The selection
