@@ -53,6 +53,9 @@ public class WeaponsCard : MonoBehaviour
 
     private string OutofRangeColor = "E42217";
 
+    // The icon atlas the card was built with, used when no external icon map entry applies.
+    private UIAtlas defaultIconAtlas;
+
     private void Start()
     {
         mDragScrollView = GetComponent<UIDragScrollView>();
@@ -320,6 +323,8 @@ public class WeaponsCard : MonoBehaviour
         this.weaponID = 0;
         if (IconSprite != null)
         {
+            if (defaultIconAtlas == null)
+                defaultIconAtlas = IconSprite.atlas;
             IconSprite.atlas = null;
             IconSprite.spriteName = string.Empty;
         }
@@ -367,6 +372,7 @@ public class WeaponsCard : MonoBehaviour
             }
             else
             {
+                IconSprite.atlas = defaultIconAtlas;
                 IconSprite.spriteName = string.Format("weapon_icon_{0}", weapondata.id);
             }
         }
