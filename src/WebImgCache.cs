@@ -52,8 +52,8 @@ public class WebImgCache {
     // With an existing list and cache, a new list whose entries all compare Equal sets skip and
     // keeps the textures. Any difference destroys the old textures first.
     if (list != null && l != null && cachedImg.Count > 0) {
-      skip = true; 
-      for (int i = 0; i < list.imgs.Count; i++) {
+      skip = list.imgs != null && l.imgs != null && list.imgs.Count == l.imgs.Count;
+      for (int i = 0; skip && i < list.imgs.Count; i++) {
         if (list.imgs[i].Equals(l.imgs[i])) {
           continue;
         }
