@@ -68,7 +68,7 @@ public class WebViewFrame : MonoBehaviour {
 			}
 		});
 		webViewObject.LoadURL(url);
-		webViewObject.SetMargins(T, B, w, h);
+		webViewObject.SetMargins(T, B, R, L);
 	}
 
 	public void ShowURL(string URL) {
