@@ -54,6 +54,7 @@ public class Window : MonoBehaviour {
 		}
 		
 		StopCoroutine("Closing");
+		closing = false;
 		
 		// Windows with a comic open and close without sound.
 		if(comic == null)
