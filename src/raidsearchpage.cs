@@ -230,7 +230,11 @@ public class RaidSearchPage : UIFramePage {
 		foreach (var room in raidRooms)
 		{
 			// raidUserDataCache is set to null by the fetch callback when no user data comes back,
-			// so Find would throw here for a non-empty room list with no fetched hosts.
+			// so rooms are skipped when no hosts were fetched.
+			if (ClientData.instance.raidUserDataCache == null)
+			{
+				continue;
+			}
 			var uo = ClientData.instance.raidUserDataCache.Find(item => item.UID == room.hostID);
 			if (uo == null || uo.GetTeamList(-1) == null || uo.GetTeamList(-1).Count <= 0)
 			{
