@@ -838,9 +838,7 @@ public class UnitDetailPage : UIFramePage {
 		yield return null;
 		
 		if (activeURL.Equals("/forteam/") && teamTabpage.ActiveTab.URL.Contains("upgrade")) {
-			unitID = useList[currentIdx];
-			unit.Setup(unitID, infoType, isLib);
-			RefreshDefaultSetting();
+			Setup(useList[currentIdx], infoType, isLib);
 			UIFrameManager.GoURL(teamTabpage.ActiveTab.URL);
 		} else {
 			Setup(useList[currentIdx], infoType, isLib);
