@@ -108,12 +108,13 @@ public class UserDataObject
         if (knightGVETeam.Count == 0)
             return null;
 
-        // Keys are "kt" plus the index, for example "kt0".."kt2"; an absent key throws here rather
-        // than reaching the Add below.
-        List<int> retList = knightGVETeam["kt" + index];
+        // Keys are "kt" plus the index, for example "kt0".."kt2"; an absent key gets a new empty
+        // team.
+        List<int> retList;
+        knightGVETeam.TryGetValue("kt" + index, out retList);
         if (retList == null)
         {
-            knightGVETeam.Add("kt" + index, new List<int>());
+            knightGVETeam["kt" + index] = new List<int>();
             retList = knightGVETeam["kt" + index];
         }
 
@@ -132,10 +133,11 @@ public class UserDataObject
             return null;
 
         // Keys are "gt" plus the index, for example "gt2" for index 2.
-        List<int> retList = knightGVGTeam["gt" + index];
+        List<int> retList;
+        knightGVGTeam.TryGetValue("gt" + index, out retList);
         if (retList == null)
         {
-            knightGVGTeam.Add("gt" + index, new List<int>());
+            knightGVGTeam["gt" + index] = new List<int>();
             retList = knightGVGTeam["gt" + index];
         }
 
@@ -191,10 +193,11 @@ public class UserDataObject
             if (knightGVGTeam.Count == 0)
                 return new List<int>();
 
-            List<int> retList = knightGVGTeam["gt" + i];
+            List<int> retList;
+            knightGVGTeam.TryGetValue("gt" + i, out retList);
             if (retList == null)
             {
-                knightGVGTeam.Add("gt" + i, new List<int>());
+                knightGVGTeam["gt" + i] = new List<int>();
                 retList = knightGVGTeam["gt" + i];
             }
 
