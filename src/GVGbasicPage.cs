@@ -461,6 +461,8 @@ public class GVGbasicPage : MonoBehaviour {
 					attackPage.SetActive(false);
 					InitPrefab.GoStageScene();
 				} else if (kgao.Retry == true) {
+					kgao = new KnightGuildArenaResponseObject();
+					e = ClientData.instance.kgArena.ToFaceGuildAttack(kgao, chooseTeamIndex);
 					retry = true; 
 				} else if (kgao.ResetData == true) {
 					OpenMsg(Caption.Get("GVGCancelAttackTitle"), Caption.Get("GVGCancelAttackLabel"), CloseMsg, null);
@@ -486,6 +488,8 @@ public class GVGbasicPage : MonoBehaviour {
 				if (kgao.Success == true) {
 					attackPage.SetActive(false);
 				} else if (kgao.Retry == true) {
+					kgao = new KnightGuildArenaResponseObject();
+					e = ClientData.instance.kgArena.RepairCastle(kgao, chooseTeamIndex);
 					retry = true;    
 				}
 			}
