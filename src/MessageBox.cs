@@ -52,6 +52,7 @@ public class MessageBox : MonoBehaviour {
 		YesButton.gameObject.SetActive(false);
 		NoButton.gameObject.SetActive(false);
 		Ok = ok;
+		No = null;
 		Message.text = msg;
 		Title.text = title;
 		gameObject.SetActive(true);
@@ -153,8 +154,7 @@ public class MessageBox : MonoBehaviour {
 	}
 	
 	void Update () {
-		// In stage mode Escape calls No and Ok, whichever are set (both can be, since earlier
-		// calls leave callbacks behind), then closes.
+		// In stage mode Escape calls No or Ok, whichever the shown form set, then closes.
 		if(GlobalStates.CurrentMode == GlobalStates.Mode.StageMode && Input.GetKeyUp(KeyCode.Escape))
 		{
 			if(No != null)
