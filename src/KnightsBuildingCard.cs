@@ -86,6 +86,7 @@ public class KnightsBuildingCard : MonoBehaviour {
         }
         else
         {
+            buildingIcon.atlas = defaultItemAtlas;
             buildingIcon.spriteName = gb.Look;
         }
         buildingNameLabel.text = Caption.Get(gb.name);

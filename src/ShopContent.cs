@@ -338,8 +338,9 @@ public class ShopContent : MonoBehaviour
                 }
                 else
                 {
-                    // When the map has no entry, only the sprite name changes. The atlas then
-                    // stays as whatever the last setup left.
+                    // When the map has no entry, the default atlas and the item's own sprite
+                    // name are used.
+                    tradeItemSprite.atlas = defaultItemAtlas;
                     tradeItemSprite.spriteName = ItemCard.GetItemIconName(priceID);
                 }
 				CurrencyLabel.text = Caption.Get("Item_" + priceID);
@@ -363,6 +364,7 @@ public class ShopContent : MonoBehaviour
                 }
                 else
                 {
+                    tradeSkillSprite.atlas = defaultSkillAtlas;
                     tradeSkillSprite.spriteName = StuffsCard.GetSkillIconName(priceID);
                 }
 				CurrencyLabel.text = Caption.Get("Skill_" + priceID);
@@ -646,6 +648,7 @@ public class ShopContent : MonoBehaviour
                 }
                 else
                 {
+                    tradeItemSprite.atlas = defaultItemAtlas;
                     tradeItemSprite.spriteName = ItemCard.GetItemIconName(priceID);
                 }
 				CurrencyLabel.text = Caption.Get("Item_" + priceID);
@@ -669,6 +672,7 @@ public class ShopContent : MonoBehaviour
                 }
                 else
                 {
+                    tradeSkillSprite.atlas = defaultSkillAtlas;
                     tradeSkillSprite.spriteName = StuffsCard.GetSkillIconName(priceID);
                 }
 				CurrencyLabel.text = Caption.Get("Skill_" + priceID);
