@@ -309,7 +309,16 @@ public class SelectKnightListPage : UIFramePage
 
         ItemScroll.ResetPosition();
 
-        // Each item card is created anew on every call, and clearList destroys them.
+        // The item cards are created once while the page is open and set up again on later calls,
+        // so their owned counts stay current; clearList destroys them.
+        if (itemCards.Count > 0)
+        {
+            foreach (ItemCard shown in itemCards)
+            {
+                shown.Setup(shown.itemID, StuffCardType.OnlyIcon);
+            }
+            yield break;
+        }
         for (int i = 19; i <= 21; i++)
         {
             GameObject temp = UnityEngine.Object.Instantiate(itemCardPrefab) as GameObject;
@@ -874,7 +883,7 @@ public class SelectKnightListPage : UIFramePage
             // or GVG list picked by editMode.
             var teamList = ClientData.instance.UserData.GetTeamList(-1);
             if (ClientData.instance.UserData.GetLeader().id == IDList[index]
-                 && teamList[0] == IDList[index])
+                 && teamList.Count > 0 && teamList[0] == IDList[index])
             {
                 cardController.OpenIdentitySprite(true, "leader");
             }

@@ -496,10 +496,11 @@ public class SelectListPage : UIFramePage
 			}
 			else if (teamIdx >= editTeam.Count) {//Add Unit To Team
 				// Duplicate names are refused, so a team never holds two units with the same name.
-				string insertUnitName = ClientData.GetUnitData(unitID).name;
+				string insertUnitName = curUDO != null ? curUDO.name : null;
 				bool isSameNameInserted = false;
 				foreach (int teamUnitID in editTeam) {
-					if(ClientData.GetUnitData(teamUnitID).name.Equals(insertUnitName))
+					UnitDataObject teamUDO = ClientData.GetUnitData(teamUnitID);
+					if(teamUDO != null && teamUDO.name != null && teamUDO.name.Equals(insertUnitName))
 					{
 						isSameNameInserted=true;
 						break;
@@ -520,9 +521,13 @@ public class SelectListPage : UIFramePage
 			}
 		}
 		else if (teamIdx != curIndex){
-			// Moves the matched unit to the end, then removes it from its old slot; if the team
-			// had one member the removal is refused, leaving both copies in place.
+			// A same-name unit first replaces its namesake. The matched unit then moves to the end
+			// and is removed from its old slot; if the team had one member the removal is refused,
+			// leaving both copies in place.
 			if (teamIdx >= editTeam.Count) {//Move Out Unit From Team
+				if (sameUnitDifRare) {
+					editTeam[curIndex]=unitID;
+				}
 				editTeam.Add(editTeam[curIndex]);
 				closeTeamPage=RemoveFromIdx(curIndex);
 			}
