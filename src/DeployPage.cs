@@ -181,7 +181,7 @@ public class DeployPage : UIFramePage {
 
       RewardInfo reward = ClientData.GetRewardInfo(qo.firstRewards[difficulty]);
 
-      var hasFirstReward = reward != null && reward.content.Count > 0;
+      var hasFirstReward = reward != null && reward.content != null && reward.content.Count > 0;
       var isPassed = ClientData.instance.UserData.QuestPassed(section, stage, difficulty);
 
       // A passed stage shows its chest, an unpassed stage with a first reward shows the
