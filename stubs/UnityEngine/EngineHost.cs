@@ -197,7 +197,7 @@ namespace UnityEngine
 				if (!go.m_destroyed && IsBuildRoot(go, created)) Lifecycle.Refresh(go);
 		}
 
-		/// <summary>Gives every null inspector reference under root a blank placeholder (see design.md), FillDepth deep.</summary>
+		/// <summary>Gives every null inspector reference under root a blank placeholder, FillDepth deep.</summary>
 		public static void FillReferences(GameObject root)
 		{
 			foreach (Component c in root.GetComponentsInChildren<Component>(true))

@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using static HostSteps;
 
-// Issue 15 (PvP, job 46) and issue 17 (the guild dungeon's battle, job 56; the guild arena, job 57),
+// PvP, the guild dungeon's battle and the guild arena,
 // from the start as a player runs them. The sign-in account (10001) is given player 20001's record.
 public class ArenaJobTests : IDisposable
 {
@@ -52,7 +52,7 @@ public class ArenaJobTests : IDisposable
 		Clean(server, data, resources);
 	}
 
-	// Job 46, from the older lobby: the PvP icon lists the other players (GetPVPList, their
+	// From the older lobby: the PvP icon lists the other players (GetPVPList, their
 	// avatars, the own score); "no" in the confirm box starts nothing; "yes" on Mira starts a
 	// battle on the PvP map (CreateStage with her UID) whose enemies are her team at their levels.
 	[Fact]
@@ -82,7 +82,7 @@ public class ArenaJobTests : IDisposable
 		Assert.Equal("20002", ClientData.instance.stageCache.enemyUID);
 	}
 
-	// Job 46, from the new UI: the quest page's PvP tab shows the PvP map (area 9999, its stage 1
+	// From the new UI: the quest page's PvP tab shows the PvP map (area 9999, its stage 1
 	// selected) over the opponents' list, filled as the page opens (anew, each opponent once, when
 	// the tab is left and opened again); a card picks Mira (no battle yet), the map's go opens the
 	// deploy page (1 AP, as the server charges), whose start sends CreateStage with her UID: the
@@ -121,7 +121,7 @@ public class ArenaJobTests : IDisposable
 		Assert.Equal("8.5", player.userData["AP"].ToString());
 	}
 
-	// Job 56, the dungeon's battle: an open zone's go button opens the team list (a member whose
+	// The dungeon's battle: an open zone's go button opens the team list (a member whose
 	// main unit reaches the zone's level); an empty team is refused with the game's message; the
 	// second team tab shows that team, and go commits it and enters the zone (EnterDungeon): the
 	// battle starts with that team and its time limit (UpdatePlayerEndTime). Won (auto battle), its
@@ -176,7 +176,7 @@ public class ArenaJobTests : IDisposable
 		return page;
 	}
 
-	// Job 56, resumed: a dungeon battle left by quitting the program (saved after its setup) is
+	// Resumed: a dungeon battle left by quitting the program (saved after its setup) is
 	// taken up again at the next sign-in on that device, with its team, as a quest battle is.
 	[Fact]
 	public void DungeonBattleQuitMidwayResumesAtTheNextSignIn()
@@ -196,7 +196,7 @@ public class ArenaJobTests : IDisposable
 		Assert.Equal(new[] { 0, 2002 }, new SortedSet<int>(team));
 	}
 
-	// Job 57: the guild's GVG tab starts the arena (scene GuildArena: EnterGuildArena, then the
+	// The guild's GVG tab starts the arena (scene GuildArena: EnterGuildArena, then the
 	// round's state polled): both sides and the defence show. Repairing with the first team adds
 	// to the castle; the third team is still cooling down, so choosing it offers to buy the
 	// cool-down off (ResetArenaTeamCD), after which it repairs too. A chat line is posted; an
@@ -253,7 +253,7 @@ public class ArenaJobTests : IDisposable
 		Until("homepage/Marquee0:", 400);
 	}
 
-	// Job 57, the round's results, defence and the round's end: the GVG page's reward button opens
+	// The round's results, defence and the round's end: the GVG page's reward button opens
 	// the round's results (the configured page) in the home page's web view; an enemy waits at the
 	// castle (the page counts him); defending with the first team fights him on the arena's map
 	// (ToFaceGuildAttack, then CreateStage) and a retreat comes back to the arena; with nobody left

@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 using static HostSteps;
 
-// Issue 18, the developer tools reached from the start: battle recording and playback (the
+// The developer tools reached from the start: battle recording and playback (the
 // Stage scene's SceneController with its inspector switches recording/playback, set through the
 // host's "set" as the scene file would), the title's test download, the lobby's address field with
 // the test page, and the story's log.

@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 using static HostSteps;
 
-// Issue 18, the developer tools, played from the editor (the host's --scene): the stage editor
+// The developer tools, played from the editor (the host's --scene): the stage editor
 // (scene StagePreview, StagePreviewMode) and the story editor (EventEditor with its EventMode2
 // preview) read and write the editor's project folder (Application.dataPath), here a temp copy of
 // Resources with empty decor, music and story folders.

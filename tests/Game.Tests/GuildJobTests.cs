@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using static HostSteps;
 
-// The guild jobs (issue 17) from the start: the host's scene table against the server stand-in,
+// The guild jobs from the start: the host's scene table against the server stand-in,
 // in-process, up to the lobby, then the guild pages as a player clicks them. The sign-in account
 // (stubs/GHome/ghome.json, 10001) gets the seeded player 20001's record without a guild; the
 // seeded guilds are Oakhall (G1, asks its officers) and Riverwatch (G2, anyone may join), both
@@ -49,7 +49,7 @@ public class GuildJobTests : IDisposable
 		Clean(server, data, resources);
 	}
 
-	// Job 51: an empty name and a taken name are refused with the game's messages; a free name
+	// An empty name and a taken name are refused with the game's messages; a free name
 	// goes on to the emblem picker, and the picked unit's emblem founds the guild: the player
 	// leads it, pays the fee and sees its info page.
 	[Fact]
@@ -79,7 +79,7 @@ public class GuildJobTests : IDisposable
 		Until("dungeonObj(Clone)/progressNum: 50000", 300);
 	}
 
-	// Job 52: the invitations list both inviting guilds (a search by name keeps one); declining
+	// The invitations list both inviting guilds (a search by name keeps one); declining
 	// them all empties it on the server. In the guild list, asking to join the guild that vets its
 	// members leaves a request with it; the guild that takes anyone, found by a search by part of
 	// its name, takes the player at once and shows its info page.
@@ -133,7 +133,7 @@ public class GuildJobTests : IDisposable
 		Assert.Equal("G2", (string)player.userData["guildID"]);
 	}
 
-	// Job 53: the president writes his self-introduction on his own member card, and makes a
+	// The president writes his self-introduction on his own member card, and makes a
 	// member vice-president through the manage dialog; in the applications, agreeing to an applicant who has joined another guild since
 	// shows the game's message, and agreeing to one without a guild takes him in.
 	[Fact]
@@ -198,7 +198,7 @@ public class GuildJobTests : IDisposable
 		Assert.Equal("president", (string)server.Players.Get("20002").userData["guildJob"]);
 	}
 
-	// Job 54: the president edits the notice board on the info page and the guild keeps it, and
+	// The president edits the notice board on the info page and the guild keeps it, and
 	// changes the guild's emblem; on the board (the chat tab) an empty post is refused with the game's message, a post is kept
 	// and listed.
 	[Fact]
@@ -243,7 +243,7 @@ public class GuildJobTests : IDisposable
 		Assert.Single(System.Text.RegularExpressions.Regex.Matches(board, "MsgLabel: Meet at the gate\n"));
 	}
 
-	// Job 55: the buildings list and filter by type; using the gift building gives its gold once
+	// The buildings list and filter by type; using the gift building gives its gold once
 	// (a second use is refused with the game's message); donating the most gold to another
 	// building is taken from the player.
 	[Fact]
@@ -277,7 +277,7 @@ public class GuildJobTests : IDisposable
 		Assert.True((int)player.userData["gold"] < 1100);
 	}
 
-	// Job 56: the dungeon tab lists the guild's zones; the damage ranking (highest first), the
+	// The dungeon tab lists the guild's zones; the damage ranking (highest first), the
 	// booty left per zone with the members waiting for one, and the booty handed out come from
 	// the guild. Going into a zone below the level the design asks is refused with the game's
 	// message; the president reopens the closed zone at the guild's cost.

@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 using static HostSteps;
 
-// The item jobs (issue 12) as a player runs them: the host's scene table from scene 0 to the
+// The item jobs as a player runs them: the host's scene table from scene 0 to the
 // lobby against the server stand-in in-process, then the bottom bar's items, spellbook and gift
 // buttons. The account is the sign-in SDK's 10001 with an avatar; what it owns is set here.
 public class ItemJobTests : IDisposable

@@ -7,7 +7,7 @@ using UnityEngine;
 using Xunit;
 using static HostSteps;
 
-// Issue 18, the older lobby (scene "Base", LobbyMode): it needs the configuration, the tables and
+// The older lobby (scene "Base", LobbyMode): it needs the configuration, the tables and
 // the sign-in that scene 0 makes, so the player signs in from the start and the host then loads
 // "Base" (as the editor plays that scene). LobbyMode.Enter logs in again from userDataCache and
 // fetches the user data itself. The sign-in account (10001) is given player 20001's record.

@@ -7,7 +7,7 @@ using UnityEngine;
 using Xunit;
 using static HostSteps;
 
-// The lobby's housekeeping jobs (issue 9) from the start: the host's scene table against the
+// The lobby's housekeeping jobs from the start: the host's scene table against the
 // server stand-in, in-process, up to the lobby; then the lobby's pages as a player clicks them.
 // The sign-in account (stubs/GHome/ghome.json, 10001) is given the seeded lobby player 20090's
 // record (two potions, one gem, 3.5 AP, two notices and a queue of events).
@@ -46,7 +46,7 @@ public class LobbyJobTests : IDisposable
 		Clean(server, data, resources);
 	}
 
-	// Jobs 9 and 10: the lobby shows each notice until it is closed (and clears it on the
+	// The lobby shows each notice until it is closed (and clears it on the
 	// server), the marquee and banners from the configuration, then runs the event queue: the
 	// login calendar (28 days and the bonus; today, the player's third day, marked), the area's
 	// completion, the story, and commits them: the day's reward (200 gold) is given.
@@ -88,7 +88,7 @@ public class LobbyJobTests : IDisposable
 		Assert.Equal(3200, (int)player.userData["gold"]);
 	}
 
-	// Job 12: a potion fills the AP and is spent; with full AP the next one is refused with the
+	// A potion fills the AP and is spent; with full AP the next one is refused with the
 	// game's message and the AP stays.
 	[Fact]
 	public void APPotionFillsTheAPOnceThenFullAPIsRefused()
@@ -116,7 +116,7 @@ public class LobbyJobTests : IDisposable
 		Assert.Equal(1, (int)player.userData["gem"]);
 	}
 
-	// Job 11: the list shows every theme; an owned one can be switched to (the lobby takes its
+	// The list shows every theme; an owned one can be switched to (the lobby takes its
 	// scene and id), one not obtained keeps the button off with the game's caption.
 	[Fact]
 	public void AnOwnedThemeIsChangedToAndOneNotObtainedCannotBe()
@@ -142,7 +142,7 @@ public class LobbyJobTests : IDisposable
 		Assert.Equal(1, (int)player.userData["lobbyID"]);
 	}
 
-	// Job 13: a gift code gives its gems once (the second try and an empty code get the game's
+	// A gift code gives its gems once (the second try and an empty code get the game's
 	// messages); the name changes, a taken name is refused; push off is sent to the server.
 	[Fact]
 	public void GiftCodeNameAndPushSettingsReachTheServer()
@@ -188,7 +188,7 @@ public class LobbyJobTests : IDisposable
 		Assert.Equal("", (string)push["PushID"]);
 	}
 
-	// Job 5: the settings page shows a transfer code; at the title a wrong code gets the game's
+	// The settings page shows a transfer code; at the title a wrong code gets the game's
 	// message, the right one moves the device to the account.
 	[Fact]
 	public void ATransferCodeFromTheSettingsMovesTheAccountAtTheTitle()
@@ -218,7 +218,7 @@ public class LobbyJobTests : IDisposable
 		Assert.Equal("10001", ClientData.instance.LocalDataCache.seqID);
 	}
 
-	// Job 9: the community and guild buttons, a web banner's "more" and the full-version button
+	// The community and guild buttons, a web banner's "more" and the full-version button
 	// open their pages in the web views (with the UID where the address asks for it); the banners
 	// rotate and bounce at the end; a web banner's picture does nothing, an in-game one opens its page.
 	[Fact]
@@ -257,7 +257,7 @@ public class LobbyJobTests : IDisposable
 		Assert.False(home.gameObject.activeSelf);
 	}
 
-	// Job 13: the volume sliders play at once and are kept (as whole percents, rounded down) when
+	// The volume sliders play at once and are kept (as whole percents, rounded down) when
 	// saved; random allies switch off; downloading all data asks first and says when done; the
 	// library opens in place of the settings.
 	[Fact]

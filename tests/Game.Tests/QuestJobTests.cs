@@ -6,7 +6,7 @@ using static HostSteps;
 
 public class QuestJobTests
 {
-	// Job 6, the tutorial battle: a device without local data takes the prologue from scene 0 into
+	// The tutorial battle: a device without local data takes the prologue from scene 0 into
 	// the Stage scene, without any user data; the tutorial's own units face the enemies, the enemy
 	// turn moves them, and retreating (which the tutorial commits nowhere) ends back in "Op".
 	[Fact]
@@ -38,7 +38,7 @@ public class QuestJobTests
 		});
 	}
 
-	// Jobs 41-44 from the lobby (the sign-in account 10001 is given 20001's record): the home
+	// From the lobby (the sign-in account 10001 is given 20001's record): the home
 	// page's quest button opens the quest page; an area card enters its stages; a stage card, go,
 	// the deploy page's start makes the CreateStage call and the battle scene loads (AP charged
 	// once through ConfirmCreateStage); the menu's unlock uses one auto-battle scroll and turns
@@ -72,7 +72,7 @@ public class QuestJobTests
 		});
 	}
 
-	// Job 45, a win: stage 1-3 (one weak enemy, won by wiping the enemies, as its condition says;
+	// A win: stage 1-3 (one weak enemy, won by wiping the enemies, as its condition says;
 	// its cells strewn with the stage's chests, 10 gold each) played with auto battle from the
 	// lobby: the units that step on a chest open it (CheckChest); the clear panel, then the result
 	// screen (the stage's gold, its reward, the opened chests, the team's exp), whose continue
@@ -129,7 +129,7 @@ public class QuestJobTests
 		});
 	}
 
-	// Job 45, a loss, retry, close and retreat: in stage 1-3's only turn a unit 2002 uses its skill
+	// A loss, retry, close and retreat: in stage 1-3's only turn a unit 2002 uses its skill
 	// by hand from its button on the enemy, the total-buff view lists the buffs, and ending the
 	// turn without the kill loses it (the turn limit); Retry commits the loss as a retry and
 	// restarts the stage in place (the server keeps it; saved again); lost again, Close hides the
@@ -176,7 +176,7 @@ public class QuestJobTests
 		});
 	}
 
-	// Job 43, resume: a battle left by quitting the program (saved after its setup) is taken up
+	// Resume: a battle left by quitting the program (saved after its setup) is taken up
 	// again at the next sign-in: the title finds the save, checks it against the stage the server
 	// still holds (in the user data), and opens the battle where it was; its AP is charged once.
 	// Lost there and retried, the avatar attacks by hand (a tap on the enemy: her fixed attack)
@@ -217,7 +217,7 @@ public class QuestJobTests
 		});
 	}
 
-	// Job 42, a helper: stage 1-4 has a helper's slot, so the start asks for a random ally
+	// A helper: stage 1-4 has a helper's slot, so the start asks for a random ally
 	// (RandomAlly), who arrives on turn 2; surviving two turns (the stage's own win condition)
 	// wins it, and after the result screen the game offers the helper, not a friend, a friend
 	// request: Send (AddFriendPanel.Send, the Invite call) shows the game's message, and OK
@@ -254,7 +254,7 @@ public class QuestJobTests
 		});
 	}
 
-	// Job 42, a friend as the helper: on stage 1-4's deploy page the helper's slot opens the ally
+	// A friend as the helper: on stage 1-4's deploy page the helper's slot opens the ally
 	// choice, which lists the friends (their data fetched); a friend's card picks that friend's
 	// leader and goes back; the start sends the helper's unit with the team (CreateStage), asks
 	// for no random ally, and the helper stands on the field from the first turn.
@@ -338,7 +338,7 @@ public class QuestJobTests
 		Assert.True(EngineHost.RunUntil(() => enemy.HP < hp && unit.IsActived, 600), "the enemy's HP did not drop");
 	}
 
-	// Job 42, the supply: the deploy page's info button opens and closes the stage's info (its map
+	// The supply: the deploy page's info button opens and closes the stage's info (its map
 	// cells, the three team slots numbered, and the team); a team unit carries skill 5, of which the
 	// player has 1 (under the 10 the deploy page checks for; the avatar's in her second slot, the
 	// first holding her fixed attack); the deploy page's supply button offers 9 more at the shop's price

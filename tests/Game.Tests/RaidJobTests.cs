@@ -10,7 +10,7 @@ using UnityEngine;
 using Xunit;
 using static HostSteps;
 
-// The raid jobs (issue 16) from the start: the host's scene table against the server stand-in
+// The raid jobs from the start: the host's scene table against the server stand-in
 // (with its raid room channel), in-process, up to the lobby's raid page. The sign-in account
 // (10001) is given the seeded player 20002's record (Mira: 1200 raid points, 9.5 AP, no gems).
 // The second member of a room is a plain TCP client on the room channel (the wire format at the
@@ -60,7 +60,7 @@ public class RaidJobTests : IDisposable
 		return Until("raidwaitingpage/QuestNameLabel: Raid: Stone Golem\\n(#");
 	}
 
-	// Job 47: a boss that costs more AP than the player has is refused with the game's message;
+	// A boss that costs more AP than the player has is refused with the game's message;
 	// the other makes a room with its description, which the page enters over the room channel;
 	// a second player sees it in the search list and joins (the host's room gets the member);
 	// a room number that does not exist gets the game's message.
@@ -99,7 +99,7 @@ public class RaidJobTests : IDisposable
 		Until("message/Message: Connect raid fail: error_RoomNotFound");
 	}
 
-	// Job 48: in the waiting room a chat line goes to every member over the room channel, an
+	// In the waiting room a chat line goes to every member over the room channel, an
 	// empty one is refused; the start needs four members; a buff bought without gems is refused,
 	// with gems it is charged and lasts its time.
 	[Fact]
@@ -148,7 +148,7 @@ public class RaidJobTests : IDisposable
 		Assert.InRange(left.TotalSeconds, 7000, 7200);
 	}
 
-	// Job 50: the raid page opens on the raid info: the player's raid points and rank among the
+	// The raid page opens on the raid info: the player's raid points and rank among the
 	// players with points (seeded: 20005 has more, 20002 as many, 20003 fewer); a player
 	// without raid points has no rank yet.
 	[Fact]
@@ -164,7 +164,7 @@ public class RaidJobTests : IDisposable
 		Until("raidinfopage/Buff2/BuffNameLabel: Ability boost");
 	}
 
-	// Job 48: a tap on a unit in the waiting room's list makes it the member's unit for the room
+	// A tap on a unit in the waiting room's list makes it the member's unit for the room
 	// (a unit the server no longer holds is refused with the game's message); a second member's
 	// choice, told over the room channel, draws both members' cards; the host selects the other
 	// member's card and kicks it out: the kick goes to the room and the host is told.
@@ -201,7 +201,7 @@ public class RaidJobTests : IDisposable
 		Until("message/Message: Kick out user: Tobi");
 	}
 
-	// Job 48, the other side of a kick: the player joined another's room from the list; the host
+	// The other side of a kick: the player joined another's room from the list; the host
 	// kicks the player out: the player is told, leaves the room channel (the server drops it from
 	// the room) and its game goes back from the waiting room to the raid page (its search tab).
 	[Fact]
@@ -224,7 +224,7 @@ public class RaidJobTests : IDisposable
 		Until("raidsearchpage/DiffLabel: Easy");
 	}
 
-	// Job 49: with four members (three peers on the room channel) the host's start goes to the
+	// With four members (three peers on the room channel) the host's start goes to the
 	// room with the battle's seed, and the host enters the raid battle in the Stage scene with
 	// the four members' units; each member reports it has loaded, then the host's turn runs on
 	// its timer; a message button sends its message to the room; a member who leaves has its
@@ -267,7 +267,7 @@ public class RaidJobTests : IDisposable
 		Assert.DoesNotContain(SceneController.GetInstance().Units, u => u.ownerUID == "20003" && u.aiTakeOver);
 	}
 
-	// Job 49, a lost raid battle: the host is offered to continue; the first continue costs the
+	// A lost raid battle: the host is offered to continue; the first continue costs the
 	// continue price in gems (5), the members are told to retry and the battle starts again; the
 	// second costs twice that, which the player no longer has: the game's message, the members
 	// are told no retry, the lost battle ends and the player is back at the lobby's home page.
@@ -297,7 +297,7 @@ public class RaidJobTests : IDisposable
 		Assert.DoesNotContain("raidwaitingpage/", lobby);
 	}
 
-	// Job 49, a won raid battle: once the enemies have fallen the battle's result is shown (the
+	// A won raid battle: once the enemies have fallen the battle's result is shown (the
 	// experience each unit gets, the gold); continue takes the player back to the lobby's home
 	// page, the waiting room closed.
 	[Fact]
@@ -320,7 +320,7 @@ public class RaidJobTests : IDisposable
 		Assert.DoesNotContain("raidwaitingpage/", lobby);
 	}
 
-	// Issue 18, the older lobby's raid panel (scene "Base"): its icon sets the panel on the raid
+	// The older lobby's raid panel (scene "Base"): its icon sets the panel on the raid
 	// stage suited to the player; the panel creates a room, a second member joins over the room
 	// channel; the host's start creates and starts the stage, tells the room the battle's
 	// settings and enters the Stage scene with both members' units.
@@ -352,7 +352,7 @@ public class RaidJobTests : IDisposable
 		Assert.Equal((int)sets["randTableSeed"], QuestPassData.multiData.randTableSeed);
 	}
 
-	// Issue 16, the older lobby's raid panel as a member: the player joins a host's room from the
+	// The older lobby's raid panel as a member: the player joins a host's room from the
 	// list; the host (a peer) creates the stage for the room and tells the room the battle's
 	// settings; the member's game enters the Stage, the server confirms the room's stage for it
 	// (its AP charged) and the unit panels name both members.
@@ -400,7 +400,7 @@ public class RaidJobTests : IDisposable
 		Assert.DoesNotContain("MsgBox/Message:", GameHost.Screen());
 	}
 
-	// Issue 16, two games in one raid battle: this game (the host) makes the room, a second game
+	// Two games in one raid battle: this game (the host) makes the room, a second game
 	// (a host process of its own, signed in as Tobi) finds it in the list and joins; both pick
 	// their units (two channel peers fill the room and leave as the battle starts: the AI runs
 	// their units). The host moves its unit and ends its action: the second game shows the same

@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 using static HostSteps;
 
-// The gacha and shop jobs (issue 13) as a player runs them: the host's scene table from scene 0 to
+// The gacha and shop jobs as a player runs them: the host's scene table from scene 0 to
 // the lobby against the server stand-in in-process, then the bottom bar's gacha and shop buttons,
 // the shop's tabs and the club button. The account is the sign-in SDK's 10001 with an avatar.
 public class ShopJobTests : IDisposable

@@ -9,7 +9,7 @@ using UnityEngine;
 using Xunit;
 using static HostSteps;
 
-// The social jobs (issue 14) from the start: the host's scene table against the server stand-in,
+// The social jobs from the start: the host's scene table against the server stand-in,
 // in-process, up to the lobby, then the SNS page's tabs as a player clicks them: friend requests
 // and the friend list (ManageFriendsPage), search and requests (SearchFriendsPage), the chat
 // rooms (ChatRoomPage). The sign-in account (stubs/GHome/ghome.json, 10001) is given the seeded
@@ -53,7 +53,7 @@ public class SocialJobTests : IDisposable
 		Clean(server, data, resources);
 	}
 
-	// Job 38: two players ask; the requests tab lists them with their messages. Accepting one makes
+	// Two players ask; the requests tab lists them with their messages. Accepting one makes
 	// both friends; with the list full the game's own message says so and the request stays;
 	// rejecting empties the tab, and Reject All on an empty tab only warns. The friends tab lists
 	// the new friend, whose delete (after the question) empties both players' lists.
@@ -98,7 +98,7 @@ public class SocialJobTests : IDisposable
 		Assert.Equal("[]", server.Players.Get("20003").userData["friends"].ToJsonString());
 	}
 
-	// Job 39: the search tab suggests players and shows the player's own ID and invite code; a
+	// The search tab suggests players and shows the player's own ID and invite code; a
 	// public ID finds its player, whose card asks for friendship; a second request waits for the
 	// first, an unknown ID shows the game's empty result, and a chat post's card asks too.
 	[Fact]
@@ -145,7 +145,7 @@ public class SocialJobTests : IDisposable
 		Assert.Single(Check("20002"));
 	}
 
-	// Job 40: room 1's posts on opening; another room through the room dialog shows its own
+	// Room 1's posts on opening; another room through the room dialog shows its own
 	// posts and is kept by the server; a post appears in the room, an empty one (right after) is
 	// refused with the game's own reasons, and a room out of range falls back to the own room.
 	[Fact]
@@ -181,7 +181,7 @@ public class SocialJobTests : IDisposable
 		Assert.Equal(2, (int)record["room"]);
 	}
 
-	// Job 39 from the guild: a member card's befriend button asks its member (with the typed
+	// From the guild: a member card's befriend button asks its member (with the typed
 	// note), a second request waits for the first, a friend is told so, and the own card has no
 	// such button.
 	[Fact]
@@ -215,7 +215,7 @@ public class SocialJobTests : IDisposable
 		Assert.Empty(Check("20002"));
 	}
 
-	// Job 40 in the older lobby: the chat board's room dialog (ChangeRoomPanel) shows the current
+	// In the older lobby: the chat board's room dialog (ChangeRoomPanel) shows the current
 	// room, moves to the typed one (its posts, kept by the server), and a room out of range shows
 	// the server's refusal, the room unchanged.
 	[Fact]

@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using static HostSteps;
 
-// Issue 18 from the start: the host's scene table against the server stand-in, in-process, up to
+// From the start: the host's scene table against the server stand-in, in-process, up to
 // the lobby. The sign-in account (stubs/GHome/ghome.json, 10001) is given the seeded player
 // 20001's record (a level-5 knight, the twin knights 2001 and 2002, weapons), with no title
 // received yet.
@@ -60,7 +60,7 @@ public class TitleJobTests : IDisposable
 		EngineHost.Step(20);
 	}
 
-	// Job 58: a title whose condition the record meets (a level-5 knight) is received (its gem
+	// A title whose condition the record meets (a level-5 knight) is received (its gem
 	// goes to the gift box), worn, and taken off again; one whose quest is not cleared stays undone.
 	[Fact]
 	public void AMetTitleIsReceivedThenWornAndTakenOff()
@@ -131,7 +131,7 @@ public class TitleJobTests : IDisposable
 		Run("click ____GameObject/GmConsole/SendButton");
 	}
 
-	// Job 59: lines typed in the GM console run the weapon commands: the list prints; a lock and
+	// Lines typed in the GM console run the weapon commands: the list prints; a lock and
 	// the exp command change the weapon on the server and print it anew; a missing argument
 	// prints the command's own message and an unknown word is named.
 	[Fact]

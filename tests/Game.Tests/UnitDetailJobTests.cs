@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using static HostSteps;
 
-// Issue 10 job 17 from the start: the unit library (its sort page) and a unit's detail page
+// From the start: the unit library (its sort page) and a unit's detail page
 // opened from it (next/previous through the sorted library, the passive skill's and the class's
 // info, the model). The sign-in account (10001) is given the seeded player 20001's avatar and
 // units, so it reaches the lobby directly.

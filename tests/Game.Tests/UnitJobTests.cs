@@ -8,7 +8,7 @@ using UnityEngine;
 using Xunit;
 using static HostSteps;
 
-// The unit jobs (issue 10) from the start: the host's scene table against the server stand-in,
+// The unit jobs from the start: the host's scene table against the server stand-in,
 // in-process, up to the lobby; then the lobby's own unit calls (BaseLobbyMode) as its pages make
 // them. The sign-in account (stubs/GHome/ghome.json, 10001) is given the seeded player 20001's
 // avatar and units, so it reaches the lobby directly.
@@ -45,12 +45,12 @@ public class UnitJobTests : IDisposable
 	static UserDataObject User { get { return ClientData.instance.UserData; } }
 
 	// From the lobby, as its pages make the calls:
-	// job 22: the bottom bar's friend-limit and unit-limit buttons buy 5 more for 5 gems each;
+	// The bottom bar's friend-limit and unit-limit buttons buy 5 more for 5 gems each;
 	//   once the gems are gone the game's own message says so and nothing changes;
-	// job 15: a team change is only flagged by the team page; the lobby's watchdog commits it. A
+	// A team change is only flagged by the team page; the lobby's watchdog commits it. A
 	//   refused commit (a unit the player does not own) leaves the committed-team cache as it was,
 	//   so the lobby still sees the team as needing a commit;
-	// jobs 16, 18, 19: locking answers the whole user data; an exp book raises one unit's exp, a
+	// Locking answers the whole user data; an exp book raises one unit's exp, a
 	//   break-limit key its limit; using more items than held shows the game's own message.
 	[Fact]
 	public void LobbyUnitJobs()
@@ -138,7 +138,7 @@ public class UnitJobTests : IDisposable
 
 	const string Frame = "____GameObject/UIFrame/";
 
-	// Job 16 from the bottom bar: the dismiss list refuses an empty choice with the game's own
+	// From the bottom bar: the dismiss list refuses an empty choice with the game's own
 	// message, then dismisses the two chosen units after its two confirmations; the lock list
 	// locks two chosen units and unlocks one of them again.
 	[Fact]
@@ -178,7 +178,7 @@ public class UnitJobTests : IDisposable
 		Assert.True(ClientData.instance.GetUnit(2002).locked);
 	}
 
-	// Job 18 from the backpack: an exp book opens the unit list, a unit opens the upgrade page;
+	// From the backpack: an exp book opens the unit list, a unit opens the upgrade page;
 	// the amount stops at the books held, and the commit spends the chosen books on that unit.
 	[Fact]
 	public void ExpBooksLevelAUnitFromTheBackpack()
@@ -208,7 +208,7 @@ public class UnitJobTests : IDisposable
 		Assert.Equal(1, ClientData.instance.GetItemNum(14));
 	}
 
-	// Job 19 from the backpack: a key that fits no unit (item 24: rarity 5, element 5) says so; a
+	// From the backpack: a key that fits no unit (item 24: rarity 5, element 5) says so; a
 	// key that fits (item 23: rarity 1 and element 2, and unit 4002 by name) lists the units it
 	// fits, refuses a break with no unit chosen, and breaks the chosen units' limits one key each.
 	[Fact]
@@ -249,7 +249,7 @@ public class UnitJobTests : IDisposable
 		EngineHost.Step(120);
 	}
 
-	// Job 21 from the backpack: a skill's equip button lists the units that can take it; a slot
+	// From the backpack: a skill's equip button lists the units that can take it; a slot
 	// tapped before a unit is chosen is locked and sends nothing; a unit, then its slot, equips
 	// the skill there, and the unit drops out of the list.
 	[Fact]
@@ -273,7 +273,7 @@ public class UnitJobTests : IDisposable
 		Assert.Contains("\"skill1\":4", Unit(2001));
 	}
 
-	// Job 20 from the library: a unit's detail page opens the promotion page with its conditions;
+	// From the library: a unit's detail page opens the promotion page with its conditions;
 	// promoting into a unit the player already owns shows the game's own message and changes
 	// nothing; 2002 one short of the page's 4 of item 17 is refused likewise; with them it turns
 	// into 2003 for all the page lists.
@@ -328,7 +328,7 @@ public class UnitJobTests : IDisposable
 		Assert.NotNull(Unit(2003));
 	}
 
-	// Job 15 from the bottom bar: a slot of the team strip opens the member list; a unit tapped
+	// From the bottom bar: a slot of the team strip opens the member list; a unit tapped
 	// there joins the team in that slot and the lobby commits it; another tab edits another team;
 	// removing a team's only member is refused with the game's own message, and nothing changes.
 	[Fact]
@@ -358,7 +358,7 @@ public class UnitJobTests : IDisposable
 		Assert.Equal(new List<int> { 0, 2002, 2001 }, User.GetTeamList(0));
 	}
 
-	// Job 15, the guild's teams: the page opens on the GvG team, whose change is sent at once;
+	// The guild's teams: the page opens on the GvG team, whose change is sent at once;
 	// its mode button switches to the GvE team, whose change the lobby's watchdog sends; each
 	// team keeps its own members.
 	[Fact]
@@ -386,7 +386,7 @@ public class UnitJobTests : IDisposable
 		Assert.Equal(new List<int> { 0, 3003 }, User.GetKnightGVGTeamList(0));
 	}
 
-	// Issue 11, equip from the unit's detail page: a long press on a team card opens the unit's
+	// Equip from the unit's detail page: a long press on a team card opens the unit's
 	// details; its weapon button lists the weapons the unit can take; equip with none chosen sends
 	// nothing; a chosen weapon goes on the unit (and is its selected one), then the details return.
 	[Fact]

@@ -9,7 +9,7 @@ using UnityEngine;
 using Xunit;
 using static HostSteps;
 
-// The weapon jobs (issue 11) through WeaponSystem as the pages call it, against the game server
+// The weapon jobs through WeaponSystem as the pages call it, against the game server
 // stand-in: the client's own checks, the call, and the local patch of UserData agreeing with the
 // server's record. The player is the seeded 20001 (Data/Players.json) with the shipped tables.
 public class WeaponJobTests : IDisposable
