@@ -306,10 +306,7 @@ public class KnightGuildArena
         // This check runs before any request is sent. A team still cooling down is rejected
         // locally with the "GVGTeamCoolDown" caption key.
         if(!CheckTeamCanUse(team)) {
-            ClientMsgObject cmObj = new ClientMsgObject();
-            cmObj.msg = "GVGTeamCoolDown";
-            cmObj.SetShowMsgAct();
-            kgao.Done(cmObj);
+            kgao.Done(ShowMsgObject("GVGTeamCoolDown"));
             yield break;
         }
 
@@ -437,10 +434,7 @@ public class KnightGuildArena
     public IEnumerator AttackEnemyGuild(KnightGuildArenaResponseObject kgao, int team)
     {
         if(!CheckTeamCanUse(team)) {
-            ClientMsgObject cmObj = new ClientMsgObject();
-            cmObj.msg = "GVGTeamCoolDown";
-            cmObj.SetShowMsgAct();
-            kgao.Done(cmObj);
+            kgao.Done(ShowMsgObject("GVGTeamCoolDown"));
             yield break;
         }
 
@@ -482,10 +476,7 @@ public class KnightGuildArena
     public IEnumerator RepairCastle(KnightGuildArenaResponseObject kgao, int team)
     {
         if(!CheckTeamCanUse(team)) {
-            ClientMsgObject cmObj = new ClientMsgObject();
-            cmObj.msg = "GVGTeamCoolDown";
-            cmObj.SetShowMsgAct();
-            kgao.Done(cmObj);
+            kgao.Done(ShowMsgObject("GVGTeamCoolDown"));
             yield break;
         }
 
