@@ -541,8 +541,6 @@ public class PurchaseThingsPage : UIFramePage
 		
 		Debug.Log( "openlist stop" );
 		if( needConntectPage ) BaseLobbyMode.instance.CloseConnectingPage();
-		
-		openListLock = false;
 		}
 		finally
 		{
