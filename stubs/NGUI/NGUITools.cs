@@ -43,12 +43,6 @@ static public class NGUITools
 	/// <summary>The first enabled camera in the scene whose culling mask draws the layer, or null.</summary>
 	static public Camera FindCameraForLayer (int layer)
 	{
-		foreach (GameObject go in EngineHost.LiveObjects())
-		{
-			if (!go.activeInHierarchy) continue;
-			Camera c = go.GetComponent<Camera>();
-			if (c != null && c.enabled && (c.cullingMask & (1 << layer)) != 0) return c;
-		}
-		return null;
+		return Camera.First(c => (c.cullingMask & (1 << layer)) != 0);
 	}
 }

@@ -10,18 +10,18 @@ namespace UnityEngine
 		public int cullingMask = -1;
 		public Rect rect = new Rect(0f, 0f, 1f, 1f);
 
-		public static Camera main
+		public static Camera main { get { return First(c => true); } }
+
+		/// <summary>The first enabled camera of an active object in the scene that matches, or null.</summary>
+		internal static Camera First(System.Func<Camera, bool> match)
 		{
-			get
+			foreach (GameObject go in EngineHost.LiveObjects())
 			{
-				foreach (GameObject go in EngineHost.LiveObjects())
-				{
-					if (!go.activeInHierarchy) continue;
-					Camera c = go.GetComponent<Camera>();
-					if (c != null && c.enabled) return c;
-				}
-				return null;
+				if (!go.activeInHierarchy) continue;
+				Camera c = go.GetComponent<Camera>();
+				if (c != null && c.enabled && match(c)) return c;
 			}
+			return null;
 		}
 
 		public int pixelWidth { get { return Mathf.RoundToInt(Screen.width * rect.width); } }
