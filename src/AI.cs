@@ -1001,8 +1001,8 @@ public class AI
 			lastAVGComboCount = aiVictimComboed;
 			lastAVGComboDestC = pos;
 			// The fallback branch sets the chosen skill and target only while no preferred
-			// cell has been found.
-			if (bestAVGComboDestC < 0)
+			// cell counts as found (the move choice below counts index 0 as none).
+			if (bestAVGComboDestC <= 0)
 			{
 				bestSkill = cellSkill;
 				skillTargetPos = cellTarget;
@@ -1011,11 +1011,11 @@ public class AI
 
 		}
 		
-		if (bestAVGComboDestC >= 0)
+		if (bestAVGComboDestC > 0)
 		{
 		        currentNote.moveTo = moveCell[bestAVGComboDestC].pos;
 		}
-		else if (lastAVGComboDestC >= 0)
+		else if (lastAVGComboDestC > 0)
 		{
 		        currentNote.moveTo = moveCell[lastAVGComboDestC].pos;
 		}
