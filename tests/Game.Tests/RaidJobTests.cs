@@ -428,6 +428,7 @@ public class RaidJobTests : IDisposable
 			tobi.Do("click " + Frame + "raidpage/SearchTab");
 			tobi.Until("RaidCardPrefab(Clone)/RoomInfoLabel: Two games");
 			tobi.Do("click " + Frame + "raidsearchpage/TheGrid/RaidCardPrefab(Clone)");
+			tobi.Until(Frame + "raidwaitingpage/CharTab");
 			tobi.Do("click " + Frame + "raidwaitingpage/CharTab");
 			tobi.Until("ChooseCharPage/TheGrid/000000/NameLabel: Tobi");
 			tobi.Do("click " + Frame + "raidwaitingpage/ChooseCharPage/TheGrid/000000");
