@@ -1000,13 +1000,10 @@ public class AI
 			lastMinComboCount = potentialComboAVGCount;
 			lastAVGComboCount = aiVictimComboed;
 			lastAVGComboDestC = pos;
-			// The fallback branch sets the chosen skill and target only while no preferred
-			// cell counts as found (the move choice below counts index 0 as none).
-			if (bestAVGComboDestC <= 0)
-			{
-				bestSkill = cellSkill;
-				skillTargetPos = cellTarget;
-			}
+			// The fallback branch also overwrites the chosen skill and target. The skill and
+			// target left in the note come from whichever branch updated last.
+			bestSkill = cellSkill;
+			skillTargetPos = cellTarget;
 		}
 
 		}
