@@ -125,16 +125,9 @@ static class HostSteps
 	}
 
 	// After a battle, its result screens gone through (Continue, at most five) until the screen
-	// shows text (the first screen within frames); the screen then. A message the battle shows on
-	// its way (an enemy taking a chest) is answered as a player would.
+	// shows text (the first screen within frames); the screen then.
 	public static string PastResult(string text, int frames)
 	{
-		EngineHost.RunUntil(() =>
-		{
-			string screen = GameHost.Screen();
-			if (screen.Contains("StageMode/MsgBox/OKButton")) Run("click StageMode/MsgBox/OKButton");
-			return screen.Contains("UIBattleResultScene/ContinueButton");
-		}, frames);
 		Until("UIBattleResultScene/ContinueButton", frames);
 		for (int i = 0; i < 5 && !GameHost.Screen().Contains(text); i++)
 		{
