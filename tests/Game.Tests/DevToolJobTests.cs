@@ -36,8 +36,17 @@ public class DevToolJobTests
 			Assert.NotEmpty(activated);
 			Assert.Equal(new HashSet<string>(activated).Count, activated.Count);
 			Dictionary<int, string> recorded = Places();
-			// The win's result screens, through to the lobby.
-			PastResult("topstate/NameLabel", 900);
+			// The battle's end, through to the lobby: a win's result screens, or the loss window's
+			// Quit when the blows of the one turn (hit, block and damage rolled from the clock's seed)
+			// left the enemy standing.
+			if (SceneController.GetInstance().Units.Exists(u => u.Team != 0 && (int)u.HP > 0))
+			{
+				Until("stageFailWindow/QuitButton", 900);
+				Run("click StageMode/StageClearPanel/stageFailWindow/QuitButton");
+				Until("topstate/NameLabel", 900);
+			}
+			else
+				PastResult("topstate/NameLabel", 900);
 
 			// The scene's switches turned over for the next battle: the same stage (the lobby is back
 			// on its deploy page) played back.
