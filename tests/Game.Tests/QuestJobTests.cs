@@ -72,9 +72,11 @@ public class QuestJobTests
 		});
 	}
 
-	// A win: stage 1-3 (one weak enemy, won by wiping the enemies, as its condition says;
-	// its cells strewn with the stage's chests, 10 gold each) played with auto battle from the
-	// lobby: the units that step on a chest open it (CheckChest); the clear panel, then the result
+	// A win: stage 1-3 (one enemy, won by wiping the enemies, as its condition says; its free cells
+	// strewn with the stage's chests, 10 gold each) played with auto battle from the
+	// lobby, its enemy weakened to 1 HP first (a test's shortcut: the team's two blows only just
+	// beat its HP, and a blocked one loses the only turn): the units that step on a chest open it
+	// (CheckChest); the clear panel, then the result
 	// screen (the stage's gold, its reward, the opened chests, the team's exp), whose continue
 	// button shows the chest's item, then steps through to the end; Quit commits the win
 	// (CommitBattleResult, result "true", the opened count) and the lobby shows the gold with the
@@ -90,6 +92,7 @@ public class QuestJobTests
 			Login("topstate/NameLabel: Elin\n");
 			Deploy("#2");
 			Until("PanelInfomation/TurnCaption: 1/1", 600);
+			SceneController.GetInstance().Units.Find(u => u.Team != 0).HP = 1;
 			AutoBattle();
 			string result = Until("UIBattleResultScene/ContinueButton", 900);
 			Assert.Contains("UIBattleResultScene/IncommingGoldLabel: 120", result);
