@@ -44,6 +44,15 @@ public class GuildJobTests : IDisposable
 		Until(landing);
 	}
 
+	// A member of Oakhall (G1) in the job given, from its info page on to its tab.
+	void EnterOakhallAs(string job, string tab)
+	{
+		player.userData["guildID"] = "G1";
+		player.userData["guildJob"] = job;
+		Enter("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
+		Run("click " + Frame + "knightspage/tabBar/" + tab);
+	}
+
 	public void Dispose()
 	{
 		Clean(server, data, resources);
@@ -139,10 +148,7 @@ public class GuildJobTests : IDisposable
 	[Fact]
 	public void PresidentManagesMembersAndApplications()
 	{
-		player.userData["guildID"] = "G1";
-		player.userData["guildJob"] = "president";
-		Enter("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
-		Run("click " + Frame + "knightspage/tabBar/GroupTab");
+		EnterOakhallAs("president", "GroupTab");
 		string group = Frame + "knightsgroup/";
 		string screen = Until("nameLabel: Tobi(Member)", 200);
 		// The own card's edit button opens its field; the text submitted is the self-introduction.
@@ -187,10 +193,7 @@ public class GuildJobTests : IDisposable
 	[Fact]
 	public void VicePresidentCannotDemoteThePresident()
 	{
-		player.userData["guildID"] = "G1";
-		player.userData["guildJob"] = "vicePresident";
-		Enter("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
-		Run("click " + Frame + "knightspage/tabBar/GroupTab");
+		EnterOakhallAs("vicePresident", "GroupTab");
 		Run("click " + CardOf(Until("nameLabel: Mira(President)", 200), "Mira(President)"));
 		Until(Frame + "guildmanage/YesButton/YesStrLabel: Make member\n");
 		Run("click " + Frame + "guildmanage/YesButton");
@@ -249,11 +252,8 @@ public class GuildJobTests : IDisposable
 	[Fact]
 	public void BuildingsAreListedUsedAndDonatedTo()
 	{
-		player.userData["guildID"] = "G1";
-		player.userData["guildJob"] = "president";
 		player.userData["gold"] = 1000;
-		Enter("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
-		Run("click " + Frame + "knightspage/tabBar/BuildTab");
+		EnterOakhallAs("president", "BuildTab");
 		string build = Frame + "knightsbuild/";
 		Until("00000201/buildingNameLabel: Building_2", 200);
 		Run("click " + build + "tabGrid/010");
@@ -284,10 +284,7 @@ public class GuildJobTests : IDisposable
 	[Fact]
 	public void DungeonPagesAndReopeningAZone()
 	{
-		player.userData["guildID"] = "G1";
-		player.userData["guildJob"] = "president";
-		Enter("knightsinfo/achievementTitleLabel: Guild achievements: Oakhall");
-		Run("click " + Frame + "knightspage/tabBar/DungeonTab");
+		EnterOakhallAs("president", "DungeonTab");
 		string page = Frame + "knightdungeonpage/";
 		string zone = page + "InfoGrid/dungeonObj(Clone)";
 		string screen = Until("dungeonObj(Clone)/buttonLabel: Can open knight dungeon zone", 300);
