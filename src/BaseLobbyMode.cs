@@ -488,11 +488,11 @@ public class BaseLobbyMode : MonoBehaviour
 		if( !ServerUtil.IsLogin() ){
 			if (UserDataCache == null) {
 				GoBackTitle();
-				yield return null;
+				yield break;
 			}
 			if (UserDataCache.seqID == "none") {
 				GoBackTitle();
-				yield return null;
+				yield break;
 			}
 			
 			// Login Now

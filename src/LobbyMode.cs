@@ -473,12 +473,11 @@ public class LobbyMode : MonoBehaviour
         if (!ServerUtil.IsLogin())
         {
             // With no cached sequence ID there is nothing to log in with, so the player goes back
-            // to the title. This yields only one frame and then carries on, so UserDataCache.seqID
-            // is read below even when UserDataCache is null.
+            // to the title.
             if (UserDataCache == null || UserDataCache.seqID == "none")
             {
                 GoBackTitle();
-                yield return null;
+                yield break;
             }
 
             ServerResponseObject SRO3 = new ServerResponseObject();
