@@ -186,11 +186,11 @@ public class QuestInfo : MonoBehaviour
         ClientData.instance.stageCache = JsonMapper.ToObject<StageCache>(SRO.Result);
         MusicManager.stop(0f);
 
-        // Per-run state for the stage scene; AreaName and OpenedChest are reset so nothing carries
-        // over from an earlier run.
+        // Per-run state for the stage scene, from this card; OpenedChest is reset so nothing
+        // carries over from an earlier run.
         QuestPassData.IsCoOp = false;
         QuestPassData.StageID = StageID;
-        QuestPassData.AreaName = string.Empty;
+        QuestPassData.AreaName = AreaName;
         QuestPassData.AreaID = AreaID;
         QuestPassData.OpenedChest = 0;
         QuestPassData.IsPvP = isPvP;
