@@ -87,9 +87,10 @@ public class ChatRoomPage : UIFramePage
         {
             MessagePage mp = go.GetComponent<MessagePage>();
             string roomValueStr = mp.InputBox.value;
-            // An empty input falls back to room 10. Non-numeric text makes int.Parse throw inside
-            // the callback.
-            int newRoom = int.Parse(string.IsNullOrEmpty(roomValueStr) ? "10" : roomValueStr);
+            // An empty input falls back to room 10. Non-numeric text reads as room 0, which
+            // ChangeRoom refuses.
+            int newRoom;
+            int.TryParse(string.IsNullOrEmpty(roomValueStr) ? "10" : roomValueStr, out newRoom);
             ChangeRoom(newRoom);
         };
 

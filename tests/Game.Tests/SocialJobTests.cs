@@ -147,7 +147,8 @@ public class SocialJobTests : IDisposable
 
 	// Room 1's posts on opening; another room through the room dialog shows its own
 	// posts and is kept by the server; a post appears in the room, an empty one (right after) is
-	// refused with the game's own reasons, and a room out of range falls back to the own room.
+	// refused with the game's own reasons, and a room out of range or not a number falls back to
+	// the own room.
 	[Fact]
 	public void ChatRoomsChangePostAndRefuseBadInput()
 	{
@@ -179,6 +180,15 @@ public class SocialJobTests : IDisposable
 		screen = Until("message/Message: Change room tips");
 		Assert.Contains("RoomNumber: Room2", screen);
 		Assert.Equal(2, (int)record["room"]);
+
+		// Text that is not a number is refused the same way.
+		Run("click " + Frame + "message/OKButton");
+		Assert.DoesNotContain("message/Message:", GameHost.Screen());
+		Run("click " + Frame + "chatroompage/ChangeRoomButton");
+		Run("type " + Frame + "askchangeroommsg/InputBoxTen ab");
+		Run("click " + Frame + "askchangeroommsg/YesButton");
+		screen = Until("message/Message: Change room tips");
+		Assert.Contains("RoomNumber: Room2", screen);
 	}
 
 	// From the guild: a member card's befriend button asks its member (with the typed
