@@ -2489,8 +2489,6 @@ public class BattleLogic
 		else if (Skill.UsageClearDebuff(skill.usage))
 		{
 			B_info.Damage = DeEncode.BattleEncryptFast(0, Key);
-			// The preview still clears B's debuffs, so the preview path changes state here.
-			B.RemoveAllDebuff();
 			B_info.Result = BattleInfo.BattleResult.NoDamage;
 			B_info.BuffResult = BattleInfo.BuffStatus.CancelBuff;
 		}
@@ -2564,13 +2562,17 @@ public class BattleLogic
 		B_info.Result = BattleInfo.BattleResult.Damage;
 
 		List<EquippedBuff> removeList = new List<EquippedBuff>();
+		// DamageCalculateSkillCounter goes through all of B's counter buffs, so it runs once.
+		bool skillCounterDone = false;
 		for(int i = 0; i < B.buffs.Count; i++)
 		{
 			if (B_info.isDealingDamage())
 			{
 				if (Buff.GetType(B.buffs[i].id) == Buff.Type.SkillCounter)
 				{
-					DamageCalculateSkillCounter(A, B, skill, ref B_info);
+					if (!skillCounterDone)
+						DamageCalculateSkillCounter(A, B, skill, ref B_info);
+					skillCounterDone = true;
 				}
 				else if (Buff.GetType(B.buffs[i].id) == Buff.Type.SkillAbsorb)
 				{
@@ -2783,13 +2785,17 @@ public class BattleLogic
 		
 		
 		List<EquippedBuff> removeList = new List<EquippedBuff>();
+		// DamageCalculateSkillCounter goes through all of B's counter buffs, so it runs once.
+		bool skillCounterDone = false;
 		for(int i = 0; i < B.buffs.Count; i++)
 		{
 			if (B_info.isDealingDamage())
 			{
 				if (Buff.GetType(B.buffs[i].id) == Buff.Type.SkillCounter)
 				{
-					DamageCalculateSkillCounter(A, B, skill, ref B_info);
+					if (!skillCounterDone)
+						DamageCalculateSkillCounter(A, B, skill, ref B_info);
+					skillCounterDone = true;
 				}
 				else if (Buff.GetType(B.buffs[i].id) == Buff.Type.SkillAbsorb)
 				{

@@ -199,6 +199,55 @@ public class BattleTests : IDisposable
 		Assert.Equal(rolls.Take(10), rolls.Skip(50).Take(10));
 	}
 
+	// What the target's buffs do to a blow. A preview (ProbeResultValue, as the skill cursor and
+	// the AI show a result) of a skill that clears debuffs leaves the target's debuff; only the
+	// blow itself clears it. Two skill-counter buffs on a target are read together once per hit:
+	// each counts one use, and the hit keeps half its damage (adder 500 per-mille) once.
+	[Fact]
+	public void APreviewLeavesTheDebuffAndTwoCounterBuffsCountTheHitOnce()
+	{
+		SceneController sc = StartBattle(0, 0, 1275,
+			Slot(Soldier, 1, 2, 0, new[] { Attack }, Stats(atk: 200, hit: 100, crit: 0)),
+			Slot(Enemy, 2, 2, 3, new[] { Attack }, Stats(def: 100, dodge: 0, block: 0, counter: 0, hp: 5000)));
+		Unit soldier = UnitAt(sc, 1, 2), enemy = UnitAt(sc, 2, 2);
+		Skill attack = soldier.Skills[0].skill;
+		List<Buff> buffs = new List<Buff> { Buff.GetBuff(1), Buff.GetBuff(2) };
+		try
+		{
+			attack.usage = Skill.Usage.ClearDebuff;
+			Assert.Equal(Buff.EffectType.debuff, Buff.GetBuff(1).effectType);
+			enemy.buffs.Add(new EquippedBuff { id = 1 });
+			BattleLogic.BattleInfo preview;
+			BattleLogic.ProbeResultValue(soldier, soldier.gridPos, enemy, enemy.gridPos, 1, attack, false, out preview);
+			Assert.Equal(BattleLogic.BattleInfo.BuffStatus.CancelBuff, preview.BuffResult);
+			Assert.Single(enemy.buffs);
+			BattleLogic.GetResult(soldier, enemy, 1, attack, false, false, 0, false);
+			Assert.Empty(enemy.buffs);
+
+			attack.usage = Skill.Usage.Damage;
+			foreach (Buff b in buffs)
+			{
+				b.type = Buff.Type.SkillCounter;
+				b.invalidSkillType = new List<Skill.Type> { attack.skillType };
+				b.propertyMultiplier = 1000;
+				b.propertyAdder = 500;
+				b.activationTimes = 5;
+			}
+			enemy.buffs.Add(new EquippedBuff { id = 1 });
+			enemy.buffs.Add(new EquippedBuff { id = 2 });
+			BattleLogic.BattleInfo hit = BattleLogic.GetResult(soldier, enemy, 1, attack, false, false, 0, false);
+			Assert.Equal(BattleLogic.BattleInfo.BattleResult.Damage, hit.Result);
+			Assert.Equal(184, hit.skillCounterValue);
+			Assert.Equal(92, Damage(hit));
+			Assert.All(enemy.buffs, b => Assert.Equal(1, b.timesUsed));
+		}
+		finally
+		{
+			attack.usage = Skill.Usage.Damage;
+			Buff.Setup(string.Empty);
+		}
+	}
+
 	// Tutorial stage 0-1 has a rock at (1,4). A unit at (1,5) told to go to (1,3) walks four cells
 	// around it (Unit.Move and its path search), never through the rock.
 	[Fact]
