@@ -1176,10 +1176,10 @@ public class StagePreviewMode : MonoBehaviour
 		Decors tile = getDecor();
 		if(tile!=null)
 		{
-			Destroy(tile.getObj());
 			GameObject newDecor__ = newDecor(assertLabel.value,targetX,targetZ);
 			if(newDecor__)
 			{
+				Destroy(tile.getObj());
 				tile.setObj(newDecor__.gameObject);
 				tile.id = int.Parse(assertLabel.value.Substring(1));
 				tile.getObj().transform.eulerAngles =  new Vector3(-90,SceneController.RotationFromDir(tile.dir), 0);
